@@ -1,0 +1,44 @@
+using Avalonia;
+using Avalonia.Animation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data.Core;
+using Avalonia.Data.Core.Plugins;
+using Avalonia.Interactivity;
+using Avalonia.Input.Platform;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Ipc;
+
+namespace Garmeza.Gui.Views;
+
+/// <summary>Which edge of the box an expander is fixed to.</summary>
+public enum TopEdge
+{
+    /// <summary>The standard: its own area, its own title behind its shadow, rounded corners.</summary>
+    Title,
+    /// <summary>Invisible and has no area: the edge of the thing it expands.</summary>
+    Ghost,
+    /// <summary>The thing it expands continues above it, so its bottom shows no corner and no shadow.</summary>
+    Flush,
+}
+
+/// <summary>
+/// None is zero; edge and corner grips run clockwise from TopLeft at 2 to Left at 9.
+/// </summary>
+public enum CropGrip
+{
+    None,
+    Inside,
+    TopLeft,
+    Top,
+    TopRight,
+    Right,
+    BottomRight,
+    Bottom,
+    BottomLeft,
+    Left,
+}

@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media.Imaging;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Garmeza.Gui.Ipc;
+using Garmeza.Gui.Linux;
+using Garmeza.Gui.Settings;
+
+namespace Garmeza.Gui.Views;
+
+public partial class MainWindow : Window
+{
+    // The export moved away or finished: the taskbar follows it, and a close
+    // that waited for it goes through once nothing is running any more.
+    private void OnExportAwayChanged()
+    {
+        ShowExportAway();
+        ExportOnTaskbar();
+        // The flag is cleared before Close so that a later progress change cannot close the window
+        // a second time. The Close below comes back through OnClosing with no export running, so
+        // it goes straight through.
+        if (_closingWhenExported && ExportCard.Running is null && !_askingExit)
+        {
+            _closingWhenExported = false;
+            Close();
+        }
+    }
+
+    private void OnExportUnhooked(object? sender, EventArgs e)
+    {
+        ExportCard.AwayChanged -= OnExportAwayChanged;
+        ExportCard.Progressed -= ExportOnTaskbar;
+    }
+
+    private void OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        // An export of this window's own keeps running in the background, and
+        // the window closes once it is done.
+        if (e.CloseReason == WindowCloseReason.WindowClosing && !_exiting)
+        {
+            var export = ExportCard.Running;
+            if (export != null && !export.Abandoned && ReferenceEquals(export.Home, this))
+            {
+                // Cancelling and hiding keeps this window alive while the export still points at
+                // it through Home. Closing it here would tear it down under the running export.
+                e.Cancel = true;
+                export.ToBackground(true);
+                _closingWhenExported = true;
+                Hide();
+                return;
+            }
+        }
+
+        _settingsView.CommitFolders();
+        SavePlacement();
+
+        _editorView.KeepBeforeClosing();
+        _playerView.KeepBeforeClosing();
+        _editorView.Close();
+        _libraryView.StopBringing();
+
+        // Last flush while the transport is still usable: a slider, a checkbox, or
+        // a folder pick made just before closing must not be lost.
+        if (_connected)
+        {
+            try
+            {
+                if (_save.IsEnabled)
+                {
+                    // The timer is stopped first so it cannot fire its own save while these final
+                    // sends are in flight.
+                    _save.Stop();
+                    if (_settings.IsDirty)
+                        _client.SendAsync("SET_CONFIG", _settings.PendingPayload()).Wait(TimeSpan.FromMilliseconds(500));
+                    if (_gameList.ListDirty)
+                        _client.SendAsync("SET_GAMELIST", _gameList.Payload()).Wait(TimeSpan.FromMilliseconds(500));
+                    // A finding still unread defers the save too: the copy from this session would come
+                    // back over what the recorder wrote since.
+                    if (_gameList.Games.IsDirty && !_gamesUnread)
+                        _client.SendAsync("SET_GAMES", _gameList.Games.Payload()).Wait(TimeSpan.FromMilliseconds(500));
+                }
+
+                _client
+                    .SendAsync("WINDOW_CLOSED", null)
+                    .Wait(TimeSpan.FromMilliseconds(500));
+            }
+            catch
+            {
+                // Best effort only; the process is exiting either way.
+            }
+        }
+    }
+
+    private void OnStateChanged(object? sender, PixelPointEventArgs e)
+    {
+        // Positions are traced only within 1.5 s of _tracedStateAt, so that only moves following
+        // that mark are logged.
+        if (WindowTrace.On && Environment.TickCount64 - _tracedStateAt < 1500)
+            WindowTrace.Say($"window: at {Position.X},{Position.Y} +{Environment.TickCount64 - _tracedStateAt} ms");
+        TrackNormalBounds();
+        RememberPlacement();
+    }
+
+    private async void OnClosed(object? sender, EventArgs e)
+    {
+        // Flags and timers first, so nothing rearms while the transport is going down.
+        _connected = false;
+        // _closed is set before the awaits below, so work still queued on the dispatcher can see
+        // that the window is gone.
+        _closed = true;
+        _poll.Stop();
+        _levels.Stop();
+        _sweep.Stop();
+        _placement.Stop();
+        if (Program.Instance is { } instance)
+            instance.ActivationRequested -= OnActivationRequested;
+        // This is async void, so OnClosed returns to Avalonia at this await while the disposal
+        // carries on afterwards.
+        await _client.DisposeAsync();
+    }
+
+    // The blend's loudness is the player's.
+    private double BlendLoudness() => _playerView.Loudness;
+
+    // Window shortcuts: only with Control held, and only while no card or modal
+    // is up and no hotkey box is capturing keys.
+    private void OnWindowKeyDown(object? sender, KeyEventArgs e)
+    {
+        // Masking out Shift lets both Ctrl and Ctrl+Shift through, while any combination with Alt
+        // or Meta is refused.
+        if (e.Handled || (e.KeyModifiers & ~KeyModifiers.Shift) != KeyModifiers.Control || Cards.Top != null || Modals.IsOpen)
+            return;
+        if (FocusManager?.GetFocusedElement() is HotkeyBox hot && hot.IsCapturing)
+            return;
+
+        // Ctrl+Tab walks the pages, Ctrl+Shift+Tab walks them backwards.
+        if (e.Key == Key.Tab)
+        {
+            StepPlace(e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : 1);
+            e.Handled = true;
+            return;
+        }
+
+        // Digit and B shortcuts take Control alone, so Ctrl+Shift+1 or Ctrl+Shift+B does nothing.
+        if (e.KeyModifiers != KeyModifiers.Control)
+            return;
+
+        // Ctrl+1 through Ctrl+7, in row order. Top row and keypad take the same keys.
+        int shortcut = e.Key switch
+        {
+            >= Key.D1 and <= Key.D7 => e.Key - Key.D1,
+            >= Key.NumPad1 and <= Key.NumPad7 => e.Key - Key.NumPad1,
+            _ => -1,
+        };
+        // The shortcut index runs 0 to 6, so PlaceOrder needs at least seven entries. A page with
+        // no row falls through, and its key matches nothing further down.
+        if (shortcut >= 0 && _navRows.TryGetValue(PlaceOrder[shortcut], out var asked))
+        {
+            PressPlace(asked);
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key == Key.B)
+        {
+            OnSidebarToggle(this, new RoutedEventArgs());
+            e.Handled = true;
+        }
+    }
+
+    // Whether the row is there to be walked to at all: shown and enabled.
+    private bool NavShown(string id) => _navRows.TryGetValue(id, out var row) && row.IsVisible && row.IsEnabled;
+
+    // Whether the row is the checked one.
+    private bool NavFocused(string id) => _navRows[id].IsChecked == true;
+
+    // A left click released on the title scrolls the home or history page back to the top.
+    private void OnTitleReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (e.InitialPressMouseButton != MouseButton.Left)
+            return;
+        var head = PageTitle.Bounds;
+        // The release can land outside the title after a drag. GetPosition is relative to
+        // PageTitle, so the hit rectangle starts at the origin with the title's size.
+        if (!new Rect(head.Size).Contains(e.GetPosition(PageTitle)))
+            return;
+        if (ReferenceEquals(PageHost.Content, _homeView))
+            _homeView.ToTop();
+        else if (ReferenceEquals(PageHost.Content, _historyView))
+            _historyView.ToTop();
+    }
+
+    private void OnSpacerSide(bool beside)
+    {
+        _cornerBeside = beside;
+        // The last asked corner is applied again, now with the new side.
+        FloatCorner(_cornerAsked);
+    }
+
+    private void OnSpacerRatio(double offset) => FloatCorner(offset > 0.5);
+
+    // Logs a press on a band, with where it landed and on what.
+    private static void TraceBandPress(string what, ref BandPress press)
+    {
+        if (WindowTrace.On)
+            WindowTrace.Say($"band: press, clicks {press.e.ClickCount}, "
+                + $"at {press.at.X:0},{press.at.Y:0} on "
+                + $"{press.e.Source?.GetType().Name}: {what}");
+    }
+
+    private nint FloorSignal(nint handle, uint message, nint wParam, nint lParam, ref bool handled)
+    {
+        if (message != 0x0214)
+            return 0;
+        HoldTheFloor(handle, (int)wParam, lParam);
+        handled = true;
+        return 1;
+    }
+
+    // True when the seats differ: a different count, or a different id, name or
+    // detail at any place in the list.
+    internal static bool SameSeats(IReadOnlyList<AudioInput> now, IReadOnlyList<AudioInput> before)
+        => now.Count != before.Count || !now.Select(Editable).SequenceEqual(before.Select(Editable));
+
+    /// <summary>
+    /// Tabs keep the fields apart, so an id of "a" with a name of "bc" does not read the same as an
+    /// id of "ab" with a name of "c".
+    /// </summary>
+    internal static string Editable(AudioInput device) => device.Id + "\t" + device.Name + "\t" + device.Detail;
+
+    // The share of the way travelled so far, rounded to the tick's scale; the whole way once done.
+    private static double SliceMoment(double from, double to, ref SliceTick tick)
+        => tick.done >= 1 ? to - from : Math.Round((to - from) * tick.eased * tick.scale) / tick.scale;
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace Garmeza.Gui.Views;
+
+/// <summary>
+/// Closes defaults to true, so a button dismisses its notice unless it says otherwise.
+/// </summary>
+public sealed record NoticeAction(string Label, Action Run, bool Closes = true, bool Navigates = false);
+
+public sealed class Notice
+{
+    public required string Title { get; init; }
+    public string? Detail { get; init; }
+    public NoticeTone Tone { get; init; }
+    public Action? Click { get; init; }
+    public bool ClickNavigates { get; init; }
+    public string? Key { get; init; }
+    public bool Standing { get; init; }
+    public bool Copyable { get; init; }
+    public bool Waiting { get; init; }
+    /// <summary>
+    /// Starts empty rather than null, so a notice with no buttons can be iterated without a check.
+    /// </summary>
+    public IReadOnlyList<NoticeAction> Actions { get; init; } = [];
+    public string? Copied { get; init; }
+}
