@@ -104,6 +104,9 @@ public static class FileKinds
     public static FileKind TabOf(SettingsModel settings, FileKind kind)
         => kind == FileKind.Recording && OneTab(settings) ? FileKind.Replay : kind;
 
+    /// <summary>The tab a saved file lives under today.</summary>
+    public static FileKind Of(SettingsModel settings, SavedFile file) => TabOf(settings, file.Kind);
+
     /// <summary>The tab's heading.</summary>
     public static string TabTitle(SettingsModel settings, FileKind kind)
         => kind == FileKind.Replay && OneTab(settings) ? "Videos" : Title(kind);
@@ -251,6 +254,14 @@ public static class FileKinds
         // pattern. FolderFor has no such null guard.
         var saved = settings?.Value(StorageKey(settings.Value, kind, "filename_pattern"));
         return string.IsNullOrWhiteSpace(saved) ? DefaultPattern(kind) : saved.Trim();
+    }
+
+    /// <summary>The literal start of a kind's filename pattern: its text before the first <c>%</c>.</summary>
+    public static string PatternPrefix(SettingsModel settings, FileKind kind)
+    {
+        var pattern = PatternFor(settings, kind);
+        var cut = pattern.IndexOf('%');
+        return cut < 0 ? pattern : pattern[..cut];
     }
 
     // ---- Filenames Windows accepts ----

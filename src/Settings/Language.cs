@@ -331,7 +331,7 @@ public static class Language
 
     private static CultureInfo Formats(string code)
     {
-        string regional = RegionalLocale();
+        string regional = OperatingSystem.IsWindows() ? RegionalLocale() : CultureInfo.CurrentCulture.Name;
 
         // Uses the user's regional locale when it shares the interface language, and for Chinese
         // also the same script, so local formats apply; otherwise the language code itself, with
@@ -341,7 +341,7 @@ public static class Language
             : code == "zh-Hant" ? "zh-TW" : code;
         // Falls back to the invariant culture when Windows gives no complete name lists for the
         // locale.
-        return FromWindows(locale) ?? CultureInfo.InvariantCulture;
+        return (OperatingSystem.IsWindows() ? FromWindows(locale) : CultureInfo.GetCultureInfo(locale)) ?? CultureInfo.InvariantCulture;
     }
 
     [SupportedOSPlatform("windows")]
@@ -447,8 +447,8 @@ public static class Language
 
     private static CultureInfo Marked(string? point, string? group)
     {
-        point ??= LocaleInfo(null, LOCALE_SDECIMAL);
-        group ??= LocaleInfo(null, LOCALE_STHOUSAND);
+        point ??= OperatingSystem.IsWindows() ? LocaleInfo(null, LOCALE_SDECIMAL) : CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+        group ??= OperatingSystem.IsWindows() ? LocaleInfo(null, LOCALE_STHOUSAND) : CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator;
 
         CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
         if (point is { Length: > 0 })
@@ -495,6 +495,9 @@ public static class Language
 
     public static IReadOnlyList<string> SystemPreferred()
     {
+        if (!OperatingSystem.IsWindows())
+            return ((Environment.GetEnvironmentVariable("LANGUAGE") ?? "").Split(':') as IEnumerable<string>).Append(Environment.GetEnvironmentVariable("LC_ALL") ?? "")
+                .Append(Environment.GetEnvironmentVariable("LC_MESSAGES") ?? "").Append(Environment.GetEnvironmentVariable("LANG") ?? "").Where(one => one.Length > 0).ToArray();
         uint length = 0;
         if (!GetUserPreferredUILanguages(0x08, out _, null, ref length) || length == 0)
             return [];

@@ -330,12 +330,15 @@ public sealed partial class Matches
             string result = Text(root, "result");
             // Practice-tool matches keep no result.
             if (game == "lol" && Text(root, "mode") == "PRACTICETOOL") result = "";
-            return new(game, id, Long(root, "started"), Long(root, "ended"), Long(root, "seen"), result, Long(root, "length"), Text(root, "mode"), Text(root, "map"), Number(root, "ours", -1), Number(root, "theirs", -1), Number(root, "pentas"), roster, rounds) { Queue = Number(root, "queue", -1) };
+            return new(game, id, Long(root, "started"), Long(root, "ended"), Long(root, "seen"), result, Seconds(root, "length"), Text(root, "mode"), Text(root, "map"), Number(root, "ours", -1), Number(root, "theirs", -1), Number(root, "pentas"), roster, rounds) { Queue = Number(root, "queue", -1) };
         }
         catch (Exception) { return null; }
     }
 
     static string Text(JsonElement from, string name) => from.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
     static long Long(JsonElement from, string name) => from.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out long number) ? number : 0;
+    static double Seconds(JsonElement from, string name) => from.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number ? value.GetDouble() : 0;
+    /// A player's key: the one written, else the champion's name.
+    static string KeyOf(string key, string champion) => key.Length > 0 ? key : champion;
     static int Number(JsonElement from, string name, int otherwise = 0) => from.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number) ? number : otherwise;
 }

@@ -90,7 +90,7 @@ public static class PlayHistory
         && time - filed.End < Pause)
       {
         filed.Matches.Insert(0, match);
-        foreach (var file in theirs) Add(filed, file, until);
+        foreach (var one in theirs) Add(filed, one, until);
         filed.End = Max(filed.End, ended);
         continue;
       }
@@ -99,9 +99,9 @@ public static class PlayHistory
         : new() { Game = logged ? folder! : GameName(match.Game), Match = match, Start = time, End = ended });
       if (together) last.Matches.Add(match);
       // A file under a match other than its first is listed without stretching the row
-      foreach (var file in theirs)
-        if (spare.Contains((match.Id, file.Path))) Listed(last, file);
-        else Add(last, file, until);
+      foreach (var one in theirs)
+        if (spare.Contains((match.Id, one.Path))) Listed(last, one);
+        else Add(last, one, until);
     }
 
     return all;

@@ -464,4 +464,26 @@ public static partial class RocketLeagueFirewall
     [DllImport("ole32.dll")]
     [SupportedOSPlatform("windows")]
     private static extern int CoCreateInstance(ref Guid classId, IntPtr outer, uint context, ref Guid interfaceId, out IntPtr instance);
+
+    // COM methods called by their slot in the object's vtable; each returns the HRESULT.
+    private static unsafe void* Slot(IntPtr com, int slot) => (*(void***)com)[slot];
+
+    private static unsafe int Call(IntPtr com, int slot, int* value) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, int*, int>)Slot(com, slot))(com, value);
+
+    private static unsafe int CallProfile(IntPtr com, int slot, int profile, short* value) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, int, short*, int>)Slot(com, slot))(com, profile, value);
+
+    private static unsafe int CallOut(IntPtr com, int slot, IntPtr* value) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr*, int>)Slot(com, slot))(com, value);
+
+    private static unsafe int CallItem(IntPtr com, int slot, IntPtr name, IntPtr* value) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, IntPtr*, int>)Slot(com, slot))(com, name, value);
+
+    private static unsafe int CallShort(IntPtr com, int slot, short* value) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, short*, int>)Slot(com, slot))(com, value);
+
+    // IUnknown::Release is slot 2.
+    private static unsafe void Release(IntPtr com) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, uint>)Slot(com, 2))(com);
 }

@@ -27,9 +27,8 @@ public static class SettingCatalog
         // The other system's wording goes right after its Windows twin, which keeps the pairing by
         // position.
         _systemTwins.Add(elsewhere);
-        // The Windows wording is what this method returns. The other wording is only noted in the
-        // list.
-        return windows;
+        // The Windows wording is what this method returns on Windows, the other wording elsewhere.
+        return System.OperatingSystem.IsWindows() ? windows : elsewhere;
     }
 
     // One listing's video rows as they appear under `section`: the replay's under video.*, the recording's under recording.*
@@ -49,10 +48,10 @@ public static class SettingCatalog
             "H.264 plays anywhere, at the cost of quality or file size.\nHEVC achieves higher quality and takes less space, while having broad compatibility.\nAV1 offers the best compression efficiency but compatibility is limited.", heading),
         new SettingDescriptor(section, "hdr", "HDR recording", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Records HDR content in HDR. If the content is in SDR, it will automatically be saved as such unless it is recording a display. Requires HEVC or AV1 and a compatible display with HDR enabled.", heading,
-            shownWhen: "capture.dynamic_range!=sdr"),
+            ShownWhen: "capture.dynamic_range!=sdr"),
         new SettingDescriptor(section, "bitrate_auto", "Automatic bitrate", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Works the bitrate out from what is being recorded: its resolution, the framerate and the codec.", heading,
-            shownWhen: $"{section}.rate_control!=cqp"),
+            ShownWhen: $"{section}.rate_control!=cqp"),
         new SettingDescriptor(section, "rate_control", "Rate control", SettingKind.Choice,
             new List<SettingChoice>
             {
@@ -131,10 +130,10 @@ public static class SettingCatalog
                 "", $"storage.{prefix}_age_cleanup", "", "", "", false, "", null, "", "", "", true),
             new SettingDescriptor("storage", $"{prefix}_permanent_delete", "Delete permanently", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 $"When enabled, {nouns} are permanently deleted without going to the Recycle Bin.\nIf disabled, you can recover deleted {nouns} from the Recycle Bin, but remember to empty it regularly or your storage will fill anyway.", heading,
-                enabledWhen: whose),
+                EnabledWhen: whose),
             new SettingDescriptor("storage", $"{prefix}_delete_favorites", "Delete favorites", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 $"When enabled, favorite {nouns} can be deleted like any other.\nIf disabled, they are kept, but still count towards the storage limit.", heading,
-                enabledWhen: whose),
+                EnabledWhen: whose),
         });
         // Only an edited screenshot has an original to keep
         if (kind == FileKind.Screenshot)
@@ -180,7 +179,7 @@ public static class SettingCatalog
 
     private static IEnumerable<SettingDescriptor> GameEventRows() => GameEventCatalog.Games.SelectMany(game => game.Events.Select(known => new SettingDescriptor("game_events", known.Id, known.Label,
         SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
-        known.Note, heading: game.Name, enabledWhen: game.EnabledKey)));
+        known.Note, Heading: game.Name, EnabledWhen: game.EnabledKey)));
 
     // A page's own row for what the sidebar and tray show of it
 
@@ -221,7 +220,7 @@ public static class SettingCatalog
                         setting.Section is "input_overlay" or "captions"))
                         .Where(setting => setting.Matches(filter)).Select(setting => setting with { Page = PageName(group, category) })))
                 .DistinctBy(setting => setting.DottedKey, System.StringComparer.OrdinalIgnoreCase),
-        ], "", "search", filter: filter);
+        ], "", "search", Filter: filter);
 
     // The pages the search lands on, called by the group's own headings as they appear
 
@@ -360,7 +359,7 @@ public static class SettingCatalog
                 "Limits the replay by memory usage up to the limit set beside it.", "Replay",
                 "", "", "", "replay.storage!=disk", "", false, "", null, "", "replay.max_memory_mb"),
             new SettingDescriptor("replay", "max_memory_mb", "Maximum replay memory", SettingKind.Integer, null, 256, 262144, 256, "MB", "", "Replay",
-                enabledWhen: "replay.max_memory_limited", shownWhen: "replay.storage!=disk"),
+                EnabledWhen: "replay.max_memory_limited", ShownWhen: "replay.storage!=disk"),
             new SettingDescriptor("replay", "clear_on_close", "Clear the replay when the game closes", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 "Frees the memory a closed game's replay holds, 10 seconds after the game closes. When this is off, it is kept until the next game starts, so it can still be saved.", "Replay"),
             new SettingDescriptor("service", "remember_pause", "Remember if replay recording was stopped", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
@@ -403,32 +402,32 @@ public static class SettingCatalog
         new SettingDescriptor("audio", "output_device", "Output device", SettingKind.AudioOutput, null, 0, int.MaxValue, 1, "",
             OnThisSystem("Which output to record what you hear from. Windows Default follows whatever Windows is playing to, so that if you change your output device, it adapts automatically",
                 "Which output to record what you hear from. System Default follows whatever the system is playing to, so that if you change your output device, it adapts automatically."), "System audio",
-            shownWhen: "audio.enabled=true"),
+            ShownWhen: "audio.enabled=true"),
         new SettingDescriptor("audio", "capture_from_app", "Only capture the game's audio", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Records only the game's audio and the audio of the apps you choose below, so notifications and other apps are not heard. Ignored while capturing an entire display.", "System audio",
-            shownWhen: "audio.enabled=true"),
+            ShownWhen: "audio.enabled=true"),
         new SettingDescriptor("audio", "apps", "Also record audio from", SettingKind.AudioApps, null, 0, int.MaxValue, 1, "",
             "Apps whose audio is recorded along with the game's, so you keep voice chat without notifications or music.", "System audio",
-            shownWhen: "audio.enabled=true,audio.capture_from_app=true"),
+            ShownWhen: "audio.enabled=true,audio.capture_from_app=true"),
         new SettingDescriptor("audio", "system_volume", "Volume", SettingKind.Volume, null, 0, int.MaxValue, 1, "",
             "How loud what you hear is in the recording. 100% keeps the original volume.", "System audio",
-            shownWhen: "audio.enabled=true"),
+            ShownWhen: "audio.enabled=true"),
         new SettingDescriptor("audio", "microphone", "Record my microphone", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Mixes your microphone into the recording. Works whether or not the audio above is being recorded.", "Microphone"),
         new SettingDescriptor("audio", "microphone_device", "Input device", SettingKind.AudioInput, null, 0, int.MaxValue, 1, "", "", "Microphone",
-            shownWhen: "audio.microphone=true"),
+            ShownWhen: "audio.microphone=true"),
         new SettingDescriptor("audio", "microphone_volume", "Microphone volume", SettingKind.Volume, null, 0, int.MaxValue, 1, "",
             "How loud your microphone audio plays in the recording. 100% captures the original volume.", "Microphone",
-            shownWhen: "audio.microphone=true"),
+            ShownWhen: "audio.microphone=true"),
         new SettingDescriptor("audio", "microphone_gate", "Noise gate", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Your microphone audio is recorded only when going above the threshold.", "Microphone",
             "", "", "", "audio.microphone=true", "", false, "", null, "", "audio.microphone_threshold_db"),
         new SettingDescriptor("audio", "microphone_threshold_db", "Noise gate threshold", SettingKind.Threshold, null, -70, 0, 1, "dB",
             "How loud your microphone has to be to be recorded while the noise gate is on.", "Microphone",
-            shownWhen: "audio.microphone=true,audio.microphone_gate=true"),
+            ShownWhen: "audio.microphone=true,audio.microphone_gate=true"),
         new SettingDescriptor("audio", "microphone_noise_removal", "Noise removal", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Takes background noise like fans, hum and typing out of your microphone audio.", "Microphone",
-            shownWhen: "audio.microphone=true"),
+            ShownWhen: "audio.microphone=true"),
         new SettingDescriptor("audio", "push_to_talk", "Push to talk", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             OnThisSystem("Records your microphone only while you hold the push-to-talk key. The key still works in your game, so it can be the one your voice chat uses.",
                 "Records your microphone only while you hold the push-to-talk key. Your game doesn't get this key, so pick one your voice chat doesn't use."), "Microphone",
@@ -436,13 +435,13 @@ public static class SettingCatalog
         new SettingDescriptor("hotkeys", "push_to_talk", "Push-to-talk key", SettingKind.Hotkey, null, 0, int.MaxValue, 1, "",
             OnThisSystem("Hold it while you talk. The key still works in your game, so it can be the one your voice chat uses.",
                 "Hold it while you talk. Your game doesn't get this key, so pick one your voice chat doesn't use."), "Microphone",
-            shownWhen: "audio.microphone=true,audio.push_to_talk=true"),
+            ShownWhen: "audio.microphone=true,audio.push_to_talk=true"),
         new SettingDescriptor("audio", "microphone_mono", "Mono microphone", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Records the microphone input as a single channel. Enable this setting if you only hear your microphone audio from one side.", "Microphone",
-            shownWhen: "audio.microphone=true"),
+            ShownWhen: "audio.microphone=true"),
         new SettingDescriptor("audio", "separate_tracks", "Separate audio tracks", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Records your microphone as its own track instead of mixing it in, so you can edit them apart. Video editors handle this, but many players and chat apps play only the first track, so a shared clip may have no voice.", "Microphone",
-            shownWhen: "audio.enabled=true,audio.microphone=true"),
+            ShownWhen: "audio.enabled=true,audio.microphone=true"),
         StatusRow("system_audio", "System audio"),
         StatusRow("microphone", "Microphone"),
     }, "", "");
@@ -454,41 +453,41 @@ public static class SettingCatalog
         new SettingDescriptor("webcam", "enabled", "Record my webcam", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "Records your webcam only while a game is being recorded. Changes apply to new recordings. To change a recorded clip, use the Editor.", ""),
         new SettingDescriptor("webcam", "device", "Camera", SettingKind.Webcam, null, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "height", "Quality", SettingKind.Choice,
             new List<SettingChoice> { new("720", "720p"), new("1080", "1080p") }, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "corner", "Position", SettingKind.Choice,
             new List<SettingChoice> { new("bottom_right", "Bottom right"), new("bottom_left", "Bottom left"), new("top_right", "Top right"), new("top_left", "Top left") }, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "size_percent", "Size", SettingKind.Integer, null, 10, 50, 5, "%", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("hotkeys", "toggle_webcam", "Webcam key", SettingKind.Hotkey, null, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("webcam", "flip_horizontal", "Flip horizontally", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "flip_vertical", "Flip vertically", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "shape", "Shape", SettingKind.Choice,
             new List<SettingChoice> { new("rectangle", "Rectangle"), new("rounded", "Rounded"), new("circle", "Circle") }, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "radius_percent", "Corner radius", SettingKind.Integer, null, 1, 50, 1, "%", "", "",
-            shownWhen: "webcam.enabled=true,webcam.shape=rounded"),
+            ShownWhen: "webcam.enabled=true,webcam.shape=rounded"),
         new SettingDescriptor("webcam", "border_percent", "Border", SettingKind.Integer, null, 0, 10, 1, "%", "", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "border_color", "Border color", SettingKind.Text, null, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true,webcam.border_percent!=0"),
+            ShownWhen: "webcam.enabled=true,webcam.border_percent!=0"),
         new SettingDescriptor("webcam", "key", "Green screen", SettingKind.Choice,
             new List<SettingChoice> { new("none", "Off"), new("green", "Green"), new("blue", "Blue") }, 0, int.MaxValue, 1, "",
             "Removes the green or blue screen behind you, so the game shows through.", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
         new SettingDescriptor("webcam", "key_strength", "Strength", SettingKind.Integer, null, 1, 100, 5, "%",
             "Raise it when patches of the screen stay. Lower it when parts of you disappear.", "",
-            shownWhen: "webcam.enabled=true,webcam.key!=none"),
+            ShownWhen: "webcam.enabled=true,webcam.key!=none"),
         new SettingDescriptor("webcam", "shown_on", "Show on", SettingKind.Choice, ShownOnChoices, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "webcam.enabled=true,webcam.draw_in!=true"),
+            ShownWhen: "webcam.enabled=true,webcam.draw_in!=true"),
         new SettingDescriptor("webcam", "draw_in", "Burn into the video", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "For editing in other apps. Your webcam becomes part of the video, so it can't be moved, changed or hidden afterwards.", "",
-            shownWhen: "webcam.enabled=true"),
+            ShownWhen: "webcam.enabled=true"),
     }, "", "webcam", true);
 
     // The Storage page: each kind's storage in turn, and the drives' usage
@@ -511,7 +510,7 @@ public static class SettingCatalog
                 new List<SettingChoice> { new("png", "PNG"), new("jpg", "JPEG") }, 0, int.MaxValue, 1, "",
                 "PNG keeps every pixel, so files are bigger but have the best quality. JPEG takes up less space but sacrifices some quality.", "Screenshot"),
             new SettingDescriptor("screenshot", "jpeg_quality", "JPEG quality", SettingKind.Integer, null, 1, 100, 5, "", "", "Screenshot",
-                shownWhen: "screenshot.format=jpg"),
+                ShownWhen: "screenshot.format=jpg"),
             new SettingDescriptor("screenshot", "capture_cursor", "Show mouse cursor", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 "Shows the mouse cursor in screenshots. Replays and recordings have their own setting in Settings > Video.", "Screenshot"),
             new SettingDescriptor("screenshot", "copy_area", "Copy area screenshots", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
@@ -548,7 +547,7 @@ public static class SettingCatalog
                 "GARMEZA adds -condebug to Deadlock's launch options in Steam, which the game needs to keep the log GARMEZA reads.", "Deadlock"),
             new SettingDescriptor("game_events", "deadlock_results", "Get match results from deadlock-api.com", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 "After each match GARMEZA sends only its match id to deadlock-api.com, a community service, to get who won, the heroes and the kills.", "Deadlock",
-                enabledWhen: "game_events.deadlock_enabled"),
+                EnabledWhen: "game_events.deadlock_enabled"),
             .. GameEventRows(),
         ], "Marks kills, deaths, objectives and the rest of what a game reports, so the Player and the Editor show where each one happened.", "", true);
 
@@ -563,20 +562,20 @@ public static class SettingCatalog
             new List<SettingChoice> { new("ember", "Ember"), new("outline", "Outline"), new("held", "Held keys") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "color", "Color", SettingKind.Text, null, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "background", "Background opacity", SettingKind.Integer, null, 0, 100, 5, "%", "", "",
-            shownWhen: "input_overlay.look!=outline"),
+            ShownWhen: "input_overlay.look!=outline"),
         new SettingDescriptor("input_overlay", "size", "Size", SettingKind.Choice,
             new List<SettingChoice> { new("small", "Small"), new("medium", "Medium"), new("large", "Large") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "keyboard", "Keyboard", SettingKind.Choice,
             new List<SettingChoice> { new("wasd", "WASD"), new("wasd_numbers", "WASD and 1 to 5"), new("60", "60%"), new("tkl", "Tenkeyless"), new("full", "Full size") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "key_shape", "Key shape", SettingKind.Choice,
             new List<SettingChoice> { new("auto", "Automatic"), new("ansi", "ANSI"), new("iso", "ISO") }, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "input_overlay.look!=held,input_overlay.keyboard!=wasd,input_overlay.keyboard!=wasd_numbers"),
+            ShownWhen: "input_overlay.look!=held,input_overlay.keyboard!=wasd,input_overlay.keyboard!=wasd_numbers"),
         new SettingDescriptor("input_overlay", "mouse", "Mouse", SettingKind.Choice,
             new List<SettingChoice> { new("full", "Full"), new("compact", "Compact"), new("none", "None") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "controller", "Controller", SettingKind.Choice,
             new List<SettingChoice> { new("auto", "Automatic"), new("xbox", "Xbox"), new("playstation", "PlayStation") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("input_overlay", "shown_on", "Show on", SettingKind.Choice, ShownOnChoices, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "input_overlay.draw_in!=true"),
+            ShownWhen: "input_overlay.draw_in!=true"),
         new SettingDescriptor("input_overlay", "draw_in", "Burn into the video", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
             "For editing in other apps. Your keys, mouse and controller become part of the video, so they can't be moved, changed or hidden afterwards.", ""),
     }, "Shows your keys, mouse and controller on your clips.", "input_overlay", true);
@@ -596,7 +595,7 @@ public static class SettingCatalog
             new List<SettingChoice> { new("small", "Small"), new("medium", "Medium"), new("large", "Large") }, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("captions", "color", "Text color", SettingKind.Text, null, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("captions", "highlight", "Current word", SettingKind.Text, null, 0, int.MaxValue, 1, "", "", "",
-            shownWhen: "captions.look!=plain"),
+            ShownWhen: "captions.look!=plain"),
         new SettingDescriptor("captions", "words", "Words on screen", SettingKind.Choice,
             new List<SettingChoice> { new("auto", "Automatic"), new("few", "A few"), new("some", "Some"), new("line", "Entire line") }, 0, int.MaxValue, 1, "",
             "Automatic uses \"A few\" for Big words, \"Entire line\" for Plain, and \"Some\" for the rest.", ""),
@@ -707,7 +706,7 @@ public static class SettingCatalog
         new SettingDescriptor("window", "fit_clip", "Size the window to fit a clip or a screenshot", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("window", "always_on_top", "Always on top", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", ""),
         new SettingDescriptor("window", "remember_position", "Remember position and size", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", "",
-            alsoSets: new[] { "window.remember_size" }),
+            AlsoWrites: new[] { "window.remember_size" }),
         new SettingDescriptor("window", "theme", "Theme", SettingKind.Choice,
             new List<SettingChoice> { new("dark", "Dark"), new("light", "Light"), new("system", OnThisSystem("Use Windows theme", "Use system theme")) }, 0, int.MaxValue, 1, "", "", "Appearance"),
         new SettingDescriptor("window", "animations", "Animations", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", "Appearance"),
@@ -795,14 +794,14 @@ public static class SettingCatalog
         new SettingDescriptor("notifications", "style", "Style", SettingKind.Choice, new List<SettingChoice>
         {
             new("garmeza", "GARMEZA"), new("windows", "Windows"),
-        }, 0, int.MaxValue, 1, "", "GARMEZA's own notifications are small and use a subtle sound. Windows notifications are larger and kept in the Action Center.", "General", enabledWhen: "notifications.enabled"),
+        }, 0, int.MaxValue, 1, "", "GARMEZA's own notifications are small and use a subtle sound. Windows notifications are larger and kept in the Action Center.", "General", EnabledWhen: "notifications.enabled"),
         new SettingDescriptor("notifications", "display", "Placement", SettingKind.Display, null, 0, int.MaxValue, 1, "", "This is where notifications will appear. Automatic uses your main display.", "Location",
             "", "notifications.enabled", "", "notifications.style=garmeza", "", false, "notifications.corner"),
         new SettingDescriptor("notifications", "while_playing", "While playing", SettingKind.Choice, new List<SettingChoice>
         {
             new("nothing", "Nothing"), new("sound_only", "Sound only"), new("automatic", "Show the notification"),
-        }, 0, int.MaxValue, 1, "", "Nothing and Sound only keep notifications off the screen while you play.", "Location", enabledWhen: "notifications.enabled",
-            defaultValue: "automatic"),
+        }, 0, int.MaxValue, 1, "", "Nothing and Sound only keep notifications off the screen while you play.", "Location", EnabledWhen: "notifications.enabled",
+            Fallback: "automatic"),
         new SettingDescriptor("notifications", "playing_display", "Placement while playing", SettingKind.Display, null, 0, int.MaxValue, 1, "",
             "Where notifications go when your game covers their usual place. Automatic moves them to another display, or over the game if there's only one. Inherited keeps them there, even over the game. Over a game they may briefly drop your framerate (never over exclusive fullscreen games).", "Location",
             "", "notifications.enabled", "", "notifications.style=garmeza,notifications.while_playing!=nothing,notifications.while_playing!=sound_only", "", false, "notifications.playing_corner"),
@@ -810,7 +809,7 @@ public static class SettingCatalog
         // One choice for what clicking a saved replay, recording or screenshot notification does, set for all three
 
         new SettingDescriptor("notifications", "replay_saved_click", "Saved replays, recordings and screenshots", SettingKind.Choice, ClipActions, 0, int.MaxValue, 1, "",
-            "", "On click", enabledWhen: "notifications.enabled", alsoSets: new[] { "notifications.recording_click", "notifications.screenshot_click" }, defaultValue: "library"),
+            "", "On click", EnabledWhen: "notifications.enabled", AlsoWrites: new[] { "notifications.recording_click", "notifications.screenshot_click" }, Fallback: "library"),
 
         // Each notification with its own switch
 

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Threading;
 
 namespace Garmeza.Gui.Views;
@@ -72,6 +73,9 @@ public sealed class Carry
         // Waits out the glide before taking the control out.
         DispatcherTimer.RunOnce(() => { Drop(); then?.Invoke(); }, Settings.Motion.Quick);
     }
+
+    /// <summary>Keeps the control under the hand: the pointer's place in the layer, less the grip.</summary>
+    public void Follow(PointerEventArgs e) => Place(e.GetPosition(_layer) - _grip);
 
     /// <summary>Takes the control out of the overlay layer.</summary>
     public void Drop() => _layer.Children.Remove(_look);

@@ -26,19 +26,3 @@ public enum TopEdge
     Flush,
 }
 
-/// <summary>
-/// None is zero; edge and corner grips run clockwise from TopLeft at 2 to Left at 9.
-/// </summary>
-public enum CropGrip
-{
-    None,
-    Inside,
-    TopLeft,
-    Top,
-    TopRight,
-    Right,
-    BottomRight,
-    Bottom,
-    BottomLeft,
-    Left,
-}

@@ -23,7 +23,6 @@ namespace Garmeza.Gui.Views;
 /// </summary>
 public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 {
-    readonly Timeline _timeline;
     #region Blurring the clip
 
     /// <summary>Picks up whatever paint the piece the playhead is on already had, when it's opened or moved

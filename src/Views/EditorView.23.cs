@@ -93,7 +93,6 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     (10, 4), (5, 4), (0, 4), (0, 2), (0, 0)
   ];
 
-  static int _railLevel = 2;
 
   public static WebcamPlaces WebcamGames { get; set; } = new WebcamPlaces();
 

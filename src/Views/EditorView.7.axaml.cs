@@ -167,8 +167,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
     private void OnPortraitLookPicked(int index)
     {
-        // Index 0 maps to Size. Every other index maps to Plate.
-        SetPortraitLook(index == 0 ? Timeline.FrameLook.Size : Timeline.FrameLook.Plate);
+        // Index 0 maps to Fill. Every other index maps to FitOverBlur.
+        SetPortraitLook(index == 0 ? Timeline.FrameLook.Fill : Timeline.FrameLook.FitOverBlur);
     }
     internal static Button ToolKey(string glyph, Action press)
     {

@@ -131,7 +131,7 @@ public sealed partial class EditorView
     }
 
     /// <summary>Whether the portrait frame shows the whole picture in bands.</summary>
-    private bool PortraitWhole => _timeline.PortraitLook is Timeline.FrameLook.Cover or Timeline.FrameLook.Portrait;
+    private bool PortraitWhole => _timeline.PortraitLook is Timeline.FrameLook.FitOverBlur;
 
     /// <summary>
     /// Whether the camera's image sits in the lower half of the frame: the

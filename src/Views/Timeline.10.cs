@@ -172,7 +172,7 @@ public sealed partial class Timeline : Control
         if (OnAnEdge && _holding is { } edging)
         {
             // An edge: the clip's length, and its speed when the drag stretches it.
-            var line = _dragging is Dragging.StretchIn or Dragging.StretchOut
+            var line = _dragging is Dragging.StretchStart or Dragging.StretchEnd
                 ? Clock(edging.Length) + " · " + SpeedText(Math.Round(edging.Speed, 2)) : Clock(edging.Length);
             DrawFloating(context, X(AtTheEnd ? edging.End : edging.At), line);
             return;

@@ -6,8 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Media;
-using Garmeza.Editor.Zoom;
-using Garmeza.Gui.Controls;
 
 namespace Garmeza.Gui.Views;
 
@@ -304,13 +302,11 @@ public sealed partial class Timeline:Control
             return new(Dragging.Scrub,-1,-1,null);
         if(_trimming)
         {
-            // Searched from the last clip so the one drawn on top is moved. Alt on a clip without
-            // a picture starts a possible copy.
+            // Searched from the last clip so the one drawn on top is moved.
             for(int i=drawn.Length-1;i>=0;i--)
                 if(x>X(drawn[i].from)&&x<X(drawn[i].to)&&
                     Within(_line.Folded?BodyHigh(_pieces[i]):RowHeight(_line)))
-                    return new(keys.HasFlag(KeyModifiers.Alt)&&_pieces[i].Picture is null
-                        ?Dragging.MaybeCopy:Dragging.MaybeMove,-1,i,null);
+                    return new(Dragging.MaybeMove,-1,i,null);
         }
         return new(Dragging.None,-1,-1,null);
     }

@@ -5,8 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garmeza.Gui.Settings;
-using Garmeza.Menus;
-using Garmeza.Tracks;
 
 namespace Garmeza.Gui.Views;
 

@@ -105,7 +105,7 @@ public sealed partial class Timeline : Control
 
             // A position has no far edge of its own, and sliding one along the row
             // brings nothing with it: so it takes the word.
-            if (what is SnapFor.Move or SnapFor.Caption)
+            if (what == SnapFor.Body)
             {
                 Offer(_position, name);
             }
@@ -288,7 +288,7 @@ public sealed partial class Timeline : Control
         Dragging ended = _dragging;
         switch (ended)
         {
-            case Dragging.Range:
+            case Dragging.RangeDraw:
             case Dragging.RangeStart:
             case Dragging.RangeEnd:
             {
@@ -484,7 +484,7 @@ public sealed partial class Timeline : Control
 
         switch (was)
         {
-            case Dragging.Range:
+            case Dragging.RangeDraw:
             case Dragging.RangeStart:
             case Dragging.RangeEnd:
             {
@@ -1065,7 +1065,7 @@ public sealed partial class Timeline : Control
                 {
                     // During a speed drag the handle turns red at the 0.25x and 3x bounds, with a
                     // little slack for rounding.
-                    colour = (_dragging is Dragging.SpeedStart or Dragging.SpeedEnd ? _pieces[i].Speed <= 0.250001 || _pieces[i].Speed >= 2.999999 : AtItsLimit(i, end))
+                    colour = (_dragging is Dragging.StretchStart or Dragging.StretchEnd ? _pieces[i].Speed <= 0.250001 || _pieces[i].Speed >= 2.999999 : AtItsLimit(i, end))
                         ? Palette.RedMark
                         : Palette.Accent;
                 }

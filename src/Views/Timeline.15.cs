@@ -164,7 +164,7 @@ public sealed partial class Timeline : Control
             using (context.PushClip(shape))
                 DrawInputChips(context, band, ink);
             // The gear tag shows unless the header is hidden while the pointer is in or a drag runs.
-            if (!(_headerWidth <= 0 && (_pointerIn || _dragging != Dragging.Idle)) && _inputsGear == null)
+            if (!(_headerWidth <= 0 && (_pointerIn || _dragging != Dragging.None)) && _inputsGear == null)
                 _inputsGear = DrawGearTag(context, band, area, InputsName, _gearHover == _inputsLine);
             if (picked)
                 context.DrawRectangle(null, new Pen(Palette.Accent, 2), new RoundedRect(band.Deflate(1), Math.Max(Math.Min(2, band.Width / 2) - 1, 0)));

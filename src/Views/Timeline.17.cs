@@ -227,7 +227,7 @@ public sealed partial class Timeline : Control
         if (line.Folded) return false;
         // While a drag is running, the slim set captured at press is used so rows do not change
         // height under the pointer.
-        if (_dragging == Dragging.Nothing)
+        if (_dragging == Dragging.None)
             return !ReferenceEquals(line, Bottom) && HoldsOnlyWords(line);
         return _slimAtPress.Contains(line);
     }
@@ -248,7 +248,7 @@ public sealed partial class Timeline : Control
 
     private void SlimAfterAnEdit()
     {
-        if (_dragging != Dragging.Nothing) return;
+        if (_dragging != Dragging.None) return;
         // Height is only changed once the control is laid out and the change exceeds half a pixel.
         if (Bounds.Height > 0 && Math.Abs(Height - WantedHeight) > 0.5)
         {
@@ -442,7 +442,7 @@ public sealed partial class Timeline : Control
         // zero the whole part.
         Dragging what = under.Item2 < 0 ? Dragging.WebcamStart
             : under.Item2 > 0 ? Dragging.WebcamEnd
-            : Dragging.WebcamPart;
+            : Dragging.WebcamPick;
         return (what, under.Item1);
     }
 

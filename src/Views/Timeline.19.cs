@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
-using Garmeza.App;
-using Garmeza.Engine;
 using Garmeza.Gui;
 using Garmeza.Gui.Media;
 

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Models;
-using Garmeza.Gui.Services;
 
 namespace Garmeza.Gui.Views;
 

@@ -50,16 +50,16 @@ public sealed partial class Timeline : Control
     public bool InHand => this._dragging != Dragging.None;
 
     /// <summary>
-    /// The playhead and the two handle ranges, Lanes to Lanes+3 and Lifts to Lifts+3, count as
+    /// The playhead and the two handle ranges, Fold to Track and RangeStart to RulerWait, count as
     /// being held but are not pieces.
     /// </summary>
     public bool PieceInHand
         => this._dragging is not (Dragging.None
-            or Dragging.Playhead
-            or >= Dragging.Lanes
-            and <= Dragging.Lanes + 3
-            or >= Dragging.Lifts
-            and <= Dragging.Lifts + 3);
+            or Dragging.Scrub
+            or >= Dragging.Fold
+            and <= Dragging.Fold + 3
+            or >= Dragging.RangeStart
+            and <= Dragging.RangeStart + 3);
 
     private static bool Plays(Piece piece)
         => piece.Picture == null;
@@ -348,7 +348,7 @@ public sealed partial class Timeline : Control
     }
 
     public int EdgeHeld
-        => this._dragging is Dragging.Start or Dragging.End ? this.HeldIndex : -1;
+        => this._dragging is Dragging.TrimStart or Dragging.TrimEnd ? this.HeldIndex : -1;
 
     /// <summary>
     /// Where a piece's source point falls on the storyline.

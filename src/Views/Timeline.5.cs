@@ -258,9 +258,6 @@ public sealed partial class Timeline : Control
                 case Dragging.Fold:
                 case Dragging.Head:
                 case Dragging.AddTrack:
-                case Dragging.Mute:
-                case Dragging.Solo:
-                case Dragging.Gear:
                     scrub = false;
                     break;
             }

@@ -7,9 +7,7 @@ using Avalonia.Input.TextInput;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Garmeza.Gui.Model;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Shaping;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -505,7 +503,7 @@ public sealed partial class Timeline : Control
     {
         get
         {
-            if (_dragging is Dragging.Thumb or Dragging.ThumbStart or Dragging.ThumbEnd) return true;
+            if (_dragging is Dragging.View or Dragging.ViewStart or Dragging.ViewEnd) return true;
             var whole = ViewMost - ViewLeast;
             // The bar hides when the view covers everything, within 0.05% of the range.
             return ViewFrom - ViewLeast > whole * 0.0005 || ViewMost - ViewTo > whole * 0.0005;

@@ -7,10 +7,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garmeza.Gui.Media;
-using Garmeza.Gui.Platform;
 using Garmeza.Gui.Settings;
-using Garmeza.Media;
-using Garmeza.Project;
 
 namespace Garmeza.Gui.Views;
 

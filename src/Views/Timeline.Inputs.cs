@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using static Garmeza.Gui.Views.Gfx;
 
 namespace Garmeza.Gui.Views;
 
@@ -490,7 +489,7 @@ public sealed partial class Timeline
         }
         // A negative relative position grabs the start edge, positive the end edge, zero the body;
         // the 7-pixel tolerance sets how near an edge counts.
-        return (relative switch { < 0 => Dragging.InputsStart, > 0 => Dragging.InputsEnd, _ => Dragging.InputsBody },
+        return (relative switch { < 0 => Dragging.InputsStart, > 0 => Dragging.InputsEnd, _ => Dragging.InputsPick },
             index);
     }
 

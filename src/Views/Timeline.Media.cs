@@ -4,7 +4,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Threading;
 using Garmeza.Gui.Media;
-using Garmeza.Project;
 
 namespace Garmeza.Gui.Views;
 
@@ -125,7 +124,7 @@ public sealed partial class Timeline
 
     /// <summary>The crop's own key: at the portrait shape under a portrait look it is raised by a thousand, so those crops are kept apart from the others.</summary>
     private double PlaceKey(double shape) =>
-        ShapeKey(shape) + (_portraitLook is { } look && look is >= FrameLook.Square and <= FrameLook.Portrait
+        ShapeKey(shape) + (_portraitLook is { } look && look is >= FrameLook.Fill and <= FrameLook.FitOverBlur
             && Math.Abs(ShapeKey(shape) - ShapeKey(PortraitAspect)) < 1e-9 ? 1000 : 0);
 
     /// <summary>A place at a new frame shape — the same patch carried across around its centre, clamped back into the frame where it was inside it.</summary>

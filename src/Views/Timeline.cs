@@ -457,7 +457,7 @@ public sealed partial class Timeline : Control
             // Chips under 12 wide have no edges to drag; a press anywhere on them moves the whole
             // chip.
             var edge = to - from < 12 ? 0 : point.X - from <= grip ? -1 : to - point.X <= grip ? 1 : 0;
-            return (edge < 0 ? Dragging.CaptionStart : edge > 0 ? Dragging.CaptionEnd : Dragging.CaptionMove, i);
+            return (edge < 0 ? Dragging.CaptionsStart : edge > 0 ? Dragging.CaptionsEnd : Dragging.CaptionsMove, i);
         }
         // A press on a part of the row with no chip picks the row; -1 means no chip.
         return (Dragging.CaptionsPick, -1);
