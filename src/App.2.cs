@@ -14,8 +14,6 @@ namespace Garmeza.Gui;
 
 public partial class App : Application
 {
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Uses the resource observable, so the value follows later changes to that resource, such as a
     /// theme switch.

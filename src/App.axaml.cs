@@ -117,7 +117,7 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.MainWindow = new MainWindow();
+            desktop.MainWindow = new Views.MainWindow();
         }
 
         base.OnFrameworkInitializationCompleted();
@@ -319,7 +319,7 @@ public partial class App : Application
         // Moment items hide the shortcut text and the submenu chevron.
         Styles.Add(Rule(Selectors.Or(
                 Of<MenuItem>().Class("moment").Template().OfType<TextBlock>().Name("PART_InputGestureText"),
-                Of<MenuItem>().Class("moment").Template().OfType<Path>().Name("PART_ChevronPath")),
+                Of<MenuItem>().Class("moment").Template().OfType<Avalonia.Controls.Shapes.Path>().Name("PART_ChevronPath")),
             Set(Visual.IsVisibleProperty, false)));
         Styles.Add(Rule(Of<MenuItem>().Class("off"),
             Set(Visual.OpacityProperty, 0.45)));

@@ -18,6 +18,12 @@ public partial class App : Application
         /// child is added to its parent before being named or bound, and each EndInit runs only
         /// after all of that element's children have closed theirs.
         /// </summary>
+        /// <summary>
+        /// The margin resources are plain numbers in some themes and grid lengths in others; a row
+        /// height takes either.
+        /// </summary>
+        private static object? RowHeight(object? value) => value is double pixels ? new GridLength(pixels) : value;
+
         public static object Build_152(IServiceProvider param)
         {
             // Names registered here are local to one templated instance. The PART_ names are the
@@ -66,9 +72,8 @@ public partial class App : Application
             switchGrid.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Top, BindingPriority.Template);
 
             var preContentRow = new RowDefinition();
-            // A row definition is not a control, so the third argument anchors the resource lookup
-            // at switchGrid.
-            preContentRow.Bind(RowDefinition.HeightProperty, new DynamicResourceExtension("ToggleSwitchPreContentMargin"), switchGrid);
+            // A row definition is not a control, so the resource lookup is anchored at switchGrid.
+            preContentRow.Bind(RowDefinition.HeightProperty, switchGrid.GetResourceObservable("ToggleSwitchPreContentMargin", RowHeight));
             switchGrid.RowDefinitions.Add(preContentRow);
 
             var contentRow = new RowDefinition();
@@ -76,7 +81,7 @@ public partial class App : Application
             switchGrid.RowDefinitions.Add(contentRow);
 
             var postContentRow = new RowDefinition();
-            postContentRow.Bind(RowDefinition.HeightProperty, new DynamicResourceExtension("ToggleSwitchPostContentMargin"), switchGrid);
+            postContentRow.Bind(RowDefinition.HeightProperty, switchGrid.GetResourceObservable("ToggleSwitchPostContentMargin", RowHeight));
             switchGrid.RowDefinitions.Add(postContentRow);
 
             var switchColumn = new ColumnDefinition();

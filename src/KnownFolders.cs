@@ -31,7 +31,7 @@ public static class KnownFolders
         get
         {
             // Zero is S_OK; flags zero asks for the folder as it is, without creating it.
-            if (SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, nint.Zero, out var path) == 0)
+            if (OperatingSystem.IsWindows() && SHGetKnownFolderPath(new Guid("374DE290-123F-4565-9164-39C4925E467B"), 0, nint.Zero, out var path) == 0)
             {
                 try
                 {

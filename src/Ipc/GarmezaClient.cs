@@ -50,8 +50,8 @@ public sealed class GarmezaClient : IAsyncDisposable
             var stream = _stream ?? throw new InvalidOperationException("Not connected to the service.");
             try
             {
-                await Frames.WriteAsync(stream, verb, payload, CancellationToken.None).ConfigureAwait(false);
-                return await Frames.ReadReplyAsync(stream, CancellationToken.None).ConfigureAwait(false);
+                await WireFormat.WriteAsync(stream, verb, payload, CancellationToken.None).ConfigureAwait(false);
+                return await WireFormat.ReadReplyAsync(stream, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException or System.Net.Sockets.SocketException)
             {

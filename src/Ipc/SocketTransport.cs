@@ -12,7 +12,7 @@ namespace Garmeza.Gui.Ipc;
 /// <summary>
 /// The control channel over a Unix domain socket, <c>garmeza.sock</c> in <see cref="Folder"/>.
 /// On connect the service greets with one line, <c>GARMEZA &lt;protocol&gt;</c>; every message after
-/// that is framed as <see cref="Frames"/> writes it.
+/// that is framed as <see cref="WireFormat"/> writes it.
 /// </summary>
 public sealed class SocketTransport : IServiceTransport
 {
@@ -64,7 +64,7 @@ public sealed class SocketTransport : IServiceTransport
         if (refused is null)
         {
             string? greeting;
-            try { greeting = await Frames.ReadLineAsync(stream, timeout.Token).ConfigureAwait(false); }
+            try { greeting = await WireFormat.ReadLineAsync(stream, timeout.Token).ConfigureAwait(false); }
             catch (Exception e) when (e is IOException or OperationCanceledException) { greeting = null; }
             refused = greeting is null ? GarmezaConnectResult.Busy
                 : !greeting.StartsWith("GARMEZA ", StringComparison.Ordinal) ? GarmezaConnectResult.NotOurs
@@ -120,8 +120,8 @@ public sealed class SocketTransport : IServiceTransport
         {
             try
             {
-                await Frames.WriteAsync(stream, "TAKE_CLIPBOARD", payload, CancellationToken.None).ConfigureAwait(false);
-                var reply = await Frames.ReadReplyAsync(stream, CancellationToken.None).ConfigureAwait(false);
+                await WireFormat.WriteAsync(stream, "TAKE_CLIPBOARD", payload, CancellationToken.None).ConfigureAwait(false);
+                var reply = await WireFormat.ReadReplyAsync(stream, CancellationToken.None).ConfigureAwait(false);
                 return reply.Ok;
             }
             catch (IOException) { return false; }
@@ -135,7 +135,7 @@ public sealed class SocketTransport : IServiceTransport
 /// payload; a reply's head is <c>ok</c> or <c>err &lt;code&gt;</c>, its body the payload or the
 /// error's detail. Lines end in \n.
 /// </summary>
-public static class Frames
+public static class WireFormat
 {
     public static async Task WriteAsync(Stream stream, string head, string? body, CancellationToken ct)
     {

@@ -15,7 +15,7 @@ namespace Garmeza.Gui.Media;
 /// </summary>
 public static class Clips
 {
-    public static string LibraryFile { get; } = "garmeza_media.dll";
+    public static string LibraryFile { get; } = OperatingSystem.IsWindows() ? "garmeza_media.dll" : "libgarmeza_media.so";
 
     /// Whether the clip player was reachable, with the library's own word for why not when
     /// there is one. A library that does not exist is missing; a library that exists but
@@ -47,7 +47,7 @@ public static class Clips
             detail = error.Message;
             // When the file sits beside the app but would not load, the library is reported as
             // present but unopenable rather than missing.
-            return Beside() ? PlayerTrouble.CannotOpen : PlayerTrouble.Missing;
+            return Beside() ? PlayerTrouble.WillNotLoad : PlayerTrouble.Absent;
         }
         catch (EntryPointNotFoundException error)
         {
@@ -169,6 +169,31 @@ public static class Clips
         var length = 0;
         while (length < room && text[length] != 0) length++;
         return length == 0 ? "" : Encoding.UTF8.GetString(text, length);
+    }
+
+    /// The game events the file carries, in its own order, at seconds from its start. Empty
+    /// where it carries none.
+    public static IReadOnlyList<GameEvent> Events(string path)
+    {
+        try
+        {
+            var count = Native.rd_events(path, null, 0);
+            if (count <= 0) return Array.Empty<GameEvent>();
+            var raw = new RdEvent[count];
+            count = Math.Min(count, Native.rd_events(path, raw, raw.Length));
+            var events = new GameEvent[Math.Max(0, count)];
+            for (var i = 0; i < events.Length; i++)
+            {
+                unsafe
+                {
+                    fixed (RdEvent* one = &raw[i])
+                        events[i] = new GameEvent(one->WhenNs / 1_000_000_000.0, (EventKind)one->Kind,
+                            Utf8(one->Id, 32), Utf8(one->Detail, 24), (EventSide)one->Side, Utf8(one->Who, 160), one->Round);
+                }
+            }
+            return events;
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return Array.Empty<GameEvent>(); }
     }
 
     /// One audio track's level over the clip, one peak per fraction of it.

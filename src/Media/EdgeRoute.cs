@@ -234,6 +234,23 @@ public static class EdgeRoute
     return true;
   }
 
+  // Sends the request `make` builds; when it fails the way a block does, the edge is rerouted
+  // and a fresh request goes once more. A request can only be sent once, hence the maker.
+  public static async Task<HttpResponseMessage> SendAsync(HttpClient client, Func<HttpRequestMessage> make,
+    HttpCompletionOption completion, CancellationToken cancel)
+  {
+    var request = make();
+    try
+    {
+      return await client.SendAsync(request, completion, cancel).ConfigureAwait(false);
+    }
+    catch (Exception failure) when (!cancel.IsCancellationRequested && BlockShaped(failure))
+    {
+      if (request.RequestUri is not { } uri || !await RerouteAsync(uri, cancel).ConfigureAwait(false)) throw;
+    }
+    return await client.SendAsync(make(), completion, cancel).ConfigureAwait(false);
+  }
+
   public static IPAddress? Recall(string host)
   {
     lock (Gate)

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using static Garmeza.Native;
+using static Garmeza.Gui.Media.Native;
 
 namespace Garmeza.Gui.Media;
 
@@ -40,6 +40,9 @@ public sealed class ClipPresses : IDisposable
     public int Height { get; }
 
     ClipPresses(IntPtr handle, int width, int height) { _handle = handle; Width = width; Height = height; }
+
+    /// <summary>The inputs of a clip that has none: no handle, nothing to close.</summary>
+    public static ClipPresses NoPresses { get; } = new(IntPtr.Zero, 0, 0);
 
     /// <summary>
     /// Opens the inputs of the clip at <paramref name="path" />, or null where there are none to read;

@@ -1,10 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Garmeza.Ipc;
-using RdInputsStretch = Garmeza.Ipc.InputStretch;
-using RdEvent = Garmeza.Ipc.Event;
-
 namespace Garmeza.Gui.Media;
 
 #pragma warning disable CA1707, CA1711, CA2101 // native entry point names

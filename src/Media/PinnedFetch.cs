@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
@@ -48,6 +49,58 @@ public static class PinnedFetch
     public static bool Allowed(string address, out Uri source)
         => Uri.TryCreate(address, UriKind.Absolute, out source)
            && (source.Scheme == Uri.UriSchemeHttps || (source.Scheme == Uri.UriSchemeHttp && source.IsLoopback));
+
+    /// <summary>A pinned file: the parts its body comes in, its size as sent, and its length and
+    /// SHA-256 once unpacked. A body whose sent size differs from its length is gzip.</summary>
+    public sealed record Pin(System.Collections.Generic.IReadOnlyList<Uri> Parts, long Packed, long Bytes, string Sha256);
+
+    /// <summary>
+    /// Fetches <paramref name="pin"/> to <paramref name="target"/>, through a file beside it that
+    /// only takes the name once its length and hash are right. Nothing is fetched where the target
+    /// already matches. Throws <see cref="Failure"/>, or the cancel.
+    /// </summary>
+    public static async Task FetchAsync(Pin pin, string target, IProgress<double> progress, CancellationToken cancel)
+    {
+        if (Matches(target, pin.Bytes, pin.Sha256)) return;
+        if (!pin.Parts.All(part => Allowed(part.ToString(), out _)) || !IsHex(pin.Sha256)) throw new Failure(Trouble.Unreachable);
+        var part = target + ".part";
+        // Cancelled by the caller, or once no byte has come for a whole Stall.
+        using var stalled = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            await using (var body = new Parts(pin.Parts, pin.Packed, stalled.Token))
+            await using (var file = File.Create(part))
+            {
+                var counted = new Counted(body, read =>
+                {
+                    stalled.CancelAfter(Stall);
+                    progress?.Report(body.Sent > 0 ? Math.Min(1, read / (double)body.Sent) : 0);
+                });
+                stalled.CancelAfter(Stall);
+                await using Stream unpacked = pin.Packed != pin.Bytes ? new GZipStream(counted, CompressionMode.Decompress) : counted;
+                await unpacked.CopyToAsync(file, stalled.Token).ConfigureAwait(false);
+            }
+            if (!Matches(part, pin.Bytes, pin.Sha256)) throw new Failure(Trouble.Damaged);
+            File.Move(part, target, overwrite: true);
+        }
+        catch (Exception failure) when (failure is not Failure && !cancel.IsCancellationRequested)
+        {
+            Forget(part);
+            // Disk full is ERROR_DISK_FULL (0x70) or ERROR_HANDLE_DISK_FULL (0x27) on Windows, ENOSPC (28) elsewhere.
+            throw new Failure(failure switch
+            {
+                InvalidDataException => Trouble.Damaged,
+                IOException io when (io.HResult & 0xFFFF) is 0x70 or 0x27 or 28 => Trouble.TooFull,
+                _ => Trouble.Unreachable,
+            }, failure);
+        }
+        catch (Exception)
+        {
+            Forget(part);
+            throw;
+        }
+    }
 
     public static bool IsHex(string text)
     {

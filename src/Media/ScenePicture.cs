@@ -115,7 +115,7 @@ public sealed class ScenePicture : IDisposable
                 && !_down
                 && interop.SupportedImageHandleTypes.Contains("D3D11TextureNtHandle")
                 && (interop.GetSynchronizationCapabilities("D3D11TextureNtHandle")
-                       & CompositionGpuImportedObjectSynchronizationCapabilities.KeyedMutex) != 0)
+                       & CompositionGpuImportedImageSynchronizationCapabilities.KeyedMutex) != 0)
             {
                 _compositor = compositor;
                 _interop = interop;

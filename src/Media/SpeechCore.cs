@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Garmeza.Gui.Settings;
-using Garmeza.Timeline.Data;
 
 namespace Garmeza.Gui.Media;
 

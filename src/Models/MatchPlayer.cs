@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Garmeza.Gui.Models;
+namespace Garmeza.Gui.Settings;
 
 /// <summary>
 /// One player's line in a match: who they are, their team and their statistics.

@@ -5,6 +5,7 @@ namespace Garmeza.Gui.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Garmeza.Gui.Ipc;
 
 /// <summary>
 /// The answer the desktop gave about global hotkeys: Way is how keys are taken ("none" means

@@ -3,6 +3,12 @@ using Microsoft.Win32;
 
 namespace Garmeza.Gui.Settings;
 
+/// <summary>One install as Epic's launcher records it: name, folder, launch program (full path or
+/// empty), catalogue coordinates, whether it is a game, whether its files are all there, and the
+/// main game's coordinates when it is an add-on.</summary>
+public sealed record EpicInstall(string Name, string Folder, string Program, string Namespace, string ItemId, string AppName,
+    bool IsGame, bool Complete, (string Namespace, string ItemId, string AppName)? Main);
+
 /// <summary>Epic's own install records: what <c>EpicGamesLauncher.exe</c> keeps for every title in its library.</summary>
 public static class EpicInstalls
 {
@@ -122,7 +128,10 @@ public static class EpicInstalls
             installs.Add(new(Title(record) ?? UninstallName(app) ?? app, folder, launch.Length > 0 ? Whole(folder, launch) : "",
                 place, item, app, !app.StartsWith("UE_", StringComparison.OrdinalIgnoreCase) && parent is null && NewIsGame(record), complete.Contains(id), parent));
         }
-        return installs;
+        // An add-on's main game is launched by the app name of the main game's own install.
+        return installs.Select(one => one.Main is { AppName.Length: 0 } main
+            ? one with { Main = (main.Namespace, main.ItemId, installs.FirstOrDefault(other => other.ItemId.Equals(main.ItemId, StringComparison.OrdinalIgnoreCase))?.AppName ?? "") }
+            : one).ToList();
     }
 
     private static bool NewIsGame(JsonElement? item)
@@ -227,6 +236,18 @@ public static class EpicInstalls
 
     /// <summary>The launch program's full path, whichever slashes the record used.</summary>
     private static string Whole(string folder, string program) => Path.GetFullPath(Path.Combine(folder, program.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar)));
+
+    /// <summary>The launcher's own copy of a catalogue image, kept under its <c>md5</c> in the
+    /// current launcher's image cache; null when it has none or the file is not a JPEG.</summary>
+    public static string? CachedImage(string? md5)
+    {
+        // Only a plain hex name is looked up, so the name cannot lead out of the cache folder.
+        if (md5 is not { Length: > 0 } || !md5.All(char.IsAsciiHexDigit)) return null;
+        var images = Path.Combine(NewData, "cache", "images");
+        foreach (var file in new[] { Path.Combine(images, md5), Path.Combine(images, md5 + ".jpg") })
+            if (File.Exists(file) && IsJpeg(file)) return file;
+        return null;
+    }
 
     /// <summary>Whether <paramref name="file"/> starts with a JPEG's signature.</summary>
     private static bool IsJpeg(string file)

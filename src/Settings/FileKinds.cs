@@ -14,10 +14,11 @@ public static class FileKinds
     /// </summary>
     public static readonly IReadOnlyList<FileKind> All = [FileKind.Replay, FileKind.Recording, FileKind.Screenshot];
 
-    /// <summary>Where Windows keeps these folders, read once.</summary>
-    private static string videos = KnownFolders.Videos;
+    /// <summary>Where Windows keeps these folders, read once. Where the system names none, the folder of
+    /// that name in the home folder, so a default folder is never a relative one.</summary>
+    private static string videos = KnownFolders.Videos is { Length: > 0 } known ? known : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Videos");
 
-    private static string pictures = KnownFolders.Pictures;
+    private static string pictures = KnownFolders.Pictures is { Length: > 0 } known ? known : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures");
 
     public static string VideosFolder => videos;
 

@@ -112,6 +112,7 @@ public sealed record GameLaunch(string Store, string Target, string Arguments = 
 
     private static bool Handles(string scheme)
     {
+        if (!OperatingSystem.IsWindows()) return Links.Handles(scheme);
         using RegistryKey key = Registry.ClassesRoot.OpenSubKey(scheme + @"\shell\open\command");
         return key?.GetValue(null) is string command && command.Length > 0;
     }

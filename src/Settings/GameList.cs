@@ -293,6 +293,12 @@ public sealed partial class GameListModel
     public GameListEntry? EntryFor(string game, string program) =>
         Entries.FirstOrDefault(entry => Names(entry, game, program));
 
+    /// <summary>The first matching rule that names a game, by its title alone.</summary>
+    public GameListEntry? EntryFor(string game) => EntryFor(game, null!);
+
+    /// <summary>The switched-on "never record this" rule a game's title matches.</summary>
+    public GameListEntry? ExclusionFor(string game) => ExclusionFor(game, null!);
+
     /// <summary>The switched-on "never record this" rule a target matches. A switched-off rule is nothing.</summary>
     public GameListEntry? ExclusionFor(string game, string program) =>
         Exclusions.FirstOrDefault(rule => rule.Enabled && Names(rule, game, program));
@@ -564,6 +570,27 @@ public sealed partial class GameListModel
     private static bool LooksLikePath(string text) =>
         text.Length >= 3 && char.IsAsciiLetter(text[0]) && text[1] == ':' && (text[2] == '/' || text[2] == '\\')
         || text.StartsWith(@"\\", StringComparison.Ordinal);
+
+    /// <summary>An indented <c>key = value</c> line: a setting of the rule above it. Blank,
+    /// comment and unindented lines are not.</summary>
+    internal static bool IsOverride(string raw, out string key, out string value)
+    {
+        key = value = "";
+        string line = raw.TrimEnd('\r');
+        if (line.Length == 0 || line[0] is not (' ' or '\t'))
+        {
+            return false;
+        }
+        line = line.Trim();
+        int equals = line.IndexOf('=');
+        if (equals <= 0 || line[0] is '#' or ';')
+        {
+            return false;
+        }
+        key = line[..equals].Trim();
+        value = line[(equals + 1)..].Trim();
+        return key.Length > 0;
+    }
 
     private static bool IsTrue(string value)
     {

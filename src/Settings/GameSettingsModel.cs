@@ -303,7 +303,7 @@ public sealed partial class GameSettingsModel
         foreach (var raw in text.TrimStart('\uFEFF').Split('\n'))
         {
             var line = raw.TrimEnd('\r');
-            if (Indented(line, out var name, out var value))
+            if (GameListModel.IsOverride(line, out var name, out var value))
             {
                 // Option lines before any key line, or under a key that was not taken, are
                 // ignored.

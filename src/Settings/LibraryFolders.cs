@@ -14,11 +14,11 @@ namespace Garmeza.Gui.Settings;
 /// </summary>
 public sealed class LibraryFolders
 {
-    /// <summary>The folders file, or "" where there is none.</summary>
-    public static string ListFile { get; set; } = "";
-
     /// <summary>The default folders file in the settings folder.</summary>
     public static string DefaultPath { get; } = Path.Combine(KnownFolders.Settings, "library-folders.txt");
+
+    /// <summary>The folders file, or "" where there is none.</summary>
+    public static string ListFile { get; set; } = DefaultPath;
 
     /// <summary>
     /// Null for an instance made with no file name; Save then writes nothing.

@@ -34,7 +34,7 @@ public sealed record MatchSummary(string Game, string Id, long StartedMs, long E
 public sealed partial class Matches
 {
     /// Where the saved matches live.
-    public static string Folder { get; set; } = "";
+    public static string Folder { get; set; } = DefaultFolder;
 
     public static string Record { get; set; } = "";
 
@@ -160,6 +160,8 @@ public sealed partial class Matches
     /// Every saved match, oldest first -- only new or changed files are read.
     public static Matches Load()
     {
+        // The folder is watched from the first reading on, so later saves are heard of.
+        Watch();
         string folder = Folder;
         if (folder.Length == 0 || !Directory.Exists(folder)) return None;
         lock (Lock)

@@ -81,7 +81,7 @@ public static class Motion
     /// </summary>
     public static bool? WindowsForTest => _windowsForTest;
 
-    private static bool WindowsAnimates()
+    internal static bool WindowsAnimates()
     {
         if (WindowsForTest is bool fake)
             return fake;

@@ -152,9 +152,10 @@ public sealed class SettingsModel
 
         foreach (var prefix in new[] { "video", "recording" })
         {
-            // bitrate_auto is added only when a rate is pending and it has a non-empty value; it
-            // is added even if bitrate_auto is not pending itself.
-            if (_pending.ContainsKey(prefix + ".bitrate_kbps") && Value(prefix + ".bitrate_auto") is { Length: > 0 })
+            // bitrate_auto is added only when a rate is pending and it has a non-empty value, and
+            // only when it is not pending itself, so it is never written twice.
+            if (_pending.ContainsKey(prefix + ".bitrate_kbps") && !_pending.ContainsKey(prefix + ".bitrate_auto")
+                && Value(prefix + ".bitrate_auto") is { Length: > 0 })
             {
                 text.Append(prefix).Append(".bitrate_auto=").Append(Value(prefix + ".bitrate_auto")).Append('\n');
             }

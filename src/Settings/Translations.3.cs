@@ -10,7 +10,7 @@ namespace Garmeza.Gui.Settings;
 /// keyed by the same English strings. A key that is spelled even slightly differently from the
 /// English the interface asks for never matches.
 /// </summary>
-public static class Translations
+public static partial class Translations
 {
     static Dictionary<string, string> EuropeanPortuguese() => new(StringComparer.Ordinal)
     {

@@ -17,7 +17,6 @@ public static partial class Translations
     private static IReadOnlyDictionary<string, string> _korean;
     private static IReadOnlyDictionary<string, string> _polish;
     private static IReadOnlyDictionary<string, string> _portugueseBrazil;
-    private static IReadOnlyDictionary<string, string> _portuguesePortugal;
     private static IReadOnlyDictionary<string, string> _spanish;
 
     /// <summary>English: the interface's own words, so nothing is looked up.</summary>

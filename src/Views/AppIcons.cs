@@ -224,6 +224,37 @@ public static partial class AppIcons
         });
     }
 
+    /// <summary>
+    /// The largest logo a packaged program's manifest (AppxManifest.xml beside it) names, as a
+    /// file that exists: the named one, or its largest scaled variant ("Logo.scale-200.png").
+    /// Null for a program that is not packaged.
+    /// </summary>
+    private static string? PackageLogo(string path)
+    {
+        var folder = Path.GetDirectoryName(path);
+        if (folder is null) return null;
+        var manifest = Path.Combine(folder, "AppxManifest.xml");
+        if (!File.Exists(manifest)) return null;
+        var xml = System.Xml.Linq.XDocument.Load(manifest);
+        foreach (var name in Logos)
+        {
+            // A logo is named as an element (Properties/Logo) or as an attribute (VisualElements).
+            var named = xml.Descendants()
+                .Select(one => one.Name.LocalName == name && !one.HasElements ? one.Value : one.Attribute(name)?.Value)
+                .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+            if (named is null) continue;
+            var file = Path.Combine(folder, named.Trim().Replace('\\', Path.DirectorySeparatorChar));
+            if (File.Exists(file)) return file;
+            var where = Path.GetDirectoryName(file);
+            if (where is null || !Directory.Exists(where)) continue;
+            var scaled = Directory.EnumerateFiles(where, Path.GetFileNameWithoutExtension(file) + ".*" + Path.GetExtension(file))
+                .OrderByDescending(one => new FileInfo(one).Length)
+                .FirstOrDefault();
+            if (scaled is not null) return scaled;
+        }
+        return null;
+    }
+
     /// <summary>The icon kept for <paramref name="game"/>, or null when it has none.</summary>
     public static Bitmap? KeptFor(string game, int size = 48)
     {

@@ -41,6 +41,9 @@ public sealed partial class Arrivals
         _new.Clear();
     }
 
+    /// <summary>Whether any of the keys is new since the last build.</summary>
+    private bool IsNew(string[] keys) => keys.Any(_new.Contains);
+
     /// <summary>
     /// The control as is, when what it stands for is new — faded from nothing, once on screen.
     /// </summary>

@@ -163,6 +163,19 @@ public static partial class CaptionPicture
         return bitmap;
     }
 
+    // The face the words' own letters want: Hangul the Korean one, kana the Japanese one, Han the
+    // shown language's when it writes Han and else the simplified Chinese one; other words the
+    // shown language's own face, and Arial where it has none.
+    private static string FaceOf(string words, string language)
+    {
+        string code = words.Any(c => c is >= '\uAC00' and <= '\uD7AF') ? "ko"
+            : words.Any(c => c is >= '\u3040' and <= '\u30FF') ? "ja"
+            : words.Any(c => c is >= '\u4E00' and <= '\u9FFF') ? (language is "ja" or "ko" or "zh-Hant" ? language : "zh-Hans")
+            : language;
+        var face = Language.Languages.FirstOrDefault(offer => offer.Code == code)?.Face ?? "";
+        return face.Length > 0 ? face : "Arial";
+    }
+
     // The face has to be one the machine owns: a name it does not
     // know falls back to the default font family.
     internal static FontFamily Face(string words)

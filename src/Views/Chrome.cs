@@ -27,7 +27,7 @@ public static class Chrome
         {
             if (File.Exists(path))
             {
-                string full = Path.GetFullPath(path);
+                string full = System.IO.Path.GetFullPath(path);
                 if (SelectInShell(full)) return true;
                 // Used when the shell call fails. Any exception, such as on another platform, is
                 // caught and returns false.
@@ -38,9 +38,9 @@ public static class Chrome
                 return true;
             }
             // A path that is neither a file nor a folder starts the search from its parent.
-            string? dir = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
+            string? dir = Directory.Exists(path) ? path : System.IO.Path.GetDirectoryName(path);
             // walk up until a folder that exists is found
-            while (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) dir = Path.GetDirectoryName(dir);
+            while (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir)) dir = System.IO.Path.GetDirectoryName(dir);
             // No existing ancestor, for example a bare name with no folder part, gives false.
             if (string.IsNullOrEmpty(dir)) return false;
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dir)

@@ -59,6 +59,8 @@ public static class ClipboardImage
     /// the picture cannot be read, the clipboard cannot be opened or emptied, or the DIB is refused.</summary>
     public static bool Put(IntPtr owner, string path, string picture)
     {
+        // Only Windows has this clipboard; elsewhere the file copy is what the caller falls back to.
+        if (!OperatingSystem.IsWindows()) return false;
         byte[] dib;
         try
         {

@@ -93,14 +93,14 @@ public sealed class CropOverlay : Control
             {
                 // Over a picture that has already been cut, the rectangle is
                 // laid over the picture as it stands.
-                var land = new Size(frame.Width, frame.Height).Fit(Bounds.Size);
+                var land = Compositing.Fit(new Size(frame.Width, frame.Height), Bounds.Size);
                 double left_ = (Bounds.Width - land.Width) / 2, top_ = (Bounds.Height - land.Height) / 2;
                 return new Rect(left_ + rect.X * land.Width, top_ + rect.Y * land.Height,
                                 rect.Width * land.Width, rect.Height * land.Height);
             }
             // With nothing already cut, the whole picture is fitted into the control and centered,
             // leaving equal bars on the two sides that do not fill.
-            var size = new Size(Box.Picture.Width, Box.Picture.Height).Fit(Bounds.Size);
+            var size = Compositing.Fit(new Size(Box.Picture.Width, Box.Picture.Height), Bounds.Size);
             double left = (Bounds.Width - size.Width) / 2, top = (Bounds.Height - size.Height) / 2;
             return new Rect(left, top, size.Width, size.Height);
         }

@@ -151,7 +151,7 @@ public static partial class DropDowns
             }
             else
             {
-                Motion.Arrive(arriving, 0, delay: Motion.Quick);
+                Motion.Arrive(arriving, 0, duration: Motion.Quick);
             }
         });
 
@@ -420,6 +420,69 @@ public static partial class DropDowns
             }
         });
         return true;
+    }
+
+    /// <summary>
+    ///     Rolls a list out (<paramref name="arriving"/>) or back in, from wherever its rolling is at, frame by frame;
+    ///     a rolling in runs <paramref name="then"/> once the list is all the way in. A newer rolling of the same list
+    ///     takes over from this one.
+    /// </summary>
+    private static void Roll(Control list, Rolling roll, bool arriving, Action? then = null)
+    {
+        var ticket = ++roll.Ticket;
+        roll.Leaving = !arriving;
+        var from = roll.At;
+        var to = arriving ? 1d : 0d;
+        // The whole way takes the normal time; a part of it takes its part.
+        var length = Motion.Normal.TotalMilliseconds * Math.Abs(to - from);
+        bool? up = null;
+        TimeSpan? start = null;
+
+        void Finish()
+        {
+            roll.At = to;
+            roll.Leaving = false;
+            if (!arriving)
+            {
+                then?.Invoke();
+            }
+
+            list.ClearValue(Visual.OpacityProperty);
+            list.ClearValue(Visual.ClipProperty);
+        }
+
+        var top = TopLevel.GetTopLevel(list);
+        if (top is null || length <= 0)
+        {
+            Finish();
+            return;
+        }
+
+        Draw(list, from, false, !arriving);
+        top.RequestAnimationFrame(Step);
+
+        void Step(TimeSpan now)
+        {
+            // A newer rolling or a stop has taken the list over.
+            if (ticket != roll.Ticket)
+            {
+                return;
+            }
+
+            start ??= now;
+            // Which way the list hangs is read once it is laid out in its popup.
+            up ??= Above(list, Target(list));
+            var t = _progress?.Invoke() ?? Math.Min(1, (now - start.Value).TotalMilliseconds / length);
+            roll.At = from + (to - from) * t;
+            if (t >= 1)
+            {
+                Finish();
+                return;
+            }
+
+            Draw(list, roll.At, up.Value, !arriving);
+            top.RequestAnimationFrame(Step);
+        }
     }
 
     /// <summary>Whether the control a popup belongs to has left the visual or logical tree.</summary>

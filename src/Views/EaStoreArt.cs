@@ -85,7 +85,7 @@ internal static class EaStoreArt
     /// returned only when EA Desktop has cached art under that name (the hashed alias file next
     /// to it).
     /// </summary>
-    static string? SlugOf(string title)
+    internal static string? SlugOf(string title)
     {
         var slug = new StringBuilder();
         foreach (char character in title.ToLowerInvariant())

@@ -48,7 +48,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
             bool foreign = _info is ClipInfo failedClip && failedClip.Foreign;
             Explain(() => still ? Language.Of("This picture could not be shown.") : foreign
                 ? Language.Of("Windows could not play this video.")
-                : Language.Of("The clip could not be played, though it can still be cut."));
+                : Language.Of("The clip could not be played, though it can still be cut."), null, null);
             DropTheScene();
             // The player is disposed and then nulled. From the next frame on, the check at the top
             // returns at once until another player is set.

@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Widgets;
 
 namespace Garmeza.Gui.Views;
 
@@ -33,7 +32,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // picked box and the indexes the move relies on keep pointing at the same boxes.
         if (_blurWith is not null) return;
         var on = _info is { } && !_still ? _timeline.BlurPieceAt(_timeline.Position) : null;
-        var hidden = on is null ? (IReadOnlyList<PixelRect>)[] : _timeline.HiddenOf(on.Value.Track, on.Value.Clip);
+        var hidden = on is null ? (IReadOnlyList<PixelRect>)[] : _timeline.HiddenOf(on.Value.Track, on.Value.Index);
         // Box indexes belong to one piece's list, so moving to another piece drops the pick before
         // it can point at a stranger's box.
         if (on != _blurOn)
@@ -51,15 +50,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
         // With no piece under the playhead, the layer covers the whole frame, from 0 to 1 each
         // way.
-        _blurLayer.Place = on is null ? new(0, 0, 1, 1) : OnMain(() => _timeline.PlaceOfPiece(on.Value.Track, on.Value.Clip));
+        _blurLayer.Place = on is null ? new(0, 0, 1, 1) : OnMain(() => _timeline.PlaceOfPiece(on.Value.Track, on.Value.Index));
         // A piece off the main track, or one that isn't video, is drawn inside its crop window of the clip;
         // a piece with no crop window, or the clip's own video, is drawn over the whole frame.
-        _blurLayer.Part = on is { } p && (p.Track != _timeline.MainTrack || !OnMain(() => _timeline.IsVideo(p.Clip)))
-            ? _timeline.WindowOf(p.Track, p.Clip) is { } w && _info is { } i && i.Width > 0 && i.Height > 0
+        _blurLayer.Part = on is { } p && (p.Track != _timeline.MainTrack || !OnMain(() => _timeline.IsVideo(p.Index)))
+            ? _timeline.WindowOf(p.Track, p.Index) is { } w && _info is { } i && i.Width > 0 && i.Height > 0
                 ? new Rect((double)w.X / i.Width, (double)w.Y / i.Height, (double)w.Width / i.Width, (double)w.Height / i.Height)
                 : null
             : null;
-        _blurLayer.Turns = on is { } r ? _timeline.TurnsOf(r.Track, r.Clip) : 0;
+        _blurLayer.Turns = on is { } r ? _timeline.TurnsOf(r.Track, r.Index) : 0;
     }
 
     /// <summary>Turns the selected pieces a quarter either way and shows the result in the picture.</summary>
@@ -80,7 +79,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         if (Reviewing || _still || _info is null) return;
         var on = _timeline.BlurPieceAt(_timeline.Position);
-        bool go = on is not { } v || !_timeline.BackdropOn(v.Track, v.Clip);
+        bool go = on is not { } v || !_timeline.BackdropOn(v.Track, v.Index);
         if (!_timeline.SetBackdrop(go, on)) return;
         ShowAgain();
         Summarise();
@@ -89,7 +88,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     /// <summary>The pieces the Blur keys reach: every spot the strip is picked down to, or the one under the
     /// playhead when nothing is picked.</summary>
-    IReadOnlyList<(int Track, int Clip)> BlurTargets()
+    IReadOnlyList<(int Track, int Index)> BlurTargets()
     {
         var picked = _timeline.PickedSpots;
         return picked is { Count: > 0 } ? picked : _timeline.BlurPieceAt(_timeline.Position) is { } v ? [v] : [];
@@ -103,22 +102,22 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (_blurOn is not { } i || _hidden.Count >= 64) return;
         part = StoredPart(part);
         _hidden.Add(part);
-        _timeline.SetHidden(i.Track, i.Clip, _hidden);
+        _timeline.SetHidden(i.Track, i.Index, _hidden);
         // The same part of the frame is painted over the other picked pieces too, wherever each one lies.
         var frame = BlurFrame;
         // The box is taken to frame pixels through this piece's place and then back through each
         // other piece's place. With a place of (0.25, 0, 0.5, 1) on a 1920×1080 frame, the box
         // (100, 50, 200, 100) lands at (530, 50, 100, 100) on the frame. A piece placed the same
         // way maps it back to (100, 50, 200, 100).
-        var at = OnTheFrame(part, _timeline.WholePlaceOf(i.Track, i.Clip), frame);
-        foreach (var spot in _timeline.PickedSpots.Where(spot => spot != (i.Track, i.Clip)))
+        var at = OnTheFrame(part, _timeline.WholePlaceOf(i.Track, i.Index), frame);
+        foreach (var spot in _timeline.PickedSpots.Where(spot => spot != (i.Track, i.Index)))
         {
-            var laid = _timeline.HiddenOf(spot.Track, spot.Clip);
-            var piece = OffTheFrame(at, _timeline.WholePlaceOf(spot.Track, spot.Clip), frame);
+            var laid = _timeline.HiddenOf(spot.Track, spot.Index);
+            var piece = OffTheFrame(at, _timeline.WholePlaceOf(spot.Track, spot.Index), frame);
             // A copy goes only onto pieces still under 64 boxes, and only when it is at least 8
             // pixels each way there. A piece that barely overlaps the box gets no sliver.
             if (laid.Count < 64 && piece.Width >= 8 && piece.Height >= 8)
-                _timeline.SetHidden(spot.Track, spot.Clip, [.. laid, piece]);
+                _timeline.SetHidden(spot.Track, spot.Index, [.. laid, piece]);
         }
         ShowHidden();
         // The new box is the last in the list, so it is the one picked.
@@ -132,13 +131,13 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         if (_blurOn is not { } on || index < 0 || index >= _hidden.Count) return;
         var frame = BlurFrame;
-        var whole = _timeline.WholePlaceOf(on.Track, on.Clip);
+        var whole = _timeline.WholePlaceOf(on.Track, on.Index);
         // The matches are found once, from where the box sat before the move began. After the
         // first step the boxes no longer line up, so searching again would find nothing.
         _blurWith ??= SamePartOnThePicked(on, _hidden[index], whole, frame);
         part = StoredPart(part);
         _hidden[index] = part;
-        _timeline.SetHidden(on.Track, on.Clip, _hidden);
+        _timeline.SetHidden(on.Track, on.Index, _hidden);
         var screen = OnTheFrame(part, whole, frame);
         foreach (var (track, clip, at) in _blurWith)
         {
@@ -161,12 +160,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         if (_blurOn is not { } on || index < 0 || index >= _hidden.Count) return;
         var frame = BlurFrame;
-        var whole = _timeline.WholePlaceOf(on.Track, on.Clip);
+        var whole = _timeline.WholePlaceOf(on.Track, on.Index);
         // The matches have to be found before the box is taken out, because finding them reads the
         // box at this index.
         var at = SamePartOnThePicked(on, _hidden[index], whole, frame);
         _hidden.RemoveAt(index);
-        _timeline.SetHidden(on.Track, on.Clip, _hidden);
+        _timeline.SetHidden(on.Track, on.Index, _hidden);
         foreach (var (track, clip, i) in at)
         {
             var laid = _timeline.HiddenOf(track, clip).ToList();
@@ -188,8 +187,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var whole = OnTheFrame(part, place, frame);
         foreach (var spot in _timeline.PickedSpots.Where(spot => spot != on))
         {
-            var laid = _timeline.HiddenOf(spot.Track, spot.Clip);
-            var position = _timeline.WholePlaceOf(spot.Track, spot.Clip);
+            var laid = _timeline.HiddenOf(spot.Track, spot.Index);
+            var position = _timeline.WholePlaceOf(spot.Track, spot.Index);
             for (int i = 0; i < laid.Count; i++)
             {
                 var piece = OnTheFrame(laid[i], position, frame);
@@ -199,7 +198,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 if (Math.Abs(piece.X - whole.X) <= 2 && Math.Abs(piece.Y - whole.Y) <= 2
                     && Math.Abs(piece.Width - whole.Width) <= 2 && Math.Abs(piece.Height - whole.Height) <= 2)
                 {
-                    found.Add((spot.Track, spot.Clip, i));
+                    found.Add((spot.Track, spot.Index, i));
                     break;
                 }
             }
@@ -262,7 +261,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         bool changed = false;
         foreach (var spot in BlurTargets())
-            changed |= _timeline.SetHidden(spot.Track, spot.Clip, Array.Empty<PixelRect>());
+            changed |= _timeline.SetHidden(spot.Track, spot.Index, Array.Empty<PixelRect>());
         if (!changed) return;
         LoadBlur();
         ShowHidden();
@@ -293,7 +292,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             : [];
         // The kept boxes change only when the player takes the new ones. A refusal leaves them as
         // they were, so the next call tries again.
-        if (!parts.SequenceEqual(_deckHidden) && _player!.Hide(parts))
+        if (!parts.SequenceEqual(_deckHidden) && _player!.Hide(parts, 0))
         {
             _deckHidden = parts;
             _redraw = true;
@@ -558,7 +557,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
 
     /// <summary>Keeps where the version switch sat on the screen before a pick re-lays the keys.</summary>
-    PixelPoint? SwitchBeforePick { set => dcv = value; }
+    PixelPoint? SwitchBeforePick { get; set; }
 
     /// <summary>Shows a key and decides whether it can be picked, without the moving parts getting in the way.</summary>
     static void Offer(Control key, bool offered, double opacity = 1)

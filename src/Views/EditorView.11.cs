@@ -93,6 +93,17 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
     }
 
+    /// <summary>Where a clip's webcam shows on the picture at a time — over the main piece playing there, as the
+    /// edit places it — and how much of it shows past the pictures laid over.</summary>
+    private (double X, double Y, double W, double H, double Share) WebcamOnTheScreen(int clip,
+        (double X, double Y, double W, double H) place, double at)
+    {
+        int piece = DecodedPieceAt(at);
+        var on = piece >= 0 ? _timeline.PlaceOfPiece(_timeline.MainTrack, piece) : new Rect(0, 0, 1, 1);
+        var box = WebcamOver(on, clip, place, _timeline.IsPortrait, true, _timeline.WebcamPlaceHere, FrameAspectHere);
+        return (box.X, box.Y, box.Width, box.Height, 1 - Math.Max(_picturesShown[0].Opacity, _picturesShown[1].Opacity));
+    }
+
     private int DecodedPieceAt(double at) => !Reviewing && _playing >= 0 && _playing < _timeline.PieceCount && _timeline.IsVideo(_playing)
         ? _playing : _timeline.VideoAt(at);
 
@@ -104,6 +115,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         return next < 0 || next != index + 1 || _timeline.StartOf(next) > _timeline.EndOf(index) + _timeline.FrameSeconds / 2d
             ? -1 : ClipOfSource(_timeline.SourceOf(next, _timeline.StartOf(next)));
     }
+
+    /// <summary>Whether what is open was recorded with a webcam: the file, or any clip of a join.</summary>
+    private bool HasWebcam => _together?.Webcams is { } places ? places.Any(place => place is not null) : _webcamPlace is not null;
 
     private ((double X, double Y, double W, double H) Box, WebcamLook Look)? WebcamOfClip(int clip)
     {
@@ -161,7 +175,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
         if (!Reviewing)
         {
-            FlipEye(Tracked.Webcam);
+            FlipEye(WebcamPiece);
             return;
         }
         // Only the reviewing path reaches here, so the setting is flipped from the reviewing
@@ -215,7 +229,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 var ended = Math.Min(until, ends);
                 if (ended - started > 0.0005)
                     yield return new ExportLayer(clip, started, ended,
-                        where.X, where.Y, where.W, where.H, Webcams: look);
+                        where.X, where.Y, where.W, where.H, Webcam: true, Look: look);
             }
         }
     }
@@ -403,5 +417,5 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         AddClips(clips, -1);
     }
 
-    public Func<string, ((double, double, double, double), WebcamLook)?> WebcamReadForTest => dcy;
+    public Func<string, ((double, double, double, double), WebcamLook)?> WebcamReadForTest { get; set; }
 }

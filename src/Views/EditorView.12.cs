@@ -15,7 +15,7 @@ namespace Garmeza.Gui.Views;
 
 public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 {
-    public Func<string, ClipInfo?> ProbeForTest => dcz;
+    public Func<string, ClipInfo?> ProbeForTest { get; set; }
 
     /// <summary>Putting clips in at a point on the timeline, claiming the area across the first, once their
     /// keyframes and pictures of them have come back.</summary>
@@ -55,24 +55,27 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _ = Task.Run(() =>
         {
             // One look of the whole page up front, so neither clip is cut from the page being put in if two
-            // finish on their own.
-            var found = skip || list.Count == 0 ? default : checkFor(list);
-            var reads = videos.Select(video =>
+            // finish on their own. A test's check gives only its reason.
+            var found = skip || list.Count == 0 ? default
+                : checkFor is null ? CheckJoin(list, canEncode) : new JoinCheck(checkFor(list));
+            // A refused join reads no clip at all.
+            var reads = found.Reason is not null ? [] : videos.Select(video =>
             {
-                if (video == first)
+                // A test's probe stands in for the file's, with nothing else read.
+                if (probe is not null)
                 {
-                    return new ClipRead();
+                    return new ClipRead(probe(video), [], [], [], webcamOf(video));
                 }
-                return new ClipRead(
-                    FileProbe.Read(video, withKeyframes: true, sampleVolume: false, withCamera: true),
-                    Path.GetDirectoryName(video)!, lay is null && !skip);
+                return Clips.Probe(video, out _, out _) is { } info
+                    ? new ClipRead(info, Clips.Keyframes(video), Clips.Marks(video), Clips.Events(video), webcamOf(video))
+                    : new ClipRead(null, [], [], [], webcamOf(video));
             }).ToList();
             // A camera placement is the clip's own whatever page it is put on, read on the side rather
             // than tying the webcam picture to a video already on the page. Only while a webcam is on
             // (the webcam cast page), which says it always has one. The first pick over a webcam page
             // has no clip on it yet, so a test's picture of one is laid over it instead, like on the
             // one the webcam cast page replaces.
-            var firstWebcam = webcamOf(first);
+            var firstWebcam = found.Reason is null && first is not null ? webcamOf(first) : null;
             return (found, reads, firstWebcam);
         }).ContinueWith(task =>
         {
@@ -86,20 +89,71 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 }
                 // task.Result throws here if the background read failed, and that throw happens
                 // inside the posted UI callback.
+                // Nothing is added to a still, to the player, or once the file is closed.
+                if (_info is null || _still || Reviewing || !HasFile)
+                {
+                    return;
+                }
                 var (found, reads, firstWebcam) = task.Result;
+                if (found.Reason is { } reason)
+                {
+                    _ = TellJoinProblemAsync(reason, found.Help, found.Detail, found.Store, null);
+                    return;
+                }
+                // The first clip that can't be joined — unread, a still, or of no length — is named.
+                int bad = reads.FindIndex(one => one.Info is not { Still: false, DurationNs: > 0 });
+                if (bad >= 0)
+                {
+                    _ = TellJoinProblemAsync(string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                        FileKinds.IsSound(videos[bad]) ? Language.Of("{0} could not be read as sound.") : Language.Of("{0} could not be read as a video."),
+                        Path.GetFileName(videos[bad])), null, null, null, null);
+                    return;
+                }
                 // Passes firstWebcam into the fresh series built for the opening clip, where it
                 // gives the webcam placement and look for the first path.
                 PutIn(adding, reads, before, at, found, lay, track, fresh, firstWebcam);
             });
-            // A picture has no content to favour a cut over, so the region it is read at is every second
-            // of it: a clip's own cut decides.
+            // The pictures' shapes are read after the UI post is queued, so they never wait on the UI
+            // thread; the first shape read for a path is kept.
             foreach (var path in pictures)
             {
-                // Pictures are read after the UI post is queued, not inside it, so they never wait
-                // on the UI thread. The returned task is not awaited.
-                _ = MakeKeyframes(path, 0d, probe);
+                _pictureShapes.TryAdd(path, ReadPictureShape(path));
             }
         }, TaskScheduler.Default);
+    }
+
+    /// <summary>Lays clips as layers over the picture: the first on a track with room at the time, the rest
+    /// after it with no space between; each half the frame wide at its own shape, centred where it was
+    /// dropped, or in the middle.</summary>
+    private void LayPieces(IReadOnlyList<Timeline.Clip> clips, IReadOnlyList<double> ratios, int lane, double at, Point? gap)
+    {
+        if (clips.Count == 0) return;
+        double frame = EditFrame is { Width: > 0, Height: > 0 } size ? (double)size.Width / size.Height : 16.0 / 9;
+        int track = _timeline.LandingTrack(lane, at, clips.Sum(clip => clip.Length));
+        var centre = gap ?? new Point(0.5, 0.5);
+        for (int i = 0; i < clips.Count; i++)
+        {
+            var clip = clips[i];
+            double ratio = i < ratios.Count && ratios[i] > 0 ? ratios[i] : clip.Picture is null && _timeline.ClipShape > 0 ? _timeline.ClipShape : frame;
+            double width = 0.5, height = width * frame / ratio;
+            // Too tall a picture is brought down to nine tenths of the frame's height.
+            if (height > 0.9) (width, height) = (width * 0.9 / height, 0.9);
+            _timeline.AddLayer(new Timeline.LayerClip(track, at, clip.Length, clip.Picture!,
+                centre.X - width / 2, centre.Y - height / 2, width, height,
+                In: clip.In, Speed: clip.Speed, Sound: clip.Sound));
+            at += clip.Length;
+        }
+    }
+
+    /// <summary>Lays dropped files over the picture at a time, once they are read.</summary>
+    private void LayOver(IReadOnlyList<string> paths, int lane, double at, Point? gap)
+        => Bring(paths, -1, double.NaN, (lane, at, gap));
+
+    /// <summary>Says why clips could not be joined, on a card over the editor.</summary>
+    private async Task TellJoinProblemAsync(string reason, string? help, string? detail, string? store, string? title = null)
+    {
+        if (ModalLayer.For(this) is not { IsOpen: false } layer) return;
+        await layer.ShowAsync(new JoinProblemCard(reason, help ?? "", detail ?? "", store, title));
     }
 
     /// <summary>Puts the read clips in once every one of them has.</summary>
@@ -143,7 +197,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // 0, which has never been true of a later clip, so the plan under find owns is this same page read
         // only a second later.
         var played = had.Played.Count == had.Paths.Count ? had.Played.ToList()
-            : had.Paths.Select(own => own == had.Path ? PlayedTracks(info) : new[] { 0 }).ToList();
+            : had.Paths.Select(own => own == had.Paths[0] ? PlayedTracks(info) : new[] { 0 }).ToList();
         var lengths = had.Lengths.Length == had.Paths.Count ? had.Lengths.ToList()
             : had.Starts.Select((start, i) => i + 1 < had.Starts.Length ? had.Starts[i + 1] - start : info.DurationNs / 1e9).ToList();
         // A page with no byte count yet starts from the opening file's size.
@@ -162,10 +216,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // Whether each clip already on the page is the track whose switches hold the computer together,
         // which decides whether the first one laid over them is too: a picture between two such clips does
         // not take the game off the air, so a cut in sound across one never needed fading in pictures.
-        var hdrs = had.Hdr.Length == had.Paths.Count ? had.Hdr.ToList()
-            : had.Paths.Select(PatchwayFor.HasComputerTrack).ToList();
+        // A clip not read yet is probed here, and its range read from what the probe says.
         var infos = had.Infos.Length == had.Paths.Count ? had.Infos.ToList()
-            : had.Paths.Select(ProbeForPartsOnly).ToList();
+            : had.Paths.Select(own => Clips.Probe(own, out _, out _) ?? default).ToList();
+        var hdrs = had.Hdr.Length == had.Paths.Count ? had.Hdr.ToList()
+            : infos.Select(one => one.Hdr).ToList();
         var from = _timeline.Duration;
         var mine = new List<Timeline.Clip>();
         var ratios = new List<double>();
@@ -215,7 +270,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             // by the clip's start; a keyframe at 2.5 s in a clip starting at 40 s lands at 42.5 s.
             keyframes.AddRange(done.Keyframes.Select(timed => from + timed));
             marks.AddRange(done.Marks.Select(timed => from + timed));
-            events.AddRange(done.Events.Select(e => e with { At = e.At + from }));
+            events.AddRange(done.Events.Select(e => e with { Seconds = e.Seconds + from }));
             mine.Add(new Timeline.Clip(from, from + length, Sound: probed.Sound));
             ratios.Add(probed.Width > 0 && probed.Height > 0 ? (double)probed.Width / probed.Height : 0);
             // Clips are laid end to end in the page's series: starting from the timeline's
@@ -387,23 +442,27 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             return state;
         }
-        var pieces = state.Pieces.Select(piece => piece with { Lanes = Map(piece.Lanes) }).ToArray();
-        var muted = Enumerable.Range(0, now.Length).Select(lane =>
+        // A lane now came from the old lane playing the same track; -1 where it is new.
+        int WasLane(int lane) => now[lane] < 0 ? -1 : Array.IndexOf(was, now[lane]);
+        // An old lane now stands where a lane came from it, or keeps its number where none did.
+        int NowLane(int old) => Enumerable.Range(0, now.Length).FirstOrDefault(lane => WasLane(lane) == old, old);
+        // Each lane keeps the level and the mute of the lane it came from; a new lane is full and heard.
+        Timeline.Clip MapPiece(Timeline.Clip piece) => piece with
         {
-            // A lane keeps its old mute only when its track existed before. A track new to the
-            // page starts unmuted, and a lane whose track is gone drops out.
-            var old = Array.IndexOf(was, now[lane]);
-            return old >= 0 && old < state.Muted.Length && state.Muted[old];
-        }).ToArray();
-        return state with { Pieces = pieces, Muted = muted, Lines = Map(state.Lines), Under = Map(state.Under) };
-
-        T[] Map<T>(IReadOnlyList<T> own) => Enumerable.Range(0, now.Length).Select(lane =>
+            Levels = piece.Levels is { } levels
+                ? Enumerable.Range(0, now.Length).Select(lane => WasLane(lane) is var old && old >= 0 && old < levels.Length ? levels[old] : 1.0).ToArray()
+                : null,
+            Lane = piece.Lane >= 0 ? NowLane(piece.Lane) : -1,
+        };
+        bool[] Mutes(bool[] muted) => Enumerable.Range(0, now.Length)
+            .Select(lane => WasLane(lane) is var old && old >= 0 && old < muted.Length && muted[old]).ToArray();
+        Timeline.LineState[]? MapLines(Timeline.LineState[]? lines) =>
+            lines?.Select(line => line with { Pieces = line.Pieces.Select(MapPiece).ToArray(), Muted = Mutes(line.Muted) }).ToArray();
+        return state with
         {
-            var old = Array.IndexOf(was, now[lane]);
-            // Values are matched by the track each lane plays rather than by lane position; a new
-            // track's lane gets the type's default.
-            return old >= 0 && old < own.Count ? own[old] : default!;
-        }).ToArray();
+            Pieces = state.Pieces.Select(MapPiece).ToArray(), Muted = Mutes(state.Muted),
+            Lines = MapLines(state.Lines), Under = MapLines(state.Under),
+        };
     }
 
     /// <summary>The page a clip is under: the page when the file it was opened on has one, otherwise that file
@@ -430,7 +489,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     private void ShowClips()
     {
-        ShowTheJoins(tracks: false);
+        ShowTheJoins(clear: false);
         var together = _together is not null && IsTheJoin(_path) ? _together : null;
         var films = new List<Timeline.ClipFilm>();
         // Starts at clip 1, leaving the page's own first clip without a strip here. The loop also
@@ -463,7 +522,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _title.Text = Path.GetFileName(paths[Math.Min(_currentClip, paths.Count - 1)]);
         // And its card comes up with the page it starts, replacing the one at the welcome from clicking
         // the gallery card rather than going over to the main menu and back, or into a clip's editor.
-        ShowCloseKey(home: true);
+        ShowCloseKey(open: true);
     }
 
     /// <summary>Where the page's clips end: where the last one's own length puts its end.</summary>

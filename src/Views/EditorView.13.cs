@@ -7,8 +7,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Garmeza.Gui.Applications;
-using Garmeza.Gui.Devices;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
 
@@ -331,14 +329,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         return string.Join(", ", said);
     }
 
-    string? JoinProblemForTest
-    {
-        set => dda = value;
-    }
+    string? JoinProblemForTest { get; set; }
 
-    public bool SkipJoinCheckForTest => ddb;
+    public bool SkipJoinCheckForTest { get; set; }
 
-    public Func<IReadOnlyList<string>, string?>? JoinCheckForTest => ddc;
+    public Func<IReadOnlyList<string>, string?>? JoinCheckForTest { get; set; }
 
     public void ShowTogether(IReadOnlyList<string> paths)
     {
@@ -405,6 +400,17 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
+    /// <summary>The lanes a clip of a join brings in where it meets the one before: its own lanes when that
+    /// point lies inside the cut (or when no cut is given), none at the cut's very ends.</summary>
+    static int[] MeetLines(Together together, int clip, double holds)
+    {
+        int[] lanes = together.Lanes is { } all && clip < all.Length ? all[clip]
+            : clip < together.Played.Count ? together.Played[clip] : [];
+        if (holds <= 0) return lanes;
+        double at = together.Starts[clip];
+        return at > 0.0005 && at < holds - 0.0005 ? lanes : [];
+    }
+
     void ShowTheJoins(bool clear = true)
     {
         // Join marks are only shown while the joined file itself is open.
@@ -414,9 +420,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var meets = together is null
             ? new List<(double At, string File, int[] Lines, bool First)>()
             : together.Starts.Select((at, clip) => (At: at,
-                        File: "",
+                        File: Path.GetFileNameWithoutExtension(together.Paths[clip]),
                         Lines: MeetLines(together, clip, holds),
-                        First: clip == 0))
+                        First: SoundClip(together, clip)))
                     .Where(meet => meet.Lines.Length > 0).ToList();
         if (meets.Count == 0)
         {
@@ -502,9 +508,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 if (pieces.Count > before)
                 {
                     var last = pieces.Count - 1;
-                    var with = pieces[last];
-                    with.FadeOut = _timeline.FadeOutOf(index);
-                    pieces[last] = with;
+                    pieces[last] = pieces[last] with { FadeOut = _timeline.FadeOutOf(index) };
                 }
             }
         }
@@ -614,7 +618,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // alone.
         if (Framing)
         {
-            EndFraming(save: false);
+            EndFraming(keep: false);
         }
         else
         {

@@ -6,11 +6,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Garmeza.Gui.Components;
 using System.Linq;
 using Garmeza.Gui.Settings;
 using Garmeza.Gui.Media;
-using Garmeza.Gui.Output;
 
 // If Tick does any awake work (a spare frame, taking back a drag) it says awake and the next tick is soon. Otherwise it says asleep, and after a second of that it goes back to the slow tick until something wakes Tick for it.
 namespace Garmeza.Gui.Views;
@@ -417,7 +415,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             case Key.OemComma:
             case Key.OemPeriod:
                 if (Reviewing && _speed != null && e.KeyModifiers == KeyModifiers.Shift)
-                    DeckSpeed(e.Key == Key.OemPeriod ? DeckEditorCommand.Faster : DeckEditorCommand.Slower);
+                    DeckSpeed(e.Key == Key.OemPeriod ? DeckEditorCommand.SpeedFaster : DeckEditorCommand.SpeedSlower);
                 else
                     Step(e.Key == Key.OemPeriod);
                 break;
@@ -472,10 +470,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _redraw = true;
     }
 
-    double LastFrameForTest
-    {
-        set => ddd = value;
-    }
+    double LastFrameForTest { get; set; }
 
     public int DrawsForTest { get; private set; }
 
@@ -495,10 +490,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             FollowTheScene();
     }
 
-    string AwakeForTest
-    {
-        set => dde = value;
-    }
+    string AwakeForTest { get; set; }
 
     public void Wake()
     {
@@ -582,27 +574,21 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var tell = Notice;
         if (tell == null)
             return;
+        // A file that still exists failed for some other reason, so the player's reason is shown
+        // if it gave one. A missing file gets the moved, renamed or deleted message instead.
+        string? why = _player?.UnopenedWhy;
         var notice = new Notice
         {
             Title = string.Format(CultureInfo.CurrentCulture, Language.Of("{0} could not be opened."), Path.GetFileName(path)),
+            Detail = File.Exists(path)
+                ? !string.IsNullOrEmpty(why) ? NoticeStack.Reason(why) : null
+                : Language.Of("It may have been moved, renamed or deleted."),
+            Tone = NoticeTone.Problem,
         };
-        // A file that still exists failed for some other reason, so the player's reason is shown
-        // if it gave one. A missing file gets the moved, renamed or deleted message instead.
-        if (File.Exists(path))
-        {
-            string? why = _player?.UnopenedWhy;
-            notice.Detail = !string.IsNullOrEmpty(why) ? NoticeStack.Reason(why) : null;
-        }
-        else
-            notice.Detail = Language.Of("It may have been moved, renamed or deleted.");
-        notice.Tone = NoticeTone.Problem;
         tell(notice);
     }
 
-    int UnopenedClipForTest
-    {
-        set => ddf = value;
-    }
+    int UnopenedClipForTest { get; set; }
 
     bool OnUnopenedClip()
     {

@@ -118,6 +118,20 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         GlideOn();
     }
 
+    /// <summary>One step of the glide: the zoom on screen eased from where the glide began towards
+    /// <c>_zoomTo</c>, over the normal motion time; there, the glide stops.</summary>
+    private void GlideOn()
+    {
+        double done = Math.Clamp((DateTime.UtcNow - _glideAt).TotalMilliseconds / Settings.Motion.Normal.TotalMilliseconds, 0, 1);
+        double eased = Ease(done);
+        _zoomNow.PutAt(_glideFrom + (_zoomTo.Zoom - _glideFrom) * eased, _glidePan + (_zoomTo.Pan - _glidePan) * eased);
+        if (done >= 1)
+        {
+            _glide.Stop();
+        }
+        ShowZoom();
+    }
+
     /// <summary>Act on the zoom on screen now: the blur's shown box, or none at all.</summary>
     private void ShowZoom()
     {
@@ -857,7 +871,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>The shapes in order, labels as the combo shows them.</summary>
     public static string[] AspectLabels()
     {
-        return [.. Shapes.Select(shape => shape.Aspect <= 0 ? Settings.Language.Of(shape.Label) : shape.Label)];
+        return [.. Shapes.Select(shape => shape.Ratio <= 0 ? Settings.Language.Of(shape.Label) : shape.Label)];
     }
 
     /// <summary>The picker: every shape, and — chosen — cuts the screen to it.</summary>
@@ -870,7 +884,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             ItemsSource = AspectLabels(),
             SelectedIndex = 0,
         };
-        Says(() => box.Say("Aspect"));
+        Says(() => Avalonia.Automation.AutomationProperties.SetName(box, Settings.Language.Of("Aspect")));
         box.SelectionChanged += (_, _) =>
         {
             // A change made while the control is being set, or with no valid pick, is not taken as
@@ -879,7 +893,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             {
                 return;
             }
-            ChooseAspect(Shapes[box.SelectedIndex].Aspect);
+            ChooseAspect(Shapes[box.SelectedIndex].Ratio);
         };
         // After choosing, hand the keys back: the box keeps focus, and arrow keys
         // would keep stepping the shapes inside it.
@@ -913,24 +927,24 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         double chosen = _cropBox?.Aspect ?? AspectOf(_aspect);
         // A chosen aspect above nought matches only a fixed shape, and nought matches only the
         // free one.
-        int index = Array.FindIndex(Shapes, shape => (shape.Aspect != 0) == (chosen > 0)
-            && Math.Abs(AspectOf(shape.Aspect) - chosen) < 0.001);
+        int index = Array.FindIndex(Shapes, shape => (shape.Ratio != 0) == (chosen > 0)
+            && Math.Abs(AspectOf(shape.Ratio) - chosen) < 0.001);
         _settingAspect = true;
         // With no match, the free shape is chosen.
-        _aspectBox.SelectedIndex = index >= 0 ? index : Array.FindIndex(Shapes, shape => shape.Aspect == 0);
+        _aspectBox.SelectedIndex = index >= 0 ? index : Array.FindIndex(Shapes, shape => shape.Ratio == 0);
         _settingAspect = false;
     }
 
     /// <summary>Which shape's the crop box showing? "free" when it's none.</summary>
     public string CropAspect
     {
-        get => Shapes.FirstOrDefault(shape => Math.Abs(shape.Aspect - _aspect) < 0.001).Item2 ?? "free";
+        get => Shapes.FirstOrDefault(shape => Math.Abs(shape.Ratio - _aspect) < 0.001).Item2 ?? "free";
         set
         {
             // Names are matched trimmed and ignoring case; null is taken as empty; an unknown name
             // gives free.
             int index = Array.FindIndex(Shapes, shape => string.Equals(shape.Item2, (value ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
-            _aspect = index >= 0 ? Shapes[index].Aspect : 0;
+            _aspect = index >= 0 ? Shapes[index].Ratio : 0;
             ShowAspectKeys();
         }
     }

@@ -26,7 +26,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>The crop boxes remembered for each picture size, as text.</summary>
     public string CropBoxes { get => _boxes.ToString(); set => _boxes = CropMemory.Parse(value); }
     /// <summary>A test's stand-in for writing a picture. Always <c>null</c> outside one.</summary>
-    public static Func<string, StillFormat, PictureEditState, string?>? StillWriteForTest => ddg;
+    public static Func<string, StillFormat, PictureEditState, string?>? StillWriteForTest { get; set; }
 
     /// <summary>
     /// The edit, written as a picture of that kind.
@@ -169,12 +169,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // Only the formats the edit can actually be written as.
         var kinds = new List<FilePickerFileType>
         {
-            Kind(StillFormat.Png), Kind(StillFormat.Jpeg),
+            PickerType(StillFormat.Png), PickerType(StillFormat.Jpeg),
         };
         var startAs = PictureSave.FormatOf(_path!);
         // JPEG XR is offered only when the picture already is one, so it is never suggested for
         // anything else.
-        if (startAs == StillFormat.JpegXr) { kinds.Add(Kind(StillFormat.JpegXr)); }
+        if (startAs == StillFormat.JpegXr) { kinds.Add(PickerType(StillFormat.JpegXr)); }
 
         var picked = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
@@ -228,7 +228,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private void SayCopied(bool copied) => Notice?.Invoke(new Notice
     {
         Title = copied ? Language.Of("Copied") : Language.Of("The clipboard could not take it."),
-        Tone = copied ? NoticeTone.Note : NoticeTone.Problem,
+        Tone = copied ? NoticeTone.Done : NoticeTone.Problem,
     });
 
     /// <summary>
@@ -340,7 +340,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         try
         {
             Directory.CreateDirectory(dir);
-            target = FileKinds.FreePath(dir, FileKinds.Expand(
+            target = FileKinds.FreePath(dir, Expand(
                     FileKinds.PatternFor(_recentSettings, FileKind.Screenshot),
                     moment?.ToLocalTime() ?? DateTime.Now, FrameGame(_recentSettings, _path!)),
                 PictureSave.Extension(format), File.Exists);
@@ -393,7 +393,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             Directory.CreateDirectory(ExportCard.TemporaryFolder);
             target = FileKinds.FreePath(ExportCard.TemporaryFolder,
-                FileKinds.Expand(FileKinds.PatternFor(_recentSettings, FileKind.Screenshot),
+                Expand(FileKinds.PatternFor(_recentSettings, FileKind.Screenshot),
                     moment?.ToLocalTime() ?? DateTime.Now, FrameGame(_recentSettings, _path!)),
                 PictureSave.Extension(StillFormat.Png), File.Exists);
         }
@@ -459,48 +459,101 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>How many times the open file has been deleted.</summary>
     public int DeletesForTest { get; private set; }
 
-    /// <summary>Puts the clip away — into the bin when it is to be recovered, for good when asked.</summary>
+    /// <summary>Puts the file away — into the bin where it can be brought back, for good when asked — and
+    /// goes on to the next file, or the one before; an undo step brings it back from the bin.</summary>
     private async void DeleteThisFile(bool permanent = false)
     {
-        // The path is held before the awaits, since showing another clip changes it.
-        var doomed = _path;
-        if (!HasFile || doomed is null) { return; }
-        if (permanent && !Yoga.Confirm(
-                Language.Of("Delete this clip for good?"),
-                Language.Of("It is removed from the Library and its files with it. Without a clip, the editor closes."),
-                Language.Of("Delete for good"))) { return; }
-
-        var name = Path.GetFileName(doomed);
-        // The full path is handed over before the file is let go of and removed.
-        Garmeza.Gui.Shell.Yoga.Cast(Path.GetFullPath(doomed)); Garmeza.Gui.Shell.Yoga.Watch();
+        // The path is held before the awaits, since showing another file changes it.
+        var path = _path;
+        if (!HasFile || path is null || _steps is null) { return; }
+        if (permanent)
+        {
+            if (ModalLayer.For(this) is not { IsOpen: false } layer) { return; }
+            var sure = new ConfirmCard(Language.Of("Delete this file for good?"),
+                Language.Of("It is removed from the Library and from the disk, and can't be brought back."),
+                Language.Of("Delete for good"));
+            await layer.ShowAsync(sure);
+            if (!sure.Result || !string.Equals(_path, path, StringComparison.Ordinal)) { return; }
+        }
+        var next = _steps.Next(path) ?? _steps.Previous(path);
+        bool films = !_still;
+        nint owner = TopLevel.GetTopLevel(this)?.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
+        // The time is taken before removing, so an undo looks for bin entries from here on.
+        var since = DateTime.UtcNow;
         Suspend();
-        await FileActions.Remove(_files?.Send, doomed, permanent);
-        DeletesForTest++;
-        Removed?.Invoke(doomed);
-        Notice?.Invoke(HasFile
-            ? new Notice
+        await HoverPreview.LetGoOf([path]);
+        var erasure = await OnItsOwnThread(() =>
+        {
+            // Removals go one after another. A picture is given two seconds first, for whatever
+            // still reads it to let go.
+            lock (DeleteGate)
             {
-                Title = string.Format(CultureInfo.CurrentCulture, Language.Of("{0} was removed"), name),
-                Tone = NoticeTone.Note,
-                Actions = new[]
-                {
-                    new NoticeAction(Language.Of("Undo"), () =>
-                    {
-                        // Undo only asks for the file back while it is still gone.
-                        if (!File.Exists(doomed)) { Undone?.Invoke(doomed); }
-                    }),
-                }
+                if (!films) { Thread.Sleep(2000); }
+                try { return LibraryView.Remove([path], !permanent, owner); }
+                catch (Exception) { return Erasure.Of([path], !permanent, false); }
             }
-            : new Notice
+        });
+        Posters.Forget([path]);
+        if (erasure.Gone.Count == 0)
+        {
+            // Nothing went: the file stays open and the reason is told.
+            if (LibraryView.Said(erasure, some => Path.GetFileName(some[0])) is { } why) { Notice?.Invoke(why); }
+            Resume();
+            return;
+        }
+        DeletesForTest++;
+        Deleted?.Invoke(path);
+        if (erasure.Binned.Count > 0)
+        {
+            UndoSteps.Done(new UndoStep
             {
-                Title = string.Format(CultureInfo.CurrentCulture, Language.Of("{0} was removed"), name),
-                Detail = Language.Of("Without another clip, there is nothing to edit."),
-                Tone = NoticeTone.Note,
+                Back = async () =>
+                {
+                    var back = await LibraryView.PutBackAsync([path], since, owner);
+                    // A file that is there anyway counts as brought back.
+                    if (back.Count == 0 && !File.Exists(path))
+                    {
+                        Notice?.Invoke(LibraryView.NotPutBack([path]));
+                        return false;
+                    }
+                    Exported?.Invoke(path);
+                    ShowFileKeys();
+                    return true;
+                },
             });
+        }
+        if (next is not null) { Show(next); }
+        else { ShowNothing(); }
+    }
 
-        // With another clip shown, the editor stays; only with none is it closed.
-        if (HasFile) { Removed?.Invoke(doomed); return; }
-        CloseRequested?.Invoke(true);
+    /// <summary>The name a file-name pattern gives a file made at a time: %g the game, then %Y %y %m %d %H %M %S
+    /// of the time; letters no file name may hold are left out.</summary>
+    private static string Expand(string pattern, DateTime when, string game)
+    {
+        var name = new System.Text.StringBuilder();
+        for (var at = 0; at < pattern.Length; at++)
+        {
+            if (pattern[at] != '%' || at + 1 >= pattern.Length)
+            {
+                if (!FileKinds.Refused(pattern[at])) { name.Append(pattern[at]); }
+                continue;
+            }
+            at++;
+            name.Append(pattern[at] switch
+            {
+                'g' => string.Concat(game.Where(c => !FileKinds.Refused(c))),
+                'Y' => when.ToString("yyyy", CultureInfo.InvariantCulture),
+                'y' => when.ToString("yy", CultureInfo.InvariantCulture),
+                'm' => when.ToString("MM", CultureInfo.InvariantCulture),
+                'd' => when.ToString("dd", CultureInfo.InvariantCulture),
+                'H' => when.ToString("HH", CultureInfo.InvariantCulture),
+                'M' => when.ToString("mm", CultureInfo.InvariantCulture),
+                'S' => when.ToString("ss", CultureInfo.InvariantCulture),
+                '%' => "%",
+                var other => "%" + other,
+            });
+        }
+        return name.ToString().Trim();
     }
 
     /// <summary>How many times the open file has been renamed.</summary>
@@ -510,8 +563,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private async void RenameThisFile()
     {
         var place = _path;
-        if (!HasFile || place is null || await Folders.NameBy(TopLevel.GetTopLevel(this)!, place,
-                Language.Of("Rename the clip")) is not { } name) { return; }
+        if (!HasFile || place is null || ModalLayer.For(this) is not { IsOpen: false } layer) { return; }
+        var ask = new NameCard(Language.Of("Rename the clip"), Language.Of("The new name"), Path.GetFileNameWithoutExtension(place));
+        await layer.ShowAsync(ask);
+        // The name keeps the file's own extension.
+        if (ask.Result is not { } stem || !string.Equals(_path, place, StringComparison.Ordinal)) { return; }
+        var name = stem + Path.GetExtension(place);
 
         var from = Path.GetFullPath(place);
         var to = Path.Combine(Path.GetDirectoryName(from)!, name);

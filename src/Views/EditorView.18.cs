@@ -490,7 +490,7 @@ namespace Garmeza.Gui.Views
       Rect home = drawing.Home;
       int track = _timeline.LandingTrack(0, at, length);
       _timeline.AddLayer(new Timeline.LayerClip(track, at, length, path,
-        home.X, home.Y, home.Width, home.Height, drawing: drawing));
+        home.X, home.Y, home.Width, home.Height, Ink: drawing));
       // The playhead is kept inside the new layer, at most one frame before its end, so the
       // drawing is visible after laying it.
       if (_timeline.Position < at) _timeline.Position = at;

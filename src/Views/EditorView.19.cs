@@ -37,6 +37,44 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _ink.Clear();
         _inkBar?.Follow();
     }
+    /// <summary>Puts the pen's bar up on its side of the picture: what it picks goes to the pen, the custom
+    /// colour, the outline and the side are kept for next time, and Done puts the pen down.</summary>
+    private void ShowInkBar()
+    {
+        var bar = new InkBar(_ink, InkBarSide, Language.Of("Done"), InkCustomColor);
+        bar.ToolPicked += tool => { _ink.Tool = tool; bar.Follow(); };
+        bar.ColorPicked += hex => { _ink.Color = hex; bar.Follow(); };
+        bar.SizePicked += size => { _ink.Size = size; bar.Follow(); };
+        bar.CustomPicked += hex =>
+        {
+            InkCustomColor = hex;
+            _ink.Color = hex;
+            bar.Follow();
+        };
+        bar.PopupClosed += () => Focus();
+        bar.OutlineToggled += () =>
+        {
+            _ink.Outline = InkOutline = !_ink.Outline;
+            bar.Follow();
+        };
+        bar.SidePicked += side =>
+        {
+            InkBarSide = side;
+            // The bar is built again on its new side once this pick has finished.
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (Inking) ShowInkBar();
+                Focus();
+            });
+        };
+        bar.UndoRequested += () => { _ink.Undo(); bar.Follow(); };
+        bar.ClearRequested += ClearInk;
+        bar.DoneRequested += () => PutDownInk(true);
+        bar.Follow();
+        _inkBar = bar;
+        _inkHost?.ShowBar(bar);
+    }
+
     private void HideInkBar()
     {
         _inkBar = null;
@@ -88,11 +126,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             or Key.F or Key.J or Key.K or Key.L or Key.OemComma or Key.OemPeriod);
     }
     private bool KeepsEdits => KeepsEditsForTest ?? _recentSettings?.Value("window.keep_edits") != "false";
-    public bool? KeepsEditsForTest => ddh;
-    public Func<KeptEdit, bool>? KeptWriteForTest => ddi;
+    public bool? KeepsEditsForTest { get; set; }
+    public Func<KeptEdit, bool>? KeptWriteForTest { get; set; }
     public Task Keeping => _keeping;
-    private TimeSpan KeptOnThreadForTest { set => ddj = value; }
-    private TimeSpan KeptWriteForTestTook { set => ddk = value; }
+    private TimeSpan KeptOnThreadForTest { get; set; }
+    private TimeSpan KeptWriteForTestTook { get; set; }
     public int KeptWritesForTest { get; private set; }
     private string[] PagePaths() =>
         _together is { } together && IsTheJoin(_path) ? [.. together.Paths] : [_path!];
@@ -163,6 +201,20 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _keeping = done;
         _keptPosted = done.ContinueWith(task => KeptSaved(first, cut, whole, task.Result), TaskScheduler.Default);
     }
+    /// <summary>A keep written, or not, for a file: while that file is still open, the cut it holds is
+    /// remembered as kept; a failed one is remembered too, so the next change tries again.</summary>
+    private void KeptSaved(string path, CutState cut, bool whole, bool written)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (!string.Equals(PagePaths().FirstOrDefault(), path, StringComparison.OrdinalIgnoreCase)) return;
+            _keepFailed = !written;
+            if (written) _keptCut = cut;
+            else _keptLast = null;
+            ShowSaveEdit();
+        });
+    }
+
     private void SaveEdit()
     {
         if (!CanKeep)
@@ -208,7 +260,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         if (CanKeep && KeepsEdits != false)
             KeepNow();
-        KeepUnsavedNow(write: true);
+        KeepUnsavedNow(wait: true);
         // Closing waits at most two seconds for pending writes. A failed write must not stop the
         // window from closing, so its exception is dropped here.
         try { _keeping.Wait(TimeSpan.FromSeconds(2)); }
@@ -260,7 +312,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         var actions = new List<NoticeAction> { new(Language.Of("Bring it back"), () => BringBack(path, kept)) };
         if (File.Exists(exported.Path))
-            actions.Add(new(Language.Of("Open the export"), () => PlayRequested?.Invoke(exported.Path), Primary: true));
+            actions.Add(new(Language.Of("Open the export"), () => PlayRequested?.Invoke(exported.Path), Accented: true));
         KeptNoticeForTest = SaidKept(new()
         {
             Title = Language.Of("Opened as recorded"),
@@ -288,7 +340,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         BringKept(kept);
     }
-    private Notice? KeptNoticeForTest { set => ddl = value; }
+    private Notice? KeptNoticeForTest { get; set; }
     // The other clips go in first; the cut itself waits until they are in.
     private void BringKept(KeptEdit kept)
     {
@@ -300,7 +352,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // With several clips, the cut refers to clips that are not on the timeline yet.
         // KeptClipsIn applies it once the open paths match the kept ones exactly, in order.
         _keptWaiting = kept;
-        AddClips([.. kept.Paths.Skip(1)], -1, double.NaN, -1, transition: false);
+        AddClips([.. kept.Paths.Skip(1)], -1, double.NaN, -1, fresh: false);
     }
     private void KeptClipsIn()
     {
@@ -320,7 +372,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _timeline.SetTrackEyes(kept.Eyes);
         // A range past the end of the storyline, beyond a 0.001 tolerance for rounding, is dropped
         // rather than clamped.
-        if (kept.Range is { } range && range.End <= _timeline.StorylineEnd + 0.001)
+        if (kept.Range is { } range && range.Item2 <= _timeline.StorylineEnd + 0.001)
             _timeline.SetRange(range);
         KeepTheStripOnItsShape();
         ShowTheShape();
@@ -354,8 +406,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _redraw = true;
         KeptBroughtForTest++;
     }
-    private Timeline.LineState?[]? Drawn(Timeline.LineState?[]? lines)
-        => lines?.Select(line => line is { Text: not "" } ? line : null).ToArray();
+    /// <summary>The lines with every text piece whose picture is gone drawn again from its words.</summary>
+    private Timeline.LineState[]? Drawn(Timeline.LineState[]? lines)
+        => lines?.Select(line => line with { Pieces = line.Pieces.Select(Drawn).ToArray() }).ToArray();
+
+    private Timeline.Clip Drawn(Timeline.Clip clip)
+        => clip is { Text: { } style, Words: { } words } && (clip.Picture is null || !File.Exists(clip.Picture))
+            && TextPicture.Render(words, style, EditFrame) is { } drawn
+            ? clip with { Picture = drawn.Path }
+            : clip;
     private CutState WithTextDrawn(CutState cut) => cut with { Lines = Drawn(cut.Lines) };
     private void BringBackTheOpenEdit()
     {
@@ -458,7 +517,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var tile = Math.Floor((width + 10) / 2 - 14);
         // The gap above is larger when other rows are already in the panel.
         var content = new WrapPanel { Margin = new Thickness(0, rows.Children.Count > 1 ? 16 : 6, -10, -10) };
-        PlayRows.Fill(content, files, MatchFileHands(), _headCancel?.Token ?? default, 24, width: files.Count == 1 ? width - 4 : tile);
+        PlayRows.Fill(content, files, MatchFileHands(), _headCancel?.Token ?? default, 24, tileWidth: files.Count == 1 ? width - 4 : tile);
         rows.Children.Add(content);
     }
 }

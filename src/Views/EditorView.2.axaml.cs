@@ -30,7 +30,7 @@ public sealed partial class EditorView
         var middle = show && MainIsPortrait && !opposite;
         // When the second preview is shown, the keys move under it; otherwise they sit in the
         // middle row, and with nothing shown they are taken out of the tree.
-        var beneath = opposite ? _sideKeys : show ? _middleKeys : null;
+        Panel? beneath = opposite ? _sideKeys : show ? _middleKeys : null;
         // A control can have only one parent, so it is removed from the old panel before it is
         // added to the new one, and only when the target changes.
         if (!ReferenceEquals(_portraitKeys.Parent, beneath))
@@ -109,10 +109,10 @@ public sealed partial class EditorView
             var slider = Slider(value, moved =>
             {
                 set(moved);
-                LookApplied();
+                OnLookMoved();
                 // back is assigned below before any value change can fire, so the null-forgiving
                 // use is reached only after it is set.
-                ShowLookKeys(back!, Math.Abs(moved - fallback) > 0.001);
+                ShowBackKey(back!, Math.Abs(moved - fallback) > 0.001);
             });
             back = LookControls.BackKey(_ => { }, () =>
             {
@@ -124,7 +124,7 @@ public sealed partial class EditorView
             AutomationProperties.SetName(back, Language.Of("Reset"));
             back.IsVisible = true;
             back.IsEnabled = true;
-            ShowLookKeys(back, Math.Abs(value - fallback) > 0.001);
+            ShowBackKey(back, Math.Abs(value - fallback) > 0.001);
             var word = Words(name);
             AutomationProperties.SetLabeledBy(slider, word);
             return new StackPanel
@@ -155,6 +155,17 @@ public sealed partial class EditorView
     /// </summary>
     private int CaptionSide => _info is { Width: > 0, Height: > 0 }
         ? Math.Min(_info.Value.Width, _info.Value.Height) : 1080;
+
+    /// <summary>A caption piece given new words: drawn again, its place scaled to the new picture.</summary>
+    private void SetCaption(string words, string was)
+    {
+        if (words == was || CaptionPicture.Render(words, CaptionSide) is not { } drawn
+            || !_timeline.SetPickedWords(words, drawn.Path, drawn.Width, drawn.Height, EditFrame)) return;
+        Seek(_timeline.Position);
+        Summarise();
+        RememberCut();
+        ShowLayerBox();
+    }
 
     private void EditCaption()
     {
@@ -193,7 +204,7 @@ public sealed partial class EditorView
             } } };
         flyout.Opened += (_, _) =>
         {
-            _player?.SetPaused(true);
+            _player?.Pause();
             // Focus and select-all are posted at input priority so they run after the flyout has
             // finished opening.
             Dispatcher.UIThread.Post(() => { box.SelectAll(); box.Focus(); }, DispatcherPriority.Input);
@@ -201,14 +212,15 @@ public sealed partial class EditorView
         flyout.Closed += (_, _) =>
         {
             _redraw = true;
-            PlaceMarks();
+            ShowLayerBox();
             Focus();
         };
         flyout.ShowAt(_screen);
     }
 
     public static bool ShowsBoth { get; set; } = true;
-    public static int OtherListMs => OtherListPeriod;
+    /// <summary>The least time between two rebuilds of the scene's lists, in milliseconds; 0 rebuilds them every frame.</summary>
+    public static int OtherListMs { get; set; }
     private bool OtherWanted => !Reviewing && ShowsBoth
         && _info is { Width: > 0, Height: > 0 } && !_still && !Filling;
     private double OtherAspect => _timeline.PortraitAspect;
@@ -266,7 +278,7 @@ public sealed partial class EditorView
 
     public long OtherListTicksForTest { get; private set; }
 
-    private Rect? OtherWebcamForTest { set => OtherWebcamAt = value; }
+    private Rect? OtherWebcamForTest { get; set; }
 
     private bool OtherShown => _otherPanel is { IsVisible: true }
         && ReferenceEquals(_otherSlot.Child, _otherPanel)
@@ -387,8 +399,8 @@ public sealed partial class EditorView
         };
         // Preset shapes within 0.01 of the clip's own aspect are dropped, since "Original" already
         // covers them.
-        shapes.AddRange(CropShapes.Where(shape => Math.Abs(shape.Aspect - own) >= 0.01)
-            .Select(shape => (Name: (Func<string>)(() => shape.Name), shape.Aspect)));
+        shapes.AddRange(CropShapes.Where(shape => Math.Abs(shape.Ratio - own) >= 0.01)
+            .Select(shape => (Name: (Func<string>)(() => shape.Label), shape.Ratio)));
         return shapes.ToArray();
     }
 
@@ -398,11 +410,11 @@ public sealed partial class EditorView
         // Whole frame first; Original last.
         var shapes = new List<(Func<string> Name, double Aspect)>
         {
-            (() => PortraitCropShapes[0].Name, PortraitCropShapes[0].Aspect),
+            (() => PortraitCropShapes[0].Label, PortraitCropShapes[0].Ratio),
             (() => Language.Of("Free"), 0d)
         };
-        shapes.AddRange(PortraitCropShapes.Skip(1).Where(shape => Math.Abs(shape.Aspect - own) >= 0.01)
-            .Select(shape => (Name: (Func<string>)(() => shape.Name), shape.Aspect)));
+        shapes.AddRange(PortraitCropShapes.Skip(1).Where(shape => Math.Abs(shape.Ratio - own) >= 0.01)
+            .Select(shape => (Name: (Func<string>)(() => shape.Label), shape.Ratio)));
         shapes.Add((() => Language.Of("Original"), own));
         return shapes.ToArray();
     }

@@ -16,9 +16,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Garmeza.Gui.Core;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Core.Extensions;
 using Garmeza.Gui.Media;
 namespace Garmeza.Gui.Views
 {
@@ -44,7 +42,7 @@ namespace Garmeza.Gui.Views
                 case DeckEditorCommand.PlayPause: StopBackward(); TogglePlay(); break; // a deck Pause resumes forward
                 case DeckEditorCommand.Stop: Stop(); break;
                 case DeckEditorCommand.FrameBack: case DeckEditorCommand.FrameForward:
-                    Step(DeckFrames(command == DeckEditorCommand.FrameForward)); break;
+                    Step(command == DeckEditorCommand.FrameForward); break;
                 case DeckEditorCommand.Back5: Jump(-5); break;
                 case DeckEditorCommand.Forward5: Jump(+5); break;
                 case DeckEditorCommand.MomentBack: case DeckEditorCommand.MomentForward:
@@ -222,8 +220,8 @@ namespace Garmeza.Gui.Views
                 (pictures, inputs, webcam, captions) = _timeline.OnShape(
                     OtherAspect,
                     () => (_timeline.LayerPlacesAt(at)
-                            .Select(one => new LayerOverlay.Shown(one.Index, new Rect(one.X, one.Y, one.W, one.H),
-                                _timeline.IsGroundLayer(one.Index), false, false))
+                            .Select(one => new LayerOverlay.Shown(one.Order, new Rect(one.X, one.Y, one.W, one.H),
+                                _timeline.IsGroundLayer(one.Order), false, false))
                             .ToList(),
                         PressesBoxAt(at),
                         WebcamBoxAt(at),
@@ -408,6 +406,13 @@ namespace Garmeza.Gui.Views
             return key;
         }
 
+        // The key fills the screen with the other picture; with it filling, it brings the editor's own back.
+        void FlipBigSmall()
+        {
+            if (BigOnTop) FullscreenRequested?.Invoke();
+            else FillBeside();
+        }
+
         void WireBesideFrame(Border frame)
         {
             // A double-click fills the screen with the other picture; a press drags
@@ -504,6 +509,18 @@ namespace Garmeza.Gui.Views
             }
             else if (moved) GlideBeside();
             ShowBesideBox();
+        }
+
+        /// <summary>One step of the other picture's glide, eased over the normal motion time; there, it stops.</summary>
+        void GlideBesideOn()
+        {
+            double done = Math.Clamp((DateTime.UtcNow - _besideGlideAt).TotalMilliseconds / Motion.Normal.TotalMilliseconds, 0, 1);
+            double eased = Ease(done);
+            _besideZoomNow.PutAt(_besideGlideFrom + (_besideZoomTo.Zoom - _besideGlideFrom) * eased,
+                _besideGlidePan + (_besideZoomTo.Pan - _besideGlidePan) * eased);
+            if (done >= 1) _besideGlide?.Stop();
+            ShowBesideBox();
+            _redraw = true;
         }
 
         /// <summary>Eases the shown zoom toward the aimed one, or jumps there when motion is off.</summary>

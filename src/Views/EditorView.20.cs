@@ -21,7 +21,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Garmeza.Gui;
 using Garmeza.Gui.Media;
-using Garmeza.Gui.Render;
 using Garmeza.Gui.Settings;
 namespace Garmeza.Gui.Views;
 
@@ -79,7 +78,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         Focus();
     }
 
-    private double GoneToRoundForTest { set => ddm = value; }
+    private double GoneToRoundForTest { get; set; }
 
     private SavedFile? OpenFile()
     {
@@ -173,7 +172,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         Show(path);
     }
 
-    public Action<string>? ShownAgainForTest => ddn;
+    public Action<string>? ShownAgainForTest { get; set; }
 
     private void TakeUpKept()
     {
@@ -189,7 +188,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var whole = (cropBox.Box, cropBox.Aspect);
         PictureEditState Fitted(PictureEditState one) => one with
         {
-            Crop = PictureCrop.Clamped(one.Crop, whole.Box, whole.Aspect).Box,
+            // A crop is held inside the picture as it is now.
+            Crop = one.Crop == default ? default : one.Crop.Intersect(new PixelRect(cropBox.Picture)),
         };
         // KeepUnsavedLater ignores changes while _stepping is set.
         _stepping = true;
@@ -255,7 +255,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (wait) writing.Wait(TimeSpan.FromSeconds(2));
     }
 
-    public static Func<string, KeptPictureEdit, bool>? UnsavedWriteForTest => ddo;
+    public static Func<string, KeptPictureEdit, bool>? UnsavedWriteForTest { get; set; }
 
     private void LetGoOfEdit()
     {
@@ -363,6 +363,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         ShowPasteRow();
     }
 
+    /// <summary>Offers the paste of copied edits only while editing with some copied.</summary>
+    private void ShowPasteRow()
+    {
+        if (_pasteEditsItem != null) _pasteEditsItem.IsEnabled = _editing && _copiedEdits is not null;
+    }
+
     private void PasteEdits()
     {
         if (!_editing || _copiedEdits is not { } copied || _cropBox == null) return;
@@ -424,8 +430,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private void LightPanelKeys()
     {
         var shown = _matchSide.IsVisible && _panelSlot.IsVisible ? _panelSlot.Child : null;
-        dna(_listKey, "\uECA2", shown != null && ReferenceEquals(shown, _playlist?.View));
-        dna(_matchKey, "\uED3F", shown != null && ReferenceEquals(shown, _matchPanel));
+        LightKey(_listKey, "\uECA2", shown != null && ReferenceEquals(shown, _playlist?.View));
+        LightKey(_matchKey, "\uED3F", shown != null && ReferenceEquals(shown, _matchPanel));
     }
 
     private static void Washes(Button key)

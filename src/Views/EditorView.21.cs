@@ -34,6 +34,66 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         popover.Follow();
     }
 
+    /// <summary>Opens the key presses' style card by their box on the picture; false where there is no box
+    /// to point at, or while reviewing.</summary>
+    private bool OpenPressesStyle()
+    {
+        if (!Reviewing) StillForCard();
+        if (Reviewing || _recentSettings is not { } settings || !UpForCard(-2)) return false;
+        // Only one style card is open at a time.
+        CloseSaidStyle();
+        ClosePressesStyle();
+        CloseWebcamStyle();
+        var popover = new OverlayStylePopover(() =>
+            new OverlayChoices(settings, OwnPresses is { } own ? OverlayChoices.ParseWords(own) : null));
+        var popup = new Popup { Child = popover, IsLightDismissEnabled = true, OverlayDismissEventPassThrough = true, ShouldUseOverlayLayer = true };
+        popover.Picked += (key, value) =>
+        {
+            MakeOwnPresses(ClipAt(_timeline.Position), new Dictionary<string, string> { [key] = value });
+            ShowTheInputs(_timeline.Position);
+            ShowLayerBox();
+            popover.Follow();
+        };
+        popover.ForEveryClip += () =>
+        {
+            PressesForEveryClip(ClipAt(_timeline.Position), false);
+            popover.Follow();
+        };
+        popover.CloseRequested += ClosePressesStyle;
+        popup.Closed += (_, _) =>
+        {
+            // Cleared only while they still hold this popup; a newer card may have taken over.
+            if (_pressesStyle == popup)
+            {
+                _pressesStyle = null;
+                _pressesStylePopover = null;
+            }
+            UnholdBox();
+        };
+        PlaceByThePointer(popup);
+        _stage.Children.Add(popup);
+        _pressesStyle = popup;
+        _pressesStylePopover = popover;
+        popup.Open();
+        return true;
+    }
+
+    /// <summary>Picks the box a style card is about on the picture, so the card has it to point at; false
+    /// where that box is not shown.</summary>
+    private bool UpForCard(int which)
+    {
+        if (!_laidOverlay.IsVisible || _laidOverlay.PlaceOf(which) is null) return false;
+        _laidOverlay.Picked = which;
+        return true;
+    }
+
+    /// <summary>Lets go of a box picked for a style card once no card is open over it.</summary>
+    private void UnholdBox()
+    {
+        if (_saidStyle is null && _pressesStyle is null && _webcamStyle is null && _laidOverlay.Picked is >= -4 and <= -2)
+            _laidOverlay.Picked = -1;
+    }
+
     private void ClosePressesStyle()
     {
         if (_pressesStyle is not { } popup) return;
@@ -157,12 +217,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         var around = new MenuItem { InputGesture = new KeyGesture(Key.X, KeyModifiers.None) };
         Says(() => around.Header =
-            _timeline.PickedSpan is null ? Localize("Range from picked".R())
-                : _timeline.Range == _timeline.PickedSpan ? Localize("Range is picked".R())
-                : Localize("Range around picked".R()));
+            _timeline.PickedSpan is null ? Language.Of("Range from picked")
+                : _timeline.Range == _timeline.PickedSpan ? Language.Of("Range is picked")
+                : Language.Of("Range around picked"));
         around.Click += (_, _) => MarkRangeAroundPicked();
         var clear = new MenuItem { InputGesture = new KeyGesture(Key.X, KeyModifiers.Shift) };
-        Says(() => { clear.Header = Localize("Clear range".R()); clear.IsEnabled = _timeline.Range is not null; });
+        Says(() => { clear.Header = Language.Of("Clear range"); clear.IsEnabled = _timeline.Range is not null; });
         clear.Click += (_, _) => ClearRange();
         return (around, clear, MarkRangeAroundPicked);
     }
@@ -174,7 +234,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             ? CanvasOf(info, _timeline.PortraitAspect, 0)
             : EditFrame;
 
-    public static bool SceneTrace => ddq;
+    public static bool SceneTrace { get; set; }
     public int SceneDrawsForTest { get; private set; }
 
     private T OnMain<T>(Func<T> work) => MainIsPortrait ? _timeline.OnShape(_timeline.PortraitAspect, work) : work();
@@ -320,7 +380,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (scene.Up) TakeDownTheRing();
     }
 
-    public static int HandOverAfter => ddp;
+    public static int HandOverAfter { get; set; }
 
     private void HandOver(ScenePicture scene, Player player)
     {
@@ -340,6 +400,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         && !_blank;
 
     private bool BoxOverPicture => BoxUp(_laidOverlay) || BoxUp(_besideOverlay);
+
+    /// <summary>Whether an overlay has a box picked and standing over the picture.</summary>
+    private static bool BoxUp(LayerOverlay overlay) =>
+        overlay.IsVisible && overlay.Picked != -1 && overlay.PlaceOf(overlay.Picked) is not null;
 
     private void FollowBoxOverPicture()
     {

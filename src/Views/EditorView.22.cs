@@ -10,8 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Garmeza.Gui.ExportQueue;
-using Garmeza.Gui.Controls;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
 using Player = Garmeza.Gui.Media.Player;
@@ -606,7 +604,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
                 var parsedOwn = CaptionsChoices.ParseWords(own);
                 var remembered = CaptionsChoices.ParseWords(
-                    new CaptionsChoices(memory, null).OwnWords(remember: null));
+                    new CaptionsChoices(memory, null).OwnWords(keys: null));
                 // Only position and scale words go back. When none differ there was nothing to
                 // clear, so null is returned.
                 if (!StartAgain(parsedOwn, remembered, "left", "bottom", "scale"))
@@ -614,7 +612,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                     return null;
                 }
 
-                _timeline.CaptionsOwn = new CaptionsChoices(memory, parsedOwn).OwnWords(remember: null);
+                _timeline.CaptionsOwn = new CaptionsChoices(memory, parsedOwn).OwnWords(keys: null);
                 return () => _timeline.CaptionsOwn = own;
             case -2:
                 if (_timeline.FrameAspect > 0)
@@ -642,7 +640,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                     return null;
                 }
 
-                _timeline.InputsOwn = new OverlayChoices(memory, parsedInputs).Words(remember: null);
+                _timeline.InputsOwn = new OverlayChoices(memory, parsedInputs).Words(keys: null);
                 return () => _timeline.InputsOwn = inputsOwn;
             default:
                 return null;

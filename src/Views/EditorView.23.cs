@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Media;
-using Garmeza.Gui.Core;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
 using AvColor = Avalonia.Media.Color;
@@ -293,7 +292,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
   }
 
   /// Where the webcam's box is at a time (null when none), as fractions of the finished picture
-  (int Clip, Rect box)? WebcamBoxAt(double at)
+  (int Clip, Rect Box)? WebcamBoxAt(double at)
   {
     if (Reviewing || _still || !WebcamShown || !WebcamHereAt(at))
       return null;
@@ -303,7 +302,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
       if (shown is { Plays: true, Opacity: > 0 } && _timeline.OnMainTrack(shown.Key))
         if (ClipOfSource(shown.Source) is var clip && WebcamOfClip(clip) is { } game)
           return (clip, WebcamOver(new Rect(shown.X, shown.Y, shown.Width, shown.Height),
-            clip, game.Place, _timeline.IsPortrait, true, EditWebcamPlace, FrameAspectHere));
+            clip, game.Box, _timeline.IsPortrait, true, EditWebcamPlace, FrameAspectHere));
     // A negative index means no video at this time, so there is no webcam box either.
     if (_timeline.VideoAt(at) < 0)
       return null;
@@ -311,9 +310,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     if (WebcamOfClip(pictured) is { } look)
     {
       // The range's own place back to the finished picture, or the clip's own tiling
-      if (OwnWebcamPlace(EditWebcamPlace, pictured, look.Place, FrameAspectHere) is { } part)
+      if (OwnWebcamPlace(EditWebcamPlace, pictured, look.Box, FrameAspectHere) is { } part)
         return (pictured, part);
-      var (x, y, w, h) = OnItsClipsPicture(pictured, look.Place);
+      var (x, y, w, h) = OnItsClipsPicture(pictured, look.Box);
       return (pictured, new Rect(x, y, w, h));
     }
     return null;
@@ -355,6 +354,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
     ShowTheWebcamAgain();
   }
+
+  /// Asks for the settings' overlays section, where the webcam and the key presses are set up for
+  /// every clip; the title names what was asked for.
+  void GoToOverlaysSection(string title) => PageRequested?.Invoke("overlays");
 
   /// The webcam's own footer button, also put on the card
   void WebcamMenu() => OpenOverlayMenu(WebcamMenuFor(false));
@@ -431,7 +434,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     var share = WebcamOfClip(at.Clip) is { } share1 ? share1.Look.Share : 1.0;
     // Portrait spots are made against 100 and landscape against 50, the same scales the settings
     // page uses.
-    var spot = WebcamPlace.SpotOf(at.box, frame.Width, frame.Height, portrait ? 100 : 50, share);
+    var spot = WebcamPlace.SpotOf(at.Box, frame.Width, frame.Height, portrait ? 100 : 50, share);
     var page = new WebcamChoices(settings);
     // Portrait defaults never go per game, and the desktop "Monitor" goes to the shared default.
     var game = portrait ? "" : GameForDefault(GameOfClip(at.Clip));
@@ -441,7 +444,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     // any frame the game is later edited into.
     if (forGame && game.Length > 0 && onClip is { Width: > 0, Height: > 0 } clipInfo)
     {
-      var (cleft, ctop, cwidth, cheight) = OffItsClipsPicture(at.Clip, at.box);
+      var (cleft, ctop, cwidth, cheight) = OffItsClipsPicture(at.Clip, at.Box);
       WebcamGames.Remember(game, WebcamPlace.SpotOf(new Rect(cleft, ctop, cwidth, cheight),
         clipInfo.Width, clipInfo.Height, 50, share));
       PlacesChanged?.Invoke();
@@ -485,7 +488,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
       Shape = own.Shape switch { "rounded" => 1, "circle" => 2, _ => 0 },
       Radius = own.Shape == "rounded" ? Math.Clamp(own.RadiusPercent, 1, 50) / 100f : 0f,
       Border = Math.Clamp(own.BorderPercent, 0, 10) / 100f,
-      BorderRgb = WebcamChoices.ColorWord(own.BorderColor) is { } color
+      BorderRgb = ColorChooser.ColorWord(own.BorderColor) is { } color
         ? uint.Parse(color.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
         : 0xFFFFFFu
     };

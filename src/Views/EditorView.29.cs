@@ -288,7 +288,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
     }
 
-    private sealed class TrackMenu
+    private sealed class TrackMenuScope
     {
         public MenuItem above;
         public EditorView view;

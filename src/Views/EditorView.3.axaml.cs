@@ -376,21 +376,21 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
         // Layer order decides drawing order, so the special boxes are placed relative to the
         // layers. Negative tracks mark them: -2 key presses, -3 webcam, -4 captions.
         List<LayerOverlay.Shown> pictures = _timeline.LayerPlacesAt(when).Select(one
-            => new LayerOverlay.Shown(one.Track, new Rect(one.X, one.Y, one.Width, one.Height), _timeline.IsGroundLayer(one.Track), Picture: false,
-                Inked: _timeline.IsTextLayer(one.Track) || _timeline.IsInkLayer(one.Track))).ToList();
+            => new LayerOverlay.Shown(one.Order, new Rect(one.X, one.Y, one.W, one.H), _timeline.IsGroundLayer(one.Order), Boxed: false,
+                Worded: _timeline.IsTextLayer(one.Order) || _timeline.IsInkLayer(one.Order))).ToList();
         (int Track, Rect Box)? webcam = WebcamBoxAt(when);
         bool lastOnBottom = OverlayOrder.WebcamOverKeys(_recentSettings);
         // When the webcam is not last, it goes just after the last ground layer, below the others
         // and below the key presses.
         if (webcam is { } webcamAreaEarly && !lastOnBottom)
-            pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new(-3, webcamAreaEarly.Box, false, Picture: true, Inked: false));
+            pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new(-3, webcamAreaEarly.Box, false, Boxed: true, Worded: false));
         if (inputs is { } pressAfter)
-            pictures.Add(new(-2, pressAfter.Box, false, Picture: true, Inked: false));
+            pictures.Add(new(-2, pressAfter.Box, false, Boxed: true, Worded: false));
         if (webcam is { } webcamArea && lastOnBottom)
-            pictures.Add(new(-3, webcamArea.Box, false, Picture: true, Inked: false));
+            pictures.Add(new(-3, webcamArea.Box, false, Boxed: true, Worded: false));
         Rect? said = SaidBoxAt(when);
         if (said is { } saidAt)
-            pictures.Add(new(-4, saidAt, false, Picture: true, Inked: false));
+            pictures.Add(new(-4, saidAt, false, Boxed: true, Worded: false));
         // Only assigns a new list when the contents differ, which avoids a redraw of the overlay.
         if (!pictures.SequenceEqual(_laidOverlay.Pictures))
             _laidOverlay.Pictures = pictures;
@@ -398,7 +398,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
         // selected layer; -1 means nothing is picked.
         _laidOverlay.Picked = _timeline.InputsPicked && inputs is not null ? -2 : _timeline.WebcamPicked && webcam is not null ? -3
             : _timeline.CaptionsPicked && said is not null ? -4 : _timeline.PickedCount == 1 ? _timeline.SelectedLayer : -1;
-        _laidOverlay.Tag = _laidOverlay.Picked == -2 && inputs is { } pressesWas ? PressesWords(pressesWas.Track).Description
+        _laidOverlay.Tag = _laidOverlay.Picked == -2 && inputs is { } pressesWas ? PressesWords(pressesWas.Track).Game
             : _laidOverlay.Picked is -4 or -3 ? Language.Of("This edit") : null;
         _laidOverlay.IsVisible = true;
         FollowPressesStyle();

@@ -81,7 +81,7 @@ public sealed partial class EditorView {
     /// on either side.
     /// </summary>
     private bool SaidShownAnywhere =>
-        Reviewing ? SaidShown : _timeline.CaptionsShownOn(record: false) || _timeline.CaptionsShownOn(record: true);
+        Reviewing ? SaidShown : _timeline.CaptionsShownOn(portrait: false) || _timeline.CaptionsShownOn(portrait: true);
 
     /// <summary>The track of one clip for one caption source: the mix when the mix is asked for, else the track that clip uses.</summary>
     private int SaidTrack(int clip, string path, string from) {
@@ -225,7 +225,7 @@ public sealed partial class EditorView {
         var made = SaidFile(path);
         // The cache is keyed by clip path but checked against the caption file path. A change of
         // track or language therefore reads the new file, even for the same clip.
-        if (!_saidHeard.TryGetValue(path, out var heard) || !string.Equals(heard.file, made, StringComparison.OrdinalIgnoreCase))
+        if (!_saidHeard.TryGetValue(path, out var heard) || !string.Equals(heard.made, made, StringComparison.OrdinalIgnoreCase))
         {
             heard = (made is null ? null : CaptionsFile.Read(made), made);
             _saidHeard[path] = heard;
@@ -335,20 +335,20 @@ public sealed partial class EditorView {
             : _timeline.PressedAt(position);
         // Only a clip pressed at a start point (to false) counts as under the press. That clip is
         // placed against the whole frame, not its own window.
-        var under = pressed.ofRecord >= 0 && !pressed.to ? ClipOfSource(pressed.seconds) : -1;
+        var under = pressed.Item1 >= 0 && !pressed.Item2 ? ClipOfSource(pressed.Item3) : -1;
         for (var g = 0; g < paths.Count; g++) {
             var (clips, file) = place is null ? (clips: null, file: null) : SaidOf(paths[g]);
             CaptionsLook look = default;
             (double middle, double bottom, double width) frame = default;
             if (clips is not null && place is { } at) {
                 look = SaidLookNow(at);
-                var width = CaptionsChoices.WidthAt(at.left);
+                var width = CaptionsChoices.WidthAt(at.Left);
                 // The box is placed from the bottom. 1 - top - height turns the top-based setting
                 // into a bottom edge, with the box centred on left.
                 var height = SaidBoxHeight(look.Size);
                 var (left, top, wide, high) = OnTheDecodersFrame(
                     g == under ? null : WindowOfClip(g, position),
-                    at.left - width / 2, 1 - at.top - height, width, height);
+                    at.Left - width / 2, 1 - at.Bottom - height, width, height);
                 frame = (left + wide / 2, top + high, wide);
                 // The font is scaled by how much the decoder's frame stretched the box. For
                 // example, a box 0.1 high that maps to 0.2 doubles the size. A zero height leaves
@@ -393,7 +393,7 @@ public sealed partial class EditorView {
             return;
         var choices = SaidChoices;
         var shown = choices is { Enabled: true } && !_still;
-        var making = HasFile && CaptionsStore.Progress(_path).building;
+        var making = HasFile && CaptionsStore.Progress(_path).Now;
         var fetching = SpeechDownload.Fetching is not null;
         var state = (shown, SaidShown, making, fetching, _saidTrouble);
         // The tooltip and glyph are rebuilt only when one of these five inputs changes.
@@ -464,23 +464,30 @@ public sealed partial class EditorView {
             // Blank text and unchanged text are ignored, so nothing is saved for them.
             if (said.Trim() == "" || said == line.Text)
                 return;
-            // Cached cues for the merged file and the clip's sung data are forgotten before the
-            // change is applied, so they are rebuilt from the edited line.
-            if (_saidPlayed.TryGetValue(path, out var shown))
-                SubtitleCues.Forget(shown.cleaned);
-            SungClip.Forget(path);
             SaidChanged(path, line, said);
         };
         drop.Click += (_, _) => flyout.Hide();
-        // The touch keyboard follows the box as the flyout opens and closes.
-        flyout.Opened += (_, _) => WindowsTouchKeyboard.Sync(box);
-        flyout.Closed += (_, _) => WindowsTouchKeyboard.Sync(box);
         flyout.ShowAt(_screen);
+    }
+
+    /// <summary>A caption line said in other words: on the timeline's own lines while editing, in the clip's
+    /// caption file while reviewing; what was read of it is read again.</summary>
+    private void SaidChanged(string path, CaptionsLine line, string words) {
+        if (!Reviewing && SaidIdOf(path, line) is { } id) {
+            if (_timeline.PutSaidRight(id, words))
+                RememberCut();
+        }
+        else if (SaidPlayed(path) is not { } file || !CaptionsStore.PutRight(path, file, line, words))
+            return;
+        _saidHeard.Remove(path);
+        _saidPlayed.Remove(path);
+        _saidRead.Remove(path);
+        ShowTheCaptions();
     }
 
     /// <summary>Whether the caption of a clip can be edited: always while editing, and while reviewing only once its captions are done and no longer being made.</summary>
     private bool SaidEditable(string clip) => Reviewing
-        ? SaidEditable(true, CaptionsStore.Progress(clip).building, SaidFile(clip) is { } file && CaptionsFile.Read(file) is { Done: true })
+        ? SaidEditable(true, CaptionsStore.Progress(clip).Now, SaidFile(clip) is { } file && CaptionsFile.Read(file) is { Done: true })
         : true;
 
     /// <summary>Whether a caption can be edited: outside the player always, in it only when its file is done and not being made.</summary>

@@ -14,7 +14,7 @@ using Avalonia.Threading;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Settings.Motion;
+using static Garmeza.Gui.Settings.Motion;
 
 namespace Garmeza.Gui.Views;
 

@@ -124,11 +124,11 @@ namespace Garmeza.Gui.Views
 
             MenuItem delete = new() { InputGesture = new KeyGesture(Key.Delete) };
             Says(() => delete.Header = Language.Of("Delete"));
-            delete.Click += (_, _) => DeleteThisFile(permanently: false);
+            delete.Click += (_, _) => DeleteThisFile(permanent: false);
 
             MenuItem erase = new() { InputGesture = new KeyGesture(Key.Delete, KeyModifiers.Shift) };
             Says(() => erase.Header = Language.Of("Delete permanently"));
-            erase.Click += (_, _) => DeleteThisFile(permanently: true);
+            erase.Click += (_, _) => DeleteThisFile(permanent: true);
 
             MenuItem shortcuts = new() { InputGesture = new KeyGesture(Key.OemQuestion) };
             Says(() => shortcuts.Header = Language.Of("Keyboard shortcuts"));
@@ -255,112 +255,136 @@ namespace Garmeza.Gui.Views
             split.Click += (_, _) => SplitAt(MenuAt);
 
             MenuItem trimStart = new() { InputGesture = new KeyGesture(Key.I) };
-            Says(() => trimStart.Header = Language.Of("Start here"));
-            trimStart.Click += (_, _) => MarkRange(MenuAt, _timeline.MarkEnd);
+            Says(() => trimStart.Header = Language.Of("Trim start here"));
+            trimStart.Click += (_, _) => SetStartAt(MenuAt);
 
             MenuItem trimEnd = new() { InputGesture = new KeyGesture(Key.O) };
-            Says(() => trimEnd.Header = Language.Of("End here"));
-            trimEnd.Click += (_, _) => MarkRange(_timeline.MarkStart, MenuAt);
+            Says(() => trimEnd.Header = Language.Of("Trim end here"));
+            trimEnd.Click += (_, _) => SetEndAt(MenuAt);
 
             MenuItem text = new() { InputGesture = new KeyGesture(Key.T) };
             Says(() => text.Header = Language.Of("Add text here"));
-            text.Click += (_, _) => OpenAnnotationForm(AnnotationKind.Text);
+            text.Click += (_, _) => AddText(MenuAt);
 
             MenuItem draw = new() { InputGesture = new KeyGesture(Key.D) };
-            Says(() => draw.Header = Language.Of("Add a drawing here"));
-            draw.Click += (_, _) => OpenAnnotationForm(AnnotationKind.Shape);
+            Says(() => draw.Header = Language.Of("Draw here"));
+            draw.Click += (_, _) => PickUpInk(-1, MenuAt);
 
             MenuItem cut = new() { InputGesture = new KeyGesture(Key.Delete) };
-            Says(() => cut.Header = Language.Of("Cut this piece"));
-            cut.Click += (_, _) =>
-            {
-                if (!_still)
-                {
-                    // Only a positive count triggers a relayout, so cutting with nothing picked
-                    // leaves the view untouched.
-                    int removed = _timeline.RemovePicked();
-                    if (removed > 0)
-                    {
-                        Relayout(removed);
-                    }
-                }
-            };
+            Says(() => cut.Header = Language.Of("Delete this piece"));
+            cut.Click += (_, _) => CutOrPutBack();
 
             MenuItem fade = new() { InputGesture = new KeyGesture(Key.T, KeyModifiers.Control) };
-            fade.Click += (_, _) => ToggleLayerFades();
+            Says(() => fade.Header = Language.Of("Fade"));
+            // On a track of its own, fading toggles the layer's fades; on the main track, the fade
+            // where the menu was opened.
+            fade.Click += (_, _) =>
+            {
+                if (!_timeline.ActiveIsMain)
+                {
+                    ToggleLayerFades();
+                    return;
+                }
+                ToggleFadeAt(MenuAt);
+            };
 
             MenuItem detach = new() { InputGesture = new KeyGesture(Key.S, KeyModifiers.Shift | KeyModifiers.Control) };
-            Says(() => detach.Header = Language.Of("Move to the next track"));
-            detach.Click += (_, _) => DetachPickedClip();
+            Says(() => detach.Header = Language.Of("Detach audio"));
+            detach.Click += (_, _) => DetachAudio();
 
             MenuItem speed = new();
             Says(() => speed.Header = Language.Of("Speed"));
-
-            // The presets, as the Speed submenu's rows.
-            List<MenuItem> speeds = PieceSpeeds.Select(one => new MenuItem
+            // The presets, as the Speed submenu's rows; each keeps the value it was made with.
+            List<MenuItem> speeds = PieceSpeeds.Select(one =>
             {
-                Header = one == 1 ? Language.Of("Normal") : $"{one:0.##}x",
-                ToggleType = MenuItemToggleType.Radio,
-                Tag = one
+                MenuItem item = new() { Header = Timeline.SpeedText(one), Tag = one, ToggleType = MenuItemToggleType.Radio };
+                item.Click += (_, _) => SetPieceSpeed(one);
+                return item;
             }).ToList();
             speed.ItemsSource = speeds;
 
             MenuItem fit = new();
-            Says(() => fit.Header = Language.Of("Fit"));
-            fit.Click += (_, _) => RelayoutClicked(_timeline.FitPicked);
+            Says(() => fit.Header = Language.Of("Fit to the player"));
+            fit.Click += (_, _) => SizePicked(Timeline.LayerSize.Fit);
 
             MenuItem fill = new();
-            Says(() => fill.Header = Language.Of("Fill"));
-            fill.Click += (_, _) => RelayoutClicked(_timeline.FillPicked);
+            Says(() => fill.Header = Language.Of("Fill the player"));
+            fill.Click += (_, _) => SizePicked(Timeline.LayerSize.Fill);
 
             MenuItem place = new();
-            Says(() => place.Header = Language.Of("Place"));
-            place.Click += (_, _) => RelayoutClicked(_timeline.PlacePicked);
+            Says(() => place.Header = Language.Of("Reset position"));
+            place.Click += (_, _) =>
+            {
+                // A picked text puts back its own place, and an ink is tried only when that fails;
+                // either one that did is shown, said and remembered instead of resetting the size.
+                if (_timeline.PickedText.HasValue && ResetTextPlace() || _timeline.PickedInk.HasValue && ResetInkPlace())
+                {
+                    Seek(_timeline.Position);
+                    Summarise();
+                    RememberCut();
+                    ShowLayerBox();
+                    return;
+                }
+                SizePicked(Timeline.LayerSize.Reset);
+            };
 
             MenuItem hide = new() { InputGesture = new KeyGesture(Key.B) };
-            Says(() => hide.Header = Language.Of("Hide"));
-            hide.Click += (_, _) => HideClicked();
+            Says(() => hide.Header = Language.Of("Blur a part of the picture"));
+            hide.Click += (_, _) => ToggleHiding();
 
             MenuItem showAll = new();
-            Says(() => showAll.Header = Language.Of("Show all"));
-            showAll.Click += (_, _) => ShowClicked();
+            Says(() => showAll.Header = Language.Of("Remove every blur"));
+            showAll.Click += (_, _) => ShowEverything();
 
             MenuItem zoom = new() { InputGesture = new KeyGesture(Key.C, KeyModifiers.Shift) };
-            zoom.Click += (_, _) => ZoomClicked();
+            Says(() => zoom.Header = Language.Of("Crop"));
+            zoom.Click += (_, _) => ToggleFraming();
 
             MenuItem zoomOut = new();
-            Says(() => zoomOut.Header = Language.Of("Zoom out"));
-            zoomOut.Click += (_, _) => ZoomOutClicked();
+            Says(() => zoomOut.Header = Language.Of("Remove the crop"));
+            zoomOut.Click += (_, _) => ZoomBackOut();
 
             MenuItem words = new();
-            Says(() => words.Header = Language.Of("Words"));
-            words.Click += (_, _) => WordSubsClicked();
+            Says(() => words.Header = Language.Of("Edit caption..."));
+            // The same row edits an ink, then a text, then the caption, by what is picked.
+            words.Click += (_, _) =>
+            {
+                if (_timeline.PickedInk.HasValue)
+                {
+                    PickUpInk(_timeline.SelectedLayer, null);
+                    return;
+                }
+                if (_timeline.PickedText.HasValue)
+                {
+                    OpenText();
+                    return;
+                }
+                EditCaption();
+            };
 
             MenuItem backdrop = new() { ToggleType = MenuItemToggleType.CheckBox };
-            Says(() => backdrop.Header = Language.Of("Background"));
-            backdrop.Click += (_, _) => BackdropClicked();
+            Says(() => backdrop.Header = Language.Of("Blurred background"));
+            backdrop.Click += (_, _) => ToggleBackdrop();
 
             MenuItem turnRight = new();
-            Says(() => turnRight.Header = Language.Of("Turn clockwise"));
-            // Turns are given in quarter steps clockwise, so 3 quarter turns clockwise is the same
-            // as one counter-clockwise.
-            turnRight.Click += (_, _) => TurnClicked(1);
+            Says(() => turnRight.Header = Language.Of("Rotate right (R)"));
+            turnRight.Click += (_, _) => TurnPieces(1);
 
             MenuItem turnLeft = new();
-            Says(() => turnLeft.Header = Language.Of("Turn counter-clockwise"));
-            turnLeft.Click += (_, _) => TurnClicked(3);
+            Says(() => turnLeft.Header = Language.Of("Rotate left (Shift+R)"));
+            turnLeft.Click += (_, _) => TurnPieces(-1);
 
             MenuItem closer = new();
-            Says(() => closer.Header = Language.Of("Move closer"));
-            closer.Click += (_, _) => CloserClicked();
+            Says(() => closer.Header = Language.Of("Zoom the strip to this piece"));
+            closer.Click += (_, _) => ZoomOnThePiece();
 
             MenuItem all = new() { InputGesture = new KeyGesture(Key.D0, KeyModifiers.Control) };
-            Says(() => all.Header = Language.Of("Select all"));
-            all.Click += (_, _) => SelectAllClicked();
+            Says(() => all.Header = Language.Of("Fit the whole edit"));
+            all.Click += (_, _) => _timeline.ShowWhole();
 
             MenuItem reset = new();
-            Says(() => reset.Header = Language.Of("Reset size and place"));
-            reset.Click += (_, _) => ResetClicked();
+            Says(() => reset.Header = Language.Of("Reset"));
+            reset.Click += (_, _) => ResetRange();
             (MenuItem restoreWebcam, MenuItem restoreInputs) = RestoreRows();
             MenuItem restoreSaid = SaidRestoreRow();
             Separator restoring = new();
@@ -389,49 +413,46 @@ namespace Garmeza.Gui.Views
                     reset, restoring, restoreWebcam, restoreInputs, restoreSaid
                 }
             };
-            // This is kept as a field so the cancel rule can be checked outside Opening as well.
-            // For a still it returns false, which cancels the menu, because a picture has no
-            // timeline pieces. With nothing picked, both "changed" flags are passed as false.
+            // Kept as a field so the rule can be asked outside Opening as well: no menu before the
+            // clip is known, nor on a still, which has no pieces.
             _readyPieceMenu = () =>
             {
-                if (_still)
+                if (_info is null || _still)
                 {
                     return false;
                 }
-
-                Timeline.TimelineClip? last = _timeline.LastPickedClip;
-                return ResetMenu(last == null ? false : HasChanged(last.Placement), last == null ? false : HasChanged(last.Size));
-            };
-            menu.Opening += (_, e) =>
-            {
-                if (!_readyPieceMenu())
-                {
-                    e.Cancel = true;
-                    return;
-                }
-
-                // A clip's own rows, only while it has any: the flags off it.
-                Timeline.TimelineClip? last = _timeline.LastPickedClip;
-                restoreWebcam.IsVisible = last?.WebcamHidden == true;
-                restoreInputs.IsVisible = last?.InputsHidden == true;
-                restoreSaid.IsVisible = last?.CaptionsHidden == true;
-                // One set of them, only while some still holds a flag off.
+                restoreWebcam.IsVisible = _timeline.WebcamDeleted;
+                restoreInputs.IsVisible = _timeline.InputsDeleted;
+                restoreSaid.IsVisible = _timeline.CaptionsDeleted;
+                // The separator shows only over a restore row that shows.
                 restoring.IsVisible = restoreWebcam.IsVisible || restoreInputs.IsVisible || restoreSaid.IsVisible;
-                bool ranged = _timeline.SelectedRangeClip != null;
-                rangeForm.IsVisible = ranged;
-                // Comparing against CaptionTrack also holds when nothing is picked: null is not
-                // equal to the caption track, so the row stays hidden.
-                makeSaid.IsVisible = last?.Track == _timeline.CaptionTrack;
-                // A caption clip brings the Caption menu's own entries with it, at the end.
-                if (last?.Track == _timeline.CaptionTrack && _timeline.Captions.Count > 1)
+                // The rows that follow the piece in hand, read on its own track.
+                _timeline.OnPicked(() =>
                 {
-                    List<Control> list = new(menu.ItemsSource!.Cast<Control>());
-                    list.AddRange(CaptionMenuEntries());
-                    menu.ItemsSource = list;
-                }
+                    int inHand = PieceInHand();
+                    double now = _timeline.SpeedAt(MenuAt);
+                    foreach (MenuItem one in speeds)
+                    {
+                        one.IsChecked = one.Tag is double value && Math.Abs(value - now) < 1e-9;
+                    }
+                    speed.IsEnabled = _timeline.IsVideo(inHand);
+                    detach.IsEnabled = _timeline.CanDetachSound(inHand);
+                    words.IsVisible = _timeline.PickedInk.HasValue || _timeline.PickedText.HasValue || _timeline.SaidIdAt(MenuAt) is not null;
+                    bool picture = _timeline.BlurPieceAt(MenuAt) is { } on;
+                    look.IsEnabled = picture;
+                    showAll.IsEnabled = _timeline.BlurPieceAt(MenuAt) is (var track, var index) && _timeline.HiddenOf(track, index).Count > 0;
+                });
+                all.IsEnabled = !_timeline.Fitted;
+                rangeReady();
+                ReadySaidMakeRow(makeSaid);
+                // Reset stays offered while a range is set or there are steps to go back.
+                reset.IsEnabled = !_timeline.Whole || _stepsBack.Count > 0;
+                return true;
             };
-            // Back to the piece menu on the timeline once this one closes.
-            menu.Closed += (_, _) => _timeline.ContextMenu = PieceMenu();
+            // The piece menu stays closed whenever readying it fails.
+            menu.Opening += (_, e) => e.Cancel = !_readyPieceMenu();
+            // NaN marks that no menu is open.
+            menu.Closed += (_, _) => _menuAt = double.NaN;
             _pieceMenu = menu;
             return menu;
         }

@@ -159,7 +159,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
 
     /// <summary>Whether the captions row is held as it is, for tests.</summary>
-    public bool CaptionsRowHeldForTest => dck;
+    public bool CaptionsRowHeldForTest { get; set; }
 
     /// <summary>Draws (or, with none: hides) the captions row above the shown clip.</summary>
     void ShowCaptionsRow()

@@ -6,7 +6,6 @@ using Avalonia.Controls.Primitives.PopupPositioning;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
-using Garmeza.Gui.App;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
@@ -106,7 +105,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         rows.Add(restyle);
         if (this.SaidNow() is var shown && shown.HasValue && this.SaidEditable(shown.Value.Item1)) {
             MenuItem edit = new() { Header = Language.Of("Edit this caption") };
-            edit.Click += (_, _) => this.OpenCaptionEdit();
+            edit.Click += (_, _) => this.EditSaidLine();
             rows.Add(edit);
         }
         rows.Add(new Separator());
@@ -126,9 +125,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         double at = onStrip && !double.IsNaN(this._menuAt) ? this._menuAt : this._timeline.Position;
         // Split is enabled only when a caption covers the mark.
         MenuItem split = new() { Header = Language.Of("Split here"), InputGesture = new KeyGesture(Key.S, KeyModifiers.None), IsEnabled = this._timeline.CaptionsAt(at) };
-        split.Click += (_, _) => this.SplitCaptionAt(at);
+        split.Click += (_, _) => { if (this._timeline.SplitCaptions(at)) { this.OverlayChanged(); } };
         MenuItem delete = new() { Header = Language.Of("Delete"), InputGesture = new KeyGesture(Key.Delete, KeyModifiers.None) };
-        delete.Click += (_, _) => this.DeleteCaptionAt(at);
+        delete.Click += (_, _) => { if (this._timeline.DeleteCaptionsPart()) { this.OverlayChanged(); } };
         MenuItem captionsCut = SaidMakeRow();
         this.ReadySaidMakeRow(captionsCut);
         rows.Add(captionsCut);
@@ -137,7 +136,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         rows.Add(delete);
         if (this._timeline.SaidOwned) {
             MenuItem reset = new() { Header = Language.Of("Reset captions") };
-            reset.Click += (_, _) => this.ResetCaptions();
+            reset.Click += (_, _) => { if (this._timeline.ResetSaid()) { this.RememberCut(); this.FollowSaidEdits(); } };
             rows.Add(reset);
         }
         return new ContextMenu { ItemsSource = rows };

@@ -51,7 +51,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 		return new PixelRect(_shownOn.PointToScreen(box.TopLeft), _shownOn.PointToScreen(box.BottomRight));
 	}
 
-	private (Rect, Rect) MainBox()
+	private (Rect Frame, Rect Part) MainBox()
 	{
 		Rect bounds = _shownOn.Bounds;
 		// The negated comparisons also reject NaN sizes.
@@ -266,7 +266,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 			popover.Follow();
 		};
 		popover.CloseRequested += CloseText;
-		popup.Opened += (_, _) => TypeInto(popover);
+		// Opened, the words are there to be typed over.
+		popup.Opened += (_, _) => { popover.Box.Focus(); popover.Box.SelectAll(); };
 		popup.Closed += (_, _) => TextClosed(popup);
 		PlaceByTheText(popup);
 		_stage.Children.Add(popup);
@@ -438,7 +439,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 			ItemsSource = TrackRows(),
 			Placement = at == _tracksKey ? PlacementMode.TopEdgeAlignedRight : PlacementMode.TopEdgeAlignedLeft
 		};
-		menu.Closed += TracksMenuClosed;
+		// Closed, the menu is let go and the keys go back to the view.
+		menu.Closed += (_, _) => { _tracksMenu = null; Focus(); };
 		_tracksMenu = menu;
 		menu.ShowAt(at);
 	}

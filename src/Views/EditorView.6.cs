@@ -16,10 +16,8 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Garmeza.Gui.Detection;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Visuals;
 
 namespace Garmeza.Gui.Views;
 
@@ -80,6 +78,21 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         return rail;
     }
 
+    /// <summary>A key of the rail: its glyph at a size, its tip said again whenever the words change.</summary>
+    private Button ToolKey(string glyph, Func<string> tip, Action press, double size)
+    {
+        var key = ToolKey(glyph, press);
+        key.Width = key.Height = size + 14;
+        key.Content = Icons.Ink(glyph, size);
+        ToolTip.SetPlacement(key, PlacementMode.Right);
+        Says(() =>
+        {
+            ToolTip.SetTip(key, tip());
+            AutomationProperties.SetName(key, tip());
+        });
+        return key;
+    }
+
     /// <summary>A control's full stacked height, both margins.</summary>
     private static double Tall(Border space) =>
         space.Height + space.Margin.Top + space.Margin.Bottom;
@@ -134,6 +147,36 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         ChooseOnCardAsync();
     }
+
+    /// <summary>Asks where the clips and pictures to add come from — the Library or the computer — and adds
+    /// them after the end of the edit.</summary>
+    private async Task ChooseOnCardAsync()
+    {
+        if (ModalLayer.For(this) is not { IsOpen: false } layer) return;
+        var card = new AddChoiceCard();
+        await layer.ShowAsync(card);
+        if (card.Library == true)
+        {
+            var pick = await PickFromLibraryAsync(Language.Of("Add from the Library"), _ => Language.Of("Add"), false, true);
+            if (pick is { Result.Count: > 0 }) AddClips(pick.Result);
+        }
+        else if (card.Library == false) await AddClipsFromPickerAsync();
+        Focus();
+    }
+
+    /// <summary>As many recent files as one row of tiles holds at this width (a tile 208 wide, 12 between);
+    /// the strip is filled again when that number changes.</summary>
+    private void FitRecent(double width)
+    {
+        int fit = Math.Max(1, (int)((width + 12) / (208 + 12)));
+        if (fit == _recentFit) return;
+        _recentFit = fit;
+        if (_recent != null && _recentSettings != null && _recentBox?.Parent != null)
+            _recent.ShowRecent(_recentSettings, _recentFit, !Reviewing);
+    }
+
+    /// <summary>The speed menu gives the keys back to the view once it closes.</summary>
+    private void MenuClosed(object? sender, EventArgs e) => Focus();
 
     /// <summary>Picks one or more files from the Library and opens them: one
     /// on its own, several edited together.</summary>

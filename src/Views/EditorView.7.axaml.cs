@@ -118,10 +118,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             ShowLayerBox();
             // Any picked overlay lane other than webcam or captions gets the key-press menu.
             var menu = layer == WebcamOverlayLane
-                ? WebcamMenuFor(opening: true, landscape: false)
+                ? WebcamMenuFor(onStrip: true, beside: false)
                 : layer == SaidOverlayLane
-                    ? SaidMenuFor(opening: true, landscape: false)
-                    : PressesMenuFor(opening: true, landscape: false);
+                    ? SaidMenuFor(onStrip: true, beside: false)
+                    : PressesMenuFor(onStrip: true, beside: false);
             if (menu is not null)
             {
                 // Once closed, the next right-click opens the piece menu again.
@@ -153,6 +153,29 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         ToolTip.SetTip(_close, Language.Of("Close this clip"));
     }
+    /// <summary>Closes the open file, asking first whether to throw away work held on it.</summary>
+    private async Task CloseAskedAsync()
+    {
+        if (HoldsWork && ModalLayer.For(this) is { IsOpen: false } layer)
+        {
+            var path = _path;
+            var card = DiscardCard(false);
+            await layer.ShowAsync(card);
+            Focus();
+            // The work is kept, or another file was opened while the card was up.
+            if (!card.Result || _path != path) return;
+        }
+        ShowNothing();
+    }
+
+    /// <summary>Once the piece menu over the picture closes, no menu is open and the strip has its own menu again.</summary>
+    private void AfterPieceMenu(object? sender, RoutedEventArgs e)
+    {
+        _menuAt = double.NaN;
+        _screen.ContextMenu = null;
+        _timeline.ContextMenu = PieceMenu();
+    }
+
     private void OnCloseClicked(object? _, RoutedEventArgs __)
     {
         CloseAskedAsync();
@@ -249,7 +272,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private void OnPieceCarried()
     {
         _carriedBeside = false;
-        _laidOverlay.Home = HomeFor(_laidOverlay.Picked);
+        _laidOverlay.Home = HomeFor(_laidOverlay.Picked, MainIsPortrait);
         if (_laidOverlay.Picked == PressesPiece) TakePresses();
         else if (_laidOverlay.Picked == WebcamPiece) TakeWebcam();
         else if (_laidOverlay.Picked == SaidPiece) TakeSaid();

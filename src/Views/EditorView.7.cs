@@ -211,7 +211,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (!_openingStep && !quiet) _fitOwed = true;
         // A path not found in the steps becomes a list of its own at first. The editable list
         // found in the background replaces it only if it holds more than this one file.
-        if (_steps.Current(path) < 0) { SetOrder([path]); _ = Task.Run(() => _editable(_order))
+        if (_steps.Current(path) < 0) { SetOrder([path]); _ = Task.Run(() => FileOrder.InFolder(path))
                 .ContinueWith(t => Dispatcher.UIThread.Post(() =>
                 {
                     if (_shown != ticket) return;
@@ -237,12 +237,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (_leavingClip is null) { _allEvents = []; ShowMatch(null); }
         Summarise();
 
-        if (Clips.Trouble(out var explanation) is not SourceTrouble.None and var trouble)
+        if (Clips.Trouble(out var explanation) is not PlayerTrouble.None and var trouble)
         {
-            Explain(() => trouble == SourceTrouble.Unusable
-                              ? Garmeza.Gui.Settings.Language.Of("This clip cannot be opened.")
-                              : Garmeza.Gui.Settings.Language.Of("Sign not found"),
-                explanation, null);
+            Explain(() => NoPlayer(trouble), explanation, null);
             // A read-ahead opening already taken must still have its player let go when the clip
             // is turned away here.
             if (taken is not null) LetGo(taken.Opening);
@@ -254,7 +251,16 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // While the previous clip is held on screen, landing is retried after ClipHeldFor. It only
         // happens if no newer opening has started since.
         if (_leavingClip is not null)
-            DispatcherTimer.RunOnce(() => { if (_pendingOpen == opening0) Land(); }, ClipHeldFor);
+            DispatcherTimer.RunOnce(() =>
+            {
+                // Still taken apart by then: the waiting is shown.
+                if (_pendingOpen == opening0 && _leavingClip is not null)
+                {
+                    DropLeaving();
+                    ShowWaiting(Garmeza.Gui.Settings.Language.Of("Opening"));
+                    ShowBar(false);
+                }
+            }, ClipHeldFor);
         else
         {
             if (taken?.Opening is not { IsCompletedSuccessfully: true })
@@ -291,6 +297,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         HoldControls(false);
     }
 
+    /// <summary>The webcam's recorded place and look in a clip; with the webcam shown, the player's webcam is
+    /// readied from where the clip will stand.</summary>
+    private ((double, double, double, double), WebcamLook)? LookForWebcam(Player player, string path, bool webcamShown)
+    {
+        var webcam = Player.WebcamPlaceAndLook(path);
+        if (webcam.HasValue && webcamShown) player.WebcamReady(Math.Max(0, Volatile.Read(ref _resumeAt)));
+        return webcam;
+    }
+
     /// <summary>Probes and opens a file off the window's thread, with all the page reads from it.
     /// A player opened here is let go again when reading the rest fails.</summary>
     private Opened OpenFile(string path, ulong adapter, string output, bool webcamShown)
@@ -318,7 +333,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             IReadOnlyList<AudioTrackSaid> audioNames = info is { Still: false, AudioTracks: > 0 }
                 ? Clips.AudioNames(path)
                 : Array.Empty<AudioTrackSaid>();
-            return new Opened(info, probeNote, probeWarned, playable, player, playerNote, marks, events, summary, keyframes, webcam)
+            return new Opened(info, probeNote, probeWarned, playable, player, playerNote, marks, [.. events], summary, keyframes, webcam)
             {
                 Kept = kept,
                 AudioNames = audioNames,

@@ -40,7 +40,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 		if (to == null || _path != path || _pendingOpen != 0 || _editing || _savingFrame || _saving) return;
 		RenamesForTest++;
 		// The undo step is recorded only when moving the open clip succeeded.
-		if (await MoveOpenAsync(path, to)) UndoSteps.Done(new UndoStep { Back = () => CrossTrack(to, path), Forward = () => CrossTrack(path, to) });
+		if (await MoveOpenAsync(path, to)) UndoSteps.Done(new UndoStep { Back = () => RenameAgainAsync(to, path, true), Forward = () => RenameAgainAsync(path, to, false) });
 	}
 
 	/// <summary>Lets the player pick videos, pictures and sound to add after the end of the edit.</summary>

@@ -24,6 +24,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     public void ShowStarAgain() => ShowStar();
 
+    /// <summary>Shown without its chrome: the keys sit closer under the strip.</summary>
+    public bool Bare { get; set; }
+
     private void SpaceKeys()
     {
         // The transport sits 12 below the timeline, or 8 when bare; in the live view the
@@ -81,7 +84,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
 
     /// <summary>Playback tests only: have the facts gone into the summary, away from the details?</summary>
-    public static bool FactsAwayForTest => _factsAway;
+    public static bool FactsAwayForTest { get; private set; }
 
     private void Fit(Grid row, List<Control[]> spares)
     {
@@ -227,10 +230,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     public double SideRoom => (ShowsOther ? _otherSlot.Whole is > 12 and var other ? other : 412 : 0)
         + (_panelGoing ? 0 : PanelRoom);
 
-    private IReadOnlyList<GameEvent>? ShownEventsForTest
-    {
-        set => _shownForTest = value;
-    }
+    private IReadOnlyList<GameEvent>? ShownEventsForTest { get; set; }
 
     public void ShowMatch(MatchSummary? match)
     {
@@ -318,7 +318,18 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private bool SlidesNow => Slides && Gui.Settings.Motion.Enabled && !Filling
         && TopLevel.GetTopLevel(this) is not null && IsEffectivelyVisible && _summarySide is not null;
 
-    public static bool Slides => _slides;
+    public static bool Slides { get; set; } = true;
+
+    /// <summary>How far the match side has come in, 0 out to 1 in.</summary>
+    private double _summarySlide = 1;
+
+    /// <summary>Lays the match side where its slide has got to: the column as much narrower as the side
+    /// has still to come in.</summary>
+    private void PlaceMatchSide()
+    {
+        if (_summarySide is not { } summary) return;
+        summary.Short = Math.Round((1 - Math.Clamp(_summarySlide, 0, 1)) * PanelRoom);
+    }
 
     private void Slide(bool arriving, Action? then)
     {
@@ -375,7 +386,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             if (finished) return;
             start ??= now;
-            var p = (now - start.Value).TotalSeconds / Cost.ResizeSeconds;
+            var p = (now - start.Value).TotalSeconds / Gui.Settings.Motion.Normal.TotalSeconds;
             bool done = p >= 1;
             if (done) p = 1;
             // Arriving eases in and out (smoothstep); leaving starts fast and slows down.
@@ -386,7 +397,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         void Step(double progress)
         {
-            _summarySlide = progress;
+            // Leaving, the side goes out as the slide goes on.
+            _summarySlide = arriving ? progress : 1 - progress;
             PlaceMatchSide();
         }
     }
@@ -498,8 +510,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         void Settle()
         {
             PlaceHead();
-            Layout();
-            ShowSummaryText();
+            FitTransport();
+            Summarise();
             // Listeners hear only when the side appears or disappears, with the change in the room
             // the panel takes.
             if (stood != _matchSide.IsVisible) SideMoved?.Invoke(PanelRoom - panelBefore);
@@ -574,8 +586,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         else
         {
             _kindsHost.Child = MatchPanel.EventKeys(kinds, Filter!.Hidden,
-                (id, shown) => { Filter.ShowKind(id, shown); ReviewChanged(); },
-                all => { Filter.ShowEveryone(all); ReviewChanged(); });
+                (id, shown) => { Filter.Set([id], shown); ShowEvents(); },
+                all => { Filter.Set(kinds.Select(kind => kind.Id), all); ShowEvents(); });
         }
         if (_kindsKey.IsVisible != wanted)
         {

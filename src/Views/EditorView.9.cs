@@ -574,6 +574,39 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         return (device, presses.Stretches(device));
     }
 
+    /// <summary>Reads the key presses of the other clips of a join, off the UI thread; each is kept by its
+    /// clip while the same file is still open, and the strip and the picture follow.</summary>
+    void ReadMorePresses(IReadOnlyList<int> clips)
+    {
+        if (_together is not { } together || _still) return;
+        var path = _path;
+        var ticket = _opening;
+        foreach (int clip in clips.Where(clip => clip > 0 && clip < together.Paths.Count))
+        {
+            var file = together.Paths[clip];
+            var settings = OverlaySettingsFor(file);
+            Task.Run(() =>
+            {
+                var presses = ClipPresses.Open(file, out _);
+                return (presses, HeldOf(presses, settings));
+            }).ContinueWith(task =>
+            {
+                if (task.Status != TaskStatus.RanToCompletion) return;
+                var (presses, held) = task.Result;
+                // A read for a file no longer open is let go, since nothing else owns it.
+                if (ticket != _opening || !string.Equals(path, _path, StringComparison.OrdinalIgnoreCase))
+                {
+                    presses?.Dispose();
+                    return;
+                }
+                if (_morePresses.Remove(clip, out var was)) was.Dispose();
+                if (presses is not null) _morePresses[clip] = presses;
+                KeepHeld(clip, held);
+                ShowTheInputs(_timeline.Position);
+            }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
+        }
+    }
+
     void KeepHeld(int clip, (int, IReadOnlyList<InputStretch>)? held)
     {
         if (held is { } kept)
@@ -613,10 +646,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 var to = Math.Min(stretch.To + shift, end);
                 if (to > from)
                 {
-                    var moved = stretch;
-                    moved.From = from;
-                    moved.To = to;
-                    stretches.Add(moved);
+                    stretches.Add(stretch with { From = from, To = to });
                 }
             }
         }

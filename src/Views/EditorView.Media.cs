@@ -44,17 +44,13 @@ public sealed partial class EditorView
         // left, bottom and pitch are replaced, and a null pitch keeps the settings' pitch.
         if (!Reviewing && shaped && (_timeline.InputsPlaceHere ?? PressesToStart()) is { } put)
         {
-            settings.Left = put.Left;
-            settings.Bottom = put.Bottom;
-            settings.Pitch = put.Pitch ?? settings.Pitch;
+            settings = settings with { Left = put.Left, Bottom = put.Bottom, Pitch = put.Pitch ?? settings.Pitch };
         }
         // A drag in progress overrides every stored place, but only for the clip being dragged and
         // only when this frame is the one the drag is on.
         if (_otherShape == _carriedBeside && _pressesMoving is (var i, var l, var b, var pitch, _) && i == clip)
         {
-            settings.Left = l;
-            settings.Bottom = b;
-            settings.Pitch = pitch;
+            settings = settings with { Left = l, Bottom = b, Pitch = pitch };
         }
         return settings;
     }
@@ -221,7 +217,7 @@ public sealed partial class EditorView
     }
 
     /// <summary>The presses overlay's place over the picture at the given time: (clip, place).</summary>
-    private (int Clip, Rect Place)? PressesBoxAt(double at)
+    private (int Clip, Rect Box)? PressesBoxAt(double at)
     {
         var clip = ClipAt(at);
         if (_still || !ShownHere || PressesOf(clip) is not { } presses || !PressesShowAt(at)
@@ -424,7 +420,7 @@ public sealed partial class EditorView
         if (!Reviewing)
         {
             items.Add(new Separator());
-            items.AddRange(OverlayRows(editable: false, onStrip));
+            items.AddRange(OverlayRows(webcam: false, onStrip));
         }
         // An empty list gives no menu rather than an empty one.
         return items.Count > 0 ? new ContextMenu { ItemsSource = items } : null;

@@ -924,14 +924,14 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             // Turning hiding on ends framing but keeps the frame, and puts the cursor inside a
             // blur piece.
-            EndFraming(leaveIt: true);
+            EndFraming(keep: true);
             IntoTheBlurPiece();
         }
 
         _blurWith = null;
         LoadBlur();
         ShowPictureBlur();
-        ShowThePiecesView(animate: false);
+        ShowThePiecesView(glide: false);
         Focus();
     }
 

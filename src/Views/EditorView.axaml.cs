@@ -10,21 +10,20 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Views.Controls;
 
 namespace Garmeza.Gui.Views;
 
 /// <summary>Play a recording back, and cut it: watcher·clips·editor, in one place.</summary>
 public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 {
-    public bool SpareForTest => dcq;
+    public bool SpareForTest { get; set; }
     public int JoinsTakenForTest { get; private set; }
     public int JoinsSoughtForTest { get; private set; }
     /// <summary>The far-end anchor of the spare decode — when the task that did it ran, and when
     /// its frame came in. Process timestamps, comparable with the tick a test saved before.</summary>
-    private long SpareRanAtForTest { set => dcr = value; }
-    private long SpareTakenAtForTest { set => dcs = value; }
-    private string JoinStateForTest { set => dct = value; }
+    private long SpareRanAtForTest { get; set; }
+    private long SpareTakenAtForTest { get; set; }
+    private string JoinStateForTest { get; set; }
 
     // The second decode that carries the next clip in, while the first still shows through it.
     // _spareIn is where that picture comes from, in source time, so moving the clip's start
@@ -209,7 +208,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _redraw = true;
     }
 
-    private double DarknessForTest { set => dcu = value; }
+    private double DarknessForTest { get; set; }
 
     private bool ShowThePictures(double at)
     {
@@ -517,7 +516,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         ShowPlayState();
     }
 
-    private double JumpedForTest { set => dcp = value; }
+    private double JumpedForTest { get; set; }
 
     private void Jump(double seconds)
     {

@@ -48,21 +48,21 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// Keyed by string. A second write with the same key replaces the earlier tuple rather than
     /// adding a new one.
     /// </summary>
-    readonly Dictionary<string, (ClipCaptions Captions, CaptionsFile Breath, string Msid)> _saidRead = new();
-    readonly List<(ClipCaptions Captions, CaptionsLook Look, (double Left, double Top, double Size) From)>
+    readonly Dictionary<string, (ClipCaptions? clips, CaptionsFile? file, string? said)> _saidRead = new();
+    readonly List<(ClipCaptions? clips, CaptionsLook look, (double middle, double bottom, double width) frame)>
         _saidSent = new();
     readonly Dictionary<string, int> _saidTracks = new();
     string? _saidAsked;
     bool _saidListening;
     string? _saidTrouble;
     readonly Dictionary<string, bool> _saidNeeds = new();
-    readonly Dictionary<string, (CaptionsFile Breath, string Msid)> _saidHeard = new();
+    readonly Dictionary<string, (CaptionsFile? file, string? made)> _saidHeard = new();
     /// <summary>
     /// Each value carries its own inner dictionary keyed by a (long, string) pair. That inner
     /// dictionary belongs to its entry, so removing the entry drops it too.
     /// </summary>
-    readonly Dictionary<string, (string Key, int Moment, CaptionsFile Breath, string Msid,
-        Dictionary<(long, string), long> Samples)> _saidPlayed = new();
+    readonly Dictionary<string, (string file, int version, CaptionsFile? heard, string cleaned,
+        Dictionary<(long, string), long> ids)> _saidPlayed = new();
     (bool On, bool Tried, bool Sat, bool Has, string Look)? _saidKeyState;
     MenuItem? _saidItem;
     Separator? _saidGap;
@@ -311,7 +311,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     bool _wavesOwed;
     readonly List<Ahead> _ahead;
     bool _keepAhead;
-    (DateTime, long) _written;
+    (DateTime Utc, long Size) _written;
     ScenePicture? _leaving;
     Player? _leavingPlayer;
     Player? _leavingLayer;
@@ -391,14 +391,14 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     double _dark;
     double _darkTo;
 
-    readonly (string, double)[] _picturesShown;
+    readonly (string? Path, double Opacity)[] _picturesShown;
     readonly HashSet<string> _unreadable;
     float _pictureGain;
     /// <summary>
     /// This is a readonly array, so its length is fixed once it is created. The elements inside can
     /// still be overwritten.
     /// </summary>
-    readonly (string, double, double, double, double, double, int)[] _laidShown;
+    readonly (string? Path, double Opacity, double X, double Y, double Width, double Height, int Slot)[] _laidShown;
     bool _toldMostLaid;
     bool _laidOnBlack;
     readonly (double, double, double, double, WebcamLook)[] _laidWebcamShown;
@@ -447,7 +447,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     long _steppedAt;
     float[]? _heardLevels;
 
-    (int, int)? _blurOn;
+    (int Track, int Index)? _blurOn;
     readonly List<PixelRect> _hidden;
     List<(int, int, int)>? _blurWith;
     bool _hiding;
@@ -468,12 +468,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     double _framingAt;
     readonly CropOverlay _frameLayer;
     PixelRect? _viewShown;
-    (object, Rect, int, PixelRect)? _framed;
+    (object Clip, Rect Shows, int Turns, PixelRect Media)? _framed;
     int _framePortrait;
     (double, object, PixelRect?, bool)? _framingFrom;
     IReadOnlyList<object>? _framingTogether;
     object? _framingKey;
-    (PixelRect, bool) _framingOpened;
+    (PixelRect Box, bool Original) _framingOpened;
     (Func<string>, double)[]? _frameShapes;
     double _frameShapeScale;
     bool _settingFrameShape;
@@ -500,7 +500,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     Func<string, ClipInfo?>? _readInfo;
     readonly List<string> _readAhead;
     long _readAheadAt;
-    readonly Dictionary<string, (Bitmap, object)> _pictureThumbs;
+    readonly Dictionary<string, (Bitmap? Picture, object Holder)> _pictureThumbs;
     string? _thumbsFor;
     bool _thumbsOwed;
     Func<IReadOnlyList<string>, string>? _nameOrder;
@@ -584,7 +584,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     Func<KeptEdit, bool>? _keepWanted;
     string? _keptSettled;
     KeptEdit? _keptWaiting;
-    (CutState, bool[], (double, double)?, string[])? _keptLast;
+    (CutState Cut, bool[] Eyes, (double, double)? Range, string[] Paths)? _keptLast;
     (DateTime, string)? _exportedAs;
     CutState? _keptCut;
     bool _keepFailed;
@@ -605,7 +605,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// be reset once it has been cancelled.
     /// </summary>
     CancellationTokenSource? _matchFilesCancel;
-    (StackPanel, double)? _matchFilesSlot;
+    (StackPanel Rows, double Width)? _matchFilesSlot;
     /// <summary>
     /// A new source is needed whenever work is cancelled, because a CancellationTokenSource cannot
     /// be reset once it has been cancelled.

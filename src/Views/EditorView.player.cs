@@ -181,7 +181,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
 	/// <summary>Puts the opened player in place for <paramref name="info"/>, or explains why it could not be opened.</summary>
 	private void Attach(ClipInfo info, bool canDecode, Player? player, string? problem,
-		Task<(CropMask Region, WebcamLook Look)?>? webcam = null)
+		Task<((double X, double Y, double W, double H) Region, WebcamLook Look)?>? webcam = null)
 	{
 		// A missing file only counts as gone when no player could be made. A player that did open
 		// is still used even if the path no longer exists.
@@ -209,7 +209,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 		var noDecoder = problem is "codec" or "codec gpu";
 		if (!canDecode
 || player is null && problem == "codec gpu")
-		{ Explain(() => Language.Of("This video's codec is not supported."), null, CantOpenHere(info)); return; }
+		{ Explain(() => Language.Of("This video's codec is not supported."), null, CodecStore(info)); return; }
 
 		// This branch is reached only when canDecode is true and the problem is the plain "codec"
 		// one. When sound was flagged as unplayed, it is explained as a sound failure instead.
@@ -221,7 +221,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
 		if (player is null)
 		{
-			Explain(() => noDecoder ? Language.Of("This codec can't be played here.") : Language.Of("The video could not be opened."), noDecoder ? null : problem, noDecoder ? CantOpenHere(info) : null);
+			Explain(() => noDecoder ? Language.Of("This codec can't be played here.") : Language.Of("The video could not be opened."), noDecoder ? null : problem, noDecoder ? CodecStore(info) : null);
 			return;
 		}
 

@@ -72,6 +72,9 @@ public static partial class EpicArt
 
     static string Text(JsonElement element, string name) => EpicInstalls.Text(element, name);
 
+    /// <summary>The catalogue item of the Epic install whose folder holds the program.</summary>
+    static string? CatalogIdOf(string program) => EpicInstalls.Holding(program)?.ItemId is { Length: > 0 } id ? id : null;
+
     /// <summary>
     /// Absent, non-numeric or out-of-range values read as 0, which skips resizing.
     /// </summary>

@@ -54,6 +54,8 @@ public sealed class ExclusionsCard : ModalCard
         // can keep the card short instead of parking text in the middle of a box.
         var stack = new Panel { Children = { _body, _empty } };
 
+        var icon = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Opacity = 0.85 };
+        Icons.Dress(icon, "\uE00D", 13);
         var add = new Button
         {
             Classes = { "addrow" },
@@ -71,7 +73,7 @@ public sealed class ExclusionsCard : ModalCard
                         Margin = new Thickness(4, 0, 0, 0),
                         Children =
                         {
-                            Icons.Dress(new TextBlock { VerticalAlignment = VerticalAlignment.Center, Opacity = 0.85 }, "\uE00D", 13),
+                            icon,
                             new TextBlock { Text = Of("Add"), VerticalAlignment = VerticalAlignment.Center },
                         },
                     },
@@ -228,7 +230,7 @@ public sealed class ExclusionsCard : ModalCard
 
                 box.Children.Clear();
                 var image = new Image { Source = bitmap, Width = 24, Height = 24 };
-                Avalonia.Media.RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.HighQuality);
+                Avalonia.Media.RenderOptions.SetBitmapInterpolationMode(image, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
                 box.Children.Add(image);
             }
         }
@@ -241,7 +243,7 @@ public sealed class ExclusionsCard : ModalCard
     private async Task AddAsync()
     {
         // The current exclusions go in so the picker can see what already fills the list.
-        var picker = new GamePicker(_open, _displays, null, _list.Exclusions, null, true);
+        var picker = new GamePicker(_open, _displays, null, _list.Exclusions);
         var layer = ModalLayer.For(this);
         // Inside an existing modal layer the picker stacks on it; otherwise it gets its own host
         // over the window.

@@ -19,8 +19,9 @@ public sealed partial class ExportCard : ModalCard
     /// one is given, and otherwise made from the file itself in the size of <paramref name="box"/>.
     /// The picture can be dragged out as the file it shows.
     /// </summary>
-    private void Picture(string written, Func<Task<Bitmap?>>? still, Thumbnails.Box box)
+    private void Picture(Panel column, string written, Func<Task<Bitmap?>>? still, Thumbnails.Box box)
     {
+        const double preview = 320;
         Image image = new()
         {
             MaxWidth = preview,
@@ -31,12 +32,12 @@ public sealed partial class ExportCard : ModalCard
         // The panel always takes the full preview width, and its height follows the aspect ratio,
         // capped at the preview size. With a width of 320 and an aspect of 0.5625, the height is
         // 180; with an aspect of 2, it stays at 320.
-        double width = preview, height = Math.Min(preview, width * box.Aspect);
+        double width = preview, height = Math.Min(preview, width * box.Tall / box.Wide);
         if (still != null)
         {
             // The box height is matched to the panel so a thumbnail made from the file fits it
             // without rescaling.
-            box = box with { Height = (uint)Math.Round(height) };
+            box = new Thumbnails.Box(box.Wide, (int)Math.Round(height), box.Fill);
         }
         Panel picture = new()
         {
@@ -86,8 +87,7 @@ public sealed partial class ExportCard : ModalCard
             catch (Exception) { }
             finally { dragging = false; }
         };
-        image.Source = still == null ? null : Thumbnails.Show(written, image);
-        if (image.Source == null && still != null) _ = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
@@ -101,14 +101,30 @@ public sealed partial class ExportCard : ModalCard
             catch (Exception) { }
         });
         // Index 1 places the picture just after the first child of the column.
-        Column.Insert(1, picture);
+        column.Children.Insert(1, picture);
     }
 
     /// <summary>
     /// Puts the file on the clipboard: a screenshot as a picture where the window can take one,
     /// otherwise as a file, through the system first and Avalonia's clipboard after.
     /// </summary>
-    private static async Task<bool> CopyAsync(string path, TopLevel? top, string? picture)
+    /// <summary>A copy of a file in the temporary folder under its own name (numbered when that is taken),
+    /// for the clipboard to hand on; the copy's path, or why it could not be made.</summary>
+    public static Task<(string? Copy, string? Why)> WithClipboardName(string path, Action<string, string, bool> copy)
+        => Task.Run<(string?, string?)>(() =>
+        {
+            try
+            {
+                Directory.CreateDirectory(TemporaryFolder);
+                string target = FileKinds.FreePath(TemporaryFolder, Path.GetFileNameWithoutExtension(path),
+                    Path.GetExtension(path).TrimStart('.'), File.Exists);
+                copy(path, target, false);
+                return (target, null);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return (null, e.Message); }
+        });
+
+    public static async Task<bool> CopyAsync(TopLevel? top, string path, string? picture = null)
     {
         // When a test hook is set, the clipboard is never touched.
         Func<string, bool>? test = CopyForTest;

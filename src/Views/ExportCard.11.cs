@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Settings;
@@ -190,7 +191,7 @@ public sealed partial class ExportCard : ModalCard
         Held = false;
         // Go is skipped when already on the Working step, so a second run (the portrait one) keeps
         // the same view.
-        if (_step != Step.Working) Go(Step.Working);
+        if (_step != Step.Working) Go(Step.Working, forward: true);
 
         GarmezaResponse answer = await _source.Send("EXPORT", request);
         if (!answer.Ok)

@@ -37,7 +37,7 @@ public sealed partial class ExportCard : ModalCard
         if (_both && _where == Where.Replace) _where = Where.Copy;
         // The cached pages were built for the old source and must be rebuilt.
         _pages.Clear();
-        Go(_step, animate: true, fit: false);
+        Go(_step, forward: true, animate: true);
         if (kept) KeepTheKeys(() => VersionKeysForTest, both ? 2 : portrait ? 1 : 0);
     }
 
@@ -171,9 +171,9 @@ public sealed partial class ExportCard : ModalCard
             // An out-of-range index keeps the previous choice instead of throwing.
             _codecChoice = _codec.SelectedIndex >= 0 && _codec.SelectedIndex < _offered!.Count
                 ? _offered[_codec.SelectedIndex] : _codecChoice;
-            Refresh();
+            RefreshKeep();
         };
-        Refresh();
+        RefreshKeep();
         var codec = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         codec.Children.Add(_codec);
         Grid.SetColumn(_keep, 1);
@@ -411,7 +411,7 @@ public sealed partial class ExportCard : ModalCard
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         // Gives the field the row's name, so the label and the field share one name.
-        SettingRow.Name(named, name);
+        SettingRow.Name(named, name, "");
         var body = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowDefinitions = new RowDefinitions("Auto,Auto") };
         Grid.SetColumn(label, 1);
         body.Children.Add(label);

@@ -412,7 +412,7 @@ public sealed partial class ExportCard : ModalCard
         return column;
     }
 
-    Image PortraitPreviewForTest { set => fuh = value; }
+    Image PortraitPreviewForTest { get; set; }
 
     /// <summary>The portrait still at the size the column is drawn at, asked for once per size.</summary>
     async Task ShowPortraitAsync(Func<PixelSize, Task<Bitmap>> ask, Image into, PortraitColumn column, PixelSize pixels)
@@ -511,7 +511,7 @@ public sealed partial class ExportCard : ModalCard
         return keys;
     }
 
-    Segments SdrKeysForTest { set => fui = value; }
+    Segments SdrKeysForTest { get; set; }
 
     /// <summary>Whichever feed this card is answering, whether it chose a tier itself or was reopened with the last one.</summary>
     Place HdrPlace => _tier ?? (_placeKey is { } name ? Places.FirstOrDefault(place => place.Name == name) : null);
@@ -555,7 +555,7 @@ public sealed partial class ExportCard : ModalCard
         }
     }
 
-    Segments TierKeysForTest { set => fuj = value; }
+    Segments TierKeysForTest { get; set; }
 
     void PickTier(Segments keys, Place tier, int index)
     {

@@ -43,7 +43,7 @@ public sealed partial class ExportCard : ModalCard
             _untouchedAsItIs = !_untouchedAsItIs;
             // An exact copy of an untouched clip may not replace it or be written beside it under
             // a new name, so such a choice falls back to the clipboard.
-            if (_untouchedAsItIs && _where is Where.Replace or Where.Rename)
+            if (_untouchedAsItIs && _where is Where.Replace or Where.Copy)
                 _where = Where.Clipboard;
             ShowWhereRows();
         }
@@ -155,7 +155,7 @@ public sealed partial class ExportCard : ModalCard
     private void ShowName()
     {
         if (_nameRow is null) return;
-        bool shows = _where is Where.Rename or Where.Replace;
+        bool shows = _where is Where.Copy or Where.Replace;
         // The drive is asked only once per card and the answer is cached in _noBin. An empty
         // directory is passed when the source path has none.
         bool warn = _where == Where.Replace && (_noBin ??= FileKinds.NoRecycleBin(Path.GetDirectoryName(_source.Path) ?? ""));
@@ -269,6 +269,20 @@ public sealed partial class ExportCard : ModalCard
         return taken(to)
             ? Language.Of("A file with that name already exists. Exporting will overwrite it.")
             : null;
+    }
+
+    /// <summary>What stops a name from being written: none given, a letter no file name may hold, a
+    /// name the system keeps for a device, or a file the export itself reads from (the clip it
+    /// replaces under its own name aside). Null when the name will do.</summary>
+    public static string? NameProblem(string source, string name, bool replacing, Func<string, bool> reads)
+    {
+        string typed = name.Trim();
+        if (typed.Length == 0) return Language.Of("Give the file a name.");
+        if (typed.Any(FileKinds.Refused) || typed.EndsWith('.') || FileKinds.DeviceName(typed))
+            return Language.Of("A file can't have that name.");
+        string to = Path.Combine(Path.GetDirectoryName(source) ?? "", typed + ".mp4");
+        if (replacing && IsTheClip(source, typed, to)) return null;
+        return reads(to) ? Language.Of("The export reads from that file. Give it another name.") : null;
     }
 
     private static bool IsTheClip(string source, string trimmed, string path)
@@ -573,7 +587,7 @@ public sealed partial class ExportCard : ModalCard
             {
                 _source = versions.Landscape;
                 _runOf = 1;
-                first = await RunOneAsync(null, false);
+                first = await RunAsync(null, false);
                 // A null result means the landscape pass failed, and the portrait pass is then
                 // skipped.
                 if (first is null) return;
@@ -583,7 +597,7 @@ public sealed partial class ExportCard : ModalCard
                 _writtenSaid = null;
                 // After writing over a file, an existing portrait name may be reused unless the
                 // export reads from it.
-                second = await RunOneAsync(Beside(first, Language.Of("portrait"),
+                second = await RunAsync(Beside(first, Language.Of("portrait"),
                     _wroteOver ? path => !Reads(path) : null), false);
             }
             finally
@@ -606,7 +620,7 @@ public sealed partial class ExportCard : ModalCard
         }
 
         _runOf = null;
-        await RunOneAsync(null, true);
+        await RunAsync(null, true);
     }
 
     /// <summary>
@@ -697,7 +711,7 @@ public sealed partial class ExportCard : ModalCard
         SayAwayChanged();
         // Set while the dialog is being put away.
         _puttingAway = true;
-        try { PutAway(); }
+        try { Close(); }
         finally { _puttingAway = false; }
         return true;
     }
@@ -724,7 +738,7 @@ public sealed partial class ExportCard : ModalCard
             // A line break ends a field, so none is left in the reason.
             + (string.IsNullOrEmpty(reason) ? ""
                 : "\nreason=" + reason.Replace('\n', ' ').Replace('\r', ' '));
-        _saying = ShowExported(data);
+        _saying = Notify(data);
     }
 
     /// <summary>

@@ -69,6 +69,10 @@ public sealed partial class ExportCard : ModalCard
         return WhyTooSmall(bytes, seconds, (length, size) => Fits(clip, width, height, codec, cap, rate, length, size));
     }
 
+    /// <summary>Whether some plan fits the clip, at this size and rate cap, into a size for a length.</summary>
+    private static bool Fits(ClipFacts clip, int width, int height, string codec, int cap, int rate, double length, long size)
+        => PlanFit(width, height, clip.Fps, length, !clip.Silent, size, codec, cap, rate) is not null;
+
     private void Finishing()
     {
         // Runs once per export; later calls leave the stage as it is.
@@ -428,6 +432,28 @@ public sealed partial class ExportCard : ModalCard
         var button = new Button { Content = words, Classes = { "doing" } };
         button.Click += (_, _) => go();
         return button;
+    }
+
+    private void OpenInPlayer(string path) { PlayRequested?.Invoke(path); Close(); }
+
+    private void OpenInEditor(string path) { EditRequested?.Invoke(path); Close(); }
+
+    private void ShowInLibrary(string path) { RevealRequested?.Invoke(path); Close(); }
+
+    private static void ShowInFolder(string path) => Chrome.ShowInExplorer(path);
+
+    /// <summary>Shows one of the words and hides the others.</summary>
+    private static void ShowOnly(TextBlock[] said, int shown)
+    {
+        for (int i = 0; i < said.Length; i++) said[i].IsVisible = i == shown;
+    }
+
+    /// <summary>Copies the written file to the clipboard again, and says whether it went.</summary>
+    private async void CopyAgain(Button copy, TextBlock[] said)
+    {
+        copy.IsEnabled = false;
+        ShowOnly(said, await CopyAsync(_result) ? 0 : 1);
+        copy.IsEnabled = true;
     }
 
     private void Fail(string text, bool replaced = false, string store = null, string details = null)

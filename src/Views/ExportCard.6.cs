@@ -8,16 +8,11 @@ using Avalonia;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Garmeza.Export;
-using Garmeza.Extensions;
-using Garmeza.Gui.ViewModels;
-using Garmeza.Library;
-using CardStep = Garmeza.Gui.Views.ExportCard.Step;
-using Destination = Garmeza.Export.Destination;
 
 namespace Garmeza.Gui.Views;
 
@@ -150,7 +145,7 @@ public sealed partial class ExportCard : ModalCard
 
     private Task<bool> CopyAsync(string path) => CopyAsync(Host, path, null);
 
-    public static Func<string, bool>? CopyForTest => fuk;
+    public static Func<string, bool>? CopyForTest { get; set; }
 
     /// <summary>
     /// Falls back to the stored host when this control is not attached to a visual tree.

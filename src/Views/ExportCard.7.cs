@@ -97,7 +97,7 @@ public sealed partial class ExportCard : ModalCard
                     new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, highlighted ? Palette.AccentWash : Palette.Hover),
                     new Setter(Avalonia.Controls.Presenters.ContentPresenter.BorderBrushProperty, highlighted ? Palette.Accent : Palette.Edge),
                     new Setter(Avalonia.Controls.Presenters.ContentPresenter.BorderThicknessProperty, new Thickness(1)),
-                    new Setter(ForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("TextControlForeground")),
+                    new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("TextControlForeground")),
                 },
             });
         }
@@ -126,7 +126,7 @@ public sealed partial class ExportCard : ModalCard
                 {
                     new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, Palette.Hover),
                     new Setter(Avalonia.Controls.Presenters.ContentPresenter.BorderBrushProperty, Palette.Edge),
-                    new Setter(ForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("TextControlForeground")),
+                    new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("TextControlForeground")),
                 },
             });
             // Repeats the identity transform for each state, so that a state style setting another
@@ -139,7 +139,7 @@ public sealed partial class ExportCard : ModalCard
     }
 
     /// <summary>Stands in for the media probe when set.</summary>
-    public static System.Func<string, MediaDetails> DetailsForTest => ful;
+    public static System.Func<string, MediaDetails> DetailsForTest { get; set; }
 
     /// <summary>Facts for the panel that replaces this one: the byte count, what the output shows,
     /// or how long it runs.</summary>

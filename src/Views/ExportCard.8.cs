@@ -13,10 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Garmeza.Gui.Buffer;
-using Garmeza.Gui.Clip;
-using Garmeza.Gui.Export;
-using Garmeza.Gui.Platform;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views;

@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
-using Garmeza.Gui.Services;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views;
@@ -65,7 +64,7 @@ public sealed partial class ExportCard
     private string? _placeKey;
 
     // Kept for the next card, as long as it's on.
-    public static bool KeepsWheres => fug;
+    public static bool KeepsWheres { get; set; } = true;
 
     // The last pick for a place, and whether it was coming along as well.
     private static (Where Where, bool Also)? WhereKept(string place)
@@ -341,6 +340,47 @@ public sealed partial class ExportCard
         Build(Language.Of("Export"), _clip, null, aside, [_cancelBox, _next, _export, _background]);
         Go(_first, true, false);
     }
+
+    /// <summary>Blurred bars behind a fitted picture, kept for the next card too.</summary>
+    private void OnBlurredChanged()
+    {
+        _blur = BlurredBars = _blurred.IsChecked == true;
+        if (_preview is not null) _preview.Blurred = _blur;
+        Said();
+    }
+
+    /// <summary>On from the custom page to the framing, when the frame's shape is not the clip's, else to
+    /// where it goes; on from the framing to where it goes.</summary>
+    private void OnNext()
+        => Go(_step == Step.Custom && Shaped && !OfShape(Canvas) && !_both ? Step.Frame : Step.Where, forward: true);
+
+    private void OnExport() => _ = RunAsync();
+
+    private void OnBackground() => ToBackground();
+
+    /// <summary>Stops a running export (the service is asked to, and the card says so when it has);
+    /// otherwise closes the card.</summary>
+    private async void OnCancel()
+    {
+        if (!_working)
+        {
+            Close();
+            return;
+        }
+        if (_canceled || _finishing) return;
+        _canceled = true;
+        _cancel.IsEnabled = false;
+        try { await _source.Send("EXPORT_CANCEL", null); } catch (Exception) { }
+    }
+
+    /// <summary>A card closed with its export still running lets go of it, unless it was only put away.</summary>
+    private void OnClosed()
+    {
+        if (_working && !_puttingAway && !InBackground) _abandoned = true;
+    }
+
+    /// <summary>The window it shows in, kept for when it is no longer shown.</summary>
+    private void OnAttached() => _host = TopLevel.GetTopLevel(this) ?? _host;
 
     private void Go(Step step, bool forward, bool animate = true)
     {

@@ -12,12 +12,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.Markup.Xaml.Styling;
 using Garmeza.Gui.Settings;
-using Garmeza.Model;
 using Language = Garmeza.Gui.Settings.Language;
-using Garmeza.Loop;
-using Garmeza.Runtime;
-using Garmeza.Run;
-using Garmeza.Run.Video;
 
 namespace Garmeza.Gui.Views;
 
@@ -682,14 +677,9 @@ public sealed partial class ExportCard : ModalCard
                 _placeKey = target.Name;
                 if (_source.Untouched)
                 {
-                    // Sending as it is counts only for a measured size. Upload and fetch are then
-                    // switched to the clipboard.
+                    // Sending as it is counts only for a measured size.
                     _untouchedAsItIs = asItIs && _source.Measured;
                     _pages.Remove(Step.Where);
-                    if (_untouchedAsItIs && _where is Where.Upload or Where.Fetch)
-                    {
-                        _where = Where.Clipboard;
-                    }
                 }
 
                 // A tier switched on or off changes what the destination page offers, so the built
@@ -715,7 +705,7 @@ public sealed partial class ExportCard : ModalCard
                 // Custom has bytes below zero and goes to the quality step. A framed target whose
                 // frame the source does not match asks for a range first, unless both shapes are
                 // sent.
-                Go(landing.Bytes < 0 ? Step.Quality : landing.Frame.Width > 0 && !OfShape(landing.Frame) && !_both ? Step.Range : Step.Where,
+                Go(landing.Bytes < 0 ? Step.Custom : landing.Frame.Width > 0 && !OfShape(landing.Frame) && !_both ? Step.Frame : Step.Where,
                     forward: true);
             });
 
@@ -849,7 +839,7 @@ public sealed partial class ExportCard : ModalCard
 
         // Every built page measured the old span, so all are rebuilt from the current step.
         _pages.Clear();
-        Go(_step, forward: true, recall: false);
+        Go(_step, forward: true);
         // The keys were rebuilt with the page; the focus goes back to them.
         if (focused)
         {
@@ -880,14 +870,17 @@ public sealed partial class ExportCard : ModalCard
         keys!.On = _versionShown ?? now;
         if (keys.On != now)
         {
-            keys.LayoutUpdated += (_, _) =>
+            // Once, on the next layout pass.
+            void Resync(object? _, EventArgs __)
             {
-                if ((RangeKeysForTest == null || !RangeKeysForTest.IsKeyboardFocusWithin) && LayoutInProgress)
+                keys!.LayoutUpdated -= Resync;
+                if (RangeKeysForTest == null || !RangeKeysForTest.IsKeyboardFocusWithin)
                 {
                     keys!.On = now;
                     _versionShown = now;
                 }
-            };
+            }
+            keys.LayoutUpdated += Resync;
         }
 
         _versionShown = now;
@@ -907,7 +900,7 @@ public sealed partial class ExportCard : ModalCard
             {
                 _source = pick;
                 _pages.Clear();
-                Go(_step, forward: true, recall: false);
+                Go(_step, forward: true);
                 // The keys were rebuilt with the rest of the page - the focus goes back to them.
                 if (focused)
                 {

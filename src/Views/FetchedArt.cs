@@ -103,6 +103,14 @@ public static class FetchedArt
         return Kept(store, name);
     }
 
+    /// The picture at a catalogue address, kept in the "xbox" store under the
+    /// address's own last name; null when it can't be had.
+    public static Task<string?> FileAsync(string address)
+    {
+        var name = Path.GetFileName(new Uri(address).AbsolutePath);
+        return name.Length == 0 || name.Any(Garmeza.Gui.Settings.FileKinds.Refused) ? Task.FromResult<string?>(null) : GetAsync("xbox", name, address);
+    }
+
     // The kind is taken from what the bytes say they are, not from the
     // address or from what the server claims.
     internal static string? EndingOf(byte[] bytes) => bytes switch

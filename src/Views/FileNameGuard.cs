@@ -23,6 +23,9 @@ public static partial class FileNameGuard
     /// </summary>
     public static void Attach(TextBox box) => Guards.AddOrUpdate(box, new Guard(box));
 
+    /// The text without the characters a file name can't hold.
+    public static string Clean(string text) => string.Concat(text.Where(c => !FileKinds.Refused(c)));
+
     /// Whether the text holds a refused character that can be seen, which
     /// makes it worth showing the balloon.
     static bool Visible(string text) => text.Any(c => c >= ' ' && FileKinds.Refused(c));

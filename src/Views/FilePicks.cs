@@ -192,7 +192,7 @@ public sealed partial class FilePicks
             .Any(one => one.ContextMenu is not null || _cards.TryGetValue(one, out _));
 
     /// <summary>Hands the deleting of matches to the library.</summary>
-    public void DeleteMatches(IReadOnlyList<PickedMatch> matches, bool permanent) =>
+    public void DeleteMatches(IReadOnlyList<PickedMatch> matches, bool permanent = false) =>
         _menus.DeleteMatches(matches, permanent);
 
     /// <summary>The matches a menu from here would act on.</summary>
@@ -397,6 +397,26 @@ public sealed partial class FilePicks
     /// The picks of the neighbouring column, cleared when a pick is made here.
     /// </summary>
     public FilePicks? Beside { get; set; }
+
+    /// <summary>The picked files' paths.</summary>
+    IReadOnlyList<string> Picked => _picked.ToList();
+
+    /// <summary>The matches the page lists, in the order ranges run over them. A held match the
+    /// page no longer shows is let go; <paramref name="page"/> names every match the page shows
+    /// where <paramref name="matches"/> is only a part of them.</summary>
+    public void Listed(IReadOnlyList<PickedMatch> matches, IReadOnlySet<string>? page = null)
+    {
+        _listed = matches;
+        var shown = page ?? matches.Select(one => one.Match.Id).ToHashSet(StringComparer.Ordinal);
+        if (_matches.RemoveAll(one => !shown.Contains(one.Match.Id)) > 0) Restyle();
+    }
+
+    /// <summary>Matches the library is about to delete are held no more.</summary>
+    void OnMatchesDeleting(IReadOnlyList<PickedMatch> matches)
+    {
+        var gone = matches.Select(one => one.Match.Id).ToHashSet(StringComparer.Ordinal);
+        if (_matches.RemoveAll(one => gone.Contains(one.Match.Id)) > 0) Restyle();
+    }
 
     /// <summary>True while anything is picked, for the host's Clear button.</summary>
     public bool Any => _picked.Count > 0 || _matches.Count > 0;

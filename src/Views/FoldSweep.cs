@@ -141,7 +141,7 @@ internal sealed class FoldSweep
         // A matrix of its own that isn't the page's means this control carries its own
         // motion, so the sweep leaves it and everything inside it alone.
         if (rendering && !ReferenceEquals(visual, _page)) return;
-        var away = was.Position - now.Position;
+        Vector away = was.Position - now.Position;
         // Half a pixel of tolerance keeps rounding differences from turning into motion.
         var wider = Math.Abs(was.Width - now.Width) > 0.5;
 

@@ -161,7 +161,7 @@ public static partial class GameArt
                                                    }
                                                    // GOG Galaxy keeps no logo in its web cache, so
                                                    // logos skip this source.
-                                                   if (kind != Kind.Logo && GogId(title, program) is { } gog && GogArt(gog, kind) is { } galaxy)
+                                                   if (kind != Kind.Logo && OperatingSystem.IsWindows() && GogId(title, program) is { } gog && GogArt(gog, kind) is { } galaxy)
                                                        return (new Bitmap(galaxy), null);
                                                    if (kind != Kind.Cover && program is not null && EaArt(program, kind) is { } picture2)
                                                    {

@@ -489,6 +489,17 @@ internal sealed partial class BannerArt : Panel
     private readonly Avalonia.Media.Imaging.Bitmap _art;
     private (int Tall, double Top, double End, double Scale) _masked;
     private bool _unmasked;
+
+    public BannerArt(Avalonia.Media.Imaging.Bitmap art)
+    {
+        _art = art;
+        // The image is arranged at its cut, already the art's own shape, so it fills that rectangle.
+        _image = new Image { Source = art, Stretch = Avalonia.Media.Stretch.Fill };
+        _dark = new Border { Background = Brushes.Black, IsVisible = false };
+        _layer = new Layer(this) { Children = { _image, _dark } };
+        IsHitTestVisible = false;
+        Children.Add(_layer);
+    }
     public Image Picture => _image;
     public double Across { get; init; }
     public double Top { get; init; }

@@ -15,7 +15,6 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.Media.Transformation;
-using Garmeza.Gui.Capture;
 using Garmeza.Gui.Settings;
 namespace Garmeza.Gui.Views;
 
@@ -76,7 +75,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
             catch (Exception) { }
             // This checks both tokens. A page that was left, or is being replaced, must not put
             // its content into the holder or call ready afterwards.
-            if (cancel.IsCancellationRequested || hands.Navigation.Replacing.IsCancellationRequested)
+            if (cancel.IsCancellationRequested || Game != shelf.Game)
                 return;
             (Bitmap forHero, string forOwn) = Picture();
 
@@ -122,10 +121,10 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
             foreach (SavedFile file in ordered.Where(file => file.Kind == FileKind.Screenshot).Take(4)
                 .Concat(ordered.Where(file => file.Kind != FileKind.Screenshot).Take(4)))
             {
-                Bitmap bitmap = await FrameOfAsync(file);
+                Bitmap bitmap = await CopyFullAsync(file);
                 if (bitmap == null)
                     continue;
-                if (!IsFlat(bitmap))
+                if (!IsDark(bitmap))
                     return (bitmap, file.Path + "|" + file.Version.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // A flat frame is not handed on, so it is disposed here before the next file is
                 // tried.
@@ -178,7 +177,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
                 bool light = Application.Current?.ActualThemeVariant == ThemeVariant.Light;
                 // The champion is read again from the current list rather than from the shelf this
                 // page was built from. If the game no longer has one, the banner is left alone.
-                string known = ShelfFor(List, Game)?.Champion;
+                string known = _read.FirstOrDefault(one => one.Game == Game)?.Champion;
                 if (known == null)
                     return;
                 _banner = new GameBanner(Game, light, null, known, null, true, "champion");
@@ -230,7 +229,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
 
             // With only an icon behind the page there is no framed art, so the banner is frosted.
             if (!framed)
-                made.FrostFrom();
+                made.FrostFrom(0);
             _backdrop.Content = made;
         }
         else
@@ -435,7 +434,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         {
             if (handed)
                 _heldUntil[game] = DateTime.Now.AddSeconds(20);
-        }, head: true, _heldUntil.GetValueOrDefault(game));
+        }, large: true, _heldUntil.GetValueOrDefault(game));
         Control running = GamesParts.Running(true);
         play.HorizontalAlignment = HorizontalAlignment.Stretch;
         play.HorizontalContentAlignment = HorizontalAlignment.Center;

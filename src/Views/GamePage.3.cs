@@ -242,8 +242,8 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
             // The first frame's time is the start, so the slide begins at zero however late that
             // frame comes.
             start ??= time;
-            double eased = Motion.Deceleration.Ease(Math.Min(1,
-                (time - start.Value).TotalMilliseconds / Motion.SlidePage.TotalMilliseconds));
+            double eased = Motion.Ease.Ease(Math.Min(1,
+                (time - start.Value).TotalMilliseconds / 200));
             Step(eased);
             if (eased < 1) top.RequestAnimationFrame(Frame);
             else Finish();
@@ -453,6 +453,9 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
     }
 
     public event Action<string>? PageRequested;
+
+    /// <summary>Opens a settings page at a setting, for a profile.</summary>
+    public Action<string, string>? OpenSettingsPage { get; set; }
 
     /// Which tab to go to when the open one goes: its own kind's tab, then
     /// the tabs after it, then those before it.

@@ -16,9 +16,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Garmeza.Client;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Charts;
 
 namespace Garmeza.Gui.Views;
 

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views
@@ -218,6 +219,92 @@ namespace Garmeza.Gui.Views
                 if (day < 0) day = ~day - 1;
                 var within = key - _first[day];
                 return badge ? (day, -1, within) : (day, within - 1, 0);
+            }
+
+            /// <summary>
+            /// Builds the pieces and day names whose places lie within a screen of the viewport and
+            /// drops the pieces further away (not the one held for the keyboard); measured at
+            /// <paramref name="fit"/> when <paramref name="measuring"/>. True when any changed.
+            /// </summary>
+            private bool Realize(bool measuring, Size fit)
+            {
+                // Before the scroller has said what shows, the first two thousand pixels are taken.
+                var near = _seen.Height > 0
+                    ? new Rect(_seen.X, _seen.Y - _seen.Height, _seen.Width, _seen.Height * 3)
+                    : new Rect(0, 0, 0, 2000);
+                bool Near(Rect place) => place.Y <= near.Bottom && place.Bottom >= near.Y;
+                var changed = false;
+                for (var day = 0; day < _days.Count; day++)
+                {
+                    for (var at = 0; at < _at[day].Length; at++)
+                    {
+                        var made = _pictures[day][at];
+                        if (Near(_at[day][at]))
+                        {
+                            if (made != null) continue;
+                            made = Build(Order(day, at));
+                            if (measuring) made.Measure(fit);
+                            changed = true;
+                        }
+                        else if (made != null && made != _held && !made.IsKeyboardFocusWithin)
+                        {
+                            Unbuild(made);
+                            changed = true;
+                        }
+                    }
+                    for (var again = 0; again < _namesAt[day].Count; again++)
+                    {
+                        if (_names.ContainsKey((day, again)) || !Near(_namesAt[day][again])) continue;
+                        var name = Build(Order(day, -1, again));
+                        if (measuring) name.Measure(Size.Infinity);
+                        changed = true;
+                    }
+                }
+                return changed;
+            }
+
+            /// <summary>
+            /// The width has stopped moving: the pieces resized in place take their final size,
+            /// names and pictures read again for it.
+            /// </summary>
+            private void Settled(object? sender, EventArgs e)
+            {
+                _rest?.Stop();
+                foreach (var picture in _pictures.SelectMany(day => day).OfType<Control>().ToList())
+                    if (Resizers.TryGetValue(picture, out var remake)) remake(_made, true);
+                InvalidateMeasure();
+            }
+
+            /// <summary>
+            /// Tab and shift+Tab walk the pieces in their order, building a piece that is not built
+            /// yet so the keyboard never skips what is off screen; other keys go the default way.
+            /// </summary>
+            public (bool handled, IInputElement? next) GetNext(IInputElement element, NavigationDirection direction)
+            {
+                if (direction is not (NavigationDirection.Next or NavigationDirection.Previous)) return (false, null);
+                var step = direction == NavigationDirection.Next ? 1 : -1;
+                var holder = Children.FirstOrDefault(child => ReferenceEquals(child, element) || element is Visual inner && child.IsVisualAncestorOf(inner));
+                if (holder is null || !_orderOf.TryGetValue(holder, out var order)) return (false, null);
+                // Within the piece first.
+                var stops = Stops(holder).ToList();
+                var here = stops.IndexOf((InputElement)element);
+                if (here >= 0 && here + step >= 0 && here + step < stops.Count) return (true, stops[here + step]);
+                // Then the next piece along that has a stop; a day's name stands before its pieces.
+                var (day, at, _) = Of(order);
+                var pieces = _days.SelectMany((one, index) => Enumerable.Range(0, one.Item2.Count).Select(piece => (Day: index, At: piece))).ToList();
+                var from = pieces.FindIndex(one => one.Day == day && one.At == Math.Max(0, at));
+                if (at < 0 && step > 0) from--;
+                for (var i = from + step; i >= 0 && i < pieces.Count; i += step)
+                {
+                    var (d, a) = pieces[i];
+                    if (_stops.TryGetValue(_days[d].Item2[a].Key, out var has) && !has) continue;
+                    var picture = _pictures[d][a] ?? Build(Order(d, a));
+                    _held = picture;
+                    (TopLevel.GetTopLevel(this) as Layoutable)?.UpdateLayout();
+                    var found = Stops(picture).ToList();
+                    if (found.Count > 0) return (true, step > 0 ? found[0] : found[^1]);
+                }
+                return (false, null);
             }
 
             /// <summary>

@@ -33,14 +33,14 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
 {
     GameBanner? _banner;
     IReadOnlyList<GameShelf>? _read;
-    readonly ScrollViewer _scroll = Glide.Open();
+    readonly ScrollViewer _scroll = new() { Classes = { "rows", "foot" }, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     readonly ContentControl _body = new();
     readonly Border _behind = new(){ Background = Brushes.Transparent };
     readonly ContentControl _backdrop = new();
-    readonly BackToTop _back = new();
+    readonly BackToTop _back;
     readonly LibraryView _menus = new();
-    readonly FilePicks _picks = new();
-    readonly FilePicks _panePicks = new();
+    readonly FilePicks _picks;
+    readonly FilePicks _panePicks;
     FileActions? _actions;
     SettingsModel? _settings;
     /// <summary>Cancels the finish of an older drawing: a fresh list must not be overtaken by the one still going.</summary>
@@ -72,7 +72,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
     {
         FontSize = 12,
         FontWeight = FontWeight.SemiBold,
-        Foreground = BarChrome.Dark,
+        Foreground = Palette.TextSecondary,
         MaxWidth = CrumbName,
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
@@ -88,8 +88,6 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
     Button? _backButton;
 
     Action<Action<string>, Action<int>, Window>? _drive;
-    /// <summary>One filter per game, kept across drawings; cleared when the wording changes (<see cref="Relabel"/>).</summary>
-    static readonly Dictionary<string, MatchFilter> Filters = [];
     IReadOnlyList<MatchFilter.Kind>? _kinds;
     /// <summary>Says the list again; <see cref="Refiltered"/> does it.</summary>
     Action? _refilter;
@@ -154,6 +152,9 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
             return null;
         return task.Result;
     }
+
+    /// <summary>The page's own picture and its key, only once it has been read.</summary>
+    static (Bitmap, string)? Done(Task<(Bitmap, string)?> task) => task.IsCompletedSuccessfully ? task.Result : null;
 
     internal static Control BannerLogo(Bitmap mark, string title)
     {
@@ -260,7 +261,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
 
     public void Show(SettingsModel settings, string game, GameShelf? shelf)
     {
-        Show(settings, game, shelf, true);
+        Show(game, settings, true, shelf);
     }
 
     async Task Learn(string game)
@@ -565,6 +566,22 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         _kindsClear = clear;
         row.Children.Add(clear);
         _kindButtons = row;
+    }
+
+    /// <summary>A kind's values as ticked rows: a click turns a value on or off and says the list again.</summary>
+    IEnumerable<MenuItem> ValueRows(MatchFilter.Kind kind)
+    {
+        foreach (var value in kind.Values)
+        {
+            var row = MenuRows.Row($"{value.Label} · {value.Count}", true);
+            row.Click += (_, _) =>
+            {
+                Filter.Flip(kind.Key, value.Key);
+                Refiltered();
+            };
+            _kindTicks.Add((row, () => Filter.IsOn(kind.Key, value.Key)));
+            yield return row;
+        }
     }
 
     MenuFlyout Menu(List<Control> rows)

@@ -996,7 +996,7 @@ public sealed class GamePicker : ModalCard
         Reconsider();
         // The card edits _entry in place, so whatever is changed there is what Add returns.
         var card = new GameSettingsCard(_entry, _settings, GameListView.Describe(_entry, _displays, true),
-            onDone: () => { }, _devices, limits: _limits);
+            changed: () => { }, _devices, limits: _limits);
 
         // Over the games card when there is one; otherwise it is this card that is covered, since two
         // cards on the window at once is what the layer exists to prevent.

@@ -118,7 +118,7 @@ public sealed class GameSettingsCard : ModalCard
     // An entry recognized by its window title has nothing to recognize it by
     // while that title is empty.
     bool EmptyTitle => _displays is not null
-        && _entry is { Kind: TargetKind.WindowTitle or TargetKind.WindowTitleContains }
+        && _entry is { Kind: TargetKind.WindowExact or TargetKind.WindowSubstring }
         && string.IsNullOrWhiteSpace(_entry.Value);
 
     // Cancel also takes back the rule the card put on the entry.
@@ -147,7 +147,7 @@ public sealed class GameSettingsCard : ModalCard
         }
         var rows = SettingRow.Tabbed(
             setting => setting.Section == "storage" ? BuildStorageRow(setting) : BuildRow(setting),
-            storage: _storageFolder is null ? null
+            more: _storageFolder is null ? null
                 : SettingCatalog.PerGameStorage.Where(setting => SettingGate.Shows(setting, _defaults.Value)));
         // Must run after Tabbed builds the panels, since it looks for TabPages among the returned
         // DockPanel's children.

@@ -124,18 +124,7 @@ public sealed class GameShelf
         // Starts a fresh scan early so it runs alongside the history read; its result is awaited
         // later in the unsaved pass.
         InstalledGames.ScanFresh();
-        var (apart, together) = await Task.Run(() =>
-        {
-            var files = PlayHistory.Scan(settings, writing);
-            var library = Garmeza.Gui.Settings.Matches.Load();
-            var read = PlayHistory.MatchesOf(files, library);
-            var saved = PlayHistory.Saved(files, library.All, read);
-            HiddenMatches.TidyNowAndThen(settings, files, library, read);
-            // The same files, saved set and matches are grouped twice, apart and together, so both
-            // views agree.
-            return (PlayHistory.Sessions(PlayHistory.Group(files, saved, read, false)),
-                    PlayHistory.Sessions(PlayHistory.Group(files, saved, read, true)));
-        }, cancel);
+        var (apart, together) = await Task.Run(() => Sessions(settings, writing), cancel);
         var shelves = Of(apart, together);
         shelves.AddRange(await UnsavedAsync(shelves.Select(shelf => shelf.Game), cancel));      // about games nothing has recorded
         // Every shelf gets the time the read began rather than when it finished, so anything
@@ -143,6 +132,20 @@ public sealed class GameShelf
         foreach (var shelf in shelves) shelf.ReadAt = started;
         await PlayRows.LearnNames(shelves.Select(shelf => shelf.Game));
         return shelves;
+    }
+
+    /// <summary>The saved files joined to the matches, as sessions grouped apart and together.</summary>
+    internal static (List<PlaySession> Apart, List<PlaySession> Together) Sessions(SettingsModel settings, string? writing)
+    {
+        var files = PlayHistory.Scan(settings, writing);
+        var library = Garmeza.Gui.Settings.Matches.Load();
+        var read = PlayHistory.MatchesOf(files, library);
+        var saved = PlayHistory.Saved(files, library.All, read);
+        HiddenMatches.TidyNowAndThen(settings, files, library, read);
+        // The same files, saved set and matches are grouped twice, apart and together, so both
+        // views agree.
+        return (PlayHistory.Sessions(PlayHistory.Group(files, saved, read, false)),
+                PlayHistory.Sessions(PlayHistory.Group(files, saved, read, true)));
     }
 
     /// <summary>One shelf for each installed game and each added program that none of the played games runs,

@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.ViewModels;
 
 namespace Garmeza.Gui.Views;
 

@@ -15,6 +15,19 @@ public sealed class HeadRow : Panel
     private bool _wrapped;
     private readonly HashSet<Control> _given = new();
 
+    /// <summary>A row of the mark and name, then the lead items, and the end items flush right;
+    /// <paramref name="spare"/> (some of the lead or end items) are given up first when it is too narrow.</summary>
+    public HeadRow(Control mark, Control name, IReadOnlyList<Control> lead, IReadOnlyList<Control> end, IReadOnlyList<Control>? spare)
+    {
+        _mark = mark;
+        _name = name;
+        _lead = lead;
+        _end = end;
+        _spare = spare ?? [];
+        foreach (var one in new[] { mark, name }.Concat(lead).Concat(end).Concat(_spare).Distinct())
+            Children.Add(one);
+    }
+
     private bool Shows(Control one) => one.IsVisible && !_given.Contains(one);
 
     private double Across(IEnumerable<Control> items)

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Garmeza.Gui.Domains;
 
 namespace Garmeza.Gui.Views;
 
@@ -286,6 +285,9 @@ public sealed partial class HomeView
         public string Champion { get; }
 
         public string Day { get; }
+
+        /// <summary>Whether the slot holds its card now.</summary>
+        public bool HasHold => Child is not null;
 
         protected override Size MeasureOverride(Size available)
         {

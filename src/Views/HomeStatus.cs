@@ -66,3 +66,21 @@ public sealed class HomeStatus : StackPanel
         _name.IsVisible = name.Length > 0;
     }
 }
+
+/// <summary>The engine's state in words, as the rail's target button says it.</summary>
+public static class StatusLine
+{
+    /// <summary>The state word and its colour; the accent where the rail gives none.</summary>
+    public static (string Word, IBrush Colour) Word(EngineStats stats)
+    {
+        var (word, colour) = RailTarget.State(stats);
+        return (word, colour ?? Palette.Accent);
+    }
+
+    /// <summary>What is being recorded, named as the rail names it: the program's known name, else the
+    /// target's name, else its description.</summary>
+    public static string NameOf(EngineStats stats) =>
+        ProgramNames.Known(stats.TargetPath) is { Length: > 0 } named ? named
+        : stats.TargetName.Length > 0 ? stats.TargetName
+        : stats.TargetDescription;
+}

@@ -125,8 +125,8 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
     {
         // The chips drawn in the row are checked here, not the chosen list. A chosen setting with
         // no chip, beyond the shown twelve, is offered again at the top of the menu.
-        var here = _chipRow.Children.OfType<Button>().Where(chip => chip.Tag is SettingDescriptor)
-            .Select(chip => ((SettingDescriptor)chip.Tag!).DottedKey).ToHashSet(StringComparer.Ordinal);
+        var here = _chipRow.Children.OfType<Button>().Where(chip => chip.Tag is string)
+            .Select(chip => (string)chip.Tag!).ToHashSet(StringComparer.Ordinal);
         var items = new List<Control>();
         foreach (var hidden in chosen.Where(setting => !here.Contains(setting.DottedKey)))
         {
@@ -256,7 +256,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
     {
         var groups = new List<(string Heading, Func<DateTime, string> Caption)>
         {
-            (Language.Of("Previously played"), day => PlayRows.Day(day, null, bold: true)),
+            (Language.Of("Previously played"), day => PlayRows.Day(day, null)),
         };
         // Every run falls in the single group 0, in the order given.
         return (groups, runs.Select(run => (run, 0)).ToList());

@@ -557,7 +557,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
 
     private IReadOnlyList<PlaySession> Sessions
     {
-        set => iph = value;
+        set => _sessions = value;
     }
 
     /// <summary>How many times the stage chose its matches.</summary>

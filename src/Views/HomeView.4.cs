@@ -111,16 +111,13 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         List<PlaySession> apart, together;
         try
         {
-            (apart, together, Matches _) = await Task.Run(() =>
+            (apart, together) = await Task.Run(() =>
             {
-                // Runs on the worker thread before the scan, with the same token, so a cancelled
-                // read stops ordering too.
-                CaptureStore.OrderIt(settings, reading.Token);
-                var scanned = Library.All(settings).ToList();
                 // A folder that merely does not exist yet is not "missing"; only a drive that
                 // cannot be reached counts.
-                missing = !Directory.Exists(settings.OriginalsFolder) && LibraryView.DriveMissing(settings.OriginalsFolder);
-                return PlayHistory.Group(settings.OriginalsFolder, scanned);
+                missing = AnyDriveMissing(settings);
+                // The same reading the games list makes.
+                return GameShelf.Sessions(settings, writing);
             }, cancel);
         }
         catch (Exception)
@@ -326,7 +323,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             // The card keeps a reference in _live so later Status calls update it in place.
             status.Show(_stats);
             _live = status;
-            return NothingCard.Make(_settings, token => PageRequested?.Invoke(token), content: status);
+            return NothingCard.Make(_settings, token => PageRequested?.Invoke(token), null, null, status);
         }
         // Out of reach: offer the way to the storage settings instead of waiting.
         var to = new Button { Content = Language.Of("Storage"), Classes = { "accent" }, HorizontalAlignment = HorizontalAlignment.Left };
@@ -468,7 +465,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         place.LayoutUpdated += (_, _) => { if (_stagePlace == place) StagePane(); };
         if (!art)
         {
-            _stageBanner?.FrostFrom();
+            _stageBanner?.FrostFrom(null);
             HomeRoom(0);
         }
         // Without art the backdrop is moved by the current offset at once, so it is in step before

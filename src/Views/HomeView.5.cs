@@ -455,9 +455,9 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             card.Children.Add(chevron);
             card.Cursor = new(StandardCursorType.Hand);
             PlayRows.Hovered(card, lit => chevron.Opacity = lit ? 1 : 0.8);
-            Action open = () => _open?.Invoke();
+            Action open = () => GameRequested?.Invoke(run.Game);
             PlayRows.Clicked(card, open);
-            PlayRows.Keyed(card, () => open.Method.Name, open,
+            PlayRows.Keyed(card, () => title, open,
                 lit => chevron.Opacity = lit ? 1 : 0.8);
         }
         card.Children.Add(name);
@@ -490,9 +490,9 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             }
             balance.Cursor = new(StandardCursorType.Hand);
             PlayRows.Hovered(balance, turn);
-            Action open = () => _open?.Invoke();
+            Action open = () => GameRequested?.Invoke(run.Game);
             PlayRows.Clicked(balance, open);
-            PlayRows.Keyed(balance, () => open.Method.Name, open, turn);
+            PlayRows.Keyed(balance, () => title, open, turn);
         }
 
         var shaded = _stageKnew.Item1;
@@ -551,9 +551,9 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         var box = new LogoBox(logo, chevron) { Background = Brushes.Transparent };
         box.Cursor = new(StandardCursorType.Hand);
         PlayRows.Hovered(box, lit => chevron.Opacity = lit ? 1 : 0.8);
-        Action open = () => _goBack?.Invoke();
+        Action open = () => GameRequested?.Invoke(game);
         PlayRows.Clicked(box, open);
-        PlayRows.Keyed(box, () => open.Method.Name, open, lit => chevron.Opacity = lit ? 1 : 0.8);
+        PlayRows.Keyed(box, () => GameArt.Plain(PlayRows.GameTitle(game)), open, lit => chevron.Opacity = lit ? 1 : 0.8);
         return ArtWords.Outlined(box);
     }
 

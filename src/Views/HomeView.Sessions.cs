@@ -36,7 +36,7 @@ public sealed partial class HomeView
 
         var game = run.Game;
         var play = launch is not null && game != "Monitor"
-            ? GamesParts.Play(launch, _ => Requested?.Invoke(game), true, _playHeld.TryGetValue(game, out var held) ? held : default)
+            ? GamesParts.Play(launch, handed => { if (handed) _playHeld[game] = DateTime.Now.AddSeconds(20); }, true, _playHeld.TryGetValue(game, out var held) ? held : default)
             : null;
         Panel? gate = null;
         if (play is not null) bar.Children.Add(gate = new Panel { Children = { play } });
@@ -47,7 +47,7 @@ public sealed partial class HomeView
         if (game != "Monitor")
         {
             // An empty game name is labelled "Last saved" instead of "Last played".
-            steps.Add(Quiet(Garmeza.Gui.Settings.Language.Of(game.Length is 0 ? "Last saved" : "Last played"), moment, false));
+            steps.Add(Labeled(Garmeza.Gui.Settings.Language.Of(game.Length is 0 ? "Last saved" : "Last played"), moment, false));
         }
         foreach (var step in steps)
         {
@@ -66,8 +66,9 @@ public sealed partial class HomeView
         // calls update the button header and gate without rebuilding the bar.
         void flip()
         {
-            var ga = program is not null && GameShelf.RunningProgram(program);
-            play?.Header(ga ? Garmeza.Gui.Settings.Language.Of("On") : " ", true, false);
+            // The game counts as running while the recorder follows its program.
+            var ga = program is not null && string.Equals(program, _capturing, StringComparison.OrdinalIgnoreCase);
+            if (play is not null) play.IsEnabled = !ga;
             gate?.Opacity = ga ? 1 : .48;
             // While the program runs the gate is fully opaque but ignores input, which blocks a
             // second launch; when idle it is dimmed to .48 and clickable.
@@ -141,17 +142,16 @@ public sealed partial class HomeView
             Func<double, double, double, double>? resize = null;
 
             var poster = own.FirstOrDefault(file => Garmeza.Gui.Settings.FileKinds.IsVideo(file.Path));
+            // A card with a clip previews it under the pointer, as the game page's cards do.
             Action<Border, Panel>? notes = poster is null ? null
-                : (shell, canvas) => ScrollBars.ShowFacts(shell, canvas, PlayRows.Kinds(own), peek: false, color: Palette.White);
+                : (shell, canvas) => PlayRows.Preview(shell, canvas, poster, hands, cancel);
 
             var row = RowOf(match, run, inside, own);
-            var card = HomePieces.MatchCard(match, run.Game, pictures, hands.Unique, cancel, stale: false, right: own.FirstOrDefault(),
-                teaches: stale, rocket: true, blur: true, slow: true,
-                open: given => resize = given,
-                vitality: 15, tall: !HomePieces.Tall(match), counted: true, band: notes,
-                mark: _openMarks.Mark(PlayRows.OpenKey(row)));
+            var card = HomePieces.MatchCard(match, run.Game, pictures, () => OpenPane(row), cancel, false, own.FirstOrDefault(),
+                stale, true, true, true, given => resize = given, 15, false, false, notes,
+                _openMarks.Mark(PlayRows.OpenKey(row)));
             if (resize is not null) Resizes.AddOrUpdate(card, resize);
-            hands.Picks?.Card(card, own, match, () => SelectedIndex = matches.IndexOf(matches.First(one => ReferenceEquals(one.Match, match))), null);
+            hands.Picks?.Card(card, own, match, () => HistoryRequested?.Invoke(row.Game, row.Start), null);
             along.Children.Add(Arriving(card, own.Select(FileKey).Append(MatchKey(match)).ToArray()));
         }
         hands.Picks?.Listed(matches, _pageMatches);
@@ -169,8 +169,8 @@ public sealed partial class HomeView
         // Total counts every match and loose file, not just the cards added, so the difference
         // feeds the "+N more" card.
         along.Total = run.Matches.Count + loose.Count;
-        along.More = (_, height) => MoreCard(along.Children.Count - next, height,
-            () => ScrollAwait.Arrived(run.Matches.Count - next, () => full = true, () => along.More?.Invoke(run.Matches.Count - next - 1, widest)));
+        // The "+N" card opens the session's history, where all of it is listed.
+        along.More = (left, height) => MoreCard(left, height, () => HistoryRequested?.Invoke(run.Game, run.Start));
         // The row reports tall only after every match has been taken without the run being marked
         // full.
         along.TallAt = _ => next == run.Matches.Count && !full;
@@ -179,11 +179,13 @@ public sealed partial class HomeView
         bool Take(bool tall)
         {
             if (full) return false;
-            if (next < run.Matches.Count)
+            // At most twelve cards stand in the row; the rest are counted on the "+N" card.
+            if (next < 12)
             {
-                // widest grows monotonically from its 60 floor as each next match is measured, and
-                // it is reused as the height when the more card asks for the next batch.
-                widest = Math.Max(widest, new Fit { Sized = Stratum }.Stack(new[] { Measure(run.Matches[next]) }, 60));
+                // widest grows monotonically from its 60 floor as each next match is measured.
+                if (next < run.Matches.Count)
+                    widest = Math.Max(widest, (int)Math.Ceiling(HomePieces.CardWidth(run.Matches[next], pictures)));
+                next++;
                 return true;
             }
             full = true;
@@ -224,7 +226,8 @@ public sealed partial class HomeView
         icon.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         icon.Margin = new Avalonia.Thickness(0, 0, 4, 0);
         ToolTip.SetTip(icon, LibraryView.KindWord(file.Kind, file.Clip));
-        var hour = Quiet(file.Written.ToString("HH:mm", Garmeza.Gui.Settings.Language.Formatting), 1);
+        var hour = FigureText(file.Written.ToString("HH:mm", Garmeza.Gui.Settings.Language.Formatting), 1);
+        hour.Foreground = Palette.White;
         var made = new TextBlock { FontSize = 15, Foreground = Palette.White, Opacity = .86, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Avalonia.Thickness(12, 0, 0, 0) };
         var row = new DockPanel { Children = { icon, hour, made } };
         DockPanel.SetDock(icon, Dock.Left);
@@ -232,43 +235,24 @@ public sealed partial class HomeView
         var facts = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12, Margin = new Avalonia.Thickness(12, 0, 0, 0) };
         DockPanel.SetDock(facts, Dock.Right);
 
-        void show(int tick)
+        // The size shows at once; a clip's length follows once the file has been read.
+        TextBlock Stat(string text)
         {
-            using var job = ScrollBars.LockReading();
-            facts.Children.Clear();
-            // When creation and modification times differ the size goes through ContentBytes,
-            // unless it is negative, in which case the raw value is shown as is.
-            facts.Children.Add(ScrollBars.Stat(TilePieces.BytesText(file.Created == file.Modified ? file.Bytes : file.Bytes < 0 ? file.Bytes : HomePieces.ContentBytes(file.Bytes)), Avalonia.Media.PenLineCap.Square, Palette.White));
-            // tick adds retries: a shown picture passes 3, giving up to four tries 20 ms apart for
-            // the image to report a positive canvas before duration is dropped.
-            var count = 1 + tick;
-            var left = job.Distance;
-            double inner;
-            while (true)
-            {
-                left = job.Distance;
-                // With no distance read yet a reading is requested and this pass ends without a
-                // duration; the size stat is already shown.
-                if (left is null)
-                {
-                    ScrollBars.AskReading(file.Path);
-                    return;
-                }
-                inner = HomePieces.Canvas(image);
-                if (inner > 0) break;
-                if (count <= 0) return;
-                count--;
-                // The wait is tied to the cancel handle, so cancelling wakes it early and the next
-                // check returns.
-                cancel.WaitHandle.WaitOne(20);
-                if (cancel.IsCancellationRequested) return;
-            }
-            if (ScrollBars.DurationTicks(left.Value, inner) is { } length)
-                facts.Children.Add(ScrollBars.Stat(TilePieces.DurationText(length), Avalonia.Media.PenLineCap.Round, Palette.White));
+            var stat = FigureText(text);
+            stat.Foreground = Palette.White;
+            return stat;
         }
-
-        void follow() => PlayRows.Fast(image, shown => show(shown.picture ? 3 : 0), () => cancel.IsCancellationRequested);
-        follow();
+        if (file.Bytes > 0) facts.Children.Add(Stat(LibraryView.Size(file.Bytes)));
+        async void Length()
+        {
+            if (!Garmeza.Gui.Settings.FileKinds.IsVideo(file.Path)) return;
+            MediaDetails? read;
+            try { read = await MediaInfo.GetAsync(file.Path, file.Version, cancel); }
+            catch (Exception) { return; }
+            if (cancel.IsCancellationRequested || read is not { Duration.TotalSeconds: > 0 } details) return;
+            facts.Children.Add(Stat(LibraryView.Clock(details.Duration.TotalSeconds)));
+        }
+        Length();
 
         var band = new DockPanel { MinHeight = 26, Children = { facts, row } };
         return Frost.Band(band, new Frost(() => image, image), HomePieces.BandRoom);
@@ -321,50 +305,26 @@ public sealed partial class HomeView
             // session.
             if (!_albums.TryGetValue(key, out var album)) _albums[key] = album = new HoverPreview.Album();
             var paths = run.Files.Select(one => one.Path).ToList();
-            HoverPreview.Attach(frame, layer, newest.Path, newest.Version, cancel, _ => MarkNow(key), () => paths, album,
+            HoverPreview.Attach(frame, layer, newest.Path, newest.Version, cancel,
+                path => hands.Play(run.Files.FirstOrDefault(one => one.Path == path) ?? newest, run.Files), () => paths, album,
                 PlayRows.HoverHands(hands, run.Files));
         }
         var picture = new TilePicture
         {
-            Read = GlassCache.Read<(Avalonia.Media.Imaging.Bitmap, double)>((digest, ceiling, token) =>
-                GlassCache.Exact("still", digest, ceiling, path => VideoReader.ReadAsync(path, ceiling, token))),
+            // The run's picture (a screenshot's, else its first file's), held by the tile, centred.
+            Read = async token => (await HomePieces.FileArt(run.Files, token, crop, TileRead(SessionsGrid)), .5),
             Crop = crop,
             Bare = () => Dispatcher.UIThread.Post(Restage)
         };
-        var title = PlayRows.GameTitle(run.Game).Plain();
+        var title = GameArt.Plain(PlayRows.GameTitle(run.Game));
         layer.Children.Add(Frost.Band(SessionLine(run, day), new Frost(crop), HomePieces.BandRoom));
         var mark = new Border { BorderBrush = Palette.Accent, BorderThickness = new Avalonia.Thickness(2), CornerRadius = new Avalonia.CornerRadius(4), IsHitTestVisible = false, IsVisible = false };
         layer.Children.Add(mark);
 
-        HomePieces.Lift(frame, frame, () => Open(run), true);
-        frame.PointerEntered += (_, _) =>
-        {
-            // Hover or focus clears the selection unless a press is in progress, so a click does
-            // not lose the item it started on.
-            if (_pressed is null) SelectedIndex = -1;
-        };
-        frame.GotFocus += (_, _) =>
-        {
-            if (_pressed is null) SelectedIndex = -1;
-        };
-        var pressing = false;
-        frame.AddHandler(InputElement.PointerPressedEvent, (_, _) => pressing = true, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: true);
-        frame.AddHandler(InputElement.PointerReleasedEvent, (_, _) => pressing = false, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: true);
-        // Capture loss also clears pressing, otherwise a drag out of the window would leave it
-        // stuck true.
-        frame.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => pressing = false, Avalonia.Interactivity.RoutingStrategies.Direct);
-        frame.AddHandler(Control.RequestBringIntoViewEvent, (_, eargs) =>
-        {
-            // Bring-into-view on this frame, when it is not a neighbour of the selection, clears
-            // the selection so scrolling does not jump back to it.
-            if (ReferenceEquals(eargs.TargetObject, frame) && !IsANeighbor(frame) && SelectedIndex >= 0)
-            {
-                SelectedIndex = -1;
-            }
-        }, Avalonia.Interactivity.RoutingStrategies.Bubble);
-        PlayRows.Keyed(frame, () => PlayRows.OpenKey(run), () => Open(run));
+        HomePieces.Lift(frame, frame, () => OpenPane(run), true);
+        PlayRows.Keyed(frame, () => title, () => OpenPane(run));
 
-        var card = new StackPanel { Spacing = Pad, Background = Avalonia.Media.Brushes.Transparent, Children = { new HomeAspect { Ratio = 16d / 9, Child = frame } } };
+        var card = new StackPanel { Spacing = 6, Background = Avalonia.Media.Brushes.Transparent, Children = { new HomeAspect { Ratio = 16d / 9, Child = frame } } };
         hands.Picks?.Card(card, run.Files, null, null, () => PickedOf(run, InsideOf(run)));
         TilePictures.AddOrUpdate(card, picture);
         StageMarks.AddOrUpdate(card, mark);

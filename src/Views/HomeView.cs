@@ -251,7 +251,7 @@ public sealed partial class HomeView : AC.UserControl, IHeaderTools, IPaneRoom, 
     Language.Changed += RefreshRecent;
     Matches.Changed += MatchesChanged;
     Stars.Changed += StarsChanged;
-    Stars.Favored += StarsFavored;
+    Stars.Starred += StarsFavored;
   }
 
   protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
@@ -263,7 +263,7 @@ public sealed partial class HomeView : AC.UserControl, IHeaderTools, IPaneRoom, 
     Language.Changed -= RefreshRecent;
     Matches.Changed -= MatchesChanged;
     Stars.Changed -= StarsChanged;
-    Stars.Favored -= StarsFavored;
+    Stars.Starred -= StarsFavored;
     _albums.Clear();
   }
 
@@ -341,7 +341,7 @@ public sealed partial class HomeView : AC.UserControl, IHeaderTools, IPaneRoom, 
         if (Withheld.Contains(category.Id)) continue;
         // claimed.Add comes last, so only a setting that passes the other filters claims its key.
         // A setting that is filtered out can still be offered by a later category.
-        var offered = category.Settings.Where(setting => !WithheldSections.Contains(setting.Section)).Where(setting => setting.Kind is SettingKind.Boolean or SettingKind.Choice or SettingKind.Number).Where(setting => claimed.Add(setting.DottedKey)).ToArray();
+        var offered = category.Settings.Where(setting => !WithheldSections.Contains(setting.Section)).Where(setting => setting.Kind is SettingKind.Boolean or SettingKind.Choice or SettingKind.Integer).Where(setting => claimed.Add(setting.DottedKey)).ToArray();
         // A category left with nothing to offer gets no page at all.
         if (offered.Length > 0) pages.Add(new(category.Title, page, repeated.Contains(category.Title), offered));
       }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Automation;
@@ -65,6 +66,26 @@ public sealed partial class HotkeyBox : Button
     [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
     [global::System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static extern uint MapVirtualKey(uint code, uint mapType);
+
+    /// <summary>A box for one hotkey slot. A device's box names keys as typed, may keep the Shift
+    /// off plain keys, or takes buttons (alone: without modifiers); explains and takes are asked
+    /// about each offer before it is kept.</summary>
+    public HotkeyBox(bool namesAsTyped = false, bool shiftKept = false, bool buttons = false, bool buttonsAlone = false,
+        Func<string, string?>? explains = null, Func<string, Task<bool>>? takes = null)
+    {
+        NamesAsTyped = namesAsTyped;
+        ShiftKept = shiftKept;
+        Buttons = buttons;
+        ButtonsAlone = buttonsAlone;
+        Explains = explains;
+        _takes = takes;
+        Cursor = Hand;
+        Click += OnPressed;
+        LostFocus += OnFocusLost;
+        PointerEntered += OnPointerIn;
+        PointerExited += OnPointerOut;
+        Render();
+    }
 
     public bool IsCapturing => _capturing;
     /// <summary>Asked whether an offer may be taken. Unset, every offer goes through.</summary>
@@ -321,6 +342,15 @@ public sealed partial class HotkeyBox : Button
         var mark = ClashMark(ClashTall);
         mark.AttachedToVisualTree += (_, _) => Fit(mark, CapHeightAt(mark));
         return mark;
+    }
+
+    /// <summary>The height caps draw at in the font where the control stands.</summary>
+    private static double CapHeightAt(Control at)
+    {
+        var cap = Cap("Ctrl");
+        TextElement.SetFontFamily(cap, TextElement.GetFontFamily(at));
+        cap.Measure(Size.Infinity);
+        return cap.DesiredSize.Height > 0 ? cap.DesiredSize.Height : CapHeight;
     }
 
     /// <summary>Sizes the mark's artwork to caps of the given height.</summary>

@@ -26,7 +26,7 @@ namespace Garmeza.Gui.Views;
 public static partial class HoverPreview
 {
     /// <summary>Silent is the switch that keeps a clip's sound muted.</summary>
-    public static bool Silent => jie;
+    public static bool Silent { get; set; }
 
     /// <summary>
     /// Silent always wins and gives 0 whatever the volume.
@@ -82,47 +82,82 @@ public static partial class HoverPreview
     /// </summary>
     private static Action Inside(Control target, Panel layer, string path, Action<bool> onKey)
     {
-        var on = new Hold
+        var shown = new OverPicture
         {
-            path = path,
-            layer = layer,
-            onKey = onKey,
-            shown = new OverPicture
+            IsHitTestVisible = false,
+            IsVisible = false,
+            Children =
             {
-                IsHitTestVisible = false,
-                IsVisible = false,
-                Children =
-                {
-                    new Image { Stretch = Stretch.UniformToFill, IsHitTestVisible = false },
-                },
+                new Image { Stretch = Stretch.UniformToFill, IsHitTestVisible = false },
             },
         };
-        var image = (Image)on.shown.Children[0];
-        PlayRows.RoundClip(on.shown, 4, true);
+        var image = (Image)shown.Children[0];
+        PlayRows.RoundClip(shown, 4, true);
         // Math.Min keeps Insert in range on an empty layer; otherwise the picture goes right after
         // the first child.
-        layer.Children.Insert(Math.Min(1, layer.Children.Count), on.shown);
-        on.chips = target.Parent is Panel strip
+        layer.Children.Insert(Math.Min(1, layer.Children.Count), shown);
+        var chips = target.Parent is Panel strip
             ? strip.Children.Where(one => one.Classes.Contains("match")).ToList()
             : [];
-        on.waiting = Waiting(28);
-        PlayRows.RoundClip(on.waiting, 4, true);
-        layer.Children.Insert(Math.Min(1, layer.Children.Count), on.waiting);
-        on.key = SoundKey(target.Bounds.Height);
+        var waiting = Waiting(28);
+        PlayRows.RoundClip(waiting, 4, true);
+        layer.Children.Insert(Math.Min(1, layer.Children.Count), waiting);
+        var key = SoundKey(target.Bounds.Height);
+        key.Content = new TextBlock();
         // Added last so the key draws above the picture and the load sign.
-        layer.Children.Add(on.key);
-        _insideKey = on.key;
+        layer.Children.Add(key);
+        _insideKey = key;
         // The width is asked in device pixels, so a 300 wide row at scaling 1.5 asks for 450.
         var scale = TopLevel.GetTopLevel(target)?.RenderScaling ?? 1;
-        on.clip = new Clip(on.path, image, target.Bounds.Width * scale, on.jmv, Sound, 0, null, null, false, true, on.jmw);
-        on.jmx();
-        on.key.Click += on.jmz;
-        on.key.PointerEntered += on.jna;
-        on.key.PointerExited += on.jnb;
-        on.top = TopLevel.GetTopLevel(target);
+        Clip? clip = null;
+        var gone = false;
+        // The first frame takes the place of the load sign, and the match chips step aside.
+        void First()
+        {
+            if (gone) return;
+            waiting.IsVisible = false;
+            shown.IsVisible = true;
+            key.IsVisible = true;
+            foreach (var chip in chips) chip.IsVisible = false;
+        }
+        // The key says whether the clip is heard.
+        void Said() => Icons.Dress((TextBlock)key.Content!, Sound ? "\uF109" : "\uF113", key.Width * 0.6);
+        void Toggle()
+        {
+            Sound = !Sound;
+            SoundChanged?.Invoke();
+            clip?.Hear(Sound);
+            Said();
+        }
+        void Typed(object? sender, KeyEventArgs e)
+        {
+            if (gone || e.Handled || e.Key != Key.M || e.KeyModifiers != 0
+                || TopLevel.GetTopLevel(target)?.FocusManager?.GetFocusedElement() is TextBox) return;
+            e.Handled = true;
+            Toggle();
+        }
+        var top = TopLevel.GetTopLevel(target);
+        // The row is put back: the clip stops and every piece laid over it goes.
+        void Back()
+        {
+            if (gone) return;
+            gone = true;
+            clip?.Stop();
+            layer.Children.Remove(shown);
+            layer.Children.Remove(waiting);
+            layer.Children.Remove(key);
+            foreach (var chip in chips) chip.IsVisible = true;
+            if (_insideKey == key) _insideKey = null;
+            top?.RemoveHandler(InputElement.KeyDownEvent, Typed);
+        }
+        clip = new Clip(path, image, target.Bounds.Width * scale, First, Sound, 0, null, null, false, true, Back);
+        Said();
+        key.Click += (_, _) => Toggle();
+        key.PointerEntered += (_, _) => onKey(true);
+        key.PointerExited += (_, _) => onKey(false);
         // Tunnel lets the top level see key presses before the focused control does.
-        on.top?.AddHandler(InputElement.KeyDownEvent, on.jnc, RoutingStrategies.Tunnel);
-        return on.jnd;
+        top?.AddHandler(InputElement.KeyDownEvent, Typed, RoutingStrategies.Tunnel);
+        return Back;
     }
 
     /// <summary>SoundKey is the sound key, sized to the row it stands on.</summary>
@@ -291,8 +326,8 @@ public static partial class HoverPreview
             // Without its own dismiss, dismissing closes.
             _order = order; _close = close; _album = album; _dismiss = dismiss ?? close; _hands = hands;
             _soon = soon;
-            _scale = TopLevel.GetTopLevel(target)?.RenderScaling ?? 1; _single.Tick += (_, _) => { _single.Stop(); _clip?.PlayOrPause(); };
-            _fade.Tick += jik;
+            _scale = TopLevel.GetTopLevel(target)?.RenderScaling ?? 1; _single.Tick += ClickedOnce;
+            _fade.Tick += Faded;
             _view = new Panel { RenderTransformOrigin = RelativePoint.TopLeft };
             _count = new Border
             {
@@ -321,49 +356,18 @@ public static partial class HoverPreview
             // Without soon this is 2000 - 250 = 1750 ms, PopupLatest less PopupPrepare; Put runs
             // when it fires.
             _latest = new DispatcherTimer { Interval = soon ? PeekLatest : PopupLatest - PopupPrepare };
-            _latest.Tick += (_, _) => Put();
+            _latest.Tick += PutNow;
             _latest.Start();
-            _card.PointerEntered += (_, e) => { _onCard(true); Roused(e); };
-            _card.PointerExited += (_, _) =>
-            {
-                // During a drag or with the menu up, the pointer leaving the card changes nothing.
-                if (_dragging || _menuUp) return;
-                if (!_pinned) { _onCard(false); return; }
-                // A pinned card rests only when the cursor is really off it, or when that cannot
-                // be checked.
-                if (!PlayRows.CursorChecked || !PlayRows.UnderCursor(_card)) { _fade.Stop(); Rest(true); }
-            };
+            _card.PointerEntered += Entered;
+            // During a drag or with the menu up, the pointer leaving the card changes nothing.
+            _card.PointerExited += Exited;
             _card.PointerMoved += Moved;
             _card.PointerPressed += Pressed;
-            _card.PointerReleased += (_, e) =>
-            {
-                if (_panFrom != null) { _panFrom = null; _dragging = false; e.Pointer.Capture(null); }
-            };
-            _card.PointerWheelChanged += (_, e) =>
-            {
-                // Wheel deltas add up and each whole notch steps one clip; a positive delta steps
-                // back. Touchpad fractions carry over, so 0.4 three times gives 1.2, one step and
-                // 0.2 kept, and a delta of 3 steps three times.
-                if (!_pinned && Steps)
-                {
-                    e.Handled = true;
-                    _wheeled += e.Delta.Y;
-                    while (Math.Abs(_wheeled) >= 1)
-                    {
-                        var up = _wheeled > 0;
-                        _wheeled -= Math.Sign(_wheeled);
-                        // A step that cannot be taken drops the rest of the turn, so nothing is
-                        // carried into the next wheel event.
-                        if (!Step(!up)) _wheeled = 0;
-                    }
-                    Rouse();
-                    return;
-                }
-                // With no steps, the wheel shuts an unpinned card and leaves the event unhandled.
-                if (!_pinned) { Shut("the wheel turned on its popup"); return; }
-                e.Handled = true;
-                Wheel(e);
-            };
+            _card.PointerReleased += Released;
+            // Wheel deltas add up and each whole notch steps one clip; a positive delta steps back.
+            // Touchpad fractions carry over, so 0.4 three times gives 1.2, one step and 0.2 kept.
+            // With no steps, the wheel shuts an unpinned card and leaves the event unhandled.
+            _card.PointerWheelChanged += Wheeled;
             _card.KeyDown += Keys;
             if (hands != null)
             {
@@ -408,7 +412,7 @@ public static partial class HoverPreview
             top?.AddHandler(InputElement.PointerPressedEvent, Elsewhere, RoutingStrategies.Tunnel);
             // Opening is posted at Background so it runs after this request's routing ends; the
             // card may be gone or the menu closed by then.
-            Dispatcher.UIThread.Post(() => { if (!done && !_gone) menu.IsOpen = true; }, DispatcherPriority.Background);
+            Dispatcher.UIThread.Post(() => { if (!done && !_gone) menu.Open(_card); }, DispatcherPriority.Background);
         }
     }
 }

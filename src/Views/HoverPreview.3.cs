@@ -121,7 +121,7 @@ public static partial class HoverPreview
             bool album = _put && !_gone;
             if (_clip is { } retiring)
             {
-                if (ReferenceEquals(_showing?.clip, retiring)) _showing = null;
+                if (ReferenceEquals(_showing?.Clip, retiring)) _showing = null;
                 if (!album) retiring.Stop(false, false);
                 else if (retiring.LeaveUp())
                 {
@@ -198,6 +198,15 @@ public static partial class HoverPreview
             // Only a picture shown without play waits on its still; anything else is not held back
             // by it.
             bool settled = play || !FileKinds.IsPicture(path);
+            // A picture is ready with its still, or without one once the still could not be had;
+            // a clip is made ready by its first frame, or by its end when it will not play.
+            void MaybeReady()
+            {
+                if (_gone || !ReferenceEquals(_sheet, sheet) || !stillDone) return;
+                broken = !stillIn;
+                _stillSaid = broken ? "not to be had" : "in";
+                if (!_ready && !settled) Ready();
+            }
             _stillSaid = "being read";
             // A video card's still draws under its player; a picture's still is the picture.
             Show(sheet.Still, path, version, StillSize(play, _shapeNext ?? _aspect), _cancel,
@@ -208,7 +217,7 @@ public static partial class HoverPreview
                 : _put ? Motion.Quick
                 : OpenFade;
             var lighting = new Lighting(_lit, Spot, shown, _scale, !play, Rouse,
-                fade, () => _sheet != null && ReferenceEquals(_lit.Source, _sheet.Image.Source) && Legible(_sheet.Image.Source));
+                fade, () => _sheet != null && _lit.Children.OfType<Image>().Any(one => ReferenceEquals(one.Source, _sheet.Image.Source)) && Legible(_sheet.Image.Source));
             // A player opened ahead for this path is taken out of the map, so Drop in Ahead will
             // not dispose it.
             var ahead = _ahead.Remove(path, out var ready) ? ready : null;
@@ -352,6 +361,7 @@ public static partial class HoverPreview
             PlaceBeside();
             _overlay.Children.Add(_card);
             HoverPreview._card = _card;
+            _card.Tag = _target;
             var window = TopLevel.GetTopLevel(_overlay);
             if (window != null)
             {
@@ -363,17 +373,11 @@ public static partial class HoverPreview
             else Appear();
             // The rest point is noted only when the pointer is over the thumbnail itself, so
             // Roused can ignore jitter.
-            _quietAt = _pointer is { control: var control, location: var location } && control == _target
+            _quietAt = _pointer is ({ } control, var location) && control == _target
                 ? _target.TranslatePoint(location, _overlay) : null;
             Rest(true);
             // After PutCheck, anything still stuck on a popup that is up is logged.
-            DispatcherTimer.RunOnce(() =>
-            {
-                if (_gone) return;
-                var stuck = Trouble(verbose: true);
-                if (stuck != null)
-                    Say($"popup: {stuck}{WindowSaid(TopLevel.GetTopLevel(_overlay))}");
-            }, PutCheck);
+            DispatcherTimer.RunOnce(SayTrouble, PutCheck);
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garmeza.Gui.Media;
-using Garmeza.Gui.Services;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views;
@@ -150,7 +149,7 @@ public static partial class HoverPreview
     {
         // A forced test point yields a 1×1 rectangle, so placement does not depend on the real
         // screen.
-        if (DisplayForTest is { } forced) return new PixelRect(forced, new(1, 1));
+        if (DisplayForTest is { } forced) return new PixelRect(forced, new PixelSize(1, 1));
         return new PixelRect(of.PointToScreen(area.TopLeft), of.PointToScreen(area.BottomRight));
     }
 
@@ -210,7 +209,7 @@ public static partial class HoverPreview
             // An unset endedAt means the player never reported, which is logged differently from a
             // timed end.
             Say($"{Named(path)}: {ended}" + (endedAt == DateTime.MinValue
-                ? " — the player did not respond" : $" after {Age(endedAt)}"));
+                ? " — the player did not respond" : $" after {Ago(endedAt)}"));
             ended = "";
             endedAt = DateTime.MinValue;
             _playing = null;
@@ -260,6 +259,69 @@ public static partial class HoverPreview
             // the rest began.
             if (dwell is { IsEnabled: false } && target.Now() is { } now && Still(restFrom, now)) dwell.Start();
         };
+
+        // Resting on the picture starts the dwell; once it runs out with the pointer still there,
+        // the preview opens the way that is chosen. Inside needs a clip that can play.
+        dwell = new DispatcherTimer();
+        dwell.Tick += (_, _) => Open();
+        void Open()
+        {
+            dwell.Stop();
+            if (stop != null || cancel.IsCancellationRequested || _held != null || Now is Way.Off or Way.Scrub
+                || Now == Way.Inside && !(video && Clips.Available) || !over && !quiet) return;
+            // Another picture's preview goes first.
+            if (_current != stopThis) _current?.Invoke();
+            var close = Now == Way.Inside
+                ? Inside(target, layer, path, on => onCard = on)
+                : Popup(target, path, version, video && Clips.Available, cancel,
+                    on =>
+                    {
+                        onCard = on;
+                        if (!on) Leaving();
+                    },
+                    open ?? (_ => { }), order ?? (() => [path]), () => stopThis!(), album, null, hands, quiet);
+            quiet = false;
+            if (close == null) return;
+            stop = () =>
+            {
+                stop = null;
+                close();
+            };
+            _current = stopThis;
+        }
+        void Arm()
+        {
+            restFrom = target.Now();
+            dwell.Interval = Now == Way.Inside ? InsideDwell : PopupPrepare;
+            dwell.Start();
+        }
+        target.PointerEntered += (_, e) =>
+        {
+            // Content that scrolled under a resting pointer is not rested on.
+            if (CameByPointer(target, e)) Arm();
+            _under = (target, () =>
+            {
+                quiet = true;
+                Open();
+            });
+        };
+        target.PointerExited += (_, _) =>
+        {
+            dwell.Stop();
+            if (_under?.Target == target) _under = null;
+            Leaving();
+        };
+        // The pointer left the picture or its card. It may be on its way from one to the other,
+        // or to the sound key, so the preview goes only when it has got to neither in a moment.
+        void Leaving()
+        {
+            if (stop == null) return;
+            var left = between = new State(DateTime.UtcNow);
+            DispatcherTimer.RunOnce(() =>
+            {
+                if (ReferenceEquals(between, left) && !over && !onCard) stopThis!();
+            }, Between);
+        }
 
         target.AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => _wheeledAt = DateTime.UtcNow,
             RoutingStrategies.Tunnel, handledEventsToo: true);

@@ -105,14 +105,14 @@ public sealed class InkBar : Border
         flyout.Closed += (_, _) => PopupClosed?.Invoke();
         _anyKey.Flyout = flyout;
 
-        var colors = InkPen.Colors.Select(color => Swatch(color.hex, color.name))
+        var colors = InkPen.Colors.Select(color => Swatch(color.Color, color.Name))
             .Append(_customKey).Append(_anyKey).ToList();
         _slider = new InkSizeSlider { Width = 66, Height = 18, Minimum = 0.002, Maximum = 0.026 };
         ToolTip.SetTip(_slider, Language.Of("Size"));
         AutomationProperties.SetName(_slider, Language.Of("Size"));
         _slider.Slid += size => SizePicked?.Invoke(size);
         var sizes = new StackPanel { Orientation = Orientation.Horizontal };
-        sizes.Children.AddRange(InkPen.Sizes.Select(size => SizeKey(size.size, size.name)));
+        sizes.Children.AddRange(InkPen.Sizes.Select(size => SizeKey(size.Size, size.Name)));
         var sizing = new StackPanel { Orientation = Orientation.Vertical, Width = 66, VerticalAlignment = VerticalAlignment.Center };
         sizing.Children.Add(sizes);
         sizing.Children.Add(_slider);

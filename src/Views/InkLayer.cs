@@ -62,7 +62,7 @@ public sealed class InkLayer : Control
             field = value;
             FollowCursor();
         }
-    } = InkTool.Marker;
+    } = InkTool.Pen;
     public bool Arrow => Tool == InkTool.Arrow;
     /// <summary>Whether new strokes carry their outline.</summary>
     public bool Outline { get; set; } = true;

@@ -1,4 +1,3 @@
-using Garmeza.Gui.Library;
 
 namespace Garmeza.Gui.Views;
 

@@ -127,6 +127,68 @@ public static class KeptEdits
         }
     }
 
+    /// <summary>Keeps an edit in the file of its first source, beside every source's stamp, its swept
+    /// pictures copied to keep, and marks that source as the one open. False when it could not be
+    /// written or a source is missing.</summary>
+    public static bool Write(KeptEdit edit)
+    {
+        lock (Writing)
+        {
+            try
+            {
+                var stamps = edit.Paths.Select(Stamp).ToList();
+                if (stamps.Any(stamp => stamp is null))
+                {
+                    return false;
+                }
+                string file = FileFor(edit.Paths[0]);
+                Directory.CreateDirectory(Folder);
+                // Written whole under ".part" first, so the file's own name never holds half an edit.
+                File.WriteAllText(file + ".part", ToJson(edit, stamps.Select(stamp => stamp!.Value).ToList(), KeepPicture));
+                File.Move(file + ".part", file, overwrite: true);
+                File.WriteAllText(OpenMarker, edit.Paths[0]);
+                return true;
+            }
+            catch (Exception error)
+                when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>Follows sources that were moved or renamed: an edit kept under a source's old path is
+    /// kept under its new one and names it there, and so does the open marker.</summary>
+    public static void Moved(IReadOnlyList<(string Old, string New)> moved)
+    {
+        lock (Writing)
+        {
+            foreach (var (old, now) in moved)
+            {
+                try
+                {
+                    string from = FileFor(old);
+                    if (!File.Exists(from) || FromJson(File.ReadAllText(from), out var stamps) is not { } edit)
+                    {
+                        continue;
+                    }
+                    var paths = edit.Paths.Select(path => string.Equals(path, old, StringComparison.OrdinalIgnoreCase) ? now : path).ToList();
+                    File.WriteAllText(FileFor(now), ToJson(edit with { Paths = paths }, stamps));
+                    File.Delete(from);
+                    if (OpenPath() is { } open && string.Equals(open, old, StringComparison.OrdinalIgnoreCase))
+                    {
+                        File.WriteAllText(OpenMarker, now);
+                    }
+                }
+                catch (Exception error)
+                    when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+                {
+                    // The edit stays under the old name, where the moved source no longer finds it.
+                }
+            }
+        }
+    }
+
     /// <summary>Takes the open marker down when it names this source.</summary>
     public static void PutDown(string path)
     {
@@ -666,37 +728,37 @@ public static class KeptEdits
         {
             Lines = ReadLines(e.GetProperty("lines")),
             Under = ReadLines(e.GetProperty("under")),
+            MainId = e.GetProperty("mainId").GetInt32(),
+            Inputs = PartsOf(e.GetProperty("inputs")),
+            InputsOwn = TextOf(e, "inputsOwn"),
+            InputsShown = ShownOf(e.GetProperty("inputsShown")),
+            InputsShaped = ShapedOf(e.GetProperty("inputsShaped"), static place => new Timeline.PressesPlace(
+                Num(place[0]), Num(place[1]), MaybeOf(place[2]), place[3].GetBoolean())),
+            WebcamShaped = ShapedOf(e.GetProperty("webcamShaped"), RectOf),
+            Webcam = PartsOf(e.GetProperty("webcam")),
+            WebcamShown = ShownOf(e.GetProperty("webcamShown")),
+            WebcamOwn = e.TryGetProperty("webcamOwn", out var own) && own.ValueKind == JsonValueKind.Object
+                ? new Timeline.WebcamStyle(own.GetProperty("shape").GetString() ?? "", own.GetProperty("border").GetInt32(),
+                    own.GetProperty("color").GetString() ?? "", own.GetProperty("flipH").GetBoolean(),
+                    own.GetProperty("flipV").GetBoolean(),
+                    own.GetProperty("radius").GetInt32(),
+                    // Older files predate the key: they read as keyed by nothing.
+                    TextOf(own, "key") is "green" or "blue" ? TextOf(own, "key")! : "none",
+                    own.TryGetProperty("keyStrength", out var strength) && strength.ValueKind == JsonValueKind.Number
+                        ? Math.Clamp(strength.GetInt32(), 1, 100) : 50)
+                : null,
+            Captions = PartsOf(e.GetProperty("captions")),
+            CaptionsOwn = TextOf(e, "captionsOwn"),
+            CaptionsShown = ShownOf(e.GetProperty("captionsShown")),
+            CaptionsShaped = ShapedOf(e.GetProperty("captionsShaped"), static place =>
+                new Timeline.SaidPlace(Num(place[0]), Num(place[1]), MaybeOf(place[2]))),
+            Said = said1,
+            Shape = Num(e.GetProperty("shape")),
+            Cropped = Num(e.GetProperty("cropped")),
+            BackdropBlur = Num(e.GetProperty("backdropBlur")),
+            BackdropDark = Num(e.GetProperty("backdropDark")),
+            Portrait = e.GetProperty("portrait").GetInt32(),
         };
-        cut.MainId = e.GetProperty("mainId").GetInt32();
-        cut.Inputs = PartsOf(e.GetProperty("inputs"));
-        cut.InputsOwn = TextOf(e, "inputsOwn");
-        cut.InputsShown = ShownOf(e.GetProperty("inputsShown"));
-        cut.InputsShaped = ShapedOf(e.GetProperty("inputsShaped"), static place => new Timeline.PressesPlace(
-            Num(place[0]), Num(place[1]), MaybeOf(place[2]), place[3].GetBoolean()));
-        cut.WebcamShaped = ShapedOf(e.GetProperty("webcamShaped"), RectOf);
-        cut.Webcam = PartsOf(e.GetProperty("webcam"));
-        cut.WebcamShown = ShownOf(e.GetProperty("webcamShown"));
-        cut.WebcamOwn = e.TryGetProperty("webcamOwn", out var own) && own.ValueKind == JsonValueKind.Object
-            ? new Timeline.WebcamStyle(own.GetProperty("shape").GetString() ?? "", own.GetProperty("border").GetInt32(),
-                own.GetProperty("color").GetString() ?? "", own.GetProperty("flipH").GetBoolean(),
-                own.GetProperty("flipV").GetBoolean(),
-                own.GetProperty("radius").GetInt32(),
-                // Older files predate the key: they read as keyed by nothing.
-                TextOf(own, "key") is "green" or "blue" ? TextOf(own, "key")! : "none",
-                own.TryGetProperty("keyStrength", out var strength) && strength.ValueKind == JsonValueKind.Number
-                    ? Math.Clamp(strength.GetInt32(), 1, 100) : 50)
-            : null;
-        cut.Captions = PartsOf(e.GetProperty("captions"));
-        cut.CaptionsOwn = TextOf(e, "captionsOwn");
-        cut.CaptionsShown = ShownOf(e.GetProperty("captionsShown"));
-        cut.CaptionsShaped = ShapedOf(e.GetProperty("captionsShaped"), static place =>
-            new Timeline.SaidPlace(Num(place[0]), Num(place[1]), MaybeOf(place[2])));
-        cut.Said = said1;
-        cut.Shape = Num(e.GetProperty("shape"));
-        cut.Cropped = Num(e.GetProperty("cropped"));
-        cut.BackdropBlur = Num(e.GetProperty("backdropBlur"));
-        cut.BackdropDark = Num(e.GetProperty("backdropDark"));
-        cut.Portrait = e.GetProperty("portrait").GetInt32();
         return cut;
     }
 

@@ -61,6 +61,14 @@ public static class LeaguePictures
 			await Fetching.GetOrAdd(key, _ => new Lazy<Task>(() => Task.Run(() => Download(art, name, key, file)))).Value;
 		return File.Exists(file) ? file : null;
 	}
+	// The picture itself: the one in memory, else read or fetched once however many ask at once.
+	public static Task<Bitmap?> LoadAsync(Art art, string name)
+	{
+		var key = Key(art, name);
+		if (name.Length == 0) return Task.FromResult<Bitmap?>(null);
+		if (Kept(key) is { } ready) return Task.FromResult<Bitmap?>(ready);
+		return Asked.GetOrAdd(key, _ => new Lazy<Task<Bitmap>>(() => Start(async () => await Get(art, name, key)))).Value!;
+	}
 	static string Kind(Art art) => art switch { Art.Champion => "champion", Art.Spell => "spell", Art.Rune => "rune", Art.Splash => "splash", Art.Loading => "loading", _ => "item" };
 	static bool Jpeg(Art art) => art is Art.Splash or Art.Loading;
 	static string Key(Art art, string name) => Kind(art) + "/" + name;

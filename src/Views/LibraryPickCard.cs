@@ -52,7 +52,7 @@ public sealed class LibraryPickCard : ModalCard
         this.answer = Primary(answer(1), secondary: true);
         this.answer.Click += (_, _) => Take(library.PickedFiles());
 
-        Build(title, library, library, header: null, cancel, this.answer);
+        Build(title, library, library, aside: null, cancel, this.answer);
 
         library.ShowPicking(settings, clipsOnly, many);
         Say();
@@ -101,6 +101,10 @@ public sealed class LibraryPickCard : ModalCard
         leftOn = (library.TabLeftOn, library.FolderLeftOn);
         orders = library.SortOrders;
     }
+
+    /// <summary>How wide the card spreads: all the width the layer gives it (which keeps its own margin), kept between
+    /// 480 and 1100; 1100 when the room is not finite.</summary>
+    static double Across(double room) => double.IsFinite(room) ? Math.Max(480, Math.Min(1100, room)) : 1100;
 
     /// <summary>How tall the card rises to: the height the window has less its margin, kept between 360 and 880; 880 when
     /// the room is not finite.</summary>

@@ -165,7 +165,7 @@ public sealed class LibraryTiles : Panel
         // nowhere to spread it.
         double across = Count > 1 ? (Count * _column - Count * _cell) / (Count - 1) : 0;
 
-        _reflow.Begin(final, ensureMomentum: false);
+        _reflow.Begin(final, still: false);
         for (int i = 0; i < Children.Count; i++)
         {
             // During a move, tiles away from view keep their last place and size.

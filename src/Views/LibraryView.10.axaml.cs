@@ -418,11 +418,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
                 new Setter(Border.BorderThicknessProperty, new Thickness(1.5)),
             },
         });
-        Styles.Add(new Style(x => x.OfType<Grid>().Class("pickcheck").Descendant().OfType<Path>().Class("pickmark"))
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("pickcheck").Descendant().OfType<Avalonia.Controls.Shapes.Path>().Class("pickmark"))
         {
             Setters =
             {
-                new Setter(Shape.StrokeProperty, white),
+                new Setter(Avalonia.Controls.Shapes.Shape.StrokeProperty, white),
                 new Setter(Visual.OpacityProperty, 0d),
             },
         });
@@ -437,7 +437,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
                 new Setter(Border.BorderThicknessProperty, new Thickness(1)),
             },
         });
-        Styles.Add(new Style(x => x.OfType<Border>().Class("tile").Class("picked").Descendant().OfType<Grid>().Class("pickcheck").Descendant().OfType<Path>().Class("pickmark"))
+        Styles.Add(new Style(x => x.OfType<Border>().Class("tile").Class("picked").Descendant().OfType<Grid>().Class("pickcheck").Descendant().OfType<Avalonia.Controls.Shapes.Path>().Class("pickmark"))
         {
             Setters = { new Setter(Visual.OpacityProperty, 1d) },
         });

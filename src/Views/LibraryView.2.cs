@@ -22,7 +22,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Garmeza.Gui.Controls;
 using Garmeza.Gui.Settings;
 using Garmeza.Gui.Views;
 
@@ -341,9 +340,9 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         catch (Exception) { return false; }
     }
 
-    public static TimeSpan Patience => _patience;
-    public static Action? ReadingForTest => _readingForTest;
-    public static bool WaitsUnpumped => _waitsUnpumped;
+    public static TimeSpan Patience { get; set; } = TimeSpan.FromMilliseconds(150);
+    public static Action? ReadingForTest { get; set; }
+    public static bool WaitsUnpumped { get; set; }
 
     private static bool InTime(Task files, TimeSpan patience)
     {
@@ -385,14 +384,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             // an identical ask.
             return (stars != null ? $"stars|{clipsOnly}|{string.Join("|", stars)}"
                     : $"recent|{count}|{recorded}|{string.Join("|", kinds.Select(one => one.Item2))}",
-                () =>
-                {
-                    var found = stars != null ? Found.Of(Helper.FilesWithPaths(_settings!, stars), star: true)
-                        : Helper.Recent(kinds, count, clipsOnly: clipsOnly);
-                    // Files in folders being recorded into are left out of the recent listing.
-                    return new Found(found.Files.Where(file => !BusyFolders.Is(recorded, file.DirectoryName!)).ToList(),
-                        found.Folders, found.AllCount, found.Cut);
-                });
+                () => FindStarredOrNewest(stars, clipsOnly, kinds, count, recorded));
         }
         var shows = Shows();
         var belongs = BelongsHere();
@@ -400,16 +392,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         // A search or a filter spans every folder of the tab.
         if (_search.Length > 0 || Filtering || All)
             return ($"deep|{_kind}|{_folderTab}|{_clipsOnly}|{_sharedFolder}|{recorded}|{root}",
-                () => Helper.PerGameAndNested(shows, root, group: CanEncode, belongs, clipsOnly: _clipsOnly));
+                () => FindBelow(root, shows, belongs, recorded));
         bool counted = _folderTab == null;
         var inDisplayOrder = StringComparer.Create(CultureInfo.CurrentCulture, true); // the File Explorer order
         return ($"here|{_kind}|{_folderTab}|{_clipsOnly}|{_sharedFolder}|{recorded}|{folder}",
-            () => Helper.Listed(shows, folder,
-                position: ps => GameLevels.SafePath(_settings!, ps) ?? ps,
-                order: inDisplayOrder, fresh: recorded, full: true,
-                countsOf: counted ? state => ViewLevels(shows, _settings!, state,
-                    folder + Path.DirectorySeparatorChar + state.Folder.Name + Path.DirectorySeparatorChar + Buckets.SharedPattern) : null,
-                belongs: belongs, clipsOnly: _clipsOnly));
+            () => FindIn(folder, shows, belongs, recorded, inDisplayOrder, counted));
     }
 
     // Which files belong in this kind's own folder when it shares its folder with another kind.

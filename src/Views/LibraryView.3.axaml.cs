@@ -10,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Garmeza.Gui.Remote;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views;
@@ -43,12 +42,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             Classes = { "kind", "entry" },
             Content = Language.Of("Add a folder"),
         };
-        add.Click += (_, _) =>
-        {
-            add.IsChecked = false;
-            CloseMore();
-            AddFolderAsync();
-        };
+        add.Click += (_, _) => AddFolderChosen(add);
         Border panel = new Border
         {
             Child = new StackPanel { Children = { list, line, add } },
@@ -59,29 +53,9 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             CornerRadius = new CornerRadius(0, 0, 8, 8),
             Background = TopLevel.GetTopLevel(this)?.Background,
         };
-        panel.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                CloseMore();
-                e.Handled = true;
-                return;
-            }
-            if (e.Key is Key.Up or Key.Down)
-            {
-                // The list is rebuilt on every key press, so entries that FollowLeftOff added or
-                // removed while the question was open are counted.
-                List<ToggleButton> entries = list.Children.OfType<ToggleButton>().Append(add).ToList();
-                int now = entries.FindIndex(one => one.IsFocused);
-                // Up and Down wrap around the entries and the Add key. Adding Count - 1 before the
-                // modulo steps back one place without going negative. With 4 entries and focus on
-                // 0, Up gives (0 + 3) % 4 = 3, the last one. With no focused entry, the first one
-                // takes focus.
-                int next = now < 0 ? 0 : (now + (e.Key == Key.Down ? 1 : entries.Count - 1)) % entries.Count;
-                entries[next].Focus(NavigationMethod.Directional);
-                e.Handled = true;
-            }
-        };
+        // The list is read on every key press, so entries that FollowLeftOff added or removed
+        // while the question was open are counted.
+        panel.KeyDown += (_, e) => MoreKeyDown(list, add, e);
         Popup more = new Popup
         {
             Child = panel,
@@ -91,23 +65,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             IsLightDismissEnabled = true,
             ShouldUseOverlayLayer = true,
         };
-        more.Closed += (_, _) =>
-        {
-            TabStrip.Children.Remove(more);
-            // A question closed late must not clear the fields of a newer one that has since
-            // opened in its place.
-            if (ReferenceEquals(_more, more))
-            {
-                _more = null;
-                _moreList = null;
-            }
-            // Focus goes back to the earlier element only when nothing else took it. A click
-            // elsewhere that took focus keeps it.
-            if (focus?.GetFocusedElement() is null)
-            {
-                before?.Focus();
-            }
-        };
+        more.Closed += (_, _) => MoreClosed(more, focus, before);
         _more = more;
         _moreList = list;
         // The popup is a child of TabStrip while it is open, and the Closed handler takes it out

@@ -11,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Garmeza.Gui.Apps;
 using Garmeza.Gui.Settings;
 
 namespace Garmeza.Gui.Views;
@@ -73,7 +72,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     }
 
     /// <summary>Applies the chosen filters, less the ones the current view makes moot, and
-    /// keeps the files that pass every one. Files whose HDR state is not known yet are read
+    /// keeps the files that pass every one, or any one where not all must match. Files whose HDR state is not known yet are read
     /// in the background, after which the listing is rebuilt.</summary>
     List<FileInfo> Narrowed(List<FileInfo> found)
     {
@@ -83,11 +82,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         Narrowing left = _narrowing & ~Moot;
         var unread = new List<FileInfo>();
         var tests = new List<Func<FileInfo, bool>>();
-        if (left.HasFlag(Narrowing.Favorites)) tests.Add(file => FavoritesStore.Has(file.FullName));
+        if (left.HasFlag(Narrowing.Favorites)) tests.Add(file => Stars.Contains(file.FullName));
         if (left.HasFlag(Narrowing.Videos)) tests.Add(file => FileKinds.IsVideo(file.Name));
         if (left.HasFlag(Narrowing.Pictures)) tests.Add(file => !FileKinds.IsVideo(file.Name));
-        if (left.HasFlag(Narrowing.Replays)) tests.Add(file => FileKinds.IsReplay(file.Name));
-        if (left.HasFlag(Narrowing.Recordings)) tests.Add(file => !FileKinds.IsReplay(file.Name));
+        if (left.HasFlag(Narrowing.Replays)) tests.Add(file => KindWritten(file) == FileKind.Replay);
+        if (left.HasFlag(Narrowing.Recordings)) tests.Add(file => KindWritten(file) != FileKind.Replay);
         if (left.HasFlag(Narrowing.Hdr)) tests.Add(file =>
         {
             bool? hdr = Thumbnails.HdrCached(file);
@@ -98,7 +97,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         });
         // Files whose HDR state is unknown fail the HDR test for now, so they are hidden until the
         // read finishes.
-        var kept = found.Where(file => tests.All(test => test(file))).ToList();
+        var kept = found.Where(file => _matchAny ? tests.Any(test => test(file)) : tests.All(test => test(file))).ToList();
         // Only one background read runs at a time. Files that are still unknown on later listings
         // wait for the Relist that follows the current read.
         if (unread.Count > 0 && !_readingForHdr)

@@ -17,7 +17,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Garmeza.Gui.Helpers;
 using Garmeza.Gui.Settings;
 using Path = System.IO.Path;
 
@@ -79,13 +78,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     }
 
     /// <summary>How long to wait after the last keystroke before searching. Zero searches on each one.</summary>
-    public static TimeSpan SearchWait
-    {
-        get
-        {
-            return kba;
-        }
-    }
+    public static TimeSpan SearchWait { get; set; } = TimeSpan.FromMilliseconds(250);
 
     public static Func<IReadOnlyList<string>>? ListedPrograms { get; set; }
 

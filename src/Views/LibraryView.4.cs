@@ -26,7 +26,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         if (FileKinds.IsVideo(file.Name)) { ShareRequested?.Invoke(file.FullName, "Copy as SDR"); return; }
         (var made, var was) = await SdrCopy.WriteAsync(file.FullName);
         var put = made is { } && await ExportCard.CopyAsync(TopLevel.GetTopLevel(this), made);
-        Notice?.Invoke(new Notice { Title = put ? Language.Of("Copied") : was ?? Language.Of("The clipboard could not take it."), Tone = put ? NoticeTone.Quiet : NoticeTone.Problem });
+        Notice?.Invoke(new Notice { Title = put ? Language.Of("Copied") : was ?? Language.Of("The clipboard could not take it."), Tone = put ? NoticeTone.Done : NoticeTone.Problem });
     }
 
     /// Puts the picked files on the clipboard, to be copied or moved. Files that are being moved are marked as cut.
@@ -56,7 +56,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 
     /// Deletes again what an undo brought back. This covers the files that still exist, and every matched file whose
     /// companions are all gone. It returns what was removed, so the step can be undone once more.
-    public async Task<Binned?> BurnThisAsync(Binned binned)
+    private async Task<Binned?> BurnThisAsync(Binned binned)
     {
         var paths = binned.Paths.Where(Exists).ToList();
         if (paths.Count > 0) await HoverPreview.LetGoOf(paths);
@@ -92,7 +92,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             var gone = erased.Gone;
             if (gone is { Count: > 0 })
             {
-                _ = Task.Run(() => ConcurrentAlternates.Sweep(gone.ToArray()));
+                _ = Task.Run(() => Thumbnails.Forget(gone));
                 FilesGone?.Invoke(gone);
             }
         }

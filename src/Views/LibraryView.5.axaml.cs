@@ -101,7 +101,7 @@ public partial class LibraryView : UserControl,
     /// Marks a name read as a clip; only the file kind can be one.
     /// </summary>
     public static WrittenName Clipped(WrittenName read, bool clip) {
-        return clip && read.Kind == FileKind.File ? read with { Clip = true } : read;
+        return clip && read.Kind == FileKind.Replay ? read with { Clip = true } : read;
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public partial class LibraryView : UserControl,
         // A kind the record remembers wins. Failing that, a file still being written is read as a
         // recording. Otherwise every kind is tried.
         FileKind? known = record.KindOf(file.FullName) is { } remembered
-            ? remembered : IsBeingRecorded(file) ? FileKind.Recording : null;
+            ? remembered : IsBeingRecorded(file) ? FileKind.Recording : (FileKind?)null;
         return ReadName(settings, file.Name, known) is { } read
             ? Clipped(read, record.IsClip(file.FullName)) : null;
     }

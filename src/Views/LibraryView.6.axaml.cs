@@ -358,12 +358,12 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace {
       return;
     }
     if (e.Key == Key.C && e.KeyModifiers == KeyModifiers.Control && _picked.Count > 0) {
-      CopyPicked(false);
+      PutOnClipboard(false);
       e.Handled = true;
       return;
     }
     if (e.Key == Key.X && e.KeyModifiers == KeyModifiers.Control && _picked.Count > 0) {
-      CopyPicked(true);
+      PutOnClipboard(true);
       e.Handled = true;
       return;
     }
@@ -389,7 +389,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace {
     if (paths.Count == 0) return false;
     // If any picked file is not starred, all are starred; if all are starred, all are unstarred.
     // Folders are never starred.
-    Stars.Set(paths, paths.Any(path => !Stars.Contains(path)));
+    Stars.Put(paths, paths.Any(path => !Stars.Contains(path)) ? paths : []);
     Refresh(true);
     return true;
   }
@@ -440,11 +440,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace {
       if (FirstPicked() is string path) Chrome.ShowInExplorer(IsAllEntry(path) ? CurrentFolder() : path);
     };
     var favorite = new MenuItem();
-    favorite.Click += (_, _) => {
-      var paths = _files.Where(one => _picked.Contains(one.FullName)).Select(one => one.FullName).ToList();
-      Stars.Set(paths, paths.Any(path => !Stars.Contains(path)));
-      Refresh(true);
-    };
+    favorite.Click += (_, _) => StarPicked();
     var menu = new ContextMenu { ItemsSource = new Control[] { answer, new Separator(), show, favorite } };
     menu.Opening += (_, _) => {
       var files = PickedFiles().Count;

@@ -294,9 +294,9 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     }
 
     /// <summary>For tests, stands in for the copying.</summary>
-    public static Action<string, string, CancellationToken>? Copying => kbf;
+    public static Action<string, string, CancellationToken>? Copying { get; set; }
     /// <summary>For tests, tells whether two paths are on one drive.</summary>
-    public static Func<string, string, bool>? OneDriveForTest => kbg;
+    public static Func<string, string, bool>? OneDriveForTest { get; set; }
 
     #pragma warning disable CA1416
     /// <summary>Whether two paths are on one drive.</summary>

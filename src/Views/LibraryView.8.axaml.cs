@@ -391,7 +391,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             try { done.SetResult(work()); }
             catch (Exception ex) { done.SetException(ex); }
         }) { IsBackground = true, Name = "Delete" };
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return done.Task;
     }
@@ -399,10 +399,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     private static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
     // The routine every way of deleting goes through, when one is set.
-    public static Func<IReadOnlyList<string>, bool, bool>? Removing
-    {
-        get { return kbh; }
-    }
+    public static Func<IReadOnlyList<string>, bool, bool>? Removing { get; set; }
 
     // Falls back to Erase when Removing is not set.
     internal static Erasure Remove(IReadOnlyList<string> paths, bool toBin, nint owner) {
@@ -443,10 +440,10 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         step = UndoSteps.Done(new UndoStep
         {
             Until = binned.At + UndoFor,
-            Back = () => UndoDeleteAsync(held),
+            Back = () => Unbin(held),
             Forward = async () =>
             {
-                Binned? again = await DeleteAgainAsync(held);
+                Binned? again = await BurnThisAsync(held);
                 if (again is null)
                     return false;
                 // Redoing deletes again, so the next undo restores from the new deletion, and its
@@ -521,6 +518,12 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             fFlags = (ushort)((toBin ? FOF_ALLOWUNDO : FOF_NOCONFIRMATION) | FOF_NOERRORUI | FOF_SILENT),
         };
         bool declined = false;
+        // Linux has no shell to ask: what goes to the bin goes to the freedesktop trash.
+        if (!OperatingSystem.IsWindows())
+            foreach (var path in paths)
+                try { if (toBin) Trash.Put(path); else if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path); }
+                catch (Exception) { /* what is left is judged below */ }
+        else
         try
         {
             declined = SHFileOperationW(ref operation) == ERROR_CANCELLED;
@@ -550,12 +553,12 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     /// counts as on only for choices beyond them.
     /// </summary>
     private LibraryView.Narrowing Moot => (_favorites ? LibraryView.Narrowing.Favorites : 0)
-        | (KindTab ? LibraryView.Narrowing.File | LibraryView.Narrowing.Screenshot : 0)
-        | (VideosTab ? 0 : LibraryView.Narrowing.Windows | LibraryView.Narrowing.Linux);
+        | (KindTab ? LibraryView.Narrowing.Videos | LibraryView.Narrowing.Pictures : 0)
+        | (VideosTab ? 0 : LibraryView.Narrowing.Replays | LibraryView.Narrowing.Recordings);
 
     private bool KindTab => !_favorites && _recent == 0 && _folderTab is null;
 
-    private bool VideosTab => KindTab && _kind == FileKind.Video && FileKinds.OneTab(_settings);
+    private bool VideosTab => KindTab && _kind == FileKind.Replay && FileKinds.OneTab(_settings);
 
     private FileKind KindWritten(FileInfo file)
     {
@@ -569,11 +572,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     {
         foreach (var (flag, _) in Narrowings)
         {
-            var item = FilterRow(() => Toggle(flag));
+            var item = FilterRow(() => Narrow(flag, !_narrowing.HasFlag(flag)));
             _filterRows.Add((flag, item));
         }
 
-        _matchAllRow = FilterRow(ClearFilters);
+        _matchAllRow = FilterRow(ToggleMatchAny);
         _filterWord = new() { FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         FilterButton.Content = new StackPanel
         {

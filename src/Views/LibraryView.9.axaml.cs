@@ -123,7 +123,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 
     internal static string EntryPath(Control entry) => entry.Tag as string ?? "";
 
-    private static void BringOne(string from, string into, ref Bringing a)
+    private static void BringOne(string from, string into, ref OneBrought a)
     {
         // Once cancelled, the remaining files are skipped without being counted as refused or
         // failed.
@@ -222,7 +222,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         a.brought.Written++;
     }
 
-    internal static MenuItem FolderRow(Action pressed)
+    internal static MenuItem FilterRow(Action pressed)
     {
         var row = MenuRows.Row("", true, null);
         row.Click += (_, _) => pressed();
@@ -264,7 +264,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 
     static readonly TimeSpan UndoFor = TimeSpan.FromMinutes(1);
 
-    private static readonly (Narrowing Mark, string Word)[] Narrowings =
+    private static readonly (Narrowing Flag, string Word)[] Narrowings =
     {
         (Narrowing.Favorites, "Favorites"),
         (Narrowing.Hdr, "HDR"),

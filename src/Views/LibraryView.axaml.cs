@@ -50,8 +50,8 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 
         // Subscribed once here, so BuildTopEdge must only run once or the edge updates twice per
         // scroll.
-        Scroller.ScrollChanged += (_, _) => UpdateTopEdge();
-        UpdateTopEdge();
+        Scroller.ScrollChanged += (_, _) => ShowTopLine();
+        ShowTopLine();
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             }
 
             // Straight in, without asking first.
-            _ = BringIn(dropped);
+            _ = BringIn(dropped, false);
             e.Handled = true;
         });
     }
@@ -167,7 +167,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     public string FolderLeftOn => _strip ? "" : _left is { } left ? left.Item2 : Mixed ? "" : _sub;
     public string SearchLeftOn => _strip ? "" : _left?.Item3 ?? _search;
 
-    public void OpenOn(string tab, string folder, string search)
+    public void OpenOn(string tab, string folder, string search = "")
     {
         _left = (tab, folder, search);
     }

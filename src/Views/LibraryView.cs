@@ -183,7 +183,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
                 StripLine.IsVisible = false;
                 // While it sits in the title area the tab cell acts as the window drag bar, and it
                 // gets its normal role back when the strip returns.
-                WindowDecorationProperties.SetElementRole(TabCell, WindowDecorationsElementRole.DragBar);
+                WindowDecorationProperties.SetElementRole(TabCell, WindowDecorationsElementRole.TitleBar);
                 _titleSlot.Content = TabStrip;
                 _inWindow = true;
                 _zooms = true;
@@ -198,7 +198,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             TabStrip.Margin = _stripMargin;
             TabStrip.Height = _stripHeight;
             StripLine.IsVisible = true;
-            WindowDecorationProperties.SetElementRole(TabCell, WindowDecorationsElementRole.Window);
+            WindowDecorationProperties.SetElementRole(TabCell, WindowDecorationsElementRole.None);
             // The strip goes back to index 0 so it sits before the page content. LetGoOfTheEdges
             // then undoes the edge-to-edge margins that ReachTheEdges set.
             Inset.Children.Insert(0, TabStrip);
@@ -324,7 +324,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             if (SaysNothing) Refresh(false);
         }
     }
-    private void PlayInPlace() => PlayRequested?.Invoke(new Opening(_kind, VisiblePaths()[Cursor]));
+    private void PlayInPlace() => PlayRequested?.Invoke(Listing(VisiblePaths()[Cursor]));
 
     public void Use(FileActions actions)
     {

@@ -18,11 +18,9 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Garmeza.Gui.Editing;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Viewer;
 
 namespace Garmeza.Gui.Views
 {
@@ -244,6 +242,34 @@ namespace Garmeza.Gui.Views
             // A failed send clears _awaySaid, so the away state counts as not yet told.
             try { await _client.SendAsync("WINDOW_AWAY " + (away ? "1" : "0")); }
             catch (Exception) { _awaySaid = null; }
+        }
+
+        // The settings page open in the settings, kept while another page of the window shows.
+        private SettingCategory? _category;
+
+        // The settings page on screen, or null while the window shows another page.
+        private SettingCategory? SettingsShown => ReferenceEquals(PageHost.Content, _settingsPage) ? _category : null;
+
+        // Shows one page of the settings, asked for by the sidebar, a link or the window's history.
+        private async Task SelectCategoryAsync(SettingCategory category)
+        {
+            _category = category;
+            if (category.Id != "search") _lastSettingsPage = category.Id;
+            // The capture page is the list of what is recorded; every other page is the settings view's.
+            _settingsPage.Body = category.Id == "capture" ? _gameListView : _settingsView;
+            if (!_settingsLoaded) await LoadSettingsAsync();
+            _settingsView.Show(category, _settings, _audioDevices, _presets, _hdrAvailable, _tenBitCodecs, _library, null, _target, _codecs, null, _displays);
+        }
+
+        // Shows what a search of every setting finds; leaving the search goes back to the page it left.
+        private async Task SearchSettingsAsync(string text)
+        {
+            if (text.Length == 0)
+            {
+                await SelectCategoryAsync(SettingCatalog.Categories.FirstOrDefault(one => one.Id == _lastSettingsPage) ?? SettingCatalog.FirstOpened);
+                return;
+            }
+            await SelectCategoryAsync(SettingCatalog.Search(text));
         }
     }
 }

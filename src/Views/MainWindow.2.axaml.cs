@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly Stack<Place> _backStack = new();
     private readonly Stack<Place> _forwardStack = new();
-    private Decks.FontChain _chrome = Frame.Chrome;
+    private TopEdge _chrome = Frame.Chrome;
     private readonly List<(RadioButton Row, Func<bool> Changed, Action Pick)> _pressedAgain = new();
     private double _noticeLift;
     private bool _noReadingSlide;
@@ -311,10 +311,10 @@ public partial class MainWindow : Window
         _settingsView.UseLibrary(files.Stars, () => _libraryView.Folders);
         _playerView.PictureShaped += () => FitClip(_playerView);
         _playerView.SideMoved += more => Widen(_playerView, more);
-        _playerView.SideSliding += more => WidenAs(_playerView, more, animated: true);
+        _playerView.SideSliding += more => WidenAs(_playerView, more, slide: true);
         _editorView.PictureShaped += () => FitClip(_editorView);
         _editorView.SideMoved += more => Widen(_editorView, more);
-        _editorView.SideSliding += more => WidenAs(_editorView, more, animated: true);
+        _editorView.SideSliding += more => WidenAs(_editorView, more, slide: true);
         _editorView.ViewPicked += () => FitClip(_editorView, toPick: true);
         _playerView.ShareRequested += (path, place) => _ = ShareAsync(path, place);
         _editorView.ShareRequested += (path, place) => _ = ShareAsync(path, place);
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
             {
                 // When a card is open, Browser Back steps within the card and Browser Forward is
                 // swallowed. Page history is left alone.
-                if (Cards.Top is { } card)
+                if (Modals.Top is { } card)
                 {
                     if (e.Key == Key.BrowserBack) card.StepBack();
                 }
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
             // Handled in the bubble phase and only if nothing handled it already. Backspace inside
             // text or hotkey fields, cards, modals or the editor keeps its usual meaning.
             if (e.Key != Key.Back || e.KeyModifiers != KeyModifiers.None
-                || e.Handled || Cards.Top is not null || Modals.IsOpen)
+                || e.Handled || Modals.Top is not null || Modals.IsOpen)
                 return;
             var owner = FocusManager?.GetFocusedElement();
             if (owner is TextBox or HotkeyBox) return;
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
         {
             // Page-level undo and redo are left to the editor and the settings page, which manage
             // their own. Open popups and text fields also keep their keys.
-            if (e.Handled || Cards.Top is not null || Modals.IsOpen || PopupUp()) return;
+            if (e.Handled || Modals.Top is not null || Modals.IsOpen || PopupUp()) return;
             var owner = FocusManager?.GetFocusedElement();
             if (owner is TextBox or HotkeyBox) return;
             if (PageHost.Content == _editorView || PageHost.Content == _settingsPage) return;
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
             // Escape steps back only when there is history. Otherwise it is left for whatever else
             // uses it.
             if (e.Key != Key.Escape || e.KeyModifiers != KeyModifiers.None
-                || e.Handled || Cards.Top is not null || Modals.IsOpen
+                || e.Handled || Modals.Top is not null || Modals.IsOpen
                 || _backStack.Count == 0)
                 return;
             var owner = FocusManager?.GetFocusedElement();
@@ -618,7 +618,7 @@ public partial class MainWindow : Window
                 .Select(entry => entry.Value)
                 .Concat(TitlePrograms.All(_gameList.Entries)).ToList();
         AudioAppsCard.Running = RunningAppsAsync;
-        AudioAppsCard.Installed = InstalledAppsAsync;
+        AudioAppsCard.Installed = RunInstalledAppsAsync;
         _levels = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         _levels.Tick += async (_, _) => await RefreshLevelsAsync();
         _noticeClock.Tick += (_, _) => TickNotices();
@@ -716,11 +716,11 @@ public partial class MainWindow : Window
             SavePlacement();
         };
         ExportAway.Click += (_, _) => _ = ShowExportAwayAsync();
-        ExportCard.AwayChanged += ExportAwayChanged;
+        ExportCard.AwayChanged += OnExportAwayChanged;
         ExportCard.Progressed += ExportOnTaskbar;
         Closed += (_, _) =>
         {
-            ExportCard.AwayChanged -= ExportAwayChanged;
+            ExportCard.AwayChanged -= OnExportAwayChanged;
             ExportCard.Progressed -= ExportOnTaskbar;
         };
         Closing += (_, e) =>

@@ -334,9 +334,9 @@ public partial class MainWindow : Window
     {
         var finished = false;
         Action end = null;
-        // The end handler acts only after the stop flag is set. It clears the widening and stop
-        // hooks, lifts the cap unless keepCap is set, and pays any owed shrink.
-        end = () => { if (!Volatile.Read(ref finished)) return; _widening = null; _historyStop = null; if (!keepCap) PageColumn.MaxWidth = double.PositiveInfinity; PayHistoryOwed(); done(); };
+        // The end handler acts once, and not after the run was stopped. It lands the width, clears
+        // the widening and stop hooks, lifts the cap unless keepCap is set, and pays any owed shrink.
+        end = () => { if (Volatile.Read(ref finished)) return; Volatile.Write(ref finished, true); Width = wanted; if (place is { } at) Position = at; _widening = null; _historyStop = null; if (!keepCap) PageColumn.MaxWidth = double.PositiveInfinity; PayHistoryOwed(); done(); };
         if (instant || !Motion.Enabled || ScreenOf() is null) { end(); return; }
         var from = Width;
         var fromX = Position.X;
@@ -352,8 +352,9 @@ public partial class MainWindow : Window
         _historyStop = () => Volatile.Write(ref finished, true);
         if (top is null) { end(); return; }
         // Its own clock: a window can be of a kind with no animation frames at all
-        top.RequestAnimationFrame(now =>
+        void Frame(TimeSpan now)
         {
+            if (Volatile.Read(ref finished)) return;
             var began = start ?? (start = now).Value;
             // t runs from 0 to 1 over Motion.Arrive milliseconds and is clamped, so the last frame
             // lands exactly on wanted.
@@ -361,10 +362,12 @@ public partial class MainWindow : Window
             var x = Motion.Ease.Ease(t);
             if (!once) Width = from + (wanted - from) * x;
             if (place is { } canvas) Position = new PixelPoint((int)Math.Round(fromX + (canvas.X - fromX) * x), canvas.Y);
-        });
+            if (t < 1) top.RequestAnimationFrame(Frame); else end();
+        }
+        top.RequestAnimationFrame(Frame);
     }
 
-    public static double? WorkingWidthForTest => lfz;
+    public static double? WorkingWidthForTest { get; set; }
 
     private void GiveBackHistory(bool handOn = false)
     {
@@ -440,8 +443,17 @@ public partial class MainWindow : Window
         if (once && to > from) window.Width = to;
 
         TimeSpan? start = null;
-        window.RequestAnimationFrame(now =>
+        void Finish()
         {
+            if (finished) return;
+            finished = true;
+            step?.Invoke(1);
+            window.Width = to;
+            done?.Invoke();
+        }
+        void Frame(TimeSpan now)
+        {
+            if (finished) return;
             var began = start ?? (start = now).Value;
             var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Widen, 1);
             var eased = Motion.Ease.Ease(t);
@@ -449,9 +461,11 @@ public partial class MainWindow : Window
             // exactly.
             var width = t >= 1 ? to : Math.Round((from + (to - from) * eased) * window.RenderScaling) / window.RenderScaling;
             if (!once) window.Width = width;
-            step?.Invoke(width);
-        });
-        return new Action(() => { });
+            step?.Invoke(t);
+            if (t < 1) window.RequestAnimationFrame(Frame); else Finish();
+        }
+        window.RequestAnimationFrame(Frame);
+        return Finish;
     }
 
     /// <summary>Return the window to its size and place from before the fit.</summary>

@@ -485,12 +485,7 @@ private async Task<string> GetDefaultsAsync()
                 return response.Ok ? response.Payload : null;
 }
 
-private async Task<bool> ConfirmAsync(string title, string message, string confirm)
-{
-                var card = new ConfirmCard(title, message, confirm, null);
-                await Modals.ShowAsync(card);
-                return card.Result;
-}
+// ConfirmAsync, the one handler here that other code calls, moved to MainWindow.Chores.cs.
 
 private void OnFolderChanged(FileKind kind, string was)
 {

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
     {
         // Masking out Shift lets both Ctrl and Ctrl+Shift through, while any combination with Alt
         // or Meta is refused.
-        if (e.Handled || (e.KeyModifiers & ~KeyModifiers.Shift) != KeyModifiers.Control || Cards.Top != null || Modals.IsOpen)
+        if (e.Handled || (e.KeyModifiers & ~KeyModifiers.Shift) != KeyModifiers.Control || Modals.Top != null || Modals.IsOpen)
             return;
         if (FocusManager?.GetFocusedElement() is HotkeyBox hot && hot.IsCapturing)
             return;
@@ -227,10 +227,10 @@ public partial class MainWindow : Window
         return 1;
     }
 
-    // True when the seats differ: a different count, or a different id, name or
-    // detail at any place in the list.
+    // True when the seats are the same: the same count, and the same id, name and
+    // detail at every place in the list.
     internal static bool SameSeats(IReadOnlyList<AudioInput> now, IReadOnlyList<AudioInput> before)
-        => now.Count != before.Count || !now.Select(Editable).SequenceEqual(before.Select(Editable));
+        => now.Count == before.Count && now.Select(Editable).SequenceEqual(before.Select(Editable));
 
     /// <summary>
     /// Tabs keep the fields apart, so an id of "a" with a name of "bc" does not read the same as an

@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(3)),
                 new Setter(MarginProperty, new Thickness(6, 1, 6, 1)),
                 new Setter(ClipToBoundsProperty, false),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<RadioButton>(BuildNavTemplate)),
+                new Setter(TemplatedControl.TemplateProperty, MarkedTemplate),
             },
         });
         Styles.Add(new Style(x => x.OfType<RadioButton>().Class("navsection"))

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Linux;
 using Garmeza.Gui.Media;
@@ -11,6 +14,266 @@ namespace Garmeza.Gui.Views;
 
 public partial class MainWindow : Window
 {
+    // The service link. _connected is true from a connect until the link breaks (ServiceGone);
+    // _closed once the window is closed, when nothing is sent any more.
+    private bool _connected;
+    private bool _closed;
+    private bool _shown;
+    /// <summary>A connect is under way; the poll does not start another.</summary>
+    private bool _connecting;
+    /// <summary>The service beside the window is started once, at the first connect that finds
+    /// nothing; after that the window only waits for it to be back.</summary>
+    private bool _launchTried;
+    /// <summary>What the standing "service" notice says, so a repeat of it is not shown again.</summary>
+    private GarmezaConnectResult? _connectSaid;
+    private DispatcherTimer _poll = null!;
+    private DispatcherTimer _save = null!;
+    private DispatcherTimer _levels = null!;
+    private Task<GarmezaResponse>? _statsAsked;
+    private bool _statsRefused;
+    private EngineStats _lastStats = new();
+    private long _lastWritten;
+    private long _lastStar;
+    private long _lastLicenseSeq;
+    private int _licensePolls;
+    /// <summary>The last notice fetched; the first reading after a connect is only recorded.</summary>
+    private long _noticeSeq;
+    private bool _noticesSeen;
+    private bool _gameInFront;
+    private bool _unheard;
+    private (int, int) _target;
+    private bool _hdrAvailable;
+    private bool _noEncoder;
+    private bool _encoderPolled;
+    private ushort _eventsPortTaken;
+    private bool _watchingAudio;
+    private bool _customDialogOpen;
+    private bool _settingsLoaded;
+    private bool _gameListLoaded;
+    /// <summary>The games file could not be read, so it is never written back over.</summary>
+    private bool _gamesUnread;
+    // The stamps of the service's files as last seen (SettingsStamp).
+    private long _settingsWritten;
+    private long _gameListWritten;
+    private long _gamesWritten;
+    /// <summary>Whether the service was last told the window is away; null when not told.</summary>
+    private bool? _awaySaid;
+
+    /// Connect when not connected, then read the service's stats.
+    private async Task RefreshAsync()
+    {
+        if (_closed || _connecting) return;
+        if (!_connected)
+        {
+            _connecting = true;
+            try
+            {
+                if (!await ConnectAsync()) return;
+            }
+            finally { _connecting = false; }
+        }
+        await FetchStatsAsync();
+    }
+
+    /// Connects, starting the service beside the window the first time it is not running, and
+    /// reads what the window shows from it. A connect refused says why, once.
+    private async Task<bool> ConnectAsync()
+    {
+        var result = await _client.ConnectAsync();
+        if (result == GarmezaConnectResult.NotRunning && !_launchTried)
+        {
+            _launchTried = true;
+            var problem = ServiceLauncher.Start();
+            if (problem is not null)
+            {
+                _connectSaid = result;
+                Notices.Show(new Notice
+                {
+                    Title = problem == "missing"
+                        ? Language.Of("GARMEZA is not running.")
+                        : string.Format(CultureInfo.CurrentCulture,
+                            Language.Of("The GARMEZA service (garmeza) would not start ({0}). Reinstall GARMEZA and open it again."), problem),
+                    Detail = Language.Of("This window stays open and connects again as soon as GARMEZA is back."),
+                    Tone = NoticeTone.Problem,
+                    Key = "service",
+                    Standing = true,
+                    Copyable = true,
+                });
+                return false;
+            }
+            // A service just started takes a moment to listen.
+            for (int tries = 0; tries < 50 && result == GarmezaConnectResult.NotRunning && !_closed; tries++)
+            {
+                await Task.Delay(100);
+                result = await _client.ConnectAsync();
+            }
+        }
+        if (result != GarmezaConnectResult.Connected)
+        {
+            if (_connectSaid != result)
+            {
+                _connectSaid = result;
+                Notices.Show(new Notice
+                {
+                    Title = result switch
+                    {
+                        GarmezaConnectResult.NotOurs => Language.Of("A program that is not GARMEZA is answering in its place, so this window will not connect to it."),
+                        GarmezaConnectResult.Untrusted => Language.Of("Something run by another account on this PC is answering in GARMEZA's place, so this window will not connect to it."),
+                        GarmezaConnectResult.Elevated => Language.Of("GARMEZA is running as administrator, so this window cannot connect to it. Close this window and open GARMEZA from its tray icon."),
+                        GarmezaConnectResult.VersionMismatch => Language.Of("This window and the running GARMEZA came from different builds, so they cannot talk to each other. Exit GARMEZA from its tray icon, then open it again."),
+                        GarmezaConnectResult.Busy => Language.Of("GARMEZA is not responding right now"),
+                        _ => Language.Of("GARMEZA is not running."),
+                    },
+                    Detail = Language.Of("This window stays open and connects again as soon as GARMEZA is back."),
+                    Tone = NoticeTone.Problem,
+                    Key = "service",
+                    Standing = true,
+                    Copyable = true,
+                });
+            }
+            return false;
+        }
+        if (_closed)
+        {
+            await _client.DisconnectAsync();
+            return false;
+        }
+        _connected = true;
+        _connectSaid = null;
+        Notices.Clear("service");
+        WindowTrace.Say($"service: connected to process {_client.ServerProcessId}");
+        await LoadSettingsAsync();
+        await ReloadGameListAsync();
+        await LoadAudioDevicesAsync(false);
+        await LoadLicenseStatusAsync();
+        await LoadUpdateStatusAsync();
+        TellServiceWhereToNotify();
+        // Edits made while the service was away are sent now.
+        if (_settings.IsDirty || _gameList.IsDirty) ScheduleSave();
+        return _connected;
+    }
+
+    /// The link broke: everything waits until the next poll connects again.
+    private void ServiceGone()
+    {
+        if (!_connected) return;
+        _connected = false;
+        _noticesSeen = false;
+        _awaySaid = null;
+        _ = _client.DisconnectAsync();
+        WindowTrace.Say("service: the link broke");
+        if (_closed) return;
+        // While it is away, "not running" is what this notice already says.
+        _connectSaid = GarmezaConnectResult.NotRunning;
+        Notices.Show(new Notice
+        {
+            Title = Language.Of("GARMEZA is not responding right now"),
+            Detail = Language.Of("This window stays open and connects again as soon as GARMEZA is back."),
+            Tone = NoticeTone.Problem,
+            Key = "service",
+            Standing = true,
+        });
+    }
+
+    /// Whether a counter of the service's (files written, stars) moved since it was last seen.
+    private static bool FilesWritten(long seen, long now) => now != seen;
+
+    /// The notices the service raised since the last one fetched, shown as the window's own.
+    private async Task FetchNoticesAsync(long seq)
+    {
+        if (!_noticesSeen)
+        {
+            // What was said before this window connected is not said again.
+            _noticesSeen = true;
+            _noticeSeq = seq;
+            return;
+        }
+        if (seq == _noticeSeq) return;
+        // A service that started again counts from the beginning.
+        long after = seq < _noticeSeq ? 0 : _noticeSeq;
+        _noticeSeq = seq;
+        var reply = await AskAsync("NOTICES " + after.ToString(CultureInfo.InvariantCulture));
+        if (!reply.Ok) return;
+        var hands = NoticeHandsOfTheWindow();
+        foreach (var notice in ParseNotices(reply.Lines()))
+            ServiceNotices.Take(Notices, notice, hands, UpdatesOnScreen);
+    }
+
+    /// The NOTICES reply: each notice starts with its "seq=" line, then its key=value lines.
+    private static List<ServiceNotice> ParseNotices(IEnumerable<string> lines)
+    {
+        var notices = new List<ServiceNotice>();
+        ServiceNotice? notice = null;
+        foreach (var line in lines)
+        {
+            int eq = line.IndexOf('=');
+            if (eq < 0) continue;
+            string key = line[..eq], value = line[(eq + 1)..];
+            if (key == "seq")
+            {
+                if (notice is not null) notices.Add(notice);
+                notice = new ServiceNotice();
+                continue;
+            }
+            if (notice is null) continue;
+            notice = key switch
+            {
+                "kind" => notice with { Kind = value },
+                "key" => notice with { Key = value },
+                "title" => notice with { Title = value },
+                "detail" => notice with { Detail = value },
+                "path" => notice with { Path = value },
+                "update" => notice with { Update = value },
+                "fix" => notice with { Fix = value },
+                "program" => notice with { Program = value },
+                "click" => notice with { Click = value },
+                "warning" => notice with { Warning = value == "1" },
+                "progress" => notice with { Progress = value == "1" },
+                _ => notice,
+            };
+        }
+        if (notice is not null) notices.Add(notice);
+        return notices;
+    }
+
+    /// What a service notice's buttons and click do in this window.
+    private NoticeHands NoticeHandsOfTheWindow() => new(
+        Play: ShowPlayer,
+        Reveal: RevealInLibrary,
+        ShowInFolder: path => Chrome.ShowInExplorer(path),
+        OpenFile: path => OpensIn.Launch(path),
+        OpenLibrary: _ => _ = GoToPageAsync("library"),
+        OpenFolder: kind => Chrome.ShowInExplorer(FileKinds.FolderFor(_settings, kind)),
+        UpdateNow: () => _ = SendAsync("DOWNLOAD_UPDATE install"),
+        ShowUpdates: () => _ = GoToPageAsync("updates"),
+        ShowLicense: () => _ = GoToPageAsync("license"),
+        ShowPage: id => _ = GoToPageAsync(id),
+        Edit: ShowEditor,
+        RestartSteam: () => _ = SendAsync("RESTART_STEAM"),
+        ChooseScreen: () => _ = AskAsync("CHOOSE_SCREEN"));
+
+    /// Whether the Updates page is the one in front, which shows what update notices would say.
+    private bool UpdatesOnScreen =>
+        ReferenceEquals(PageHost.Content, _settingsPage) && SettingsShown?.Id == "updates";
+
+    /// Tells the service whether the window is away (hidden, minimized, or behind the game in front),
+    /// when that changed.
+    private void TellServiceIfAway()
+    {
+        if (!_connected) return;
+        bool away = !IsVisible || WindowState == WindowState.Minimized || (_gameInFront && !IsActive);
+        if (_awaySaid == away) return;
+        _awaySaid = away;
+        SendAway(away);
+    }
+
+    /// Tells the service whether its notices show in this window or on the desktop.
+    private void TellServiceWhereToNotify()
+    {
+        if (!_connected) return;
+        _ = AskAsync(IsVisible && WindowState != WindowState.Minimized ? "NOTIFY_IN window" : "NOTIFY_IN desktop");
+    }
+
     /// Read the service's stats and bring the window up to date with them.
     private async Task FetchStatsAsync()
     {

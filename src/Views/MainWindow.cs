@@ -150,4 +150,271 @@ public partial class MainWindow : Window
 			ServiceGone();
 		}
 	}
+
+    /// <summary>
+    /// Asks the service and hands back its reply. Unconnected, or when the link breaks on the way,
+    /// the reply is a NotRunning error, so callers read one kind of answer.
+    /// </summary>
+    private async Task<GarmezaResponse> AskAsync(string verb, string? payload = null)
+    {
+        if (_connected)
+        {
+            try
+            {
+                return await _client.SendAsync(verb, payload);
+            }
+            catch (IOException)
+            {
+                ServiceGone();
+            }
+        }
+        return new GarmezaResponse(false, "", "NotRunning", Language.Of("GARMEZA is not running."));
+    }
+
+    /// <summary>Sends a verb whose reply is only ok or not, and says a refusal.</summary>
+    private async Task SendAsync(string verb)
+    {
+        GarmezaResponse r = await AskAsync(verb);
+        if (!r.Ok && r.ErrorCode != "NotRunning")
+        {
+            Say(new Notice
+            {
+                Title = Language.Of(r.ErrorMessage),
+                Tone = NoticeTone.Problem,
+                Copyable = true,
+            });
+        }
+    }
+
+    /// <summary>Every change is saved 700 ms after the last one.</summary>
+    private void ScheduleSave()
+    {
+        _save.Stop();
+        _save.Start();
+    }
+
+    /// <summary>
+    /// A setting changed from outside the settings page. A change still going on (a slider being
+    /// dragged) waits for the debounced save; a finished one is saved at once.
+    /// </summary>
+    private async Task ApplySettingAsync(string key, string value, bool continuing)
+    {
+        _settings.Set(key, value);
+        if (continuing) return;
+        _save.Stop();
+        await SaveAsync();
+    }
+
+    /// <summary>
+    /// Sends what is pending of the settings, the game list and the games. What went through is
+    /// taken as saved, and the file's new stamp as known, so the next poll does not read back our
+    /// own write.
+    /// </summary>
+    private async Task SaveAsync()
+    {
+        if (!_settings.IsDirty && !_gameList.IsDirty) return;
+        if (!_connected)
+        {
+            // The edits stay pending and are sent once connected again.
+            Say(new Notice
+            {
+                Title = Language.Of("GARMEZA is not responding right now, so nothing can be saved. Try again in a moment."),
+                Tone = NoticeTone.Problem,
+                Key = "save",
+            });
+            return;
+        }
+        try
+        {
+            if (_settings.IsDirty)
+            {
+                var sent = _settings.Pending();
+                GarmezaResponse r = await _client.SendAsync("SET_CONFIG", _settings.PendingPayload());
+                if (!r.Ok)
+                {
+                    SaveRefused(r);
+                    return;
+                }
+                _settingsWritten = SettingsStamp.AfterSave(_settingsWritten, r.Lines());
+                _settings.Commit(sent);
+            }
+            if (_gameList.ListDirty)
+            {
+                var sent = _gameList.Snapshot();
+                GarmezaResponse r = await _client.SendAsync("SET_GAMELIST", _gameList.Payload());
+                if (!r.Ok)
+                {
+                    SaveRefused(r);
+                    return;
+                }
+                _gameListWritten = SettingsStamp.AfterSave(_gameListWritten, r.Lines(), "gamelist");
+                _gameList.Commit(sent);
+            }
+            // The games file is never written over when it could not be read.
+            if (_gameList.Games.IsDirty && !_gamesUnread)
+            {
+                var sent = _gameList.Games.Snapshot();
+                GarmezaResponse r = await _client.SendAsync("SET_GAMES", _gameList.Games.Payload());
+                if (!r.Ok)
+                {
+                    SaveRefused(r);
+                    return;
+                }
+                _gamesWritten = SettingsStamp.AfterSave(_gamesWritten, r.Lines(), "games");
+                _gameList.Games.Commit(sent);
+            }
+        }
+        catch (IOException)
+        {
+            ServiceGone();
+        }
+    }
+
+    private void SaveRefused(GarmezaResponse r) => Say(new Notice
+    {
+        Title = Language.Of(r.ErrorMessage),
+        Tone = NoticeTone.Problem,
+        Key = "save",
+        Copyable = true,
+    });
+
+    /// <summary>Reads the game list and the games' own settings from the service.</summary>
+    private async Task ReloadGameListAsync()
+    {
+        if (!_connected)
+        {
+            return;
+        }
+        try
+        {
+            GarmezaResponse list = await _client.SendAsync("GET_GAMELIST");
+            if (!list.Ok)
+            {
+                return;
+            }
+            GarmezaResponse games = await _client.SendAsync("GET_GAMES");
+            _gameList.Load(list.Payload);
+            _gamesUnread = !games.Ok;
+            if (games.Ok)
+            {
+                _gameList.Games.Load(games.Payload);
+            }
+            _gameListLoaded = true;
+        }
+        catch (IOException)
+        {
+            ServiceGone();
+        }
+    }
+
+    /// <summary>
+    /// Reads the audio inputs and outputs. Read again (<paramref name="again"/>), it tells whether
+    /// they differ from before; the first time, whether they were read.
+    /// </summary>
+    private async Task<bool> LoadAudioDevicesAsync(bool again)
+    {
+        if (!_connected)
+        {
+            return false;
+        }
+        try
+        {
+            IReadOnlyList<AudioInput> inputs = await ListAudioDevicesAsync("AUDIO_INPUTS");
+            IReadOnlyList<AudioInput> outputs = await ListAudioDevicesAsync("AUDIO_OUTPUTS");
+            if (inputs == null || outputs == null)
+            {
+                return false;
+            }
+            bool moved = !inputs.SequenceEqual(_audioDevices.Inputs) || !outputs.SequenceEqual(_audioDevices.Outputs);
+            _audioDevices = _audioDevices with { Inputs = inputs, Outputs = outputs };
+            return !again || moved;
+        }
+        catch (IOException)
+        {
+            ServiceGone();
+            return false;
+        }
+    }
+
+    /// <summary>The programs running now, for the list of apps whose sound is recorded.</summary>
+    private async Task<IReadOnlyList<OpenProgram>> RunningAppsAsync()
+    {
+        List<OpenProgram> programs = new List<OpenProgram>();
+        GarmezaResponse r = await AskAsync("RUNNING_APPS");
+        if (!r.Ok)
+        {
+            return programs;
+        }
+        foreach (string line in r.Lines())
+        {
+            string[] parts = line.Split('\t');
+            if (parts.Length >= 3 && parts[1].Length > 0)
+            {
+                programs.Add(new OpenProgram(parts[0], parts[1], parts[2]));
+            }
+        }
+        return programs;
+    }
+
+    private async Task LoadLicenseStatusAsync()
+    {
+        GarmezaResponse r = await AskAsync("LICENSE_STATUS");
+        if (!r.Ok)
+        {
+            return;
+        }
+        _license = LicenseStatus.Parse(r.Lines());
+        _settingsView.ShowLicense(_license);
+    }
+
+    private async Task LoadUpdateStatusAsync()
+    {
+        GarmezaResponse r = await AskAsync("UPDATE_STATUS");
+        if (!r.Ok)
+        {
+            return;
+        }
+        _updates = UpdateStatus.Parse(r.Lines());
+        _settingsView.ShowUpdates(_updates);
+    }
+
+    /// <summary>
+    /// Runs a licence verb and says how it went: a key that has ended (error code KeyEnded) is
+    /// told apart when the caller has words for it. The licence is read again either way.
+    /// </summary>
+    private async Task LicenseActionAsync(string verb, string done, string failed, string? ended = null)
+    {
+        GarmezaResponse r = await AskAsync(verb);
+        Say(r.Ok
+            ? new Notice { Title = done, Tone = NoticeTone.Done, Key = "license" }
+            : new Notice
+            {
+                Title = ended != null && r.ErrorCode == "KeyEnded" ? ended : failed,
+                Detail = NoticeStack.Reason(r.ErrorMessage),
+                Tone = NoticeTone.Problem,
+                Key = "license",
+                Copyable = true,
+            });
+        await LoadLicenseStatusAsync();
+    }
+
+    /// <summary>The profiles and presets the service has, for the Library management page.</summary>
+    private async Task LoadLibraryAsync()
+    {
+        GarmezaResponse r = await AskAsync("LIBRARY");
+        if (r.Ok)
+        {
+            _library = LibraryState.Parse(r.Lines());
+        }
+    }
+
+    /// <summary>How the desktop binds the hotkeys, as the service sees it; null when it does not say.</summary>
+    private async Task ReadDesktopKeysAsync()
+    {
+        GarmezaResponse r = await AskAsync("DESKTOP_KEYS");
+        if (r.Ok)
+        {
+            _settingsView.DesktopKeys = DesktopKeys.Parse(r.Payload);
+        }
+    }
 }

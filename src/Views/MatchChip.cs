@@ -39,7 +39,7 @@ public static class MatchChip {
             Background = Blank, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
         bool champion = match.League && LeaguePictures.Obtainable(LeaguePictures.Art.Champion, me.Key);
-        bool dota = match.Dota && me.Key.Length > 0 && DotaPictures.Obtainable(me.Key, heroes: false);
+        bool dota = match.Dota && me.Key.Length > 0 && DotaPictures.Obtainable(me.Key, tall: false);
         string hanzi = champion || (dota && me.Champion.Length > 0) ? me.Champion : global::Garmeza.Gui.Settings.PlayHistory.GameName(match.Game);
         // The placeholder is the first character of the champion or hero name, or of the game name
         // when there is no picture of the player's character.

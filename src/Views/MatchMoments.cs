@@ -21,6 +21,13 @@ public static class MatchMoments
         return who.Length >= 2 ? moment.Id == "lol.kill" ? who[1] : who[0] : "";
     }
 
+    /// <summary>The other player as shown: a Riot ID ("Name#TAG") by its name alone.</summary>
+    public static string Called(string other)
+    {
+        var hash = other.IndexOf('#');
+        return hash > 0 ? other[..hash].Trim() : other;
+    }
+
     public static double?[] Rounds(MatchSummary match, IReadOnlyList<GameEvent> events)
     {
         var found = new double?[match.Rounds.Count];

@@ -1154,6 +1154,9 @@ public static partial class MatchPanel
     /// <summary>The sheet's width: a fixed one on a flush card, the heading's width otherwise.</summary>
     private static double BoardWidth(Choices choices) => choices.Flush ? 387 : HeadWidth;
 
+    /// <summary>The heading's width: the pane's inside.</summary>
+    private static double HeadWidth => MatchPane.Inside;
+
     /// <summary>A round's cell, made a button that moves the timeline to the round where its moment is known;
     ///     its rim lights on hover and on focus.</summary>
     private static void RoundGoes(int at, Border cell, string said, Choices choices)
@@ -1261,7 +1264,7 @@ public static partial class MatchPanel
 
         foreach (var kind in kinds)
         {
-            legend.Children.Add(Key(kind, !hidden.Contains(kind.Id), show));
+            legend.Children.Add(LegendKey(kind, !hidden.Contains(kind.Id), show));
         }
         return new StackPanel { Children = { legend, bulk } };
     }
@@ -1280,7 +1283,7 @@ public static partial class MatchPanel
     }
 
     /// <summary>A key toggles its kind: shown at full strength, hidden faded, and its tip and name say which.</summary>
-    private static Button Key(GameEvent kind, bool shown, Action<string, bool> show)
+    private static Button LegendKey(GameEvent kind, bool shown, Action<string, bool> show)
     {
         var button = new Button
         {
@@ -1314,7 +1317,7 @@ public static partial class MatchPanel
         {
             MomentHead.Draw(
                 context, Bounds.Width / 2, Bounds.Height / 2 + 10, 0, GameEventText.Colour(_kind),
-                GameEventText.Mark(_kind), 0, FontFamily.Default, false, size: 20, rotation: 0, spread: 2);
+                GameEventText.Mark(_kind), 0, FontFamily.Default, false, size: 20, point: 0, overlap: 2);
         }
     }
 }

@@ -835,7 +835,7 @@ public static class MatchSheet
     }
 
     /// <summary>One of the shipped marks, in the given colour and size.</summary>
-    private static Control Glyph(MomentMark mark, IBrush colour, double size) => new Path
+    private static Control Glyph(MomentMark mark, IBrush colour, double size) => new Avalonia.Controls.Shapes.Path
     {
         Data = Avalonia.Media.StreamGeometry.Parse(EventIcons.Paths[mark]),
         Fill = Palette.OnGround(colour),

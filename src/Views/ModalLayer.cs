@@ -29,7 +29,7 @@ public sealed class ModalLayer : Panel
 
     public ModalCard Top => _stack.Count > 0 ? _stack[^1].Card : null;
 
-    public static ModalLayer For(Visual control) => (TopLevel.GetTopLevel(control) as MainWindow)?.Cards;
+    public static ModalLayer For(Visual control) => (TopLevel.GetTopLevel(control) as MainWindow)?.Modals;
 
     /// Shows the card and completes when it closes.
     public async Task ShowAsync(ModalCard card)
@@ -64,6 +64,8 @@ public sealed class ModalLayer : Panel
         var covered = Top;
         _stack.Add((card, backdrop));
         Children.Add(backdrop);
+        // The layer shows only while it holds a card, so the page takes input the rest of the time.
+        IsVisible = true;
         if (covered != null)
         {
             // Only the top card stays visible. Cards underneath are hidden until the card covering
@@ -128,6 +130,7 @@ public sealed class ModalLayer : Panel
         // leaves the stack intact.
         _stack.RemoveAll(entry => entry.Card == card);
         Children.Remove(backdrop);
+        IsVisible = _stack.Count > 0;
 
         if (_stack.Count > 0)
         {
@@ -173,7 +176,7 @@ public sealed class ModalLayer : Panel
 
     /// Shows the card in a borderless, transparent window of its own and completes
     /// when it closes.
-    public static async Task HostAsync(ModalCard card, Window owner, bool topmost)
+    public static async Task HostAsync(ModalCard card, Window owner, bool topmost = false)
     {
         var done = new TaskCompletionSource();
         card.Closed += () => done.TrySetResult();

@@ -94,6 +94,39 @@ public static partial class NavMarks
     }
 
     /// <summary>
+    /// Carries the picked row's mark from <paramref name="away"/> above its rest (below, when
+    /// negative) down to its rest, frame by frame; a newer move of the same mark takes over.
+    /// </summary>
+    static void Go(RadioButton row, Border mark, double away)
+    {
+        var travel = Travels.GetValue(mark, _ => new Travel { Rest = mark.Margin });
+        // The rest is read only while the mark stands still, never from a margin mid-travel.
+        if (!travel.Going) travel.Rest = mark.Margin;
+        var ticket = ++travel.Ticket;
+        if (TopLevel.GetTopLevel(row) is not { } top)
+        {
+            travel.Going = false;
+            mark.Margin = travel.Rest;
+            return;
+        }
+        travel.Going = true;
+        mark.Margin = At(travel.Rest, away, 0);
+        TimeSpan? start = null;
+        top.RequestAnimationFrame(Step);
+
+        void Step(TimeSpan now)
+        {
+            if (ticket != travel.Ticket) return;
+            start ??= now;
+            var done = ProgressForTest?.Invoke()
+                ?? Math.Min(1, (now - start.Value).TotalMilliseconds / Settings.Motion.Normal.TotalMilliseconds);
+            mark.Margin = At(travel.Rest, away, done);
+            if (done < 1) top.RequestAnimationFrame(Step);
+            else travel.Going = false;
+        }
+    }
+
+    /// <summary>
     /// The margin a mark has at a point of its travel: eased in and out from
     /// <paramref name="away"/> off its rest down to its rest.
     /// </summary>

@@ -4,9 +4,11 @@ using System.Collections.Generic;
 namespace Garmeza.Gui.Views;
 
 /// <summary>
-/// Closes defaults to true, so a button dismisses its notice unless it says otherwise.
+/// Closes defaults to true, so a button dismisses its notice unless it says otherwise. Accented
+/// true makes this the accent button; false keeps it plain; left null, the first action is the
+/// accent one unless another asks for it.
 /// </summary>
-public sealed record NoticeAction(string Label, Action Run, bool Closes = true, bool Navigates = false);
+public sealed record NoticeAction(string Label, Action Run, bool Closes = true, bool Navigates = false, bool? Accented = null);
 
 public sealed class Notice
 {

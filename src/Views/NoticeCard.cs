@@ -12,6 +12,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -50,6 +51,46 @@ public sealed class NoticeCard : Border
     public event Action<NoticeCard>? Dismissed;
     public event Action<NoticeCard>? Finished;
     public event Action? HoverChanged;
+
+    public NoticeCard()
+    {
+        Padding = new Thickness(16, 14, 16, 14);
+        CornerRadius = new CornerRadius(8);
+        BorderThickness = new Thickness(1);
+        this[!BackgroundProperty] = new DynamicResourceExtension("ModalBrush");
+        Focusable = true;
+
+        _text = new StackPanel();
+        _body = new DockPanel { Children = { _text } };
+        _crossInk = new TextBlock { Text = "\uE6D3", FontFamily = Icons.Font, FontSize = 12, Opacity = 0.62 };
+        _cross = new Button
+        {
+            Content = _crossInk,
+            Template = CrossTemplate(),
+            Width = 22,
+            Height = 22,
+            Padding = new Thickness(0),
+            Cursor = Hand,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top,
+            // In the card's top right corner, over its padding.
+            Margin = new Thickness(0, -8, -10, 0),
+            IsVisible = false,
+        };
+        Child = new Panel { Children = { _body, _cross } };
+
+        AddHandler(PointerPressedEvent, PressStarting, RoutingStrategies.Tunnel);
+        PointerPressed += Pressed;
+        PointerReleased += Released;
+        PointerEntered += Entered;
+        PointerExited += Exited;
+        KeyDown += KeyPressed;
+        PropertyChanged += CardPropertyChanged;
+        _cross.PropertyChanged += CrossPropertyChanged;
+        _cross.Click += CrossClicked;
+        AttachedToVisualTree += Attached;
+        ActualThemeVariantChanged += ThemeChanged;
+    }
 
     public bool MovedInside
     {
@@ -147,9 +188,10 @@ public sealed class NoticeCard : Border
         // each time.
         _buttons.Clear();
         var first = true;
+        var asked = notice.Actions.Any(one => one.Accented == true);
         foreach (var action in notice.Actions)
         {
-            var button = Boxed(action.Label, first);
+            var button = Boxed(action.Label, action.Accented ?? (first && !asked));
             first = false;
             // A closing action raises Finished before it runs, so listeners see the card finish
             // even if the action opens something new.

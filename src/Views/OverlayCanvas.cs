@@ -246,7 +246,7 @@ public abstract class OverlayCanvas : Control
     public override void Render(DrawingContext context)
     {
         var whole = new Rect(Bounds.Size);
-        using (context.PushClip(new(whole, Corners)))
+        using (context.PushClip(new RoundedRect(whole, Corners)))
         {
             if (!_bare) context.FillRectangle(Fill, whole);
             if (!_bare && _picture is { Size.Width: > 0, Size.Height: > 0 } picture) context.DrawImage(picture, Cover(picture.Size, whole.Size), whole);

@@ -67,6 +67,47 @@ public static partial class PictureEdits
     public static (KeptPictureEdit Edit, bool Current)? Read(string path) => ReadFrom(FileFor(path), path);
     public static (KeptPictureEdit Edit, bool Current)? ReadUnsaved(string path) => ReadFrom(UnsavedFor(path), path);
 
+    // The record written with the picture's stamp as it stands; false when the picture can't be
+    // read or the record can't be written.
+    private static bool WriteTo(string file, string path, KeptPictureEdit edit)
+    {
+        if (Stamp(path) is not { } stamp) return false;
+        lock (Writing)
+        {
+            try
+            {
+                Directory.CreateDirectory(Folder);
+                WholeFile.WriteAllText(file, ToJson(path, edit, stamp));
+                _byStamp = null;
+                return true;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
+    // The record in a file, and whether the picture still stands as the record left it.
+    private static (KeptPictureEdit Edit, bool Current)? ReadFrom(string file, string path)
+    {
+        if (!File.Exists(file) || FromJson(SafeRead(file), out _, out var stamp) is not { } edit) return null;
+        return (edit, Stamp(path) == stamp);
+    }
+
+    // A picture moved or renamed outside this app: the record of the same size and write time whose
+    // own picture is gone is carried over to this name.
+    private static (KeptPictureEdit Edit, bool Current)? Adopt(string path)
+    {
+        if (Stamp(path) is not { } stamp) return null;
+        string? file;
+        lock (Writing)
+        {
+            _byStamp ??= Stamps();
+            if (!_byStamp.TryGetValue(stamp, out file)) return null;
+        }
+        if (FromJson(SafeRead(file), out var was, out _) is null || File.Exists(was)) return null;
+        Rename(was, path);
+        return ReadFrom(FileFor(path), path);
+    }
+
     /// <summary>The edit still to hold for <paramref name="path"/>, if one is: the picture as it
     /// stands is the picture the edit left it at, so an edit made outside this app can never be
     /// held over. An edit recorded before the original was kept for this — made after it emptied,

@@ -8,6 +8,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Garmeza.Gui.Settings;
 using Brushes = Avalonia.Media.Brushes;
 
@@ -110,7 +111,7 @@ public static partial class PlayRows
 		(double reading, double beats, double story, double title) = Columns(thin);
 		(double heroes, double players) = Detail(thin);
 		Control picture = Picture(match, reading, row.Game);
-		string place = Where(match, includeMap: true, includeMode: true);
+		string place = Where(match, map: true, mode: true);
 		string titleText, text;
 		// The outcome words win the title. With no outcome, the title stays empty when there is a
 		// place to show, and becomes "Match" only when there is neither.
@@ -121,11 +122,11 @@ public static partial class PlayRows
 		// line, so it is not shown twice.
 		if (hands.Open is not null && titleText.Length == 0 && !match.League)
 		{
-			mode = MatchPanel.CardMode(match, allowRocket: false);
+			mode = MatchPanel.CardMode(match, tall: false);
 			if (mode is not null)
 			{
 				titleText = mode;
-				place = Where(match, includeMap: true, includeMode: false);
+				place = Where(match, map: true, mode: false);
 			}
 		}
 		// Failing a mode, the map or arena name becomes the title, and the place line keeps only
@@ -133,7 +134,7 @@ public static partial class PlayRows
 		if (mode is null && hands.Open is not null && titleText.Length == 0 && !match.League && match.Map.Length > 0)
 		{
 			titleText = match.Rocket ? MatchChip.ArenaName(match.Map) : MatchChip.MapName(match.Map);
-			place = Where(match, includeMap: false, includeMode: true);
+			place = Where(match, map: false, mode: true);
 		}
 		text = match.Length > 0 ? LibraryView.Clock(match.Length) : "";
 		if (!match.League)
@@ -149,7 +150,7 @@ public static partial class PlayRows
 				if (probe.DesiredSize.Width > beats) place = place.Substring(0, cut);
 			}
 		}
-		TextBlock score = Words(titleText, thin ? 14 : 15, FontWeight.SemiBold, foreground: null, accent: Display.Kind.Result);
+		TextBlock score = Words(titleText, thin ? 14 : 15, FontWeight.SemiBold, brush: null, kind: Display.Kind.Result);
 		// In the Studio, the outcome title is tinted to suit its chip's ground. Silver chips use
 		// the page colour instead.
 		IBrush? onGround = Studio(hands) && !suppliers && words.Length > 0 && titleText == words
@@ -185,7 +186,7 @@ public static partial class PlayRows
 		if (match.League && me is not null)
 		{
 			StackPanel strip = new() { Orientation = Orientation.Horizontal, Spacing = 14 };
-			strip.Children.Add(Items(me, heroes, names: !match.Arena));
+			strip.Children.Add(Items(me, heroes, trinket: !match.Arena));
 			strip.Children.Add(match.Arena ? Partners(match, me, players) : Teams(match, players));
 			strip.Children.Add(Loadout(me, heroes));
 			storyColumn = strip;
@@ -211,6 +212,31 @@ public static partial class PlayRows
 		double tileHeight = Math.Round(tileWidth * 117 / 208);
 		HashSet<string> chipped = new(StringComparer.Ordinal);
 		int run = 0;
+		// One tile a file, put before the given slot or at the end; with chips, a match gets one
+		// chip across the tiles.
+		void ShowFirst(IEnumerable<SavedFile> some, Control? before)
+		{
+			foreach (var file in some)
+			{
+				var tile = Tile(file, order ?? files, hands, tileWidth, tileHeight, cancel, chips ? known : null, chipped);
+				if (before is null) panel.Children.Add(tile);
+				else panel.Children.Insert(panel.Children.IndexOf(before), tile);
+			}
+		}
+		// The first 48 at once, the rest 48 at a time on later passes of the UI thread; a newer run,
+		// a cancel or a removed anchor ends the chain.
+		void Show(List<SavedFile> some, Control? before)
+		{
+			int mine = ++run;
+			void Next(int from) => Dispatcher.UIThread.Post(() =>
+			{
+				if (mine != run || cancel.IsCancellationRequested || before is not null && !panel.Children.Contains(before)) return;
+				ShowFirst(some.Skip(from).Take(48), before);
+				if (from + 48 < some.Count) Next(from + 48);
+			}, DispatcherPriority.Background);
+			ShowFirst(some.Take(48), before);
+			if (some.Count > 48) Next(48);
+		}
 		// When the files fit within the limit there is no rest tile and no fold tile. Only this
 		// branch returns early, and the rest of the method wires up the unfolding.
 		if (files.Count <= most) { Show(files.ToList(), null); return; }
@@ -255,32 +281,49 @@ public static partial class PlayRows
 			if (!Primary(e)) return;
 			// A double click opens the gallery instead of unfolding. Marking the event handled
 			// keeps the press from reaching controls behind the tile.
-			if (e.ClickCount == 2) { e.Handled = true; (opened ?? Gallery.Of(hands))(true); return; }
-			frame.IsVisible = false;
-			rest.IsVisible = false;
-			// The fold slot is placed directly after the rest slot, so IndexOf(restSlot) must find
-			// it in the panel. restSlot is added at the end of this method, before any press can
-			// happen.
-			panel.Children.Insert(panel.Children.IndexOf(restSlot) + 1, foldSlot);
+			if (e.ClickCount == 2) { e.Handled = true; (opened ?? Gallery)(true); return; }
+			Unfold();
 		};
 		fold.PointerPressed += (_, e) =>
 		{
 			if (!Primary(e)) return;
-			if (e.ClickCount == 2) { e.Handled = true; (opened ?? Gallery.Of(hands))(true); return; }
+			if (e.ClickCount == 2) { e.Handled = true; (opened ?? Gallery)(true); return; }
+			Fold();
+		};
+		// The hidden files play from the first of them, as a gallery of the whole order.
+		void Gallery(bool _) => hands.Play(files[most], order ?? files);
+		void Unfold()
+		{
+			frame.IsVisible = false;
+			rest.IsVisible = false;
+			// The fold slot is placed directly after the rest slot, so IndexOf(restSlot) must find
+			// it in the panel. restSlot is added at the end of this method, before any press can
+			// happen. The hidden files' tiles go in between.
+			panel.Children.Insert(panel.Children.IndexOf(restSlot) + 1, foldSlot);
+			Show(hidden, foldSlot);
+		}
+		void Fold()
+		{
+			// Closing stops any batch still coming, takes the unfolded tiles out again and shows
+			// the rest tile.
+			run++;
 			foldFrame.IsVisible = false;
 			rest.IsVisible = true;
-			// Closing removes only the fold slot and shows the rest tile again. The hidden tiles
-			// are not rebuilt or removed here.
+			for (var at = panel.Children.IndexOf(foldSlot) - 1; at > panel.Children.IndexOf(restSlot); at--)
+				panel.Children.RemoveAt(at);
 			panel.Children.Remove(foldSlot);
-		};
+		}
 		// The keyboard actions mirror the pointer presses, so unfolding and closing behave the
 		// same either way.
-		Keyed(rest, () => Language.Of("Show all"), () => { frame.IsVisible = false; rest.IsVisible = false; panel.Children.Insert(panel.Children.IndexOf(restSlot) + 1, foldSlot); });
-		Keyed(fold, () => Language.Of("Close"), () => { foldFrame.IsVisible = false; rest.IsVisible = true; panel.Children.Remove(foldSlot); });
+		Keyed(rest, () => Language.Of("Show all"), Unfold);
+		Keyed(fold, () => Language.Of("Close"), Fold);
 		// The rest slot goes last, after the first most tiles, so the fold inserted after it lands
 		// at the end.
 		panel.Children.Add(restSlot);
 	}
+
+	/// <summary>Whether a press is the primary (left) button's.</summary>
+	private static bool Primary(PointerPressedEventArgs e) => e.GetCurrentPoint(e.Source as Visual).Properties.IsLeftButtonPressed;
 
 	/// <summary>The padded slot a tile sits in.</summary>
 	private static Border Slot(Control inside) => new()

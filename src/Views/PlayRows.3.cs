@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garmeza.Gui.Settings;
-using Icons = Garmeza.Gui.Style.Icons;
 
 namespace Garmeza.Gui.Views;
 
@@ -131,16 +130,14 @@ public static partial class PlayRows
         raised.PointerEntered += (_, _) => Raise(lifted, true);
         raised.PointerExited += (_, _) => Raise(lifted, false);
         var context = hands.Menu;
-        SpeakerPicker? picking = null;
         if (context is not null && hands.Picking is { } picked)
         {
-            picking = picked;
             tile.ContextMenu = context;
-            // The tunnel phase runs before the menu opens, so the shared picker's target is this
-            // tile when a menu item acts.
+            // The tunnel phase runs before the menu opens, so the shared menu acts on this tile's
+            // file when a menu item is chosen.
             tile.AddHandler(
                 InputElement.ContextRequestedEvent,
-                (_, _) => picked.Target = raised,
+                (_, _) => picked(file, order),
                 RoutingStrategies.Tunnel,
                 handledEventsToo: false);
         }
@@ -164,7 +161,7 @@ public static partial class PlayRows
     }
 
     /// <summary>Whether the pointer position can be asked for.</summary>
-    public static bool CursorChecked => ogc;
+    public static bool CursorChecked => OperatingSystem.IsWindows();
 
     /// <summary>Whether the pointer is over <paramref name="control"/>.</summary>
     public static bool UnderCursor(Control control) => Under(control);
@@ -279,6 +276,8 @@ public static partial class PlayRows
         CancellationToken cancel, DateTime? under = null)
     {
         var info = new FileInfo(file.Path);
+        // The day is left out under a heading of the same day.
+        void Show(MediaDetails? read) => facts.Text = LibraryView.Facts(info, read, dated, under?.Date != info.LastWriteTime.Date);
         // The facts show their unprobed form right away. A failed or cancelled probe leaves them
         // that way.
         Show(null);
@@ -315,12 +314,12 @@ public static partial class PlayRows
         };
         var over = false;
         // The star shows while the pointer is over the picture, and always for a favourite.
-        void Visible() { box.Opacity = over || stars.Has(path) ? 1 : 0; }
+        void Visible() { box.Opacity = over || stars.Contains(path) ? 1 : 0; }
         picture.PointerEntered += (_, _) => { over = true; Visible(); };
         picture.PointerExited += (_, _) => { over = false; Visible(); };
         star.PointerPressed += (_, e) =>
         {
-            stars.Set(path, !stars.Has(path));
+            stars.Toggle(path);
             Visible();
             // Handled so toggling the star neither picks nor opens the tile.
             e.Handled = true;

@@ -211,13 +211,10 @@ public static partial class PlayRows
             PlayRows.Load(picture, file, cancel, BoxFor(width, height));
             if (marks) Marks(panel, file, height, cancel, false, marksWords);
         }
+        // The card opens a file of the order as the tile does, and pages through the same order.
         HoverPreview.Attach(shot, panel, file.Path, file.Version, cancel,
-            card => Previews.FillCard(panel, BoxFor(width, height), card, file.Path, file.Version),
-            () =>
-            {
-                var stack = Processor.Detail(file.Path, file.Version);
-                return stack is { Count: > 0 } && Previews.Frames(stack, ShotSize) is { Count: > 0 } frames ? frames : null;
-            }, null, HoverHands(hands, order));
+            path => hands.Play(order.FirstOrDefault(one => string.Equals(one.Path, path, StringComparison.OrdinalIgnoreCase)) ?? file, order),
+            () => order.Select(one => one.Path).ToList(), null, HoverHands(hands, order));
 
         bool over = false, keyed = false, washed = false;
         var lit = frame;
@@ -256,11 +253,25 @@ public static partial class PlayRows
         var open = new MenuItem { Header = Language.Of("Open") };
         open.Click += (_, _) => hands.Play(file, order);
         var edit = new MenuItem { Header = Language.Of("Edit") };
-        edit.Click += (_, _) => hands.Edit(file, order);
+        edit.Click += (_, _) => hands.Edit(file);
         var reveal = new MenuItem { Header = Language.Of("Show in Library") };
-        reveal.Click += (_, _) => hands.Note(file, order);
+        reveal.Click += (_, _) => hands.Reveal(file.Path);
         shot.ContextMenu = new ContextMenu { ItemsSource = new[] { open, edit, reveal } };
         return shot;
+    }
+
+    /// <summary>A card's hover preview of its clip, played and paged as that clip alone.</summary>
+    public static void Preview(Border frame, Avalonia.Controls.Panel layers, SavedFile clip, PlayHands hands, CancellationToken cancel)
+    {
+        IReadOnlyList<SavedFile> order = [clip];
+        HoverPreview.Attach(frame, layers, clip.Path, clip.Version, cancel, _ => hands.Play(clip, order), () => [clip.Path], null, HoverHands(hands, order));
+    }
+
+    /// <summary>Tells the shared menu which file it opens on, before it opens.</summary>
+    static void ShowMenu(Control face, SavedFile file, IReadOnlyList<SavedFile> order, ContextMenu menu, Action<SavedFile, IReadOnlyList<SavedFile>> picking, ContextRequestedEventArgs e)
+    {
+        if (face.ContextMenu != menu) face.ContextMenu = menu;
+        picking(file, order);
     }
 
     /// <summary>The menu and keys a file's hover preview shares with its thumbnail, or null when there is no menu or picking</summary>
@@ -308,7 +319,7 @@ public static partial class PlayRows
     public static int ShotSizeFor(double width) => width <= 208 ? 208 : width * 1.5 <= 416 ? 416 : width * 1.5 <= 640 ? 640 : 960;
 
     /// <summary>The thumbnail box for a tile of this size at the screen scale</summary>
-    public static Thumbnails.Box BoxFor(double width, double height) => Thumbnails.Box.Of(width, height, Thumbnails.Scale, settled: true);
+    public static Thumbnails.Box BoxFor(double width, double height) => Thumbnails.Box.Of(width, height, Thumbnails.Scale, fill: true);
 
     /// <summary>Draw a file's thumbnail into an image at a square size</summary>
     public static void Load(Image image, SavedFile file, CancellationToken cancel, int size = 208) => Load(image, file, cancel, Thumbnails.Box.Square(size));

@@ -56,6 +56,9 @@ public static partial class PlayRows
             ColumnDefinitions = new ColumnDefinitions($"{size},8,{size}"),
             RowDefinitions = new RowDefinitions($"{size},3,{size}")
         };
+        // Spells sit in square cups; runes (large) in round ones, a small inset shrinking the face.
+        void Add(LeaguePictures.Art art, string name, int row, int column, bool large = false, double small = 0)
+            => Emblem(grid, size, art, name, column, row, round: large, inset: small);
         var spells = me.Spell1.Length > 0 || me.Spell2.Length > 0;
         var runes = me.Keystone > 0 || me.SecondaryTree > 0;
         if (spells)

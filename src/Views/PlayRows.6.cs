@@ -161,6 +161,10 @@ public static partial class PlayRows
         return Kinds(row.Files);
     }
 
+    /// <summary>What one file is, as a key names it: its sort and its clock, with its day when asked.</summary>
+    public static string What(SavedFile file, bool dated)
+        => Language.Of(Noun(file.Kind)) + " " + (dated ? Day(file.Written) + " " : "") + Clock(file.Written);
+
     /// <summary>What these files are, counted by sort — a play's, or one match's.</summary>
     public static string Kinds(IEnumerable<SavedFile> files)
     {
@@ -468,35 +472,19 @@ public static partial class PlayRows
         };
         box.PointerEntered += (_, _) =>
         {
-            if (hands.Lit == file)
-            {
-                return;
-            }
             if (hands.Open == null)
             {
                 frame.IsVisible = true;
             }
         };
-        box.PointerExited += (_, _) =>
-        {
-            if (hands.Lit == file)
-            {
-                return;
-            }
-            frame.IsVisible = false;
-        };
+        box.PointerExited += (_, _) => frame.IsVisible = false;
         box.PointerPressed += (_, e) =>
         {
-            if (hands.Lit != null && hands.Lit != file)
-            {
-                return;
-            }
-            hands.Opening?.Invoke(files, file, box);
+            hands.Play(file, files);
             e.Handled = true;
         };
         KeyboardNavigation.SetIsTabStop(box, hands.Open == null);
-        Keyed(box, () => hands.Open(files, file),
-            () => hands.Remove(files, file), low => hands.Mark(files, file, low));
+        Keyed(box, () => What(file, false), () => hands.Play(file, files), on => frame.IsVisible = on);
         return box;
     }
 

@@ -22,6 +22,13 @@ public static partial class PlayRows
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     static extern bool GetCursorPos(out CursorPoint point);
 
+    /// <summary>The pointer's place as user32 gives it, in screen pixels.</summary>
+    private struct CursorPoint
+    {
+        public int X;
+        public int Y;
+    }
+
     public static double WideRow
     {
         get
@@ -107,7 +114,7 @@ public static partial class PlayRows
                 holder.Children.Add(sheet);
         }
         else
-            holder.Children.Add(MatchSheet.Banner(GamePicture(row.Game, 72), GameTitle(row.Game), null, Day(row.Start), picture: picture, close: Shut(close), cancel: cancel, kind: Kinds(files)));
+            holder.Children.Add(MatchSheet.Banner(GamePicture(row.Game, 72), GameTitle(row.Game), null, Day(row.Start), null, null, picture, null, Shut(close), cancel, Kinds(files)));
         if (files.Count > 0)
         {
             var tiles = new WrapPanel();
@@ -116,7 +123,7 @@ public static partial class PlayRows
             var all = restOpen;
 
             // Width -1 never equals a computed width, so the first FitClips call always refits.
-            tiles.Tag = new ClipFit(count, -1, room => Fill(tiles, files, hands, cancel, count, all, restOpened, chips, room));
+            tiles.Tag = new ClipFit(count, -1, room => Fill(tiles, files, hands, cancel, all ? files.Count : count, restOpened, chips, tileWidth: room));
             tiles.Margin = new Thickness(0, row.Match == null ? 0 : 16, -10, -14);
             holder.Children.Add(tiles);
         }
@@ -240,7 +247,7 @@ public static partial class PlayRows
         if (bare && run.Matches.Count > 0)
         {
             var stack = new StackPanel();
-            Build(stack, run, inside, hands, cancel, lets, render: true);
+            Build(stack, run, inside, hands, cancel, lets, touching: true);
             if (Studio(hands)) return StudioFrame(stack);
             return new Border { CornerRadius = new(3), BorderThickness = new(1), BorderBrush = Palette.SurfaceEdge, ClipToBounds = true, Background = Palette.Filled, Child = stack };
 
@@ -258,7 +265,7 @@ public static partial class PlayRows
             if (!built)
             {
                 built = true;
-                Build(body, run, inside, hands, cancel, lets, render: true);
+                Build(body, run, inside, hands, cancel, lets, touching: true);
             }
             body.IsVisible = true;
             turned?.Invoke(true);
@@ -303,7 +310,7 @@ public static partial class PlayRows
     // Summary line: the match and its date.
     static Control Head(PlayEntry run, Color tone, Control summary, Action? toggle, bool named, bool markable = false)
     {
-        var title = Words(named ? GameTitle(run.Game) : Clock(run.Start), 14.0, FontWeight.Normal, null, named ? Display.Kind.Sub : Display.Kind.Time);
+        var title = Words(named ? GameTitle(run.Game) : Clock(run.Start), 14.0, FontWeight.Normal, null, named ? Display.Kind.Heading : Display.Kind.Figure);
         if (named) TipWhenCut(title, GameTitle(run.Game));
         var at = new StackPanel
         {

@@ -1,5 +1,4 @@
 using Avalonia.Media.Imaging;
-using Garmeza.Core;
 
 namespace Garmeza.Gui.Views;
 

@@ -287,7 +287,7 @@ public sealed class RailTarget : Decorator
 	}
 
 	// The engine's state as a word and its colour.
-	static (string Label, IBrush? Colour) State(EngineStats? stats)
+	internal static (string Label, IBrush? Colour) State(EngineStats? stats)
 	{
 		// No state word when stopped or without an encoder; the line already says it, and the pair
 		// would repeat itself.

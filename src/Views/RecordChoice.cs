@@ -128,9 +128,9 @@ public static class RecordChoice
 					? list.Exclusions.FirstOrDefault(rule => rule.Enabled && rule.Kind == row.Kind && string.Equals(rule.Value, row.Value, StringComparison.OrdinalIgnoreCase))
 					: Exclusion(list, game, program, listed)) is null)
 			{
-				// Only these kinds are copied into an exclusion; any other row kind falls back to
-				// excluding the program's path.
-				if (row?.Kind is TargetKind.ExecutableName or TargetKind.ExecutablePath or TargetKind.GamePath)
+				// Only a row naming the program's path is copied into an exclusion; any other row
+				// kind falls back to excluding the program's path.
+				if (row?.Kind is TargetKind.ExecutablePath)
 					list.Exclusions.Add(new GameListEntry
 					{
 						Kind = row.Kind,

@@ -29,6 +29,7 @@ public static class RecycleBin
     [SupportedOSPlatform("windows")]
     public static Func<string, bool> Holding(IEnumerable<string> paths, DateTime sinceUtc)
     {
+        if (!OperatingSystem.IsWindows()) { return Trash.Taken(sinceUtc).ContainsKey; }
         // Volume roots are cached per full path, so the final check for each path does not call
         // into the OS again.
         var volumes = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
@@ -127,6 +128,7 @@ public static class RecycleBin
     {
         // A hook is set here, so the shell and the disk are not touched at all.
         if (Restoring is { } restoring) { return restoring(paths); }
+        if (!OperatingSystem.IsWindows()) { return Trash.Restore(paths, sinceUtc); }
         var want = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
         {

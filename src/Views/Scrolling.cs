@@ -36,7 +36,7 @@ public static class Scrolling
         uint notch = 3;
         // The out value counts lines per notch; a failed call leaves it untrusted, so it is reset
         // to three.
-        if (!SystemParametersInfo(104, 0, out notch, 0))
+        if (!OperatingSystem.IsWindows() || !SystemParametersInfo(104, 0, out notch, 0))
             notch = 3;
 
         // all ones is the setting that makes windows scroll a page per notch instead of by lines.

@@ -96,7 +96,7 @@ public static class ServiceNotices
         if (record.Kind == "export_done" && path.Length > 0)
         {
             actions.Add(new NoticeAction(Language.Of("Open"), () => hands.Play(path)));
-            actions.Add(new NoticeAction(Language.Of("Show in folder"), () => hands.ShowInFolder(path), IsDefault: false));
+            actions.Add(new NoticeAction(Language.Of("Show in folder"), () => hands.ShowInFolder(path), Accented: false));
         }
         if (record.Kind == "export_failed" && hands.ShowExport is { } export)
         {
@@ -115,11 +115,11 @@ public static class ServiceNotices
         {
             if (record.Update == "available")
             {
-                actions.Add(new NoticeAction(Language.Of("Download and install"), hands.UpdateNow, IsDefault: false));
+                actions.Add(new NoticeAction(Language.Of("Download and install"), hands.UpdateNow, Accented: false));
             }
             else if (record.Update == "downloaded")
             {
-                actions.Add(new NoticeAction(Language.Of("Install now"), hands.UpdateNow, IsDefault: false));
+                actions.Add(new NoticeAction(Language.Of("Install now"), hands.UpdateNow, Accented: false));
             }
         }
         if (holder) actions.Add(new NoticeAction(Language.Of("What changed"), hands.ShowUpdates));
@@ -133,13 +133,13 @@ public static class ServiceNotices
         {
             // The program is copied out so the button keeps the name this record gave it.
             var program = record.Program;
-            actions.Add(new NoticeAction(Language.Of("Exclude"), () => dontRecord(program), IsDefault: false));
+            actions.Add(new NoticeAction(Language.Of("Exclude"), () => dontRecord(program), Accented: false));
         }
         else if (record.Fix == "kde_popups" && hands.ShowKdePopups is { } show)
         {
-            actions.Add(new NoticeAction(Language.Of("Turn it off"), () => show(true), IsDefault: false));
+            actions.Add(new NoticeAction(Language.Of("Turn it off"), () => show(true), Accented: false));
             actions.Add(new NoticeAction(
-                Language.Of("Only turn it off for GARMEZA"), () => show(false), IsDefault: false));
+                Language.Of("Only turn it off for GARMEZA"), () => show(false), Accented: false));
         }
         else if (FixFor(record.Fix, hands) is { } answer)
         {
@@ -172,7 +172,7 @@ public static class ServiceNotices
         var tone = record.Warning || record.Kind == "replay_failed"
             || record.Update == "install_failed"
                 ? NoticeTone.Problem
-                : NoticeTone.Info;
+                : NoticeTone.Done;
         // A problem with a fix stays until it is answered, and so do the KDE popups and the
         // screen that was not kept.
         var standing = record.Kind is "kde_popups" or "screen_not_kept"
@@ -225,18 +225,18 @@ public static class ServiceNotices
             case "steam":
             {
                 var restart = hands.RestartSteam;
-                return restart is null ? null : new NoticeAction(Language.Of("Restart Steam"), restart, IsDefault: false);
+                return restart is null ? null : new NoticeAction(Language.Of("Restart Steam"), restart, Accented: false);
             }
             case "steam_start":
             {
                 var start = hands.StartSteam;
-                return start is null ? null : new NoticeAction(Language.Of("Start Steam"), start, IsDefault: false);
+                return start is null ? null : new NoticeAction(Language.Of("Start Steam"), start, Accented: false);
             }
             // Ask for the screen again.
             case "screen":
             {
                 var choose = hands.ChooseScreen;
-                return choose is null ? null : new NoticeAction(Language.Of("Choose again"), choose, IsDefault: false);
+                return choose is null ? null : new NoticeAction(Language.Of("Choose again"), choose, Accented: false);
             }
             default: return null;
         }
@@ -247,7 +247,7 @@ public static class ServiceNotices
     {
         // Every Windows page shares one button label; only the address differs.
         var open = hands.OpenWindowsSettings;
-        return open is null ? null : new NoticeAction(Language.Of("Windows Settings"), () => open(address), IsDefault: false);
+        return open is null ? null : new NoticeAction(Language.Of("Windows Settings"), () => open(address), Accented: false);
     }
 
     /// <summary>A notice for a desktop that does the showing, as key=value lines.

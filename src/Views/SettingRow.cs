@@ -94,7 +94,7 @@ public static class SettingRow
             if (e.Source is not Visual from || from.FindAncestorOfType<ComboBox>(true) is not { } reached)
                 return;
             foreach (var list in scope.GetLogicalDescendants().OfType<ComboBox>())
-                if (!Held.TryGetValue(list, out _) && (list.SelectedItem is not null || list == reached))
+                if (!Held.TryGetValue(list, out var _) && (list.SelectedItem is not null || list == reached))
                     Held.Add(list, Shows(list));
         }, RoutingStrategies.Bubble, true);
     }

@@ -22,7 +22,7 @@ public partial class SettingsView : UserControl
     {
         List<string> measured = [];
         foreach (SettingDescriptor descriptor in _category?.Settings ?? [])
-            if (descriptor.Kind is SettingKind.Microphone or SettingKind.AudioOutput or SettingKind.Webcam)
+            if (descriptor.Kind is SettingKind.AudioInput or SettingKind.AudioOutput or SettingKind.Webcam)
             {
                 IReadOnlyList<AudioInput> devices = _audioDevices.For(descriptor.Kind);
                 // A missing model or value counts as no current device. Only the webcam rule

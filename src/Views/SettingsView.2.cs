@@ -8,7 +8,6 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garmeza.Gui.Settings;
-using Garmeza.Gui.Support;
 
 namespace Garmeza.Gui.Views;
 

@@ -22,7 +22,7 @@ public partial class SettingsView : UserControl
         string current = _model.Value(key);
         switch (setting.Kind)
         {
-            case SettingKind.Number:
+            case SettingKind.Integer:
             {
                 decimal number;
                 if (!decimal.TryParse(current, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
@@ -45,8 +45,8 @@ public partial class SettingsView : UserControl
                 // the deletion prompt and can refuse it; other numbers save directly.
                 HeldNumber? held = null;
                 if (CleanupRules.MayDelete(key) && AskBeforeDeleting is { } deleting)
-                    held = new HeldNumber(spin, text => deleting(text),
-                        (reason) => ShowRefusal(setting, reason));
+                    held = new HeldNumber(spin, text => AskAsync(() => deleting(new Dictionary<string, string> { [key] = text })),
+                        text => { _model.Set(key, text); RefreshDetails(); });
                 if (held != null) _heldNumbers[key] = held;
 
                 // The value shown when the editor was built is captured once here, so SaveOnLeave
@@ -54,11 +54,11 @@ public partial class SettingsView : UserControl
                 decimal? shown = spin.Value;
                 SettingRow.SaveOnLeave(spin,
                     () => shown,
-                    (amount) => held?.BeingSaved(amount));
+                    (amount) => SaveNumber(key, held, amount));
                 return spin;
             }
 
-            case SettingKind.Toggle:
+            case SettingKind.Boolean:
             {
                 var toggle = new ToggleSwitch
                 {
@@ -86,11 +86,11 @@ public partial class SettingsView : UserControl
                 };
                 _toggles[key] = toggle;
 
-                // A setting naming this switch as its Companion is built inline beside the switch
+                // The setting this switch names as its InlineKey is built inline beside the switch
                 // and is only enabled while the switch is on.
                 var companion = SettingCatalog.Categories
                     .SelectMany(c => c.Settings)
-                    .FirstOrDefault(x => x.Companion == key);
+                    .FirstOrDefault(x => x.DottedKey == setting.InlineKey);
                 if (companion is not null)
                 {
                     Control beside;
@@ -123,14 +123,14 @@ public partial class SettingsView : UserControl
                 return Horizontal(toggle);
             }
 
-            case SettingKind.Enum:
+            case SettingKind.Choice:
             case SettingKind.LandingPage:
             {
                 var choices = setting.Kind == SettingKind.LandingPage
                     ? SettingCatalog.LandingPages() : setting.Choices;
                 var combo = new ComboBox
                 {
-                    ItemsSource = choices.Select(c => new ComboBoxItem { Content = c.Name, Tag = c.Key }).ToList(),
+                    ItemsSource = choices.Select(c => new ComboBoxItem { Content = c.Name, Tag = c.Value }).ToList(),
                     Width = 210,
                 };
                 combo.SelectedIndex = SettingRow.ChoiceShown(choices, key, current, setting.Fallback);
@@ -146,7 +146,7 @@ public partial class SettingsView : UserControl
                     // SelectedIndex is -1 while the list is cleared or nothing is chosen; there is
                     // no key to save then.
                     if (goingBack || combo.SelectedIndex < 0) return;
-                    var picked = choices[combo.SelectedIndex].Key;
+                    var picked = choices[combo.SelectedIndex].Value;
                     if (!await SaveSetting(key, picked))
                     {
                         goingBack = true;
@@ -161,7 +161,7 @@ public partial class SettingsView : UserControl
                 return combo;
             }
 
-            case SettingKind.Folder:
+            case SettingKind.Directory:
             {
                 var folder = KindOf(key).GetValueOrDefault();
                 var box = new TextBox
@@ -216,12 +216,9 @@ public partial class SettingsView : UserControl
                 {
                     // The folder is checked before opening, and a refusal is shown instead of
                     // opening anything.
-                    if (Folders.Might(folder, box.Text ?? "") is { } reason)
-                    {
-                        _ = ShowRefusal(setting, reason);
-                        return;
-                    }
-                    Log.TryOpen(Folders.ResolvedFor(folder, box.Text ?? ""));
+                    var typed = box.Text ?? "";
+                    if (!Chrome.ShowInExplorer(typed.Trim().Length > 0 ? typed : FileKinds.DefaultFolder(folder)))
+                        _ = ShowRefusal(setting, Language.Of("It may have been moved, renamed or deleted."));
                 };
                 var change = Chrome.PathButton(Language.Of("Change..."));
                 change.Click += async (_, _) =>
@@ -240,16 +237,23 @@ public partial class SettingsView : UserControl
                 return Horizontal(box, change, open);
             }
 
-            case SettingKind.Pair:
+            case SettingKind.Hotkey:
             {
                 // One stored value holds two hotkey slots; each commit saves both together, with
                 // the other slot taken from its box.
                 var (firstKeys, secondKeys) = Slots(current);
 
-                HotkeyBox Slot(string text) => new HotkeyBox { Text = text, Tag = key };
+                HotkeyBox Slot(string text, bool primary)
+                {
+                    var box = new HotkeyBox { Value = text, Tag = key, PollDevices = PollDevices, PollKeys = PollKeys };
+                    box.CapturingChanged += capturing => HotkeyCapturing?.Invoke(capturing);
+                    DesktopSlot(box, key, primary);
+                    return box;
+                }
 
-                HotkeyBox first = Slot(firstKeys);
-                HotkeyBox second = Slot(secondKeys);
+                HotkeyBox first = Slot(firstKeys, true);
+                HotkeyBox second = Slot(secondKeys, false);
+                Grid.SetColumn(second, 2);
 
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
                 grid.Children.Add(first);
@@ -260,16 +264,18 @@ public partial class SettingsView : UserControl
                 // while the clash check runs later.
                 bool besideSwitch = _besideSwitch;
 
-                void checkClash() => ShowHotkeyClash(warning, key, first.Text ?? "", second.Text ?? "", besideSwitch);
+                void checkClash() => ShowHotkeyClash(warning, key, first.Value, second.Value, besideSwitch);
 
                 first.Committed += (hotkey) =>
                 {
-                    _ = SaveSetting(key, HotkeyRows.Pair(hotkey, second.Text ?? ""));
+                    TakeFromOthers(key, hotkey);
+                    _ = SaveSetting(key, Join(hotkey, second.Value));
                     checkClash();
                 };
                 second.Committed += (hotkey) =>
                 {
-                    _ = SaveSetting(key, HotkeyRows.Pair(first.Text ?? "", hotkey));
+                    TakeFromOthers(key, hotkey);
+                    _ = SaveSetting(key, Join(first.Value, hotkey));
                     checkClash();
                 };
                 // Run once at build time so a clash already in saved settings is shown before any
@@ -279,9 +285,9 @@ public partial class SettingsView : UserControl
                 return holder;
             }
 
-            case SettingKind.Device:
-            case SettingKind.InputDevice:
-            case SettingKind.OutputDevice:
+            case SettingKind.Webcam:
+            case SettingKind.AudioInput:
+            case SettingKind.AudioOutput:
             {
                 var inputs = _audioDevices.For(setting.Kind);
                 var combo = new ComboBox
@@ -289,26 +295,18 @@ public partial class SettingsView : UserControl
                     ItemsSource = inputs,
                     Width = DevicePickerWidth(),
                     PlaceholderText = DevicePlaceholder(setting.Kind, inputs),
-                    ItemTemplate = new FuncDataTemplate<AudioInput>((input, _) =>
-                        new TextBlock
-                        {
-                            Text = input!.Name,
-                            Foreground = input.Gone
-                                ? Chrome.Brush(Chrome.Muted)
-                                : Chrome.Brush(Chrome.Text),
-                            TextTrimming = TextTrimming.CharacterEllipsis,
-                        }),
+                    ItemTemplate = new FuncDataTemplate<AudioInput>((input, _) => SettingRow.DeviceRow(input)),
                 };
                 combo.SelectedIndex = DevicePick(setting.Kind, inputs, current);
                 combo.SelectionChanged += async (_, _) =>
-                    await SaveSetting(key, combo.SelectedItem is AudioInput input ? input.Name : "");
+                    await SaveSetting(key, combo.SelectedItem is AudioInput input ? input.Id : "");
                 _devicePickers.Add(combo);
                 SettingRow.HoldOnUse(this);
                 DropDowns.Hang(combo, true);
                 return combo;
             }
 
-            case SettingKind.App:
+            case SettingKind.AudioApps:
             {
                 var button = new AppListButton(current, () => _model.Value(key))
                 {
@@ -318,7 +316,7 @@ public partial class SettingsView : UserControl
                 return button;
             }
 
-            case SettingKind.Placement:
+            case SettingKind.Display:
             {
                 var displays = PlacementDisplays;
                 var choices = new List<string> { Language.Of("Automatic") };
@@ -330,7 +328,7 @@ public partial class SettingsView : UserControl
                 if (usual) choices.Add(Language.Of("Inherited"));
 
                 int first = choices.Count;
-                choices.AddRange(displays.Select(m => m.Name));
+                choices.AddRange(displays.Select(m => m.Label));
 
                 var combo = new ComboBox
                 {
@@ -376,17 +374,17 @@ public partial class SettingsView : UserControl
                     Width = CornerWidth(),
                 };
                 var stored = _model.Value(cornerKey);
-                var here = corners.ToList().FindIndex(c => c.Key == stored);
+                var here = corners.ToList().FindIndex(c => c.Value == stored);
                 // An unknown stored corner shows the first corner without saving it.
                 corner.SelectedIndex = Math.Max(here, 0);
                 corner.SelectionChanged += async (_, _) =>
                 {
                     if (corner.SelectedIndex < 0) return;
-                    var picked = corners[corner.SelectedIndex].Key;
+                    var picked = corners[corner.SelectedIndex].Value;
                     if (await SaveSetting(cornerKey, picked))
                         stored = picked;
                     else
-                        corner.SelectedIndex = Math.Max(corners.ToList().FindIndex(c => c.Key == stored), 0);
+                        corner.SelectedIndex = Math.Max(corners.ToList().FindIndex(c => c.Value == stored), 0);
                 };
                 cornerOf = corner;
                 showCorner();
@@ -428,7 +426,7 @@ public partial class SettingsView : UserControl
                 return grid;
             }
 
-            case SettingKind.Preset:
+            case SettingKind.EncoderPreset:
             {
                 // Each codec keeps its own preset under "<section>.preset_<codec>", and an unset
                 // codec is treated as h264.
@@ -460,7 +458,7 @@ public partial class SettingsView : UserControl
                 if (combo.SelectedIndex < 0 && presets.Count > 0)
                 {
                     var fallback = presets.Select((preset, index) => (preset, index))
-                        .FirstOrDefault(pair => pair.preset.IsDefault);
+                        .FirstOrDefault(pair => pair.preset.Token == "default");
                     combo.SelectedIndex = fallback.preset is not null ? fallback.index : 0;
                     _model.Set(presetKey, presets[combo.SelectedIndex].Token);
                 }
@@ -501,7 +499,7 @@ public partial class SettingsView : UserControl
                 return grid;
             }
 
-            case SettingKind.Sidebar:
+            case SettingKind.ShownIn:
             {
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("62,62") };
                 var sidebar = NotificationToggle(setting.DottedKey, setting.Name, "Sidebar", "Show this row in the sidebar");
@@ -547,7 +545,7 @@ public partial class SettingsView : UserControl
                 return button;
             }
 
-            case SettingKind.Choice:
+            case SettingKind.Actions:
             {
                 var row = new WrapPanel
                 {
@@ -562,18 +560,14 @@ public partial class SettingsView : UserControl
                     // Copied so each click handler saves its own choice.
                     var chosen = choice;
                     var button = new Button { Content = chosen.Name, HorizontalContentAlignment = HorizontalAlignment.Center };
-                    button.Click += async (_, _) => await SaveSetting(key, chosen.Key);
+                    button.Click += (_, _) => ActionRequested?.Invoke(chosen.Value);
                     row.Children.Add(button);
                 }
 
                 return row;
             }
 
-            case SettingKind.Library:
-            case SettingKind.LibraryFolders:
-                return BuildLibraryRow(setting);
-
-            case SettingKind.Schedule:
+            case SettingKind.UpdateSchedule:
             {
                 var on = new ToggleSwitch
                 {
@@ -589,15 +583,16 @@ public partial class SettingsView : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 var stored = _model.Value("updates.frequency");
-                var matching = choices.ToList().FindIndex(choice => choice.Key == stored);
-                // An unknown stored frequency falls back to "midnight", or to the first choice if
-                // "midnight" is not listed.
+                var matching = choices.ToList().FindIndex(choice => choice.Value.Equals(stored, StringComparison.OrdinalIgnoreCase));
+                // An unknown stored frequency falls back to "daily", or to the first choice if
+                // "daily" is not listed.
                 every.SelectedIndex = matching < 0 ? Math.Max(0, choices.ToList().FindIndex(
-                    choice => choice.Key == "midnight")) : matching;
+                    choice => choice.Value == "daily")) : matching;
                 every.SelectionChanged += async (_, _) =>
-                    await SaveSettings(
-                        ("updates.check_periodically", on.IsChecked == true ? "true" : "false"),
-                        ("updates.frequency", choices[Math.Max(0, every.SelectedIndex)].Key));
+                {
+                    if (every.SelectedIndex >= 0 && every.SelectedIndex < choices.Count)
+                        await SaveSetting("updates.frequency", choices[every.SelectedIndex].Value);
+                };
 
                 _updateFrequency = every;
                 _toggles[key] = on;
@@ -614,21 +609,21 @@ public partial class SettingsView : UserControl
                 return volume;
             }
 
-            case SettingKind.Size:
-            case SettingKind.Duration:
+            case SettingKind.Multiplier:
+            case SettingKind.Gigabytes:
             {
                 HeldNumber? held = null;
                 // held is still null while Number runs, and is set just below; saves that happen
                 // before then go straight to SaveSetting.
                 var field = SettingRow.Number(setting, current, value =>
                 {
-                    if (held is not null) held.BeingSaved(value);
+                    if (held is not null) held.Change(value);
                     else _ = SaveSetting(key, value);
                 });
                 if (CleanupRules.MayDelete(key) && AskBeforeDeleting is { } deleting)
                 {
-                    held = new HeldNumber(field, text => deleting(text),
-                        (reason) => ShowRefusal(setting, reason));
+                    held = new HeldNumber(field, text => AskAsync(() => deleting(new Dictionary<string, string> { [key] = text })),
+                        text => { _model.Set(key, text); RefreshDetails(); });
                     _heldNumbers[key] = held;
                 }
                 field.Width = 210;
@@ -669,7 +664,7 @@ public partial class SettingsView : UserControl
                 return row;
             }
 
-            case SettingKind.Link:
+            case SettingKind.Page:
             {
                 var open = new Button
                 {

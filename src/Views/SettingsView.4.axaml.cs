@@ -91,6 +91,13 @@ public partial class SettingsView : UserControl
 
     void ExplainDesktopHotkeys()
     {
+        // Only a page of hotkeys, and only where the desktop holds them, says how they are set.
+        if (DesktopKeys is not { } keys || _category is not { } category
+            || !category.Settings.Any(setting => setting.Kind == SettingKind.Hotkey))
+            return;
+        HeadShown();
+        PageHead.Children.Add(new TextBlock { Text = DesktopHotkeysSay(keys), FontSize = 12, Opacity = 0.65, TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(1, PageHead.Children.Count > 0 ? 4 : 0, 0, 0) });
     }
 
     public static bool? TrayShown { set => phl = value; }

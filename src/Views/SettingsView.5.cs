@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
@@ -17,6 +23,155 @@ namespace Garmeza.Gui.Views;
 /// <summary>The settings screen, composed section by section.</summary>
 public partial class SettingsView : UserControl
 {
+    // The overlays page's own state: the clock its previews share, the test background's parts and
+    // the webcam the previews show.
+    OverlayClock? _overlayClock;
+    TestBackground? _overlaysBackground;
+    WebcamSource? _webcamSource;
+
+    /// card for drawing, with the grip on top; slim is the same card without the chip or the
+    /// info mark, for the card being dragged.
+    OverlayCard BuildOverlayCard(string id, string name, string glyph, SettingDescriptor enabled,
+                                 Control rows, bool slim = false)
+    {
+        var grip = new Grip();
+        AutomationProperties.SetName(grip, Language.Of("Drag left to put it on top, or right to put it under"));
+
+        var chip = Icons.Ink(glyph, 18, null);
+        chip.VerticalAlignment = VerticalAlignment.Center;
+        chip.HorizontalAlignment = HorizontalAlignment.Center;
+        chip.Opacity = 0.9;
+
+        var title = new TextBlock { Text = name, FontSize = 15, FontWeight = FontWeight.SemiBold,
+                                    TextTrimming = TextTrimming.CharacterEllipsis };
+        var head = new StackPanel { Orientation = Orientation.Horizontal, Children = { title } };
+        // The info mark and title tooltip appear only when the setting has a description; the slim
+        // card still builds the mark but hides it.
+        if (enabled.Description.Length > 0)
+        {
+            ToolTip.SetTip(title, enabled.Explains);
+            var info = Icons.Ink("\uEA88", 12, null);    // the "i" mark; the transparent wash below makes it hit-testable
+            info.Foreground = Palette.QuietMark;
+            info.Classes.Add("info");
+            var infoHit = new Border { Height = 18, VerticalAlignment = VerticalAlignment.Center,
+                                       Margin = new Avalonia.Thickness(7, 0, 0, 0),
+                                       Background = Brushes.Transparent, Child = info };
+            ToolTip.SetTip(infoHit, enabled.Explains);
+            // The mark stays in the header while hidden, presumably so both cards hold the same
+            // controls.
+            infoHit.IsVisible = !slim;
+            head.Children.Add(infoHit);
+        }
+        head.VerticalAlignment = VerticalAlignment.Center;
+
+        Control toggle = BuildEditor(enabled);
+        toggle.VerticalAlignment = VerticalAlignment.Center;
+        // The toggle's accessible description is left empty when there is nothing to explain.
+        SettingRow.Name(toggle, enabled.Name, enabled.Description.Length > 0 ? enabled.Explains : "");
+
+        // The columns are grip, chip, title, toggle and a fixed 12 at the end; the transparent
+        // background lets pointer events land on the whole row.
+        var headGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto,12"),
+                                  MinHeight = 44, Background = Brushes.Transparent,
+                                  // the whole row is the grip
+                                  Cursor = new Cursor(StandardCursorType.Hand) };
+        headGrid.Children.Add(grip);
+        var chipHost = new Border { Width = 26, Margin = new Avalonia.Thickness(0, 0, 8, 0), Child = chip,
+                                    IsVisible = !slim };
+        Grid.SetColumn(chipHost, 1);
+        headGrid.Children.Add(chipHost);
+        Grid.SetColumn(head, 2);
+        headGrid.Children.Add(head);
+        Grid.SetColumn(toggle, 3);
+        headGrid.Children.Add(toggle);
+        rows.Margin = new Avalonia.Thickness(12, 0, 12, 4);
+
+        // Lit is drawn under the header and starts hidden; Over turns it on and off as the pointer
+        // enters and leaves.
+        var lit = new Border { Background = Palette.Hover, IsVisible = false,
+                               CornerRadius = new CornerRadius(2, 2, 0, 0) };
+        var card = new OverlayCard(id, rows, grip)
+        {
+            Focusable = true,
+            Head = headGrid,
+            Toggle = toggle,
+            Title = title,
+            Lit = lit,
+            Sign = chip,
+            Background = Brushes.Transparent,   // the glass behind is seen right through the card
+            CornerRadius = new CornerRadius(3, 3, 0, 0),
+            BorderBrush = Palette.SurfaceEdge,
+            BorderThickness = new Avalonia.Thickness(1, 1, 1, 0),
+            Child = new Panel { Children = { lit, headGrid } }
+        };
+        card.PointerEntered += (_, _) => card.Over(true);
+        card.PointerExited += (_, _) => card.Over(false);
+        AutomationProperties.SetName(card, name);
+        AutomationProperties.SetControlTypeOverride(card, AutomationControlType.TabItem);
+        return card;
+    }
+
+    private async Task<(string? path, bool reset)> ChooseTestBackgroundAsync(SettingsModel model,
+                                                            bool chosen = false)
+    {
+        // Without a top-level window there is neither a modal layer nor a file picker to show, so
+        // the choice counts as cancelled.
+        var head = TopLevel.GetTopLevel(this);
+        if (head is null)
+        {
+            return (null, false);
+        }
+        // The choice card is only offered when Library stars have been handed over and no other
+        // modal is open; otherwise the computer's file picker opens straight away.
+        if (_libraryStars is { } stars)
+        {
+            var layer = ModalLayer.For(this);
+            if (layer is not null && !layer.IsOpen)
+            {
+                var way = new AddChoiceCard(Language.Of("Choose a test background"),
+                    chosen
+                        ? Language.Of("Back to your latest screenshot.") : null);
+                await layer.ShowAsync(way);
+                if (way.Reset)
+                {
+                    return (null, true);
+                }
+                if (way.Library is not { } yes)  // Escape or the scrim: nothing changes
+                {
+                    return (null, false);
+                }
+                // A false answer here falls through to the computer's file picker below.
+                if (yes)
+                {
+                    var pick = new LibraryPickCard(Language.Of("Choose a test background from the Library"),
+                        _ => Language.Of("Use"), model, stars,
+                        _libraryFolders?.Invoke() ?? new(), false, false);
+                    await layer.ShowAsync(pick);
+                    // Closing the Library card without a pick gives a null path, which the caller
+                    // treats as cancelled.
+                    return (pick.Result.Count > 0 ? pick.Result[0] : null, false);
+                }
+            }
+        }
+        var both = PreviewPictures.Pictures.Concat(PreviewPictures.Videos).ToList();
+        var chosen_ = await head.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = Language.Of("Choose a test background"),
+            AllowMultiple = false,
+            SuggestedStartLocation = await FolderAt(head, FileKinds.FolderFor(model, FileKind.Screenshot)),
+            FileTypeFilter =
+            [
+                new (Language.Of("Pictures and videos")) { Patterns = both },
+                new (Language.Of("Pictures"))            { Patterns = PreviewPictures.Pictures },
+                new (Language.Of("Videos"))              { Patterns = PreviewPictures.Videos }
+            ]
+        });
+        // A file with no local path, such as one from a non-local storage provider, comes back as
+        // null and is treated as cancelled.
+        return (chosen_.Count > 0 ? chosen_[0].TryGetLocalPath() : null, false);
+    }
+
+
     /// <summary>A `Key=Value` overlay line, lit while it is picked or under
     /// the cursor.</summary>
     private sealed partial class OverlayCard : Border

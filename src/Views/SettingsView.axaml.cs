@@ -53,14 +53,13 @@ public partial class SettingsView : UserControl
     Button? _originalsKey;
     static long? _savedStamp;
     bool _besideSwitch;
-    OverlayClock? _overlayClock;
     static bool _deckAsked;
     static DeckPlugin? _deckPlugin;
     static bool? _deckRunning;
     Func<string, string, Task<IReadOnlyList<string>>>? _listFiles;
     Func<IReadOnlyDictionary<string, string>, Task<bool>>? _confirmDelete;
     Action? _unpinned;
-    CardDeck? _overlayDeck;
+    Panel? _overlayDeck;
     Border? _overlayMarker;
     bool _besidePinned;
     Panel? _besideSpan;
@@ -68,12 +67,10 @@ public partial class SettingsView : UserControl
     bool _joinsPinned;
     static string? _placesGame;
     ComboBox? _placesPicker;
-    TestBackground? _overlaysBackground;
     static List<GameShelf>? _placeShelves;
     Control? _placesRow;
     Favorites? _libraryStars;
     Func<LibraryFolders>? _libraryFolders;
-    WebcamSource _webcamSource = new();
     static bool _portraitBlur;
     static Action<object>? _posted;
 

@@ -13,7 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
-using FoldSweep;
+using static Garmeza.Gui.Views.FoldSweep;
 using Garmeza.Gui.Settings;
 
 // One horizontal strip of cards laid end to end that can carry more than

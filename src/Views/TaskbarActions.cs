@@ -61,7 +61,7 @@ public static class TaskbarActions
         TaskbarCommand.TogglePause => Buffering(stats) ? TaskbarIcon.Pause : TaskbarIcon.Play,
         TaskbarCommand.SaveReplay => TaskbarIcon.Save,
         TaskbarCommand.SaveClip => TaskbarIcon.Clip,
-        TaskbarCommand.ToggleRecording => stats.Recording ? TaskbarIcon.Stop : TaskbarIcon.Record,
+        TaskbarCommand.ToggleRecording => stats.Recording ? TaskbarIcon.StopRecording : TaskbarIcon.Record,
         TaskbarCommand.Screenshot => TaskbarIcon.Camera,
         _ => TaskbarIcon.Play
     };

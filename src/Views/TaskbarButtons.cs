@@ -99,7 +99,8 @@ public sealed partial class TaskbarButtons : IDisposable
         _clicked = clicked;
         // Registered once; the taskbar sends this message each time it makes the window's button,
         // and zero means registering failed, which OnMessage checks for.
-        _buttonCreatedMessage = RegisterWindowMessageW("TaskbarButtonCreated");
+        if (OperatingSystem.IsWindows())
+            _buttonCreatedMessage = RegisterWindowMessageW("TaskbarButtonCreated");
     }
 
     /// <summary>

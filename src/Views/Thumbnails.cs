@@ -376,7 +376,7 @@ public static partial class Thumbnails
 		if (made != null)
 				return made;
 		if (await Posters.EarlyAsync(path, box.Largest, cancel).ConfigureAwait(false) is { } early)
-				return new Posters.Made(Posters.Fit(early, box, fill: true), null);
+				return new Posters.Made(Posters.Fit(early, box, letGo: true), null);
 		// Order of tries: a made poster, then an early frame fitted to cover the box, then the
 		// still that falls back to the shell.
 		return await Posters.StillAsync(path, box, size => Shell(path, size), cancel).ConfigureAwait(false);
@@ -384,7 +384,66 @@ public static partial class Thumbnails
 
 	/// <summary>The shell's picture of a file, at the size it can draw itself</summary>
 	private static Bitmap Shell(string path, int size)
-			=> Bgra((Func<int, nint> buffer, out int width, out int height) => TryRead(path, size, buffer, out width, out height));
+			=> OperatingSystem.IsWindows()
+				? Bgra((Func<int, nint> buffer, out int width, out int height) => TryRead(path, size, buffer, out width, out height))
+				: Decoded(path, size);
+
+	/// <summary>Where there is no shell to ask, the picture decoded here and cut down to the size</summary>
+	private static Bitmap Decoded(string path, int size)
+	{
+		try
+		{
+			using var file = File.OpenRead(path);
+			return Posters.Fit(new Bitmap(file), Box.Square(size), letGo: true);
+		}
+		catch (Exception)
+		{
+			return null;
+		}
+	}
+
+	/// <summary>IShellItemImageFactory::GetImage, the first method after IUnknown's three</summary>
+	private static unsafe int GetImage(nint item, SIZE size, int flags, out nint bitmap)
+	{
+		nint made = 0;
+		var call = (delegate* unmanaged[Stdcall]<nint, SIZE, int, nint*, int>)(*(nint**)item)[3];
+		var result = call(item, size, flags, &made);
+		bitmap = made;
+		return result;
+	}
+
+	/// <summary>Forget the pictures of files that are gone or moved, and the posters kept of them</summary>
+	public static void Forget(IEnumerable<string> paths)
+	{
+		var gone = paths.ToHashSet(StringComparer.OrdinalIgnoreCase);
+		var free = new List<Bitmap>();
+		lock (Gate)
+		{
+			foreach (var key in Cache.Keys.Where(key => gone.Contains(PathOf(key))).ToList())
+					Drop(key, free);
+		}
+		foreach (var picture in free)
+		{
+			picture.Dispose();
+			Interlocked.Increment(ref _freed);
+		}
+		Posters.Forget(gone);
+	}
+
+	/// <summary>A moved file is drawn afresh under its new name, so what was kept under the old one goes</summary>
+	public static void Move(IEnumerable<(string From, string To)> moved) => Forget(moved.Select(one => one.From));
+
+	/// <summary>Whether a file is HDR, where that is already known; null while it has not been read</summary>
+	public static bool? HdrCached(FileInfo file)
+			=> MediaInfo.TryKnown(file.FullName, VersionOf(file), out var details) ? details?.Hdr == true : null;
+
+	/// <summary>The path a cache key names: what comes before its size and version</summary>
+	private static string PathOf(string key)
+	{
+		var stem = key.LastIndexOf('|');
+		stem = stem < 0 ? key.Length : key.LastIndexOf('|', stem - 1);
+		return stem < 0 ? key : key[..stem];
+	}
 
 	/// <summary>Pixels already in the order Avalonia shows them in</summary>
 	private static Bitmap Bgra(PixelReader read)
@@ -568,7 +627,7 @@ public static partial class Thumbnails
 			// before giving up.
 			for (var tries = 0; tries < 40; tries++)
 			{
-				var got = Garmeza.Gui.Media.Native.rd_frame(context, pixels, width, height, width * 4, linear: 1, out _);
+				var got = Garmeza.Gui.Media.Native.rd_frame(context, pixels, width, height, width * 4, again: 1, out _);
 				if (got == 1)
 						return true;
 				if (got < 0)
@@ -592,6 +651,8 @@ public static partial class Thumbnails
 		// an HDR picture goes through the media library, which keeps the values the shell would clip
 		if (IsHdrPng(path) && Garmeza.Gui.Media.Clips.Available)
 				return TryReadHdr(path, size, buffer, out width, out height);
+		if (!OperatingSystem.IsWindows())
+				return false;
 		var guid = ShellItemImageFactoryId;
 		if (SHCreateItemFromParsingName(path, 0, ref guid, out var item) != 0 || item == 0)
 				return false;
@@ -666,7 +727,7 @@ public static partial class Thumbnails
 			if (bitmap != 0)
 					DeleteObject(bitmap);
 			if (item != 0)
-					Release(item);
+					Marshal.Release(item);
 		}
 	}
 

@@ -228,7 +228,7 @@ public sealed partial class Timeline:Control
                         curve=new(out_?Dragging.FadeOut:Dragging.FadeIn,-1,piece,null);
                     }
                 }
-            if(curve is{})return curve;
+            if(curve is{} found)return found;
         }
         bool onPlayhead=InView(_position)&&Math.Abs(x-X(_position))<=12;
         // Where several heads meet the pointer, the playhead steps aside.

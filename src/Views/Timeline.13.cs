@@ -136,7 +136,7 @@ public sealed partial class Timeline : Control
             _ => (-1, -1),
         };
         _levelHover = hit.What == Dragging.Level ? (hit.On, hit.Lane, hit.Piece) : (null, -1, -1);
-        _headsHover = HeadsNear(x, point.Y, include: true);
+        _headsHover = HeadsNear(x, point.Y, true);
         _momentHoverAt = _headsHover?[0].At ?? -1;
         _barHover = hit.What is Dragging.ViewStart or Dragging.ViewEnd or Dragging.View
             ? hit.What : Dragging.None;
@@ -483,77 +483,20 @@ public sealed partial class Timeline : Control
     }
 
     /// <summary>
-    /// Lays a piece across the strips between the one it was pressed on and the strip the
-    /// hand is now on, each strip keeping its own run of pictures so what it has got is
-    /// not gone for good if the hand swings back. The strip the hand is on is tried
-    /// first, so that where the two could both hold it the direct drag wins; from there it
-    /// grows outwards, each end a stop when it is full, and what does not fit anywhere
-    /// stays where it is rather than lifting at all. The tracks are written back even when
-    /// nothing new could be placed, because a run that was being restored above its own
-    /// place is partly back at that place still, and has to stand there.
+    /// Moves a pick that spans several strips: each strip's picked pieces move together,
+    /// each staying on its own strip.
     /// </summary>
     private void MoveAcross(Piece held, double at)
     {
-        if (!_carriedFrom.TryGetValue(_line, out var carried))
-        {
-            carried = _carryFrom ?? CarryFrom();
-            _carriedFrom[_line] = carried;
-        }
-        // How far the piece has moved from where it stood on the track it was first pressed on.
-        // IndexOf gives -1 when the piece is no longer there, and that is clamped to the first
-        // slot.
-        double delta = Math.Max(0, at - _grabbed)
-            - carried.Was[Math.Max(carried.Track.IndexOf(held), 0)];
-        // Strips already carried from are skipped, so each strip takes its share only once during
-        // a drag.
-        foreach (Line line in _lines.Where(run => !_carriedFrom.ContainsKey(run))
-            .ToList())
+        // Every picked piece moves by the same step on its own strip, and none goes before zero.
+        double step = Math.Max(0, at - _grabbed) - held.At;
+        step = Math.Max(step, -AllPieces.Where(IsPicked).Min(piece => piece.At));
+        foreach (Line line in _lines.Where(line => line.Pieces.Any(IsPicked)).ToList())
         {
             On(line, () =>
             {
-                while (CarryTarget(PointOf(line).Y) is { } to && _holding is { } gone)
-                {
-                    double direct = _dragging == Dragging.Move ? delta
-                        : Math.Max(0, at - _grabbed);
-                    Line? placed = null;
-                    void Place(Line run, double stop)
-                    {
-                        if (placed is not null) return;
-                        if (_dragging == Dragging.Move)
-                        {
-                            if (CarryIt(gone, run, direct - (_line == run ? 0 : stop))) placed = run;
-                        }
-                        else if (TransferGrab(gone, _line, run,
-                            stop + Math.Max(0, at - _grabbed))) placed = run;
-                        if (placed is null || run == line) return;
-                        _carriedFrom.TryAdd(run, _carryFrom ?? CarryFrom());
-                    }
-
-                    if (to == _line)
-                    {
-                        Place(_line, 0);
-                    }
-                    else
-                    {
-                        int step = Math.Sign(_lines.IndexOf(to) - _lines.IndexOf(_line));
-                        double behind = 0;
-                        // Each step outwards from the pressed strip adds one carry step of offset
-                        // to where the piece is tried.
-                        for (int at = _lines.IndexOf(_line); at != _lines.IndexOf(to) && placed is null;
-                             behind += _carryStep, at += step)
-                        {
-                            Line run = at + step == _lines.IndexOf(to) ? to : _lines[at + step];
-                            Place(run, behind + _carryStep);
-                        }
-
-                        Place(to, _carrySteps * _carryStep);
-                    }
-                    // Stopping when nothing was placed keeps the loop from spinning on a piece
-                    // that has no room anywhere.
-                    if (placed is null) break;
-                    MoveTo(at);
-                }
-                foreach (Line line in _lines) SpreadTheTrackNames(line);
+                foreach (Piece piece in _pieces.Where(IsPicked)) piece.At += step;
+                Hold();
             });
         }
         _carryAt = double.NaN;

@@ -365,7 +365,7 @@ public sealed partial class Timeline : Control
                                 // An unmoved press or a pick seeks to where it was pressed,
                                 // applying the seek that was held back until release.
                                 Position = _pressSeek;
-                                SaySeek(_pressSeek, announce: false);
+                                SaySeek(_pressSeek, false);
                                 SayScrubbing(false);
                                 break;
 
@@ -377,7 +377,7 @@ public sealed partial class Timeline : Control
                             case Dragging.Opacity:
                                 // Its value comes back only once the gesture has let go, and one that
                                 // only pressed has nothing new to read.
-                                SaySeek(_position, announce: false);
+                                SaySeek(_position, false);
                                 break;
 
                             case Dragging.None:
@@ -389,7 +389,7 @@ public sealed partial class Timeline : Control
 
                             default:
                                 // The head may have moved onto a frame, so say where it stopped.
-                                SaySeek(_position, announce: false);
+                                SaySeek(_position, false);
                                 SayScrubbing(false);
                                 break;
                         }
@@ -532,7 +532,7 @@ public sealed partial class Timeline : Control
                         if (was == Dragging.Opacity)
                         {
                             // Its value comes back only once the gesture has let go.
-                            SaySeek(_position, announce: false);
+                            SaySeek(_position, false);
                             return;
                         }
 
@@ -540,7 +540,7 @@ public sealed partial class Timeline : Control
                         // nothing to announce for them.
                         if (was is not (Dragging.MaybeMove or Dragging.InputsPick or Dragging.WebcamPick or Dragging.CaptionsPick))
                         {
-                            SaySeek(_position, announce: false);
+                            SaySeek(_position, false);
                         }
 
                         SayScrubbing(false);
@@ -599,6 +599,9 @@ public sealed partial class Timeline : Control
         && _keptTo <= Room + 1e-6
         && _extent <= ContentEnd + 1e-6;
 
+    /// <summary>Whether a piece shows the recording's film: not a picture, and not sound only.</summary>
+    static bool ShowsFilm(Piece piece) => piece.Picture == null && !piece.Sound;
+
     /// <summary>
     /// The piece each end of the screen is playing at a column.
     /// </summary>
@@ -655,7 +658,7 @@ public sealed partial class Timeline : Control
 
             // The trimmed film is turned into timeline seconds through the speed: 4s of source
             // before In at 2x gives 2s.
-            double back = (piece.In - SegmentOf(piece).from) / piece.Speed;
+            double back = (piece.In - SegmentOf(piece).Start) / piece.Speed;
             // Anything under half a frame, or half a millisecond, is treated as nothing trimmed,
             // so no sliver is drawn.
             if (back <= Math.Max(FrameSeconds / 2, 0.0005))
@@ -688,7 +691,7 @@ public sealed partial class Timeline : Control
 
             // The seconds it carries at its last speed of the film it was kept at; the
             // same conversion, over which is last.
-            double forward = (SegmentOf(piece).to - piece.Out) / piece.Speed;
+            double forward = (SegmentOf(piece).End - piece.Out) / piece.Speed;
             if (forward <= Math.Max(FrameSeconds / 2, 0.0005))
             {
                 return null;
@@ -817,7 +820,7 @@ public sealed partial class Timeline : Control
     FilmPlace FilmPlaceOf(Piece piece)
     {
         // A shot with a picture has no segment, so its film is taken to begin at zero.
-        double was = piece.Picture == null ? SegmentOf(piece).from : 0;
+        double was = piece.Picture == null ? SegmentOf(piece).Start : 0;
         // The first value is where the film's own start would fall on the timeline: a piece at 10s
         // with In 6s into a segment at 2s, at 2x, gives 8s.
         return new(piece.At - (piece.In - was) / piece.Speed, piece.In, piece.Out, piece.Speed, was);
@@ -914,6 +917,28 @@ public sealed partial class Timeline : Control
         Raise(FilmMoved);
     }
 
+    /// <summary>How far the film's own start moved for one piece between two readings; false when
+    /// the piece is not in both, or now plays another film or at another speed.</summary>
+    static bool LeftOf(int id, Dictionary<int, FilmPlace> was, Dictionary<int, FilmPlace> now,
+        FilmPlace leadBefore, FilmPlace leadNow, out double shifted)
+    {
+        shifted = 0;
+        if (!was.TryGetValue(id, out FilmPlace? before) || !now.TryGetValue(id, out FilmPlace? after)
+            || Math.Abs(before.Speed - after.Speed) > 1e-9 || Math.Abs(before.Clip - after.Clip) > 1e-9)
+        {
+            return false;
+        }
+        shifted = after.Origin - before.Origin;
+        return true;
+    }
+
+    /// <summary>The strip now shows another stretch of the film.</summary>
+    void FilmMoved()
+    {
+        InvalidateVisual();
+        ViewChanged?.Invoke();
+    }
+
     void DrawTrimmed(DrawingContext context, Rect track)
     {
         if (!_trimming || _line.Folded || !ReferenceEquals(_line, Bottom) || Positioning)
@@ -925,12 +950,12 @@ public sealed partial class Timeline : Control
 
         if (TrimmedBefore is { } trimmed && first != null)
         {
-            DrawTrimmedFilm(context, track, trimmed, first, SegmentOf(first).from, first.In);
+            DrawTrimmedFilm(context, track, trimmed, first, SegmentOf(first).Start, first.In);
         }
 
         if (TrimmedAfter is { } after && last != null)
         {
-            DrawTrimmedFilm(context, track, after, last, last.Out, SegmentOf(last).to);
+            DrawTrimmedFilm(context, track, after, last, last.Out, SegmentOf(last).End);
         }
     }
 
@@ -1131,7 +1156,7 @@ public sealed partial class Timeline : Control
         Piece behind = _pieces[index - 1], back = _pieces[index];
         // A gap only means something between two sound-matched pieces of one segment with no
         // picture; anything else meets without film between.
-        if (behind.Picture != null || back.Picture != null || behind.Sound != back.Sound || Math.Abs(SegmentOf(behind).from - SegmentOf(back).from) > 1e-7)
+        if (behind.Picture != null || back.Picture != null || behind.Sound != back.Sound || Math.Abs(SegmentOf(behind).Start - SegmentOf(back).Start) > 1e-7)
         {
             return 0;
         }

@@ -470,6 +470,9 @@ public sealed partial class Timeline : Control
         return one.Length == two.Length && one.Zip(two).All(pair => Near(pair.First.Item1, pair.Second.Item1) && Near(pair.First.Item2, pair.Second.Item2));
     }
 
+    /// <summary>Two times a half-millisecond apart or less count as one.</summary>
+    private static bool Near(double one, double two) => Math.Abs(one - two) < 0.0005;
+
     /// <summary>The shortest range: one frame, at least a millisecond.</summary>
     private double LeastRange => Math.Max(FrameSeconds, 0.001);
 
@@ -477,7 +480,7 @@ public sealed partial class Timeline : Control
 
     /// <summary>The marked range, clamped to the content, or null when none is marked or it is
     /// shorter than the least range.</summary>
-    public (double, double)? Range
+    public (double From, double To)? Range
     {
         get
         {

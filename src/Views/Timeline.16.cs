@@ -401,11 +401,11 @@ public sealed partial class Timeline : Control
             // of a 0s to 8s line over 40 characters maps to indices 10 and 20. Each index is then
             // moved to a cluster boundary. When To is not after From the span counts as 1 so
             // nothing is divided by zero.
-            int start = LetterBoundary(line.Text, (int)Math.Round(Math.Clamp((from - line.From) / span, 0, 1) * line.Text.Length));
+            int begin = LetterBoundary(line.Text, (int)Math.Round(Math.Clamp((from - line.From) / span, 0, 1) * line.Text.Length));
             // The end is never allowed before the start, so the slice is never reversed and can at
             // worst be empty.
-            int end = Math.Max(start, LetterBoundary(line.Text, (int)Math.Round(Math.Clamp((to - line.From) / span, 0, 1) * line.Text.Length)));
-            return line with { From = from, To = to, Text = line.Text[start..end].Trim() };
+            int finish = Math.Max(begin, LetterBoundary(line.Text, (int)Math.Round(Math.Clamp((to - line.From) / span, 0, 1) * line.Text.Length)));
+            return line with { From = from, To = to, Text = line.Text[begin..finish].Trim() };
         }
         // Whisper's word tokens carry the spaces; Deepgram's don't, and take its text verbatim.
         // A part wholly inside a takeless word keeps the smaller half of it, the same rule the

@@ -77,8 +77,7 @@ public sealed partial class Timeline : Control
         if (SaidById(id) is not SaidShown shown || text.Length == 0) return false;
         SaidLine line = shown.Line;
         long taken = TakeSaid(id);
-        line.Text = text;
-        line.Words = CaptionsStore.Spread(text, line.From, line.To);
+        line = line with { Text = text, Words = CaptionsStore.Spread(text, line.From, line.To) };
         SetSaid(taken, line);
         return true;
     }
@@ -165,10 +164,10 @@ public sealed partial class Timeline : Control
             case Dragging.CaptionsStart:
                 // Edges keep at least 0.1 s of length, and the Min/Max keep the clamp range valid
                 // even when the bounds already sit on the wrong side of the line.
-                moved.From = Math.Clamp(was.From + by, Math.Min(held.Item5, was.From), Math.Max(was.To - 0.1, was.From));
+                moved = moved with { From = Math.Clamp(was.From + by, Math.Min(held.Item5, was.From), Math.Max(was.To - 0.1, was.From)) };
                 break;
             case Dragging.CaptionsEnd:
-                moved.To = Math.Clamp(was.To + by, Math.Min(was.From + 0.1, was.To), Math.Max(held.Item6, was.To));
+                moved = moved with { To = Math.Clamp(was.To + by, Math.Min(was.From + 0.1, was.To), Math.Max(held.Item6, was.To)) };
                 break;
             default:
                 moved = was.MovedBy(Math.Clamp(by, held.Item5 - was.From, Math.Max(held.Item6 - was.To, held.Item5 - was.From)));
@@ -205,6 +204,9 @@ public sealed partial class Timeline : Control
             _saidPicked = null;
         SaidChanged();
     }
+
+    /// <summary>Two times a half-millisecond apart or less count as one.</summary>
+    private static bool SameTime(double one, double two) => Math.Abs(one - two) < 0.0005;
 
     internal static bool SameSaid(((long, SaidLine)[], long[])? one, ((long, SaidLine)[], long[])? two)
     {

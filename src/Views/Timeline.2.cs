@@ -385,7 +385,7 @@ public sealed partial class Timeline : Control
         if (!ReferenceEquals(was, piece) || hadAlso || hadRow) Raise(() => LayerPicked?.Invoke());
     }
 
-    public bool Snapping => qvv;
+    public bool Snapping { get; set; } = true;
 
     private bool SnapsNow => Snapping && !_unsnapped;
 

@@ -9,18 +9,6 @@ public sealed partial class Timeline : Control
 {
     public readonly partial record struct LayerClip
     {
-        public Rect? Part => rbn;
-
-        public int Turns => rbo;
-
-        public Rect? Backdrop => rbp;
-
-        public string Words => rbq;
-
-        public TextStyle? Text => rbr;
-
-        public InkDrawing Ink => rbs;
-
         public double End => At + Length;
         /// <summary>
         /// A clip with no picture is sound only and plays without being drawn.

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Garmeza.Gui.Media;
-using Garmeza.Gui.Models;
 
 namespace Garmeza.Gui.Views;
 

@@ -759,14 +759,14 @@ public sealed partial class Timeline : Control
         // began is what gets reordered.
         List<Piece> order = [.. strip];
         List<double> offsets = [.. keys];
-        this.PutBack(strip, offs);
+        PutBack(strip, offs);
 
         // Removes from the back so the indices still to visit stay valid.
         for (int index = order.Count - 1; index >= 0; index--)
         {
             if (group.Contains(order[index]))
             {
-                this.TakeOutOf(order, offsets, index);
+                TakeOutOf(order, offsets, index);
             }
         }
 
@@ -784,6 +784,14 @@ public sealed partial class Timeline : Control
         this.Into(this.Slots().OrderBy(slot => Math.Abs(slot.At - first)).First(), group);
     }
 
+    /// <summary>Whether the group, moved by <paramref name="by"/>, stands among the other pieces
+    /// with every member at 0 or later.</summary>
+    private bool Lands(List<Piece> group, double by)
+        => group.All(piece => piece.At + by >= -0.0005)
+            && this.Stands(this._pieces.Where(piece => !group.Contains(piece)).Select(piece => (piece.At, piece.Length))
+                .Concat(group.Select(piece => (piece.At + by, piece.Length)))
+                .OrderBy(span => span.Item1).ToList());
+
     private double GroupLanding(List<Piece> group, double wanted)
     {
         double least = -group.Min(piece => piece.At);
@@ -791,7 +799,7 @@ public sealed partial class Timeline : Control
         // Otherwise the code tries offsets that put a member at 0, no move at all, or the least
         // offset keeping every member at 0 or later. It takes the fitting one nearest the wanted
         // offset.
-        if (this.Lands(wanted))
+        if (this.Lands(group, wanted))
         {
             return wanted;
         }
@@ -801,7 +809,7 @@ public sealed partial class Timeline : Control
 
         foreach (double place in group.SelectMany(piece => new[] { -piece.At, 0 }).Append(least))
         {
-            if (Math.Abs(place - wanted) < nearest && this.Lands(place))
+            if (Math.Abs(place - wanted) < nearest && this.Lands(group, place))
             {
                 nearest = Math.Abs(place - wanted);
                 best = place;

@@ -338,6 +338,20 @@ public sealed partial class Timeline : Control
         return start;
     }
 
+    /// <summary>Whether a piece gives edges to snap to: not the held one, nor one moving with it.</summary>
+    private static bool SnapsTo(Piece piece, Piece held, ICollection<Piece> moving)
+        => !ReferenceEquals(piece, held) && (moving == null || !moving.Contains(piece));
+
+    /// <summary>Takes an edge as the snap when the start it gives lies nearer than any taken before.</summary>
+    private void TrySnap(double edge, double offset, double at, ref double best, ref double away)
+    {
+        double distance = Math.Abs(edge - offset - at);
+        if (distance > away) return;
+        best = edge - offset;
+        away = distance;
+        _snappedTo = edge;
+    }
+
     private double SnapAcross(double at, Piece held, double length, ICollection<Piece> moving = null)
     {
         _snappedTo = double.NaN;

@@ -101,6 +101,13 @@ public sealed partial class Timeline : Control
         return _picked is { } piece && SetWords(piece, words, picture, pixelWidth, pixelHeight, frame);
     }
 
+    /// <summary>A place grown by the two factors about its own centre.</summary>
+    private static Rect ScaledPlace(Rect place, double across, double high)
+    {
+        double width = place.Width * across, height = place.Height * high;
+        return new Rect(place.Center.X - width / 2, place.Center.Y - height / 2, width, height);
+    }
+
     /// <summary>Gives a captions piece new words and picture, scaling its
     /// place by how the drawn size compares to the place it had.</summary>
     private bool SetWords(Piece piece, string words, string picture,
@@ -183,6 +190,9 @@ public sealed partial class Timeline : Control
     }
 
     public event Action? TextOpened;
+
+    public bool IsTextLayer(int index) =>
+        LaidAt(index) is var laid && laid is not null && laid.Value.Item2.Text != null;
 
     public bool IsInkLayer(int index) =>
         LaidAt(index) is var laid && laid is not null && laid.Value.Item2.Ink != null;
@@ -333,7 +343,7 @@ public sealed partial class Timeline : Control
         // The room needed is the total length, since the sounds go end to end. When no row has
         // room, -1 sends them below all rows.
         int pictureRow = SoundLanding(Math.Max(0, at), adding.Sum(clip => clip.Length));
-        PlacePieces(at, adding, Math.Max(pictureRow, 0), below: pictureRow < 0);
+        PlacePieces(at, adding, Math.Max(pictureRow, 0), fresh: pictureRow < 0);
     }
 
     /// <summary>Whether a sound is linked to a picked clip.</summary>
@@ -439,6 +449,13 @@ public sealed partial class Timeline : Control
             .ThenBy(one => one.One.At))
         {
             Piece sound = one.One;
+            // Whether the row has room for the sound where it stands, and the slot that keeps the
+            // row ordered by start.
+            bool Take(Line line, out int slot)
+            {
+                slot = line.Pieces.Count(other => other.At < sound.At);
+                return line.Pieces.All(other => other.End <= sound.At + 0.0005 || other.At >= sound.End - 0.0005);
+            }
             Line missed = sound.Home;
             Line target = missed != null && _lines.Contains(missed) ? missed : one.Line;
             sound.Home = target;

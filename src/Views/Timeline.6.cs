@@ -369,7 +369,7 @@ public sealed partial class Timeline : Control
                 }
                 else
                 {
-                    part = pics.First(one => one.Path == path).Part;
+                    part = pics.First(one => one.Path == path).Opacity;
                 }
                 Rect place = PlaceOf(piece);
                 shown.Add(new LaidShown(piece, piece.Picture, part, place.X,
@@ -593,9 +593,9 @@ public sealed partial class Timeline : Control
         // The cell read beneath a right click — only when nothing is
         // chosen, so a selection turns instead.
         if (turning.Count == 0 && spot is { } under &&
-            PieceOn(under.Track, under.Index) is { Sound: false } piece)
+            PieceOn(under.Track, under.Index) is { Sound: false } one)
         {
-            turning.Add(piece);
+            turning.Add(one);
         }
         if (turning.Count == 0)
         {

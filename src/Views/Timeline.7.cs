@@ -220,13 +220,7 @@ public sealed partial class Timeline : Control
         if (!CanDetachSound(index)) return false;
         var line = _line;
         var video = _pieces[index];
-        var sound = ClipOf(index);
-        sound.Sound = true;
-        sound.Fade = 0;
-        sound.Opacity = 1;
-        sound.Place = null;
-        sound.Window = null;
-        sound.Hidden = null;
+        var sound = ClipOf(index) with { Sound = true, Fade = 0, Opacity = 1, Place = null, Window = null, Hidden = null };
         var lanes = LanesOf(index).ToList();
         // The heard levels are read before the clip is silenced; reading them afterwards would
         // give zeros.
@@ -284,6 +278,18 @@ public sealed partial class Timeline : Control
         // Past the end of the last picture clip the base row's clip just before the end is used,
         // so the blur holds on the final clip instead of vanishing.
         return end > 0.001 && at >= end - 0.0005 ? SpotAt(main, end - 0.001) : null;
+    }
+
+    /// <summary>The pieces on a row.</summary>
+    private List<Piece> Pieces(int track) => _lines[track].Pieces;
+
+    /// <summary>The spot of the picture clip on a row at a film moment, the one drawn on top.</summary>
+    private (int Track, int Index)? SpotAt(int track, double at)
+    {
+        var pieces = Pieces(track);
+        for (int index = pieces.Count - 1; index >= 0; index--)
+            if (!pieces[index].Sound && at >= pieces[index].At - 0.0005 && at < pieces[index].End) return (track, index);
+        return null;
     }
 
     /// <summary>The hidden regions of the base row's clip at a film moment, and its place.</summary>

@@ -291,6 +291,16 @@ public sealed partial class Timeline : Control
         Raise(() => RangeChanged?.Invoke());
     }
 
+    /// <summary>The recordings joined into the film: where each after the first starts, their names,
+    /// the lanes each has (the first's first), and which of them are sound only.</summary>
+    public void SetJoins(double[] starts, IReadOnlyList<string>? names, string? firstName,
+        IReadOnlyList<int[]>? lanes, IReadOnlyList<bool>? soundOnly)
+    {
+        _clips = [(0, firstName ?? "", lanes?.FirstOrDefault(), false),
+            .. starts.Select((at, i) => (at, names?[i] ?? "", lanes?.ElementAtOrDefault(i + 1), soundOnly?[i] ?? false))];
+        InvalidateVisual();
+    }
+
     private List<(double, double)> Segments()
     {
         var segments = new List<(double, double)>();
@@ -316,7 +326,7 @@ public sealed partial class Timeline : Control
     /// <summary>
     /// Pictures have no source segment, so their trims range over a fixed 0–7200 s.
     /// </summary>
-    private (double, double) SegmentOf(Piece piece) => piece.Picture == null ? SegmentOf(piece.In) : (0, 7200);
+    private (double Start, double End) SegmentOf(Piece piece) => piece.Picture == null ? SegmentOf(piece.In) : (0, 7200);
 
     private (double, double) SegmentOf(double source)
     {

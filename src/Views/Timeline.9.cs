@@ -153,7 +153,7 @@ public sealed partial class Timeline : Control
         var spans = _lanes[lane].Spans;
         // Any span that starts before the new one ends is replaced. With spans at 0, 10 and 30 s
         // and a new one over 20 s, the ones at 0 and 10 go and the one at 30 stays.
-        spans.RemoveAll(span => span.At < over - 0.0005);
+        spans.RemoveAll(span => span.Start < over - 0.0005);
         // Every remaining span starts at or after the new one's end, so putting it first keeps the
         // list in start order.
         spans.Insert(0, (0, over, peaks));
@@ -169,10 +169,10 @@ public sealed partial class Timeline : Control
         var spans = _lanes[lane].Spans;
         // Starts within half a millisecond count as the same stretch, so a resend replaces it
         // instead of stacking.
-        spans.RemoveAll(span => Math.Abs(span.At - from) < 0.0005);
+        spans.RemoveAll(span => Math.Abs(span.Start - from) < 0.0005);
         spans.Add((from, seconds, peaks));
         // Spans are kept in start order for Measure and drawing.
-        spans.Sort((a, b) => a.At.CompareTo(b.At));
+        spans.Sort((a, b) => a.Start.CompareTo(b.Start));
         _lanes[lane].Measure();
         InvalidateVisual();
     }
@@ -312,7 +312,7 @@ public sealed partial class Timeline : Control
     /// <summary>Where a click lands the playhead: on the head under it, else at the time under the pointer.</summary>
     public double SeekFrom(double x, double y)
     {
-        var heads = HeadsNear(x, y, onlyHeads: true);
+        var heads = HeadsNear(x, y, headOnly: true);
         return heads == null ? Seconds(x) : LandOn(heads[0]);
     }
 
@@ -324,6 +324,9 @@ public sealed partial class Timeline : Control
 
     /// <summary>Whether a row's pieces are muted.</summary>
     public bool IsMuted(int lane) => lane >= 0 && lane < _lanes.Count && _line.IsMuted(lane);
+
+    /// <summary>Whether a lane is drawn bright: one that is heard, not muted.</summary>
+    public bool IsWhitened(int lane) => lane >= 0 && lane < _lanes.Count && !IsMuted(lane);
 
     /// <summary>Mutes or un-mutes a lane on every row, from the lane's left-edge button.</summary>
     public void SetMuted(int lane, bool muted)

@@ -296,6 +296,25 @@ public sealed partial class Timeline
         return _lines[track].Pieces.Count == 0 ||
                !_lines.Where((_, i) => i != track).All(line => line.Pieces.Count == 0);
     }
+
+    /// <summary>Drops a line with what is on it, where <see cref="CanRemoveTrack"/> allows, and commits it.</summary>
+    public bool RemoveTrack(int track)
+    {
+        if (!CanRemoveTrack(track)) return false;
+        var gone = _lines[track];
+        // Sounds tied to pictures on the line go with them.
+        TakeOutTheirSound(gone.Pieces.ToList());
+        if (gone.Pieces.Contains(_picked!) || gone.Pieces.Contains(_gapPicked!)) Pick(null);
+        _alsoPieces.ExceptWith(gone.Pieces);
+        _lines.Remove(gone);
+        if (_deep == 0) _line = Bottom;
+        Settle();
+        Height = WantedHeight;
+        InvalidateVisual();
+        Raise(() => RangeChanged?.Invoke());
+        Raise(() => Committed?.Invoke());
+        return true;
+    }
     #endregion
 
     #region Track reordering

@@ -262,10 +262,7 @@ public sealed partial class Timeline
     }
 
     // What the balloon last said — readable without the balloon on screen.
-    private string MomentWordsForTest
-    {
-        set => qvw = value;
-    }
+    private string MomentWordsForTest { get; set; }
 
     private void DrawMomentWords(DrawingContext context, Head[] heads)
     {

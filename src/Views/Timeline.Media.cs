@@ -147,6 +147,9 @@ public sealed partial class Timeline
         return new(x, y, w, h);
     }
 
+    /// <summary>A frame shape's extent, at the one height every cut of the picture shares.</summary>
+    private static (double Width, double Height) End(double shape) => (shape, 1);
+
     /// <summary>THE FRAME: what the track places things by and the film draws by — the declared output's own shape, else its first recording's.</summary>
     private double FrameShape => _frameAspect > 0 ? _frameAspect : FirstShape;
 

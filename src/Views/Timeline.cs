@@ -19,11 +19,11 @@ public sealed partial class Timeline : Control
     // THE CAPTIONS ROW — the lines the chain typed, written under the
     // preview as a coloured row with real pieces: split, delete, hold
     // and move.
-    private readonly Line _captionsLine;
+    private readonly Line _captionsLine = new();
 
     // THE LINES, what the chain typed. Null when there are none.
     private IReadOnlyList<SaidLine>? _saidLines;
-    private readonly OverlayParts _captionsParts;
+    private readonly OverlayParts _captionsParts = new();
     // THE CAPTIONS ROW IS THE OPEN ONE. Kept on the row rather than
     // asked of it.
     private bool _captionsPicked;
@@ -62,9 +62,9 @@ public sealed partial class Timeline : Control
     private Head[]? _headsHover;
     private double _momentHoverAt;
     private bool _trimming;
-    private readonly List<Lane> _lanes;
-    private readonly List<double> _marks;
-    private readonly List<GameEvent> _events;
+    private readonly List<Lane> _lanes = new();
+    private readonly List<double> _marks = new();
+    private readonly List<GameEvent> _events = new();
     private IReadOnlyList<Moment>? _moments;
     private string? _momentsIn;
     private Dragging _dragging;
@@ -75,11 +75,11 @@ public sealed partial class Timeline : Control
     private int _levelLane;
     private Line? _dragLine;
     private (int, int) _gripHover;
-    private readonly List<Line> _lines;
+    private readonly List<Line> _lines = new();
     private Line? _working;
     private Line? _main;
     private int _deep;
-    private readonly List<Action> _held;
+    private readonly List<Action> _held = new();
     private bool _untidy;
     private Line? _pressedLine;
     private double _extent;
@@ -93,7 +93,7 @@ public sealed partial class Timeline : Control
     private Piece? _gapPicked;
     private (List<Piece>, List<double>, List<double>)? _carryFrom;
     private (int, bool, double, double)? _heldDrop;
-    private readonly HashSet<Piece> _alsoPieces;
+    private readonly HashSet<Piece> _alsoPieces = new();
     private bool _aloneOnLet;
     private int _pickOnLet;
     private FrameLook? _portraitLook;
@@ -101,7 +101,7 @@ public sealed partial class Timeline : Control
     private int _layersHeld;
     private bool _layersMissed;
     private bool _pointerIn;
-    private readonly Dictionary<(string, double), Rect> _tagBoxes;
+    private readonly Dictionary<(string, double), Rect> _tagBoxes = new();
     private Line? _tagHover;
     private double _headerWidth;
     private (HeadKey, Line?, int) _headKeyHover;
@@ -118,7 +118,7 @@ public sealed partial class Timeline : Control
     private Line? _madeByCarry;
     private bool _madeUnder;
     private bool _holdingFiles;
-    private (double, string, int[], bool)[]? _clips;
+    private (double At, string Name, int[] Lanes, bool Sound)[]? _clips = [(0, "", null, false)];
     private double[]? _keyframes;
     private double _viewFrom;
     private double _viewSpan;
@@ -136,7 +136,7 @@ public sealed partial class Timeline : Control
     private double _mostRows;
     private double _rowsScroll;
     private double _carryAt;
-    private readonly Dictionary<string, FormattedText> _rulerTexts;
+    private readonly Dictionary<string, FormattedText> _rulerTexts = new();
     private Color _rulerInk;
     private Piece? _holding;
     private double _grabbed;
@@ -149,7 +149,7 @@ public sealed partial class Timeline : Control
     private bool _headInEdit;
     private bool _levelAll;
     private double _pressSpeed;
-    private readonly Dictionary<Line, (List<Piece>, List<double>, List<double>)> _carriedFrom;
+    private readonly Dictionary<Line, (List<Piece>, List<double>, List<double>)> _carriedFrom = new();
     private CutState _pressState;
     private IPointer? _pressPointer;
     private double _wholeFrom;
@@ -165,41 +165,41 @@ public sealed partial class Timeline : Control
     private string? _pendingText;
     private IReadOnlyList<InputStretch>? _stretches;
     private InputStretch[][]? _rows;
-    private readonly Line _inputsLine;
+    private readonly Line _inputsLine = new();
     private bool _inputsPicked;
-    private readonly OverlayParts _inputsParts;
+    private readonly OverlayParts _inputsParts = new();
     private int _inputsPart;
     private int _inputsHeld;
     private ShownOn _shownHere;
     private ShownOn _inputsAtFirst;
     private string? _inputsOwn;
-    private readonly Dictionary<double, PressesPlace> _inputsShaped;
+    private readonly Dictionary<double, PressesPlace> _inputsShaped = new();
     private List<Chip>? _chips;
     private int _chipsFor;
     private int _chipsLaid;
     private ChipTiles _tiles;
     private (PixelSize, Rect, Rect) _lastTileForTest;
-    private (double, double)? _range;
+    private (double From, double To)? _range;
     private Dragging _rangeHover;
     private Dragging _rangeTipped;
     private double _rangeAnchor;
     private double _rangeClickSeek;
     private double _rulerSeek;
     private DispatcherTimer? _rulerWait;
-    private List<(long, SaidLine)>? _saidOwn;
-    private readonly HashSet<long> _saidTaken;
+    private List<(long Id, SaidLine Line)>? _saidOwn;
+    private readonly HashSet<long> _saidTaken = new();
     private long _saidNextId;
     private List<SaidShown>? _saidShown;
     private long? _saidPicked;
     private (long, SaidLine, double, double, double, double)? _saidHeld;
-    private readonly HashSet<Line> _slimAtPress;
-    private readonly Dictionary<double, Rect> _webcamShaped;
+    private readonly HashSet<Line> _slimAtPress = new();
+    private readonly Dictionary<double, Rect> _webcamShaped = new();
     private WebcamStyle _webcamOwn;
     private bool _webcamPicked;
     private int _webcamPart;
     private int _webcamHeld;
-    private readonly OverlayParts _webcamParts;
-    private readonly Line _webcamLine;
+    private readonly OverlayParts _webcamParts = new();
+    private readonly Line _webcamLine = new();
     private bool _hasWebcam;
     private ShownOn _webcamShownHere;
     private ShownOn _webcamAtFirst;

@@ -27,7 +27,7 @@ public static class TrackNames
         {
             // Tracks beyond the extracted list are treated as having no name and no language, so
             // they fall through to "Track N".
-            var (code, name) = track < said.Count
+            var (code, name, _) = track < said.Count
                 ? said[track]
                 : new AudioTrackSaid("", "", true);
             name = Own(name);

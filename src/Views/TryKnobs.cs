@@ -547,6 +547,28 @@ public static partial class TryKnobs
     /// <summary>One tuning: a display and its value, changed in place on the widget shown.</summary>
     public abstract partial class Knob
     {
+        /// <summary>The knob's name in the picks file, the same across builds.</summary>
+        public required string Id { get; init; }
+
+        /// <summary>What the card calls it.</summary>
+        public required string Label { get; init; }
+
+        /// <summary>Whether its pick is written to the file: it has left where it started.</summary>
+        public bool Kept => !AtStart;
+
+        /// <summary>The branch, commit and time of the build where the pick was made.</summary>
+        public string PickedOn { get; private set; } = "";
+        public string PickedAt { get; private set; } = "";
+        public string PickedWhen { get; private set; } = "";
+
+        /// <summary>Notes where the pick was made: on this build when a value is changed here, or as saved when one is put back.</summary>
+        public void Picked(string branch, string commit, string set)
+        {
+            PickedOn = branch;
+            PickedAt = commit;
+            PickedWhen = set;
+        }
+
         /// <summary>The value as words, as the card shows it.</summary>
         public abstract string Said { get; }
 

@@ -18,7 +18,7 @@ static class UbisoftArt
     {
         try
         {
-            if (kind == GameArt.Kind.Portrait)
+            if (kind == GameArt.Kind.Cover)
                 return null;
             // Registry access is Windows only; elsewhere no number is found and no art is
             // returned.

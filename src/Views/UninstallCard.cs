@@ -241,7 +241,7 @@ public sealed class UninstallCard : ModalCard
         cancel.HorizontalAlignment = HorizontalAlignment.Center;
         cancel.Click += (_, _) =>
         {
-            if (ExternalLink.Open(CancelUrl) == ExternalLink.Result.Opened) return;
+            if (ExternalLink.Open(CancelUrl) == LinkOpened.Opened) return;
             // The browser could not be opened, so show the address instead of leaving a dead button.
             row.Children.Clear();
             row.Children.Add(Prose(Language.Of("Your browser could not be opened. Copy this address into it.")));

@@ -146,7 +146,7 @@ public sealed partial class WebcamChoices
     public double Radius => Shape == "rounded" ? RadiusPercent / 100.0 : 0.0;
 
     /// The border's color word, white when unset or unreadable.
-    public string BorderColor => ColorWord(Value("border_color")) ?? "#FFFFFF";
+    public string BorderColor => ColorChooser.ColorWord(Value("border_color")) ?? "#FFFFFF";
 
     /// The screen key: "none", "green" or "blue"; anything else reads as none.
     public string Key => Word("key", "none", "none", "green", "blue");

@@ -76,9 +76,8 @@ namespace Garmeza.Gui.Views
                 // below and becomes null.
                 var wanted = kind switch
                 {
-                    GameArt.Kind.Poster => "Poster",
-                    GameArt.Kind.Shown => "Screenshot",
-                    GameArt.Kind.Box => "BoxArt",
+                    GameArt.Kind.Cover => "Poster",
+                    GameArt.Kind.Backdrop => "Screenshot",
                     _ => throw new InvalidOperationException(),
                 };
 
@@ -209,6 +208,47 @@ namespace Garmeza.Gui.Views
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// The Store id an Xbox PC game declares in the <c>MicrosoftGame.Config</c> beside it or in a
+        /// folder above it, or null.
+        /// </summary>
+        private static string? StoreIdOf(string program)
+        {
+            for (var folder = Path.GetDirectoryName(program); folder is { Length: > 0 }; folder = Path.GetDirectoryName(folder))
+            {
+                var config = Path.Combine(folder, "MicrosoftGame.Config");
+                if (!File.Exists(config))
+                {
+                    continue;
+                }
+
+                var found = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(config), @"<StoreId>\s*([0-9A-Za-z]{12})\s*</StoreId>");
+                return found.Success ? found.Groups[1].Value : null;
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The package family name of a program that runs out of a Store package folder
+        /// (<c>WindowsApps\Name_Version_Arch_Resource_Publisher</c>): its name and publisher id joined.
+        /// </summary>
+        private static string? PackageOf(string program)
+        {
+            for (var folder = Path.GetDirectoryName(program); folder is { Length: > 0 }; folder = Path.GetDirectoryName(folder))
+            {
+                if (!string.Equals(Path.GetFileName(Path.GetDirectoryName(folder)), "WindowsApps", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                var parts = Path.GetFileName(folder).Split('_');
+                return parts.Length >= 5 && parts[0].Length > 0 && parts[^1].Length > 0 ? parts[0] + "_" + parts[^1] : null;
+            }
+
+            return null;
         }
 
         private static string Text(JsonElement element, string name)

@@ -1,0 +1,178 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garmeza.Gui.Ipc;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Views;
+
+namespace Garmeza.Gui.Tests;
+
+// The games list, the game page, the side pane and Home, as the program builds them, over files made here.
+[Collection("games")]
+public class GamesViewTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("garmeza-games-").FullName;
+    readonly SettingsModel _settings = new();
+    Window? _window;
+
+    public GamesViewTests()
+    {
+        // Nothing of this machine's own launchers, matches or files: only what the test makes.
+        InstalledGames.Home = _dir;
+        Matches.Folder = Path.Combine(_dir, "matches");
+        Directory.CreateDirectory(Matches.Folder);
+        _settings.Load($"[storage]\nreplay_directory={_dir}/videos\nrecording_directory={_dir}/videos\nscreenshot_directory={_dir}/shots\n[window]\nquick_settings=audio.enabled\n");
+    }
+
+    public void Dispose()
+    {
+        _window?.Close();
+        Directory.Delete(_dir, true);
+    }
+
+    string Made(string relative, DateTime written)
+    {
+        var path = Path.Combine(_dir, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, [0, 1, 2, 3]);
+        File.SetLastWriteTimeUtc(path, written);
+        return path;
+    }
+
+    static long Ms(DateTime time) => new DateTimeOffset(time).ToUnixTimeMilliseconds();
+
+    /// <summary>A League match around the clip written at <paramref name="at"/>.</summary>
+    void Match(string id, DateTime at) => File.WriteAllText(Path.Combine(Matches.Folder, id + ".json"), $$"""
+        { "id": "{{id}}", "game": "lol", "result": "win", "mode": "CLASSIC", "length": 1500,
+          "started": {{Ms(at.AddMinutes(-20))}}, "ended": {{Ms(at.AddMinutes(2))}},
+          "players": [ { "me": true, "champion": "Ahri", "key": "Ahri", "team": "ORDER", "kills": 7, "deaths": 1, "assists": 9 },
+                       { "champion": "Zed", "key": "Zed", "team": "CHAOS", "kills": 1, "deaths": 7, "assists": 0 } ] }
+        """);
+
+    T Shown<T>(T view) where T : Control
+    {
+        _window = new Window { Width = 1300, Height = 900, Content = view };
+        _window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return view;
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var tries = 0; tries < 200 && !done(); tries++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    static IEnumerable<string> Words(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? "").Where(text => text.Length > 0);
+
+    [AvaloniaFact]
+    public async Task The_games_list_shows_a_cover_for_each_recorded_game()
+    {
+        var now = DateTime.UtcNow;
+        Made("videos/Game A/a.mp4", now.AddHours(-2));
+        Made("shots/Game B/b.png", now.AddHours(-1));
+        var view = Shown(new GamesView());
+        view.Show(_settings);
+        await Until(() => view.Readings > 0);
+        Assert.Equal(["Game A", "Game B"], new[] { "Game A", "Game B" }.Where(game => view.ShelfOf(game) is not null));
+        Assert.Contains(Words(view), word => word.Contains("GAME A", StringComparison.OrdinalIgnoreCase));
+    }
+
+    [AvaloniaFact]
+    public async Task The_game_page_lists_its_match_with_the_clip_that_recorded_it()
+    {
+        var at = DateTime.UtcNow.AddHours(-3);
+        Made("videos/League of Legends/a.mp4", at);
+        Match("EUW1_9", at);
+        var page = Shown(new GamePage());
+        page.Show("League of Legends", _settings, true);
+        await Until(() => page.Shelf is { Saved: true });
+        var match = Assert.Single(page.Shelf!.Matches);
+        Assert.Equal("EUW1_9", match.Id);
+        Assert.Single(page.Shelf.Files);
+    }
+
+    [AvaloniaFact]
+    public void A_match_is_drawn_as_chip_sheet_and_board()
+    {
+        var at = DateTime.UtcNow.AddHours(-1);
+        Match("EUW1_7", at);
+        var match = Matches.Load().All.Single();
+        var board = Shown(new StackPanel { Children = { MatchPanel.Board(match), MatchSheet.Body(match) ?? new Panel() } });
+        Assert.Contains(Words(board), word => word.Contains("Ahri", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(Words(board), word => word.Contains("Zed", StringComparison.OrdinalIgnoreCase));
+    }
+
+    [AvaloniaFact]
+    public void The_rule_list_goes_out_as_text_and_reads_back_the_same()
+    {
+        var list = new GameListModel();
+        list.Load("any-game\n!desktop:2\n");
+        list.Add(new GameListEntry { Kind = TargetKind.ExecutablePath, Value = "/games/x/x.exe", RecordSession = true });
+        list.Entries[0].Overrides["video.fps"] = "60";
+        var sent = list.Payload();
+        var again = GameListModel.Parse(sent, out var exclusions);
+        Assert.Equal("/games/x/x.exe", again[0].Value);
+        Assert.True(again[0].RecordSession);
+        Assert.Equal("60", again[0].Overrides["video.fps"]);
+        Assert.Empty(exclusions);
+        Assert.Equal("x", GameListView.Describe(again[0], [], true));
+    }
+
+    [AvaloniaFact]
+    public void The_events_card_marks_a_moment_in_the_settings()
+    {
+        var game = GameEventCatalog.Games.First(one => one.Id == "lol");
+        var card = Shown(new GameEventsCard(game, _settings));
+        var marked = card.GetVisualDescendants().OfType<CheckBox>().First();
+        marked.IsChecked = true;
+        Assert.Equal("true", _settings.Value("game_events." + game.Events[0].Id));
+    }
+
+    [AvaloniaFact]
+    public async Task Home_stages_the_latest_play_and_its_pane_opens_and_closes()
+    {
+        var at = DateTime.UtcNow.AddHours(-2);
+        Made("videos/League of Legends/a.mp4", at);
+        Match("EUW1_5", at);
+        var home = Shown(new HomeView());
+        home.Show(_settings);
+        await Until(() => home.Readings > 0);
+        var run = home.ShelfOf("League of Legends")!.Days[0];
+        home.OpenPane(run);
+        Assert.True(home.SideRoom > 0);
+        home.ClosePane();
+        await Until(() => home.SideRoom == 0);
+    }
+
+    [AvaloniaFact]
+    public async Task Home_with_nothing_saved_shows_the_nothing_card()
+    {
+        var home = Shown(new HomeView());
+        home.Show(_settings);
+        await Until(() => home.Readings > 0);
+        Assert.Null(home.ShelfOf("League of Legends"));
+        Assert.NotEmpty(Words(home));
+    }
+
+    [AvaloniaFact]
+    public void A_quick_setting_chip_changes_its_setting()
+    {
+        var home = Shown(new HomeView());
+        var asked = new List<(string Key, string Value)>();
+        home.RequestSetting += (key, value, _) => asked.Add((key, value));
+        home.Show(_settings);
+        var chip = ((Panel)home.HeaderTools!).Children.OfType<Button>().First(one => one.Tag as string == "audio.enabled");
+        chip.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(("audio.enabled", _settings.Value("audio.enabled") == "true" ? "false" : "true"), asked.Single());
+    }
+}
