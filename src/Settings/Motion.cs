@@ -26,6 +26,8 @@ public static class Motion
 
     public static readonly TimeSpan Quick = TimeSpan.FromMilliseconds(120);
     public static readonly TimeSpan Normal = TimeSpan.FromMilliseconds(180);
+    /// <summary>How long the window takes to widen or narrow, in milliseconds.</summary>
+    public const double Widen = 180;
 
     /// <summary>
     /// Raised when Enabled changes.

@@ -733,7 +733,7 @@ public partial class MainWindow : Window
                 && ReferenceEquals(running.Home, this))
             {
                 e.Cancel = true;
-                running.ToBackground(asked: true);
+                running.ToBackground(anyway: true);
                 _closingWhenExported = true;
                 Hide();
                 return;

@@ -356,9 +356,9 @@ public partial class MainWindow : Window
         {
             if (Volatile.Read(ref finished)) return;
             var began = start ?? (start = now).Value;
-            // t runs from 0 to 1 over Motion.Arrive milliseconds and is clamped, so the last frame
+            // t runs from 0 to 1 over Motion.Widen milliseconds and is clamped, so the last frame
             // lands exactly on wanted.
-            var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Arrive, 1);
+            var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Widen, 1);
             var x = Motion.Ease.Ease(t);
             if (!once) Width = from + (wanted - from) * x;
             if (place is { } canvas) Position = new PixelPoint((int)Math.Round(fromX + (canvas.X - fromX) * x), canvas.Y);

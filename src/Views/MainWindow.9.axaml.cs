@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         Reveal: RevealInLibrary,
         ShowInFolder: path => Chrome.ShowInExplorer(path),
         OpenFile: path => OpensIn.Launch(path),
-        OpenLibrary: _ => _ = GoToPageAsync("library"),
+        OpenLibrary: kind => _ = GoToPageAsync("library"),
         OpenFolder: kind => Chrome.ShowInExplorer(FileKinds.FolderFor(_settings, kind)),
         UpdateNow: () => _ = SendAsync("DOWNLOAD_UPDATE install"),
         ShowUpdates: () => _ = GoToPageAsync("updates"),

@@ -521,7 +521,7 @@ public partial class MainWindow
     /// <summary>Every five seconds: a window left alone a while gives its spare memory back.</summary>
     private void TrimTick()
     {
-        bool busy = ExportCard.Running is not null || !Unseen && (_editorView.Running || _playerView.Running);
+        bool busy = ExportCard.Running is not null || !Unseen && PageHost.Content is EditorView;
         IdleTrim.Tick(busy, IdleTrim.Held(), OperatingSystem.IsWindows() ? IdleTrim.SinceInput() : null);
     }
 
@@ -538,6 +538,41 @@ public partial class MainWindow
 
     /// <summary>A taskbar thumbnail button pressed: its verb goes to the service.</summary>
     private void OnTaskbarButton(TaskbarCommand command) => _ = SendAsync(TaskbarActions.VerbFor(command));
+
+    // ---- What is recorded ----
+
+    /// <summary>Picks a program, a window or a display to record, and puts it on the list.</summary>
+    private async Task AddGameAsync()
+    {
+        var open = await RunningAppsAsync();
+        var card = new GamePicker(open, _displays, _settings, _gameList.Entries, _audioDevices,
+            installedApps: RunInstalledAppsAsync,
+            taken: value => _gameList.Entries.Any(entry => string.Equals(entry.Value, value, StringComparison.OrdinalIgnoreCase)));
+        await Modals.ShowAsync(card);
+        if (card.Result is not { } entry) return;
+        _gameList.AddAboveAnyGame(entry);
+        ScheduleSave();
+        RefreshFrontPage();
+    }
+
+    /// <summary>The settings of one row of the list of what is recorded.</summary>
+    private async void RowSettingsAsync(GameListEntry entry)
+    {
+        var card = new GameSettingsCard(entry, _settings, entry.Value, () => _gameList.Touch(), _audioDevices, _displays);
+        await Modals.ShowAsync(card);
+    }
+
+    /// <summary>The settings one game records with, beside the ones every game does.</summary>
+    private async Task GameSettingsAsync(string game)
+    {
+        var own = _gameList.Games.For(game, "", _gameList.EntryFor(game));
+        var card = new GameSettingsCard(own, _settings, game, () =>
+        {
+            _gameList.Games.Keep(own);
+            _gameList.Touch();
+        }, _audioDevices);
+        await Modals.ShowAsync(card);
+    }
 
     /// <summary>What shows how the desktop binds the keys while the window waits for it.</summary>
     private interface IShowsDesktopKeys

@@ -329,10 +329,10 @@ public partial class MainWindow
     private double SideRoom => PageHost.Content is IPaneRoom room ? room.SideRoom : 0;
 
     /// <summary>How wide the page column may grow for a page with a pane.</summary>
-    private static double LimitFor(IPaneRoom page) => 1100 + page.SideRoom;
+    private double LimitFor(IPaneRoom page) => 1100 + page.SideRoom;
 
     /// <summary>The column's margin for a page with a pane: no room kept at the side the pane takes.</summary>
-    private static Thickness InsetFor(IPaneRoom page) => page.PaneKept ? new Thickness(12, 12, 0, 0) : new Thickness(12, 12, 12, 0);
+    private Thickness InsetFor(IPaneRoom page) => page.PaneKept ? new Thickness(12, 12, 0, 0) : new Thickness(12, 12, 12, 0);
 
     /// <summary>A clip's window laid down (minimised or hidden) gives back the fit it took.</summary>
     private void PutTheClipDown()

@@ -365,6 +365,7 @@ public partial class MainWindow : Window
         }
         _license = LicenseStatus.Parse(r.Lines());
         _settingsView.ShowLicense(_license);
+        ShowLicenseCard();
     }
 
     private async Task LoadUpdateStatusAsync()
