@@ -537,8 +537,6 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         Focus();
     }
 
-    public static event Action? PlacesChanged;
-    public static void SayPlacesChanged() => PlacesChanged?.Invoke();
 
     public static bool LetOldGamePlacesGo(SettingsModel model)
     {

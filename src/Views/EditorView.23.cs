@@ -76,8 +76,6 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     ("9:16", "9:16", 9.0 / 16)
   ];
 
-  public static OverlayPlaces Places { get; set; } = new OverlayPlaces();
-
   static readonly double[] PieceSpeeds = [0.25, 0.5, 1, 2, 3];
 
   public static InkSide InkBarSide { get; set; } = InkSide.Top;

@@ -234,6 +234,13 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         public MenuFlyout Menu { get; } = new();
         public event System.Action? SelectionChanged;
 
+        public SpeedKey()
+        {
+            Content = _said;
+            Flyout = Menu;
+            Menu.Opening += OnMenuOpening;
+        }
+
         public int SelectedIndex
         {
             get => _selected;

@@ -413,7 +413,7 @@ private void OnSearchAndMouseKeys(object sender, KeyEventArgs e)
                 // untouched behind the card.
                 if (e.Key is Key.BrowserBack or Key.BrowserForward && e.KeyModifiers == KeyModifiers.None)
                 {
-                        ModalCard card = Cards.Top;
+                        ModalCard card = Modals.Top;
                         if (card is not null) { if (e.Key == Key.BrowserBack) card.StepBack(); }
                         else if (e.Key == Key.BrowserBack) GoBack(); else GoForward();
                         e.Handled = true;
@@ -439,7 +439,7 @@ private void OnBackspaceKey(object sender, KeyEventArgs e)
                 // Backspace means Back only when nothing else took the key, no card or modal is
                 // up, and focus is not in a text or hotkey box, where it edits text.
                 bool plain = e.Key == Key.Back && e.KeyModifiers == KeyModifiers.None && !e.Handled
-                        && Cards.Top is null && !Modals.IsOpen
+                        && Modals.Top is null && !Modals.IsOpen
                         && FocusManager?.GetFocusedElement() is not TextBox and not HotkeyBox;
                 // The editor keeps Backspace for itself, so the key never leaves that page.
                 if (plain && PageHost.Content != _editorView) { GoBack(); e.Handled = true; }
@@ -449,7 +449,7 @@ private void OnUndoKeys(object sender, KeyEventArgs e)
 {
                 // Undo keys act only on page content. An open card, modal or popup, or focus in a
                 // text or hotkey box, keeps them.
-                bool inContent = !e.Handled && Cards.Top is null && !Modals.IsOpen && !PopupUp()
+                bool inContent = !e.Handled && Modals.Top is null && !Modals.IsOpen && !PopupUp()
                         && FocusManager?.GetFocusedElement() is not TextBox and not HotkeyBox;
                 // This handler leaves the editor and settings pages alone.
                 if (!inContent || PageHost.Content == _editorView || PageHost.Content == _settingsPage) return;
@@ -467,7 +467,7 @@ private void OnEscapeKey(object sender, KeyEventArgs e)
                 // Escape goes back only when there is history to go back to. With an empty back
                 // stack the key is never handled here.
                 bool plain = e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && !e.Handled
-                        && Cards.Top is null && !Modals.IsOpen && _backStack.Count > 0
+                        && Modals.Top is null && !Modals.IsOpen && _backStack.Count > 0
                         && FocusManager?.GetFocusedElement() is not TextBox and not HotkeyBox;
                 // While a popup is up, Escape is left for the popup to close.
                 if (plain && !PopupUp()) { GoBack(); e.Handled = true; }
@@ -715,7 +715,7 @@ private void OnWindowShown(object sender, EventArgs e)
 
 private void OnTrimTick(object sender, EventArgs e)
 {
-                TrimTick(null);
+                TrimTick();
 }
 
 private void OnWindowPropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)

@@ -95,8 +95,7 @@ public partial class MainWindow
     /// <summary>The microphone's level is read while the window shows it: shown, not minimised, and heard.</summary>
     private void WatchMeters()
     {
-        bool wanted = _shown && _connected && IsVisible && WindowState != WindowState.Minimized
-            && !_unheard && (_settings.Value("window.show_meters") != "false");
+        bool wanted = _shown && _connected && IsVisible && WindowState != WindowState.Minimized && !_unheard;
         if (wanted == _levels.IsEnabled) return;
         if (wanted) _levels.Start();
         else _levels.Stop();
@@ -133,48 +132,99 @@ public partial class MainWindow
         ApplyAlwaysOnTop();
         ApplyLanguage();
         Motion.Use(_settings.Value("window.animations"));
+        ApplyPictureOriginals();
         WatchMeters();
         _landingSetting = _settings.Value("window.landing_page") is { Length: > 0 } landing ? landing : "home";
         // The page to open on is taken only while nothing else was opened yet.
-        if (_backStack.Count == 0 && _landingSetting != _currentPage) await ShowPageAsync(_landingSetting, null);
+        if (_backStack.Count == 0 && _landingSetting != _landing) await LandAsync(_landingSetting);
     }
 
-    /// <summary>Pictures opened before the settings were read again follow the settings now.</summary>
-    private void ApplyPictureOriginals()
-    {
-        _editorView.Wake();
-        _playerView.Wake();
-    }
-
-    /// <summary>Before a storage setting changes: asks first when the change would delete files.</summary>
-    private Task<bool> MayChangeAsync(string key, string value)
-        => key.StartsWith("storage.", StringComparison.Ordinal)
-            ? MayDeleteAsync(new Dictionary<string, string> { [key] = value }, restoring: false)
-            : Task.FromResult(true);
+    /// <summary>How long the originals of edited pictures are kept, as the settings say.</summary>
+    private void ApplyPictureOriginals() => PictureEdits.KeepDays = PictureEdits.DaysFor(_settings.Value("storage.picture_originals"));
 
     /// <summary>
-    /// The service previews what the storage settings would clean up, before and after the changes;
-    /// where they would delete more, the person is asked first.
+    /// Before a storage setting changes: a folder another kind already uses is refused, and a change
+    /// that would delete files is asked about first.
+    /// </summary>
+    private async Task<bool> MayChangeAsync(string key, string value)
+    {
+        if (!key.StartsWith("storage.", StringComparison.Ordinal)) return true;
+        var changes = new Dictionary<string, string> { [key] = value };
+        foreach (var kind in FileKinds.All)
+        {
+            if (key != "storage." + FileKinds.Prefix(kind) + "_directory") continue;
+            // The folder as it would be (a blank one is the kind's default), against every other kind's.
+            var now = string.IsNullOrWhiteSpace(value) ? FileKinds.DefaultFolder(kind) : value.Trim();
+            var full = LibraryFolders.Normalise(now);
+            var pooled = FileKinds.Pooled(_settings.Value);
+            foreach (var each in FileKinds.All)
+            {
+                // Pooled, replays and recordings share their folder: that is no clash.
+                if (each == kind || pooled && each != FileKind.Screenshot && kind != FileKind.Screenshot) continue;
+                if (!string.Equals(LibraryFolders.Normalise(FileKinds.FolderFor(_settings, each)), full, StringComparison.OrdinalIgnoreCase)) continue;
+                Say(new Notice
+                {
+                    Title = string.Format(CultureInfo.CurrentCulture, Language.Of("That folder already holds the {0}. Pick another one."),
+                        Language.Of(FileKinds.Prefix(each) + "s")),
+                    Tone = NoticeTone.Problem,
+                    Key = "storage",
+                });
+                return false;
+            }
+        }
+        return await MayDeleteAsync(changes, restoring: false);
+    }
+
+    /// <summary>
+    /// The service previews what the storage settings would clean up, as they are and as they would
+    /// be; where the changes would delete more of a kind than now, the person is asked first.
     /// </summary>
     private async Task<bool> MayDeleteAsync(IReadOnlyDictionary<string, string> changes, bool restoring)
     {
+        // A pending change wins over the stored setting, so the preview is of the settings as they would be.
         string Value(string key) => changes.TryGetValue(key, out var changed) ? changed : _settings.Value(key);
-        var before = await AskAsync("CLEANUP_PREVIEW", "");
-        var after = await AskAsync("CLEANUP_PREVIEW", string.Join('\n', changes.Select(change => change.Key + "=" + change.Value)));
-        if (!before.Ok || !after.Ok) return true;
-        var was = CleanupPreview.Parse(before.Lines());
-        var will = CleanupPreview.Parse(after.Lines());
+        bool IsOn(string key) => string.Equals(Value(key), "true", StringComparison.OrdinalIgnoreCase);
+        string Key(FileKind kind, string rule) => FileKinds.StorageKey(Value, kind, rule);
+        bool Cleans(FileKind kind) => IsOn(Key(kind, "cleanup")) || IsOn(Key(kind, "age_cleanup"));
+        if (!FileKinds.All.Any(Cleans)) return true;
+        var pooled = FileKinds.Pooled(Value);
+        var pooledNow = FileKinds.Pooled(_settings.Value);
+        // A kind whose folder or naming moves has nothing "already deleted": every file the new
+        // settings would clean counts. Pooling flipped moves everything but the screenshots.
+        bool Moved(FileKind kind) =>
+            changes.ContainsKey("storage." + FileKinds.Prefix(kind) + "_directory")
+            || changes.ContainsKey("storage." + FileKinds.Prefix(kind) + "_filename_pattern")
+            || (pooled != pooledNow && kind != FileKind.Screenshot);
+
+        var now = await AskAsync("CLEANUP_PREVIEW");
+        var then = await AskAsync("CLEANUP_PREVIEW", string.Join('\n', changes.Select(change => change.Key + "=" + change.Value)));
+        if (!now.Ok || !then.Ok) return true;
+        var before = CleanupPreview.Parse(now.Lines());
+        var after = CleanupPreview.Parse(then.Lines());
+        long AlreadyDeleted(FileKind kind) => Moved(kind) || !before.TryGetValue(kind, out var preview) ? 0 : preview.Deleted;
+        // Pooled, recordings are counted with the replays ("videos"), not on their own.
         var more = FileKinds.All
-            .Where(kind => will.TryGetValue(kind, out var preview)
-                && preview.Deleted > (changes.ContainsKey("storage." + FileKinds.Prefix(kind) + "_directory") || !was.TryGetValue(kind, out var old) ? 0 : old.Deleted))
+            .Where(kind => (!pooled || kind != FileKind.Recording)
+                && after.TryGetValue(kind, out var preview) && preview.Deleted > AlreadyDeleted(kind))
             .ToList();
         if (more.Count == 0) return true;
-        var permanent = more.Any(kind => Value(FileKinds.StorageKey(Value, kind, "permanent_delete")) == "true");
-        var count = string.Join(", ", more.Select(kind => will[kind].Deleted.ToString(CultureInfo.CurrentCulture) + " " + Language.Of(kind.ToString().ToLowerInvariant() + "s")));
+        string Count(FileKind kind) => kind switch
+        {
+            FileKind.Replay when pooled => PlayRows.Counted(after[kind].Deleted, "1 video", "{0} videos"),
+            FileKind.Recording => PlayRows.Counted(after[kind].Deleted, "1 recording", "{0} recordings"),
+            FileKind.Screenshot => PlayRows.Counted(after[kind].Deleted, "1 screenshot", "{0} screenshots"),
+            _ => PlayRows.Counted(after[kind].Deleted, "1 replay", "{0} replays"),
+        };
+        // Gone for good when the kind says so, or when its folder (the default for a blank one) has no recycle bin.
+        bool Permanent(FileKind kind) => IsOn(Key(kind, "permanent_delete"))
+            || FileKinds.NoRecycleBin(string.IsNullOrWhiteSpace(Value(Key(kind, "directory")))
+                ? FileKinds.DefaultFolder(kind) : Value(Key(kind, "directory")).Trim());
+        var freed = more.Sum(kind => after[kind].Freed);
         var card = new ConfirmCard(
             restoring ? Language.Of("Restoring these settings deletes files") : Language.Of("This change deletes files"),
             string.Format(CultureInfo.CurrentCulture,
-                permanent ? Language.Of("{0} will be deleted for good.") : Language.Of("{0} will be moved to the recycle bin."), count),
+                more.Any(Permanent) ? Language.Of("{0} ({1}) will be deleted for good.") : Language.Of("{0} ({1}) will be moved to the recycle bin."),
+                string.Join(", ", more.Select(Count)), PictureSave.Megabytes(freed)),
             Language.Of("Delete"));
         await Modals.ShowAsync(card);
         return card.Result;
@@ -397,8 +447,10 @@ public partial class MainWindow
         var card = new SessionSettingsCard(_settings, recording, _audioDevices);
         await Modals.ShowAsync(card);
         if (card.Result is not { Count: > 0 } chosen) return;
-        await SendAsync(recording ? "RECORD_CUSTOM" : "REPLAY_CUSTOM");
-        await AskAsync("CUSTOM_SETTINGS", string.Join('\n', chosen.Select(one => one.Key + "=" + one.Value)));
+        // The recording (or replay) starts with the settings picked, as key=value lines.
+        var reply = await AskAsync(recording ? "RECORD_CUSTOM" : "REPLAY_CUSTOM", string.Join('\n', chosen.Select(one => one.Key + "=" + one.Value)));
+        if (!reply.Ok && reply.ErrorCode != "NotRunning")
+            Say(new Notice { Title = Language.Of(reply.ErrorMessage), Tone = NoticeTone.Problem, Copyable = true });
     }
 
     /// <summary>A clip starred by the hotkey: the star shows in the lists and the views.</summary>
@@ -556,7 +608,7 @@ public partial class MainWindow
     }
 
     /// <summary>The settings of one row of the list of what is recorded.</summary>
-    private async void RowSettingsAsync(GameListEntry entry)
+    private async Task RowSettingsAsync(GameListEntry entry)
     {
         var card = new GameSettingsCard(entry, _settings, entry.Value, () => _gameList.Touch(), _audioDevices, _displays);
         await Modals.ShowAsync(card);

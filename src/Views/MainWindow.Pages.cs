@@ -33,7 +33,11 @@ public partial class MainWindow
     private Action? _folding;
     private Control? _foldRow;
     private TextBlock? _foldMark;
+    private RadioButton? _nearRow;
+    private bool _railHooked;
     private bool _readAgainOnceUp;
+    /// <summary>The game and day the history page shows, to read it again.</summary>
+    private (string Game, DateTime? From)? _historyShown;
 
     /// <summary>The rail's rows, one a page, and the fold key under them.</summary>
     private void BuildNavigation()
@@ -91,6 +95,64 @@ public partial class MainWindow
             _foldRow = fold;
             foot.Children.Add(fold);
         }
+        // The first build puts the page to open on in front.
+        if (PageHost.Content is null) _ = LandAsync(_landing);
+        if (!_railHooked)
+        {
+            _railHooked = true;
+            NavColumn.AddHandler(PointerMovedEvent, (_, e) => MarkNear(RowAt(e)), RoutingStrategies.Tunnel, true);
+            NavColumn.PointerExited += (_, _) => MarkNear(null);
+            NavColumn.AddHandler(PointerPressedEvent, OnRailPressed, RoutingStrategies.Tunnel);
+        }
+    }
+
+    /// <summary>The row the pointer is near wears a ring, one row at a time.</summary>
+    private void MarkNear(RadioButton? row)
+    {
+        if (ReferenceEquals(_nearRow, row)) return;
+        _nearRow?.Classes.Remove("near");
+        _nearRow = row;
+        row?.Classes.Add("near");
+    }
+
+    /// <summary>Inside the rail, but not on a control that takes its own click: a button or a scroll bar.</summary>
+    private bool InsideRail(object? source)
+    {
+        for (var visual = source as Visual; visual is not null && !ReferenceEquals(visual, NavColumn); visual = visual.GetVisualParent())
+            if (visual is Button or ScrollBar) return false;
+        return source is Visual;
+    }
+
+    /// <summary>The row whose height the pointer is over, give or take a point, so a gap between rows still lands on one.</summary>
+    private RadioButton? RowAt(PointerEventArgs e)
+    {
+        if (!InsideRail(e.Source)) return null;
+        foreach (var row in NavPanel.Children.OfType<RadioButton>())
+        {
+            if (!row.IsEffectivelyVisible) continue;
+            var at = e.GetPosition(row);
+            if (at.Y >= -1 && at.Y < row.Bounds.Height + 1) return row;
+        }
+        return null;
+    }
+
+    /// <summary>A left press in the rail places the row it is near; a press on the divider by the fold key folds the rail.</summary>
+    private void OnRailPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(NavColumn).Properties.IsLeftButtonPressed || !InsideRail(e.Source)) return;
+        if (RowAt(e) is { } row)
+        {
+            PressPlace(row);
+            e.Handled = true;
+            return;
+        }
+        var at = e.GetPosition(NavColumn);
+        if (_foldRow is { IsEffectivelyVisible: true } fold && fold.TranslatePoint(default, NavColumn) is { } spot
+            && at.X < spot.X + fold.Bounds.Width + 1 && at.Y >= spot.Y - 1)
+        {
+            OnSidebarToggle(fold, new RoutedEventArgs());
+            e.Handled = true;
+        }
     }
 
     /// <summary>The rail as folded or unfolded: its width, and the recorder block's form.</summary>
@@ -100,7 +162,8 @@ public partial class MainWindow
         Shell.ColumnDefinitions[0].Width = new GridLength(_compact ? 56 : 184);
         TargetRow.Compact = _compact;
         Actions.IsVisible = !_compact;
-        SidebarInfo.IsVisible = !_compact;
+        // The lines show or hide themselves with the engine; folded, the rail has no room for them.
+        SidebarInfo.MaxHeight = _compact ? 0 : double.PositiveInfinity;
     }
 
     /// <summary>Folds the rail, or unfolds it, gliding its width.</summary>
@@ -169,14 +232,20 @@ public partial class MainWindow
         => this.GetVisualDescendants().OfType<Popup>().Any(popup => popup.IsOpen)
            || this.GetVisualDescendants().OfType<ComboBox>().Any(box => box.IsDropDownOpen);
 
-    /// <summary>The window's own keys: Ctrl+1 to 7, Ctrl+Tab, Ctrl+B.</summary>
-    private void PlaceKeys() => AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+    /// <summary>The window's own keys: Ctrl+1 to 7, Ctrl+Tab, Ctrl+B; and the Stream Deck's, which
+    /// arrive as a window message.</summary>
+    private void PlaceKeys()
+    {
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+        Opened += (_, _) => _deck.Attach(this);
+    }
 
     /// <summary>A row pressed (by pointer or key): its page comes to the front.</summary>
     private void PressPlace(RadioButton row)
     {
-        if (row.IsChecked == true && row.Tag is string id && id == _currentPage) PageToTop(id);
-        else row.IsChecked = true;
+        if (!row.IsVisible || row.Tag is not string id) return;
+        if (id == _currentPage) PageToTop(id);
+        else _ = GoToPageAsync(id);
     }
 
     /// <summary>Steps to the next (or previous) shown row, round the end.</summary>
@@ -246,9 +315,19 @@ public partial class MainWindow
             : NavigateToAsync("settings", () => SelectCategoryAsync(category));
     }
 
+    /// <summary>The page the window opens on: a rail page, or a page of the settings. It is no step to go back from.</summary>
+    private Task LandAsync(string landing)
+    {
+        _landing = landing;
+        return SettingCatalog.Categories.FirstOrDefault(one => one.Id.Equals(landing, StringComparison.OrdinalIgnoreCase)) is { } category
+            ? ShowPageAsync("settings", () => SelectCategoryAsync(category))
+            : ShowPageAsync(PlaceOrder.Contains(landing) ? landing : "home", null);
+    }
+
     /// <summary>A step forward: where the window stood goes on the back history, and the forward history is dropped.</summary>
     private async Task NavigateToAsync(string page, Func<Task>? select)
     {
+        if (PageOf(page) is null) return;
         var here = Here();
         if (page != _currentPage || select is not null)
         {
@@ -372,7 +451,7 @@ public partial class MainWindow
             case "library": _libraryView.RefreshFiles(); break;
             case "games": _gamesView.Show(_settings); break;
             case "game" when _gamePage.Game is { } game: _gamePage.Show(game, _settings); break;
-            case "history": _historyView.Refresh(); break;
+            case "history" when _historyShown is { } shown: _historyView.Show(shown.Game, shown.From, _settings); break;
         }
     }
 
@@ -396,6 +475,7 @@ public partial class MainWindow
     private void ShowHistory(string game, DateTime? from)
         => _ = NavigateToAsync("history", () =>
         {
+            _historyShown = (game, from);
             _historyView.Show(game, from, _settings);
             return Task.CompletedTask;
         });

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
 using Garmeza.Gui.Linux;
@@ -49,11 +50,7 @@ public partial class MainWindow
     internal static string PlacementFile => Path.Combine(KnownFolders.Local, "window.ini");
 
     /// <summary>How the window's top edge is drawn, as the frame gives it.</summary>
-    private void ApplyChrome()
-    {
-        _chrome = Frame.Chrome;
-        Frame.Lettering(this);
-    }
+    private void ApplyChrome() => _chrome = Frame.Chrome;
 
     /// <summary>A press on the title strip (not on a control of its own) drags the window, and a
     /// double press maximises it; a right press offers the system menu.</summary>
@@ -109,8 +106,13 @@ public partial class MainWindow
         return false;
     }
 
-    /// <summary>Moving the window by its content is for a drag only: it ends with the drag.</summary>
-    private void OnlyWhileDragging() => MoveOnDrag = false;
+    /// <summary>The band is held only while its button is: a move with the button up (its release
+    /// went elsewhere) lets go of it.</summary>
+    private void OnlyWhileDragging()
+        => AddHandler(PointerMovedEvent, (_, e) =>
+        {
+            if (_band is not null && !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) LetGoOfBand("button up");
+        }, RoutingStrategies.Tunnel, true);
 
     /// <summary>The placement kept at the last close: size, place and state, and what the pages keep with it.</summary>
     private void RestorePlacement()
@@ -180,6 +182,7 @@ public partial class MainWindow
     private void SavePlacement()
     {
         if (_filling) return;
+        TrackNormalBounds();
         var keep = _settings.Value("window.remember_position") != "false";
         var lines = new List<string>();
         string Number(double value) => value.ToString("0.##", CultureInfo.InvariantCulture);
@@ -271,11 +274,11 @@ public partial class MainWindow
         Marshal.StructureToPtr(r, rect, false);
     }
 
-    /// <summary>Drawn to the screen's edges: the page area takes the whole client area, the frame only its border.</summary>
+    /// <summary>The title strip reaches the window's right edge, short of the corner the system keeps
+    /// for its own keys in the flush style.</summary>
     private void ReachTheEdges()
     {
-        ExtendClientAreaToDecorationsHint = true;
-        ExtendClientAreaTitleBarHeightHint = 44;
+        if (this.FindControl<DockPanel>("StripRow") is { } strip) strip.Margin = new Thickness(0, 0, Frame.CornerWidth, 0);
     }
 
     /// <summary>A view fills the screen, or gives it back.</summary>

@@ -1,0 +1,188 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Garmeza.Gui.Ipc;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Views;
+
+namespace Garmeza.Gui.Tests;
+
+// The window's jobs (issue 6), through MainWindow as the program builds it, headless: on a data
+// folder of its own, with the stand-in service (stubs/bin/garmeza) where a job needs one.
+public sealed class MainWindowTests : IAsyncLifetime
+{
+    readonly string _folder = Directory.CreateTempSubdirectory("garmeza-window-").FullName;
+    Process? _service;
+
+    public ValueTask InitializeAsync()
+    {
+        // The window's own files (placement, crash reports) and its socket go to this test's folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "local"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
+        SocketTransport.Folder = _folder;
+        Motion.Use("false");
+        return ValueTask.CompletedTask;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_service is { HasExited: false }) _service.Kill();
+        if (_service is not null) await _service.WaitForExitAsync();
+        Motion.Use("");
+        Directory.Delete(_folder, true);
+    }
+
+    void StartService()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "bin", "garmeza"))) root = Path.GetDirectoryName(root)!;
+        var start = new ProcessStartInfo(Path.Combine(root, "stubs", "bin", "garmeza")) { RedirectStandardError = true };
+        start.Environment["GARMEZA_DATA"] = Path.Combine(_folder, "data");
+        start.Environment["GARMEZA_SOCKET_FOLDER"] = _folder;
+        _service = Process.Start(start)!;
+    }
+
+    static MainWindow Open()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 10)
+    {
+        var stop = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < stop, "timed out");
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    static T Part<T>(MainWindow window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    static string Title(MainWindow window) => Part<TextBlock>(window, "PageTitle").Text ?? "";
+
+    [AvaloniaFact]
+    public void The_window_opens_on_its_home_page_with_the_rail_and_title_strip()
+    {
+        var window = Open();
+        var rows = Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().ToList();
+        Assert.Equal(7, rows.Count);
+        Assert.IsType<HomeView>(Part<ContentControl>(window, "PageHost").Content);
+        Assert.Equal("Home", Title(window));
+        Assert.Equal(184, Part<Grid>(window, "Shell").ColumnDefinitions[0].Width.Value);
+        Assert.NotNull(Part<CaptionButtons>(window, "Caption"));
+    }
+
+    [AvaloniaFact]
+    public void Pages_open_from_their_keys_step_back_and_forward_and_the_rail_folds()
+    {
+        var window = Open();
+        var host = Part<ContentControl>(window, "PageHost");
+        window.KeyPress(Key.D2, RawInputModifiers.Control, PhysicalKey.Digit2, "2");
+        Assert.IsType<LibraryView>(host.Content);
+        Assert.Equal("Library", Title(window));
+        window.KeyPress(Key.D7, RawInputModifiers.Control, PhysicalKey.Digit7, "7");
+        Assert.IsType<SettingsPage>(host.Content);
+
+        window.KeyPress(Key.BrowserBack, RawInputModifiers.None, PhysicalKey.None, null);
+        Assert.IsType<LibraryView>(host.Content);
+        window.KeyPress(Key.BrowserBack, RawInputModifiers.None, PhysicalKey.None, null);
+        Assert.IsType<HomeView>(host.Content);
+        window.KeyPress(Key.BrowserForward, RawInputModifiers.None, PhysicalKey.None, null);
+        Assert.IsType<LibraryView>(host.Content);
+
+        window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
+        Assert.Equal(56, Part<Grid>(window, "Shell").ColumnDefinitions[0].Width.Value);
+        window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
+        Assert.Equal(184, Part<Grid>(window, "Shell").ColumnDefinitions[0].Width.Value);
+    }
+
+    [AvaloniaFact]
+    public async Task Without_the_service_a_standing_notice_says_so_until_it_is_back()
+    {
+        var window = Open();
+        var notices = Part<NoticeStack>(window, "Notices");
+        await Until(() => notices.Drawn.OfType<NoticeCard>().Any(card => card.Notice.Key == "service"));
+        StartService();
+        await Until(() => !notices.Drawn.OfType<NoticeCard>().Any(card => card.Notice.Key == "service"), 20);
+    }
+
+    [AvaloniaFact]
+    public async Task A_card_opens_over_the_page_and_Escape_closes_it()
+    {
+        var window = Open();
+        var modals = Part<ModalLayer>(window, "Modals");
+        var card = new ConfirmCard("Discard?", "It can't be brought back.", "Discard");
+        var shown = modals.ShowAsync(card);
+        Assert.Same(card, modals.Top);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await shown;
+        Assert.False(modals.IsOpen);
+        Assert.False(card.Result);
+    }
+
+    [AvaloniaFact]
+    public async Task The_rail_follows_the_recorder_and_its_keys_send_their_verbs()
+    {
+        StartService();
+        var window = Open();
+        var actions = Part<RailActions>(window, "Actions");
+        var keys = actions.GetLogicalDescendants().OfType<Button>().ToList();
+        await Until(() => keys[2].IsEnabled, 20);
+        keys[2].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        await using var client = new GarmezaClient();
+        Assert.Equal(GarmezaConnectResult.Connected, await client.ConnectAsync());
+        var recording = false;
+        await Until(() =>
+        {
+            var stats = client.SendAsync("STATS").GetAwaiter().GetResult();
+            return recording = EngineStats.Parse(stats.Lines()).Recording;
+        });
+        Assert.True(recording);
+    }
+
+    [AvaloniaFact]
+    public async Task The_licence_card_shows_the_service_state_and_says_a_refused_trial()
+    {
+        StartService();
+        var window = Open();
+        var modals = Part<ModalLayer>(window, "Modals");
+        await Until(() => modals.Top is LicenseCard, 20);
+        var card = (LicenseCard)modals.Top!;
+        Assert.Equal("The free trial has not started", card.Summary);
+
+        // The stand-in refuses every licence verb; "Not now" puts the card off, and the same state
+        // does not bring it back.
+        var buttons = card.GetLogicalDescendants().OfType<Button>().ToList();
+        buttons.First(button => button.Content as string == "Not now").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => !modals.IsOpen);
+        await Task.Delay(1500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(modals.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public void The_size_is_kept_at_close_and_taken_at_the_next_start()
+    {
+        var window = Open();
+        window.Width = 1400;
+        window.Height = 900;
+        Dispatcher.UIThread.RunJobs();
+        window.Close();
+
+        var again = Open();
+        Assert.Equal(1400, again.Width);
+        Assert.Equal(900, again.Height);
+    }
+}
