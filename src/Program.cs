@@ -24,6 +24,8 @@ public sealed class Program
         Instance = new Program();
         CrashReports.Install();
         CrashReports.ArmTest();
+        // The window's idle memory trim (read when the window is built) runs from the start.
+        IdleTrim.On = true;
         Instance.Listen();
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }

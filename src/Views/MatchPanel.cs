@@ -62,6 +62,33 @@ public static partial class MatchPanel
             GoTo is not null && RoundsAt is { } rounds && index < rounds.Count ? rounds[index] : null;
     }
 
+    /// <summary>
+    ///     A match's panel as the editor shows it beside the recording: its head, then its teams, rounds or
+    ///     goals (each round a way to its place on the timeline), then whatever <see cref="Choices.Under"/> adds.
+    ///     Flush, it is a column at the editor's side; otherwise a card.
+    /// </summary>
+    public static Border Build(MatchSummary match, Choices choices)
+    {
+        var rows = new StackPanel();
+        Avalonia.Controls.Grid.SetIsSharedSizeScope(rows, true);
+        double across = BoardWidth(choices);
+        rows.Children.Add(PlayRows.MatchHead(match, choices.Picture, choices.Cancel, across));
+        Teams(rows, match, choices);
+        // Dota's heroes are on its sheet, which Teams leaves out.
+        if (match.Dota && MatchSheet.Body(match, across) is { } sheet)
+            rows.Children.Add(sheet);
+        choices.Under?.Invoke(rows, across);
+        return new Border
+        {
+            Padding = Inside,
+            Child = rows,
+            CornerRadius = new CornerRadius(choices.Flush ? 0 : 3),
+            BorderThickness = choices.Flush ? new Thickness(1, 0, 0, 0) : new Thickness(1),
+            BorderBrush = choices.Flush ? Palette.Line : Palette.SurfaceEdge,
+            Background = choices.Flush ? Palette.Rail : Palette.Filled,
+        };
+    }
+
     /// <summary>A match's teams as a board of their own. <c>across</c> is how many arena cards share a row.</summary>
     public static Control Board(MatchSummary match, int across = 2)
     {
