@@ -399,7 +399,33 @@ public sealed partial class FilePicks
     public FilePicks? Beside { get; set; }
 
     /// <summary>The picked files' paths.</summary>
-    IReadOnlyList<string> Picked => _picked.ToList();
+    public IReadOnlyList<string> Picked => _picked.ToList();
+
+    /// <summary>Picks <paramref name="file"/>, or lets go of it when it is picked, as a control press would.</summary>
+    public void Toggle(SavedFile file, IReadOnlyList<SavedFile> order) => Set(file, !_picked.Contains(file.Path));
+
+    /// <summary>Picks or lets go of <paramref name="file"/> alone, leaving the rest of the pick as it is.</summary>
+    public void Set(SavedFile file, bool on)
+    {
+        LetGoOfMatches();
+        if (on) _picked.Add(file.Path); else _picked.Remove(file.Path);
+        _anchor = file.Path;
+        Restyle();
+    }
+
+    /// <summary>True when <paramref name="source"/> lies in a shot or match card that the picks take presses for.</summary>
+    public bool Inside(StyledElement? source) => Owner(source) is not null || MatchCardAt(source) is not null;
+
+    /// <summary>For a trial run: shoots the page with every shown file picked, then lets go.</summary>
+    public void Drive(Action<string> shoot, Action<int> pump, Window owner)
+    {
+        _picked.UnionWith(Shown().Select(one => one.Path));
+        Restyle();
+        pump(800);
+        shoot("picked");
+        Clear();
+        pump(400);
+    }
 
     /// <summary>The matches the page lists, in the order ranges run over them. A held match the
     /// page no longer shows is let go; <paramref name="page"/> names every match the page shows

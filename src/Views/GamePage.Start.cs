@@ -62,7 +62,6 @@ public sealed partial class GamePage
         BuildTitle();
 
         _scroll.ScrollChanged += (_, _) => Scrolled();
-        _scroll.SizeChanged += (_, _) => Roomy();
         AddHandler(KeyDownEvent, HomeToRest, RoutingStrategies.Tunnel);
         KeyDown += OnKeyDown;
         _settle.Tick += SettleTick;

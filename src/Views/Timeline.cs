@@ -88,7 +88,7 @@ public sealed partial class Timeline : Control
     private bool _unsnapped;
     private double _snappedTo;
     private bool _blade;
-    private IReadOnlyList<ClipFilm>? _clipFilms;
+    private IReadOnlyList<ClipFilm> _clipFilms = [];
     private bool _positioning;
     private Piece? _gapPicked;
     private (List<Piece>, List<double>, List<double>)? _carryFrom;

@@ -53,11 +53,9 @@ public static class VerticalShare
             if (layout.Blur)
                 cover = Covering(target, taken);
         }
-        // Every track of the part goes with the picture.
-        var lane = tracks > 0 ? Enumerable.Range(0, tracks).Select(track => (track, 0.0)).ToList() : null;
         // The picture layer always comes first, so the webcam, presses and said line draw over it.
         plan.Add(new ExportLayer(0, 0, seconds, whole.X, whole.Y, whole.Width, whole.Height,
-            1, 0, 0, 0, 1, lane, Mask: cover));
+            1, 0, 0, 0, 1, Backdrop: cover));
         // Without a window crop the picture is letterboxed, and the placement choices read their
         // blur variant in that case.
         bool playing = layout.Window == null;
@@ -80,7 +78,7 @@ public static class VerticalShare
                 // The webcam runs the whole length.
                 webcamBox = place;
                 plan.Add(new ExportLayer(0, 0, seconds, place.X, place.Y, place.Width, place.Height,
-                    1, 0, 0, 0, 1, null, Relative: true));
+                    1, 0, 0, 0, 1));
             }
         }
         if (layout.Presses && presses is { Width: > 0, Height: > 0 } shots)
@@ -94,7 +92,7 @@ public static class VerticalShare
             double left = shots.X + shots.Width / 2 < 0.5 ? placed : 1 - placed - edge;
             // A webcam whose center sits in the lower half pushes the presses upward.
             bool upper = webcamBox is { } lower && lower.Center.Y > 0.5;
-            double line = Garmeza.Gui.Media.InputOverlay.Extent(pressesChoices.LookOf()).Size;
+            double line = Garmeza.Gui.Media.InputOverlay.Extent(pressesChoices.LookOf()).Width;
             double drawn = pressesChoices.PortraitPitchOn(playing) is { } each
                 ? line > 0 ? Math.Min(0.9, each * line) : edge : edge;
             double span;

@@ -161,7 +161,8 @@ public class GamesViewTests : IDisposable
         home.Show(_settings);
         await Until(() => home.Readings > 0);
         Assert.Null(home.ShelfOf("League of Legends"));
-        Assert.NotEmpty(Words(home));
+        // The nothing card, which leads to the hotkeys that save.
+        Assert.Contains(home.GetVisualDescendants().OfType<Button>(), button => button.Content as string == "Hotkeys");
     }
 
     [AvaloniaFact]
