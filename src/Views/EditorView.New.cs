@@ -243,7 +243,6 @@ public sealed partial class EditorView
         MakeFullName();
         BuildInk();
         Wire();
-        ShowNothing();
 
         static MenuItem Item(string header, EventHandler<RoutedEventArgs> click)
         {
