@@ -13,11 +13,11 @@ public static class KnownFolders
 {
     /// <summary>The roaming per-user data folder.</summary>
     public static string Settings =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GARMEZA");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GARMEZA");
 
     /// <summary>The local per-user data folder; crash reports go under it.</summary>
     public static string Local =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GARMEZA");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GARMEZA");
 
     public static string Videos =>
         Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);

@@ -173,7 +173,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         // Whether none of the tracks she would hear can be played; that is told once.
         _soundUnplayed = lanes > 0
-            && Enumerable.Range(0, lanes).Where(lane => _timeline.IsWhitened(lane)).All(lane => !_trackSaid![lane].Plays);
+            && Enumerable.Range(0, lanes).Where(lane => _timeline.IsWhitened(lane)).All(lane => lane < _trackSaid!.Count && !_trackSaid[lane].Plays);
         // A new set of names allows the warning to be told once more.
         _soundSaid = false;
         ShowTracksKeys();

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
@@ -48,6 +49,9 @@ public sealed partial class EditorView
         _sceneBeside = [];
         _trackRows = [];
         _gamesOfClips = new(StringComparer.OrdinalIgnoreCase);
+        _heardLevels = [];
+        _saidAsked = "";
+        _keeping = _unsavedWork = Task.CompletedTask;
         // Eight laid slots, as the player has; four scene entries.
         _overlays = Enumerable.Range(0, 8).Select(_ => new Overlay()).ToArray();
         _picturesShown = new (string?, double)[8];
@@ -95,7 +99,7 @@ public sealed partial class EditorView
         _fullNameBox = new Border { IsVisible = false };
 
         // The strip: the editor's timeline, or the player's seek bar.
-        _timeline = new Timeline { IsVisible = !reviewing };
+        _timeline = new Timeline { IsVisible = !reviewing, Trimming = !reviewing };
         _seekbar = new Seekbar { IsVisible = reviewing };
 
         // The transport's keys.

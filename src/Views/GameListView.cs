@@ -34,7 +34,7 @@ public sealed class GameListView : UserControl
         add.Click += (_, _) => AddProgramRequested?.Invoke();
         var screen = new Button { Content = Language.Of("Choose screen") };
         screen.Click += (_, _) => ChooseScreenRequested?.Invoke();
-        Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, screen, _screen } };
+        Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Top, Children = { add, screen, _screen } };
     }
 
     /// <summary>The service now records another screen: the note beside the button says so.</summary>

@@ -34,7 +34,7 @@ public sealed partial class HomeView
     private Decorator _behind = new();
     private Border _sessionCard;
     private BackToTop _back;
-    private readonly LibraryView _menus = new();
+    private readonly LibraryView _menus = new() { IsVisible = false };
     private FilePicks? _picks;
     private FileActions? _actions;
     private SettingsModel? _settings;

@@ -130,6 +130,9 @@ namespace Garmeza.Gui.Views
         {
             _category = category;
             if (category.Id != "search") _lastSettingsPage = category.Id;
+            // The title strip and the sidebar say which page shows.
+            if (ReferenceEquals(PageHost.Content, _settingsPage)) ShowPageTitle(SettingsTitle(category));
+            _settingsPage.Shown(category);
             // The capture page is the list of what is recorded; every other page is the settings view's.
             _settingsPage.Body = category.Id == "capture" ? _gameListView : _settingsView;
             if (!_settingsLoaded) await LoadSettingsAsync();

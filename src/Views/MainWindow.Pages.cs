@@ -87,7 +87,10 @@ public partial class MainWindow
         if (foot is not null)
         {
             if (_foldRow is not null) foot.Children.Remove(_foldRow);
-            _foldMark = Icons.Ink(_compact ? "\uE48E" : "\uE48C", 14);
+            // Dressed in place rather than centred on its slot: the key stands alone in the foot, so
+            // the slot OnMiddle finds would be the whole foot, and the mark would slide out of the key.
+            _foldMark = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            Icons.Dress(_foldMark, _compact ? "\uE48E" : "\uE48C", 14);
             var fold = new Button { Content = _foldMark, Margin = new Thickness(12, 4, 0, 8) };
             fold.Classes.Add("foot");
             ToolTip.SetTip(fold, _compact ? Language.Of("Show the sidebar") : Language.Of("Hide the sidebar"));

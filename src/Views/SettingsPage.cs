@@ -88,6 +88,13 @@ public sealed class SettingsPage : UserControl
         if (category is not null) Pick(category);
     }
 
+    /// <summary>The page the window shows, lit in the sidebar; a search's results light none.</summary>
+    public void Shown(SettingCategory category)
+    {
+        if (category.Id != "search") _chosen = category.Id;
+        Mark(_said.Length > 0 ? "" : _chosen);
+    }
+
     private void Pick(SettingCategory category)
     {
         // A page picked while searching leaves the search, without asking for its results again.
@@ -124,16 +131,13 @@ public sealed class SettingsPage : UserControl
             });
             foreach (var category in group.Categories)
             {
-                var item = new ToggleButton
+                // Drawn as the rail draws its rows (the window's "nav" styles), a child row each.
+                var item = new RadioButton
                 {
                     Content = new TextBlock { Text = SettingCatalog.PageName(group, category) == category.Title ? category.Name : SettingCatalog.Said(SettingCatalog.PageName(group, category)),
                         TextTrimming = TextTrimming.CharacterEllipsis },
-                    Classes = { "bare" },
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    HorizontalContentAlignment = HorizontalAlignment.Left,
-                    Padding = new Thickness(10, 6),
-                    Margin = new Thickness(0, 1),
-                    CornerRadius = new CornerRadius(4),
+                    Classes = { "nav", "navchild" },
+                    GroupName = "settingspages",
                     Cursor = new Cursor(StandardCursorType.Hand),
                     IsChecked = category.Id.Equals(_chosen, StringComparison.OrdinalIgnoreCase),
                 };

@@ -440,7 +440,7 @@ public partial class SettingsView : UserControl
                     ItemsSource = presets,
                     Width = 210,
                     ItemTemplate = new FuncDataTemplate<EncoderPreset>((preset, _) =>
-                        new TextBlock { Text = preset!.Name }),
+                        new TextBlock { Text = preset?.Name }),
                 };
                 var token = _model.Value(presetKey);
                 for (int index = 0; index < presets.Count; index++)

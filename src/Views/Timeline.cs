@@ -48,7 +48,7 @@ public sealed partial class Timeline : Control
     // THE GEAR, kept for the click.
     private Rect? _captionsGear;
 
-    private IReadOnlyList<(double From, double To)>? _saidWaiting;
+    private IReadOnlyList<(double From, double To)> _saidWaiting = [];
     private string? _saidWaitingWords;
     private bool _saidWaitingMoves;
     private DispatcherTimer? _saidWaitingBeat;

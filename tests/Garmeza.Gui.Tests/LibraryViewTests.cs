@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -196,6 +197,14 @@ public class LibraryViewTests : IDisposable
         Assert.Equal(["c.mp4"], view.PickedFiles().Select(Path.GetFileName));
         Key(Avalonia.Input.Key.A, RawInputModifiers.Control);
         Assert.Equal(3, view.PickedFiles().Count);
+        // A band dragged from the empty floor below over the last two tiles picks just those.
+        var from = tiles[2].TranslatePoint(new Point(tiles[2].Bounds.Width - 4, tiles[2].Bounds.Height + 40), _window!)!.Value;
+        var to = tiles[1].TranslatePoint(new Point(tiles[1].Bounds.Width / 2, tiles[1].Bounds.Height / 2), _window!)!.Value;
+        _window!.MouseDown(from, MouseButton.Left);
+        _window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        _window.MouseUp(to, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["b.mp4", "c.mp4"], view.PickedFiles().Select(Path.GetFileName).Order());
     }
 
     [AvaloniaFact]
@@ -226,6 +235,10 @@ public class LibraryViewTests : IDisposable
         Click(Tiles(view)[0]);
         Key(Avalonia.Input.Key.Delete);
         await Until(() => !File.Exists(clip) && view.ListedFiles().Count == 0);
+        Key(Avalonia.Input.Key.Z, RawInputModifiers.Control);
+        await Until(() => File.Exists(clip) && view.ListedFiles().Count == 1);
+        Key(Avalonia.Input.Key.Y, RawInputModifiers.Control);
+        await Until(() => !File.Exists(clip));
         Key(Avalonia.Input.Key.Z, RawInputModifiers.Control);
         await Until(() => File.Exists(clip) && view.ListedFiles().Count == 1);
         view.Confirm = (_, _, _) => Task.FromResult(true);
@@ -265,6 +278,49 @@ public class LibraryViewTests : IDisposable
         Key(Avalonia.Input.Key.V, RawInputModifiers.Control);
         await Until(() => File.Exists(Path.Combine(_dir, "replays", "a.mp4")));
         Assert.True(File.Exists(clip));
+        // Cut and pasted, a file moves.
+        var moving = Made("replays/Game/b.mp4");
+        view.Enter("Game");
+        Click(Tiles(view).Single(one => one.GetVisualDescendants().OfType<TextBlock>().Any(words => words.Text?.Contains("b") == true)));
+        Key(Avalonia.Input.Key.X, RawInputModifiers.Control);
+        await Task.Delay(100);
+        view.Up();
+        Key(Avalonia.Input.Key.V, RawInputModifiers.Control);
+        await Until(() => File.Exists(Path.Combine(_dir, "replays", "b.mp4")) && !File.Exists(moving));
+        // A file dropped from elsewhere comes into the folder shown.
+        var dropped = new DataTransfer();
+        dropped.Add(DataTransferItem.CreateFile(await _window!.StorageProvider.TryGetFileFromPathAsync(new Uri(Made("elsewhere/d.mp4")))));
+        var at = view.TranslatePoint(new Point(400, 400), _window)!.Value;
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            _window.DragDrop(at, step, dropped, DragDropEffects.Copy | DragDropEffects.Move);
+        await Until(() => File.Exists(Path.Combine(_dir, "replays", "d.mp4")));
+    }
+
+    [AvaloniaFact]
+    public void The_menu_edits_and_shares_through_the_windows_file_actions()
+    {
+        var a = Made("replays/a.mp4");
+        var view = Shown();
+        var done = new List<string>();
+        // As MainWindow hands the library its file actions.
+        view.Use(new FileActions
+        {
+            Notice = _ => { }, Confirm = (_, _, _) => Task.FromResult(true), AskForName = (_, _, _) => Task.FromResult<string?>(null),
+            Stars = view.Stars, Play = opening => done.Add("play " + opening.Path), Edit = opening => done.Add("edit " + opening.Path),
+            EditTogether = _ => { }, AddToEdit = _ => { }, EditHasClip = () => false,
+            Share = (path, place) => done.Add("share " + path + " " + place), Combine = (_, _) => { }, CanEncode = () => true,
+            Encodable = () => ["h264"], Send = (_, _) => Task.FromResult<GarmezaResponse?>(GarmezaResponse.Success("")),
+            Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
+        });
+        var menu = view.MenuOn([a], [a]);
+        menu.Open(view);
+        Dispatcher.UIThread.RunJobs();
+        ((MenuItem)menu.Items[1]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var share = (MenuItem)menu.Items[5]!;
+        var place = share.Items.OfType<MenuItem>().First();
+        place.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Close();
+        Assert.Equal(["edit " + a, $"share {a} {place.Header}"], done);
     }
 
     [AvaloniaFact]

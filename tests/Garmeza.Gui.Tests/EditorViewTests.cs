@@ -1,0 +1,173 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Views;
+
+namespace Garmeza.Gui.Tests;
+
+// The player's and the editor's jobs, through EditorView as the window builds it, over the native stand-ins.
+public class EditorViewTests
+{
+    static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-editor-").FullName;
+
+    // As MainWindow.2.axaml.cs: the view, its shared filter, then the library's settings and file actions.
+    static EditorView Page(bool reviewing, List<string>? said = null)
+    {
+        var view = new EditorView(reviewing) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
+        view.UseLibrary(new SettingsModel(), new FileActions
+        {
+            Notice = notice => said?.Add(notice.ToString()!),
+            Confirm = (_, _, _) => Task.FromResult(true),
+            AskForName = (_, _, _) => Task.FromResult<string?>(null),
+            Stars = Favorites.Load(Path.Combine(Folder, "favorites.txt")),
+            Play = _ => { }, Edit = _ => { }, EditTogether = _ => { }, AddToEdit = _ => { },
+            EditHasClip = () => view.HasClipForAdding,
+            Share = (_, _) => { }, Combine = (_, _) => { },
+            CanEncode = () => true, Encodable = () => [],
+            Send = (_, _) => Task.FromResult<Garmeza.Gui.Ipc.GarmezaResponse?>(null),
+            Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
+        });
+        new Window { Content = view, Width = 1400, Height = 900 }.Show();
+        view.Focus();
+        return view;
+    }
+
+    // Runs the page's jobs until the condition holds (the openings land from the thread pool).
+    static void Until(Func<bool> done)
+    {
+        // A fault in a timer's tick is swallowed by the headless dispatcher: the first one is told on a time-out.
+        Exception? thrown = null;
+        EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> fault = (_, e) =>
+            thrown ??= e.Exception is NullReferenceException or IndexOutOfRangeException or ArgumentOutOfRangeException ? e.Exception : null;
+        AppDomain.CurrentDomain.FirstChanceException += fault;
+        for (var waited = 0; !done(); waited += 20)
+        {
+            if (waited >= 5000 || thrown is not null) AppDomain.CurrentDomain.FirstChanceException -= fault;
+            Assert.Null(thrown);
+            Assert.True(waited < 5000, "timed out");
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
+        }
+        AppDomain.CurrentDomain.FirstChanceException -= fault;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(thrown);
+    }
+
+    static string Said(Control view) =>
+        string.Join("|", view.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+
+    static void Press(Control view, Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None) =>
+        ((Window)TopLevel.GetTopLevel(view)!).KeyPress(key, modifiers, physical, null);
+
+    static string Clip(string name)
+    {
+        var path = Path.Combine(Folder, name);
+        File.WriteAllBytes(path, [0]);
+        return path;
+    }
+
+    [AvaloniaFact]
+    public void Debug()
+    {
+        int n = 0; var tm = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(10) }; tm.Tick += (_, _) => n++; tm.Start();
+        try { Until(() => n > 3); } catch { Assert.Fail("timer " + n); }
+        var view = Page(true);
+        view.Show(Clip("dbg.mp4"));
+        string e = ""; try { Until(() => view.AttachesForTest == 1); } catch (Exception x) { e = x.ToString(); }
+        var bar = view.GetLogicalDescendants().OfType<Seekbar>().Single();
+        object F(string n) => typeof(EditorView).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        int k = 0; ((DispatcherTimer)F("_ticker")).Tick += (_, _) => k++;
+        try { Until(() => bar.Position > 0.5); } catch (Exception x) { e = x.Message; }
+        var pl = F("_player");
+
+        var t1 = Said(view) + $" ticker={((DispatcherTimer)F("_ticker")).IsEnabled} iv={((DispatcherTimer)F("_ticker")).Interval} player={pl} time={pl?.GetType().GetProperty("Time")?.GetValue(pl)} playing={pl?.GetType().GetProperty("Playing")?.GetValue(pl)} draws={view.DrewCountForTest} awake={typeof(EditorView).GetProperty("AwakeForTest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)} scrub={F("_scrubbing")} cross={F("_crossingFrom")} k={k}";
+        view.Show(Path.Combine(Folder, "gone.mp4"));
+        try { Until(() => false); } catch { }
+        Assert.Fail(e + t1 + " / " + bar.Position + "\n" + Said(view));
+    }
+
+    [AvaloniaFact]
+    public void The_player_opens_a_clip_and_a_screenshot_and_says_why_a_missing_file_will_not_open()
+    {
+        var view = Page(true);
+        view.Show(Clip("one.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        view.Show(Clip("shot.png"));
+        Until(() => view.AttachesForTest == 2);
+        Assert.True(view.HasFile);
+        view.Show(Path.Combine(Folder, "gone.mp4"));
+        Until(() => Said(view).Contains("no longer where it was"));
+    }
+
+    [AvaloniaFact]
+    public void The_player_plays_pauses_seeks_and_steps_a_frame()
+    {
+        var view = Page(true);
+        view.Show(Clip("play.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        // The player plays what it opens; Space pauses it, Home goes to the start, '.' a frame on.
+        var bar = view.GetLogicalDescendants().OfType<Seekbar>().Single();
+        Until(() => bar.Position > 0.1);
+        Press(view, Key.Space, PhysicalKey.Space);
+        var paused = bar.Position;
+        Until(() => true);
+        Thread.Sleep(200);
+        Until(() => true);
+        Assert.Equal(paused, bar.Position, 2);
+        Press(view, Key.Home, PhysicalKey.Home);
+        Until(() => bar.Position == 0);
+        Press(view, Key.OemPeriod, PhysicalKey.Period);
+        Until(() => bar.Position > 0);
+        Assert.Equal(1 / 30d, bar.Position, 3);
+    }
+
+    [AvaloniaFact]
+    public void The_editor_splits_trims_undoes_and_redoes_on_its_timeline()
+    {
+        var view = Page(false);
+        view.Show(Clip("cut.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Until(() => timeline.Position > 0);
+        var at = timeline.Position;
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        Assert.Equal(at, timeline.Clips[1].In, 3);
+        // W ends the piece under the playhead here: a second on, the second piece is trimmed.
+        Press(view, Key.Right, PhysicalKey.ArrowRight, RawInputModifiers.Shift);
+        Until(() => timeline.Position > at);
+        Press(view, Key.W, PhysicalKey.W);
+        Until(() => timeline.Clips[1].Out < 10);
+        Assert.Equal(at + 1, timeline.Clips[1].Out, 3);
+        Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+        Until(() => timeline.Clips[1].Out == 10);
+        Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+        Until(() => timeline.Clips.Count == 1);
+        Press(view, Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
+        Until(() => timeline.Clips.Count == 2);
+    }
+
+    [AvaloniaFact]
+    public void The_editor_adds_a_clip_a_picture_and_a_text_layer()
+    {
+        var view = Page(false);
+        view.Show(Clip("first.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
+        // As the library's "add to the edit" hands files to the editor.
+        view.AddClips([Clip("second.mp4")]);
+        Until(() => timeline.Clips.Count == 2);
+        Assert.Equal(20, timeline.StorylineEnd, 3);
+        view.AddClips([Clip("picture.png")]);
+        Until(() => view.PicturesAddedForTest == 1);
+        var layers = timeline.Layers.Count;
+        Press(view, Key.T, PhysicalKey.T);
+        Until(() => timeline.Layers.Count == layers + 1);
+    }
+}

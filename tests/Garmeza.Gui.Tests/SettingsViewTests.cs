@@ -1,0 +1,421 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garmeza.Gui.Ipc;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Views;
+
+namespace Garmeza.Gui.Tests;
+
+// The settings (issue 11) through SettingsPage and SettingsView wired as MainWindow wires them: the
+// settings read with GET_CONFIG from the stand-in service, each change saved with SET_CONFIG as the
+// window's SaveAsync does, and read back from the service's INI.
+public sealed class SettingsViewTests : IDisposable
+{
+    readonly string _folder = Directory.CreateTempSubdirectory("garmeza-settings-").FullName;
+    readonly GarmezaClient _client = new();
+    readonly SettingsModel _settings = new();
+    readonly SettingsPage _page = new();
+    readonly SettingsView _view = new();
+    readonly List<string> _said = [];
+    Process? _service;
+    Window? _window;
+
+    public void Dispose()
+    {
+        _window?.Close();
+        _client.DisposeAsync().AsTask().Wait();
+        if (_service is { HasExited: false }) _service.Kill();
+        _service?.WaitForExit();
+        Directory.Delete(_folder, true);
+    }
+
+    /// <summary>The stand-in service on a socket of its own, the settings read from it, and the page in a window.</summary>
+    async Task Start(string page)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "bin", "garmeza"))) root = Path.GetDirectoryName(root)!;
+        var start = new ProcessStartInfo(Path.Combine(root, "stubs", "bin", "garmeza")) { RedirectStandardError = true };
+        start.Environment["GARMEZA_DATA"] = Path.Combine(_folder, "data");
+        start.Environment["GARMEZA_SOCKET_FOLDER"] = _folder;
+        SocketTransport.Folder = _folder;
+        _service = Process.Start(start)!;
+        for (var tries = 0; await _client.ConnectAsync() != GarmezaConnectResult.Connected; tries++)
+        {
+            Assert.True(tries < 100, "the stand-in service did not come up");
+            await Task.Delay(100);
+        }
+        _settings.Load((await _client.SendAsync("GET_CONFIG")).Payload);
+        // As MainWindow: the page shows the view, the sidebar picks what it shows, the search searches.
+        _page.Body = _view;
+        _page.CategoryRequested += Show;
+        _page.SearchChanged += text => Show(text.Length == 0 ? SettingCatalog.FirstOpened : SettingCatalog.Search(text));
+        _view.PageRequested += _page.Open;
+        _view.Notice += notice => _said.Add(notice.Title);
+        _view.Defaults = async () => await _client.SendAsync("GET_DEFAULTS") is { Ok: true } reply ? reply.Payload : null;
+        _window = new Window { Width = 1400, Height = 900, Content = _page };
+        _window.Show();
+        _page.Open(page);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    void Show(SettingCategory category)
+        => _view.Show(category, _settings, Devices, null, false, [], LibraryState.Empty, null, (1920, 1080), [], null, []);
+
+    static readonly AudioDevices Devices = new([new("mic-1", "Desk microphone"), new("mic-2", "Headset")], [new("out-1", "Speakers")]);
+
+    /// <summary>What is pending goes to the service, as the window's SaveAsync sends it, and the INI is read back.</summary>
+    async Task<IniDocument> Saved()
+    {
+        var sent = _settings.Pending();
+        Assert.True((await _client.SendAsync("SET_CONFIG", _settings.PendingPayload())).Ok);
+        _settings.Commit(sent);
+        return IniDocument.Parse(File.ReadAllText(Path.Combine(_folder, "data", "config.ini")));
+    }
+
+    /// <summary>The editor of a setting, by the name its row says, or a control of type T inside it.</summary>
+    T Editor<T>(string name) where T : Control
+    {
+        Dispatcher.UIThread.RunJobs();
+        var editor = _view.GetVisualDescendants().OfType<Control>().First(one => AutomationProperties.GetName(one) == name);
+        return editor as T ?? editor.GetVisualDescendants().OfType<T>().First();
+    }
+
+    IEnumerable<string?> Words() => _view.GetVisualDescendants().OfType<TextBlock>().Select(one => one.Text);
+
+    static async Task Until(Func<bool> done)
+    {
+        for (var tries = 0; !done() && tries < 200; tries++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    bool Says(string part) => Words().Any(one => one?.Contains(part) == true);
+
+    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task Each_page_opens_from_the_sidebar_with_its_cards_from_the_catalog()
+    {
+        await Start("audio");
+        foreach (var category in SettingCatalog.Categories.Where(one => one.Id is not "capture"))
+        {
+            _page.Open(category.Id);
+            Dispatcher.UIThread.RunJobs();
+            foreach (var setting in category.Settings.Where(one => one.Kind is not (SettingKind.License or SettingKind.Actions)).Take(1))
+                Assert.Contains(Language.Of(setting.Name), Words());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_setting_of_each_kind_edited_reaches_the_services_ini()
+    {
+        await Start("audio");
+        Editor<ToggleSwitch>("Record my microphone").IsChecked = true;
+        Editor<ComboBox>("Input device").SelectedIndex = 1;
+        Editor<Slider>("Microphone volume").Value = 40;
+        Editor<ToggleSwitch>("Noise gate").IsChecked = true;
+        var meter = _view.GetVisualDescendants().OfType<ThresholdMeter>().Single();
+        meter.Focus();
+        _window!.KeyPress(Avalonia.Input.Key.Right, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.None, null);
+        _page.Open("video");
+        Editor<NumericUpDown>("Framerate").Value = 120;
+        Editor<ComboBox>("Codec").SelectedIndex = 1;
+        _page.Open("replays");
+        var folder = Editor<TextBox>("Save to");
+        folder.Text = Path.Combine(_folder, "clips");
+        Editor<TextBox>("File name").Text = "%g %Y";
+        folder.Focus();
+        Editor<TextBox>("File name").Focus();
+        _page.Open("notifications");
+        _view.GetVisualDescendants().OfType<ComboBox>().Last(one => AutomationProperties.GetName(one) == "Placement").SelectedIndex = 3;
+        Dispatcher.UIThread.RunJobs();
+
+        var ini = await Saved();
+        Assert.Equal("true", ini.Value("audio.microphone"));
+        Assert.Equal("mic-2", ini.Value("audio.microphone_device"));
+        Assert.Equal("40", ini.Value("audio.microphone_volume"));
+        Assert.Equal((meter.Value).ToString(), ini.Value("audio.microphone_threshold_db"));
+        Assert.Equal("120", ini.Value("video.fps"));
+        Assert.Equal("hevc", ini.Value("video.codec"));
+        Assert.Equal(Path.Combine(_folder, "clips"), ini.Value("storage.replay_directory"));
+        Assert.Equal("%g %Y", ini.Value("storage.replay_filename_pattern"));
+        Assert.Equal("top_left", ini.Value("notifications.corner"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_search_finds_settings_of_every_page()
+    {
+        await Start("audio");
+        _page.Search.Text = "bitrate";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, Words().Count(one => one == "Automatic bitrate"));
+        _page.Search.Text = "";
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("Automatic bitrate", Words());
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_goes_back_to_its_defaults_once_asked()
+    {
+        await Start("video");
+        Editor<NumericUpDown>("Framerate").Value = 120;
+        await Saved();
+        var answer = false;
+        _view.ConfirmRestore = (_, _, _) => Task.FromResult(answer);
+        Show(SettingCatalog.Categories.Single(one => one.Id == "video"));
+        var restore = Editor<Button>("Restore settings");
+        Click(restore);
+        await Task.Delay(200);
+        Assert.Equal("120", _settings.Value("video.fps"));
+        answer = true;
+        Click(restore);
+        await Task.Delay(200);
+        Assert.Equal("60", (await Saved()).Value("video.fps"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_updates_panel_checks_downloads_and_installs_through_the_service()
+    {
+        await Start("updates");
+        var replies = new List<GarmezaResponse>();
+        // As MainWindow: each request is a verb to the service.
+        _view.DownloadRequested += async install => replies.Add(await _client.SendAsync(install ? "DOWNLOAD_UPDATE install" : "DOWNLOAD_UPDATE"));
+        _view.InstallRequested += async () => replies.Add(await _client.SendAsync("INSTALL_UPDATE"));
+        Click(Editor<Button>("Check for updates"));
+        Assert.True(Says("Checking for updates"));
+        _view.ShowUpdates(UpdateStatus.Parse((await _client.SendAsync("UPDATE_STATUS")).Lines()));
+        Assert.True(Says("is the latest version."));
+
+        _view.ShowUpdates(UpdateStatus.Parse(["state=available", "latest=9.9"]));
+        Click(_view.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == "Download and install"));
+        _view.ShowUpdates(UpdateStatus.Parse(["state=available", "latest=9.9", "ready=1"]));
+        Click(_view.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == "Install now"));
+        await Task.Delay(200);
+        Assert.Equal(["NoUpdate", "NoUpdate"], replies.Select(one => one.ErrorCode));
+    }
+
+    [AvaloniaFact]
+    public async Task The_licence_panel_asks_the_service_which_refuses()
+    {
+        await Start("license");
+        var asked = new List<string>();
+        // As MainWindow: each request is a licence verb, refused by the stand-in and said.
+        async void Ask(string verb)
+        {
+            var reply = await _client.SendAsync(verb);
+            asked.Add(verb + " " + reply.ErrorCode);
+        }
+        _view.TrialRequested += () => Ask("LICENSE_TRIAL");
+        _view.ActivateRequested += key => Ask("LICENSE_ACTIVATE " + key.Trim());
+        _view.BuyRequested += () => asked.Add("buy");
+        _view.ShowLicense(LicenseStatus.Parse((await _client.SendAsync("LICENSE_STATUS")).Lines()));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Enter your license key", Words());
+        Buttons("Start free trial");
+        _view.GetVisualDescendants().OfType<TextBox>().Single().Text = " AAAA-BBBB ";
+        Buttons("Activate");
+        Buttons("Subscribe");
+        await Until(() => asked.Count == 3);
+        Assert.Equal(["buy", "LICENSE_ACTIVATE AAAA-BBBB LicenseRefused", "LICENSE_TRIAL LicenseRefused"], asked.Order());
+        asked.Clear();
+
+        _view.ShowLicense(LicenseStatus.Parse(["state=active", "kind=subscription", "key=AAAA-BBBB", "same_pc=1"]));
+        _view.DeactivateRequested += () => asked.Add("remove");
+        _view.ManageRequested += () => asked.Add("manage");
+        _view.UseHereRequested += () => asked.Add("use here");
+        Buttons("Manage subscription");
+        Buttons("Remove key");
+        Buttons("Use here");
+        Assert.Equal(["manage", "remove", "use here"], asked);
+    }
+
+    void Buttons(string words)
+    {
+        Dispatcher.UIThread.RunJobs();
+        Click(_view.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == words));
+    }
+
+    /// <summary>A key pressed into a hotkey slot, as the user clicks it and presses the key.</summary>
+    void Press(string slot, Avalonia.Input.Key key)
+    {
+        var box = Editor<HotkeyBox>(slot);
+        box.Focus();
+        Click(box);
+        _window!.KeyPress(key, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.None, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task A_hotkey_taken_by_another_slot_leaves_the_first_and_a_shared_one_is_marked()
+    {
+        await Start("hotkeys");
+        IReadOnlyList<string>? freed = null;
+        _view.HotkeysReplaced += (names, _) => freed = names;
+        Press("Save replay", Avalonia.Input.Key.F9);
+        var pressed = SettingsView.Slots(_settings.Value("hotkeys.save_replay")).Primary;
+        Assert.EndsWith("F9", pressed);
+        Press("Save clip", Avalonia.Input.Key.F9);
+        Assert.Equal(["Save replay"], freed);
+        var ini = await Saved();
+        Assert.Equal(pressed, SettingsView.Slots(ini.Value("hotkeys.save_clip")).Primary);
+        Assert.Equal("", SettingsView.Slots(ini.Value("hotkeys.save_replay")).Primary);
+
+        _settings.Set("hotkeys.allow_duplicates", "true");
+        Show(SettingCatalog.Categories.Single(one => one.Id == "hotkeys"));
+        Press("Save replay", Avalonia.Input.Key.F9);
+        Assert.Contains(_view.GetVisualDescendants().OfType<Border>(), one => one.IsVisible && AutomationProperties.GetName(one) == "Also used by Save clip");
+    }
+
+    [AvaloniaFact]
+    public async Task A_folder_typed_keeps_the_old_one_and_a_cleanup_cap_asks_first()
+    {
+        var kept = new List<(FileKind, string)>();
+        _view.AskAboutOldFolder = (_, _, _) => Task.FromResult(OldFolderCard.Choice.Keep);
+        _view.KeepOldFolder = (kind, was) => kept.Add((kind, was));
+        IReadOnlyDictionary<string, string>? asked = null;
+        // A folder moves with a yes, a cleanup is turned down.
+        _view.AskBeforeDeleting = changes => { asked = changes; return Task.FromResult(changes.ContainsKey("storage.replay_directory")); };
+        await Start("replays");
+        var was = _settings.Value("storage.replay_directory");
+        var box = Editor<TextBox>("Save to");
+        box.Text = Path.Combine(_folder, "gone");
+        box.Focus();
+        Editor<TextBox>("File name").Focus();
+        await Until(() => kept.Count == 1);
+        Assert.Equal((FileKind.Replay, was), kept[0]);
+        Assert.Equal(Path.Combine(_folder, "gone"), (await Saved()).Value("storage.replay_directory"));
+        Click(_view.GetVisualDescendants().OfType<Button>().Single(one => one.Content is TextBlock { Text: "Open" } || one.Content as string == "Open"));
+        Assert.Equal("Save to", _said.Single());
+
+        var cleanup = Editor<ToggleSwitch>("Delete replays when storage reaches");
+        cleanup.IsChecked = true;
+        await Until(() => asked!.ContainsKey("storage.replay_cleanup"));
+        Assert.False(cleanup.IsChecked);
+        Assert.Equal("false", (await Saved()).Value("storage.replay_cleanup"));
+    }
+
+    [AvaloniaFact]
+    public async Task Notification_switches_follow_their_master_and_the_test_shows_a_sample()
+    {
+        await Start("notifications");
+        Editor<ToggleSwitch>("Notifications, Sound").IsChecked = true;
+        Editor<ToggleSwitch>("Replay saved, Enabled").IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Editor<ToggleSwitch>("Replay saved, Sound").IsEnabled);
+        Assert.False(Editor<ToggleSwitch>("Screenshot saved, Sound").IsEnabled);
+        var ini = await Saved();
+        Assert.Equal("true", ini.Value("notifications.sound"));
+        Assert.Equal("true", ini.Value("notifications.replay_saved_enabled"));
+        Click(Editor<Button>("Show a sample notification"));
+        Assert.Equal("Show a sample notification", _said.Single());
+    }
+
+    [AvaloniaFact]
+    public async Task Game_events_have_a_master_switch_and_a_switch_a_game()
+    {
+        await Start(SettingCatalog.GameEvents.Id);
+        var master = Editor<ToggleSwitch>("Enable Game Events");
+        master.IsChecked = false;
+        Assert.Equal("false", (await Saved()).Value("game_events.read_games"));
+        master.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        var games = _view.GetVisualDescendants().OfType<ToggleSwitch>().Where(one => one.Classes.Contains("gameon")).ToList();
+        Assert.Equal(GameEventCatalog.Games.Count, games.Count);
+        games[1].IsChecked = !games[1].IsChecked;
+        var ini = await Saved();
+        Assert.Equal("true", ini.Value("game_events.read_games"));
+        Assert.Equal(games[1].IsChecked == true ? "true" : "false", ini.Value(GameEventCatalog.Games[1].EnabledKey));
+    }
+
+    [AvaloniaFact]
+    public async Task The_overlays_page_draws_a_card_an_overlay_with_its_colours_and_caption_languages()
+    {
+        // The live preview stage with its placed cards, per-game positions and test background is
+        // SettingsView.5.cs, kept out of the build: the page draws each overlay as a card.
+        await Start("overlays");
+        Assert.Contains("Webcam", Words());
+        Assert.Contains("Input overlay", Words());
+        Assert.Contains("Captions", Words());
+        var row = _view.GetVisualDescendants().OfType<TextBlock>().First(one => one.Text == "Color").FindAncestorOfType<Grid>()!;
+        var swatch = row.GetVisualDescendants().OfType<Button>().Where(one => one.Classes.Contains("swatch")).ElementAt(1);
+        Click(swatch);
+        var languages = Editor<ComboBox>("Languages");
+        var tick = languages.Items.OfType<ComboBoxItem>().Select(one => one.Content).OfType<CheckBox>().First(one => one.IsChecked != true);
+        tick.IsChecked = true;
+        tick.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var ini = await Saved();
+        Assert.NotEqual("", ini.Value("input_overlay.color"));
+        Assert.Contains((string)tick.Tag!, ini.Value("captions.language"));
+    }
+
+    [AvaloniaFact]
+    public async Task Backup_diagnostics_and_the_stream_deck_row_go_to_the_window()
+    {
+        await Start("application");
+        var asked = new List<string>();
+        _view.ActionRequested += asked.Add;
+        foreach (var words in new[] { "Export...", "Import...", "Restore...", "Copy diagnostics" })
+            Buttons(words);
+        Assert.Equal(["export", "import", "reset", "diagnostics"], asked);
+        // Without the Stream Deck app (none on Linux) its rows stay off the page.
+        Assert.Equal(DeckPlugin.NoApp, SettingsView.Deck);
+        Assert.DoesNotContain("GARMEZA plugin", Words());
+        // As the window's diagnostics: the service's report in SupportFile's ZIP.
+        using var zip = new MemoryStream();
+        SupportFile.Write(zip, (await _client.SendAsync("DIAGNOSTICS")).Payload);
+        zip.Position = 0;
+        using var read = new ZipArchive(zip);
+        Assert.NotNull(read.GetEntry("diagnostics.txt"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_audio_apps_row_opens_its_card_and_keeps_what_it_holds()
+    {
+        await Start("audio");
+        _settings.Set("audio.capture_from_app", "true");
+        _settings.Set("audio.apps", "discord.exe");
+        await Saved();
+        _page.Open("audio");
+        Click(Editor<AppListButton>("Also record audio from"));
+        var card = (AudioAppsCard)_window!.OwnedWindows.Single().Content!;
+        Dispatcher.UIThread.RunJobs();
+        Click(card.GetVisualDescendants().OfType<Button>().First(one => AutomationProperties.GetName(one) == "Remove this entry"));
+        card.Cancel();
+        await Until(() => _settings.IsDirty);
+        Assert.Equal("", (await Saved()).Value("audio.apps"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_window_speaks_the_language_and_dates_picked()
+    {
+        await Start("application");
+        try
+        {
+            var language = Editor<ComboBox>("Language");
+            language.SelectedIndex = Language.Offered.ToList().FindIndex(one => one.Code == "pt-PT");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("pt-PT", Language.Current);
+            Assert.Contains("Abrir ao iniciar sessão", Words());
+            Editor<ComboBox>(Language.Of("Date format")).SelectedIndex = 1 + Language.DateOrders.ToList().IndexOf("ymd");
+            Assert.Equal("2026", Language.DateLine(new DateTime(2026, 3, 4), false, true)[..4]);
+            var ini = await Saved();
+            Assert.Equal("pt-PT", ini.Value("window.language"));
+            Assert.Equal("ymd", ini.Value("window.date_format"));
+        }
+        finally
+        {
+            Language.Use("en");
+            Language.UseDates("auto");
+        }
+    }
+}
