@@ -247,6 +247,7 @@ public sealed class CaptionsChoices(SettingsModel model, IReadOnlyDictionary<str
             var code = tag.Split('-')[0].Trim().ToLowerInvariant();
             if (Offered.Any(one => one.Code == code) && !found.Contains(code)) found.Add(code);
         }
+        if (OperatingSystem.IsWindows())
         try
         {
             using var profile = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\International\User Profile");

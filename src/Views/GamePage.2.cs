@@ -235,11 +235,12 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         else
             _backdrop.Content = null;
 
-        // The spacer exists only over framed art. It reserves the reveal room so the head sits at
-        // the banner's foot.
+        // The spacer is laid only over framed art. It reserves the reveal room so the head sits at
+        // the banner's foot; it is made first, as an unframed page's reveal is reset through it.
         _paned = framed;
+        _revealSpacer = new Border { Height = _revealRoom };
         if (_paned)
-            panel.Children.Add(_revealSpacer = new Border { Height = _revealRoom });
+            panel.Children.Add(_revealSpacer);
         else
             Revealed(0);
 

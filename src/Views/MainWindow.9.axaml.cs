@@ -108,6 +108,7 @@ public partial class MainWindow : Window
                 result = await _client.ConnectAsync();
             }
         }
+        TargetRow.NotConnected = result != GarmezaConnectResult.Connected;
         if (result != GarmezaConnectResult.Connected)
         {
             if (_connectSaid != result)
@@ -163,6 +164,11 @@ public partial class MainWindow : Window
         _ = _client.DisconnectAsync();
         WindowTrace.Say("service: the link broke");
         if (_closed) return;
+        // The rail stands as before the first stats, and says the window is not connected.
+        TargetRow.NotConnected = true;
+        TargetRow.Update(null);
+        Actions.Update(null);
+        SidebarInfo.Show(null);
         // While it is away, "not running" is what this notice already says.
         _connectSaid = GarmezaConnectResult.NotRunning;
         Notices.Show(new Notice

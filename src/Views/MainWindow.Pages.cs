@@ -371,7 +371,7 @@ public partial class MainWindow
         switch (page)
         {
             case "home": _homeView.Show(_settings); break;
-            case "library": _libraryView.RefreshFiles(); break;
+            case "library": _libraryView.Show(_settings); break;
             case "games": _gamesView.Show(_settings); break;
         }
         if (select is not null) await select();
@@ -453,7 +453,7 @@ public partial class MainWindow
             case "home": _homeView.Refresh(_settings); break;
             case "library": _libraryView.RefreshFiles(); break;
             case "games": _gamesView.Show(_settings); break;
-            case "game" when _gamePage.Game is { } game: _gamePage.Show(game, _settings); break;
+            case "game" when _gamePage.Game is { } game: _gamePage.Show(_settings, game, null); break;
             case "history" when _historyShown is { } shown: _historyView.Show(shown.Game, shown.From, _settings); break;
         }
     }
@@ -561,12 +561,13 @@ public partial class MainWindow
         _gamePage.BackRequested += GoBack;
         _gamePage.GrowWindow = (from, day, back) => GrowForHistory(from, day, back);
         _gamePage.PageBack = HistoryPageBack;
+        _gamePage.OpenSettingsPage = (key, page) => _ = GoToPageAsync(page);
     }
 
     private void OpenGame(string game)
         => _ = NavigateToAsync("game", () =>
         {
-            _gamePage.Show(game, _settings);
+            _gamePage.Show(_settings, game, _gamesView.ShelfOf(game) ?? _homeView.ShelfOf(game));
             return Task.CompletedTask;
         });
 

@@ -9,7 +9,8 @@
  *   - rs_gpu: 0, no card (the model runs on the processor);
  *   - rs_open: a model handle when the model file exists, NULL and a reason otherwise;
  *   - rs_transcribe: for an existing clip, one plain line every 2.5 s of the stretch asked
- *     (a stretch of nothing, to <= from, is taken as a 10 s clip), each handed to the line
+ *     (a clip is 10 s long: a stretch past it ends at 10 s; a stretch of nothing, to <= from,
+ *     is taken as 10 s), each handed to the line
  *     callback with its words (byte offsets) and followed by a progress call; 0 when done,
  *     1 when the progress callback asked to stop, -2 and a reason for a missing clip.
  * Build: stubs/build-native.sh OUTDIR
@@ -74,6 +75,8 @@ EXPORT int rs_transcribe(void *model, const char *path, int track, double from, 
     if (!model) { say(error, errorSize, "No model is open."); return -1; }
     if (!exists(path)) { say(error, errorSize, "The clip cannot be read."); return -2; }
     if (from < 0) from = 0;
+    /* Every clip is 10 s long to the media stand-in: a stretch asked past its end (1e9 is "to the end") stops there. */
+    if (to > 10) to = 10;
     if (to <= from) to = from + 10;
     say(heard, heardSize, language && *language ? language : "en");
     int count = (int)((to - from) / 2.5);

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Garmeza.Gui.Media;
 using Garmeza.Gui.Settings;
 using Garmeza.Gui.Views;
 
@@ -16,12 +17,12 @@ public class EditorViewTests
     static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-editor-").FullName;
 
     // As MainWindow.2.axaml.cs: the view, its shared filter, then the library's settings and file actions.
-    static EditorView Page(bool reviewing, List<string>? said = null)
+    static EditorView Page(bool reviewing, SettingsModel? settings = null)
     {
         var view = new EditorView(reviewing) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
-        view.UseLibrary(new SettingsModel(), new FileActions
+        view.UseLibrary(settings ?? new SettingsModel(), new FileActions
         {
-            Notice = notice => said?.Add(notice.ToString()!),
+            Notice = _ => { },
             Confirm = (_, _, _) => Task.FromResult(true),
             AskForName = (_, _, _) => Task.FromResult<string?>(null),
             Stars = Favorites.Load(Path.Combine(Folder, "favorites.txt")),
@@ -61,6 +62,11 @@ public class EditorViewTests
     static string Said(Control view) =>
         string.Join("|", view.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
 
+    static void Click(Control within, string words) =>
+        within.GetLogicalDescendants().OfType<Button>().Last(b => b.IsEffectivelyVisible
+                && (b.Content as string == words || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == words)))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
     static void Press(Control view, Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None) =>
         ((Window)TopLevel.GetTopLevel(view)!).KeyPress(key, modifiers, physical, null);
 
@@ -69,26 +75,6 @@ public class EditorViewTests
         var path = Path.Combine(Folder, name);
         File.WriteAllBytes(path, [0]);
         return path;
-    }
-
-    [AvaloniaFact]
-    public void Debug()
-    {
-        int n = 0; var tm = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(10) }; tm.Tick += (_, _) => n++; tm.Start();
-        try { Until(() => n > 3); } catch { Assert.Fail("timer " + n); }
-        var view = Page(true);
-        view.Show(Clip("dbg.mp4"));
-        string e = ""; try { Until(() => view.AttachesForTest == 1); } catch (Exception x) { e = x.ToString(); }
-        var bar = view.GetLogicalDescendants().OfType<Seekbar>().Single();
-        object F(string n) => typeof(EditorView).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
-        int k = 0; ((DispatcherTimer)F("_ticker")).Tick += (_, _) => k++;
-        try { Until(() => bar.Position > 0.5); } catch (Exception x) { e = x.Message; }
-        var pl = F("_player");
-
-        var t1 = Said(view) + $" ticker={((DispatcherTimer)F("_ticker")).IsEnabled} iv={((DispatcherTimer)F("_ticker")).Interval} player={pl} time={pl?.GetType().GetProperty("Time")?.GetValue(pl)} playing={pl?.GetType().GetProperty("Playing")?.GetValue(pl)} draws={view.DrewCountForTest} awake={typeof(EditorView).GetProperty("AwakeForTest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)} scrub={F("_scrubbing")} cross={F("_crossingFrom")} k={k}";
-        view.Show(Path.Combine(Folder, "gone.mp4"));
-        try { Until(() => false); } catch { }
-        Assert.Fail(e + t1 + " / " + bar.Position + "\n" + Said(view));
     }
 
     [AvaloniaFact]
@@ -169,5 +155,74 @@ public class EditorViewTests
         var layers = timeline.Layers.Count;
         Press(view, Key.T, PhysicalKey.T);
         Until(() => timeline.Layers.Count == layers + 1);
+    }
+
+    [AvaloniaFact]
+    public void Captions_without_the_model_say_its_download_failed_and_with_it_come_from_speech()
+    {
+        File.Delete(SpeechModel.Small.PathOf);
+        var settings = new SettingsModel();
+        settings.Set("captions.enabled", "true");
+        var view = Page(false, settings);
+        view.Show(Clip("said.mp4"));
+        // No model here and no download in this build: the download is asked for, fails and says why,
+        // and the strip shows the captions waiting.
+        var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
+        Until(() => SpeechDownload.Problem is not null && timeline.CaptionsWaitingForTest.Chips > 0);
+        Assert.Equal("Captions waiting to be made", timeline.CaptionsWaitingForTest.Words);
+
+        // With the model in place the speech stand-in's lines come onto the strip.
+        Directory.CreateDirectory(SpeechModel.Folder);
+        File.WriteAllBytes(SpeechModel.Small.PathOf, [0]);
+        view.Show(Clip("said2.mp4"));
+        Until(() => timeline.SaidShownLines.Count > 0);
+        File.Delete(SpeechModel.Small.PathOf);
+    }
+
+    [AvaloniaFact]
+    public void The_editor_exports_a_cut_through_the_card_and_the_service_writes_it()
+    {
+        // The stand-in service on a socket folder of its own, and the window that talks to it.
+        var socket = Directory.CreateTempSubdirectory("garmeza-export-").FullName;
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "bin", "garmeza"))) root = Path.GetDirectoryName(root)!;
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(root, "stubs", "bin", "garmeza")) { RedirectStandardError = true };
+        start.Environment["GARMEZA_DATA"] = Path.Combine(socket, "data");
+        start.Environment["GARMEZA_SOCKET_FOLDER"] = socket;
+        Garmeza.Gui.Ipc.SocketTransport.Folder = socket;
+        using var service = System.Diagnostics.Process.Start(start)!;
+        var window = new MainWindow();
+        try
+        {
+            window.Show();
+            var modals = window.FindControl<ModalLayer>("Modals")!;
+            // The stand-in has no licence: its card is put off as a user would.
+            Until(() => modals.Top is LicenseCard);
+            Click(modals.Top, "Not now");
+            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
+            var host = window.FindControl<ContentControl>("PageHost")!;
+            Until(() => host.Content is EditorView && !modals.IsOpen);
+            var view = (EditorView)host.Content!;
+            view.Show(Clip("export.mp4"));
+            Until(() => view.AttachesForTest == 1);
+            // A cut to export: the clip ends at 5 s.
+            view.Focus();
+            Press(view, Key.Right, PhysicalKey.ArrowRight);
+            Press(view, Key.W, PhysicalKey.W);
+            Click(view, "Export");
+            Until(() => modals.Top is ExportCard);
+            var card = modals.Top;
+            Click(card, "YouTube");
+            Until(() => Said(card).Contains("Save as a copy"));
+            Click(card, "Export");
+            // EXPORT, then EXPORT_STATUS polled until the service says it is done.
+            Until(() => Said(card).Contains("Export finished"));
+            Assert.Contains("0:05", Said(card));
+        }
+        finally
+        {
+            window.Close();
+            service.Kill();
+        }
     }
 }

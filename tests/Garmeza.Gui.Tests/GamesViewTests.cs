@@ -23,6 +23,7 @@ public class GamesViewTests : IDisposable
     {
         // Nothing of this machine's own launchers, matches or files: only what the test makes.
         InstalledGames.Home = _dir;
+        LeaguePictures.Chosen = false;
         Matches.Folder = Path.Combine(_dir, "matches");
         Directory.CreateDirectory(Matches.Folder);
         _settings.Load($"[storage]\nreplay_directory={_dir}/videos\nrecording_directory={_dir}/videos\nscreenshot_directory={_dir}/shots\n[window]\nquick_settings=audio.enabled\n");
@@ -94,8 +95,9 @@ public class GamesViewTests : IDisposable
         Made("videos/League of Legends/a.mp4", at);
         Match("EUW1_9", at);
         var page = Shown(new GamePage());
-        page.Show("League of Legends", _settings, true);
-        await Until(() => page.Shelf is { Saved: true });
+        page.Show(_settings, "League of Legends", null);
+        // Read, and drawn whole: the head with the game's name is made once its art is settled.
+        await Until(() => page.Shelf is { Saved: true } && Words(page).Any(word => word.Contains("League of Legends", StringComparison.OrdinalIgnoreCase)));
         var match = Assert.Single(page.Shelf!.Matches);
         Assert.Equal("EUW1_9", match.Id);
         Assert.Single(page.Shelf.Files);
@@ -147,10 +149,10 @@ public class GamesViewTests : IDisposable
         var home = Shown(new HomeView());
         home.Show(_settings);
         await Until(() => home.Readings > 0);
-        var run = home.ShelfOf("League of Legends")!.Days[0];
-        home.OpenPane(run);
+        Assert.Contains(Words(home), word => word.Contains("League of Legends", StringComparison.OrdinalIgnoreCase));
+        home.OpenPane(home.ShelfOf("League of Legends")!.Days[0]);
         Assert.True(home.SideRoom > 0);
-        home.ClosePane();
+        home.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         await Until(() => home.SideRoom == 0);
     }
 
@@ -175,5 +177,66 @@ public class GamesViewTests : IDisposable
         var chip = ((Panel)home.HeaderTools!).Children.OfType<Button>().First(one => one.Tag as string == "audio.enabled");
         chip.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(("audio.enabled", _settings.Value("audio.enabled") == "true" ? "false" : "true"), asked.Single());
+    }
+
+    [AvaloniaFact]
+    public async Task A_clip_in_homes_pane_goes_to_the_editor_from_its_menu()
+    {
+        var clip = Made("videos/Game A/a.mp4", DateTime.UtcNow.AddHours(-2));
+        var home = Shown(new HomeView());
+        var done = new List<string>();
+        home.Use(new FileActions
+        {
+            Notice = _ => { }, Confirm = (_, _, _) => Task.FromResult(true), AskForName = (_, _, _) => Task.FromResult<string?>(null),
+            Stars = home.Stars, Play = opening => done.Add("play " + opening.Path), Edit = opening => done.Add("edit " + opening.Path),
+            EditTogether = _ => { }, AddToEdit = _ => { }, EditHasClip = () => false, Share = (_, _) => { }, Combine = (_, _) => { },
+            CanEncode = () => true, Encodable = () => ["h264"], Send = (_, _) => Task.FromResult<GarmezaResponse?>(GarmezaResponse.Success("")),
+            Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
+        });
+        home.Show(_settings);
+        await Until(() => home.Readings > 0);
+        home.OpenPane(home.ShelfOf("Game A")!.Days[0]);
+        Dispatcher.UIThread.RunJobs();
+        var shot = home.GetVisualDescendants().OfType<Border>().Last(one => one.ContextMenu is not null);
+        shot.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = shot });
+        shot.ContextMenu!.Open(shot);
+        Dispatcher.UIThread.RunJobs();
+        shot.ContextMenu.Items.OfType<MenuItem>().First(item => item.Header as string == "Edit").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(["edit " + clip], done);
+    }
+
+    [AvaloniaFact]
+    public void A_window_title_added_through_the_picker_goes_out_in_the_rule_list()
+    {
+        var list = new GameListModel();
+        list.Load("any-game\n");
+        var picker = Shown(new GamePicker([], [], _settings, list.Entries));
+        Button Named(string words) => picker.GetVisualDescendants().OfType<Button>().First(button =>
+            button.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == words) || button.Content as string == words);
+        Named("Match a window title").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        picker.GetVisualDescendants().OfType<TextBox>().First(box => box.IsVisible).Text = "My Game";
+        Named("Add").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        list.AddAboveAnyGame(picker.Result!);
+        var again = GameListModel.Parse(list.Payload(), out _);
+        Assert.Equal((TargetKind.WindowSubstring, "My Game"), (again[0].Kind, again[0].Value));
+        Assert.Equal(TargetKind.AnyGame, again[1].Kind);
+    }
+
+    [AvaloniaFact]
+    public async Task An_installed_steam_game_never_recorded_shows_its_cached_cover()
+    {
+        var steam = Path.Combine(_dir, ".local/share/Steam");
+        var apps = Path.Combine(steam, "steamapps");
+        Directory.CreateDirectory(Path.Combine(apps, "common/dota 2 beta/game/bin/linuxsteamrt64"));
+        File.WriteAllBytes(Path.Combine(apps, "common/dota 2 beta/game/bin/linuxsteamrt64/dota2"), new byte[64]);
+        File.WriteAllText(Path.Combine(apps, "libraryfolders.vdf"), $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{steam}\"\n\t}}\n}}\n");
+        File.WriteAllText(Path.Combine(apps, "appmanifest_570.acf"), "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"name\"\t\t\"Dota 2\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n}\n");
+        Directory.CreateDirectory(Path.Combine(steam, "appcache/librarycache"));
+        new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(60, 90), new Vector(96, 96)).Save(Path.Combine(steam, "appcache/librarycache/570_library_600x900.jpg"));
+        var view = Shown(new GamesView());
+        view.Show(_settings);
+        await Until(() => view.ShelfOf("Dota 2") is not null
+            && view.GetVisualDescendants().OfType<Image>().Any(image => image.Source is Avalonia.Media.Imaging.Bitmap { PixelSize.Height: 90 }));
     }
 }

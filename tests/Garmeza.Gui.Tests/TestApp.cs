@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Garmeza.Gui.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Garmeza.Gui.Tests.TestApp))]
+// One class at a time: the tests set process-wide state (SocketTransport.Folder, XDG_DATA_HOME …).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Garmeza.Gui.Tests;
 
