@@ -12,12 +12,24 @@ using Garmeza.Gui.Views;
 namespace Garmeza.Gui.Tests;
 
 // The player's and the editor's jobs, through EditorView as the window builds it, over the native stand-ins.
-public class EditorViewTests
+public sealed class EditorViewTests : IDisposable
 {
     static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-editor-").FullName;
+    readonly List<(Window Window, EditorView View)> _opened = [];
+
+    // As the window does when it closes: the page lets its player and its ticker go, and the window goes.
+    public void Dispose()
+    {
+        foreach (var (window, view) in _opened)
+        {
+            view.Close();
+            window.Close();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
 
     // As MainWindow.2.axaml.cs: the view, its shared filter, then the library's settings and file actions.
-    static EditorView Page(bool reviewing, SettingsModel? settings = null)
+    EditorView Page(bool reviewing, SettingsModel? settings = null)
     {
         var view = new EditorView(reviewing) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
         view.UseLibrary(settings ?? new SettingsModel(), new FileActions
@@ -33,7 +45,9 @@ public class EditorViewTests
             Send = (_, _) => Task.FromResult<Garmeza.Gui.Ipc.GarmezaResponse?>(null),
             Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
         });
-        new Window { Content = view, Width = 1400, Height = 900 }.Show();
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        _opened.Add((window, view));
         view.Focus();
         return view;
     }
@@ -44,7 +58,8 @@ public class EditorViewTests
         // A fault in a timer's tick is swallowed by the headless dispatcher: the first one is told on a time-out.
         Exception? thrown = null;
         EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> fault = (_, e) =>
-            thrown ??= e.Exception is NullReferenceException or IndexOutOfRangeException or ArgumentOutOfRangeException ? e.Exception : null;
+            thrown ??= e.Exception is NullReferenceException or IndexOutOfRangeException or ArgumentOutOfRangeException
+                && Environment.StackTrace.Contains("DispatcherTimer") ? e.Exception : null;
         AppDomain.CurrentDomain.FirstChanceException += fault;
         for (var waited = 0; !done(); waited += 20)
         {
@@ -113,6 +128,21 @@ public class EditorViewTests
     }
 
     [AvaloniaFact]
+    public void A_screenshot_is_turned_in_the_player_and_saved_over()
+    {
+        var view = Page(true);
+        var shot = Clip("turn.png");
+        view.Show(shot);
+        Until(() => view.AttachesForTest == 1);
+        Press(view, Key.E, PhysicalKey.E);
+        Press(view, Key.R, PhysicalKey.R);
+        Until(() => view.TurnsAskedForTest == 1);
+        Click(view, "Save");
+        // Written again by the picture stand-in (a plain PNG where the one-byte file was), and shown again.
+        Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 2);
+    }
+
+    [AvaloniaFact]
     public void The_editor_splits_trims_undoes_and_redoes_on_its_timeline()
     {
         var view = Page(false);
@@ -160,7 +190,8 @@ public class EditorViewTests
     [AvaloniaFact]
     public void Captions_without_the_model_say_its_download_failed_and_with_it_come_from_speech()
     {
-        File.Delete(SpeechModel.Small.PathOf);
+        // The speech model's folder is this test's own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
         var settings = new SettingsModel();
         settings.Set("captions.enabled", "true");
         var view = Page(false, settings);
@@ -176,7 +207,6 @@ public class EditorViewTests
         File.WriteAllBytes(SpeechModel.Small.PathOf, [0]);
         view.Show(Clip("said2.mp4"));
         Until(() => timeline.SaidShownLines.Count > 0);
-        File.Delete(SpeechModel.Small.PathOf);
     }
 
     [AvaloniaFact]
