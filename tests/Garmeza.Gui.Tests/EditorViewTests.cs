@@ -17,6 +17,13 @@ public sealed class EditorViewTests : IDisposable
     static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-editor-").FullName;
     readonly List<(Window Window, EditorView View)> _opened = [];
 
+    // The program's own files (the speech model, the window's settings) go to this class's folder.
+    public EditorViewTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+    }
+
     // As the window does when it closes: the page lets its player and its ticker go, and the window goes.
     public void Dispose()
     {
@@ -190,8 +197,6 @@ public sealed class EditorViewTests : IDisposable
     [AvaloniaFact]
     public void Captions_without_the_model_say_its_download_failed_and_with_it_come_from_speech()
     {
-        // The speech model's folder is this test's own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
         var settings = new SettingsModel();
         settings.Set("captions.enabled", "true");
         var view = Page(false, settings);
