@@ -355,5 +355,15 @@ public sealed partial class EditorView
         _laidOverlay.Let += OnPieceLet;
         _laidOverlay.Clicked += OnScreenClicked;
         _laidOverlay.OpenBox = OnPieceStyleAsked;
+
+        // The boxes painted over the clip (hiding) and over a screenshot (its blur).
+        _blurLayer.Drawn += Hide;
+        _blurLayer.Moved += MoveBlur;
+        _blurLayer.Let += OnBlurDone;
+        _blurLayer.Removed += RemoveBlur;
+        _pictureBlurLayer.Drawn += Hide;
+        _pictureBlurLayer.Moved += MoveRegion;
+        _pictureBlurLayer.Let += OnCoalesced;
+        _pictureBlurLayer.Removed += RemoveRegion;
     }
 }

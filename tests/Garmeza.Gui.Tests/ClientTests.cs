@@ -39,8 +39,10 @@ public sealed class ClientTests : IAsyncLifetime
     [Fact]
     public async Task A_verb_changes_the_state_the_next_stats_reply_shows()
     {
-        Assert.False(EngineStats.Parse((await _client.SendAsync("STATS")).Lines()).Paused);
-        Assert.True((await _client.SendAsync("TOGGLE_PAUSE")).Ok);
+        Assert.Equal(0, EngineStats.Parse((await _client.SendAsync("STATS")).Lines()).NoticeSeq);
+        Assert.True((await _client.SendAsync("SCREENSHOT")).Ok);
+        // Without a licence the replay stays stopped.
+        Assert.Equal("LicenseNeeded", (await _client.SendAsync("TOGGLE_PAUSE")).ErrorCode);
         var stats = EngineStats.Parse((await _client.SendAsync("STATS")).Lines());
         Assert.True(stats.Paused);
         Assert.Equal(1, stats.NoticeSeq);

@@ -138,18 +138,20 @@ public sealed class MainWindowTests : IAsyncLifetime
         var window = Open();
         var actions = Part<RailActions>(window, "Actions");
         var keys = actions.GetLogicalDescendants().OfType<Button>().ToList();
-        await Until(() => keys[2].IsEnabled, 20);
-        keys[2].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => keys[3].IsEnabled, 20);
+        // The save key follows the recorder: without a licence the replay is stopped.
+        Assert.False(keys[1].IsEnabled);
+        keys[3].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         await using var client = new GarmezaClient();
         Assert.Equal(GarmezaConnectResult.Connected, await client.ConnectAsync());
-        var recording = false;
+        long shots = 0;
         await Until(() =>
         {
             var stats = client.SendAsync("STATS").GetAwaiter().GetResult();
-            return recording = EngineStats.Parse(stats.Lines()).Recording;
+            return (shots = EngineStats.Parse(stats.Lines()).NoticeSeq) > 0;
         });
-        Assert.True(recording);
+        Assert.Equal(1, shots);
     }
 
     [AvaloniaFact]
