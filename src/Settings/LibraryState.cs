@@ -51,4 +51,11 @@ public sealed record LibraryState(
 };
 
 /// <summary>One row of the encoder catalogue.</summary>
-public sealed record EncoderPreset(string Token, string Name, string Detail = "");
+public sealed record EncoderPreset(string Token, string Name, string Detail = "")
+{
+    /// <summary>The catalogue by codec, from <c>codec TAB token TAB name[ TAB detail]</c> lines, in the order received.</summary>
+    public static IReadOnlyDictionary<string, IReadOnlyList<EncoderPreset>> Parse(IEnumerable<string> lines)
+        => lines.Select(line => line.Split('\t')).Where(parts => parts.Length >= 3)
+            .GroupBy(parts => parts[0], parts => new EncoderPreset(parts[1], parts[2], parts.Length > 3 ? parts[3] : ""))
+            .ToDictionary(group => group.Key, group => (IReadOnlyList<EncoderPreset>)group.ToList());
+}

@@ -572,7 +572,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         var from = Path.GetFullPath(place);
         var to = Path.Combine(Path.GetDirectoryName(from)!, name);
-        await RenameAgainAsync(from, to, back: false);
+        if (await RenameAgainAsync(from, to, back: false))
+            UndoSteps.Done(new UndoStep { Back = () => RenameAgainAsync(to, from, back: true), Forward = () => RenameAgainAsync(from, to, back: false) });
     }
 
     private async Task<bool> RenameAgainAsync(string from, string to, bool back)
@@ -670,7 +671,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         })
         { IsBackground = true, Name = "Delete" };
         // Work done here needs a single-threaded apartment, which pool threads do not have.
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return done.Task;
     }

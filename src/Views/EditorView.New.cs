@@ -198,7 +198,7 @@ public sealed partial class EditorView
         editKeys.Children.AddRange([_turnLeft, _turnRight, _flipKey, _flipDownKey, _aspectBox, _pictureBlurKey,
             _exposureRow, _tiltRow, _resetKey, _cancelKey, _frameSave, _saveKey, _saveMore]);
         _editRow = new Grid { IsVisible = false, Margin = new Thickness(0, 8, 0, 0), Children = { editKeys } };
-        _frameShapeBox = new ComboBox { IsVisible = false, MinWidth = 110 };
+        _frameShapeBox = new ComboBox { MinWidth = 110 };
 
         // The side: the other version beside the editor, and the match panel or the playlist.
         _otherSlot = new Reveal { IsVisible = false };
@@ -237,8 +237,16 @@ public sealed partial class EditorView
         {
             var rail = BuildRail();
             _rail = rail;
+            // The timeline's head lane is as wide as the rail beside it while the rail shows (EditorView.30.cs lw).
+            rail.PropertyChanged += (_, e) =>
+            {
+                if (e.Property != IsVisibleProperty) return;
+                _head.InvalidateMeasure();
+                _timeline.HeaderWidth = rail.IsVisible ? 32 + rail.Margin.Right : 0;
+            };
             Grid.SetRowSpan(rail, 2);
             _body.Children.Add(rail);
+            BuildPlayRow();
         }
         _card = new Border { Child = _body };
         Content = _card;
@@ -346,6 +354,15 @@ public sealed partial class EditorView
         _timeline.Scrubbing += OnScrubbing;
         _timeline.Committed += () => OnCutEdited(null, EventArgs.Empty);
         _timeline.PictureThumb = PictureThumbFor;
+        // The strip's heads: a lane's level or mute, the overlays' eyes and their style keys.
+        _timeline.LaneChanged += OnAudioPicked;
+        _timeline.MutesChanged += () => OnAudioPicked(-1);
+        _timeline.WebcamEyePressed += ToggleWebcam;
+        _timeline.InputsEyePressed += ToggleInputsTrack;
+        _timeline.CaptionsEyePressed += ToggleCaptionsTrack;
+        _timeline.WebcamSettingsPressed += OnWebcamStyle;
+        _timeline.InputsSettingsPressed += OnPressesStyleRow;
+        _timeline.CaptionsSettingsPressed += OnSaidStyleRow;
         _timeline.AddHandler(PointerPressedEvent, ChooseTimelineMenu, RoutingStrategies.Tunnel, true);
 
         _laidOverlay.PickRequested += OnPiecePicked;

@@ -148,6 +148,7 @@ public partial class MainWindow : Window
         await LoadAudioDevicesAsync(false);
         await LoadLicenseStatusAsync();
         await LoadUpdateStatusAsync();
+        await LoadEncoderPresetsAsync();
         TellServiceWhereToNotify();
         // Edits made while the service was away are sent now.
         if (_settings.IsDirty || _gameList.IsDirty) ScheduleSave();

@@ -371,11 +371,15 @@ public partial class MainWindow
         RefreshFrontPage();
     }
 
-    /// <summary>The settings' backup: export to a file, import from one, restore the defaults, or copy diagnostics.</summary>
+    /// <summary>The settings' backup: export to a file, import from one, restore the defaults, or copy diagnostics;
+    /// and the action rows beside it: the Stream Deck plugin, the update check.</summary>
     private async Task RunBackupActionAsync(string key)
     {
         switch (key)
         {
+            case "streamdeck": await InstallStreamDeck(false); break;
+            // The check's answer is the status; read now, not only by the poll of the updates page.
+            case "check_now": await LoadUpdateStatusAsync(); break;
             case "export":
             {
                 var reply = await AskAsync("GET_CONFIG");

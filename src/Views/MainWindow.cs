@@ -409,6 +409,13 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>The encoder presets the service offers for each codec, for the video pages.</summary>
+    private async Task LoadEncoderPresetsAsync()
+    {
+        GarmezaResponse r = await AskAsync("ENCODER_PRESETS");
+        if (r.Ok) _presets = EncoderPreset.Parse(r.Lines());
+    }
+
     /// <summary>How the desktop binds the hotkeys, as the service sees it; null when it does not say.</summary>
     private async Task ReadDesktopKeysAsync()
     {

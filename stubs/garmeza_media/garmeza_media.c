@@ -10,6 +10,8 @@
  * Views/Thumbnails.cs, Views/SdrCopy.cs, Views/Posters.cs):
  *   - any existing file that is not a picture is a plain clip: 10 s, 1280x720,
  *     30 fps, H.264, one audio track, a keyframe every second;
+ *     a clip named with "tracks" has three named audio tracks, one named with
+ *     "webcam" records a webcam place, one named with "presses" records key presses;
  *   - an existing picture file (.png .jpg ...) is a still: its PNG size when it is
  *     a PNG, 1920x1080 otherwise;
  *   - a missing file is refused (error text, NULL handle or a non-zero code);
@@ -466,13 +468,15 @@ EXPORT int rd_layer_webcam(void *player, int index, float x, float y, float widt
 { (void)index; (void)x; (void)y; (void)width; (void)height; (void)look; return player ? 0 : -1; }
 EXPORT int rd_webcam_ready(void *player, double seconds) { (void)seconds; return player ? 0 : -1; }
 
-/* No webcam place is recorded in a plain file: 0, not found (1 would be found). */
+/* No webcam place is recorded in a plain file: 0, not found. A file named with "webcam" records one in the
+   bottom-right quarter's corner: 1, found. */
 EXPORT int rd_webcam_place(const char *path, float *x, float *y, float *width, float *height, WebcamLook *look)
 {
-    (void)path;
     *x = *y = *width = *height = 0;
     memset(look, 0, sizeof *look);
-    return 0;
+    if (!strstr(path, "webcam") || !exists(path, NULL)) return 0;
+    *x = 0.75f; *y = 0.75f; *width = 0.2f; *height = 0.2f;
+    return 1;
 }
 
 EXPORT int rd_overlay_ready(void *player, int slot, double seconds, double rate) { (void)slot; (void)seconds; (void)rate; return player ? 0 : -1; }
@@ -581,7 +585,7 @@ EXPORT int rd_probe(const char *path, ClipInfo *info, char *error, int errorLeng
     if (kind == 2) { info->Frames = 1; return 0; }
     info->FpsNum = CLIP_FPS; info->FpsDen = 1;
     info->DurationNs = (int64_t)(seconds * 1e9);
-    info->AudioTracks = 1;
+    info->AudioTracks = strstr(path, "tracks") ? 3 : 1;
     info->Keyframes = (int)seconds;
     info->Frames = (int)(seconds * CLIP_FPS);
     return 0;
@@ -609,7 +613,17 @@ EXPORT int rd_keyframes(const char *path, int64_t *output, int capacity)
 EXPORT int rd_marks(const char *path, int64_t *output, int capacity) { (void)path; (void)output; (void)capacity; return 0; }
 EXPORT int rd_events(const char *path, RdEvent *output, int capacity) { (void)path; (void)output; (void)capacity; return 0; }
 EXPORT int rd_carried_captions(const char *path, char *output, int capacity) { (void)output; (void)capacity; return exists(path, NULL) ? 0 : -1; }
-EXPORT int rd_audio_names(const char *path, char *output, int capacity) { (void)path; (void)output; (void)capacity; return 0; }
+/* A file named with "tracks" has three named tracks (see rd_probe), each "language\tname\tplays"; a plain file names none.
+   Two calls: the size, then the text. */
+EXPORT int rd_audio_names(const char *path, char *output, int capacity)
+{
+    static const char names[] = "\tGame\t1\n\tMicrophone\t1\n\tDiscord\t1\n";
+    if (!strstr(path, "tracks")) return 0;
+    if (!output) return (int)sizeof names - 1;
+    int n = capacity < (int)sizeof names - 1 ? capacity : (int)sizeof names - 1;
+    memcpy(output, names, n);
+    return n;
+}
 
 /* A plain wave: one level per bucket. */
 EXPORT int rd_waveform(const char *path, int track, int64_t durationNs, float *output, int buckets)
@@ -759,12 +773,15 @@ EXPORT int rd_overlay_demo(void *overlay, OverlayLook *look, double t, double dt
     return 0;
 }
 
-/* A plain file records no inputs: state 0 (none), no handle. */
+/* A plain file records no inputs: state 0 (none), no handle. A file named with "presses" records some:
+   state 1 (ready), a handle, the clip's size, and one key held from 1 s to 3 s. */
 EXPORT void *rd_inputs_open(const char *path, int *state, int *width, int *height)
 {
     *state = exists(path, NULL) ? 0 : -2;
     *width = *height = 0;
-    return NULL;
+    if (*state || !strstr(path, "presses")) return NULL;
+    *state = 1; *width = 1280; *height = 720;
+    return calloc(1, 16);
 }
 
 EXPORT void rd_inputs_close(void *inputs) { free(inputs); }
@@ -772,7 +789,16 @@ EXPORT void rd_inputs_look(void *inputs, OverlayLook *look, int autoShape, int c
 EXPORT int rd_clip_inputs(void *player, int clip, void *inputs, OverlayLook *look, float opacity, float x, float y, float width, float height)
 { (void)clip; (void)inputs; (void)look; (void)opacity; (void)x; (void)y; (void)width; (void)height; return player ? 0 : -1; }
 EXPORT void rd_inputs_at(void *player, int clip, int64_t atNs) { (void)player; (void)clip; (void)atNs; }
-EXPORT int rd_inputs_stretches(void *inputs, int device, RdInputsStretch *output, int capacity) { (void)inputs; (void)device; (void)output; (void)capacity; return 0; }
+EXPORT int rd_inputs_stretches(void *inputs, int device, RdInputsStretch *output, int capacity)
+{
+    if (!inputs || device != 0) return 0;
+    if (!output) return 1;
+    if (capacity < 1) return 0;
+    memset(output, 0, sizeof *output);
+    output->From = 1000000000LL; output->To = 3000000000LL;
+    strcpy(output->Label, "W");
+    return 1;
+}
 
 /* ---- webcam devices and stills ------------------------------------------------------ */
 

@@ -1,7 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -214,10 +216,97 @@ public sealed class EditorViewTests : IDisposable
         Until(() => timeline.SaidShownLines.Count > 0);
     }
 
-    [AvaloniaFact]
-    public void The_editor_exports_a_cut_through_the_card_and_the_service_writes_it()
+    // Three clips of their own folder, newest first: c, b, a.
+    static string[] Row(string name)
     {
-        // The stand-in service on a socket folder of its own, and the window that talks to it.
+        var folder = Directory.CreateDirectory(Path.Combine(Folder, name)).FullName;
+        return new[] { "c", "b", "a" }.Select((stem, at) =>
+        {
+            var path = Path.Combine(folder, stem + ".mp4");
+            File.WriteAllBytes(path, [0]);
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-at));
+            return path;
+        }).ToArray();
+    }
+
+    [AvaloniaFact]
+    public void The_player_steps_to_the_next_and_previous_file_shows_the_match_and_opens_one_from_the_playlist()
+    {
+        var files = Row("steps");
+        // A saved match the first clip was made in, found by its time.
+        Matches.Folder = Directory.CreateDirectory(Path.Combine(Folder, "matches")).FullName;
+        var ms = new DateTimeOffset(File.GetLastWriteTimeUtc(files[0])).ToUnixTimeMilliseconds();
+        File.WriteAllText(Path.Combine(Matches.Folder, "EUW1_7.json"), $$"""
+            { "id": "EUW1_7", "game": "lol", "result": "win", "started": {{ms - 1200000}}, "ended": {{ms + 60000}},
+              "players": [ { "me": true, "champion": "Ahri", "kills": 10 } ] }
+            """);
+        var view = Page(true);
+        view.Show(files[0]);
+        Until(() => view.AttachesForTest == 1 && Said(view).Contains("Ahri"));
+        // The folder is read in the background; then Alt+Right is the next file, Alt+Left the one before.
+        Until(() => { Press(view, Key.Right, PhysicalKey.ArrowRight, RawInputModifiers.Alt); return view.FilePath == files[1]; });
+        Press(view, Key.Left, PhysicalKey.ArrowLeft, RawInputModifiers.Alt);
+        Until(() => view.FilePath == files[0]);
+        Press(view, Key.P, PhysicalKey.P);
+        Until(() => Said(view).Contains("Playlist"));
+        Click(view, "a");
+        Until(() => view.FilePath == files[2]);
+    }
+
+    [AvaloniaFact]
+    public void The_players_file_menu_copies_the_file_and_its_path_and_deletes_with_undo()
+    {
+        var files = Row("delete");
+        var view = Page(true);
+        var said = new List<string>();
+        view.Notice += notice => said.Add(notice.Title);
+        view.Show(files[0]);
+        Until(() => view.AttachesForTest == 1);
+        // Ctrl+C puts the file itself on the clipboard, Ctrl+Shift+C its path.
+        Press(view, Key.C, PhysicalKey.C, RawInputModifiers.Control);
+        Until(() => said.Contains("Copied"));
+        Press(view, Key.C, PhysicalKey.C, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var clipboard = TopLevel.GetTopLevel(view)!.Clipboard!;
+        string? copied = null;
+        Until(() => { _ = clipboard.TryGetTextAsync().ContinueWith(t => copied = t.Result); return copied == files[0]; });
+        // Delete sends it to the bin and shows the next file; undo brings it back.
+        Until(() => { Press(view, Key.Delete, PhysicalKey.Delete); return !File.Exists(files[0]); });
+        Until(() => view.FilePath == files[1]);
+        Assert.True(UndoSteps.Back());
+        Until(() => File.Exists(files[0]));
+    }
+
+    [AvaloniaFact]
+    public void The_player_saves_and_copies_the_frame_and_inks_over_the_picture()
+    {
+        var settings = new SettingsModel();
+        var shots = Path.Combine(Folder, "shots");
+        settings.Set("storage.screenshot_directory", shots);
+        var view = Page(true, settings);
+        var said = new List<string>();
+        view.Notice += notice => said.Add(notice.Title);
+        view.Show(Clip("frame.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        // S writes the frame to the screenshots' folder; Shift+S puts it on the clipboard.
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => said.Contains("Screenshot saved"));
+        Assert.Single(Directory.GetFiles(shots));
+        Press(view, Key.S, PhysicalKey.S, RawInputModifiers.Shift);
+        Until(() => said.Contains("Copied"));
+        // D takes up the pen; a drag over the picture is a stroke.
+        Press(view, Key.D, PhysicalKey.D);
+        var ink = view.GetVisualDescendants().OfType<InkLayer>().Single(layer => layer.IsEffectivelyVisible);
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var middle = ink.TranslatePoint(new Point(ink.Bounds.Width / 2, ink.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseMove(middle + new Point(40, 30));
+        window.MouseUp(middle + new Point(40, 30), MouseButton.Left);
+        Until(() => ink.Strokes.Count == 1);
+    }
+
+    // The stand-in service on a socket folder of its own, for the window that talks to it.
+    static System.Diagnostics.Process Service()
+    {
         var socket = Directory.CreateTempSubdirectory("garmeza-export-").FullName;
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "bin", "garmeza"))) root = Path.GetDirectoryName(root)!;
@@ -225,15 +314,27 @@ public sealed class EditorViewTests : IDisposable
         start.Environment["GARMEZA_DATA"] = Path.Combine(socket, "data");
         start.Environment["GARMEZA_SOCKET_FOLDER"] = socket;
         Garmeza.Gui.Ipc.SocketTransport.Folder = socket;
-        using var service = System.Diagnostics.Process.Start(start)!;
+        return System.Diagnostics.Process.Start(start)!;
+    }
+
+    // The window shown; the stand-in has no licence: its card is put off as a user would.
+    static ModalLayer Shown(MainWindow window)
+    {
+        window.Show();
+        var modals = window.FindControl<ModalLayer>("Modals")!;
+        Until(() => modals.Top is LicenseCard);
+        Click(modals.Top, "Not now");
+        return modals;
+    }
+
+    [AvaloniaFact]
+    public void The_editor_exports_a_cut_through_the_card_and_the_service_writes_it()
+    {
+        using var service = Service();
         var window = new MainWindow();
         try
         {
-            window.Show();
-            var modals = window.FindControl<ModalLayer>("Modals")!;
-            // The stand-in has no licence: its card is put off as a user would.
-            Until(() => modals.Top is LicenseCard);
-            Click(modals.Top, "Not now");
+            var modals = Shown(window);
             window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
             var host = window.FindControl<ContentControl>("PageHost")!;
             Until(() => host.Content is EditorView && !modals.IsOpen);
@@ -253,6 +354,91 @@ public sealed class EditorViewTests : IDisposable
             // EXPORT, then EXPORT_STATUS polled until the service says it is done.
             Until(() => Said(card).Contains("Export finished"));
             Assert.Contains("0:05", Said(card));
+        }
+        finally
+        {
+            window.Close();
+            service.Kill();
+        }
+    }
+
+    [AvaloniaFact]
+    public void The_library_shares_one_clip_and_joins_two_through_the_export_card()
+    {
+        using var service = Service();
+        var window = new MainWindow();
+        try
+        {
+            var modals = Shown(window);
+            var library = window.GetLogicalDescendants().OfType<LibraryView>().First();
+            var files = Row("share");
+            // The menu's Share row, first place: the card for that one clip, exported whole.
+            var share = (MenuItem)library.MenuOn([files[0]], [files[0]]).Items[5]!;
+            ((MenuItem)share.ItemsSource!.Cast<object>().First()).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            Until(() => modals.Top is ExportCard);
+            var card = modals.Top;
+            Click(card, "Export");
+            Until(() => Said(card).Contains("Export finished"));
+            Assert.Contains("0:10", Said(card));
+            Click(card, "Close");
+            Until(() => !modals.IsOpen);
+            // Join: two clips one after the other, 20 s.
+            ((MenuItem)library.MenuOn(files[..2], files[..2]).Items[4]!).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            Until(() => modals.Top is ExportCard);
+            card = modals.Top;
+            Click(card, "YouTube");
+            Until(() => Said(card).Contains("Save as a copy"));
+            Click(card, "Export");
+            Until(() => Said(card).Contains("Export finished"));
+            Assert.Contains("0:20", Said(card));
+        }
+        finally
+        {
+            window.Close();
+            service.Kill();
+        }
+    }
+    [AvaloniaFact]
+    public void An_export_the_service_refuses_for_want_of_an_encoder_says_so()
+    {
+        var clip = Clip("refused.mp4");
+        var source = new ExportSource(clip, "path=" + clip, 10, 1, (command, _) => Task.FromResult(command == "EXPORT"
+                ? new Garmeza.Gui.Ipc.GarmezaResponse(false, "", "NoEncoder", "")
+                : new Garmeza.Gui.Ipc.GarmezaResponse(true, "", "", "")), () => { }, _ => { }, 1920, 1080, 30, "h264");
+        var card = new ExportCard(source);
+        var window = new Window { Content = card };
+        window.Show();
+        Click(card, "YouTube");
+        Until(() => Said(card).Contains("Save as a copy"));
+        Click(card, "Export");
+        Until(() => Said(card).Contains("Not exported"));
+        Assert.Contains(Garmeza.Gui.Settings.HardwareLimits.NoEncoder, Said(card));
+        window.Close();
+    }
+    [AvaloniaFact]
+    public void The_player_renames_its_file_through_the_name_card_and_undo_names_it_back()
+    {
+        using var service = Service();
+        var window = new MainWindow();
+        try
+        {
+            var modals = Shown(window);
+            var files = Row("rename");
+            // The library's Open row plays the file; F2 asks for a new name and the player follows the file.
+            var library = window.GetLogicalDescendants().OfType<LibraryView>().First();
+            ((MenuItem)library.MenuOn([files[0]], [files[0]]).Items[0]!).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            var host = window.FindControl<ContentControl>("PageHost")!;
+            Until(() => host.Content is EditorView { AttachesForTest: 1 });
+            var view = (EditorView)host.Content!;
+            Press(view, Key.F2, PhysicalKey.F2);
+            Until(() => modals.Top is NameCard);
+            modals.Top.GetLogicalDescendants().OfType<TextBox>().Single().Text = "renamed";
+            Click(modals.Top, "OK");
+            var renamed = Path.Combine(Path.GetDirectoryName(files[0])!, "renamed.mp4");
+            Until(() => File.Exists(renamed) && view.FilePath == renamed);
+            // Ctrl+Z in the window names it back, and the player follows.
+            Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+            Until(() => File.Exists(files[0]) && view.FilePath == files[0]);
         }
         finally
         {

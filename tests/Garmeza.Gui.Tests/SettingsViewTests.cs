@@ -65,8 +65,11 @@ public sealed class SettingsViewTests : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
+    // The encoder presets as the window reads them from the service (ENCODER_PRESETS); none until a test asks.
+    IReadOnlyDictionary<string, IReadOnlyList<EncoderPreset>>? _presets;
+
     void Show(SettingCategory category)
-        => _view.Show(category, _settings, Devices, null, false, [], LibraryState.Empty, null, (1920, 1080), [], null, []);
+        => _view.Show(category, _settings, Devices, _presets, false, [], LibraryState.Empty, null, (1920, 1080), [], null, []);
 
     static readonly AudioDevices Devices = new([new("mic-1", "Desk microphone"), new("mic-2", "Headset")], [new("out-1", "Speakers")]);
 
@@ -150,6 +153,19 @@ public sealed class SettingsViewTests : IDisposable
         Assert.Equal(Path.Combine(_folder, "clips"), ini.Value("storage.replay_directory"));
         Assert.Equal("%g %Y", ini.Value("storage.replay_filename_pattern"));
         Assert.Equal("top_left", ini.Value("notifications.corner"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_encoder_presets_come_from_the_service_and_the_one_picked_is_saved()
+    {
+        await Start("audio");
+        _presets = EncoderPreset.Parse((await _client.SendAsync("ENCODER_PRESETS")).Lines());
+        _page.Open("video");
+        var presets = Editor<ComboBox>("Encoder preset");
+        // No preset stored yet: the one marked default shows.
+        Assert.Equal("Balanced", ((EncoderPreset)presets.SelectedItem!).Name);
+        presets.SelectedIndex = 3;
+        Assert.Equal("high_quality", (await Saved()).Value("video.preset_h264"));
     }
 
     [AvaloniaFact]

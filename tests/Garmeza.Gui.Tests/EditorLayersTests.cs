@@ -1,0 +1,235 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garmeza.Gui.Media;
+using Garmeza.Gui.Settings;
+using Garmeza.Gui.Views;
+
+namespace Garmeza.Gui.Tests;
+
+// The editor's blur, portrait version, overlays, audio lanes and kept work, through EditorView(false) as the window
+// builds it (the same making as EditorViewTests), over the native stand-ins.
+public sealed class EditorLayersTests : IDisposable
+{
+    static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-layers-").FullName;
+    readonly List<(Window Window, EditorView View)> _opened = [];
+
+    public EditorLayersTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+    }
+
+    public void Dispose()
+    {
+        foreach (var (window, view) in _opened)
+        {
+            view.Close();
+            window.Close();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    // As EditorViewTests.Page (MainWindow.2.axaml.cs): the editor, its filter, the library's settings and file actions.
+    (EditorView View, Timeline Timeline) Editor(string clip, SettingsModel? settings = null)
+    {
+        var view = new EditorView(false) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
+        view.UseLibrary(settings ?? new SettingsModel(), new FileActions
+        {
+            Notice = _ => { },
+            Confirm = (_, _, _) => Task.FromResult(true),
+            AskForName = (_, _, _) => Task.FromResult<string?>(null),
+            Stars = Favorites.Load(Path.Combine(Folder, "favorites.txt")),
+            Play = _ => { }, Edit = _ => { }, EditTogether = _ => { }, AddToEdit = _ => { },
+            EditHasClip = () => view.HasClipForAdding,
+            Share = (_, _) => { }, Combine = (_, _) => { },
+            CanEncode = () => true, Encodable = () => [],
+            Send = (_, _) => Task.FromResult<Garmeza.Gui.Ipc.GarmezaResponse?>(null),
+            Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
+        });
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        _opened.Add((window, view));
+        view.Focus();
+        var path = Path.Combine(Folder, clip);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        if (!File.Exists(path)) File.WriteAllBytes(path, [0]);
+        view.Show(path);
+        Until(() => view.AttachesForTest == 1);
+        return (view, view.GetLogicalDescendants().OfType<Timeline>().Single());
+    }
+
+    static void Until(Func<bool> done)
+    {
+        for (var waited = 0; !done(); waited += 20)
+        {
+            Assert.True(waited < 5000, "timed out");
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static void Press(Control view, Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None) =>
+        ((Window)TopLevel.GetTopLevel(view)!).KeyPress(key, modifiers, physical, null);
+
+    static void Click(Control within, string words) =>
+        within.GetLogicalDescendants().OfType<Button>().Last(b => b.IsEffectivelyVisible
+                && (b.Content as string == words || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == words)))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void B_paints_a_box_over_the_piece_under_the_playhead()
+    {
+        var (view, timeline) = Editor("blur.mp4");
+        Press(view, Key.B, PhysicalKey.B);
+        var layer = view.GetVisualDescendants().OfType<BlurOverlay>().First(l => l.Using);
+        Until(() => layer.Bounds.Width > 0);
+        // A drag across the middle of the picture draws a box.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var middle = layer.TranslatePoint(new Point(layer.Bounds.Width / 2, layer.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseMove(middle + new Point(80, 60));
+        window.MouseUp(middle + new Point(80, 60), MouseButton.Left);
+        Until(() => timeline.HiddenOf(timeline.MainTrack, 0).Count == 1);
+    }
+
+    [AvaloniaFact]
+    public void The_version_switch_shows_the_portrait_then_both_side_by_side_with_its_look()
+    {
+        var (view, timeline) = Editor("portrait.mp4");
+        Click(view, "Portrait");
+        Until(() => timeline.EyesOnPortrait);
+        Click(view, "Both");
+        Until(() => timeline.EyesOnBoth && !timeline.EyesOnPortrait);
+        Click(view, "Fit over blur");
+        Until(() => timeline.PortraitLook == Timeline.FrameLook.FitOverBlur);
+    }
+
+    [AvaloniaFact]
+    public void Shift_C_frames_the_piece_to_the_shape_picked_under_the_box()
+    {
+        var (view, timeline) = Editor("frame.mp4");
+        Press(view, Key.C, PhysicalKey.C, RawInputModifiers.Shift);
+        var shapes = view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Items.Contains("Free"));
+        Until(() => shapes.IsEffectivelyVisible);
+        shapes.SelectedItem = "1:1";
+        Press(view, Key.Enter, PhysicalKey.Enter);
+        Until(() => timeline.Windows[0] is { } window && window.Width == window.Height);
+    }
+
+    [AvaloniaFact]
+    public void Unsaved_cuts_are_kept_and_brought_back_at_the_next_open()
+    {
+        var (view, timeline) = Editor("kept.mp4");
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Until(() => timeline.Position > 0);
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        view.KeepBeforeClosing();
+        var (again, strip) = Editor("kept.mp4");
+        Until(() => again.KeptBroughtForTest == 1 && strip.Clips.Count == 2);
+    }
+
+    [AvaloniaFact]
+    public void The_recorded_webcam_shows_on_its_row_and_its_key_hides_it_and_brings_it_back()
+    {
+        var (view, timeline) = Editor("webcam.mp4");
+        Until(() => timeline.HasWebcamRow);
+        // Dragged on the picture, the webcam keeps its new place on this edit.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var layer = view.GetVisualDescendants().OfType<LayerOverlay>().First(); // the editor's own, before the other version's
+        Until(() => layer.PlaceOf(-3) is not null && layer.Bounds.Width > 0);
+        var from = layer.TranslatePoint(layer.ToScreen(layer.PlaceOf(-3)!.Value).Center, window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from - new Point(200, 100));
+        window.MouseUp(from - new Point(200, 100), MouseButton.Left);
+        Until(() => timeline.WebcamPlaceHere is { X: < 0.7 });
+        var key = view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Hide the webcam");
+        key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Until(() => timeline.WebcamShown.Landscape == false);
+        key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Until(() => timeline.WebcamShown.Landscape != false);
+    }
+
+    [AvaloniaFact]
+    public void The_webcam_rows_gear_styles_the_webcam_on_this_edit_and_saves_it_as_the_default()
+    {
+        // A replay of a game: its folder under the replays' folder names the game.
+        var settings = new SettingsModel();
+        settings.Set("storage.replay_directory", Path.Combine(Folder, "replays"));
+        var (view, timeline) = Editor(Path.Combine("replays", "Valorant", "webcam-style.mp4"), settings);
+        Until(() => timeline.HasWebcamRow);
+        // The gear at the head of the webcam's row, found as the pointer finds it: by its tip.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var gear = Enumerable.Range(0, (int)timeline.Bounds.Height).Select(y => timeline.TranslatePoint(new Point(12, y), window)!.Value)
+            .First(at => { window.MouseMove(at); return ToolTip.GetTip(timeline) as string == "Webcam settings"; });
+        window.MouseDown(gear, MouseButton.Left);
+        window.MouseUp(gear, MouseButton.Left);
+        Until(() => window.GetVisualDescendants().OfType<WebcamStylePopover>().Any());
+        var card = window.GetVisualDescendants().OfType<WebcamStylePopover>().Single();
+        card.GetLogicalDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
+            .Single(b => ToolTip.GetTip(b) as string == "Flip horizontally").IsChecked = true;
+        Until(() => timeline.WebcamOwn is { FlipHorizontal: true });
+        Click(card, "Save as default");
+        Until(() => settings.Value("webcam.flip_horizontal") == "true");
+        Click(card, "Close");
+        // The webcam row's menu keeps where it sits as this game's own default.
+        var onRow = new Point(window.Bounds.Width / 2, gear.Y);
+        window.MouseDown(onRow, MouseButton.Right);
+        window.MouseUp(onRow, MouseButton.Right);
+        Until(() => timeline.ContextMenu is { IsOpen: true });
+        timeline.ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header is string words && words.StartsWith("Save as default for"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Until(() => EditorView.WebcamGames.For("Valorant") is not null);
+    }
+
+    [AvaloniaFact]
+    public void A_lane_is_muted_from_its_head_and_swapped_to_the_other_named_track()
+    {
+        // Three tracks on the editor's two lanes: the third waits to be swapped in.
+        var (view, timeline) = Editor("tracks.mp4");
+        Until(() => timeline.LaneCount == 2);
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var head = (from y in Enumerable.Range(0, (int)timeline.Bounds.Height) from x in Enumerable.Range(0, 200)
+            where timeline.HeadLaneAt(new Point(x, y)) == 1 select new Point(x, y)).First();
+        var at = timeline.TranslatePoint(head, window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Until(() => timeline.IsMuted(1));
+        // The lane's menu names the tracks as the file does; the third goes onto lane 1, heard again.
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        Until(() => timeline.ContextMenu is { IsOpen: true });
+        var discord = timeline.ContextMenu!.Items.OfType<MenuItem>()
+            .Single(row => row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Discord"));
+        discord.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Until(() => view.LanesSwappedForTest == 1 && !timeline.IsMuted(1));
+    }
+
+    [AvaloniaFact]
+    public void Recorded_key_presses_get_their_row_and_their_key_hides_the_overlay()
+    {
+        var (view, timeline) = Editor("presses.mp4");
+        Until(() => timeline.HasInputs);
+        // The gear at the head of the presses' row opens their style for this edit.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var gear = Enumerable.Range(0, (int)timeline.Bounds.Height).Select(y => timeline.TranslatePoint(new Point(12, y), window)!.Value)
+            .First(at => { window.MouseMove(at); return ToolTip.GetTip(timeline) as string == "Overlay style"; });
+        window.MouseDown(gear, MouseButton.Left);
+        window.MouseUp(gear, MouseButton.Left);
+        Until(() => window.GetVisualDescendants().OfType<OverlayStylePopover>().Any());
+        var card = window.GetVisualDescendants().OfType<OverlayStylePopover>().Single();
+        Click(card, "Outline");
+        Until(() => timeline.InputsOwn?.Contains("outline") == true);
+        Click(card, "Close");
+        var key = view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Hide the input overlay (I)");
+        key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Until(() => ToolTip.GetTip(key) as string == "Show the input overlay (I)");
+    }
+}
