@@ -32,6 +32,9 @@ public sealed class MainWindowTests : IAsyncLifetime
 
     public async ValueTask DisposeAsync()
     {
+        // A window left open keeps its timers and the hover preview's hold into the next class's tests.
+        foreach (var window in Opened) window.Close();
+        Opened.Clear();
         if (_service is { HasExited: false }) _service.Kill();
         if (_service is not null) await _service.WaitForExitAsync();
         Motion.Use("");
@@ -48,9 +51,12 @@ public sealed class MainWindowTests : IAsyncLifetime
         _service = Process.Start(start)!;
     }
 
+    static readonly List<MainWindow> Opened = [];
+
     static MainWindow Open()
     {
         var window = new MainWindow();
+        Opened.Add(window);
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
