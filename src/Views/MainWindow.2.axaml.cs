@@ -349,6 +349,7 @@ public partial class MainWindow : Window
         _settings.Changed += ApplyAlwaysOnTop;
         _settings.Changed += ApplyLanguage;
         _settings.Changed += ApplyMeters;
+        _settings.Changed += () => HoverPreview.Use(_settings.Value("window.hover_preview"));
         _settings.Changed += ShowDiscordMark;
         InstalledGames.Changed += GamesChanged;
         Closed += (_, _) => InstalledGames.Changed -= GamesChanged;

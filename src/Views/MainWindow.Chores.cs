@@ -132,6 +132,7 @@ public partial class MainWindow
         ApplyAlwaysOnTop();
         ApplyLanguage();
         Motion.Use(_settings.Value("window.animations"));
+        HoverPreview.Use(_settings.Value("window.hover_preview"));
         ApplyPictureOriginals();
         WatchMeters();
         _landingSetting = _settings.Value("window.landing_page") is { Length: > 0 } landing ? landing : "home";
