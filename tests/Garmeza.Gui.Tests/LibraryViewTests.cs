@@ -160,6 +160,8 @@ public class LibraryViewTests : IDisposable
     [AvaloniaFact]
     public async Task A_tile_shows_its_title_facts_star_and_picture_and_the_preview_opens_over_it()
     {
+        // The preview's way is the window's setting, which an earlier window may have changed.
+        HoverPreview.Use("popup");
         Made("replays/Game 2026-01-02 10-11-12.mp4");
         var view = Shown();
         var tile = Tiles(view).Single();

@@ -32,11 +32,11 @@ public sealed class MainWindowTests : IAsyncLifetime
 
     public async ValueTask DisposeAsync()
     {
+        if (_service is { HasExited: false }) _service.Kill();
+        if (_service is not null) await _service.WaitForExitAsync();
         // A window left open keeps its timers and the hover preview's hold into the next class's tests.
         foreach (var window in Opened) window.Close();
         Opened.Clear();
-        if (_service is { HasExited: false }) _service.Kill();
-        if (_service is not null) await _service.WaitForExitAsync();
         Motion.Use("");
         Directory.Delete(_folder, true);
     }
