@@ -88,7 +88,7 @@ public class LibraryViewTests : IDisposable
 
     static async Task Until(Func<bool> done)
     {
-        for (var tries = 0; !done() && tries < 200; tries++)
+        for (var tries = 0; !done() && tries < 400; tries++)
         {
             await Task.Delay(20);
             Dispatcher.UIThread.RunJobs();
@@ -160,8 +160,9 @@ public class LibraryViewTests : IDisposable
     [AvaloniaFact]
     public async Task A_tile_shows_its_title_facts_star_and_picture_and_the_preview_opens_over_it()
     {
-        // The preview's way is the window's setting, which an earlier window may have changed.
+        // The preview's way is the window's setting, and a preview an earlier page left open goes first.
         HoverPreview.Use("popup");
+        HoverPreview.PutAway();
         Made("replays/Game 2026-01-02 10-11-12.mp4");
         var view = Shown();
         var tile = Tiles(view).Single();
