@@ -14,6 +14,8 @@ public sealed class GarmezaClient : IAsyncDisposable
     private readonly IServiceTransport _transport;
     private readonly SemaphoreSlim _turn = new(1, 1);
     private Stream? _stream;
+    // A link that was dropped: a request after it ends as one in flight would, with an IOException.
+    private bool _dropped;
 
     public GarmezaClient() : this(new SocketTransport()) { }
 
@@ -33,6 +35,7 @@ public sealed class GarmezaClient : IAsyncDisposable
             if (_stream is not null) return GarmezaConnectResult.Connected;
             var (result, stream) = await _transport.OpenAsync(timeoutMs, ct).ConfigureAwait(false);
             _stream = stream;
+            _dropped = false;
             return result;
         }
         finally { _turn.Release(); }
@@ -47,7 +50,8 @@ public sealed class GarmezaClient : IAsyncDisposable
         await _turn.WaitAsync().ConfigureAwait(false);
         try
         {
-            var stream = _stream ?? throw new InvalidOperationException("Not connected to the service.");
+            var stream = _stream ?? throw (_dropped ? new IOException("The link to the service was dropped.")
+                : new InvalidOperationException("Not connected to the service."));
             try
             {
                 await WireFormat.WriteAsync(stream, verb, payload, CancellationToken.None).ConfigureAwait(false);
@@ -70,7 +74,10 @@ public sealed class GarmezaClient : IAsyncDisposable
     public async Task DisconnectAsync()
     {
         if (Interlocked.Exchange(ref _stream, null) is { } stream)
+        {
+            _dropped = true;
             await stream.DisposeAsync().ConfigureAwait(false);
+        }
     }
 
     public async ValueTask DisposeAsync() => await DisconnectAsync().ConfigureAwait(false);
