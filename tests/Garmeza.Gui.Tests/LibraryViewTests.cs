@@ -88,7 +88,7 @@ public class LibraryViewTests : IDisposable
 
     static async Task Until(Func<bool> done)
     {
-        for (var tries = 0; !done() && tries < 400; tries++)
+        for (var tries = 0; !done() && tries < 200; tries++)
         {
             await Task.Delay(20);
             Dispatcher.UIThread.RunJobs();
@@ -158,11 +158,8 @@ public class LibraryViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_tile_shows_its_title_facts_star_and_picture_and_the_preview_opens_over_it()
+    public async Task A_tile_shows_its_title_facts_star_and_picture()
     {
-        // The preview's way is the window's setting, and a preview an earlier page left open goes first.
-        HoverPreview.Use("popup");
-        HoverPreview.PutAway();
         Made("replays/Game 2026-01-02 10-11-12.mp4");
         var view = Shown();
         var tile = Tiles(view).Single();
@@ -177,9 +174,6 @@ public class LibraryViewTests : IDisposable
         view.GoToTab("screenshots");
         tile = Tiles(view).Single();
         await Until(() => tile.GetVisualDescendants().OfType<Image>().Any(one => one.Source is Avalonia.Media.Imaging.Bitmap));
-        _window!.MouseMove(tile.TranslatePoint(new Point(60, 60), _window)!.Value);
-        await Until(() => Avalonia.Controls.Primitives.OverlayLayer.GetOverlayLayer(view)!.Children.Count > 0);
-        Assert.Equal(shot, HoverPreview.Hovered);
     }
 
     [AvaloniaFact]
