@@ -22,7 +22,7 @@ public static class Links
                         return true;
                 if (!Directory.Exists(folder)) continue;
                 // Otherwise any program that says it takes the scheme.
-                foreach (var entry in Directory.EnumerateFiles(folder, "*.desktop", SearchOption.AllDirectories))
+                foreach (var entry in Directory.EnumerateFiles(folder, "*.desktop", new EnumerationOptions { RecurseSubdirectories = true }))
                     if (File.ReadLines(entry).Any(line => line.StartsWith("MimeType=", StringComparison.Ordinal)
                             && line["MimeType=".Length..].Split(';').Contains(type, StringComparer.Ordinal)))
                         return true;

@@ -28,7 +28,7 @@ public static class EpicInstalls
             if (NewRoot is not null) return NewRoot;
             try
             {
-                if (Registry.GetValue(@"HKEY_CURRENT_USER\Software\Epic Games\EpicGamesLauncher", "AppDataPath", null) is string { Length: > 0 } set && Directory.Exists(set))
+                if (OperatingSystem.IsWindows() && Registry.GetValue(@"HKEY_CURRENT_USER\Software\Epic Games\EpicGamesLauncher", "AppDataPath", null) is string { Length: > 0 } set && Directory.Exists(set))
                     return set;
             }
             catch (Exception) { }
@@ -150,7 +150,7 @@ public static class EpicInstalls
     {
         // With a set root the data is not this machine's launcher, so its registry entries are not
         // consulted.
-        if (NewRoot is not null || app.Length == 0) return null;
+        if (NewRoot is not null || app.Length == 0 || !OperatingSystem.IsWindows()) return null;
         try { return Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\EpicGames-" + app, "DisplayName", null) as string is { Length: > 0 } name ? name : null; }
         catch (Exception) { return null; }
     }

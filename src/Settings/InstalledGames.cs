@@ -13,7 +13,6 @@ namespace Garmeza.Gui.Settings;
 public static class InstalledGames
 {
     private static readonly object Gate = new();
-    private static Task<IReadOnlyList<InstalledGame>>? _once;
     private static Task<IReadOnlyList<InstalledGame>>? _running;
     private static IReadOnlyList<InstalledGame>? _known;
     private static IReadOnlyList<SteamApp>? _steam;
@@ -31,12 +30,13 @@ public static class InstalledGames
     /// <summary>One Steam library entry: its app id, name, install folder and when it was last played.</summary>
     private sealed record SteamApp(uint Id, string Name, string Folder, DateTime Played);
 
-    /// <summary>The first scan of this run, shared by everyone who asks.</summary>
+    /// <summary>The latest scan of this run (the one running, else the last one), shared by everyone who
+    /// asks; the first ask starts one. A caller asking again after <see cref="Changes"/> moved gets the new list.</summary>
     public static Task<IReadOnlyList<InstalledGame>> ScanOnce()
     {
         lock (Gate)
         {
-            return _once ??= ScanFresh();
+            return _running ?? ScanFresh();
         }
     }
 

@@ -497,7 +497,7 @@ public static class CsArt
 
     static string? Find()
     {
-        if (Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) is not string steam)
+        if (!OperatingSystem.IsWindows() || Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) is not string steam)
             return null;
 
         var libraries = new List<string> { steam };

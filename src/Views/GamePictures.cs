@@ -88,7 +88,7 @@ public static class GamePictures
             {
                 // Both the id and the cached file must be found; the registry and disk work runs
                 // on a worker thread.
-                if (GogId(title, program) is not { } id || GogFile(id, "_glx_square_icon_v2.webp") is not { } art) return null;
+                if (!OperatingSystem.IsWindows() || GogId(title, program) is not { } id || GogFile(id, "_glx_square_icon_v2.webp") is not { } art) return null;
                 return new Bitmap(art);
             });
         }

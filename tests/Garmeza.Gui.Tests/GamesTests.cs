@@ -109,14 +109,23 @@ public class GamesTests
     }
 
     [Fact]
-    public void Play_goes_through_heroic_when_a_program_takes_heroic_links()
+    public void Play_goes_through_the_launcher_that_takes_the_games_links()
     {
         var data = Folder();
         Directory.CreateDirectory(Path.Combine(data, "applications"));
-        File.WriteAllText(Path.Combine(data, "applications", "heroic.desktop"),
-            "[Desktop Entry]\nName=Heroic\nExec=heroic %u\nMimeType=x-scheme-handler/heroic;\n");
-        var was = Environment.GetEnvironmentVariable("XDG_DATA_DIRS");
-        Environment.SetEnvironmentVariable("XDG_DATA_DIRS", data);
+        File.WriteAllText(Path.Combine(data, "applications", "launchers.desktop"),
+            "[Desktop Entry]\nName=Launchers\nExec=heroic %u\nMimeType=x-scheme-handler/heroic;x-scheme-handler/com.epicgames.launcher;\n");
+        // Epic's current launcher: a main game and an add-on of it in a folder of its own.
+        var epic = Path.Combine(data, "com.epicgames.eglv2");
+        Directory.CreateDirectory(Path.Combine(epic, "cache", "prod"));
+        File.WriteAllText(Path.Combine(epic, "installations.jsonl"), """
+            {"installationId":"1","dir":"/games/Main","namespace":"ns","itemId":"M","artifactId":"Main","launchExecutable":"main.exe","complete":true}
+            {"installationId":"2","dir":"/games/Addon","namespace":"ns","itemId":"D","artifactId":"Addon","launchExecutable":"addon.exe","complete":true}
+            """);
+        File.WriteAllText(Path.Combine(epic, "cache", "prod", "catalog-cache.json"),
+            """{ "items": { "D": { "item": { "id": "D", "title": "Add-on", "mainGameItem": { "id": "M", "namespace": "ns" } } } } }""");
+        var was = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         try
         {
             Assert.Equal("heroic://launch/legendary/Fortnite",
@@ -124,10 +133,13 @@ public class GamesTests
             Assert.Equal("heroic://launch?appName=My%20Game&runner=sideload",
                 GameLaunch.For(new InstalledGame("My Game", "/games/my/run.sh", "Heroic", "heroic:My Game"))!.Target);
             Assert.Null(GameLaunch.For(new InstalledGame("Lutris game", "/games/l/run", "Lutris", "lutris:l")));
+            // The add-on starts its main game.
+            Assert.Equal("com.epicgames.launcher://apps/ns%3AM%3AMain?action=launch&silent=true",
+                GameLaunch.For(new InstalledGame("Add-on", "/games/Addon/addon.exe", "Epic", "epic:Addon"))!.Target);
         }
         finally
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_DIRS", was);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", was);
         }
     }
 }

@@ -223,15 +223,60 @@ public class GamesViewTests : IDisposable
         Assert.Equal(TargetKind.AnyGame, again[1].Kind);
     }
 
-    [AvaloniaFact]
-    public async Task An_installed_steam_game_never_recorded_shows_its_cached_cover()
+    /// <summary>Steam's library under the test's home, with Dota 2 (app 570) installed; answers Steam's folder.</summary>
+    string SteamWithDota()
     {
         var steam = Path.Combine(_dir, ".local/share/Steam");
         var apps = Path.Combine(steam, "steamapps");
         Directory.CreateDirectory(Path.Combine(apps, "common/dota 2 beta/game/bin/linuxsteamrt64"));
         File.WriteAllBytes(Path.Combine(apps, "common/dota 2 beta/game/bin/linuxsteamrt64/dota2"), new byte[64]);
+        File.SetUnixFileMode(Path.Combine(apps, "common/dota 2 beta/game/bin/linuxsteamrt64/dota2"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         File.WriteAllText(Path.Combine(apps, "libraryfolders.vdf"), $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{steam}\"\n\t}}\n}}\n");
         File.WriteAllText(Path.Combine(apps, "appmanifest_570.acf"), "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"name\"\t\t\"Dota 2\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n}\n");
+        return steam;
+    }
+
+    [AvaloniaFact]
+    public async Task Play_on_the_game_page_hands_the_steam_link_to_the_desktop()
+    {
+        SteamWithDota();
+        // A program that takes steam:// links, and a stand-in xdg-open first on PATH that notes what it is given.
+        Directory.CreateDirectory(Path.Combine(_dir, "share/applications"));
+        File.WriteAllText(Path.Combine(_dir, "share/applications/steam.desktop"), "[Desktop Entry]\nExec=steam %U\nMimeType=x-scheme-handler/steam;\n");
+        var opener = Path.Combine(_dir, "bin/xdg-open");
+        Directory.CreateDirectory(Path.GetDirectoryName(opener)!);
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$@\" > '{_dir}/opened'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (path, data) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(opener) + ":" + path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "share"));
+        try
+        {
+            var page = Shown(new GamePage());
+            page.Show(_settings, "Dota 2", null);
+            Button? play = null;
+            await Until(() => (play = page.GetVisualDescendants().OfType<Button>().FirstOrDefault(button =>
+                button.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == "Play"))) is not null);
+            play!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await Until(() => File.Exists(Path.Combine(_dir, "opened")));
+            Assert.Equal("steam://launch/570/Dialog", File.ReadAllText(Path.Combine(_dir, "opened")).Trim());
+            // Once the service records the game's program, Running takes Play's place.
+            Control Pill() => page.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "Playing").FindAncestorOfType<Border>()!;
+            Assert.Equal(0, Pill().Opacity);
+            page.Following(Path.Combine(_dir, ".local/share/Steam/steamapps/common/dota 2 beta/game/bin/linuxsteamrt64/dota2"));
+            await Until(() => Pill().Opacity == 1);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task An_installed_steam_game_never_recorded_shows_its_cached_cover()
+    {
+        var steam = SteamWithDota();
         Directory.CreateDirectory(Path.Combine(steam, "appcache/librarycache"));
         new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(60, 90), new Vector(96, 96)).Save(Path.Combine(steam, "appcache/librarycache/570_library_600x900.jpg"));
         var view = Shown(new GamesView());
