@@ -206,7 +206,18 @@ public sealed partial class EditorView {
             _saidTrouble = null;
             ShowTheCaptions();
         };
+        SpeechDownload.Changed += () => {
+            if (SaidDownloadTrouble is not { } failed)
+                return;
+            _saidTrouble = failed;
+            ShowSaidKey();
+            ShowSaidWaiting();
+        };
     }
+
+    /// <summary>A download that failed is why the captions wait: said as Settings says it.</summary>
+    static string? SaidDownloadTrouble =>
+        SpeechDownload.Problem is { } failed ? Language.Of("The download did not finish:") + " " + failed : null;
 
     /// <summary>Whether a clip owes captions not yet on disk, remembered per caption file so repeated calls do not ask the store each time.</summary>
     private bool SaidNeeds(string clip, int track, string language, bool english) {

@@ -381,7 +381,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
         // Nothing being made: the bar says why the captions are still waiting.
         if (waiting.Count > 0 && worksOn is null)
-            (worksOn, worksDone) = SaidWaitingSays(Speech.Unable, _saidTrouble, SpeechDownload.Fetching is null ? null : SpeechDownload.Done);
+            (worksOn, worksDone) = SaidWaitingSays(Speech.Unable, _saidTrouble ?? SaidDownloadTrouble, SpeechDownload.Fetching is null ? null : SpeechDownload.Done);
         _timeline.SetCaptionsWaiting(waiting, worksOn, worksDone);
     }
 

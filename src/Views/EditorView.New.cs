@@ -42,6 +42,7 @@ public sealed partial class EditorView
         _stepsOn = [];
         _undo = [];
         _redo = [];
+        _boxes = new();
         _railGroups = [];
         _railGaps = [];
         _railHides = [];
@@ -103,26 +104,26 @@ public sealed partial class EditorView
         _seekbar = new Seekbar { IsVisible = reviewing };
 
         // The transport's keys.
-        _fileBack = TransportKey(Glyph("\uE892", 16), Language.Of("Previous file"));
-        _frameBack = TransportKey(Glyph("\uE100", 16), Language.Of("Previous frame (,)"));
-        _playGlyph = Glyph("\uE768", 18);
+        _fileBack = TransportKey(Glyph("\uEED7", 16), Language.Of("Previous file"));
+        _frameBack = TransportKey(Glyph("\uEED9", 16), Language.Of("Previous frame (,)"));
+        _playGlyph = Glyph("\uEE8D", 18);
         _playKey = TransportKey(_playGlyph, Language.Of("Play (Space)"), 40);
-        _frameOn = TransportKey(Glyph("\uE101", 16), Language.Of("Next frame (.)"));
-        _fileOn = TransportKey(Glyph("\uE893", 16), Language.Of("Next file"));
+        _frameOn = TransportKey(Glyph("\uECAE", 16), Language.Of("Next frame (.)"));
+        _fileOn = TransportKey(Glyph("\uECAC", 16), Language.Of("Next file"));
         _clock = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0) };
         _speed = new SpeedKey { Purpose = Language.Of("Playback speed") };
         _speed.SelectedIndex = Array.IndexOf(Speeds, 1.0);
-        _mute = TransportKey(Glyph("\uE767", 16), Language.Of("Mute (M)"));
+        _mute = TransportKey(Glyph("\uF109", 16), Language.Of("Mute (M)"));
         _volume = new Slider { Minimum = 0, Maximum = 1, Value = 1, Width = 90, VerticalAlignment = VerticalAlignment.Center };
-        _webcamKey = TransportKey(Glyph("\uE8B8", 16), Language.Of("Webcam"));
-        _inputsKey = TransportKey(Glyph("\uE765", 16), Language.Of("Key presses"));
-        _fullscreen = TransportKey(Glyph("\uE740", 16), Language.Of("Full screen (F)"));
-        _across = TransportKey(Glyph("\uE70F", 16), Language.Of(reviewing ? "Edit" : "Watch"));
-        _editKey = TransportKey(Glyph("\uE70F", 16), Language.Of("Edit"));
-        _deleteKey = TransportKey(Glyph("\uE74D", 16), Language.Of("Delete"));
-        _shareKey = TransportKey(Glyph("\uE72D", 16), Language.Of("Share"));
-        _star = TransportKey(Glyph("\uE734", 16), Language.Of("Star"));
-        _close = TransportKey(Glyph("\uE711", 16), Language.Of("Close"));
+        _webcamKey = TransportKey(Glyph("\uF519", 16), Language.Of("Webcam"));
+        _inputsKey = TransportKey(Glyph("\uEAB1", 16), Language.Of("Key presses"));
+        _fullscreen = TransportKey(Glyph("\uE117", 16), Language.Of("Full screen (F)"));
+        _across = TransportKey(Glyph("\uE837", 16), Language.Of(reviewing ? "Edit" : "Watch"));
+        _editKey = TransportKey(Glyph("\uE837", 16), Language.Of("Edit"));
+        _deleteKey = TransportKey(Glyph("\uE66D", 16), Language.Of("Delete"));
+        _shareKey = TransportKey(Glyph("\uF023", 16), Language.Of("Share"));
+        _star = TransportKey(Glyph("\uF15D", 16), Language.Of("Star"));
+        _close = TransportKey(Glyph("\uE6D3", 16), Language.Of("Close"));
         _exportWords = new TextBlock { Text = Language.Of("Export"), VerticalAlignment = VerticalAlignment.Center };
         _export = new Button { Content = _exportWords, IsVisible = !reviewing };
         _export.Classes.Add("accent");
@@ -133,7 +134,7 @@ public sealed partial class EditorView
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
         _kindsHost = new Border { Padding = new Thickness(8) };
         _kindsFlyout = new Flyout { Content = _kindsHost, Placement = PlacementMode.Top };
-        _kindsKey = TransportKey(new Panel { Children = { Glyph("\uE71C", 16), _kindsDot } }, Language.Of("Game Events"));
+        _kindsKey = TransportKey(new Panel { Children = { Glyph("\uE8C3", 16), _kindsDot } }, Language.Of("Game Events"));
         _kindsKey.Flyout = _kindsFlyout;
         _kindsKey.IsVisible = false;
         _matchKey = TransportKey(Glyph("\uED3F", 16), Language.Of("Show the match panel"));
@@ -157,24 +158,25 @@ public sealed partial class EditorView
         _playRow = new Grid { ColumnDefinitions = new("*,Auto,*"), IsVisible = !reviewing };
 
         // The still's own edits.
-        _turnLeft = TransportKey(Glyph("\uE7AD", 16), Language.Of("Rotate left"));
-        _turnRight = TransportKey(Glyph("\uE7AD", 16), Language.Of("Rotate right"));
-        _flipKey = TransportKey(Glyph("\uE8AB", 16), Language.Of("Flip"));
-        _flipDownKey = TransportKey(Glyph("\uE8AB", 16), Language.Of("Flip upside down"));
-        _aspectBox = new ComboBox { MinWidth = 110, VerticalAlignment = VerticalAlignment.Center };
+        _turnLeft = TransportKey(Glyph("\uEF85", 16), Language.Of("Rotate left"));
+        _turnRight = TransportKey(Glyph("\uEF87", 16), Language.Of("Rotate right"));
+        _flipKey = TransportKey(Glyph("\uE8D9", 16), Language.Of("Flip"));
+        _flipDownKey = TransportKey(Glyph("\uE8DB", 16), Language.Of("Flip upside down"));
+        _aspectBox = BuildAspectBox();
         _pictureBlurKey = TransportKey(Glyph("\uE233", 16), Language.Of("Blur"));
-        _exposureSlider = LookSlider(1, _ => { });
-        _exposureSlider.Minimum = 0.25;
-        _exposureSlider.Maximum = 4;
+        // In stops, either way of as it was.
+        _exposureSlider = LookSlider(0, _ => { });
+        _exposureSlider.Minimum = -2;
+        _exposureSlider.Maximum = 2;
         _exposureSaid = LookLabel("");
-        _exposureBack = TransportKey(Glyph("\uE777", 14), Language.Of("Back to as it was"));
+        _exposureBack = TransportKey(Glyph("\uE13F", 14), Language.Of("Back to as it was"));
         _exposureRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
             Children = { LookLabel(Language.Of("Exposure")), _exposureSlider, _exposureSaid, _exposureBack } };
         _tiltSlider = LookSlider(0, _ => { });
         _tiltSlider.Minimum = -45;
         _tiltSlider.Maximum = 45;
         _tiltSaid = LookLabel("");
-        _tiltBack = TransportKey(Glyph("\uE777", 14), Language.Of("Back to as it was"));
+        _tiltBack = TransportKey(Glyph("\uE13F", 14), Language.Of("Back to as it was"));
         _tiltRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
             Children = { LookLabel(Language.Of("Straighten")), _tiltSlider, _tiltSaid, _tiltBack } };
         _resetKey = new Button { Content = Language.Of("Reset") };
@@ -185,19 +187,21 @@ public sealed partial class EditorView
         _sdrItem = new MenuItem { Header = Language.Of("Save an SDR copy") };
         _discordItem = new MenuItem { Header = Language.Of("Save for Discord") };
         var saveMenu = new MenuFlyout();
-        saveMenu.Items.Add(Item(Language.Of("Save a copy"), SaveCopyClicked));
-        saveMenu.Items.Add(Item(Language.Of("Save a copy beside it"), SaveCopyBesideClicked));
+        saveMenu.Items.Add(Item(Language.Of("Save a copy"), SaveCopyBesideClicked));
         saveMenu.Items.Add(Item(Language.Of("Save elsewhere…"), SaveElsewhereClicked));
         saveMenu.Items.Add(Item(Language.Of("Copy to the clipboard"), SaveToClipboardClicked));
         saveMenu.Items.Add(_sdrItem);
         saveMenu.Items.Add(_discordItem);
         saveMenu.Closed += FocusOnClosed;
-        _saveMore = TransportKey(Glyph("\uE70D", 12), Language.Of("More ways to save"), 28);
+        _saveMore = TransportKey(Glyph("\uE488", 12), Language.Of("More ways to save"), 28);
         _saveMore.Flyout = saveMenu;
         var editKeys = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
         editKeys.Children.AddRange([_turnLeft, _turnRight, _flipKey, _flipDownKey, _aspectBox, _pictureBlurKey,
             _exposureRow, _tiltRow, _resetKey, _cancelKey, _frameSave, _saveKey, _saveMore]);
         _editRow = new Grid { IsVisible = false, Margin = new Thickness(0, 8, 0, 0), Children = { editKeys } };
+        // The look's panel at the side while a picture is edited.
+        _lookControls = new LookControls(MovedLook, NoughtLook, SetMono, AutoLook);
+        _lookSide.Child = _lookControls;
         _frameShapeBox = new ComboBox { MinWidth = 110 };
 
         // The side: the other version beside the editor, and the match panel or the playlist.
@@ -337,10 +341,11 @@ public sealed partial class EditorView
         _frameSave.Click += FrameSaveClicked;
         _saveKey.Click += SaveClicked;
         _discordItem.Click += SaveForDiscordClicked;
+        _sdrItem.Click += SaveCopyClicked;
         _exposureSlider.PropertyChanged += ExposureChanged;
         _exposureSlider.AddHandler(PointerPressedEvent, ExposurePressed, RoutingStrategies.Tunnel, true);
         _exposureSlider.AddHandler(PointerReleasedEvent, ExposureReleased, RoutingStrategies.Tunnel, true);
-        _exposureBack.Click += (_, _) => _exposureSlider.Value = 1;
+        _exposureBack.Click += (_, _) => ResetExposure();
         _tiltSlider.PropertyChanged += TiltChanged;
         _tiltSlider.AddHandler(PointerPressedEvent, TiltPressed, RoutingStrategies.Tunnel, true);
         _tiltSlider.AddHandler(PointerReleasedEvent, TiltReleased, RoutingStrategies.Tunnel, true);

@@ -149,6 +149,7 @@ public partial class MainWindow : Window
         await LoadLicenseStatusAsync();
         await LoadUpdateStatusAsync();
         await LoadEncoderPresetsAsync();
+        await LoadCodecsAsync();
         TellServiceWhereToNotify();
         // Edits made while the service was away are sent now.
         if (_settings.IsDirty || _gameList.IsDirty) ScheduleSave();

@@ -169,46 +169,105 @@ public partial class MainWindow
         SidebarInfo.MaxHeight = _compact ? 0 : double.PositiveInfinity;
     }
 
-    /// <summary>Folds the rail, or unfolds it, gliding its width.</summary>
+    /// <summary>Folds the rail, or unfolds it: the column glides, the window beside it gives or takes
+    /// the rail's change, the rows slide home and the chevron turns.</summary>
     private void OnSidebarToggle(object? sender, RoutedEventArgs e)
     {
         _folding?.Invoke();
         _compact = !_compact;
         SavePlacement();
-        var from = Shell.ColumnDefinitions[0].Width.Value;
-        var to = _compact ? 56d : 184d;
+        var compact = _compact;
+        var columnFrom = Shell.ColumnDefinitions[0].Width.Value;
+        var columnTo = compact ? 56d : 184d;
+        var windowFrom = Width;
+        // A normal window at rest takes the rail's change in its width, so the page keeps its own,
+        // as far as the floor and the screen let it.
+        double? windowTo = AtRest && !_filling ? Math.Max(Floor.Width, Math.Min(Width + columnTo - columnFrom, MostWidth())) : null;
+        if (windowTo is { } asked && Math.Abs(asked - windowFrom) < 0.5) windowTo = null;
+        var pageTo = PageArea.Bounds.Width - (columnTo - columnFrom) + ((windowTo ?? windowFrom) - windowFrom);
         var turning = _foldMark;
+        var top = TopLevel.GetTopLevel(this);
+        var motion = Motion.Enabled && top is not null;
+        // What the window does not take, the page does: it lays out at its new width at once, and
+        // the sweep carries its pieces there from where they stood.
+        var sweep = motion && Math.Abs(pageTo - PageArea.Bounds.Width) >= 0.5 ? FoldSweep.Before(PageHost.Content as Control) : null;
+        var heldPage = sweep is not null;
+        // The rail's inside keeps the full form's width while the column glides over it.
+        var inside = (Control)NavColumn.Child!;
+        inside.Width = 184 - NavColumn.BorderThickness.Right;
+        inside.HorizontalAlignment = HorizontalAlignment.Left;
+        // Unfolding, the rows take their full form at once and slide home from where they stood.
+        var was = _navRows.ToDictionary(row => row.Key, row => (row.Value.Content as Visual)?.TranslatePoint(default, NavColumn));
+        if (!compact)
+        {
+            BuildNavigation();
+            ApplySidebar();
+        }
+        var slides = new List<(Visual, Vector)>();
         var finished = false;
+        void Step(double done)
+        {
+            var frame = new FoldFrame { done = done, eased = Motion.Ease.Ease(done), scale = RenderScaling };
+            Shell.ColumnDefinitions[0].Width = new GridLength(columnFrom + FoldTravel(columnFrom, columnTo, ref frame));
+            if (windowTo is { } to) Width = windowFrom + FoldTravel(windowFrom, to, ref frame);
+            foreach (var (visual, offset) in slides)
+                visual.RenderTransform = done >= 1 ? null : new TranslateTransform(offset.X * (1 - frame.eased), offset.Y * (1 - frame.eased));
+            sweep?.Step(done);
+            if (turning is not null) ChevronTurn.Drive(turning, compact ? "\uE48C" : "\uE48E", compact ? "\uE48E" : "\uE48C", 14, done, false);
+        }
         void Finish()
         {
             if (finished) return;
             finished = true;
             _folding = null;
+            Step(1);
             _railSliding = false;
-            if (turning is not null) ChevronTurn.Drive(turning, _compact ? "\uE48C" : "\uE48E", _compact ? "\uE48E" : "\uE48C", 14, 1, false);
-            WindowTrace.Say($"fold: done, rail {to:0}, page {PageArea.Bounds.Width:0.#}");
-            BuildNavigation();
+            WindowTrace.Say($"fold: done, rail {columnTo:0}, window {ClientSize.Width:0.#}, page {PageArea.Bounds.Width:0.#}");
+            inside.ClearValue(WidthProperty);
+            inside.ClearValue(HorizontalAlignmentProperty);
+            if (heldPage)
+            {
+                sweep!.End();
+                // Another hold of the page, taken since, keeps it.
+                if (_pageHold is null)
+                {
+                    PageArea.ClearValue(WidthProperty);
+                    PageArea.ClearValue(HorizontalAlignmentProperty);
+                }
+            }
+            // Folding, the rows take their short form only once the column has closed over them.
+            if (compact) BuildNavigation();
             ApplySidebar();
         }
         _folding = Finish;
         _railSliding = true;
-        if (!Motion.Enabled || TopLevel.GetTopLevel(this) is not { } top)
+        if (!motion)
         {
             Finish();
             return;
         }
+        if (heldPage)
+        {
+            PageArea.Width = pageTo;
+            PageArea.HorizontalAlignment = HorizontalAlignment.Left;
+        }
+        Shell.ColumnDefinitions[0].Width = new GridLength(columnFrom);
+        UpdateLayout();
+        foreach (var (id, row) in _navRows)
+            if (!compact && was.GetValueOrDefault(id) is { } from && row.Content is Visual words && words.TranslatePoint(default, NavColumn) is { } now)
+                slides.Add((words, from - now));
+        sweep?.Laid(top!);
+        Step(0);
         TimeSpan? start = null;
         void Frame(TimeSpan now)
         {
             if (finished) return;
             var began = start ?? (start = now).Value;
             var done = Math.Min((now - began).TotalMilliseconds / FoldTime.TotalMilliseconds, 1);
-            var frame = new FoldFrame { done = done, eased = Motion.Ease.Ease(done), scale = RenderScaling };
-            Shell.ColumnDefinitions[0].Width = new GridLength(from + FoldTravel(from, to, ref frame));
-            if (turning is not null) ChevronTurn.Drive(turning, _compact ? "\uE48C" : "\uE48E", _compact ? "\uE48E" : "\uE48C", 14, done, false);
-            if (done < 1) top.RequestAnimationFrame(Frame); else Finish();
+            Step(done);
+            if (done < 1) top!.RequestAnimationFrame(Frame); else Finish();
         }
-        top.RequestAnimationFrame(Frame);
+        top!.RequestAnimationFrame(Frame);
     }
 
     /// <summary>How far the fold has carried a width, on whole device pixels; the whole way once done.</summary>
@@ -554,6 +613,8 @@ public partial class MainWindow
         _gamesView.PageRequested += token => _ = GoToPageAsync(token);
         _gamesView.SettingsRequested += game => _ = GameSettingsAsync(game);
         _gamesView.Notice += Say;
+        _gamesView.HiddenChanged += SavePlacement;
+        _gamesView.FavoritesChanged += SavePlacement;
         _gamePage.PageRequested += token => _ = GoToPageAsync(token);
         _gamePage.RevealRequested += RevealInLibrary;
         _gamePage.HistoryRequested += (game, from) => ShowHistory(game, from);

@@ -163,7 +163,8 @@ public partial class MainWindow : Window
             {
                 return await _client.SendAsync(verb, payload);
             }
-            catch (IOException)
+            // A request queued behind a reconnect that failed finds the client unconnected.
+            catch (Exception e) when (e is IOException or InvalidOperationException)
             {
                 ServiceGone();
             }
@@ -414,6 +415,18 @@ public partial class MainWindow : Window
     {
         GarmezaResponse r = await AskAsync("ENCODER_PRESETS");
         if (r.Ok) _presets = EncoderPreset.Parse(r.Lines());
+    }
+
+    /// <summary>The codecs this machine's encoder makes, and those it makes at ten bits, from
+    /// <c>codec TAB bits</c> lines; the home's quick settings follow them.</summary>
+    private async Task LoadCodecsAsync()
+    {
+        GarmezaResponse r = await AskAsync("CODECS");
+        if (!r.Ok) return;
+        var rows = r.Lines().Select(line => line.Split('\t')).ToList();
+        _codecs = rows.Select(row => row[0]).ToList();
+        _tenBitCodecs = rows.Where(row => row.Length > 1 && row[1] == "10").Select(row => row[0]).ToList();
+        _homeView.Configure(_codecs, _tenBitCodecs, _hdrAvailable, _noEncoder);
     }
 
     /// <summary>How the desktop binds the hotkeys, as the service sees it; null when it does not say.</summary>

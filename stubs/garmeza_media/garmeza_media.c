@@ -11,9 +11,11 @@
  *   - any existing file that is not a picture is a plain clip: 10 s, 1280x720,
  *     30 fps, H.264, one audio track, a keyframe every second;
  *     a clip named with "tracks" has three named audio tracks, one named with
- *     "webcam" records a webcam place, one named with "presses" records key presses;
+ *     "webcam" records a webcam place, one named with "presses" records key presses,
+ *     one named with "rounds" records two Counter-Strike rounds (1-4 s, 5-9 s),
+ *     one named with "unfinished" is a recording cut off before it was finished;
  *   - an existing picture file (.png .jpg ...) is a still: its PNG size when it is
- *     a PNG, 1920x1080 otherwise;
+ *     a PNG, 1920x1080 otherwise; a .jxr picture is HDR;
  *   - a missing file is refused (error text, NULL handle or a non-zero code);
  *   - a player's time runs on the wall clock while it plays, times its rate;
  *   - every picture asked for is a gradient of the asked size, with a bar that
@@ -581,8 +583,10 @@ EXPORT int rd_probe(const char *path, ClipInfo *info, char *error, int errorLeng
     memset(info, 0, sizeof *info);
     int kind = facts(path, &width, &height, &seconds, &bytes);
     if (!kind) { say(error, errorLength, "the file does not exist"); return -1; }
+    /* -2: a recording that was never finished. */
+    if (kind == 1 && strstr(path, "unfinished")) { say(error, errorLength, "the recording was not finished"); return -2; }
     info->Width = width; info->Height = height; info->FileBytes = bytes; info->BitDepth = 8;
-    if (kind == 2) { info->Frames = 1; return 0; }
+    if (kind == 2) { info->Frames = 1; info->HdrFlag = strcasecmp(strrchr(path, '.'), ".jxr") == 0; return 0; }
     info->FpsNum = CLIP_FPS; info->FpsDen = 1;
     info->DurationNs = (int64_t)(seconds * 1e9);
     info->AudioTracks = strstr(path, "tracks") ? 3 : 1;
@@ -611,7 +615,23 @@ EXPORT int rd_keyframes(const char *path, int64_t *output, int capacity)
 }
 
 EXPORT int rd_marks(const char *path, int64_t *output, int capacity) { (void)path; (void)output; (void)capacity; return 0; }
-EXPORT int rd_events(const char *path, RdEvent *output, int capacity) { (void)path; (void)output; (void)capacity; return 0; }
+/* A clip named with "rounds": round 1 from 1 s to 4 s, round 2 from 5 s to 9 s. Two calls: the count, then the events. */
+EXPORT int rd_events(const char *path, RdEvent *output, int capacity)
+{
+    static const struct { double at; const char *id; int round; } rounds[] = {
+        { 1, "cs2.round_start", 1 }, { 4, "cs2.round_end", 1 }, { 5, "cs2.round_start", 2 }, { 9, "cs2.round_end", 2 } };
+    if (!strstr(path, "rounds") || !exists(path, NULL)) return 0;
+    if (!output) return 4;
+    int n = capacity < 4 ? capacity : 4;
+    for (int i = 0; i < n; i++) {
+        memset(&output[i], 0, sizeof output[i]);
+        output[i].WhenNs = (int64_t)(rounds[i].at * 1e9);
+        output[i].Kind = 4; /* Round */
+        snprintf(output[i].Id, sizeof output[i].Id, "%s", rounds[i].id);
+        output[i].Round = rounds[i].round;
+    }
+    return n;
+}
 EXPORT int rd_carried_captions(const char *path, char *output, int capacity) { (void)output; (void)capacity; return exists(path, NULL) ? 0 : -1; }
 /* A file named with "tracks" has three named tracks (see rd_probe), each "language\tname\tplays"; a plain file names none.
    Two calls: the size, then the text. */

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -12,7 +13,7 @@ using Garmeza.Gui.Views;
 
 namespace Garmeza.Gui.Tests;
 
-// The editor's blur, portrait version, overlays, audio lanes and kept work, through EditorView(false) as the window
+// The editor's cuts by key, layers, joins, blur, portrait version, overlays, audio lanes and kept work, through EditorView(false) as the window
 // builds it (the same making as EditorViewTests), over the native stand-ins.
 public sealed class EditorLayersTests : IDisposable
 {
@@ -84,6 +85,108 @@ public sealed class EditorLayersTests : IDisposable
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
+    public void Keys_take_a_piece_out_and_undo_puts_it_back_mark_a_range_fade_and_detach_the_audio()
+    {
+        var (view, timeline) = Editor("pieces.mp4");
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Until(() => timeline.Position > 0);
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        // Delete takes the piece under the playhead out and closes up; undo puts it back.
+        Press(view, Key.Delete, PhysicalKey.Delete);
+        Until(() => timeline.Clips.Count == 1);
+        Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+        Until(() => timeline.Clips.Count == 2);
+        // X marks the range around the piece under the playhead.
+        Press(view, Key.X, PhysicalKey.X);
+        Until(() => timeline.Range is { } range && range.To > range.From);
+        // Ctrl+T fades at the cut under the playhead; Ctrl+Shift+S moves the sound to a track of its own.
+        Press(view, Key.T, PhysicalKey.T, RawInputModifiers.Control);
+        Until(() => timeline.Fades.Any(fade => fade > 0));
+        Press(view, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Until(() => timeline.Layers.Any(layer => layer.Sound) && timeline.Clips.Any(clip => clip.Silent));
+    }
+
+    // A right click at a point of the strip, then the rows of the menu it opens, by their words.
+    static void Menu(Timeline timeline, Point at, params string[] rows)
+    {
+        var window = (Window)TopLevel.GetTopLevel(timeline)!;
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        Until(() => timeline.ContextMenu is { IsOpen: true });
+        IEnumerable<object?> items = timeline.ContextMenu!.Items;
+        foreach (var words in rows)
+        {
+            var row = items.OfType<MenuItem>().Single(item => item.Header as string == words);
+            if (words == rows[^1]) row.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            items = row.Items;
+        }
+        timeline.ContextMenu.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_clip_dropped_on_the_picture_lies_over_it_half_wide_takes_a_blurred_backdrop_and_goes_with_its_track()
+    {
+        var (view, timeline) = Editor("under.mp4");
+        var over = Path.Combine(Folder, "over.mp4");
+        File.WriteAllBytes(over, [0]);
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var layer = view.GetVisualDescendants().OfType<LayerOverlay>().First();
+        Until(() => layer.Bounds.Width > 0);
+        var middle = layer.TranslatePoint(new Point(layer.Bounds.Width / 2, layer.Bounds.Height / 2), window)!.Value;
+        var dropped = new DataTransfer();
+        dropped.Add(DataTransferItem.CreateFile(await window.StorageProvider.TryGetFileFromPathAsync(new Uri(over))));
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            window.DragDrop(middle, step, dropped, DragDropEffects.Copy);
+        Until(() => timeline.Layers is [{ Width: 0.5, Length: 10, Backdrop: null }]);
+        // Its row on the strip: the piece menu's picture rows give it a blurred backdrop, the head's menu removes the row.
+        var head = (from y in Enumerable.Range(0, (int)timeline.Bounds.Height) from x in Enumerable.Range(0, 200)
+            where timeline.HeadTrackAt(new Point(x, y)) == timeline.MainTrack + 1 select new Point(x, y)).First();
+        var at = timeline.TranslatePoint(head, window)!.Value;
+        Menu(timeline, at + new Point(timeline.Bounds.Width / 2, 0), "Picture", "Blurred background");
+        Until(() => timeline.Layers is [{ Backdrop: not null }]);
+        Menu(timeline, at, "Remove this track");
+        Until(() => timeline.Layers.Count == 0);
+    }
+
+    [AvaloniaFact]
+    public void A_drawing_put_down_becomes_a_layer_and_the_wheel_looks_closer_until_escape()
+    {
+        var (view, timeline) = Editor("drawn.mp4");
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        // D takes up the pen, a drag is a stroke, D again lays the strokes as a drawing over the clip.
+        Press(view, Key.D, PhysicalKey.D);
+        var ink = view.GetVisualDescendants().OfType<InkLayer>().Single(layer => layer.IsEffectivelyVisible);
+        var middle = ink.TranslatePoint(new Point(ink.Bounds.Width / 2, ink.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseMove(middle + new Point(40, 30));
+        window.MouseUp(middle + new Point(40, 30), MouseButton.Left);
+        Until(() => ink.Strokes.Count == 1);
+        Press(view, Key.D, PhysicalKey.D);
+        Until(() => timeline.Layers is [{ Ink: not null }]);
+        // The wheel over the picture looks closer, past the canvas's edge; Escape looks back at the whole.
+        var edge = view.GetVisualDescendants().Single(one => one.GetType().Name == "Pasteboard");
+        Until(() => edge.IsVisible);
+        window.MouseWheel(middle, new Vector(0, 2));
+        Until(() => !edge.IsVisible);
+        Press(view, Key.Escape, PhysicalKey.Escape);
+        Until(() => edge.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Recordings_edited_together_join_on_one_strip_and_the_one_with_more_tracks_adds_a_lane()
+    {
+        var (view, timeline) = Editor("alone.mp4");
+        Until(() => timeline.LaneCount == 1);
+        // As the library's "edit together" hands two recordings to the editor; the second has three tracks.
+        var more = Path.Combine(Folder, "more-tracks.mp4");
+        File.WriteAllBytes(more, [0]);
+        view.ShowTogether([Path.Combine(Folder, "alone.mp4"), more]);
+        Until(() => timeline.Clips.Count == 2 && timeline.LaneCount == 2);
+        Assert.Equal(20, timeline.StorylineEnd, 3);
+    }
+
+    [AvaloniaFact]
     public void B_paints_a_box_over_the_piece_under_the_playhead()
     {
         var (view, timeline) = Editor("blur.mp4");
@@ -116,7 +219,7 @@ public sealed class EditorLayersTests : IDisposable
     {
         var (view, timeline) = Editor("frame.mp4");
         Press(view, Key.C, PhysicalKey.C, RawInputModifiers.Shift);
-        var shapes = view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Items.Contains("Free"));
+        var shapes = view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Items.Contains("Free") && box.Items.Contains("4:5"));
         Until(() => shapes.IsEffectivelyVisible);
         shapes.SelectedItem = "1:1";
         Press(view, Key.Enter, PhysicalKey.Enter);
@@ -190,7 +293,7 @@ public sealed class EditorLayersTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void A_lane_is_muted_from_its_head_and_swapped_to_the_other_named_track()
+    public void A_lane_is_turned_down_on_its_level_line_muted_from_its_head_and_swapped_to_the_other_named_track()
     {
         // Three tracks on the editor's two lanes: the third waits to be swapped in.
         var (view, timeline) = Editor("tracks.mp4");
@@ -199,6 +302,13 @@ public sealed class EditorLayersTests : IDisposable
         var head = (from y in Enumerable.Range(0, (int)timeline.Bounds.Height) from x in Enumerable.Range(0, 200)
             where timeline.HeadLaneAt(new Point(x, y)) == 1 select new Point(x, y)).First();
         var at = timeline.TranslatePoint(head, window)!.Value;
+        // The lane's level line, found where the pointer turns to up-and-down, dragged half down the lane.
+        var line = Enumerable.Range(-8, 8).Select(dy => new Point(at.X + timeline.Bounds.Width / 2, at.Y + dy))
+            .First(over => { window.MouseMove(over); return timeline.Cursor?.ToString() == "SizeNorthSouth"; });
+        window.MouseDown(line, MouseButton.Left);
+        window.MouseMove(line + new Point(0, 9));
+        window.MouseUp(line + new Point(0, 9), MouseButton.Left);
+        Until(() => timeline.LevelOf(0, 1) is > 0.4 and < 0.6);
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
         Until(() => timeline.IsMuted(1));

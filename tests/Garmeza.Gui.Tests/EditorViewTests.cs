@@ -94,6 +94,18 @@ public sealed class EditorViewTests : IDisposable
     static void Press(Control view, Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None) =>
         ((Window)TopLevel.GetTopLevel(view)!).KeyPress(key, modifiers, physical, null);
 
+    // The left button pressed at the middle of a control, moved by so much and let go.
+    static void Drag(Control over, Point by)
+    {
+        var window = (Window)TopLevel.GetTopLevel(over)!;
+        var middle = over.TranslatePoint(new Point(over.Bounds.Width / 2, over.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseMove(middle + by);
+        window.MouseUp(middle + by, MouseButton.Left);
+    }
+
+    static void Pick(MenuItem row) => row.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+
     static string Clip(string name)
     {
         var path = Path.Combine(Folder, name);
@@ -137,7 +149,7 @@ public sealed class EditorViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void A_screenshot_is_turned_in_the_player_and_saved_over()
+    public void A_screenshot_is_turned_in_the_player_saved_over_and_reverted()
     {
         var view = Page(true);
         var shot = Clip("turn.png");
@@ -149,6 +161,9 @@ public sealed class EditorViewTests : IDisposable
         Click(view, "Save");
         // Written again by the picture stand-in (a plain PNG where the one-byte file was), and shown again.
         Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 2);
+        // The file menu's Revert puts the picture as it was back, and shows it again.
+        Pick(FileRow(view, "Revert to original"));
+        Until(() => new FileInfo(shot).Length == 1 && view.AttachesForTest == 3);
     }
 
     [AvaloniaFact]
@@ -206,8 +221,8 @@ public sealed class EditorViewTests : IDisposable
         // No model here and no download in this build: the download is asked for, fails and says why,
         // and the strip shows the captions waiting.
         var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
-        Until(() => SpeechDownload.Problem is not null && timeline.CaptionsWaitingForTest.Chips > 0);
-        Assert.Equal("Captions waiting to be made", timeline.CaptionsWaitingForTest.Words);
+        Until(() => SpeechDownload.Problem is not null && timeline.CaptionsWaitingForTest.Chips > 0
+            && timeline.CaptionsWaitingForTest.Words == "The download did not finish: " + SpeechDownload.Problem);
 
         // With the model in place the speech stand-in's lines come onto the strip.
         Directory.CreateDirectory(SpeechModel.Folder);
@@ -296,11 +311,7 @@ public sealed class EditorViewTests : IDisposable
         // D takes up the pen; a drag over the picture is a stroke.
         Press(view, Key.D, PhysicalKey.D);
         var ink = view.GetVisualDescendants().OfType<InkLayer>().Single(layer => layer.IsEffectivelyVisible);
-        var window = (Window)TopLevel.GetTopLevel(view)!;
-        var middle = ink.TranslatePoint(new Point(ink.Bounds.Width / 2, ink.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(middle, MouseButton.Left);
-        window.MouseMove(middle + new Point(40, 30));
-        window.MouseUp(middle + new Point(40, 30), MouseButton.Left);
+        Drag(ink, new Point(40, 30));
         Until(() => ink.Strokes.Count == 1);
     }
 
@@ -445,5 +456,160 @@ public sealed class EditorViewTests : IDisposable
             window.Close();
             service.Kill();
         }
+    }
+
+    [AvaloniaFact]
+    public void An_unfinished_recording_offers_Repair_and_says_so_when_the_service_cannot_repair_it()
+    {
+        var view = Page(true);
+        var asked = new List<string>();
+        // The service mends it the first time and refuses the second.
+        view.Send = (verb, payload) =>
+        {
+            asked.Add(verb + " " + payload);
+            return Task.FromResult(new Garmeza.Gui.Ipc.GarmezaResponse(asked.Count == 1, "", asked.Count == 1 ? "" : "InvalidArgument", ""));
+        };
+        var clip = Clip("unfinished.mp4");
+        bool Offered() => view.GetLogicalDescendants().OfType<Button>().Any(b => b.IsEffectivelyVisible && b.IsEnabled && b.Content as string == "Repair");
+        view.Show(clip);
+        Until(() => Said(view).Contains("interrupted") && Offered());
+        Click(view, "Repair");
+        // Mended, it is opened again; the stand-in's is still cut off, so the card and its key come back.
+        Until(() => asked.Count == 1 && Offered());
+        Click(view, "Repair");
+        Until(() => Said(view).Contains("It could not be repaired."));
+        Assert.False(Offered());
+        Assert.Equal(["REPAIR_RECORDING " + clip, "REPAIR_RECORDING " + clip], asked);
+    }
+
+    [AvaloniaFact]
+    public void The_player_shuttles_back_and_on_plays_at_a_chosen_speed_and_steps_and_mutes_its_volume()
+    {
+        var view = Page(true);
+        view.Show(Clip("shuttle.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        var bar = view.GetLogicalDescendants().OfType<Seekbar>().Single();
+        Until(() => bar.Position > 1);
+        // K stops, J runs back, L plays on.
+        Press(view, Key.K, PhysicalKey.K);
+        var at = bar.Position;
+        Press(view, Key.J, PhysicalKey.J);
+        Until(() => bar.Position < at - 0.2);
+        Press(view, Key.L, PhysicalKey.L);
+        var back = bar.Position;
+        Until(() => bar.Position > back + 0.2);
+        // 2x from the speed key's menu: about two seconds of the clip in a second.
+        var speed = view.GetLogicalDescendants().OfType<EditorView.SpeedKey>().Single();
+        speed.Menu.ShowAt(speed);
+        Pick(speed.Menu.Items.OfType<MenuItem>().Single(item => item.Header as string == "2x"));
+        var (from, clock) = (bar.Position, System.Diagnostics.Stopwatch.StartNew());
+        Until(() => clock.Elapsed.TotalSeconds > 1);
+        Assert.InRange((bar.Position - from) / clock.Elapsed.TotalSeconds, 1.5, 2.5);
+        // Down is a step quieter; M mutes, and M again is back at that step.
+        var volume = view.GetLogicalDescendants().OfType<Slider>().Single(slider => slider.IsEffectivelyVisible);
+        Press(view, Key.Down, PhysicalKey.ArrowDown);
+        Assert.Equal(0.95, volume.Value, 3);
+        Press(view, Key.M, PhysicalKey.M);
+        Assert.Equal(0, volume.Value);
+        Press(view, Key.M, PhysicalKey.M);
+        Assert.Equal(0.95, volume.Value, 3);
+    }
+
+    [AvaloniaFact]
+    public void The_match_panels_round_and_the_next_moment_move_the_player_and_the_file_is_starred()
+    {
+        // A Counter-Strike match the clip was made in; the stand-in's "rounds" clip starts round 2 at 5 s.
+        var clip = Clip("rounds.mp4");
+        Matches.Folder = Directory.CreateDirectory(Path.Combine(Folder, "cs2")).FullName;
+        var ms = new DateTimeOffset(File.GetLastWriteTimeUtc(clip)).ToUnixTimeMilliseconds();
+        File.WriteAllText(Path.Combine(Matches.Folder, "cs2_1.json"), $$"""
+            { "id": "cs2_1", "game": "cs2", "result": "win", "started": {{ms - 60000}}, "ended": {{ms + 60000}}, "ours": 2, "theirs": 0,
+              "rounds": [ { "won": "ct", "ours": 1 }, { "won": "ct", "ours": 1 } ], "players": [ { "me": true, "name": "me" } ] }
+            """);
+        var view = Page(true);
+        view.Show(clip);
+        // Each round's cells (one a side) go to it.
+        Border? Round2() => view.GetLogicalDescendants().OfType<Border>().FirstOrDefault(cell => cell.Classes.Contains("goes") && ToolTip.GetTip(cell) as string == "Round 2");
+        Until(() => view.AttachesForTest == 1 && Round2() is not null);
+        Press(view, Key.Space, PhysicalKey.Space);
+        var bar = view.GetLogicalDescendants().OfType<Seekbar>().Single();
+        Drag(Round2()!, default);
+        Until(() => Math.Abs(bar.Position - Math.Max(0, 5 - bar.EventLead)) < 0.01);
+        // Page Down goes on to the next moment of the clip.
+        var was = bar.Position;
+        Press(view, Key.PageDown, PhysicalKey.PageDown);
+        Until(() => bar.Position > was + 0.5);
+        // Ctrl+D stars the file in the favourites' file.
+        Press(view, Key.D, PhysicalKey.D, RawInputModifiers.Control);
+        Until(() => Favorites.Load(Path.Combine(Folder, "favorites.txt")).Contains(clip));
+    }
+
+    // A row of the player's right-click menu, the menu opened as a click opens it.
+    static MenuItem FileRow(EditorView view, string words)
+    {
+        var owner = view.GetLogicalDescendants().OfType<Control>().First(one => one.ContextMenu is { } menu && menu.Items.OfType<MenuItem>().Any(item => item.Header as string == words));
+        owner.ContextMenu!.Open(owner);
+        return owner.ContextMenu.Items.OfType<MenuItem>().Single(item => item.Header as string == words && item.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void The_players_file_menu_opens_the_file_with_the_systems_app_and_copies_an_HDR_picture_as_SDR()
+    {
+        // The system's opener is a script first on the PATH that writes down what it was given.
+        var bin = Directory.CreateDirectory(Path.Combine(Folder, "bin")).FullName;
+        var opened = Path.Combine(Folder, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var view = Page(true);
+            var said = new List<string>();
+            view.Notice += notice => said.Add(notice.Title);
+            var shot = Clip("hdr.jxr");
+            view.Show(shot);
+            Until(() => view.AttachesForTest == 1);
+            Pick(FileRow(view, "Open with Windows"));
+            Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == shot);
+            Pick(FileRow(view, "Copy as SDR"));
+            Until(() => said.Contains("Copied"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_screenshot_is_cropped_flipped_tilted_lit_given_a_look_and_pixelated_then_saved_as_a_copy()
+    {
+        var view = Page(true);
+        var shot = Clip("edit.jxr");
+        view.Show(shot);
+        Until(() => view.AttachesForTest == 1);
+        Press(view, Key.E, PhysicalKey.E);
+        // A square cut, a flip, 5 degrees straighter, a stop brighter (an HDR picture) and more contrast.
+        var aspect = view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.ItemsSource is string[] shapes && shapes.Contains("1:1"));
+        aspect.SelectedItem = "1:1";
+        Press(view, Key.H, PhysicalKey.H);
+        var sliders = view.GetLogicalDescendants().OfType<Slider>().Where(slider => slider.IsEffectivelyVisible).ToList();
+        sliders.Single(slider => slider.Minimum == -45).Value = 5;
+        sliders.Single(slider => slider.Minimum == -2).Value = 1;
+        view.GetLogicalDescendants().OfType<LookControls>().Single().GetLogicalDescendants().OfType<Slider>().First().Value = 20;
+        Assert.All(new[] { "+5°", "+1.0 EV", "+20" }, words => Assert.Contains(words, Said(view)));
+        // B, then a drag over the picture hides a part of it.
+        Press(view, Key.B, PhysicalKey.B);
+        var blocks = view.GetVisualDescendants().OfType<BlurOverlay>().Single(layer => layer.IsEffectivelyVisible);
+        Drag(blocks, new Point(60, 40));
+        Until(() => blocks.Picked == 0);
+        // Save a copy: written beside it at the cut's size, and opened.
+        static MenuItem? Copy(Button key) => (key.Flyout as MenuFlyout)?.Items.OfType<MenuItem>().SingleOrDefault(item => item.Header as string == "Save a copy");
+        var more = view.GetLogicalDescendants().OfType<Button>().Single(key => key.IsEffectivelyVisible && Copy(key) is not null);
+        more.Flyout!.ShowAt(more);
+        Pick(Copy(more)!);
+        Until(() => view.AttachesForTest == 2 && view.FilePath != shot);
+        Assert.Equal(Path.GetDirectoryName(shot), Path.GetDirectoryName(view.FilePath));
+        Assert.Contains("1080×1080", Said(view));
     }
 }

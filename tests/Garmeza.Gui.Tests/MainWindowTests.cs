@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garmeza.Gui.Ipc;
 using Garmeza.Gui.Settings;
 using Garmeza.Gui.Views;
@@ -107,10 +108,14 @@ public sealed class MainWindowTests : IAsyncLifetime
         window.KeyPress(Key.BrowserForward, RawInputModifiers.None, PhysicalKey.None, null);
         Assert.IsType<LibraryView>(host.Content);
 
+        // The window gives and takes the rail's change, so the page keeps its width.
+        window.Width = 1500;
         window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
         Assert.Equal(56, Part<Grid>(window, "Shell").ColumnDefinitions[0].Width.Value);
+        Assert.Equal(1372, window.Width);
         window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
         Assert.Equal(184, Part<Grid>(window, "Shell").ColumnDefinitions[0].Width.Value);
+        Assert.Equal(1500, window.Width);
     }
 
     [AvaloniaFact]
@@ -178,6 +183,41 @@ public sealed class MainWindowTests : IAsyncLifetime
         await Task.Delay(1500);
         Dispatcher.UIThread.RunJobs();
         Assert.False(modals.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task The_editor_state_is_sent_while_the_editor_is_shown()
+    {
+        StartService();
+        var window = Open();
+        // The licence card comes up once the window is connected.
+        await Until(() => Part<ModalLayer>(window, "Modals").Top is LicenseCard, 20);
+        Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "editor").IsChecked = true;
+        Assert.IsType<EditorView>(Part<ContentControl>(window, "PageHost").Content);
+        // No clip is open: the deck is told the editor shows nothing.
+        await using var client = new GarmezaClient();
+        Assert.Equal(GarmezaConnectResult.Connected, await client.ConnectAsync());
+        await Until(() => client.SendAsync("DIAGNOSTICS").GetAwaiter().GetResult().Lines().Contains("editor_view=none"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_codecs_the_service_encodes_decide_why_HDR_is_refused()
+    {
+        // The replays are set to HEVC, which the stand-in's encoder makes at ten bits: HDR is
+        // refused only for want of an HDR display, not for the codec.
+        Directory.CreateDirectory(Path.Combine(_folder, "data"));
+        File.WriteAllText(Path.Combine(_folder, "data", "config.ini"), "[video]\ncodec = hevc\n");
+        StartService();
+        var window = Open();
+        Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "settings").IsChecked = true;
+        var page = (SettingsPage)Part<ContentControl>(window, "PageHost").Content!;
+        await Until(() =>
+        {
+            page.Open("video");
+            Dispatcher.UIThread.RunJobs();
+            return window.GetVisualDescendants().OfType<TextBlock>()
+                .Any(why => why.Name == "WhyNot" && why.Text!.StartsWith("No display has HDR enabled"));
+        }, 20);
     }
 
     [AvaloniaFact]
