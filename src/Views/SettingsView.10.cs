@@ -935,7 +935,10 @@ public partial class SettingsView : UserControl
         // What the page shows of the overlays follows every change of the settings.
         void followAll() => follow.ForEach(one => one());
         model.Changed += followAll;
-        _unpinned = () => model.Changed -= followAll;
+        // The live stage: the test background with the overlays placed on it, and a card for each
+        // overlay, its switch on a tab and its rows under the tabs while it is picked.
+        webcam.Listen(true);
+        var stage = new OverlayStage(this, model, webcam, presses, talk, follow);
 
         Control? editor(SettingDescriptor setting)
         {
@@ -949,10 +952,28 @@ public partial class SettingsView : UserControl
             return key switch
             {
                 "webcam.border_color" => Swatches(BorderColors, () => webcam.BorderColor, save, follow, false),
+                "webcam.shape" => WebcamShapes(() => webcam.Shape, save, follow),
+                "webcam.key" => WebcamScreens(() => webcam.Key, save, follow),
                 "input_overlay.color" => OverlaySwatches(() => presses.Color, save, follow),
                 "captions.color" => OverlaySwatches(() => talk.Color, save, follow),
                 "captions.highlight" => OverlaySwatches(() => talk.Highlight, save, follow),
                 "captions.language" => LanguagePicker(() => talk.Languages, save, follow),
+                "webcam.size_percent" => stage.WebcamSizes(),
+                // The input overlay's picks go through its own rules: a board or mouse shows the
+                // keyboard, a named controller the pad, and a size drops a size set on the preview.
+                "input_overlay.look" or "input_overlay.size" or "input_overlay.keyboard" or "input_overlay.key_shape"
+                    or "input_overlay.mouse" or "input_overlay.controller" => ChoiceBox(Options(setting), () => setting.Key switch
+                    {
+                        "look" => presses.Look,
+                        "size" => presses.Pitch is not null ? "" : presses.Size,
+                        "keyboard" => presses.Keyboard,
+                        "key_shape" => presses.KeyShape,
+                        "mouse" => presses.Mouse,
+                        _ => presses.Controller,
+                    }, value => presses.Pick(setting.Key, value), follow),
+                // A size picked for the captions drops a scale set on the preview.
+                "captions.size" => ChoiceBox(Options(setting), () => talk.Scale > 0 ? "" : talk.Size, value => talk.Pick("size", value), follow),
+                "webcam.shown_on" or "input_overlay.shown_on" or "captions.shown_on" => stage.ShownOn(key),
                 _ => null,
             };
         }
@@ -966,13 +987,16 @@ public partial class SettingsView : UserControl
                 cards.Add((setting.Section, []));
             cards[^1].Settings.Add(setting);
         }
-        var first = true;
+        var overlayCards = new List<OverlayCard>();
         foreach (var (section, run) in cards)
         {
             var rows = new List<Control>();
             var pairs = new List<Grid>();
+            // An overlay's own switch goes on its tab.
+            var enabled = run.First(setting => setting.DottedKey == section + ".enabled");
             foreach (var setting in run)
             {
+                if (setting == enabled) continue;
                 if (rows.Count > 0)
                 {
                     var line = Separator();
@@ -982,19 +1006,79 @@ public partial class SettingsView : UserControl
                 var made = BuildRow(setting, editor(setting));
                 rows.Add(made);
                 if (made is Grid pair) pairs.Add(pair);
-                // The captions' switch is followed by what making them here still needs.
-                if (setting.DottedKey == "captions.enabled") rows.Add(SpeechRow(talk, follow));
+                // The webcam's framing follows the choice of camera.
+                if (setting.DottedKey == "webcam.device") rows.Add(stage.Framing());
+                // Captions made from your voice need your microphone recorded.
+                if (setting.DottedKey == "captions.from") rows.Add(stage.MicNote());
             }
+            // The captions' rows start with what making them here still needs.
+            if (section == "captions") rows.Insert(0, SpeechRow(talk, follow));
             SizeFields(run, pairs);
-            var card = Assemble(Language.Of(SectionTitle(section)), first, null, [.. rows]);
-            Dress(card);
-            Rows.Children.Add(card);
-            first = false;
+            var body = new StackPanel { Margin = new Thickness(16, 0, 16, 4) };
+            foreach (var row in rows) body.Children.Add(row);
+            overlayCards.Add(stage.Card(section, Language.Of(SectionTitle(section)), SectionGlyph(section), enabled, body));
         }
+        var backgroundWords = new TextBlock { Text = Language.Of("Change test background"), VerticalAlignment = VerticalAlignment.Center };
+        var choose = new Button
+        {
+            Padding = new Thickness(10, 0, 12, 0),
+            MinHeight = 30,
+            Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { Icons.Ink("\uEA66", 16), backgroundWords } },
+        };
+        _overlaysBackground = stage.Background(backgroundWords, choose, () => _placesGame);
+        var pinned = new StackPanel
+        {
+            Children =
+            {
+                new DockPanel { Margin = new Thickness(0, 0, 0, 8), Children = { stage.PlacesPicker() } },
+                stage.Strip(),
+                stage.Foot(choose, backgroundWords),
+                _overlaysBackground.Said,
+                stage.Said,
+                stage.Tabs(overlayCards),
+            },
+        };
+        _overlayDeck = stage.Deck;
+        if (stage.SidewaysLaid) PinBeside(pinned);
+        else Pin(pinned);
+        Rows.Children.Insert(0, stage.Body());
+        follow.Add(stage.FollowToggles);
+        follow.Add(stage.FollowOverlays);
+        follow.Add(stage.FollowCaptions);
+        follow.Add(stage.Redraw);
+        // A new height sizes the stages again; crossing the width where the stage goes beside the
+        // cards draws the page again.
+        void resized(object? sender, SizeChangedEventArgs e)
+        {
+            if (e.HeightChanged) stage.Row.InvalidateMeasure();
+            if (stage.SidewaysLaid) FitBeside(e.NewSize.Width);
+            if (stage.SidewaysLaid != Sideways(e.NewSize) && _category is { } open && _model is { } settings)
+                Dispatcher.UIThread.Post(() =>
+                {
+                    if (ReferenceEquals(_category, open) && ReferenceEquals(_overlayDeck, stage.Deck)) Show(open, settings);
+                });
+        }
+        SizeChanged += resized;
+        _unpinned = () =>
+        {
+            model.Changed -= followAll;
+            SizeChanged -= resized;
+            stage.Leave();
+        };
+        _overlaysBackground.Load();
+        stage.Follow();
         ApplyEnabledBy();
         ApplyCeilings();
         RefreshDetails();
     }
+
+    /// <summary>The mark on an overlay's tab.</summary>
+    static string SectionGlyph(string section) => section switch
+    {
+        "webcam" => "\uF519",
+        "input_overlay" => "\uEAB1",
+        _ => "\uE51C",
+    };
 
     /// <summary>Whether captions can be made here, and the download that would make them possible, or
     /// better on this graphics card: a line, the download's progress and its button.</summary>

@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.IO.Compression;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -114,8 +116,9 @@ public sealed class SettingsViewTests : IDisposable
         {
             _page.Open(category.Id);
             Dispatcher.UIThread.RunJobs();
+            // An overlay's switch stands on its card's tab, named for screen readers.
             foreach (var setting in category.Settings.Where(one => one.Kind is not (SettingKind.License or SettingKind.Actions)).Take(1))
-                Assert.Contains(Language.Of(setting.Name), Words());
+                Assert.Contains(Language.Of(setting.Name), Words().Concat(_view.GetVisualDescendants().Select(AutomationProperties.GetName)));
         }
     }
 
@@ -356,8 +359,6 @@ public sealed class SettingsViewTests : IDisposable
     [AvaloniaFact]
     public async Task The_overlays_page_draws_a_card_an_overlay_with_its_colours_and_caption_languages()
     {
-        // The live preview stage with its placed cards, per-game positions and test background is
-        // SettingsView.5.cs, kept out of the build: the page draws each overlay as a card.
         await Start("overlays");
         Assert.Contains("Webcam", Words());
         Assert.Contains("Input overlay", Words());
@@ -372,6 +373,77 @@ public sealed class SettingsViewTests : IDisposable
         var ini = await Saved();
         Assert.NotEqual("", ini.Value("input_overlay.color"));
         Assert.Contains((string)tick.Tag!, ini.Value("captions.language"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_webcam_placed_on_the_live_stage_reaches_the_service_and_a_game_keeps_its_own_place()
+    {
+        SettingsView.OverlaysViewWord = "both";
+        await Start("overlays");
+        Editor<ToggleSwitch>("Record my webcam").IsChecked = true;
+        var camera = _view.GetVisualDescendants().OfType<WebcamPreview>().First(one => AutomationProperties.GetName(one) == "Where your webcam goes on new clips");
+        await Until(() => camera.ShowsWebcam && camera.Bounds.Width > 0);
+        // The window starts in the bottom right corner; dragged to the top left.
+        Point At(double x, double y) => camera.TranslatePoint(new Point(camera.Bounds.Width * x, camera.Bounds.Height * y), _window!)!.Value;
+        void Drag()
+        {
+            _window!.MouseDown(At(0.86, 0.85), MouseButton.Left);
+            _window.MouseMove(At(0.3, 0.3));
+            _window.MouseUp(At(0.3, 0.3), MouseButton.Left);
+        }
+        Drag();
+        var ini = await Saved();
+        Assert.Equal("true", ini.Value("webcam.enabled"));
+        Assert.Equal("top_left", ini.Value("webcam.corner"));
+        // With a game picked, the place is that game's own and the shared one stays.
+        EditorView.WebcamGames = new WebcamPlaces();
+        EditorView.WebcamGames.Remember("Apex Legends", new WebcamSpot("bottom_right", null, null, 25));
+        _page.Open("overlays");
+        var picker = Editor<ComboBox>("Positions for");
+        try
+        {
+            await Until(() => picker.ItemCount > 1);
+            picker.SelectedIndex = 1;
+            camera = _view.GetVisualDescendants().OfType<WebcamPreview>().First(one => AutomationProperties.GetName(one) == "Where your webcam goes on new clips");
+            await Until(() => camera.ShownSpot.Corner == "bottom_right" && camera.Bounds.Width > 0);
+            Drag();
+            Assert.Equal("top_left", EditorView.WebcamGames.For("Apex Legends")!.Value.Corner);
+            Assert.False(_settings.IsDirty);
+        }
+        finally
+        {
+            picker.SelectedIndex = 0;
+            EditorView.WebcamGames = new WebcamPlaces();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_settings_side_previews_move_the_keys_and_the_captions_and_frame_the_webcam()
+    {
+        SettingsView.OverlaysViewWord = "landscape";
+        await Start("overlays");
+        _settings.Set("webcam.crop", "0.25,0.25,0.5,0.5");
+        Editor<ToggleSwitch>("Record keys, mouse and controller").IsChecked = true;
+        Editor<ToggleSwitch>("Captions").IsChecked = true;
+        // Each preview takes the pointer only where it draws: the board, the words.
+        async Task Drag<T>(T preview) where T : Control, Avalonia.Rendering.ICustomHitTest
+        {
+            Point? on = null;
+            await Until(() => (on = Enumerable.Range(0, 400).Select(at => new Point(preview.Bounds.Width * (at % 20 + 0.5) / 20, preview.Bounds.Height * (at / 20 + 0.5) / 20))
+                .Cast<Point?>().FirstOrDefault(point => preview.HitTest(point!.Value))) is not null);
+            var from = preview.TranslatePoint(on!.Value, _window!)!.Value;
+            _window!.MouseDown(from, MouseButton.Left);
+            _window.MouseMove(from + new Point(60, -40));
+            _window.MouseUp(from + new Point(60, -40), MouseButton.Left);
+        }
+        await Drag(_view.GetVisualDescendants().OfType<OverlayPreview>().First(one => one.IsEffectivelyVisible));
+        await Drag(_view.GetVisualDescendants().OfType<CaptionsPreview>().First(one => one.IsEffectivelyVisible));
+        var framing = _view.GetVisualDescendants().OfType<WebcamCropper>().Single();
+        Click(framing.FindAncestorOfType<StackPanel>()!.Children.OfType<Button>().Single());
+        var ini = await Saved();
+        Assert.NotEqual("", ini.Value("input_overlay.left"));
+        Assert.NotEqual("", ini.Value("captions.left"));
+        Assert.Equal("0,0,1,1", ini.Value("webcam.crop"));
     }
 
     [AvaloniaFact]
