@@ -15,48 +15,14 @@ namespace Garmeza.Gui.Tests;
 
 // The editor's cuts by key, layers, joins, blur, portrait version, overlays, audio lanes and kept work, through EditorView(false) as the window
 // builds it (the same making as EditorViewTests), over the native stand-ins.
-public sealed class EditorLayersTests : IDisposable
+public sealed class EditorLayersTests() : EditorPages(Place)
 {
-    static readonly string Folder = Directory.CreateTempSubdirectory("garmeza-layers-").FullName;
-    readonly List<(Window Window, EditorView View)> _opened = [];
+    static readonly string Place = Directory.CreateTempSubdirectory("garmeza-layers-").FullName;
 
-    public EditorLayersTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
-    }
-
-    public void Dispose()
-    {
-        foreach (var (window, view) in _opened)
-        {
-            view.Close();
-            window.Close();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    // As EditorViewTests.Page (MainWindow.2.axaml.cs): the editor, its filter, the library's settings and file actions.
+    // The editor with a clip of this class's folder open.
     (EditorView View, Timeline Timeline) Editor(string clip, SettingsModel? settings = null)
     {
-        var view = new EditorView(false) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
-        view.UseLibrary(settings ?? new SettingsModel(), new FileActions
-        {
-            Notice = _ => { },
-            Confirm = (_, _, _) => Task.FromResult(true),
-            AskForName = (_, _, _) => Task.FromResult<string?>(null),
-            Stars = Favorites.Load(Path.Combine(Folder, "favorites.txt")),
-            Play = _ => { }, Edit = _ => { }, EditTogether = _ => { }, AddToEdit = _ => { },
-            EditHasClip = () => view.HasClipForAdding,
-            Share = (_, _) => { }, Combine = (_, _) => { },
-            CanEncode = () => true, Encodable = () => [],
-            Send = (_, _) => Task.FromResult<Garmeza.Gui.Ipc.GarmezaResponse?>(null),
-            Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
-        });
-        var window = new Window { Content = view, Width = 1400, Height = 900 };
-        window.Show();
-        _opened.Add((window, view));
-        view.Focus();
+        var view = Page(false, settings);
         var path = Path.Combine(Folder, clip);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         if (!File.Exists(path)) File.WriteAllBytes(path, [0]);
@@ -64,25 +30,6 @@ public sealed class EditorLayersTests : IDisposable
         Until(() => view.AttachesForTest == 1);
         return (view, view.GetLogicalDescendants().OfType<Timeline>().Single());
     }
-
-    static void Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 20)
-        {
-            Assert.True(waited < 5000, "timed out");
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    static void Press(Control view, Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None) =>
-        ((Window)TopLevel.GetTopLevel(view)!).KeyPress(key, modifiers, physical, null);
-
-    static void Click(Control within, string words) =>
-        within.GetLogicalDescendants().OfType<Button>().Last(b => b.IsEffectivelyVisible
-                && (b.Content as string == words || b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == words)))
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public void Keys_take_a_piece_out_and_undo_puts_it_back_mark_a_range_fade_and_detach_the_audio()
