@@ -148,10 +148,13 @@ public sealed partial class EditorView
         Grid.SetColumn(left, 0);
         Grid.SetColumn(_factsBox, 1);
         Grid.SetColumn(right, 2);
-        _transport = new Grid { ColumnDefinitions = new("*,Auto,*"), Margin = new Thickness(0, 8, 0, 0) };
+        _transport = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new Thickness(0, 8, 0, 0) };
         _transport.Children.AddRange([left, _factsBox, right]);
         // The keys let go first when the row runs short, a group at a time.
         _spare.AddRange([[_inputsKey, _webcamKey], [_volume], [_fileBack, _fileOn], [_speed]]);
+        // As E does: a picture is edited in place (EnterEdit), a clip goes across (GoAcross).
+        _onlyForStills.Add(_editKey);
+        _notForStills.Add(_across);
 
         // The editor's row under the picture: the keys on either side and the portrait's in the middle.
         _portraitRoom = new Border();

@@ -181,9 +181,10 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
                 TabStrip.Margin = new Thickness(8, 0, 0, 0);
                 TabStrip.Height = double.NaN;
                 StripLine.IsVisible = false;
-                // While it sits in the title area the tab cell acts as the window drag bar, and it
-                // gets its normal role back when the strip returns.
+                // While it sits in the title area the tab cell acts as the window drag bar, but for the
+                // tabs themselves, and it gets its normal role back when the strip returns.
                 WindowDecorationProperties.SetElementRole(TabCell, WindowDecorationsElementRole.TitleBar);
+                WindowDecorationProperties.SetElementRole(Kinds, WindowDecorationsElementRole.User);
                 _titleSlot.Content = TabStrip;
                 _inWindow = true;
                 _zooms = true;

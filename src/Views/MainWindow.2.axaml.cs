@@ -288,6 +288,8 @@ public partial class MainWindow : Window
         _playerView.EditRequested += ShowEditor;
         _playerView.EditTogetherRequested += ShowEditorTogether;
         _playerView.Send = AskAsync;
+        // Until the service says there is no encoder, the pages may encode (ApplyNoEncoder).
+        _editorView.CanEncode = _playerView.CanEncode = _libraryView.CanEncode = !_noEncoder;
         _playerView.FullscreenRequested += () => FillScreen(_playerView, !_playerView.Filling);
         _playerView.GoBack = () =>
         {

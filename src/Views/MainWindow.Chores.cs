@@ -521,6 +521,7 @@ public partial class MainWindow
     private void ApplyNoEncoder(bool none)
     {
         _noEncoder = none;
+        _editorView.CanEncode = _playerView.CanEncode = _libraryView.CanEncode = !none;
         _homeView.Configure(_codecs, _tenBitCodecs, _hdrAvailable, _noEncoder);
         RefreshFrontPage();
     }

@@ -432,6 +432,11 @@ public partial class MainWindow
             case "home": _homeView.Show(_settings); break;
             case "library": _libraryView.Show(_settings); break;
             case "games": _gamesView.Show(_settings); break;
+            // From the rail: what it showed last, else every game's plays.
+            case "history" when select is null:
+                _historyShown ??= ("", null);
+                _historyView.Show(_historyShown.Value.Game, _historyShown.Value.From, _settings);
+                break;
         }
         if (select is not null) await select();
         if (page == "settings" && _category is null) await SelectCategoryAsync(SettingCatalog.FirstOpened);
@@ -583,7 +588,9 @@ public partial class MainWindow
     private void HandTo(EditorView view, string page, Opening opening)
         => _ = NavigateToAsync(page, () =>
         {
-            view.CarryOnFrom(opening);
+            // The other page opens the clip first unless it holds it already.
+            if (string.Equals(view.FilePath, opening.Path, StringComparison.OrdinalIgnoreCase)) view.CarryOnFrom(opening);
+            else view.Show(opening);
             return Task.CompletedTask;
         });
 
