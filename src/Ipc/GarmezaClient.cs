@@ -60,6 +60,7 @@ public sealed class GarmezaClient : IAsyncDisposable
             catch (Exception e) when (e is IOException or ObjectDisposedException or System.Net.Sockets.SocketException)
             {
                 Interlocked.CompareExchange(ref _stream, null, stream);
+                _dropped = true;
                 await stream.DisposeAsync().ConfigureAwait(false);
                 throw e as IOException ?? new IOException(e.Message, e);
             }

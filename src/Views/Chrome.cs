@@ -25,7 +25,8 @@ public static class Chrome
         if (string.IsNullOrWhiteSpace(path)) return false;
         try
         {
-            if (File.Exists(path))
+            // Elsewhere than Windows the file's folder is opened (xdg-open), below.
+            if (File.Exists(path) && OperatingSystem.IsWindows())
             {
                 string full = System.IO.Path.GetFullPath(path);
                 if (SelectInShell(full)) return true;

@@ -74,7 +74,8 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             SizeTiles();
         };
         Tiles.EffectiveViewportChanged += ViewportChanged;
-        Tiles.ContextRequested += OnTileMenu;
+        // Tunnelled, so the tile under the pointer is picked before the menu it is attached to opens.
+        Tiles.AddHandler(ContextRequestedEvent, OnTileMenu, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         BuildKindButtons();
         BuildSortBox();
@@ -111,11 +112,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     private void OnTileMenu(object? sender, ContextRequestedEventArgs e)
     {
         if (e.Source is not Visual visual
-            || visual.GetSelfAndVisualAncestors().OfType<Border>().FirstOrDefault(one => one.Classes.Contains("tile")) is not { } tile
-            || !PickForHover(EntryPath(tile)))
+            || visual.GetSelfAndVisualAncestors().OfType<Border>().FirstOrDefault(one => one.Classes.Contains("tile")) is not { } tile)
             return;
-        Menu().Open(tile);
-        e.Handled = true;
+        // The tile then opens the menu it holds (Shell) itself, which raises Opening to label the rows;
+        // Open(tile) from here would not, and refuses the tile once the hover card has held the menu.
+        if (!PickForHover(EntryPath(tile))) e.Handled = true;
     }
 
     /// <summary>How many entries the list holds: its folders and its files.</summary>

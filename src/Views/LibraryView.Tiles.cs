@@ -113,7 +113,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     /// opens, with nothing inside yet.</summary>
     private Border Shell(string path)
     {
-        var tile = new Border { Classes = { "tile" }, Tag = path, Child = new Unbuilt(() => _body) };
+        var tile = new Border { Classes = { "tile" }, Tag = path, Child = new Unbuilt(() => _body), ContextMenu = Menu() };
         tile.PointerPressed += (_, e) => OnTilePressed(path, e);
         tile.PointerMoved += (_, e) => OnTileMoved(e);
         tile.PointerReleased += (_, _) => UnpressTouch();

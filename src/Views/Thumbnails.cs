@@ -393,6 +393,10 @@ public static partial class Thumbnails
 	{
 		try
 		{
+			// A clip's frame comes from the media layer, as the shell draws one; never the recording being made.
+			if (Settings.FileKinds.IsVideo(path))
+				return string.Equals(Path.GetFullPath(path), LibraryView.BeingRecorded, StringComparison.OrdinalIgnoreCase)
+					? null : Posters.Draw(path, size);
 			using var file = File.OpenRead(path);
 			return Posters.Fit(new Bitmap(file), Box.Square(size), letGo: true);
 		}

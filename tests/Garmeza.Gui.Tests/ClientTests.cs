@@ -88,6 +88,7 @@ public sealed class ClientTests : IAsyncLifetime
         _service.Kill();
         await _service.WaitForExitAsync();
         await Assert.ThrowsAsync<IOException>(() => _client.SendAsync("STATS"));
+        await Assert.ThrowsAsync<IOException>(() => _client.SendAsync("STATS"));
         Assert.Equal(GarmezaConnectResult.NotRunning, await _client.ConnectAsync());
     }
 }

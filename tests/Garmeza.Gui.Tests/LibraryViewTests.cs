@@ -20,11 +20,19 @@ public class LibraryViewTests : IDisposable
     readonly SettingsModel _settings = new();
     Window? _window;
 
+    // The match notes the tiles show are this test's own (none): another class's saved match made "now"
+    // would put its chip over a new file's picture.
+    public LibraryViewTests() => Matches.Folder = Path.Combine(_dir, "matches");
+
     public void Dispose()
     {
+        // The folders go while the page is up, so what its folder watches hear of it is posted to this
+        // test's dispatcher: a post from their thread after the test would make the next test's own.
+        Directory.Delete(_dir, true);
+        Thread.Sleep(50);
+        Dispatcher.UIThread.RunJobs();
         _window?.Close();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-        Directory.Delete(_dir, true);
     }
 
     string Made(string relative, int minutesAgo = 10)
@@ -158,8 +166,9 @@ public class LibraryViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_tile_shows_its_title_facts_star_and_picture()
+    public async Task A_tile_shows_its_title_facts_star_and_picture_and_the_preview_opens_over_it()
     {
+        HoverPreview.Use("popup");
         Made("replays/Game 2026-01-02 10-11-12.mp4");
         var view = Shown();
         var tile = Tiles(view).Single();
@@ -174,6 +183,9 @@ public class LibraryViewTests : IDisposable
         view.GoToTab("screenshots");
         tile = Tiles(view).Single();
         await Until(() => tile.GetVisualDescendants().OfType<Image>().Any(one => one.Source is Avalonia.Media.Imaging.Bitmap));
+        _window!.MouseMove(tile.TranslatePoint(new Point(60, 60), _window)!.Value);
+        await Until(() => Avalonia.Controls.Primitives.OverlayLayer.GetOverlayLayer(view)!.Children.Count > 0);
+        Assert.Equal(shot, HoverPreview.Hovered);
     }
 
     [AvaloniaFact]
@@ -229,19 +241,22 @@ public class LibraryViewTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
         var clip = Made("replays/a.mp4");
         var view = Shown();
+        // A delete is done when it says so; only then is its undo step the latest (the steps are the window's, shared).
+        var said = new List<string>();
+        view.Notice += one => said.Add(one.Title);
         Click(Tiles(view)[0]);
         Key(Avalonia.Input.Key.Delete);
-        await Until(() => !File.Exists(clip) && view.ListedFiles().Count == 0);
+        await Until(() => !File.Exists(clip) && view.ListedFiles().Count == 0 && said.Count == 1);
         Key(Avalonia.Input.Key.Z, RawInputModifiers.Control);
         await Until(() => File.Exists(clip) && view.ListedFiles().Count == 1);
         Key(Avalonia.Input.Key.Y, RawInputModifiers.Control);
-        await Until(() => !File.Exists(clip));
+        await Until(() => !File.Exists(clip) && view.ListedFiles().Count == 0);
         Key(Avalonia.Input.Key.Z, RawInputModifiers.Control);
         await Until(() => File.Exists(clip) && view.ListedFiles().Count == 1);
         view.Confirm = (_, _, _) => Task.FromResult(true);
         Click(Tiles(view)[0]);
         Key(Avalonia.Input.Key.Delete, RawInputModifiers.Shift);
-        await Until(() => !File.Exists(clip));
+        await Until(() => !File.Exists(clip) && said.Count == 2);
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "data", "Trash", "files")));
     }
 
@@ -294,7 +309,7 @@ public class LibraryViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void The_menu_edits_and_shares_through_the_windows_file_actions()
+    public async Task The_menu_edits_shares_and_shows_in_folder()
     {
         var a = Made("replays/a.mp4");
         var view = Shown();
@@ -310,14 +325,25 @@ public class LibraryViewTests : IDisposable
             Gone = _ => { }, MovedAway = _ => Task.CompletedTask,
         });
         var menu = view.MenuOn([a], [a]);
-        menu.Open(view);
+        menu.Open(Tiles(view)[0]);
         Dispatcher.UIThread.RunJobs();
         ((MenuItem)menu.Items[1]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         var share = (MenuItem)menu.Items[5]!;
         var place = share.Items.OfType<MenuItem>().First();
         place.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        // Show in folder opens the file's folder with xdg-open (here a stand-in that notes what it was given).
+        var opener = Path.Combine(_dir, "bin", "xdg-open");
+        Directory.CreateDirectory(Path.GetDirectoryName(opener)!);
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$@\" > {_dir}/opened\n");
+        File.SetUnixFileMode(opener, (UnixFileMode)0b111_101_101);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(opener) + ":" + path);
+        try { ((MenuItem)menu.Items[13]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent)); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
         menu.Close();
         Assert.Equal(["edit " + a, $"share {a} {place.Header}"], done);
+        var opened = Path.Combine(_dir, "opened");
+        await Until(() => File.Exists(opened) && File.ReadAllText(opened) == Path.GetDirectoryName(a) + "\n");
     }
 
     [AvaloniaFact]
