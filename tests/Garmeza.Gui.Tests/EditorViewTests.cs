@@ -431,6 +431,8 @@ public sealed class EditorViewTests() : EditorPages(Place)
             { "id": "cs2_1", "game": "cs2", "result": "win", "started": {{ms - 60000}}, "ended": {{ms + 60000}}, "ours": 2, "theirs": 0,
               "rounds": [ { "won": "ct", "ours": 1 }, { "won": "ct", "ours": 1 } ], "players": [ { "me": true, "name": "me" } ] }
             """);
+        // The match panel as a first start has it (another test's playlist put it away, as the window keeps).
+        EditorView.MatchPutAway = EditorView.PlaylistUp = false;
         var view = Page(true);
         view.Show(clip);
         // Each round's cells (one a side) go to it.
