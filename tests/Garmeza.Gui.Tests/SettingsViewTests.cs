@@ -84,11 +84,11 @@ public sealed class SettingsViewTests : IDisposable
         return IniDocument.Parse(File.ReadAllText(Path.Combine(_folder, "data", "config.ini")));
     }
 
-    /// <summary>The editor of a setting, by the name its row says, or a control of type T inside it.</summary>
-    T Editor<T>(string name) where T : Control
+    /// <summary>The editor of a setting, by the name its row says, or a control of type T inside it (on the page, or on a card).</summary>
+    T Editor<T>(string name, Control? card = null) where T : Control
     {
         Dispatcher.UIThread.RunJobs();
-        var editor = _view.GetVisualDescendants().OfType<Control>().First(one => AutomationProperties.GetName(one) == name);
+        var editor = (card ?? _view).GetVisualDescendants().OfType<Control>().First(one => AutomationProperties.GetName(one) == name);
         return editor as T ?? editor.GetVisualDescendants().OfType<T>().First();
     }
 
@@ -481,6 +481,49 @@ public sealed class SettingsViewTests : IDisposable
         card.Cancel();
         await Until(() => _settings.IsDirty);
         Assert.Equal("", (await Saved()).Value("audio.apps"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_games_own_settings_its_record_choice_the_exclusions_and_a_custom_run_reach_the_service()
+    {
+        await Start("replays");
+        // A game with a cleanup of its own: the replays page links to its card, opened as the window opens it.
+        Assert.True((await _client.SendAsync("SET_GAMES", "folder:/games/Apex\n    storage.replay_cleanup = true\n")).Ok);
+        var list = new GameListModel();
+        list.Load((await _client.SendAsync("GET_GAMELIST")).Payload);
+        list.Games.Load((await _client.SendAsync("GET_GAMES")).Payload);
+        _view.GameSettingsRequested += game =>
+        {
+            var own = list.Games.For(game, "", list.EntryFor(game));
+            _ = ModalLayer.HostAsync(new GameSettingsCard(own, _settings, game, () => list.Games.Keep(own), Devices), _window!);
+        };
+        _view.GameList = list;
+        Buttons("Settings for Apex");
+        var card = (ModalCard)_window!.OwnedWindows.Single().Content!;
+        Editor<ToggleSwitch>("Capture mouse cursor", card).IsChecked = true;
+        card.Cancel();
+        Assert.True((await _client.SendAsync("SET_GAMES", list.Games.Payload())).Ok);
+        Assert.Contains("capture.capture_cursor = true", File.ReadAllText(Path.Combine(_folder, "data", "games.ini")));
+
+        // Excluding a game from its record choice puts its program on the exclusions; their card takes it off.
+        var choice = RecordChoice.Box(list, _settings, "Apex", "/games/Apex/r5apex.exe")!;
+        _window.Content = choice;
+        choice.SelectedIndex = choice.Items.IndexOf("Exclude");
+        Assert.EndsWith("\nexcept path:\"/games/Apex/r5apex.exe\"\n", list.Payload());
+        _ = ModalLayer.HostAsync(new ExclusionsCard(list, [], []), _window);
+        card = (ModalCard)_window.OwnedWindows.Last().Content!;
+        Click(Editor<Button>("Remove this entry", card));
+        Assert.True((await _client.SendAsync("SET_GAMELIST", list.Payload())).Ok);
+        Assert.DoesNotContain("except", File.ReadAllText(Path.Combine(_folder, "data", "gamelist.ini")));
+
+        // A custom run, as the window asks the service for one: the change goes with the verb, refused without a licence.
+        var custom = new SessionSettingsCard(_settings, true, Devices);
+        _ = ModalLayer.HostAsync(custom, _window);
+        Editor<ToggleSwitch>("Capture mouse cursor", custom).IsChecked = true;
+        Click(custom.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == "Run"));
+        var lines = string.Join('\n', custom.Result.Select(one => one.Key + "=" + one.Value));
+        Assert.Equal("capture.capture_cursor=true", lines);
+        Assert.Equal("LicenseNeeded", (await _client.SendAsync("RECORD_CUSTOM", lines)).ErrorCode);
     }
 
     [AvaloniaFact]
