@@ -13,7 +13,8 @@ namespace Garmeza.Gui.Views;
 /// <summary>
 /// The list of things to record, as its rows are named and edited: what one rule is called, the
 /// editor of one rule's target, the question before something is removed, and the programs a
-/// browse may pick. Its own face is the list's two ways in: add a program, choose the screen.
+/// browse may pick. Its own face is the list's ways in (add a program, choose the screen, the
+/// exclusions) above the rules, one row each in the order they are tested.
 /// </summary>
 public sealed class GameListView : UserControl
 {
@@ -27,6 +28,29 @@ public sealed class GameListView : UserControl
     public event Action? ChooseScreenRequested;
 
     private readonly TextBlock _screen = new() { FontSize = 12, Foreground = Palette.TextSecondary, VerticalAlignment = VerticalAlignment.Center };
+    private readonly StackPanel _rows = new() { Spacing = 6 };
+    private GameListModel? _list;
+
+    /// <summary>The list the window keeps; its rows are drawn again whenever it changes.</summary>
+    public GameListModel? List
+    {
+        get => _list;
+        set
+        {
+            if (_list != null)
+                _list.Changed -= Draw;
+            _list = value;
+            if (value != null)
+                value.Changed += Draw;
+            Draw();
+        }
+    }
+
+    /// <summary>The programs running now, which the exclusions' picker offers.</summary>
+    public Func<Task<IReadOnlyList<OpenProgram>>>? Running { get; set; }
+
+    /// <summary>The displays the service reports, which name a desktop source.</summary>
+    public Func<IReadOnlyList<DisplayInfo>>? Displays { get; set; }
 
     public GameListView()
     {
@@ -34,7 +58,86 @@ public sealed class GameListView : UserControl
         add.Click += (_, _) => AddProgramRequested?.Invoke();
         var screen = new Button { Content = Language.Of("Choose screen") };
         screen.Click += (_, _) => ChooseScreenRequested?.Invoke();
-        Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Top, Children = { add, screen, _screen } };
+        var exclusions = new Button { Content = Language.Of("Exclusions") };
+        exclusions.Click += async (_, _) => await ExclusionsAsync();
+        var keys = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Top, Children = { add, screen, exclusions, _screen } };
+        DockPanel.SetDock(keys, Dock.Top);
+        var rows = new ScrollViewer { Margin = new Thickness(0, 12, 0, 0), HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Content = _rows };
+        Content = new DockPanel { Children = { keys, rows } };
+        // Drawn again each time the page opens, so a desktop source is named after the displays known now.
+        AttachedToVisualTree += (_, _) => Draw();
+    }
+
+    /// <summary>One row a rule, top to bottom in the order they are tested.</summary>
+    private void Draw()
+    {
+        _rows.Children.Clear();
+        if (_list is null) return;
+        var displays = Displays?.Invoke();
+        for (var i = 0; i < _list.Entries.Count; i++)
+            _rows.Children.Add(Row(_list, _list.Entries[i], i, displays));
+    }
+
+    /// <summary>A rule's switch and name, with its keys: up and down in the order, its own settings,
+    /// and remove (not for Any game, which always stays).</summary>
+    private Control Row(GameListModel list, GameListEntry entry, int index, IReadOnlyList<DisplayInfo>? displays)
+    {
+        var name = Describe(entry, displays, true);
+        var words = new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Opacity = entry.Enabled ? 1 : 0.5 };
+        var enabled = new CheckBox { IsChecked = entry.Enabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+        enabled.IsCheckedChanged += (_, _) =>
+        {
+            // An indeterminate box counts as off.
+            entry.Enabled = enabled.IsChecked ?? false;
+            list.Touch();
+        };
+
+        var up = Chrome.IconButton("\uE490", Language.Of("Move up"), 12);
+        up.IsEnabled = index > 0;
+        up.Click += (_, _) => list.Move(index, index - 1);
+        var down = Chrome.IconButton("\uE488", Language.Of("Move down"), 12);
+        down.IsEnabled = index < list.Entries.Count - 1;
+        down.Click += (_, _) => list.Move(index, index + 1);
+        var settings = Chrome.IconButton("\uF00F", string.Format(CultureInfo.CurrentCulture, Language.Of("Settings for {0}"), name), 12);
+        settings.Click += (_, _) => SettingsRequested?.Invoke(entry);
+        var keys = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Children = { up, down, settings } };
+        if (entry.Kind != TargetKind.AnyGame)
+        {
+            var remove = Chrome.IconButton("\uE6D3", Language.Of("Remove this entry"), 12);
+            remove.Click += async (_, _) =>
+            {
+                if (await ConfirmAsync(this, string.Format(CultureInfo.CurrentCulture, Language.Of("Remove {0}?"), name),
+                    Language.Of("Its own settings are removed with it."), Language.Of("Remove")))
+                    list.Remove(entry);
+            };
+            keys.Children.Add(remove);
+        }
+
+        DockPanel.SetDock(enabled, Dock.Left);
+        DockPanel.SetDock(keys, Dock.Right);
+        return new Border
+        {
+            Background = Palette.Filled,
+            BorderBrush = Palette.Edge,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(12, 7, 8, 7),
+            Child = new DockPanel { Children = { enabled, keys, words } },
+        };
+    }
+
+    /// <summary>Opens the things never to record over the page; what the card changed is saved with the list.</summary>
+    private async Task ExclusionsAsync()
+    {
+        if (_list is null) return;
+        IReadOnlyList<OpenProgram> open = Running is null ? [] : await Running();
+        var card = new ExclusionsCard(_list, open, Displays?.Invoke() ?? []);
+        if (ModalLayer.For(this) is { } layer)
+            await layer.ShowAsync(card);
+        else if (TopLevel.GetTopLevel(this) is Window window)
+            await ModalLayer.HostAsync(card, window);
+        // The card edits the exclusions in place, so the list is told once it closes.
+        if (card.Changed) _list.Touch();
     }
 
     /// <summary>The service now records another screen: the note beside the button says so.</summary>

@@ -565,6 +565,9 @@ public partial class MainWindow : Window
         WebcamSource.AllowedOnLinux = () => _ = CamerasAllowedAsync();
 
         _settingsView.GameList = _gameList;
+        _gameListView.List = _gameList;
+        _gameListView.Running = RunningAppsAsync;
+        _gameListView.Displays = () => _displays;
         _gameListView.AddProgramRequested += () => _ = AddGameAsync();
         _gameListView.SettingsRequested += entry => RowSettingsAsync(entry);
         _gameListView.ChooseScreenRequested += () => _ = AskAsync("CHOOSE_SCREEN");

@@ -604,7 +604,6 @@ public partial class MainWindow
     {
         var open = await RunningAppsAsync();
         var card = new GamePicker(open, _displays, _settings, _gameList.Entries, _audioDevices,
-            installedApps: RunInstalledAppsAsync,
             taken: value => _gameList.Entries.Any(entry => string.Equals(entry.Value, value, StringComparison.OrdinalIgnoreCase)));
         await Modals.ShowAsync(card);
         if (card.Result is not { } entry) return;
@@ -616,7 +615,7 @@ public partial class MainWindow
     /// <summary>The settings of one row of the list of what is recorded.</summary>
     private async Task RowSettingsAsync(GameListEntry entry)
     {
-        var card = new GameSettingsCard(entry, _settings, entry.Value, () => _gameList.Touch(), _audioDevices, _displays);
+        var card = new GameSettingsCard(entry, _settings, GameListView.Describe(entry, _displays, true), () => _gameList.Touch(), _audioDevices, _displays);
         await Modals.ShowAsync(card);
     }
 

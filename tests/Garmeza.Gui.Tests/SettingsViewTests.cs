@@ -527,6 +527,25 @@ public sealed class SettingsViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task The_capture_page_lists_the_rules_a_rule_opens_its_settings_and_the_exclusions_open()
+    {
+        await Start("audio");
+        Assert.True((await _client.SendAsync("SET_GAMELIST", "path:\"/games/Apex/r5apex.exe\"\nany-game\n")).Ok);
+        var list = new GameListModel();
+        list.Load((await _client.SendAsync("GET_GAMELIST")).Payload);
+        // As MainWindow: the capture page is the list of what is recorded, and a rule's settings key opens its card.
+        var rules = new GameListView { List = list };
+        rules.SettingsRequested += entry => _ = ModalLayer.HostAsync(new GameSettingsCard(entry, _settings, GameListView.Describe(entry, [], true), list.Touch, Devices, []), _window!);
+        _page.CategoryRequested += category => _page.Body = category.Id == "capture" ? rules : _view;
+        _page.Open("capture");
+        Click(Editor<Button>("Settings for r5apex", rules));
+        var card = Assert.IsType<GameSettingsCard>(_window!.OwnedWindows.Single().Content);
+        card.Cancel();
+        Click(rules.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == "Exclusions"));
+        await Until(() => _window.OwnedWindows.LastOrDefault()?.Content is ExclusionsCard);
+    }
+
+    [AvaloniaFact]
     public async Task The_window_speaks_the_language_and_dates_picked()
     {
         await Start("application");
