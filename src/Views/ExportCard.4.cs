@@ -399,7 +399,7 @@ public sealed partial class ExportCard : ModalCard
             string name = LogoAsset(file, Application.Current?.ActualThemeVariant ?? ThemeVariant.Dark);
             try
             {
-                using var stream = AssetLoader.Open(new Uri($"avares://Garmeza.Gui/Assets/{name}"));
+                using var stream = AssetLoader.Open(new Uri($"avares://GARMEZA GUI/Assets/{name}"));
                 // Load failures are swallowed and the image stays as it was, so a missing asset
                 // leaves the logo blank rather than stopping the card.
                 image.Source = new Bitmap(stream);

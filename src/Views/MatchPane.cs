@@ -29,6 +29,8 @@ public sealed class MatchPane : Border
         Padding = new Thickness(8, 0, 0, 0);
         ClipToBounds = true;
         Child = _scroll;
+        // The brushes are taken from the theme in use, so they are taken again when it changes.
+        Palette.OnThemeChanged(this, () => Flush = _flush);
     }
 
     public bool Flush
