@@ -331,6 +331,110 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Assert.Contains(Garmeza.Gui.Settings.HardwareLimits.NoEncoder, Said(card));
         window.Close();
     }
+
+    // A row of one of the card's tile lists picked, as a click on it does.
+    static void Choose(Control card, string words)
+    {
+        foreach (var list in card.GetLogicalDescendants().OfType<ListBox>().Where(list => list.IsEffectivelyVisible))
+            if (list.Items.OfType<StackPanel>().FirstOrDefault(row => row.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == words)) is { } row)
+            {
+                list.SelectedItem = row;
+                return;
+            }
+        Assert.Fail("no row " + words);
+    }
+
+    [AvaloniaFact]
+    public void A_custom_size_in_a_framed_portrait_goes_into_the_request_its_progress_shows_and_cancel_stops_it()
+    {
+        var clip = Clip("custom.mp4");
+        var asked = new List<string>();
+        var request = "";
+        // The service says the export runs half done until it is asked to cancel it.
+        var source = new ExportSource(clip, "path=" + clip, 10, 100L << 20, (command, payload) =>
+        {
+            asked.Add(command);
+            if (command == "EXPORT") request = payload!;
+            return Task.FromResult(new Garmeza.Gui.Ipc.GarmezaResponse(true, command != "EXPORT_STATUS" ? ""
+                : asked.Contains("EXPORT_CANCEL") ? "state=canceled\n" : "state=running\nprogress=0.5\n", "", ""));
+        }, () => { }, _ => { }, 1920, 1080, 30, "h264");
+        var card = new ExportCard(source);
+        var window = new Window { Content = card };
+        window.Show();
+        // Custom: at most 8 MB, portrait; a portrait frame of a landscape clip asks for the framing: the whole clip fits.
+        Click(card, "Custom");
+        Until(() => Said(card).Contains("File size limit"));
+        card.GetLogicalDescendants().OfType<NumericUpDown>().First(box => box.IsEffectivelyVisible).Value = 8;
+        card.GetLogicalDescendants().OfType<CheckBox>().Single(box => box.Content as string == "Portrait").IsChecked = true;
+        Click(card, "Next");
+        Until(() => Said(card).Contains("Framing"));
+        Choose(card, "Fit");
+        Click(card, "Next");
+        Until(() => Said(card).Contains("Save as a copy"));
+        Click(card, "Export");
+        Until(() => card.GetLogicalDescendants().OfType<ProgressBar>().Any(bar => bar.Value == 50));
+        Assert.Contains("\ntarget=8388608", request);
+        Assert.Contains("\nframe=1080x1920", request);
+        Assert.Contains("\nbars=blur", request);
+        Click(card, "Cancel");
+        Until(() => Said(card).Contains("Canceled"));
+        Assert.Contains("EXPORT_CANCEL", asked);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_editor_exports_over_its_clip_and_to_the_clipboard_and_the_done_card_opens_it_in_the_player()
+    {
+        using var service = Service();
+        var window = new MainWindow();
+        try
+        {
+            var modals = Shown(window);
+            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
+            var host = window.FindControl<ContentControl>("PageHost")!;
+            Until(() => host.Content is EditorView && !modals.IsOpen);
+            var view = (EditorView)host.Content!;
+            var clip = Clip("replaced.mp4");
+            view.Show(clip);
+            // The cut (to 5 s) exported through the card, to where it is told.
+            Control Export(string where)
+            {
+                view.Focus();
+                Press(view, Key.Right, PhysicalKey.ArrowRight);
+                Press(view, Key.W, PhysicalKey.W);
+                Click(view, "Export");
+                Until(() => modals.Top is ExportCard);
+                var card = modals.Top;
+                Click(card, "YouTube");
+                Until(() => Said(card).Contains("Save as a copy"));
+                Choose(card, where);
+                Click(card, "Export");
+                Until(() => Said(card).Contains("Export finished"));
+                return card;
+            }
+            Until(() => view.AttachesForTest == 1);
+            // Written over the clip itself, which the editor then opens again.
+            var card = Export("Replace the clip");
+            Until(() => view.AttachesForTest == 2);
+            Assert.Equal(clip, view.FilePath);
+            Assert.False(File.Exists(Path.Combine(Folder, "replaced (edited).mp4")));
+            Click(card, "Close");
+            Until(() => !modals.IsOpen);
+            // Written to the temporary folder and put on the clipboard; the done card plays it.
+            card = Export("Copy to clipboard");
+            Assert.Contains("replaced (shared", Said(card));
+            Assert.DoesNotContain("could not take it", Said(card));
+            Click(card, "Open in player");
+            Until(() => host.Content is EditorView { Reviewing: true, FilePath: var played } && played.StartsWith(ExportCard.TemporaryFolder));
+        }
+        finally
+        {
+            // The places picked are kept for the next card: the other tests start from none.
+            ExportCard.WheresPicked = "";
+            window.Close();
+            service.Kill();
+        }
+    }
     [AvaloniaFact]
     public void The_player_renames_its_file_through_the_name_card_and_undo_names_it_back()
     {
