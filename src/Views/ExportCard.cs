@@ -677,9 +677,14 @@ public sealed partial class ExportCard : ModalCard
                 _placeKey = target.Name;
                 if (_source.Untouched)
                 {
-                    // Sending as it is counts only for a measured size.
+                    // Sending as it is counts only for a measured size. Copy and replace are then
+                    // switched to the clipboard.
                     _untouchedAsItIs = asItIs && _source.Measured;
                     _pages.Remove(Step.Where);
+                    if (_untouchedAsItIs && _where is Where.Copy or Where.Replace)
+                    {
+                        _where = Where.Clipboard;
+                    }
                 }
 
                 // A tier switched on or off changes what the destination page offers, so the built
