@@ -429,6 +429,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             _redraw = true;
         }
         if (scene.Textured) return;
+        // Clipped to the picture's frame here too, as DrawTheScene does while reviewing.
+        if (Reviewing) RoundThePicture();
         PlaceScene();
         if (scene.ShowBitmap(player, _redraw, out double frame))
         {

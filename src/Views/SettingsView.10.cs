@@ -294,14 +294,17 @@ public partial class SettingsView : UserControl
         return panel;
     }
 
-    /// <summary>Controls side by side, right-aligned in the row.</summary>
-    static StackPanel Horizontal(params Control[] controls)
+    /// <summary>Controls side by side, right-aligned in the row; the first takes the room a
+    /// block width gives the row (SizeToBlock stretches a grid without a switch).</summary>
+    static Grid Horizontal(params Control[] controls)
     {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-        foreach (var control in controls)
+        var row = new Grid { ColumnSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
+            ColumnDefinitions = new ColumnDefinitions(string.Join(",", controls.Select((_, at) => at == 0 ? "*" : "Auto"))) };
+        for (int at = 0; at < controls.Length; at++)
         {
-            control.VerticalAlignment = VerticalAlignment.Center;
-            row.Children.Add(control);
+            controls[at].VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(controls[at], at);
+            row.Children.Add(controls[at]);
         }
         return row;
     }
