@@ -131,9 +131,10 @@ public sealed class NoticeStack : Panel
 
     private void Time(NoticeCard card, Notice notice)
     {
+        // With nothing waiting the clock stood still, so the count starts from now.
+        if (_left.Count == 0) _lastTick = Stopwatch.GetTimestamp();
         if (notice.Standing || notice.Waiting) _left.Remove(card);
         else _left[card] = notice.Tone == NoticeTone.Problem ? PassingProblem : Passing;
-        if (_lastTick == 0) _lastTick = Stopwatch.GetTimestamp();
     }
 
     private void Remove(NoticeCard card)

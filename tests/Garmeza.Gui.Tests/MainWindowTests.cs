@@ -233,4 +233,20 @@ public sealed class MainWindowTests : IAsyncLifetime
         Assert.Equal(1400, again.Width);
         Assert.Equal(900, again.Height);
     }
+
+    [AvaloniaFact]
+    public async Task A_notice_after_a_quiet_spell_stays_its_time()
+    {
+        var window = Open();
+        var notices = Part<NoticeStack>(window, "Notices");
+        notices.Show(new Notice { Title = "Screenshot taken", Key = "screenshot" });
+        notices.Clear("screenshot");
+        // Longer than a passing notice's time, with nothing waiting: the clock stands still.
+        var quiet = DateTime.UtcNow.AddSeconds(7);
+        await Until(() => DateTime.UtcNow > quiet);
+        notices.Show(new Notice { Title = "The trial did not start.", Key = "license" });
+        var ticked = DateTime.UtcNow.AddSeconds(0.5);
+        await Until(() => DateTime.UtcNow > ticked);
+        Assert.Contains(notices.Drawn.OfType<NoticeCard>(), card => card.Notice.Key == "license");
+    }
 }
