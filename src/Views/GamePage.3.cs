@@ -280,7 +280,7 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
     {
         if (page <= 0) return;
         (double x, double width) = Layout(page, !_paneOver);
-        Put(x, width, PaneOver.Room);
+        Put(x, width, 1);
     }
 
     /// The drawer over the page or beside it.

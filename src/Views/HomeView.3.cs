@@ -406,7 +406,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         if (page <= 0) return;
         (double margin, double width) to = Layout(page, open: !_paneOver);
         double x = to.margin, width = to.width;
-        Put(x, width, PaneOver.Room);
+        Put(x, width, 1);
     }
 
     /// <summary>The pane either joins the grid beside the page or floats over it.</summary>

@@ -324,7 +324,7 @@ public sealed partial class HomeView
         HomePieces.Lift(frame, frame, () => OpenPane(run), true);
         PlayRows.Keyed(frame, () => title, () => OpenPane(run));
 
-        var card = new StackPanel { Spacing = 6, Background = Avalonia.Media.Brushes.Transparent, Children = { new HomeAspect { Ratio = 16d / 9, Child = frame } } };
+        var card = new StackPanel { Spacing = 6, Background = Avalonia.Media.Brushes.Transparent, Children = { new HomeAspect { Ratio = 9d / 16, Child = frame } } };
         hands.Picks?.Card(card, run.Files, null, null, () => PickedOf(run, InsideOf(run)));
         TilePictures.AddOrUpdate(card, picture);
         StageMarks.AddOrUpdate(card, mark);
