@@ -160,6 +160,8 @@ public partial class MainWindow : Window
 
         BuildNavigation();
         ApplySidebar();
+        Language.Changed += Relabel;
+        Closed += (_, _) => Language.Changed -= Relabel;
         ReachTheEdges();
         PlaceKeys();
 

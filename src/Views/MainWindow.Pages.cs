@@ -440,9 +440,19 @@ public partial class MainWindow
         }
         if (select is not null) await select();
         if (page == "settings" && _category is null) await SelectCategoryAsync(SettingCatalog.FirstOpened);
-        ShowPageTitle(page == "settings" && _category is { } category ? SettingsTitle(category)
+        ShowPageTitle(TitleOf(page));
+    }
+
+    /// <summary>The title strip's words for a page.</summary>
+    private string TitleOf(string page) => page == "settings" && _category is { } category ? SettingsTitle(category)
             : page == "game" ? _gamePage.Game ?? PageName(page)
-            : PageName(page));
+            : PageName(page);
+
+    /// <summary>A newly picked language: the rail's rows and the page's title say their words again.</summary>
+    private void Relabel()
+    {
+        BuildNavigation();
+        ShowPageTitle(TitleOf(_currentPage));
     }
 
     /// <summary>The control of a page, by its name.</summary>

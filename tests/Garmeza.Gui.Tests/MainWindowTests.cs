@@ -91,6 +91,19 @@ public sealed class MainWindowTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public void The_rail_says_its_words_in_the_language_picked()
+    {
+        var window = Open();
+        try
+        {
+            Language.Use("pt-PT");
+            var row = Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(one => (string?)one.Tag == "settings");
+            Assert.Equal("Definições", ((TextBlock)row.Content!).Text);
+        }
+        finally { Language.Use("en"); }
+    }
+
+    [AvaloniaFact]
     public void Pages_open_from_their_keys_step_back_and_forward_and_the_rail_folds()
     {
         var window = Open();
