@@ -180,6 +180,6 @@ public sealed partial class EditorView
             audio: heard, pieces: pieces, also: also, layers: layers, dark: black is not null,
             canvas: OwnShape ? EditFrame : null, inputsLook: PressesLookForExport(),
             order: _recentSettings is { } settings ? OverlayOrder.Of(settings) : null,
-            captionsLook: SaidLookForExport());
+            captionsLook: SaidLookForExport(), captionsFile: SaidPlayed, carriedCaptions: SaidCarried);
     }
 }

@@ -121,9 +121,11 @@ public sealed class EditorViewTests() : EditorPages(Place)
     {
         var settings = new SettingsModel();
         settings.Set("captions.enabled", "true");
+        // No model here (another test may have put one in place).
+        File.Delete(SpeechModel.Small.PathOf);
         var view = Page(false, settings);
         view.Show(Clip("said.mp4"));
-        // No model here and no download in this build: the download is asked for, fails and says why,
+        // No model and no download in this build: the download is asked for, fails and says why,
         // and the strip shows the captions waiting.
         var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
         Until(() => SpeechDownload.Problem is not null && timeline.CaptionsWaitingForTest.Chips > 0
@@ -135,6 +137,77 @@ public sealed class EditorViewTests() : EditorPages(Place)
         view.Show(Clip("said2.mp4"));
         Until(() => timeline.SaidShownLines.Count > 0);
     }
+
+    [AvaloniaFact]
+    public void A_caption_line_is_edited_the_captions_styled_and_the_export_burns_them_in()
+    {
+        using var service = Service();
+        // Captions turned on in the settings the stand-in keeps, and the speech model in place.
+        var data = Directory.CreateDirectory(Path.Combine(Garmeza.Gui.Ipc.SocketTransport.Folder, "data")).FullName;
+        var bin = Path.GetDirectoryName(service.MainModule!.FileName)!;
+        File.WriteAllText(Path.Combine(data, "config.ini"), File.ReadAllText(Path.Combine(bin, "defaults.ini")) + "\n[captions]\nenabled=true\n");
+        Directory.CreateDirectory(SpeechModel.Folder);
+        File.WriteAllBytes(SpeechModel.Small.PathOf, [0]);
+        var window = new MainWindow();
+        using var boxes = Control.LoadedEvent.AddClassHandler<TextBox>((box, _) => edited = box);
+        try
+        {
+            var modals = Shown(window);
+            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
+            var host = window.FindControl<ContentControl>("PageHost")!;
+            Until(() => host.Content is EditorView && !modals.IsOpen);
+            var view = (EditorView)host.Content!;
+            var clip = Clip("burn.mp4");
+            view.Show(clip);
+            var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
+            Until(() => timeline.SaidShownLines.Count > 0);
+            // The captions strip's right-click menu, pressed on the strip at 3-4 s (in the second line).
+            MenuItem StripRow(string words)
+            {
+                var at = (from y in Enumerable.Range(0, (int)timeline.Bounds.Height)
+                          from x in Enumerable.Range(0, (int)timeline.Bounds.Width)
+                          where timeline.PickOverlayUnder(new Point(x, y)) is (int.MinValue + 3, > 3 and < 4)
+                          select timeline.TranslatePoint(new Point(x, y), window)!.Value).First();
+                window.MouseDown(at, MouseButton.Right);
+                window.MouseUp(at, MouseButton.Right);
+                return timeline.ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header as string == words && item.IsVisible);
+            }
+            // The second line split (the strip's lines are then the edit's own), and the first,
+            // under the playhead, said in other words.
+            Pick(StripRow("Split here"));
+            Until(() => timeline.SaidOwned);
+            Pick(StripRow("Edit this caption"));
+            Until(() => edited?.Text == "Words heard in line 1");
+            edited!.Text = "Edited words";
+            Click((Control)edited.Parent!, "Save");
+            Until(() => timeline.CaptionChipsForTest.Any(chip => chip.Text == "Edited words"));
+            // A font of their own for this edit.
+            Pick(StripRow("Captions style..."));
+            Until(() => view.GetLogicalDescendants().OfType<CaptionsStylePopover>().Any());
+            view.GetLogicalDescendants().OfType<ComboBox>().Single(box => Avalonia.Automation.AutomationProperties.GetName(box) == "Font").SelectedIndex = 4;
+            // The export burns them in: a captions layer, their look and the edited captions' file.
+            var request = "";
+            var send = view.Send;
+            view.Send = (verb, payload) => { if (verb == "EXPORT") request = payload; return send(verb, payload); };
+            Click(view, "Export");
+            Until(() => modals.Top is ExportCard);
+            Click(modals.Top, "YouTube");
+            Until(() => Said(modals.Top).Contains("Save as a copy"));
+            Click(modals.Top, "Export");
+            Until(() => request.Length > 0);
+            Assert.Contains("\nlayer=c0:", request);
+            Assert.Contains("font=impact", request);
+            var carried = request.Split('\n').Single(line => line.StartsWith("captions_file=0:"))["captions_file=0:".Length..];
+            Assert.Contains(CaptionsFile.Read(carried)!.Lines, line => line.Text == "Edited words");
+        }
+        finally
+        {
+            window.Close();
+            service.Kill();
+        }
+    }
+    // The text box the caption's edit opens with, caught as it is loaded into its flyout.
+    static TextBox? edited;
 
     // Three clips of their own folder, newest first: c, b, a.
     string[] Row(string name)
