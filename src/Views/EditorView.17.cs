@@ -528,7 +528,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     /// <summary>The name a file-name pattern gives a file made at a time: %g the game, then %Y %y %m %d %H %M %S
     /// of the time; letters no file name may hold are left out.</summary>
-    private static string Expand(string pattern, DateTime when, string game)
+    internal static string Expand(string pattern, DateTime when, string game)
     {
         var name = new System.Text.StringBuilder();
         for (var at = 0; at < pattern.Length; at++)

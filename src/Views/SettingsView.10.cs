@@ -607,27 +607,8 @@ public partial class SettingsView : UserControl
     static string PatternExample(string pattern, FileKind kind, string format, DateTime when)
     {
         if (pattern.Trim().Length == 0) pattern = FileKinds.DefaultPattern(kind);
-        var name = new System.Text.StringBuilder();
-        for (var at = 0; at < pattern.Length; at++)
-        {
-            if (pattern[at] != '%' || at + 1 >= pattern.Length) { name.Append(FileKinds.NameSafe(pattern[at])); continue; }
-            at++;
-            name.Append(pattern[at] switch
-            {
-                'g' => "Game",
-                'Y' => when.ToString("yyyy", CultureInfo.InvariantCulture),
-                'y' => when.ToString("yy", CultureInfo.InvariantCulture),
-                'm' => when.ToString("MM", CultureInfo.InvariantCulture),
-                'd' => when.ToString("dd", CultureInfo.InvariantCulture),
-                'H' => when.ToString("HH", CultureInfo.InvariantCulture),
-                'M' => when.ToString("mm", CultureInfo.InvariantCulture),
-                'S' => when.ToString("ss", CultureInfo.InvariantCulture),
-                '%' => "%",
-                var other => "%" + other,
-            });
-        }
         var extension = kind == FileKind.Screenshot ? "." + (format.Length > 0 ? format : "png") : ".mp4";
-        return name + extension;
+        return EditorView.Expand(pattern, when, "Game") + extension;
     }
 
     #endregion

@@ -20,16 +20,7 @@ internal static class TaskbarPainter
     /// <summary>A thumbnail button's glyph at <paramref name="size"/> pixels square.</summary>
     public static IntPtr Draw(TaskbarIcon shape, int size)
     {
-        var glyph = shape switch
-        {
-            TaskbarIcon.Pause => "\uED5B",
-            TaskbarIcon.Save => "\uEF99",
-            TaskbarIcon.Clip => "\uF50B",
-            TaskbarIcon.Record => "\uEF3D",
-            TaskbarIcon.StopRecording => "\uF189",
-            TaskbarIcon.Camera => "\uE3C2",
-            _ => "\uEE8D",
-        };
+        var glyph = RailActions.Glyph(shape);
         return Paint(size, context =>
         {
             var text = new FormattedText(glyph, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
