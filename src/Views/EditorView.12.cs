@@ -407,6 +407,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // so the first joins of a page come once the page has a second clip on it.
         ShowPieceKeys();
         Summarise();
+        ShowClock(_timeline.Position);
         _redraw = true;
         ClipsBroughtForTest++;
         KeptClipsIn();

@@ -88,6 +88,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 RememberCut();
                 ReadPicturesAhead(paths);
                 ShowPieceKeys();
+                Summarise();
+                ShowClock(_timeline.Position);
                 _redraw = true;
                 PicturesAddedForTest++;
             }), TaskScheduler.Default);

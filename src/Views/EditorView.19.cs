@@ -171,10 +171,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var eyes = _timeline.TrackEyes();
         var cutRange = _timeline.Range;
         var paths = PagePaths();
-        // Skip the write when nothing changed since the last keep. The cut is compared by
-        // reference because _seen is reused until the cut changes. Eyes, range and clip paths are
-        // compared by value.
-        if (_keptLast is { } last && ReferenceEquals(last.Cut, cut)
+        // Skip the write when nothing changed since the last keep. The cut is compared by value:
+        // _seen is made again by steps that change nothing (a click on the strip, the presses laid
+        // out again), and such a step must not write over the kept or exported edit. Eyes, range
+        // and clip paths are compared by value too.
+        if (_keptLast is { } last && last.Cut.SameAs(cut)
             && last.Eyes.AsSpan().SequenceEqual(eyes) && last.Range == cutRange
             && last.Paths.SequenceEqual(paths, StringComparer.OrdinalIgnoreCase))
         {
@@ -368,6 +369,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var cut = WithTextDrawn(kept.Cut);
         PlayOnLanes(kept.LaneTracks);
         _timeline.Restore(cut);
+        // The kept cut's pictures are read now: the open read only the clip's own.
+        ReadPicturesAhead(null);
         _timeline.ShowWhole();
         _timeline.SetTrackEyes(kept.Eyes);
         // A range past the end of the storyline, beyond a 0.001 tolerance for rounding, is dropped

@@ -179,7 +179,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                             RailColumnHigh(split, groups, level, hidden, false)),
                             hidden)))))
             .OrderBy(fit => fit.high > high)
-            .ThenBy(fit => (fit.high - high) / Math.Max(high, 1))
+            .ThenBy(fit => Math.Abs(fit.high - high) / Math.Max(high, 1))
             .ThenBy(fit => fit.moved)
             .ThenBy(fit => fit.level).ThenBy(fit => fit.split)
             .First();
@@ -216,15 +216,20 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private (MenuItem Around, MenuItem Clear, Action Refresh) RangeRows()
     {
         var around = new MenuItem { InputGesture = new KeyGesture(Key.X, KeyModifiers.None) };
-        Says(() => around.Header =
-            _timeline.PickedSpan is null ? Language.Of("Range from picked")
-                : _timeline.Range == _timeline.PickedSpan ? Language.Of("Range is picked")
-                : Language.Of("Range around picked"));
-        around.Click += (_, _) => MarkRangeAroundPicked();
         var clear = new MenuItem { InputGesture = new KeyGesture(Key.X, KeyModifiers.Shift) };
-        Says(() => { clear.Header = Language.Of("Clear range"); clear.IsEnabled = _timeline.Range is not null; });
+        // Read again each time the menu opens: the rows follow the picked pieces and the range.
+        Action refresh = () =>
+        {
+            around.Header = _timeline.PickedSpan is null ? Language.Of("Range from picked")
+                : _timeline.Range == _timeline.PickedSpan ? Language.Of("Range is picked")
+                : Language.Of("Range around picked");
+            clear.Header = Language.Of("Clear range");
+            clear.IsEnabled = _timeline.Range is not null;
+        };
+        Says(refresh);
+        around.Click += (_, _) => MarkRangeAroundPicked();
         clear.Click += (_, _) => ClearRange();
-        return (around, clear, MarkRangeAroundPicked);
+        return (around, clear, refresh);
     }
 
     private double MainAspect => MainIsPortrait ? _timeline.PortraitAspect : _timeline.FrameAspect;

@@ -506,6 +506,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             ShowWebcamKey();
             ShowTheWebcamAgain();
         }
+        else if (which == -2) ShowInputsKey();
     }
 
     /// <summary>

@@ -437,12 +437,15 @@ namespace Garmeza.Gui.Views
                     }
                     speed.IsEnabled = _timeline.IsVideo(inHand);
                     detach.IsEnabled = _timeline.CanDetachSound(inHand);
+                    backdrop.IsChecked = _timeline.IsBackdropped(inHand);
                     words.IsVisible = _timeline.PickedInk.HasValue || _timeline.PickedText.HasValue || _timeline.SaidIdAt(MenuAt) is not null;
                     bool picture = _timeline.BlurPieceAt(MenuAt) is { } on;
                     look.IsEnabled = picture;
                     showAll.IsEnabled = _timeline.BlurPieceAt(MenuAt) is (var track, var index) && _timeline.HiddenOf(track, index).Count > 0;
                 });
                 all.IsEnabled = !_timeline.Fitted;
+                // On the main track the fade row says what it does to the fade nearest the menu.
+                fade.Header = _timeline.ActiveIsMain ? FadeRowText() : Language.Of("Fade");
                 rangeReady();
                 ReadySaidMakeRow(makeSaid);
                 // Reset stays offered while a range is set or there are steps to go back.

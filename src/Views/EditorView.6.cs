@@ -33,9 +33,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _cropKey = ToolKey("\uE5E9", () => Language.Of("Crop (Shift+C)"), ToggleFraming, 18);
         _turnKey = ToolKey("\uEF87", () => Language.Of("Rotate right (R)"), () => TurnPieces(1), 18);
         _hideKey = ToolKey("\uE233", () => Language.Of("Blur (B)"), ToggleHiding, 18);
-        _backKey = ToolKey("\uE0C7", () => Language.Of("Undo"), UndoCut, 20);
-        _onKey = ToolKey("\uE0BF", () => Language.Of("Redo"), RedoCut, 20);
-        _resetCut = ToolKey("\uE177", () => Language.Of("Removes any edits made"), ResetRange, 18);
+        // These keys may turn themselves off; the page takes the keyboard back, as the strip does.
+        _backKey = ToolKey("\uE0C7", () => Language.Of("Undo"), () => { UndoCut(); Focus(); }, 20);
+        _onKey = ToolKey("\uE0BF", () => Language.Of("Redo"), () => { RedoCut(); Focus(); }, 20);
+        _resetCut = ToolKey("\uE177", () => Language.Of("Removes any edits made"), () => { ResetRange(); Focus(); }, 18);
         _resetCut.IsEnabled = false;
         _addKey = ToolKey("\uE00D", () => Language.Of("Add clips and pictures after the end of the edit"), ShowAddChoices, 18);
         _textKey = ToolKey("\uF42F", () => Language.Of("Add text (T)"), () => AddText(_timeline.Position), 18);

@@ -167,6 +167,8 @@ public sealed partial class EditorView
                     FileOf(layer.In).At, layer.Speed, LayerLevels(layer), SharesOf(layer.Hidden, BlurFrame),
                     layer.Part, layer.Turns, layer.Backdrop, _timeline.BackdropReach, _timeline.BackdropDark,
                     false, false, null, false), ClipOfSource(layer.In), layer.Track == -1))
+            // The webcam over plain main pieces (laid ones carry theirs, WithWebcam).
+            .Concat(black is null ? WebcamLayers(files, ends) : [])
             .Concat(PressesForExport(ends))
             .Concat(CaptionsForExport(ends))
             .ToList();

@@ -393,8 +393,8 @@ public sealed partial class EditorView
             items.Add(ResetRow(-2, beside || (onStrip && MainIsPortrait)));
             items.Add(back);
             items.Add(save);
-            // Saving for the clip's game.
-            if (!beside ? MainIsPortrait : !MainIsPortrait)
+            // Saving for the clip's game: a game's place is a landscape one (OverlayChoices.Set), as the webcam's is.
+            if (beside ? MainIsPortrait : !MainIsPortrait)
             {
                 var own_words = new OverlayChoices(_recentSettings).GameOf(files[clip]);
                 var game = GameForDefault(own_words);

@@ -143,7 +143,7 @@ public sealed partial class EditorView
         var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         left.Children.AddRange([_fileBack, _frameBack, _playKey, _frameOn, _fileOn, _clock]);
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
-        right.Children.AddRange([_speed, _mute, _volume, _webcamKey, _inputsKey, _kindsKey, _matchKey, _star,
+        right.Children.AddRange([_speed, _mute, _volume, MakeTracksKey(), _webcamKey, _inputsKey, _kindsKey, _matchKey, _star,
             _editKey, _shareKey, _deleteKey, _exportBox, _across, _fullscreen, _close]);
         Grid.SetColumn(left, 0);
         Grid.SetColumn(_factsBox, 1);
@@ -151,7 +151,7 @@ public sealed partial class EditorView
         _transport = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new Thickness(0, 8, 0, 0) };
         _transport.Children.AddRange([left, _factsBox, right]);
         // The keys let go first when the row runs short, a group at a time.
-        _spare.AddRange([[_inputsKey, _webcamKey], [_volume], [_fileBack, _fileOn], [_speed]]);
+        _spare.AddRange([[_inputsKey, _webcamKey, _tracksKey!], [_volume], [_fileBack, _fileOn], [_speed]]);
         // As E does: a picture is edited in place (EnterEdit), a clip goes across (GoAcross).
         _onlyForStills.Add(_editKey);
         _notForStills.Add(_across);
@@ -253,6 +253,11 @@ public sealed partial class EditorView
             };
             Grid.SetRowSpan(rail, 2);
             _body.Children.Add(rail);
+            // The rail's second row stands beside it; FitRail moves groups there when the rail runs short.
+            Grid.SetColumn(_railSecond, 1);
+            Grid.SetRowSpan(_railSecond, 2);
+            _railSecond.HorizontalAlignment = HorizontalAlignment.Left;
+            _body.Children.Add(_railSecond);
             BuildPlayRow();
         }
         _card = new Border { Child = _body };
@@ -361,10 +366,13 @@ public sealed partial class EditorView
         _timeline.PeekRequested += Peek;
         _timeline.Scrubbing += OnScrubbing;
         _timeline.Committed += () => OnCutEdited(null, EventArgs.Empty);
+        // A range marked by key, menu or ruler shows on the export button and is kept with the edit.
+        _timeline.RangeMarked += () => { Summarise(); KeepSoon(); };
         _timeline.PictureThumb = PictureThumbFor;
         // The strip's heads: a lane's level or mute, the overlays' eyes and their style keys.
         _timeline.LaneChanged += OnAudioPicked;
-        _timeline.MutesChanged += () => OnAudioPicked(-1);
+        // A mute is a step of the cut: undone on its own and kept with the edit.
+        _timeline.MutesChanged += LanesHeard;
         _timeline.WebcamEyePressed += ToggleWebcam;
         _timeline.InputsEyePressed += ToggleInputsTrack;
         _timeline.CaptionsEyePressed += ToggleCaptionsTrack;

@@ -200,6 +200,13 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         }
 
+        // While editing, the key flips the timeline's eye, as the webcam's key does.
+        if (!Reviewing)
+        {
+            FlipEye(-2);
+            return;
+        }
+
         settings.Set("window.show_input_overlay", InputsShown ? "false" : "true");
         ShowInputsKey();
         ShowTheInputs(_timeline.Position);
@@ -215,7 +222,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         // Inputs from another account show the eye open even though they are never drawn.
         bool silenced = _pressesFound == ClipPresses.Found.Elsewhere;
-        bool shown = InputsShown || silenced;
+        bool shown = (Reviewing ? InputsShown : _timeline.InputsShownOn(MainIsPortrait)) || silenced;
         if (_inputsKey.Content is TextBlock glyph)
         {
             // the eye opens while the view is shown: the words and the drawing agree

@@ -306,7 +306,8 @@ public sealed partial class Timeline:Control
             for(int i=drawn.Length-1;i>=0;i--)
                 if(x>X(drawn[i].from)&&x<X(drawn[i].to)&&
                     Within(_line.Folded?BodyHigh(_pieces[i]):RowHeight(_line)))
-                    return new(Dragging.MaybeMove,-1,i,null);
+                    // Alt on a clip slips what it plays; otherwise the press may become a move.
+                    return new(keys.HasFlag(KeyModifiers.Alt)?Dragging.Slip:Dragging.MaybeMove,-1,i,null);
         }
         return new(Dragging.None,-1,-1,null);
     }
@@ -385,7 +386,7 @@ public sealed partial class Timeline:Control
             InvalidateVisual();return;
         }
         if(hit.What==Dragging.AddTrack){AddTrack(_lines.Count);e.Handled=true;return;}
-        if(hit.What is Dragging.InputsPick or Dragging.WebcamPick or Dragging.CaptionsPick)
+        if(hit.What is Dragging.RangeStart or Dragging.RangeEnd or Dragging.RangeDraw)
         {
             PressRange(hit.What,point);
             e.Pointer.Capture(this);e.Handled=true;return;

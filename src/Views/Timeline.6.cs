@@ -680,7 +680,8 @@ public sealed partial class Timeline : Control
         foreach (Piece piece in main.Pieces.Where(
             piece => !piece.Sound && which(piece)))
         {
-            piece.Place = look == FrameLook.FitOverBlur ? CoverPlace(
+            // Fill covers the frame; the other looks fit the picture (the blurred one over its backdrop).
+            piece.Place = look == FrameLook.Fill ? CoverPlace(
                 ShownShape(piece), shape) : null;
             piece.Backdrop = look == FrameLook.FitOverBlur;
         }

@@ -778,8 +778,10 @@ EXPORT int rd_captions_extent(void *captions, CaptionsLook *look, double at, flo
 /* ---- inputs overlay --------------------------------------------------------------- */
 
 EXPORT void rd_overlay_font(const uint8_t *data, int size) { (void)data; (void)size; }
-EXPORT void rd_overlay_extent(OverlayLook *look, double *width, double *height) { (void)look; *width = 320; *height = 120; }
-EXPORT double rd_overlay_pitch(OverlayLook *look, int size) { (void)look; return size > 0 ? size : 1; }
+/* The extent is in pitch units and the pitch a share of the frame's side (OverlayChoices.PortraitPlace: an extent
+   of about 20, a pitch of a few hundredths), for the sizes small, medium and large (0, 1, 2). */
+EXPORT void rd_overlay_extent(OverlayLook *look, double *width, double *height) { (void)look; *width = 20; *height = 7.5; }
+EXPORT double rd_overlay_pitch(OverlayLook *look, int size) { (void)look; return 0.015 + 0.005 * (size < 0 ? 0 : size > 2 ? 2 : size); }
 EXPORT int rd_overlay_iso(void) { return 0; }
 EXPORT void *rd_overlay_open(void) { return calloc(1, 16); }
 EXPORT void rd_overlay_close(void *overlay) { free(overlay); }

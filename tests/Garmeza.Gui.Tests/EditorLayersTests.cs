@@ -47,11 +47,41 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         // X marks the range around the piece under the playhead.
         Press(view, Key.X, PhysicalKey.X);
         Until(() => timeline.Range is { } range && range.To > range.From);
+        // The export key says so; the piece menu opened on the other piece leaves the range be.
+        Assert.Contains("Export range", Said(view));
+        var marked = timeline.Range;
+        Menu(timeline, timeline.TranslatePoint(new Point(timeline.Bounds.Width / 5, timeline.Bounds.Height / 2), TopLevel.GetTopLevel(view)!)!.Value);
+        Assert.Equal(marked, timeline.Range);
+        // Shift and a drag on the ruler mark a new range from where the drag began.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var ruler = timeline.TranslatePoint(new Point(timeline.Bounds.Width / 4, 10), window)!.Value;
+        window.MouseDown(ruler, MouseButton.Left, RawInputModifiers.Shift);
+        window.MouseMove(ruler + new Point(60, 0), RawInputModifiers.Shift);
+        window.MouseUp(ruler + new Point(60, 0), MouseButton.Left, RawInputModifiers.Shift);
+        Until(() => timeline.Range is { From: > 1 } range && range.To < marked!.Value.From);
         // Ctrl+T fades at the cut under the playhead; Ctrl+Shift+S moves the sound to a track of its own.
         Press(view, Key.T, PhysicalKey.T, RawInputModifiers.Control);
         Until(() => timeline.Fades.Any(fade => fade > 0));
         Press(view, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
         Until(() => timeline.Layers.Any(layer => layer.Sound) && timeline.Clips.Any(clip => clip.Silent));
+    }
+
+    [AvaloniaFact]
+    public void Alt_dragging_a_piece_slips_what_it_plays()
+    {
+        var (view, timeline) = Editor("slip.mp4");
+        // The piece ends at 5 s, so what it plays has room to slide later in the file.
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Press(view, Key.W, PhysicalKey.W);
+        Until(() => timeline.Clips[0].Out < 10);
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var at = timeline.TranslatePoint(new Point(timeline.Bounds.Width / 5, timeline.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left, RawInputModifiers.Alt);
+        window.MouseMove(at - new Point(40, 0), RawInputModifiers.Alt);
+        window.MouseUp(at - new Point(40, 0), MouseButton.Left, RawInputModifiers.Alt);
+        Until(() => timeline.Clips[0].In > 0);
+        Assert.Equal(5, timeline.Clips[0].Out - timeline.Clips[0].In, 3);
+        Assert.Equal(0, timeline.Clips[0].At, 3);
     }
 
     // A right click at a point of the strip, then the rows of the menu it opens, by their words.
@@ -92,6 +122,10 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         var at = timeline.TranslatePoint(head, window)!.Value;
         Menu(timeline, at + new Point(timeline.Bounds.Width / 2, 0), "Picture", "Blurred background");
         Until(() => timeline.Layers is [{ Backdrop: not null }]);
+        // Opened again, the menu ticks the row for the piece that has its backdrop.
+        Menu(timeline, at + new Point(timeline.Bounds.Width / 2, 0), "Picture");
+        Assert.True(timeline.ContextMenu!.Items.OfType<MenuItem>().Single(row => row.Header as string == "Picture")
+            .Items.OfType<MenuItem>().Single(row => row.Header as string == "Blurred background").IsChecked);
         Menu(timeline, at, "Remove this track");
         Until(() => timeline.Layers.Count == 0);
     }
@@ -153,12 +187,14 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     public void The_version_switch_shows_the_portrait_then_both_side_by_side_with_its_look()
     {
         var (view, timeline) = Editor("portrait.mp4");
+        // Filled, the picture covers the portrait frame; fitted over blur, it fits across it.
+        Rect Portrait() => timeline.OnShape(timeline.PortraitAspect, () => timeline.PlaceOfPiece(timeline.MainTrack, 0));
         Click(view, "Portrait");
-        Until(() => timeline.EyesOnPortrait);
+        Until(() => timeline.EyesOnPortrait && Portrait().Width > 1);
         Click(view, "Both");
         Until(() => timeline.EyesOnBoth && !timeline.EyesOnPortrait);
         Click(view, "Fit over blur");
-        Until(() => timeline.PortraitLook == Timeline.FrameLook.FitOverBlur);
+        Until(() => timeline.PortraitLook == Timeline.FrameLook.FitOverBlur && Portrait() is { Width: 1, Height: < 1 });
     }
 
     [AvaloniaFact]
@@ -181,9 +217,34 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         Until(() => timeline.Position > 0);
         Press(view, Key.S, PhysicalKey.S);
         Until(() => timeline.Clips.Count == 2);
+        var shot = Path.Combine(Folder, "kept.png");
+        using (var png = new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(4, 4), new Vector(96, 96))) png.Save(shot);
+        view.AddClips([shot]);
+        Until(() => view.PicturesAddedForTest == 1);
         view.KeepBeforeClosing();
         var (again, strip) = Editor("kept.mp4");
-        Until(() => again.KeptBroughtForTest == 1 && strip.Clips.Count == 2);
+        // The picture comes back on the strip with its small picture, not a black piece.
+        Until(() => again.KeptBroughtForTest == 1 && strip.Clips.Count == 3 && strip.PictureThumb!(shot) is not null);
+    }
+
+    [AvaloniaFact]
+    public void An_exported_edit_opens_as_recorded_and_a_click_on_the_strip_does_not_write_over_it()
+    {
+        var (view, timeline) = Editor("exported.mp4");
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        view.KeepBeforeClosing();
+        var path = Path.Combine(Folder, "exported.mp4");
+        Assert.True(KeptEdits.Write(KeptEdits.Read(path)! with { Exported = (DateTime.UtcNow, path) }));
+        var (again, strip) = Editor("exported.mp4");
+        Assert.Single(strip.Clips);
+        var window = (Window)TopLevel.GetTopLevel(strip)!;
+        var at = strip.TranslatePoint(new Point(strip.Bounds.Width * 0.6, strip.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        again.KeepBeforeClosing();
+        Assert.NotNull(KeptEdits.Read(path)?.Exported);
     }
 
     [AvaloniaFact]
@@ -259,6 +320,11 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
         Until(() => timeline.IsMuted(1));
+        // The mute is a step of its own: undo hears the lane again at its level, redo mutes it.
+        Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+        Until(() => !timeline.IsMuted(1) && timeline.LevelOf(0, 1) is > 0.4 and < 0.6);
+        Press(view, Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
+        Until(() => timeline.IsMuted(1));
         // The lane's menu names the tracks as the file does; the third goes onto lane 1, heard again.
         window.MouseDown(at, MouseButton.Right);
         window.MouseUp(at, MouseButton.Right);
@@ -270,6 +336,17 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
+    public void The_player_shows_its_tracks_key_for_a_clip_of_several_tracks()
+    {
+        var view = Page(true);
+        var path = Path.Combine(Folder, "tracks.mp4");
+        if (!File.Exists(path)) File.WriteAllBytes(path, [0]);
+        view.Show(path);
+        var key = view.GetLogicalDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Audio tracks");
+        Until(() => key.IsVisible);
+    }
+
+    [AvaloniaFact]
     public void Recorded_key_presses_get_their_row_and_their_key_hides_the_overlay()
     {
         var (view, timeline) = Editor("presses.mp4");
@@ -278,6 +355,11 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         var window = (Window)TopLevel.GetTopLevel(view)!;
         var gear = Enumerable.Range(0, (int)timeline.Bounds.Height).Select(y => timeline.TranslatePoint(new Point(12, y), window)!.Value)
             .First(at => { window.MouseMove(at); return ToolTip.GetTip(timeline) as string == "Overlay style"; });
+        // A click on the row picks the overlay, and marks no range.
+        var onRow = new Point(window.Bounds.Width / 2, gear.Y);
+        window.MouseDown(onRow, MouseButton.Left);
+        window.MouseUp(onRow, MouseButton.Left);
+        Until(() => timeline.InputsPicked && timeline.Range is null);
         window.MouseDown(gear, MouseButton.Left);
         window.MouseUp(gear, MouseButton.Left);
         Until(() => window.GetVisualDescendants().OfType<OverlayStylePopover>().Any());
@@ -287,6 +369,6 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         Click(card, "Close");
         var key = view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Hide the input overlay (I)");
         key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        Until(() => ToolTip.GetTip(key) as string == "Show the input overlay (I)");
+        Until(() => ToolTip.GetTip(key) as string == "Show the input overlay (I)" && !timeline.InputsShownNow);
     }
 }

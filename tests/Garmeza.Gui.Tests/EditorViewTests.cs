@@ -96,6 +96,15 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Until(() => timeline.Clips.Count == 1);
         Press(view, Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
         Until(() => timeline.Clips.Count == 2);
+        // The rail's undo key, clicked, does the same; it turns itself off and the keys still work.
+        var undo = view.GetLogicalDescendants().OfType<Button>().Single(key => ToolTip.GetTip(key) as string == "Undo");
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var on = undo.TranslatePoint(new Point(10, 10), window)!.Value;
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+        Until(() => timeline.Clips.Count == 1 && !undo.IsEnabled);
+        Press(view, Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
+        Until(() => timeline.Clips.Count == 2);
     }
 
     [AvaloniaFact]
@@ -111,6 +120,8 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Assert.Equal(20, timeline.StorylineEnd, 3);
         view.AddClips([Clip("picture.png")]);
         Until(() => view.PicturesAddedForTest == 1);
+        // The picture's ten seconds count in the edit's length and on the clock.
+        Assert.Contains("0:30.0|30.0s", Said(view));
         var layers = timeline.Layers.Count;
         Press(view, Key.T, PhysicalKey.T);
         Until(() => timeline.Layers.Count == layers + 1);
@@ -122,7 +133,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
         var settings = new SettingsModel();
         settings.Set("captions.enabled", "true");
         // No model here (another test may have put one in place).
-        File.Delete(SpeechModel.Small.PathOf);
+        if (File.Exists(SpeechModel.Small.PathOf)) File.Delete(SpeechModel.Small.PathOf);
         var view = Page(false, settings);
         view.Show(Clip("said.mp4"));
         // No model and no download in this build: the download is asked for, fails and says why,
