@@ -197,14 +197,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         KeptOnThreadForTest = started.Elapsed;
         // Each write is chained behind the previous one on the thread pool, so keeps reach the
         // disk in the order they were made and never overlap. KeptSaved runs only after its own
-        // write has returned.
-        var done = _keeping.ContinueWith(_ => write(edit), TaskScheduler.Default);
+        // write has returned. A whole clip has nothing to bring back: its kept edit is forgotten
+        // instead, in the same order.
+        var done = _keeping.ContinueWith(_ => whole ? KeptEdits.Forget(first) : write(edit), TaskScheduler.Default);
         _keeping = done;
-        _keptPosted = done.ContinueWith(task => KeptSaved(first, cut, whole, task.Result), TaskScheduler.Default);
+        _keptPosted = done.ContinueWith(task => KeptSaved(first, cut, task.Result), TaskScheduler.Default);
     }
     /// <summary>A keep written, or not, for a file: while that file is still open, the cut it holds is
     /// remembered as kept; a failed one is remembered too, so the next change tries again.</summary>
-    private void KeptSaved(string path, CutState cut, bool whole, bool written)
+    private void KeptSaved(string path, CutState cut, bool written)
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {

@@ -121,6 +121,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             if (i != 0 && i != first) into.Add(_railGaps[i - 1]);
             into.AddRange(_railGroups[i]);
         }
+        // Laid again inside the rail's own arrange: the second row's change measures the rail anew
+        // but does not arrange it again, so its panel is told, or the foot keeps the old place.
+        _rail?.Child?.InvalidateMeasure();
         FollowRail();
     }
 
@@ -142,13 +145,13 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             if (i > from && gap > 0) parts.Add(gap);
             parts.AddRange(_railGroups[i].Where(key => !away.Contains(key))
-                .Select(key => key is Border { Child: null } bar ? Tall(bar) : 32.0));
+                .Select(key => key is Border { Child: null } bar ? Tall(bar) : key.Height));
         }
         // Spacing falls between every pair of parts, gaps included, so n parts add n - 1 spacings;
         // an empty column is zero high.
         double high = parts.Sum() + space * Math.Max(parts.Count - 1, 0);
-        // Only the top column carries the foot, one more spacing and a 32-pixel control, and
-        // FitRail asks for it only when nothing is moved to a second row.
+        // Only the top column carries the foot, one more spacing and a 32-pixel control: the
+        // foot stays at the rail's bottom whatever is moved to the second row beside it.
         return foot ? high + space + 32 : high;
     }
 
@@ -167,15 +170,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // counting as too tall.
         double high = _rail.Bounds.Height + 0.5;
         int groups = _railGroups.Count, last = RailLevels.Length - 1;
-        // Tries every layout: hiding none or the first hide-able control, one or two rows, each
-        // split point from moved upward, and each spacing level. Fits that stay within the rail's
-        // height sort first, then the one nearest the height in proportion, then the fewest rows,
-        // tightest level and earliest split. Two candidates over by 10 and 20 pixels on a
-        // 400-pixel rail rank by 0.025 against 0.05.
+        // Tries every layout: hiding none or the first hide-able control, one or two rows (for
+        // two, each split that leaves a group in both), and each spacing level. Fits that stay
+        // within the rail's height sort first, then the one nearest the height in proportion,
+        // then the fewest rows, tightest level and earliest split. Two candidates over by 10 and
+        // 20 pixels on a 400-pixel rail rank by 0.025 against 0.05.
         var best = Enumerable.Range(0, 2).SelectMany(hidden => Enumerable.Range(0, 2).SelectMany(moved =>
-                Enumerable.Range(moved, groups - moved + 1).SelectMany(split =>
+                (moved == 0 ? Enumerable.Repeat(groups, 1) : Enumerable.Range(1, groups - 1)).SelectMany(split =>
                     Enumerable.Range(0, last + 1).Select(level =>
-                        (split, level, moved, high: Math.Max(RailColumnHigh(0, split, level, hidden, foot: moved == 0),
+                        (split, level, moved, high: Math.Max(RailColumnHigh(0, split, level, hidden, foot: true),
                             RailColumnHigh(split, groups, level, hidden, false)),
                             hidden)))))
             .OrderBy(fit => fit.high > high)
@@ -183,7 +186,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             .ThenBy(fit => fit.moved)
             .ThenBy(fit => fit.level).ThenBy(fit => fit.split)
             .First();
-        SetRail(best.moved, best.level, best.hidden);
+        SetRail(groups - best.split, best.level, best.hidden);
     }
 
     private void SetRail(int moved, int level, int hidden)

@@ -22,6 +22,11 @@ public sealed partial class EditorView
             + (_summarySide?.Short ?? 0d) + _otherSlot.Short;
     }
 
+    /// <summary>The width the header's title must never cross: the picture's start past the rail, or the end
+    /// of the page's name, whichever is further (EditorView.30.cs lw.TitleRoom).</summary>
+    private double TitleRoom()
+        => Math.Max(Below(_head!) + (_rail is { IsVisible: true } rail ? 32 + rail.Margin.Right : 0), NameEnd(_head!));
+
     /// <summary>
     /// A lane counts as text-like when it is either a text layer or an ink layer.
     /// </summary>

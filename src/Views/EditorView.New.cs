@@ -217,7 +217,7 @@ public sealed partial class EditorView
 
         _title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         _titleTab = new Border { Child = _title, Padding = new Thickness(10, 4) };
-        _head = new Head { Title = _titleTab, Lead = LeadWidth };
+        _head = new Head { Title = _titleTab, Lead = TitleRoom, Children = { _titleTab } };
 
         _fade = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         _click = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(OperatingSystem.IsWindows() ? DoubleClickMs() : 400) };
@@ -251,6 +251,7 @@ public sealed partial class EditorView
                 _head.InvalidateMeasure();
                 _timeline.HeaderWidth = rail.IsVisible ? 32 + rail.Margin.Right : 0;
             };
+            rail.PropertyChanged += OnRailChanged;
             Grid.SetRowSpan(rail, 2);
             _body.Children.Add(rail);
             // The rail's second row stands beside it; FitRail moves groups there when the rail runs short.

@@ -234,7 +234,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _inputsKey.IsEnabled = !silenced;
         ToolTip.SetTip(_inputsKey, silenced
             ? Language.Of("These inputs were recorded on another Windows account, so they can't be shown.")
-            : Language.Of(shown ? "Hide the input overlay (I)" : "Show the input overlay (I)"));
+            : Reviewing ? Language.Of(shown ? "Hide the input overlay (I)" : "Show the input overlay (I)")
+            // In the editor I trims the start, so the tip names no key there, as the webcam's does.
+            : Language.Of(shown ? "Hide the input overlay" : "Show the input overlay"));
         FitTransport();
     }
 

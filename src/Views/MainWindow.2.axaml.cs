@@ -303,6 +303,12 @@ public partial class MainWindow : Window
         };
 
         _editorView.FullscreenRequested += () => FillScreen(_editorView, !_editorView.Filling);
+        // The title strip follows a file opened or closed in front; the file's name keeps clear of the page's.
+        foreach (var view in new[] { _editorView, _playerView })
+        {
+            view.HeaderTitleChanged += () => { if (ReferenceEquals(PageHost.Content, view)) ShowHeader(view, null); };
+            view.HeaderNameEnd = () => PageTitle.IsVisible ? PageTitle.Bounds.Right : 0;
+        }
 
         _playerView.OtherPageRequested += opening => HandTo(_editorView, "editor", opening);
         _editorView.OtherPageRequested += opening => HandTo(_playerView, "player", opening);

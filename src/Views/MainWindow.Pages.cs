@@ -412,7 +412,9 @@ public partial class MainWindow
         if (leaving != page) GiveBackHistory(handOn: control is IPaneRoom);
         // Full screen is a page's own; the window leaves it with the page.
         if (_filling && PageHost.Content is EditorView filled && !ReferenceEquals(filled, control)) FillScreen(filled, false);
-        if (PageHost.Content is EditorView before && !ReferenceEquals(before, control)) Unfit();
+        // A player or editor left behind is put down, so it does not play on behind another page.
+        if (PageHost.Content is EditorView before && !ReferenceEquals(before, control)) { Unfit(); before.Suspend(); }
+        var arriving = !ReferenceEquals(PageHost.Content, control);
         _placing = true;
         try
         {
@@ -439,6 +441,8 @@ public partial class MainWindow
                 break;
         }
         if (select is not null) await select();
+        // One come to the front takes up what it held, or the open edit; a file the select opened has no info yet, so nothing opens twice.
+        if (arriving && control is EditorView shown) shown.Resume();
         if (page == "settings" && _category is null) await SelectCategoryAsync(SettingCatalog.FirstOpened);
         ShowPageTitle(TitleOf(page));
     }
@@ -506,7 +510,8 @@ public partial class MainWindow
         var header = page as IHeaderTools;
         if (tools is not null) tools.Content = header?.HeaderTools;
         if (title is not null) title.Content = header?.HeaderTitle;
-        PageTitle.IsVisible = header?.HeaderTitle is null;
+        // The player's and the editor's file name stands beside the page's name (HeaderNameEnd).
+        PageTitle.IsVisible = header?.HeaderTitle is null || page is EditorView;
         header?.HeaderShown(true);
     }
 

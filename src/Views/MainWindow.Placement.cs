@@ -305,6 +305,8 @@ public partial class MainWindow
             PageColumn.MaxWidth = 1100;
             ApplySidebar();
         }
+        // The page lays itself out for the whole screen, or back; its Esc and F then know which it is.
+        view.Fill(fill);
         view.Wake();
     }
 

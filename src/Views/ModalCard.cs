@@ -231,6 +231,17 @@ public class ModalCard : Border
     /// </summary>
     public static void FitBody(Panel body, Control page, double width, bool animate, double? height = null, double extra = 0)
     {
+        // A page is measured once it is in the window: one measured before is styled then, without the window's styles, for good.
+        if (TopLevel.GetTopLevel(body) is null)
+        {
+            void Shown(object? sender, VisualTreeAttachmentEventArgs e)
+            {
+                body.AttachedToVisualTree -= Shown;
+                FitBody(body, page, width, false, height, extra);
+            }
+            body.AttachedToVisualTree += Shown;
+            return;
+        }
         var target = (height ?? MeasuredHeight(page, width)) + extra;
         if (animate && !double.IsNaN(body.Height))
         {

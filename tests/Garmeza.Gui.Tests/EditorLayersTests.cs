@@ -228,6 +228,22 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
+    public void A_cut_undone_back_to_the_clip_as_recorded_leaves_no_kept_edit_to_bring_back()
+    {
+        var (view, timeline) = Editor("undone.mp4");
+        var path = Path.Combine(Folder, "undone.mp4");
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        view.KeepBeforeClosing();
+        Assert.NotNull(KeptEdits.Read(path));
+        Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
+        Until(() => timeline.Clips.Count == 1);
+        view.KeepBeforeClosing();
+        Assert.Null(KeptEdits.Read(path));
+    }
+
+    [AvaloniaFact]
     public void An_exported_edit_opens_as_recorded_and_a_click_on_the_strip_does_not_write_over_it()
     {
         var (view, timeline) = Editor("exported.mp4");
@@ -367,8 +383,8 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         Click(card, "Outline");
         Until(() => timeline.InputsOwn?.Contains("outline") == true);
         Click(card, "Close");
-        var key = view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Hide the input overlay (I)");
+        var key = view.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Hide the input overlay");
         key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        Until(() => ToolTip.GetTip(key) as string == "Show the input overlay (I)" && !timeline.InputsShownNow);
+        Until(() => ToolTip.GetTip(key) as string == "Show the input overlay" && !timeline.InputsShownNow);
     }
 }

@@ -25,6 +25,8 @@ public abstract class EditorPages : IDisposable
         Folder = folder;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "local"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+        // The kept edits' folder is the process's own: an edit another test left open is not brought back here.
+        if (KeptEdits.OpenPath() is { } open) KeptEdits.PutDown(open);
     }
 
     // As the window does when it closes: the page lets its player and its ticker go, and the window goes.

@@ -348,6 +348,9 @@ public sealed class EditorViewTests() : EditorPages(Place)
             Click(view, "Export");
             Until(() => modals.Top is ExportCard);
             var card = modals.Top;
+            // Of Landscape, Portrait and Both only the one shown is lit: the card's first page takes the window's styles.
+            Assert.Single(((ExportCard)card).VersionKeysForTest.GetVisualDescendants().OfType<Button>(),
+                key => key.Background is Avalonia.Media.ISolidColorBrush { Color.A: > 0 });
             Click(card, "YouTube");
             Until(() => Said(card).Contains("Save as a copy"));
             Click(card, "Export");
@@ -706,5 +709,33 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Until(() => view.AttachesForTest == 2 && view.FilePath != shot);
         Assert.Equal(Path.GetDirectoryName(shot), Path.GetDirectoryName(view.FilePath));
         Assert.Contains("1080×1080", Said(view));
+    }
+
+    [AvaloniaFact]
+    public void The_editor_rail_keeps_clear_of_its_shortcuts_key_in_a_short_window_and_goes_with_a_picture()
+    {
+        var view = Page(false);
+        view.Show(Clip("rail tracks webcam presses.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        Rect At(Control part) => new(part.TranslatePoint(default, window)!.Value, part.Bounds.Size);
+        var keys = view.GetLogicalDescendants().OfType<Button>().ToList();
+        var foot = keys.Single(key => ToolTip.GetTip(key) as string == "Keyboard shortcuts");
+        string[] tips = ["Add text (T)", "Draw (D)", "Video speed (Ctrl+R)", "Crop (Shift+C)", "Blur (B)", "Undo", "Redo", "Removes any edits made"];
+        var rail = keys.Where(key => tips.Contains(ToolTip.GetTip(key) as string)).ToList();
+        var strip = view.GetLogicalDescendants().OfType<Timeline>().Single();
+        // Shorter, the rail packs tighter, then moves its last groups to a row beside it (one at 560, two at 520).
+        foreach (var high in new[] { 650, 560, 520 })
+        {
+            window.Height = high;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            Assert.True(At(foot).Bottom <= At(strip).Top + 0.5, $"{high}: {At(foot)} over {At(strip)}");
+            Assert.DoesNotContain(rail, key => key.IsEffectivelyVisible && At(key).Intersects(At(foot)));
+        }
+        // A picture has no rail, nor the row beside it.
+        view.Show(Clip("rail.png"));
+        Until(() => view.AttachesForTest == 2);
+        Assert.DoesNotContain(rail, key => key.IsEffectivelyVisible);
     }
 }

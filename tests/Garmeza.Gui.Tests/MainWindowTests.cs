@@ -28,6 +28,8 @@ public sealed class MainWindowTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
         SocketTransport.Folder = _folder;
         Motion.Use("false");
+        // The kept edits' folder is the process's own: an edit another test left open is not brought back here.
+        if (KeptEdits.OpenPath() is { } open) KeptEdits.PutDown(open);
         return ValueTask.CompletedTask;
     }
 
@@ -211,6 +213,44 @@ public sealed class MainWindowTests : IAsyncLifetime
         await using var client = new GarmezaClient();
         Assert.Equal(GarmezaConnectResult.Connected, await client.ConnectAsync());
         await Until(() => client.SendAsync("DIAGNOSTICS").GetAwaiter().GetResult().Lines().Contains("editor_view=none"));
+    }
+
+    // The editor from the rail, with the edit open at the last close (as the kept edits mark it) brought back.
+    async Task<EditorView> EditorWithTheOpenEdit(MainWindow window)
+    {
+        var clip = Path.Combine(_folder, "open.mp4");
+        File.WriteAllBytes(clip, new byte[4096]);
+        Directory.CreateDirectory(KeptEdits.Folder);
+        File.WriteAllText(Path.Combine(KeptEdits.Folder, "open.txt"), clip);
+        Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "editor").IsChecked = true;
+        var editor = (EditorView)Part<ContentControl>(window, "PageHost").Content!;
+        await Until(() => editor.FilePath == clip);
+        return editor;
+    }
+
+    [AvaloniaFact]
+    public async Task The_editor_brings_back_the_open_edit_names_it_and_is_put_down_when_left()
+    {
+        var window = Open();
+        var editor = await EditorWithTheOpenEdit(window);
+        // The file's name stands in the title strip beside the page's.
+        await Until(() => Part<ContentControl>(window, "HeaderTitle").GetVisualDescendants().OfType<TextBlock>().Any(words => words.Text == "open.mp4"));
+        Assert.True(Part<TextBlock>(window, "PageTitle").IsVisible);
+        var down = editor.SuspendsForTest;
+        Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "home").IsChecked = true;
+        Assert.Equal(down + 1, editor.SuspendsForTest);
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_in_the_full_screen_editor_only_leaves_full_screen()
+    {
+        var window = Open();
+        var editor = await EditorWithTheOpenEdit(window);
+        window.KeyPress(Key.F, RawInputModifiers.None, PhysicalKey.F, "f");
+        Assert.True(editor.Filling);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(editor.Filling);
+        Assert.Same(editor, Part<ContentControl>(window, "PageHost").Content);
     }
 
     [AvaloniaFact]
