@@ -394,6 +394,11 @@ public sealed partial class EditorView {
     private void ToggleCaptions() {
         if (_recentSettings is not { } settings || SaidChoices is not { Enabled: true })
             return;
+        // While editing, the key flips the timeline's eye, as the overlays' keys do.
+        if (!Reviewing) {
+            ToggleCaptionsTrack();
+            return;
+        }
         settings.Set("window.show_captions", SaidShown ? "false" : "true");
         ShowTheCaptions();
     }
@@ -406,19 +411,21 @@ public sealed partial class EditorView {
         var shown = choices is { Enabled: true } && !_still;
         var making = HasFile && CaptionsStore.Progress(_path).Now;
         var fetching = SpeechDownload.Fetching is not null;
-        var state = (shown, SaidShown, making, fetching, _saidTrouble);
+        var state = (shown, SaidShownHere, making, fetching, _saidTrouble);
         // The tooltip and glyph are rebuilt only when one of these five inputs changes.
         if (state == _saidKeyState)
             return;
         _saidKeyState = state;
         if (_saidKey.Content is TextBlock glyph) {
-            glyph.Text = SaidShown ? "\uE51C" : "\uE51E";
+            glyph.Text = SaidShownHere ? "\uE51C" : "\uE51E";
             Snug(glyph);
         }
         // The download message wins over any trouble, and trouble wins over the show or hide hint.
         ToolTip.SetTip(_saidKey, fetching
             ? Language.Of("Captions will show once the speech model has downloaded.")
-            : _saidTrouble ?? Language.Of(SaidShown ? "Hide captions (C)" : "Show captions (C)") +
+            : _saidTrouble ?? (Reviewing ? Language.Of(SaidShownHere ? "Hide captions (C)" : "Show captions (C)")
+                // In the editor C picks nothing, so the tip names no key there, as the overlays' do.
+                : Language.Of(SaidShownHere ? "Hide captions" : "Show captions")) +
               (making ? "\n" + Language.Of("Still being made: they show as they come.") : ""));
         FitTransport();
     }

@@ -143,7 +143,7 @@ public sealed partial class EditorView
         var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         left.Children.AddRange([_fileBack, _frameBack, _playKey, _frameOn, _fileOn, _clock]);
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
-        right.Children.AddRange([_speed, _mute, _volume, MakeTracksKey(), _webcamKey, _inputsKey, _kindsKey, _matchKey, _star,
+        right.Children.AddRange([_speed, _mute, _volume, MakeTracksKey(), _webcamKey, _inputsKey, _saidKey = MakeSaidKey(), _kindsKey, _matchKey, _star,
             _editKey, _shareKey, _deleteKey, _exportBox, _across, _fullscreen, _close]);
         Grid.SetColumn(left, 0);
         Grid.SetColumn(_factsBox, 1);
@@ -151,7 +151,7 @@ public sealed partial class EditorView
         _transport = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new Thickness(0, 8, 0, 0) };
         _transport.Children.AddRange([left, _factsBox, right]);
         // The keys let go first when the row runs short, a group at a time.
-        _spare.AddRange([[_inputsKey, _webcamKey, _tracksKey!], [_volume], [_fileBack, _fileOn], [_speed]]);
+        _spare.AddRange([[_inputsKey, _webcamKey, _tracksKey!, _saidKey], [_volume], [_fileBack, _fileOn], [_speed]]);
         // As E does: a picture is edited in place (EnterEdit), a clip goes across (GoAcross).
         _onlyForStills.Add(_editKey);
         _notForStills.Add(_across);

@@ -150,6 +150,29 @@ public sealed class EditorViewTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
+    public void The_captions_key_turns_the_players_captions_off_and_the_editors_eye_shut()
+    {
+        var settings = new SettingsModel();
+        settings.Set("captions.enabled", "true");
+        // The model in place, so no download is asked for.
+        Directory.CreateDirectory(SpeechModel.Folder);
+        File.WriteAllBytes(SpeechModel.Small.PathOf, [0]);
+        Button Key(EditorView page) => page.GetLogicalDescendants().OfType<Button>().Single(b => b.Content is TextBlock { Text: "\uE51C" or "\uE51E" });
+        var player = Page(true, settings);
+        player.Show(Clip("said3.mp4"));
+        Until(() => Key(player).IsVisible);
+        Key(player).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("false", settings.Value("window.show_captions"));
+
+        var editor = Page(false, settings);
+        editor.Show(Clip("said4.mp4"));
+        var timeline = editor.GetLogicalDescendants().OfType<Timeline>().Single();
+        Until(() => Key(editor).IsVisible && timeline.CaptionsShownNow);
+        Key(editor).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.False(timeline.CaptionsShownNow);
+    }
+
+    [AvaloniaFact]
     public void A_caption_line_is_edited_the_captions_styled_and_the_export_burns_them_in()
     {
         using var service = Service();
