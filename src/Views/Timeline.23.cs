@@ -22,7 +22,7 @@ public sealed partial class Timeline : Control
     /// <summary>
     /// Which button in a layer's head a point lands on; None is the result when no button is hit.
     /// </summary>
-    enum HeadKey { None, Fold, Hide, Mute, Gear }
+    enum HeadKey { None, Fold, Hide, Mute, Solo, Gear }
 
     /// <summary>
     /// Which edge a snap is measured from when a clip is dragged.

@@ -180,6 +180,8 @@ public sealed partial class Timeline
                 // at FilmRow + 40 + 2 below the row's top.
                 var y = row.Y + FilmRow + lane * 20;
                 yield return (HeadKey.Mute, line, lane, new Rect(x - 8, y + 2, 16, 16));
+                // Where a line is heard on more than one lane, each lane's solo key sits at the head's left edge, as a gear does.
+                if (heard.Count > 1) yield return (HeadKey.Solo, line, lane, new Rect(4, y + 2, 16, 16));
             }
         }
     }
@@ -187,6 +189,10 @@ public sealed partial class Timeline
     /// <summary>The lanes a line plays on — the same answer drawing's mute keys use, so a key sits where its lane is</summary>
     private HashSet<int> LanesHeardOn(Line line) =>
         line.Pieces.SelectMany(HeardLanesOf).ToHashSet();
+
+    /// <summary>Whether the lane is the only one heard of those the line plays on: its solo is on.</summary>
+    private bool Alone(Line line, int lane) =>
+        LanesHeardOn(line).All(other => line.IsMuted(other) == (other != lane));
 
     private (HeadKey Key, Line? Line, int Lane) HeadKeyAt(Point point)
     {
@@ -214,6 +220,7 @@ public sealed partial class Timeline
                     ? (line!.Hidden ? Language.Of("Show captions") : Language.Of("Hide captions"))
                     : (line!.Hidden ? Language.Of("Show this track") : Language.Of("Hide this track")),
         HeadKey.Mute => $"{(LaneSaid(lane) is { } said ? said + " · " : "")}{(line!.IsMuted(lane) ? Language.Of("Hear this track") : Language.Of("Mute this track"))}",
+        HeadKey.Solo => $"{(LaneSaid(lane) is { } alone ? alone + " · " : "")}{(Alone(line!, lane) ? Language.Of("Hear every track") : Language.Of("Hear only this track"))}",
         HeadKey.Gear => GearTip(line!),
         _ => "",
     };
@@ -237,6 +244,12 @@ public sealed partial class Timeline
             // A mute key with no lane is ignored, and no MutesChanged is raised for it.
             case HeadKey.Mute when lane >= 0:
                 line.Mute(lane, !line.IsMuted(lane));
+                Raise(() => MutesChanged?.Invoke());
+                break;
+            // A solo mutes the line's other lanes and hears this one; pressed again, every lane is heard.
+            case HeadKey.Solo when lane >= 0:
+                bool alone = Alone(line, lane);
+                foreach (var other in LanesHeardOn(line)) line.Mute(other, !alone && other != lane);
                 Raise(() => MutesChanged?.Invoke());
                 break;
             case HeadKey.Gear:
@@ -474,15 +487,16 @@ public sealed partial class Timeline
             {
                 HeadKey.Hide => "\uE883",
                 HeadKey.Mute => line.IsMuted(lane) ? "\uF113" : "\uF109",
+                HeadKey.Solo => "\uE9FF",
                 HeadKey.Fold => line.Folded ? "\uE48E" : "\uE488",
                 HeadKey.Gear => active ? "\uF00F" : KindGlyph(line),
                 _ => "",
             };
             // Hidden and muted keys are drawn at 0.28 whatever the hover; otherwise hovered keys
-            // are full, the gear 0.62 and the rest 0.5.
+            // and a solo that is on are full, the gear 0.62 and the rest 0.5.
             var present = key == HeadKey.Hide && line.Hidden
                 || key == HeadKey.Mute && line.IsMuted(lane)
-                || key == HeadKey.Gear && line.Hidden ? 0.28 : active ? 1.0 : key == HeadKey.Gear ? 0.62 : 0.5;
+                || key == HeadKey.Gear && line.Hidden ? 0.28 : active || key == HeadKey.Solo && Alone(line, lane) ? 1.0 : key == HeadKey.Gear ? 0.62 : 0.5;
             // The glyph size is capped at the square's height, so the 12-high fold key gets a 12
             // glyph.
             var size = Math.Min(rect.Height, key == HeadKey.Gear ? 15 : 14);

@@ -317,7 +317,7 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
-    public void A_lane_is_turned_down_on_its_level_line_muted_from_its_head_and_swapped_to_the_other_named_track()
+    public void A_lane_is_turned_down_on_its_level_line_muted_or_soloed_from_its_head_and_swapped_to_the_other_named_track()
     {
         // Three tracks on the editor's two lanes: the third waits to be swapped in.
         var (view, timeline) = Editor("tracks.mp4");
@@ -349,6 +349,14 @@ public sealed class EditorLayersTests() : EditorPages(Place)
             .Single(row => row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Discord"));
         discord.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         Until(() => view.LanesSwappedForTest == 1 && !timeline.IsMuted(1));
+        // Lane 1's solo, at the head's left edge, mutes lane 0; pressed again, both are heard.
+        var solo = timeline.TranslatePoint(new Point(12, head.Y), window)!.Value;
+        window.MouseDown(solo, MouseButton.Left);
+        window.MouseUp(solo, MouseButton.Left);
+        Until(() => timeline.IsMuted(0) && !timeline.IsMuted(1));
+        window.MouseDown(solo, MouseButton.Left);
+        window.MouseUp(solo, MouseButton.Left);
+        Until(() => !timeline.IsMuted(0) && !timeline.IsMuted(1));
     }
 
     [AvaloniaFact]
