@@ -575,7 +575,9 @@ public static class CaptionsStore {
       var progress = new System.Progress<double>(done => _done = done);
       // Half a second either side, so words at the edges aren't cut; only lines
       // centred inside the stretch are handed back.
-      var result = await speech.TranscribeAsync(clip, track, System.Math.Max(0, from - 0.5), to + 0.5, language == "auto" ? null : language, english, 42, progress, line => found.Add(new CaptionsLine(line.From, line.To, line.Text, line.Words)), stop);
+      // Run off the window's thread, so the lines are handed over as they are found rather than
+      // posted back to land after the result is read.
+      var result = await System.Threading.Tasks.Task.Run(() => speech.TranscribeAsync(clip, track, System.Math.Max(0, from - 0.5), to + 0.5, language == "auto" ? null : language, english, 42, progress, line => found.Add(new CaptionsLine(line.From, line.To, line.Text, line.Words)), stop));
       if (result.Stopped) {
         return;
       }
@@ -642,7 +644,8 @@ public static class CaptionsStore {
       _done = before;
       var progress = new System.Progress<double>(done => _done = before + (1 - before) * done);
       // An end of 1e9 seconds stands for the rest of the clip.
-      var result = await speech.TranscribeAsync(clip, track, from, 1e9, language == "auto" ? null : language, english, 42, progress, line => { lines.Add(new CaptionsLine(line.From, line.To, line.Text, line.Words)); Save(false); }, stop);
+      // Off the window's thread, as for a range: every line is in before the pass is saved as done.
+      var result = await System.Threading.Tasks.Task.Run(() => speech.TranscribeAsync(clip, track, from, 1e9, language == "auto" ? null : language, english, 42, progress, line => { lines.Add(new CaptionsLine(line.From, line.To, line.Text, line.Words)); Save(false); }, stop));
       if (!english && result.Language.Length > 0) {
         heard = result.Language;
       }

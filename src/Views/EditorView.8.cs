@@ -149,12 +149,14 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             if (_summary.IsVisible != shownBack) _summary.IsVisible = shownBack;
         }
 
-        if (fullName) PlaceFullName(width, Cost(0), Cost(2));
+        // The name line keeps clear of the keys on either side (columns 0 and 2).
+        if (fullName) PlaceFullName(width, Side(0), Side(2));
         // Posted rather than done at once, since changing visibility inside a pass over the row's
         // size would measure it again mid-pass.
         if (moved) Dispatcher.UIThread.Post(row.InvalidateMeasure, DispatcherPriority.Background);
 
         double WidthOf(Control key) => _widths.TryGetValue(key, out var old) ? old : key.DesiredSize.Width;
+        double Side(int column) => row.Children.OfType<StackPanel>().Where(side => side.IsVisible && Grid.GetColumn(side) == column).Sum(side => side.DesiredSize.Width);
         double Cost(int from) => spares.Skip(from).SelectMany(group => group).Where(Allowed).Sum(WidthOf);
         // Needed(n) is the row's width with the first n spare groups hidden.
         double Needed(int from) => always + gaps + Cost(from);

@@ -85,7 +85,9 @@ public sealed partial class EditorView
         _floating = new Border
         {
             Child = _stack, IsVisible = false, Padding = new Thickness(12, 8),
-            VerticalAlignment = VerticalAlignment.Bottom, Background = Palette.Surface,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            // The theme's surface as it is when shown, not as it was when the view was built.
+            [!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("SurfaceBrush"),
         };
         _otherBeside = new FitShape();
         _stage = new Screen();

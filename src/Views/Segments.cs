@@ -18,6 +18,8 @@ public sealed class Segments : Border
     private readonly StackPanel _row = new() { Orientation = Orientation.Horizontal };
     private readonly List<(string? glyph, Func<string> words, Func<string>? refusal, Button key)> _keys = new();
     private int _on = -1;
+    // The lit key's background binding, let go when the key goes out, else it lights again when the row is taken up again.
+    private readonly Dictionary<Button, IDisposable> _lit = new();
 
     /// <summary>Raised with the index of the key pressed; the owner sets <see cref="On"/> when it takes it.</summary>
     public event Action<int>? Picked;
@@ -129,7 +131,8 @@ public sealed class Segments : Border
         {
             var key = _keys[i].key;
             key.Classes.Set("lit", i == _on);
-            if (i == _on) key.Bind(BackgroundProperty, key.GetResourceObservable("ButtonHoverBrush"));
+            if (_lit.Remove(key, out var was)) was.Dispose();
+            if (i == _on) _lit[key] = key.Bind(BackgroundProperty, key.GetResourceObservable("ButtonHoverBrush"));
             else key.ClearValue(BackgroundProperty);
             key.FontWeight = i == _on ? FontWeight.SemiBold : FontWeight.Normal;
         }

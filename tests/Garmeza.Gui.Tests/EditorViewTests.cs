@@ -761,4 +761,24 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Until(() => view.AttachesForTest == 2);
         Assert.DoesNotContain(rail, key => key.IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public void The_version_switch_lights_only_the_picked_shape_after_the_page_is_left_and_taken_up_again()
+    {
+        var view = Page(false);
+        view.Show(Clip("shape.mp4"));
+        var keys = view.GetLogicalDescendants().OfType<Segments>().First(row => Said(row).Contains("Portrait"))
+            .GetLogicalDescendants().OfType<Button>().ToList();
+        Until(() => keys[1].IsEffectivelyVisible);
+        Click(view, "Portrait");
+        Click(view, "Landscape");
+        // As the window does on a page switch: the page is put down and taken up again.
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        window.Content = null;
+        window.Content = view;
+        Dispatcher.UIThread.RunJobs();
+        // Landscape lit, the other two as plain as ever.
+        Assert.NotEqual(keys[0].Background, keys[1].Background);
+        Assert.Equal(keys[1].Background, keys[2].Background);
+    }
 }

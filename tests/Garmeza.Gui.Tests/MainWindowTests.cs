@@ -6,6 +6,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garmeza.Gui.Ipc;
@@ -246,8 +248,13 @@ public sealed class MainWindowTests : IAsyncLifetime
     {
         var window = Open();
         var editor = await EditorWithTheOpenEdit(window);
+        // The theme the settings pick comes after the view is built: the full-screen bar wears the one in use.
+        var theme = Application.Current!.RequestedThemeVariant;
+        Application.Current.RequestedThemeVariant = Application.Current.ActualThemeVariant == ThemeVariant.Dark ? ThemeVariant.Light : ThemeVariant.Dark;
         window.KeyPress(Key.F, RawInputModifiers.None, PhysicalKey.F, "f");
         Assert.True(editor.Filling);
+        Assert.Equal(((ISolidColorBrush)Palette.Surface).Color, ((ISolidColorBrush)((Border)editor.BottomBar).Background!).Color);
+        Application.Current.RequestedThemeVariant = theme;
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(editor.Filling);
         Assert.Same(editor, Part<ContentControl>(window, "PageHost").Content);
