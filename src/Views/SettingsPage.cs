@@ -83,8 +83,8 @@ public sealed class SettingsPage : UserControl
     public void Open(string id)
     {
         var category = SettingCatalog.Categories.FirstOrDefault(one => one.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
-            // A setting's dotted key opens the page it is on.
-            ?? SettingCatalog.Categories.FirstOrDefault(one => one.Settings.Any(setting => setting.DottedKey.Equals(id, StringComparison.OrdinalIgnoreCase)));
+            // A setting's dotted key, or a section's id (Captions, Input Overlay), opens the page it is on.
+            ?? SettingCatalog.Categories.FirstOrDefault(one => one.Settings.Any(setting => setting.DottedKey.Equals(id, StringComparison.OrdinalIgnoreCase) || setting.Section.Equals(id, StringComparison.OrdinalIgnoreCase)));
         if (category is not null) Pick(category);
     }
 

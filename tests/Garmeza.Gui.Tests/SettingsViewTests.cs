@@ -181,6 +181,11 @@ public sealed class SettingsViewTests : IDisposable
         _page.Search.Text = "";
         Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain("Automatic bitrate", Words());
+        // A section of the Overlays page found by its name opens that page, leaving the search.
+        _page.Search.Text = "captions";
+        Dispatcher.UIThread.RunJobs();
+        Click(_view.GetVisualDescendants().OfType<Button>().First(one => one.Content as string == "Open"));
+        Assert.Equal("", _page.Search.Text);
     }
 
     [AvaloniaFact]
