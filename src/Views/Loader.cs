@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -80,5 +81,24 @@ public sealed class Loader : Control
         }
         InvalidateVisual();
         top.RequestAnimationFrame(_ => Frame(run));
+    }
+
+    /// <summary>Draws the mark fitted in the square: the rewinds light in turn, each feeding the play chevron, which
+    /// beats about its pivot as one arrives; with motion off the whole mark stands still and lit.</summary>
+    public override void Render(DrawingContext context)
+    {
+        _at = Motion.Enabled ? _since.Elapsed.TotalSeconds % 1.2 / 1.2 : null;
+        var scale = Math.Min(Bounds.Width, Bounds.Height) / 88;
+        using var fit = context.PushTransform(Matrix.CreateTranslation(-38, -44) * Matrix.CreateScale(scale, scale)
+            * Matrix.CreateTranslation(Bounds.Width / 2, Bounds.Height / 2));
+        for (var i = 0; i < Rewinds.Length; i++)
+        {
+            var lit = _at is { } at ? Math.Max(0.3, 1 - Math.Abs(at * Rewinds.Length - i - 0.5)) : 1;
+            context.DrawGeometry(new SolidColorBrush(((ISolidColorBrush)Palette.Accent).Color, lit), null, Rewinds[i]);
+        }
+        var beat = 1 + 0.08 * Math.Sin((_at ?? 0) * Rewinds.Length * 2 * Math.PI);
+        using var pulse = context.PushTransform(Matrix.CreateTranslation(-Pivot.X, -Pivot.Y) * Matrix.CreateScale(beat, beat)
+            * Matrix.CreateTranslation(Pivot.X, Pivot.Y));
+        context.DrawGeometry(new SolidColorBrush(ActualThemeVariant == Avalonia.Styling.ThemeVariant.Light ? Ink : Colors.White), null, Play);
     }
 }
