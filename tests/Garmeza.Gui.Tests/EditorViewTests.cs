@@ -186,11 +186,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
         using var boxes = Control.LoadedEvent.AddClassHandler<TextBox>((box, _) => edited = box);
         try
         {
-            var modals = Shown(window);
-            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
-            var host = window.FindControl<ContentControl>("PageHost")!;
-            Until(() => host.Content is EditorView && !modals.IsOpen);
-            var view = (EditorView)host.Content!;
+            var (modals, view) = EditorOnRail(window);
             var clip = Clip("burn.mp4");
             view.Show(clip);
             var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
@@ -350,6 +346,16 @@ public sealed class EditorViewTests() : EditorPages(Place)
         return modals;
     }
 
+    // The editor picked on the rail of the shown window.
+    static (ModalLayer, EditorView) EditorOnRail(MainWindow window)
+    {
+        var modals = Shown(window);
+        window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
+        var host = window.FindControl<ContentControl>("PageHost")!;
+        Until(() => host.Content is EditorView && !modals.IsOpen);
+        return (modals, (EditorView)host.Content!);
+    }
+
     [AvaloniaFact]
     public void The_editor_exports_a_cut_through_the_card_and_the_service_writes_it()
     {
@@ -357,11 +363,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
         var window = new MainWindow();
         try
         {
-            var modals = Shown(window);
-            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
-            var host = window.FindControl<ContentControl>("PageHost")!;
-            Until(() => host.Content is EditorView && !modals.IsOpen);
-            var view = (EditorView)host.Content!;
+            var (modals, view) = EditorOnRail(window);
             view.Show(Clip("export.mp4"));
             Until(() => view.AttachesForTest == 1);
             // A cut to export: the clip ends at 5 s.
@@ -499,11 +501,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
         var window = new MainWindow();
         try
         {
-            var modals = Shown(window);
-            window.FindControl<StackPanel>("NavPanel")!.Children.OfType<RadioButton>().Single(row => (string?)row.Tag == "editor").IsChecked = true;
-            var host = window.FindControl<ContentControl>("PageHost")!;
-            Until(() => host.Content is EditorView && !modals.IsOpen);
-            var view = (EditorView)host.Content!;
+            var (modals, view) = EditorOnRail(window);
             var clip = Clip("replaced.mp4");
             view.Show(clip);
             // The cut (to 5 s) exported through the card, to where it is told.
@@ -535,7 +533,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
             Assert.Contains("replaced (shared", Said(card));
             Assert.DoesNotContain("could not take it", Said(card));
             Click(card, "Open in player");
-            Until(() => host.Content is EditorView { Reviewing: true, FilePath: var played } && played.StartsWith(ExportCard.TemporaryFolder));
+            Until(() => window.FindControl<ContentControl>("PageHost")!.Content is EditorView { Reviewing: true, FilePath: var played } && played.StartsWith(ExportCard.TemporaryFolder));
         }
         finally
         {
