@@ -85,7 +85,7 @@ public static class Palette
     // Built once with ThemeVariant.Default: the same in both themes.
     private static readonly Dictionary<string, uint> Shared = new()
     {
-        ["AccentPickBrush"] = 0xFFFF6000, ["AccentPickHoverBrush"] = 0xFFFF7624, ["AccentBandBrush"] = 0x33FF6000,
+        ["AccentPickBrush"] = 0x40FF6000, ["AccentPickHoverBrush"] = 0x59FF7624, ["AccentBandBrush"] = 0x33FF6000,
         ["AccentButtonForeground"] = 0xFFFFFFFF, ["AccentButtonForegroundPointerOver"] = 0xFFFFFFFF, ["AccentButtonForegroundPressed"] = 0xE6FFFFFF,
         ["SliderThumbBackground"] = 0xFFFFFFFF, ["SliderThumbBackgroundPointerOver"] = 0xFFFFFFFF,
         ["SliderThumbBackgroundPressed"] = 0xFFE6E6E6, ["SliderThumbBackgroundDisabled"] = 0xFFA3A3A3, ["SliderThumbRim"] = 0x33000000,
