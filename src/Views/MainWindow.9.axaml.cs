@@ -150,6 +150,7 @@ public partial class MainWindow : Window
         await LoadUpdateStatusAsync();
         await LoadEncoderPresetsAsync();
         await LoadCodecsAsync();
+        await LoadCardDisplaysAsync();
         TellServiceWhereToNotify();
         // Edits made while the service was away are sent now.
         if (_settings.IsDirty || _gameList.IsDirty) ScheduleSave();
@@ -320,7 +321,7 @@ public partial class MainWindow : Window
             if (_settingsView.SayOwnCards(stats.OwnCards, stats.CardsOverGames)
                 && stats.OwnCards && !stats.CardsOverGames)
             {
-                LoadCardDisplaysAsync();
+                _ = LoadCardDisplaysAsync();
             }
             _settingsView.SaySteamGameMode(stats.GameMode);
             if (_settingsView.SayScreen(stats.ScreenSource, stats.ScreenName, stats.ScreenModel))

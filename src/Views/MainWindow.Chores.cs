@@ -339,8 +339,8 @@ public partial class MainWindow
 
     // ---- The recorder's state the window follows ----
 
-    /// <summary>The displays the service draws its own cards on.</summary>
-    private async void LoadCardDisplaysAsync()
+    /// <summary>The displays this PC has: for the desktop rule, the game picker and the service's own cards.</summary>
+    private async Task LoadCardDisplaysAsync()
     {
         var reply = await AskAsync("DISPLAYS");
         if (!reply.Ok) return;
