@@ -391,9 +391,12 @@ public partial class MainWindow
                     SuggestedFileName = "GARMEZA settings.ini",
                 });
                 if (file is null) break;
+                // The whole of the PC's settings in one text: the config, the game list, the games' own settings and the library's lists.
+                var (gameList, games) = (await AskAsync("GET_GAMELIST"), await AskAsync("GET_GAMES"));
+                var bundle = SettingsBundle.Build(reply.Payload, gameList.Payload, "", _libraryView.Folders.ListText, _libraryView.Folders.TabsText, games.Ok ? games.Payload : null);
                 await using (var stream = await file.OpenWriteAsync())
                 await using (var writer = new StreamWriter(stream))
-                    await writer.WriteAsync(reply.Payload);
+                    await writer.WriteAsync(bundle);
                 Say(new Notice { Title = Language.Of("Settings exported."), Tone = NoticeTone.Done });
                 break;
             }
@@ -405,13 +408,20 @@ public partial class MainWindow
                 await using (var stream = await files[0].OpenReadAsync())
                 using (var reader = new StreamReader(stream))
                     text = await reader.ReadToEndAsync();
-                var reply = await AskAsync("SET_CONFIG", text);
+                // Each part of the bundle goes back where it came from; a plain config.ini is its config part alone.
+                var parts = SettingsBundle.Parse(text);
+                var reply = await AskAsync("SET_CONFIG", parts.GetValueOrDefault("config.ini", ""));
+                if (reply.Ok && parts.TryGetValue("gamelist.ini", out var gameList)) reply = await AskAsync("SET_GAMELIST", gameList);
+                if (reply.Ok && parts.TryGetValue("games.ini", out var games)) reply = await AskAsync("SET_GAMES", games);
                 if (!reply.Ok)
                 {
                     Say(new Notice { Title = Language.Of(reply.ErrorMessage), Tone = NoticeTone.Problem, Copyable = true });
                     break;
                 }
+                if (parts.TryGetValue("library-folders.txt", out var folders))
+                    _libraryView.RestoreFolders(SettingsBundle.LinesOf(folders), SettingsBundle.LinesOf(parts.GetValueOrDefault("library-tabs.txt", "")));
                 await LoadSettingsAsync();
+                await ReloadGameListAsync();
                 RefreshFrontPage();
                 Say(new Notice { Title = Language.Of("Settings imported."), Tone = NoticeTone.Done });
                 break;
@@ -423,7 +433,20 @@ public partial class MainWindow
                         Language.Of("Every setting goes back to how GARMEZA came."), Language.Of("Restore")))
                     break;
                 var reply = await AskAsync("SET_CONFIG", defaults.Payload);
-                if (reply.Ok) await LoadSettingsAsync();
+                if (reply.Ok)
+                {
+                    await LoadSettingsAsync();
+                    // Every setting goes back, not only those the shipped file names: as a page's restore, one it leaves out to nothing.
+                    var shipped = new SettingsModel();
+                    shipped.Load(defaults.Payload);
+                    var every = SettingCatalog.Categories.SelectMany(category => category.Settings)
+                        .Where(setting => setting.Kind is not (SettingKind.Action or SettingKind.Actions or SettingKind.License or SettingKind.Page)).ToList();
+                    foreach (var setting in every) _settings.Set(setting.DottedKey, shipped.Value(setting.DottedKey));
+                    await SaveAsync();
+                    if (_settingsView.DesktopKeys is { Sets: true })
+                        await SetDesktopKeysAsync(every.Where(setting => setting.Kind == SettingKind.Hotkey).DistinctBy(setting => setting.DottedKey)
+                            .ToDictionary(setting => setting.DottedKey, setting => (string?)shipped.Value(setting.DottedKey)));
+                }
                 RefreshFrontPage();
                 break;
             }
@@ -438,6 +461,8 @@ public partial class MainWindow
                     await clipboard.SetTextAsync(said);
                     break;
                 }
+                // A first start may have no Downloads folder yet.
+                Directory.CreateDirectory(SupportFile.Folder);
                 var path = SupportFile.NewPath(SupportFile.Folder, DateTime.Now);
                 await using (var output = File.Create(path)) SupportFile.Write(output, said);
                 Chrome.ShowInExplorer(path);

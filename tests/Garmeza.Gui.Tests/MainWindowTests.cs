@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO.Compression;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -7,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -308,5 +311,76 @@ public sealed class MainWindowTests : IAsyncLifetime
         var ticked = DateTime.UtcNow.AddSeconds(0.5);
         await Until(() => DateTime.UtcNow > ticked);
         Assert.Contains(notices.Drawn.OfType<NoticeCard>(), card => card.Notice.Key == "license");
+    }
+
+    /// <summary>Headless has no file pickers: these answer both with the file a test names.</summary>
+    public class Picks : DispatchProxy
+    {
+        public static IStorageFile? File;
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "SaveFilePickerAsync" => Task.FromResult(File),
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([File!]),
+            _ => throw new NotSupportedException(method.Name),
+        };
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_backup_exports_imports_and_restores_the_whole_pc_and_the_support_file_makes_its_folder()
+    {
+        // A first start: a HOME without Downloads; a game listed, a library folder added, an app's sound recorded.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(_folder, "home")).FullName);
+        LibraryFolders.ListFile = Path.Combine(_folder, "config", "library-folders.txt");
+        Directory.CreateDirectory(Path.Combine(_folder, "config"));
+        File.WriteAllText(LibraryFolders.ListFile, "/clips/elsewhere\n");
+        Directory.CreateDirectory(Path.Combine(_folder, "data"));
+        File.WriteAllText(Path.Combine(_folder, "data", "gamelist.ini"), "path:\"/games/a.exe\"\n");
+        File.WriteAllText(Path.Combine(_folder, "data", "config.ini"), "[audio]\napps = discord.exe\n");
+        var saved = Path.Combine(_folder, "settings.txt");
+        File.WriteAllText(saved, "");
+        try
+        {
+            StartService();
+            var window = Open();
+            Picks.File = await window.StorageProvider.TryGetFileFromPathAsync(new Uri(saved));
+            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, DispatchProxy.Create<IStorageProvider, Picks>());
+            var modals = Part<ModalLayer>(window, "Modals");
+            await Until(() => modals.Top is LicenseCard, 20);
+            modals.Top!.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == "Not now").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "settings").IsChecked = true;
+            ((SettingsPage)Part<ContentControl>(window, "PageHost").Content!).Open("application");
+            Dispatcher.UIThread.RunJobs();
+            void Click(string words) => window.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == words).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            // Export writes the config, the game list and the library's folders in one text; import puts each back.
+            Click("Export...");
+            await Until(() => File.ReadAllText(saved).Contains("/clips/elsewhere"));
+            Assert.Contains("/games/a.exe", File.ReadAllText(saved));
+            File.WriteAllText(saved, File.ReadAllText(saved).Replace("/games/a.exe", "/games/b.exe").Replace("/clips/elsewhere", "/clips/other"));
+            Click("Import...");
+            await Until(() => File.ReadAllText(LibraryFolders.ListFile).Contains("/clips/other"));
+            Assert.Contains("/games/b.exe", File.ReadAllText(Path.Combine(_folder, "data", "gamelist.ini")));
+
+            // Restore all puts back every setting, also one the shipped file does not name.
+            Click("Restore...");
+            await Until(() => modals.Top is ConfirmCard);
+            modals.Top!.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "Restore").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => IniDocument.Parse(File.ReadAllText(Path.Combine(_folder, "data", "config.ini"))).Value("audio.apps") == "");
+
+            // The support file: the service's report in a ZIP in Downloads, made first.
+            Click("Copy diagnostics");
+            await Until(() => modals.Top is DiagnosticsCard);
+            modals.Top!.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "Save support file").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var downloads = Path.Combine(_folder, "home", "Downloads");
+            await Until(() => Directory.Exists(downloads) && Directory.GetFiles(downloads, "*.zip").Length == 1);
+            using var zip = ZipFile.OpenRead(Directory.GetFiles(downloads, "*.zip")[0]);
+            Assert.NotNull(zip.GetEntry("diagnostics.txt"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            LibraryFolders.ListFile = LibraryFolders.DefaultPath;
+        }
     }
 }

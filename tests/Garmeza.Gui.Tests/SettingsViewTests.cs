@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia;
@@ -463,12 +462,7 @@ public sealed class SettingsViewTests : IDisposable
         // Without the Stream Deck app (none on Linux) its rows stay off the page.
         Assert.Equal(DeckPlugin.NoApp, SettingsView.Deck);
         Assert.DoesNotContain("GARMEZA plugin", Words());
-        // As the window's diagnostics: the service's report in SupportFile's ZIP.
-        using var zip = new MemoryStream();
-        SupportFile.Write(zip, (await _client.SendAsync("DIAGNOSTICS")).Payload);
-        zip.Position = 0;
-        using var read = new ZipArchive(zip);
-        Assert.NotNull(read.GetEntry("diagnostics.txt"));
+        // What the window does with each: MainWindowTests.Settings_backup_…
     }
 
     [AvaloniaFact]
