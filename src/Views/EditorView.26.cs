@@ -238,6 +238,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             Content = _said;
             Flyout = Menu;
+            // The rows are there before the first opening: the flyout measures before Opening is raised.
+            FillMenu();
             Menu.Opening += OnMenuOpening;
         }
 

@@ -615,10 +615,14 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Press(view, Key.L, PhysicalKey.L);
         var back = bar.Position;
         Until(() => bar.Position > back + 0.2);
-        // 2x from the speed key's menu: about two seconds of the clip in a second.
+        // 2x from the speed key's menu, opened by a click, its rows laid out: about two seconds of the clip in a second.
         var speed = view.GetLogicalDescendants().OfType<EditorView.SpeedKey>().Single();
-        speed.Menu.ShowAt(speed);
-        Pick(speed.Menu.Items.OfType<MenuItem>().Single(item => item.Header as string == "2x"));
+        Drag(speed, default);
+        var twice = speed.Menu.Items.OfType<MenuItem>().Single(item => item.Header as string == "2x");
+        Until(() => speed.Menu.IsOpen);
+        Assert.True(twice.IsEffectivelyVisible && twice.Bounds.Height > 0);
+        Pick(twice);
+        speed.Menu.Hide();
         var (from, clock) = (bar.Position, System.Diagnostics.Stopwatch.StartNew());
         Until(() => clock.Elapsed.TotalSeconds > 1);
         Assert.InRange((bar.Position - from) / clock.Elapsed.TotalSeconds, 1.5, 2.5);
