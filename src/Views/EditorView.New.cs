@@ -211,7 +211,8 @@ public sealed partial class EditorView
 
         // The side: the other version beside the editor, and the match panel or the playlist.
         _otherSlot = new Reveal { IsVisible = false };
-        _panelSlot = new Border { IsVisible = false };
+        // The match panel or the playlist is as wide as the room the page keeps for it (PanelRoom).
+        _panelSlot = new Border { IsVisible = false, Width = 412 };
         var sideRow = new StackPanel { Orientation = Orientation.Horizontal };
         sideRow.Children.AddRange([_otherSlot, _panelSlot]);
         _matchSide = new Border { Child = sideRow, IsVisible = false };

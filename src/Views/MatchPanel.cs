@@ -81,7 +81,8 @@ public static partial class MatchPanel
         return new Border
         {
             Padding = Inside,
-            Child = rows,
+            // Rows longer than the page scroll; the editor keeps where they were scrolled to.
+            Child = new ScrollViewer { Content = rows },
             CornerRadius = new CornerRadius(choices.Flush ? 0 : 3),
             BorderThickness = choices.Flush ? new Thickness(1, 0, 0, 0) : new Thickness(1),
             BorderBrush = choices.Flush ? Palette.Line : Palette.SurfaceEdge,
