@@ -200,7 +200,8 @@ public sealed partial class EditorView
         saveMenu.Closed += FocusOnClosed;
         _saveMore = TransportKey(Glyph("\uE488", 12), Language.Of("More ways to save"), 28);
         _saveMore.Flyout = saveMenu;
-        var editKeys = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
+        // A row too long for the page (an HDR picture's Exposure beside Straighten) goes on in a second line.
+        var editKeys = new WrapPanel { ItemSpacing = 6, LineSpacing = 6, ItemsAlignment = WrapPanelItemsAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         editKeys.Children.AddRange([_turnLeft, _turnRight, _flipKey, _flipDownKey, _aspectBox, _pictureBlurKey,
             _exposureRow, _tiltRow, _resetKey, _cancelKey, _frameSave, _saveKey, _saveMore]);
         _editRow = new Grid { IsVisible = false, Margin = new Thickness(0, 8, 0, 0), Children = { editKeys } };
