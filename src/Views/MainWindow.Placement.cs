@@ -139,6 +139,9 @@ public partial class MainWindow
             Width = Math.Max(width, MinWidth);
             Height = Math.Max(height, MinHeight);
         }
+        // Nothing kept (a first start): the window opens at its floor, a real size that a pane's
+        // growth is measured from and the next start keeps.
+        else (Width, Height) = (MinWidth, MinHeight);
         if (kept.ContainsKey("x") && kept.ContainsKey("y"))
         {
             var at = new PixelPoint((int)Number("x", 0), (int)Number("y", 0));

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
@@ -17,6 +18,7 @@ public class GamesViewTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("garmeza-games-").FullName;
     readonly SettingsModel _settings = new();
+    readonly string? _data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     Window? _window;
 
     public GamesViewTests()
@@ -32,7 +34,34 @@ public class GamesViewTests : IDisposable
     public void Dispose()
     {
         _window?.Close();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
+        Motion.Use("");
         Directory.Delete(_dir, true);
+    }
+
+    /// <summary>The program's window as a first start has it: no size saved (its own files under <paramref name="dir"/>), no service.</summary>
+    internal static MainWindow FirstStart(string dir)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "local"));
+        SocketTransport.Folder = dir;
+        Motion.Use("false");
+        var window = new MainWindow();
+        // It opens at a real size, which a pane's growth is measured from and a close keeps.
+        Assert.Equal((window.MinWidth, window.MinHeight), (window.Width, window.Height));
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    internal static T Page<T>(MainWindow window) => Assert.IsType<T>(window.FindControl<ContentControl>("PageHost")!.Content);
+
+    /// <summary>A left click in the middle of <paramref name="target"/>, as the pointer gives it.</summary>
+    internal static void Click(Window window, Control target)
+    {
+        var at = target.TranslatePoint(target.Bounds.Center - target.Bounds.Position, window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 
     string Made(string relative, DateTime written)
@@ -146,14 +175,21 @@ public class GamesViewTests : IDisposable
         var at = DateTime.UtcNow.AddHours(-2);
         Made("videos/League of Legends/a.mp4", at);
         Match("EUW1_5", at);
-        var home = Shown(new HomeView());
+        // The program's window as a first start has it, on the home page it lands on.
+        var window = FirstStart(_dir);
+        _window = window;
+        var home = Page<HomeView>(window);
         home.Show(_settings);
-        await Until(() => home.Readings > 0);
+        await Until(() => home.ShelfOf("League of Legends") is not null);
         Assert.Contains(Words(home), word => word.Contains("League of Legends", StringComparison.OrdinalIgnoreCase));
+        var width = window.Width;
         home.OpenPane(home.ShelfOf("League of Legends")!.Days[0]);
         Assert.True(home.SideRoom > 0);
+        // The window grows for the pane, and gives the room back when it closes.
+        Assert.Equal(width + PaneOver.Room, window.Width);
         home.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         await Until(() => home.SideRoom == 0);
+        Assert.Equal(width, window.Width);
     }
 
     [AvaloniaFact]
