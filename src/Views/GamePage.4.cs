@@ -376,7 +376,7 @@ namespace Garmeza.Gui.Views
                             shownIds.Add(match.Id);
                             IReadOnlyList<SavedFile> own = filesOf(match);
                             var inHistory = RowOf(match, day, rows, own);
-                            picked.Add(new PickedMatch(match, own, () => hands.Open(inHistory)));
+                            picked.Add(new PickedMatch(match, own, () => OpenMatch(inHistory)));
                             // Without its own files and outside a league, a card is marked again
                             // for rocket matches, for a blank map, or for a map already shown
                             // earlier that day.
@@ -441,7 +441,7 @@ namespace Garmeza.Gui.Views
             SavedFile clip = own.FirstOrDefault(file => FileKinds.IsVideo(file.Path));
             Action<Border, Panel> decorate = clip == null ? null : (frame, layers) => PlayRows.Preview(frame, layers, clip, hands, cancel);
             Action<Func<double, double, double, double>> taken = sizes ? found => resize = found : null;
-            Control card = HomePieces.MatchCard(match, day.Game, height, () => hands.Open(row), cancel, false, own.FirstOrDefault(), again, true, true, true, taken, 15, false, false, decorate, _openMarks.Mark(PlayRows.OpenKey(row)));
+            Control card = HomePieces.MatchCard(match, day.Game, height, () => OpenMatch(row), cancel, false, own.FirstOrDefault(), again, true, true, true, taken, 15, false, false, decorate, _openMarks.Mark(PlayRows.OpenKey(row)));
             if (resize != null)
             {
                 Func<double, double, double, double> sized = resize;
@@ -450,7 +450,7 @@ namespace Garmeza.Gui.Views
                 // Weak table: the resizer lives only as long as the card does.
                 Resizers.AddOrUpdate(card, (wide, rested) => sized(HeightFor(wide), wide, wide));
             }
-            hands.Picks?.Card(card, own, match, () => hands.Open(row), null);
+            hands.Picks?.Card(card, own, match, () => OpenMatch(row), null);
             return card;
 
             double HeightFor(double wide)

@@ -123,13 +123,26 @@ public class GamesViewTests : IDisposable
         var at = DateTime.UtcNow.AddHours(-3);
         Made("videos/League of Legends/a.mp4", at);
         Match("EUW1_9", at);
-        var page = Shown(new GamePage());
+        // From the games list of the program's window, as a first start has it.
+        var window = FirstStart(_dir);
+        _window = window;
+        window.KeyPress(Key.D3, RawInputModifiers.Control, PhysicalKey.Digit3, "3");
+        var games = Page<GamesView>(window);
+        games.Show(_settings);
+        await Until(() => games.ShelfOf("League of Legends") is not null);
+        Click(window, games.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "League of Legends"));
+        var page = Page<GamePage>(window);
         page.Show(_settings, "League of Legends", null);
         // Read, and drawn whole: the head with the game's name is made once its art is settled.
         await Until(() => page.Shelf is { Saved: true } && Words(page).Any(word => word.Contains("League of Legends", StringComparison.OrdinalIgnoreCase)));
         var match = Assert.Single(page.Shelf!.Matches);
         Assert.Equal("EUW1_9", match.Id);
         Assert.Single(page.Shelf.Files);
+        // A click on its card opens the match's drawer in the page's side pane; the window grows for it.
+        var width = window.Width;
+        Click(window, page.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "Victory"));
+        Assert.Equal(PaneOver.Room, page.SideRoom);
+        Assert.Equal(width + PaneOver.Room, window.Width);
     }
 
     [AvaloniaFact]
