@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garmeza.Gui.Settings;
 
@@ -74,6 +75,9 @@ public sealed class HistoryView : UserControl, IKeepsPlace, IPaneRoom
         };
         // Leaving the page shuts the pane quietly: the window takes its room back itself.
         DetachedFromVisualTree += (_, _) => Shut(false);
+        // While shown, the list follows the matches folder, as the game page does.
+        AttachedToVisualTree += (_, _) => Matches.Changed += MatchesChanged;
+        DetachedFromVisualTree += (_, _) => Matches.Changed -= MatchesChanged;
     }
 
     public void Use(FileActions actions)
@@ -83,6 +87,9 @@ public sealed class HistoryView : UserControl, IKeepsPlace, IPaneRoom
     }
 
     public void ToTop() => _back.ToTop();
+
+    /// <summary>A match saved or removed: the list is read again (a newer reading overtakes an older one).</summary>
+    void MatchesChanged() => Dispatcher.UIThread.Post(() => { if (_settings is { } settings) Show(_game, null, settings); });
 
     /// <summary>Reads the history again and draws <paramref name="game"/>'s ("" every game's), at the day of <paramref name="from"/>.</summary>
     public async void Show(string game, DateTime? from, SettingsModel settings)
