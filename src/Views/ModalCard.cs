@@ -231,15 +231,16 @@ public class ModalCard : Border
     /// </summary>
     public static void FitBody(Panel body, Control page, double width, bool animate, double? height = null, double extra = 0)
     {
-        // A page is measured once it is in the window: one measured before is styled then, without the window's styles, for good.
-        if (TopLevel.GetTopLevel(body) is null)
+        // A page is measured once the window has laid it out: the body is in the window before its page is, and a page
+        // measured before then is sized without the window's styles.
+        if (!body.IsLoaded)
         {
-            void Shown(object? sender, VisualTreeAttachmentEventArgs e)
+            void Shown(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
             {
-                body.AttachedToVisualTree -= Shown;
+                body.Loaded -= Shown;
                 FitBody(body, page, width, false, height, extra);
             }
-            body.AttachedToVisualTree += Shown;
+            body.Loaded += Shown;
             return;
         }
         var target = (height ?? MeasuredHeight(page, width)) + extra;

@@ -405,6 +405,10 @@ public sealed class EditorViewTests() : EditorPages(Place)
             ((MenuItem)share.ItemsSource!.Cast<object>().First()).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
             Until(() => modals.Top is ExportCard);
             var card = modals.Top;
+            // Discord's card opens on where it goes, shown whole: its tiles end inside the card's body.
+            Until(() => card.GetVisualDescendants().OfType<ListBox>().Any(tiles => tiles.IsEffectivelyVisible
+                && tiles.GetVisualAncestors().OfType<Panel>().First(panel => panel.ClipToBounds) is var body
+                && tiles.TranslatePoint(new Point(0, tiles.Bounds.Height), body)!.Value.Y <= body.Bounds.Height));
             Click(card, "Export");
             Until(() => Said(card).Contains("Export finished"));
             Assert.Contains("0:10", Said(card));
