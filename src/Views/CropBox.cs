@@ -45,10 +45,11 @@ public sealed class CropBox
 
     public bool Holding => _held != CropGrip.None;
 
-    /// <summary>A rectangle from the sidebar's numbers, clamped and held to the aspect.</summary>
+    /// <summary>A rectangle from the sidebar's numbers, clamped and held to the aspect; an unset one is the whole picture.</summary>
     public void Use(PixelRect box, double aspect)
     {
         Aspect = aspect > 0 ? aspect : 0;
+        if (box == default) box = new PixelRect(Picture);
         // Size is clamped first so the position clamp has a non-negative range.
         var width = Math.Clamp(box.Width, FloorX, Picture.Width);
         var height = Math.Clamp(box.Height, FloorY, Picture.Height);

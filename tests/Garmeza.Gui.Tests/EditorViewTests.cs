@@ -69,6 +69,15 @@ public sealed class EditorViewTests() : EditorPages(Place)
         // The file menu's Revert puts the picture as it was back, and shows it again.
         Pick(FileRow(view, "Revert to original"));
         Until(() => new FileInfo(shot).Length == 1 && view.AttachesForTest == 3);
+        // Edited again it is whole, the reverted edit having no crop: turned and saved, it is written 1080×1920.
+        Press(view, Key.E, PhysicalKey.E);
+        Until(() => view.AttachesForTest == 4);
+        Press(view, Key.R, PhysicalKey.R);
+        Until(() => view.TurnsAskedForTest == 2);
+        Click(view, "Save");
+        Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 5);
+        using var written = new Avalonia.Media.Imaging.Bitmap(shot);
+        Assert.Equal(new PixelSize(1080, 1920), written.PixelSize);
     }
 
     [AvaloniaFact]
