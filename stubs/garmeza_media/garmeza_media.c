@@ -231,6 +231,7 @@ static int write_png(const char *path, int width, int height, double at, double 
 
 typedef struct {
     int width, height, still;
+    int turns;              /* the quarter turns a still is shown at: the window sends the whole turn each time */
     double length;          /* seconds: the clip's, or the clip list's sum */
     double base, since;     /* time at the last change, and the clock then */
     double rate;
@@ -679,7 +680,8 @@ EXPORT int rd_still_turn(void *player, int quarterTurns, int flip)
     Player *p = player;
     (void)flip;
     if (!p) return -1;
-    if (quarterTurns % 2) { int w = p->width; p->width = p->height; p->height = w; }
+    if ((quarterTurns - p->turns) % 2) { int w = p->width; p->width = p->height; p->height = w; }
+    p->turns = quarterTurns;
     return 0;
 }
 
