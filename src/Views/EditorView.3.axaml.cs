@@ -261,8 +261,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
                 ShowThePiecesView();
             return;
         }
-        // Crops every piece framed together, or this piece alone when there is no group.
+        // Crops every piece framed together, or this piece alone when there is no group; the hidden parts, kept
+        // in pixels of the frame, go with its new shape.
+        PixelSize was = BlurFrame;
         if (_timeline.CropFrame(together ?? [key], window, aspect)) {
+            _timeline.MoveHidden(part => Rescaled(part, was, BlurFrame));
             ShowTheShape();
             ShowAgain();
             ShowThePiecesView();
@@ -290,7 +293,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
         // zoomed out by removing the crop from every piece cropped with it.
         if (_timeline.BlurPieceAt(_timeline.Position) is (var blurTrack, var shared) && blurTrack == _timeline.MainTrack && OwnShape && !MainIsPortrait
             && _timeline.FramesTheEdit(shared) && _timeline.Windows[shared] is not null) {
+            PixelSize was = BlurFrame;
             if (_timeline.CropFrame(_timeline.CroppedWith(shared), null, 0)) {
+                _timeline.MoveHidden(part => Rescaled(part, was, BlurFrame));
                 ShowTheShape();
                 ShowAgain();
                 ShowThePiecesView();

@@ -542,6 +542,12 @@ public sealed partial class Timeline : Control
         InvalidateVisual();
         return true;
     }
+    // Every piece's hidden rectangles, moved as the frame they are kept in changes shape.
+    public void MoveHidden(Func<PixelRect, PixelRect> moved)
+    {
+        foreach (Piece piece in AllPieces.Where(piece => piece.Hidden != null))
+            piece.Hidden = piece.Hidden!.Select(moved).ToArray();
+    }
     // Where a piece sits within the frame, 0 to 1 — the spot it fills.
     public Rect PlaceOfPiece(int track, int index) =>
         PieceOn(track, index) is { } piece ? PlaceOf(piece) : new Rect(0, 0, 1, 1);

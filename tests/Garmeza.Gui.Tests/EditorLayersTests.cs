@@ -168,7 +168,7 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
-    public void B_paints_a_box_over_the_piece_under_the_playhead()
+    public void B_paints_a_box_over_the_piece_under_the_playhead_that_stays_on_it_when_the_frame_is_reshaped()
     {
         var (view, timeline) = Editor("blur.mp4");
         Press(view, Key.B, PhysicalKey.B);
@@ -181,6 +181,15 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         window.MouseMove(middle + new Point(80, 60));
         window.MouseUp(middle + new Point(80, 60), MouseButton.Left);
         Until(() => timeline.HiddenOf(timeline.MainTrack, 0).Count == 1);
+        // Framed 1:1 (Shift+C), the box stays where it was on the picture: the 1280×720 frame is 720×720 now.
+        var drawn = timeline.HiddenOf(timeline.MainTrack, 0)[0];
+        Press(view, Key.C, PhysicalKey.C, RawInputModifiers.Shift);
+        var shapes = view.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Items.Contains("Free") && box.Items.Contains("4:5"));
+        Until(() => shapes.IsEffectivelyVisible);
+        shapes.SelectedItem = "1:1";
+        Press(view, Key.Enter, PhysicalKey.Enter);
+        Until(() => timeline.FrameAspect == 1);
+        Assert.Equal(drawn.X * 720 / 1280d, timeline.HiddenOf(timeline.MainTrack, 0)[0].X, 0);
     }
 
     [AvaloniaFact]
