@@ -188,8 +188,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         var whole = (cropBox.Box, cropBox.Aspect);
         PictureEditState Fitted(PictureEditState one) => one with
         {
-            // A crop is held inside the picture as it is now.
-            Crop = one.Crop == default ? default : one.Crop.Intersect(new PixelRect(cropBox.Picture)),
+            // A crop is held inside the picture as it is now, turned as that state turns it.
+            Crop = one.Crop == default ? default : one.Crop.Intersect(new PixelRect(one.Turns % 2 == 0 ? cropBox.Picture
+                : new PixelSize(cropBox.Picture.Height, cropBox.Picture.Width))),
         };
         // KeepUnsavedLater ignores changes while _stepping is set.
         _stepping = true;

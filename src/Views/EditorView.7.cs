@@ -275,7 +275,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         string output = _playbackDevice;
         bool webcamShownNow = WebcamShownAnywhere;
         string source = openInstead ?? path;
-        Land(taken?.Opening ?? Task.Run(() => OpenFile(path, adapter, output, webcamShownNow)),
+        Land(taken?.Opening ?? Task.Run(() => OpenFile(source, adapter, output, webcamShownNow)),
              opened => Landed(opened, path, source, opening0),
              failed => CouldNotOpen(path, failed));
     }

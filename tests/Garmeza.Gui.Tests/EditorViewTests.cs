@@ -66,18 +66,24 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Click(view, "Save");
         // Written again by the picture stand-in (a plain PNG where the one-byte file was), and shown again.
         Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 2);
+        PixelSize Written() { using var png = new Avalonia.Media.Imaging.Bitmap(shot); return png.PixelSize; }
+        // Edited again it is taken up on the original, turned as it was kept: saved again, it is still 1080×1920.
+        Press(view, Key.E, PhysicalKey.E);
+        Until(() => view.AttachesForTest == 3);
+        Click(view, "Save");
+        Until(() => view.AttachesForTest == 4);
+        Assert.Equal(new PixelSize(1080, 1920), Written());
         // The file menu's Revert puts the picture as it was back, and shows it again.
         Pick(FileRow(view, "Revert to original"));
-        Until(() => new FileInfo(shot).Length == 1 && view.AttachesForTest == 3);
+        Until(() => new FileInfo(shot).Length == 1 && view.AttachesForTest == 5);
         // Edited again it is whole, the reverted edit having no crop: turned and saved, it is written 1080×1920.
         Press(view, Key.E, PhysicalKey.E);
-        Until(() => view.AttachesForTest == 4);
+        Until(() => view.AttachesForTest == 6);
         Press(view, Key.R, PhysicalKey.R);
         Until(() => view.TurnsAskedForTest == 2);
         Click(view, "Save");
-        Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 5);
-        using var written = new Avalonia.Media.Imaging.Bitmap(shot);
-        Assert.Equal(new PixelSize(1080, 1920), written.PixelSize);
+        Until(() => new FileInfo(shot).Length > 1 && view.AttachesForTest == 7);
+        Assert.Equal(new PixelSize(1080, 1920), Written());
     }
 
     [AvaloniaFact]
