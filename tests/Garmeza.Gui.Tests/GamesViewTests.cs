@@ -168,12 +168,14 @@ public class GamesViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void A_quick_setting_chip_changes_its_setting()
+    public async Task A_quick_setting_chip_changes_its_setting()
     {
         var home = Shown(new HomeView());
         var asked = new List<(string Key, string Value)>();
         home.RequestSetting += (key, value, _) => asked.Add((key, value));
         home.Show(_settings);
+        // The page's reading is let finish, so it does not draw while the test's application is taken down.
+        await Until(() => home.Readings > 0);
         var chip = ((Panel)home.HeaderTools!).Children.OfType<Button>().First(one => one.Tag as string == "audio.enabled");
         chip.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(("audio.enabled", _settings.Value("audio.enabled") == "true" ? "false" : "true"), asked.Single());
