@@ -151,7 +151,11 @@ public partial class MainWindow : Window
         var workArea = screen.WorkingArea;
         var chromeWidth = FrameSize is {} frame ? Math.Max(0, frame.Width - ClientSize.Width) : 0;
         var floor = Floor;
-        var wanted = Math.Min(Math.Max(floor.Width, Width + more), workArea.Width / screen.Scaling - chromeWidth);
+        // What the screen's edge or the floor held back of the last widening is still owed while the
+        // window keeps the width it left: a side that closes gives back only the room it was given.
+        var held = Math.Abs(Width - _widenHeld.At) < 1 ? _widenHeld.Held : 0;
+        var wanted = Math.Min(Math.Max(floor.Width, Width + more + held), workArea.Width / screen.Scaling - chromeWidth);
+        _widenHeld = (wanted, Width + more + held - wanted);
         if (Math.Abs(wanted - Width) < 1) return;
         // A left divider fit at this exact size: leaving the size it fit to is the edit; leaving back
         // need only land on the size left to, however the height has moved since.

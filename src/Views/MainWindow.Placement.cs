@@ -34,6 +34,7 @@ public partial class MainWindow
     private (double Width, double Height, PixelPoint Position)? _beforeFit;
     private PixelPoint? _fitPosition;
     private Size? _fitSize;
+    private (double At, double Held) _widenHeld;
     private bool _fittedBoth;
     private (double Width, PixelPoint Position, bool Picked)? _beforeBoth;
     private (double Width, PixelPoint Position)? _bothFit;
