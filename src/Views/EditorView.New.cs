@@ -205,9 +205,9 @@ public sealed partial class EditorView
         editKeys.Children.AddRange([_turnLeft, _turnRight, _flipKey, _flipDownKey, _aspectBox, _pictureBlurKey,
             _exposureRow, _tiltRow, _resetKey, _cancelKey, _frameSave, _saveKey, _saveMore]);
         _editRow = new Grid { IsVisible = false, Margin = new Thickness(0, 8, 0, 0), Children = { editKeys } };
-        // The look's panel at the side while a picture is edited.
+        // The look's panel at the side while a picture is edited; its rows scroll when longer than the page.
         _lookControls = new LookControls(MovedLook, NoughtLook, SetMono, AutoLook);
-        _lookSide.Child = _lookControls;
+        _lookSide.Child = new ScrollViewer { Content = _lookControls };
         _frameShapeBox = new ComboBox { MinWidth = 110 };
 
         // The side: the other version beside the editor, and the match panel or the playlist.

@@ -646,7 +646,7 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Until(() => clock.Elapsed.TotalSeconds > 1);
         Assert.InRange((bar.Position - from) / clock.Elapsed.TotalSeconds, 1.5, 2.5);
         // Down is a step quieter; M mutes, and M again is back at that step.
-        var volume = view.GetLogicalDescendants().OfType<Slider>().Single(slider => slider.IsEffectivelyVisible);
+        var volume = view.GetVisualDescendants().OfType<Slider>().Single(slider => slider.IsEffectivelyVisible);
         Press(view, Key.Down, PhysicalKey.ArrowDown);
         Assert.Equal(0.95, volume.Value, 3);
         Press(view, Key.M, PhysicalKey.M);
