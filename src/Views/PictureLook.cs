@@ -15,19 +15,9 @@ public sealed class PictureLook
     /// <summary>Every kind of colour work, in the order the library reads them.</summary>
     public static IReadOnlyList<LookKind> Kinds { get; } = Enum.GetValues<LookKind>();
 
-    /// <summary>A look for a picture taken on a bright day: a little more contrast and colour, and the
-    /// brightest parts held back.</summary>
-    public static PictureLook BrightDay
-    {
-        get
-        {
-            var look = new PictureLook();
-            look[LookKind.Contrast] = 10;
-            look[LookKind.Highlights] = -15;
-            look[LookKind.Saturation] = 10;
-            return look;
-        }
-    }
+    /// <summary>The look a picture starts from, as it was taken: no colour work (the player, the panel
+    /// and what counts as changed all start from none).</summary>
+    public static PictureLook BrightDay => new();
 
     public double this[LookKind kind]
     {

@@ -70,6 +70,8 @@ public sealed class EditorViewTests() : EditorPages(Place)
         // Edited again it is taken up on the original, turned as it was kept: saved again, it is still 1080×1920.
         Press(view, Key.E, PhysicalKey.E);
         Until(() => view.AttachesForTest == 3);
+        // Its look is the one it was kept with: none, as nobody set one.
+        Assert.All(view.GetLogicalDescendants().OfType<LookControls>().Single().GetLogicalDescendants().OfType<Slider>(), slider => Assert.Equal(0, slider.Value));
         Click(view, "Save");
         Until(() => view.AttachesForTest == 4);
         Assert.Equal(new PixelSize(1080, 1920), Written());
