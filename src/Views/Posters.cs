@@ -382,10 +382,11 @@ public static class Posters
         PixelSize size = source.PixelSize;
         int captured = size.Width;
         if (captured <= 0 || size.Height <= 0 ||
-            source.Format is { } kind && kind != PixelFormat.Bgra8888 && kind != PixelFormat.Rgba8888)
+            source.Format is not { } kind || kind != PixelFormat.Bgra8888 && kind != PixelFormat.Rgba8888)
         {
             // Formats other than the two four-byte ones are returned unchanged, because the passes
-            // below read four bytes per pixel.
+            // below read four bytes per pixel; so is one with no format named (a greyscale PNG),
+            // whose pixels cannot be copied out at all.
             return source;
         }
         double crop = box.Fill

@@ -178,8 +178,9 @@ public class LibraryViewTests : IDisposable
         Assert.Single(tile.GetVisualDescendants().OfType<TextBlock>(), one => one.Classes.Contains("star"));
         var shot = Path.Combine(_dir, "shots", "shot.png");
         Directory.CreateDirectory(Path.GetDirectoryName(shot)!);
-        using (var made = new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(320, 180), new Vector(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque))
-            made.Save(shot);
+        // A greyscale PNG, larger than the tile, as a screenshot may be: its picture is shown too.
+        using (var made = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(1280, 720, SkiaSharp.SKColorType.Gray8)))
+            File.WriteAllBytes(shot, made.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
         view.GoToTab("screenshots");
         tile = Tiles(view).Single();
         await Until(() => tile.GetVisualDescendants().OfType<Image>().Any(one => one.Source is Avalonia.Media.Imaging.Bitmap));
