@@ -12,8 +12,8 @@ namespace Garmeza.Gui.Views;
 /// </summary>
 public static class PaneOver
 {
-    /// <summary>The pane's width, which the window grows by to keep it beside the page.</summary>
-    public const double Room = 400;
+    /// <summary>The pane's width, the MatchPane's it holds, which the window grows by to keep it beside the page.</summary>
+    public const double Room = 500;
 
     /// <summary>Over the page, the pane stands this far in from the page's edge, its shadow showing there.</summary>
     private const double Inset = 12;

@@ -143,6 +143,9 @@ public class GamesViewTests : IDisposable
         Click(window, page.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "Victory"));
         Assert.Equal(PaneOver.Room, page.SideRoom);
         Assert.Equal(width + PaneOver.Room, window.Width);
+        // The drawer is whole in the pane, not cut at its right edge.
+        var drawer = page.GetVisualDescendants().OfType<MatchPane>().Single();
+        Assert.Equal(drawer.Bounds.Width, ((Control)drawer.Parent!).Bounds.Width);
     }
 
     [AvaloniaFact]
