@@ -476,7 +476,8 @@ public partial class MainWindow
     {
         var card = new SessionSettingsCard(_settings, recording, _audioDevices);
         await Modals.ShowAsync(card);
-        if (card.Result is not { Count: > 0 } chosen) return;
+        // Cancelled, the card has no result; Run with nothing changed still starts the run.
+        if (card.Result is not { } chosen) return;
         // The recording (or replay) starts with the settings picked, as key=value lines.
         var reply = await AskAsync(recording ? "RECORD_CUSTOM" : "REPLAY_CUSTOM", string.Join('\n', chosen.Select(one => one.Key + "=" + one.Value)));
         if (!reply.Ok && reply.ErrorCode != "NotRunning")

@@ -183,6 +183,14 @@ public sealed class MainWindowTests : IAsyncLifetime
             return (shots = EngineStats.Parse(stats.Lines()).NoticeSeq) > 0;
         });
         Assert.Equal(1, shots);
+
+        // A desktop key's custom recording opens its card; Run, nothing changed, asks for the run, refused without a licence.
+        Assert.True((await client.SendAsync("HOTKEY custom_recording")).Ok);
+        var modals = Part<ModalLayer>(window, "Modals");
+        await Until(() => modals.Top is SessionSettingsCard);
+        modals.Top!.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == "Run").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var notices = Part<NoticeStack>(window, "Notices");
+        await Until(() => notices.Drawn.OfType<NoticeCard>().Any(card => card.Notice.Title.Contains("licence")));
     }
 
     [AvaloniaFact]
