@@ -231,16 +231,16 @@ public class ModalCard : Border
     /// </summary>
     public static void FitBody(Panel body, Control page, double width, bool animate, double? height = null, double extra = 0)
     {
-        // A page is measured once the window has laid it out: the body is in the window before its page is, and a page
-        // measured before then is sized without the window's styles.
-        if (!body.IsLoaded)
+        // A page is measured once the window has laid it out, whether its body was shown before it or with it: a page
+        // measured before then is sized short of what it shows.
+        if (!page.IsLoaded)
         {
             void Shown(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
             {
-                body.Loaded -= Shown;
-                FitBody(body, page, width, false, height, extra);
+                page.Loaded -= Shown;
+                FitBody(body, page, width, animate, height, extra);
             }
-            body.Loaded += Shown;
+            page.Loaded += Shown;
             return;
         }
         var target = (height ?? MeasuredHeight(page, width)) + extra;
