@@ -87,7 +87,7 @@ public partial class MainWindow
     private void ApplyLanguage()
     {
         var language = _settings.Value("window.language");
-        if (language.Length > 0) Language.Use(language);
+        if (language.Length > 0 || _settingsLoaded) Language.Use(language);
     }
 
     private void ApplyMeters() => WatchMeters();

@@ -370,11 +370,14 @@ public sealed class MainWindowTests : IAsyncLifetime
             await Until(() => File.ReadAllText(LibraryFolders.ListFile).Contains("/clips/other"));
             Assert.Contains("/games/b.exe", File.ReadAllText(Path.Combine(_folder, "data", "gamelist.ini")));
 
-            // Restore all puts back every setting, also one the shipped file does not name.
-            Click("Restore...");
+            // Restore all puts back every setting, also one the shipped file does not name, and a language picked before to the system's at once.
+            window.GetVisualDescendants().OfType<ComboBox>().First(one => Avalonia.Automation.AutomationProperties.GetName(one) == "Language").SelectedIndex = Language.Offered.ToList().FindIndex(one => one.Code == "pt-PT");
+            await Until(() => Language.Current == "pt-PT");
+            Click(Language.Of("Restore..."));
             await Until(() => modals.Top is ConfirmCard);
-            modals.Top!.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "Restore").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            modals.Top!.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Language.Of("Restore")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => IniDocument.Parse(File.ReadAllText(Path.Combine(_folder, "data", "config.ini"))).Value("audio.apps") == "");
+            Assert.Equal("Settings", ((TextBlock)Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "settings").Content!).Text);
 
             // The support file: the service's report in a ZIP in Downloads, made first.
             Click("Copy diagnostics");
@@ -389,6 +392,7 @@ public sealed class MainWindowTests : IAsyncLifetime
         {
             Environment.SetEnvironmentVariable("HOME", home);
             LibraryFolders.ListFile = LibraryFolders.DefaultPath;
+            Language.Use("en");
         }
     }
 }
