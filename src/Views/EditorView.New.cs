@@ -126,6 +126,7 @@ public sealed partial class EditorView
         _shareKey = TransportKey(Glyph("\uF023", 16), Language.Of("Share"));
         _star = TransportKey(Glyph("\uF15D", 16), Language.Of("Star"));
         _close = TransportKey(Glyph("\uE6D3", 16), Language.Of("Close"));
+        _frameSave = new Button { Content = Language.Of("Save frame"), IsVisible = reviewing };
         _exportWords = new TextBlock { Text = Language.Of("Export"), VerticalAlignment = VerticalAlignment.Center };
         _export = new Button { Content = _exportWords, IsVisible = !reviewing };
         _export.Classes.Add("accent");
@@ -146,7 +147,7 @@ public sealed partial class EditorView
         left.Children.AddRange([_fileBack, _frameBack, _playKey, _frameOn, _fileOn, _clock]);
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
         right.Children.AddRange([_speed, _mute, _volume, MakeTracksKey(), _webcamKey, _inputsKey, _saidKey = MakeSaidKey(), _kindsKey, _matchKey, _star,
-            _editKey, _shareKey, _deleteKey, _exportBox, _across, _fullscreen, _close]);
+            _editKey, _frameSave, _shareKey, _deleteKey, _exportBox, _across, _fullscreen, _close]);
         Grid.SetColumn(left, 0);
         Grid.SetColumn(_factsBox, 1);
         Grid.SetColumn(right, 2);
@@ -157,6 +158,7 @@ public sealed partial class EditorView
         // As E does: a picture is edited in place (EnterEdit), a clip goes across (GoAcross).
         _onlyForStills.Add(_editKey);
         _notForStills.Add(_across);
+        if (reviewing) _notForStills.Add(_frameSave);
 
         // The editor's row under the picture: the keys on either side and the portrait's in the middle.
         _portraitRoom = new Border();
@@ -186,7 +188,6 @@ public sealed partial class EditorView
             Children = { LookLabel(Language.Of("Straighten")), _tiltSlider, _tiltSaid, _tiltBack } };
         _resetKey = new Button { Content = Language.Of("Reset") };
         _cancelKey = new Button { Content = Language.Of("Cancel") };
-        _frameSave = new Button { Content = Language.Of("Save frame") };
         _saveKey = new Button { Content = Language.Of("Save") };
         _saveKey.Classes.Add("accent");
         _sdrItem = new MenuItem { Header = Language.Of("Save an SDR copy") };
@@ -203,7 +204,7 @@ public sealed partial class EditorView
         // A row too long for the page (an HDR picture's Exposure beside Straighten) goes on in a second line.
         var editKeys = new WrapPanel { ItemSpacing = 6, LineSpacing = 6, ItemsAlignment = WrapPanelItemsAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         editKeys.Children.AddRange([_turnLeft, _turnRight, _flipKey, _flipDownKey, _aspectBox, _pictureBlurKey,
-            _exposureRow, _tiltRow, _resetKey, _cancelKey, _frameSave, _saveKey, _saveMore]);
+            _exposureRow, _tiltRow, _resetKey, _cancelKey, _saveKey, _saveMore]);
         _editRow = new Grid { IsVisible = false, Margin = new Thickness(0, 8, 0, 0), Children = { editKeys } };
         // The look's panel at the side while a picture is edited; its rows scroll when longer than the page.
         _lookControls = new LookControls(MovedLook, NoughtLook, SetMono, AutoLook);
@@ -352,6 +353,7 @@ public sealed partial class EditorView
         _resetKey.Click += FocusAfterReset;
         _cancelKey.Click += CancelClicked;
         _frameSave.Click += FrameSaveClicked;
+        _frameSave.Click += FocusAfterTransport;
         _saveKey.Click += SaveClicked;
         _discordItem.Click += SaveForDiscordClicked;
         _sdrItem.Click += SaveCopyClicked;

@@ -331,6 +331,10 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Press(view, Key.S, PhysicalKey.S);
         Until(() => said.Contains("Screenshot saved"));
         Assert.Single(Directory.GetFiles(shots));
+        // Paused, the transport's Save frame key writes the frame as S does.
+        Press(view, Key.Space, PhysicalKey.Space);
+        Click(view, "Save frame");
+        Until(() => Directory.GetFiles(shots).Length == 2);
         Press(view, Key.S, PhysicalKey.S, RawInputModifiers.Shift);
         Until(() => said.Contains("Copied"));
         // D takes up the pen; a drag over the picture is a stroke.
