@@ -597,6 +597,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     void RememberCut()
     {
         Wake();
+        // The hidden boxes go with a change of the frame's size (a clip put in or taken out), as with one of its shape.
+        PixelSize was = _frameShown;
+        _frameShown = BlurFrame;
+        _timeline.MoveHidden(part => Rescaled(part, was, _frameShown));
         var now = CutNow();
         // A cut equal to the last one seen adds no step.
         if (_seen is not null && !now.SameAs(_seen))

@@ -288,7 +288,7 @@ public sealed partial class EditorView
     {
         ShowFormatKeys();
         if (_info is not { } info || _still || Reviewing) return;
-        var canvas = EditFrame;
+        var canvas = _frameShown = EditFrame;
         _player?.Canvas(OwnShape ? canvas.Width : 0, OwnShape ? canvas.Height : 0);
         _viewShown = null;
         AimAtTheView(false);

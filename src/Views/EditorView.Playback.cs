@@ -890,6 +890,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     // The blur.
     // ------------------------------------------------------------------
     private PixelSize BlurFrame => EditFrame;
+    /// <summary>The frame last shown or remembered: the one the hidden boxes are kept in pixels of.</summary>
+    private PixelSize _frameShown;
 
     private PixelRect[] ShownParts(IReadOnlyList<PixelRect> parts)
     {
