@@ -51,7 +51,6 @@ public sealed class SettingsPage : UserControl
 
     public SettingsPage()
     {
-        AutomationProperties.SetName(Search, Language.Of("Search settings"));
         Search.TextChanged += (_, _) =>
         {
             var text = (Search.Text ?? "").Trim();
@@ -75,7 +74,8 @@ public sealed class SettingsPage : UserControl
         Grid.SetColumn(_body, 1);
         _body.Margin = new Thickness(16, 12, 0, 0);
         Content = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), Children = { side, _body } };
-        AttachedToVisualTree += (_, _) => Language.Changed += Fill;
+        // Filled again when shown: the language may have changed while the page was away, as it does at start.
+        AttachedToVisualTree += (_, _) => { Fill(); Language.Changed += Fill; };
         DetachedFromVisualTree += (_, _) => Language.Changed -= Fill;
     }
 
@@ -117,6 +117,7 @@ public sealed class SettingsPage : UserControl
     private void Fill()
     {
         Search.PlaceholderText = Language.Of("Search settings");
+        AutomationProperties.SetName(Search, Search.PlaceholderText);
         _list.Children.Clear();
         _items.Clear();
         foreach (var group in SettingCatalog.Groups)
@@ -139,7 +140,7 @@ public sealed class SettingsPage : UserControl
                     Classes = { "nav", "navchild" },
                     GroupName = "settingspages",
                     Cursor = new Cursor(StandardCursorType.Hand),
-                    IsChecked = category.Id.Equals(_chosen, StringComparison.OrdinalIgnoreCase),
+                    IsChecked = category.Id.Equals(_chosen, StringComparison.OrdinalIgnoreCase) && _said.Length == 0,
                 };
                 AutomationProperties.SetName(item, category.Name);
                 // The button keeps the checked state the page gives it, not the one a click toggles.

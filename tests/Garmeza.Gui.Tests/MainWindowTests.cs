@@ -344,7 +344,7 @@ public sealed class MainWindowTests : IAsyncLifetime
         File.WriteAllText(LibraryFolders.ListFile, "/clips/elsewhere\n");
         Directory.CreateDirectory(Path.Combine(_folder, "data"));
         File.WriteAllText(Path.Combine(_folder, "data", "gamelist.ini"), "path:\"/games/a.exe\"\n");
-        File.WriteAllText(Path.Combine(_folder, "data", "config.ini"), "[audio]\napps = discord.exe\n");
+        File.WriteAllText(Path.Combine(_folder, "data", "config.ini"), "[audio]\napps = discord.exe\n[window]\nlanguage = pt-PT\n");
         var saved = Path.Combine(_folder, "settings.txt");
         File.WriteAllText(saved, "");
         try
@@ -354,11 +354,12 @@ public sealed class MainWindowTests : IAsyncLifetime
             Picks.File = await window.StorageProvider.TryGetFileFromPathAsync(new Uri(saved));
             typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, DispatchProxy.Create<IStorageProvider, Picks>());
             var modals = Part<ModalLayer>(window, "Modals");
-            await Until(() => modals.Top is LicenseCard, 20);
+            await Until(() => modals.Top is LicenseCard && Language.Current == "pt-PT", 20);
             modals.Top!.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == "Not now").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "settings").IsChecked = true;
             ((SettingsPage)Part<ContentControl>(window, "PageHost").Content!).Open("application");
             Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Procurar definições", ((SettingsPage)Part<ContentControl>(window, "PageHost").Content!).Search.PlaceholderText);
             void Click(string words) => window.GetVisualDescendants().OfType<Button>().Single(one => one.Content as string == words).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
             // Export writes the config, the game list and the library's folders in one text; import puts each back.
