@@ -371,9 +371,7 @@ public sealed class MainWindowTests : IAsyncLifetime
             await Until(() => File.ReadAllText(LibraryFolders.ListFile).Contains("/clips/other"));
             Assert.Contains("/games/b.exe", File.ReadAllText(Path.Combine(_folder, "data", "gamelist.ini")));
 
-            // Restore all puts back every setting, also one the shipped file does not name, and a language picked before to the system's at once.
-            window.GetVisualDescendants().OfType<ComboBox>().First(one => Avalonia.Automation.AutomationProperties.GetName(one) == "Language").SelectedIndex = Language.Offered.ToList().FindIndex(one => one.Code == "pt-PT");
-            await Until(() => Language.Current == "pt-PT");
+            // Restore all puts back every setting, also one the shipped file does not name, and the language set before to the system's at once.
             Click(Language.Of("Restore..."));
             await Until(() => modals.Top is ConfirmCard);
             modals.Top!.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Language.Of("Restore")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
