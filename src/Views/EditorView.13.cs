@@ -601,6 +601,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         PixelSize was = _frameShown;
         _frameShown = BlurFrame;
         _timeline.MoveHidden(part => Rescaled(part, was, _frameShown));
+        // A frame of another size is then shown as one of another shape is: the player's canvas and the boxes over it.
+        if (was.Width > 0 && was != _frameShown) ShowTheShape();
         var now = CutNow();
         // A cut equal to the last one seen adds no step.
         if (_seen is not null && !now.SameAs(_seen))

@@ -190,10 +190,13 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         Press(view, Key.Enter, PhysicalKey.Enter);
         Until(() => timeline.FrameAspect == 1);
         Assert.Equal(drawn.X * 720 / 1280d, timeline.HiddenOf(timeline.MainTrack, 0)[0].X, 0);
-        // A clip added fits the square whole, so the frame is 1280×1280: the box is back 1280 wide, where it was.
+        // A clip added fits the square whole, so the frame is 1280×1280: the box is back 1280 wide, where it was,
+        // and shown over the frame of that size.
+        Press(view, Key.B, PhysicalKey.B);
         view.AddClips([Clip("blur-more.mp4")]);
         Until(() => view.ClipsBroughtForTest == 1);
         Assert.Equal(drawn.X, timeline.HiddenOf(timeline.MainTrack, 0)[0].X, 1d);
+        Assert.Equal(new PixelSize(1280, 1280), layer.Picture);
     }
 
     [AvaloniaFact]
