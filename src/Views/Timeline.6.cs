@@ -542,7 +542,7 @@ public sealed partial class Timeline : Control
         InvalidateVisual();
         return true;
     }
-    // Every piece's hidden rectangles, moved as the frame they are kept in changes shape.
+    // Every piece's hidden rectangles, moved as the frame they are kept in changes shape or size.
     public void MoveHidden(Func<PixelRect, PixelRect> moved)
     {
         foreach (Piece piece in AllPieces.Where(piece => piece.Hidden != null))
