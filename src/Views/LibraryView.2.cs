@@ -163,10 +163,11 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         // An empty folder says plainly what is in there, never a blank grid.
         if (files.Count == 0 && folders.Count == 0)
         {
-            // Picks and the range anchor are cleared, since no tile is left to hold them.
+            // Picks, the range anchor and the listing are cleared, since no tile is left to hold them.
             SayNothing(folder);
             _picked.Clear();
             _anchor = -1;
+            _listing = null;
             Enable(0);
             return;
         }

@@ -116,6 +116,17 @@ public class LibraryViewTests : IDisposable
         Assert.Empty(Names(view));
         Assert.True(view.GoToTab("recent"));
         Assert.Equal(["c.png", "b.mkv", "a.mp4"], Names(view));
+        // Favorites with nothing starred says so; back on Recent the sentence is gone from over the
+        // tiles, and a click on a caption picks its tile.
+        view.GoToTab("favorites");
+        var sentence = view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Name == "EmptyText");
+        Assert.Equal("Nothing favorited yet. Click the star on a file to add it here.", sentence.Text);
+        Assert.True(sentence.IsVisible);
+        view.GoToTab("recent");
+        Assert.Equal(["c.png", "b.mkv", "a.mp4"], Names(view));
+        Assert.False(sentence.IsVisible);
+        Click(((StackPanel)Tiles(view)[1].Child!).Children[1]);
+        Assert.Equal(["b.mkv"], view.PickedFiles().Select(Path.GetFileName));
         view.GoToTab("screenshots");
         Assert.Equal(["c.png"], Names(view));
         view.Stars.Toggle(recording);
