@@ -77,6 +77,7 @@ public sealed partial class EditorView
         card.EditRequested += path => EditRequested?.Invoke(new Opening(path));
         card.PortraitRequested += () => PickShape(1);
         await layer.ShowAsync(card);
+        Focus();
     }
 
     /// <summary>The first reason the cut cannot simply be copied, in the order the user is told them; null
