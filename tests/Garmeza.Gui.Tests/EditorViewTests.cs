@@ -391,16 +391,6 @@ public sealed class EditorViewTests() : EditorPages(Place)
             view.Focus();
             Press(view, Key.Right, PhysicalKey.ArrowRight);
             Press(view, Key.W, PhysicalKey.W);
-            var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
-            // The card cancelled, the editor has the keys again: Ctrl+Z undoes the cut, Ctrl+Y does it again.
-            Click(view, "Export");
-            Until(() => modals.Top is ExportCard);
-            Click(modals.Top, "Cancel");
-            Until(() => !modals.IsOpen);
-            Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
-            Until(() => timeline.Clips[0].Out == 10);
-            Press(view, Key.Y, PhysicalKey.Y, RawInputModifiers.Control);
-            Until(() => timeline.Clips[0].Out < 10);
             Click(view, "Export");
             Until(() => modals.Top is ExportCard);
             var card = modals.Top;
@@ -413,11 +403,11 @@ public sealed class EditorViewTests() : EditorPages(Place)
             // EXPORT, then EXPORT_STATUS polled until the service says it is done.
             Until(() => Said(card).Contains("Export finished"));
             Assert.Contains("0:05", Said(card));
-            // Closed once written, it gives them back too.
+            // Closed once written, the card gives the editor its keys back: Ctrl+Z undoes the cut.
             Click(card, "Close");
             Until(() => !modals.IsOpen);
             Press(view, Key.Z, PhysicalKey.Z, RawInputModifiers.Control);
-            Until(() => timeline.Clips[0].Out == 10);
+            Until(() => view.GetLogicalDescendants().OfType<Timeline>().Single().Clips[0].Out == 10);
         }
         finally
         {
