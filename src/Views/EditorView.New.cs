@@ -340,6 +340,7 @@ public sealed partial class EditorView
         _close.Click += OnCloseClicked;
         _matchKey.Click += MatchAwayClicked;
         _kindsFlyout.Closed += FocusOnClosed;
+        _speed.Menu.Closed += FocusOnClosed;
         _transport.SizeChanged += OnTransportResized;
         _playRow.SizeChanged += PlayRowResized;
         _factsBox.SizeChanged += FactsResized;

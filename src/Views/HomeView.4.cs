@@ -202,8 +202,9 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         if (key == _drawn) return;
         _drawn = key;
 
-        // An empty list leaves nothing picked.
+        // An empty list leaves nothing picked, and files gone from the list are picked no more.
         if (runs.Count == 0) _picks?.Listed([]);
+        _picks?.Keep(runs.SelectMany(run => run.Files).Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase));
         Sessions = apart;
         // Cancelling here stops thumbnails of the list being replaced; the new token goes to the
         // rows built below.

@@ -653,6 +653,8 @@ public sealed class EditorViewTests() : EditorPages(Place)
         Assert.True(twice.IsEffectivelyVisible && twice.Bounds.Height > 0);
         Pick(twice);
         speed.Menu.Hide();
+        // The menu hands the keys back to the page, so Space plays or pauses.
+        Assert.Same(view, TopLevel.GetTopLevel(view)!.FocusManager!.GetFocusedElement());
         var (from, clock) = (bar.Position, System.Diagnostics.Stopwatch.StartNew());
         Until(() => clock.Elapsed.TotalSeconds > 1);
         Assert.InRange((bar.Position - from) / clock.Elapsed.TotalSeconds, 1.5, 2.5);

@@ -234,14 +234,17 @@ public class GamesViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_clip_in_homes_pane_goes_to_the_editor_from_its_menu()
+    public async Task A_clip_in_homes_pane_goes_to_the_editor_from_its_menu_and_deleted_picks_leave_with_their_files()
     {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "local"));
         var clip = Made("videos/Game A/a.mp4", DateTime.UtcNow.AddHours(-2));
+        string[] shots = [Made("shots/a.png", DateTime.UtcNow.AddHours(-1)), Made("shots/b.png", DateTime.UtcNow.AddHours(-1))];
         var home = Shown(new HomeView());
         var done = new List<string>();
+        var notices = new List<Notice>();
         home.Use(new FileActions
         {
-            Notice = _ => { }, Confirm = (_, _, _) => Task.FromResult(true), AskForName = (_, _, _) => Task.FromResult<string?>(null),
+            Notice = notices.Add, Confirm = (_, _, _) => Task.FromResult(true), AskForName = (_, _, _) => Task.FromResult<string?>(null),
             Stars = home.Stars, Play = opening => done.Add("play " + opening.Path), Edit = opening => done.Add("edit " + opening.Path),
             EditTogether = _ => { }, AddToEdit = _ => { }, EditHasClip = () => false, Share = (_, _) => { }, Combine = (_, _) => { },
             CanEncode = () => true, Encodable = () => ["h264"], Send = (_, _) => Task.FromResult<GarmezaResponse?>(GarmezaResponse.Success("")),
@@ -249,6 +252,29 @@ public class GamesViewTests : IDisposable
         });
         home.Show(_settings);
         await Until(() => home.Readings > 0);
+        // The stage's two screenshots picked with control, deleted from their menu and brought back by Undo: neither is picked then.
+        List<Border> Cards() => home.GetVisualDescendants().OfType<Border>().Where(one => one.ContextMenu is not null && one.IsEffectivelyVisible).ToList();
+        IEnumerable<string?> Menu(Border card)
+        {
+            card.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = card });
+            card.ContextMenu!.Open(card);
+            Dispatcher.UIThread.RunJobs();
+            return card.ContextMenu.Items.OfType<MenuItem>().Select(item => item.Header as string);
+        }
+        foreach (var card in Cards())
+        {
+            var at = card.TranslatePoint(card.Bounds.Center - card.Bounds.Position, _window!)!.Value;
+            _window!.MouseDown(at, MouseButton.Left, RawInputModifiers.Control);
+            _window.MouseUp(at, MouseButton.Left, RawInputModifiers.Control);
+        }
+        var readings = home.Readings;
+        Assert.Contains("Delete 2 files", Menu(Cards()[0]));
+        Cards()[0].ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header as string == "Delete 2 files").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => !shots.Any(File.Exists) && notices.Count == 1 && home.Readings > readings);
+        readings = home.Readings;
+        notices[0].Actions.Single().Run();
+        await Until(() => shots.All(File.Exists) && home.Readings > readings && Cards().Count == 2);
+        Assert.Contains("Delete", Menu(Cards()[0]));
         home.OpenPane(home.ShelfOf("Game A")!.Days[0]);
         Dispatcher.UIThread.RunJobs();
         var shot = home.GetVisualDescendants().OfType<Border>().Last(one => one.ContextMenu is not null);
