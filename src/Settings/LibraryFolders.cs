@@ -21,7 +21,7 @@ public sealed class LibraryFolders
     public static string ListFile { get; set; } = DefaultPath;
 
     /// <summary>
-    /// Null for an instance made with no file name; Save then writes nothing.
+    /// Null for an instance made with no file name, or whose folders file could not be read; Save then writes nothing.
     /// </summary>
     private readonly string? _file;
 
@@ -51,7 +51,7 @@ public sealed class LibraryFolders
                         _paths.Add(path);
                 }
         }
-        catch (Exception) { }
+        catch (Exception) { _file = null; }
 
         // The stored tab order, if any. Without it the row is the built-in tabs followed by the folders.
         string[] seats = [];

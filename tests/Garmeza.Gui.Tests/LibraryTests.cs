@@ -28,6 +28,18 @@ public class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void A_folders_file_held_by_another_while_read_is_not_written_over()
+    {
+        string file = Path.Combine(_dir, "library-folders.txt"), clips = Path.Combine(_dir, "clips");
+        File.WriteAllText(file, clips + "\n");
+        LibraryFolders held;
+        using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            held = LibraryFolders.Load(file);
+        held.Add(Path.Combine(_dir, "more"));
+        Assert.Equal([clips], LibraryFolders.Load(file).Paths);
+    }
+
+    [Fact]
     public void The_kind_folders_default_to_full_paths() =>
         Assert.All(FileKinds.All, kind => Assert.True(Path.IsPathRooted(FileKinds.DefaultFolder(kind))));
 
