@@ -30,7 +30,7 @@ public static class OverlayOrder
             if (missing == "captions")
                 named.Insert(0, missing);
             else
-                named.Add(missing);
+                named.Insert(Math.Min(Default.IndexOf(missing), named.Count), missing);
         return named;
     }
 

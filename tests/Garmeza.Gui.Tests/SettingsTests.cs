@@ -59,6 +59,12 @@ public class SettingsTests
     }
 
     [Fact]
+    public void An_overlay_order_that_leaves_a_card_out_gives_it_its_default_place()
+    {
+        Assert.Equal(["webcam", "input_overlay", "captions"], OverlayOrder.Of("webcam,captions"));
+    }
+
+    [Fact]
     public void Wording_follows_the_system_it_runs_on()
     {
         var said = SettingCatalog.Setting("audio.output_device")!.Description;
