@@ -388,7 +388,7 @@ public static class SettingCatalog
             .. VideoRows("video", "Replays"),
             new SettingDescriptor("recording", "use_video_settings", "Use Replays video settings", SettingKind.Boolean, null, 0, int.MaxValue, 1, "",
                 "If enabled, recordings use the same video settings as replays. Disable this setting to have separate video settings for recordings.", "Recordings"),
-            .. VideoRows("recording", "Recordings").Select(row => row with { EnabledWhen = string.Join(",", new[] { "recording.use_video_settings!=true", row.EnabledWhen }.Where(condition => condition.Length > 0)), ShownWhen = "recording.use_video_settings!=true" }),
+            .. VideoRows("recording", "Recordings").Select(row => row with { EnabledWhen = string.Join(",", new[] { "recording.use_video_settings!=true", row.EnabledWhen }.Where(condition => condition.Length > 0)), ShownWhen = string.Join(",", new[] { "recording.use_video_settings!=true", row.ShownWhen }.Where(condition => condition.Length > 0)) }),
             new SettingDescriptor("capture", "capture_cursor", "Capture mouse cursor", SettingKind.Boolean, null, 0, int.MaxValue, 1, "", "", "Mouse cursor"),
             StatusRow("video", "Video"),
         ], "", "");
