@@ -54,6 +54,7 @@ public sealed class ClipboardFiles : IAsyncDataTransfer, IDisposable
             // A fresh GUID name per copy, so a copy still held by the service is never
             // overwritten; the "picture-" prefix is what Tidy matches.
             string made = Path.Combine(MadeFolder, "picture-" + Guid.NewGuid().ToString("N") + ".png");
+            Directory.CreateDirectory(MadeFolder);
             image.Save(made);
             // The saved file is checked for the PNG signature, not trusted from the extension;
             // anything else is deleted and counts as a failed conversion.
