@@ -400,7 +400,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _keptLast = (_seen, _timeline.TrackEyes(), _timeline.Range, PagePaths());
         if (kept.Exported is { } exported)
         {
-            _exportedCut = CutNow();
+            _exportedCut = null;
             _exportedAs = exported;
             // A brought-back export was undone by the user. Clearing _keptLast makes the next keep
             // write the edit without the export mark.
