@@ -64,6 +64,7 @@ public sealed partial class EditorView
             if (double.IsInfinity(width))
             {
                 Title?.Measure(new Size(double.PositiveInfinity, available.Height));
+                _natural = Wide(Title);
                 _measuredOver = -1d;
             }
             else
