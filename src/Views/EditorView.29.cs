@@ -426,8 +426,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         internal IReadOnlyList<(int, double)> LevelsOf(Timeline.LayerClip layer, Func<int, int> track)
         {
             List<(int, double)> gains = uneven
-                .Where(lane => layer.LevelOf(lane) < 0.9995)
-                .Select(lane => (track(lane), layer.LevelOf(lane)))
+                .Where(lane => (view._timeline.IsMuted(lane) ? 0 : layer.LevelOf(lane)) < 0.9995)
+                .Select(lane => (track(lane), view._timeline.IsMuted(lane) ? 0 : layer.LevelOf(lane)))
                 .ToList();
             return gains.Count > 0 ? gains : null;
         }
