@@ -150,10 +150,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         DeletesForTest++;
         var since = DateTime.UtcNow;
-        Erasure gone;
+        Erasure gone = default!;
+        var failed = false;
         try
         {
             gone = await OnItsOwnThread(() => FileDelete.To(path, permanent, films, owner));
+        }
+        catch (Exception)
+        {
+            failed = true;
         }
         finally
         {
@@ -164,6 +169,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
 
         ShowFileKeys();
+
+        if (failed) return;
 
         IUndoStep? step = null;
 
