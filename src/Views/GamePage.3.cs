@@ -94,10 +94,10 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         // and the page's held place, not from rest.
         bool settling = _paneClosing;
         double shown = settling ? Shown() : 0;
-        // Stops the slide in flight first; its Stop jumps to the end and runs its settle, so the
-        // flags are set only after that.
-        _stopPane?.Invoke();
+        // Clears the closing flag before stopping the slide in flight, so a close slide's settle
+        // sees it is no longer closing and leaves the freshly filled drawer alone.
         _paneClosing = false;
+        _stopPane?.Invoke();
         _paneOpen = true;
         double before = Bounds.Width;
         _paneHost.IsVisible = true;
@@ -163,7 +163,8 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         {
             (double back, double turn) = kept > 0 ? shrink(-1, false, () => { }) : (0.0, 0.0);
             (double x, double width) ends = Layout(page - back, false);
-            Slide(false, held, (ends.x + turn, ends.width), () => Settle(false), fromShown);
+            Slide(false, held, (ends.x + turn, ends.width),
+                () => { if (_paneClosing) Settle(false); }, fromShown);
             return;
         }
         Settle(false);

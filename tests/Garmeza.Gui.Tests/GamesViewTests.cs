@@ -146,6 +146,12 @@ public class GamesViewTests : IDisposable
         // The drawer is whole in the pane, not cut at its right edge.
         var drawer = page.GetVisualDescendants().OfType<MatchPane>().Single();
         Assert.Equal(drawer.Bounds.Width, ((Control)drawer.Parent!).Bounds.Width);
+        // Its card pressed while the drawer's close slide runs turns the drawer back, still filled.
+        Motion.Use("");
+        page.ClosePane();
+        var card = page.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "Victory").GetVisualAncestors().OfType<Control>().First(one => one.Focusable);
+        card.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.Equal(2, Words(page).Count(word => word == "Victory"));
     }
 
     [AvaloniaFact]
