@@ -461,6 +461,13 @@ public static class GamesParts
         public double Zoom { get; init; } = 2.4;
         public double Top { get; init; } = .5;
 
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            if (!Children.Contains(_image))
+                Children.Add(_image);
+            base.OnAttachedToVisualTree(e);
+        }
+
         protected override Size ArrangeOverride(Size finalSize)
         {
             _image.Arrange(new Rect(finalSize));
