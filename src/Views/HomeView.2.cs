@@ -131,9 +131,14 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         foreach (var hidden in chosen.Where(setting => !here.Contains(setting.DottedKey)))
         {
             var item = new MenuItem { Header = Told(hidden) };
-            // Choosing a hidden setting appends it to the end of the chosen list, so it becomes
-            // the last chip.
-            item.Click += (_, _) => Choose([.. chosen, hidden]);
+            // Choosing a hidden setting moves it into the last of the twelve shown slots, so it
+            // becomes the last chip.
+            item.Click += (_, _) =>
+            {
+                var rest = chosen.Where(setting => setting.DottedKey != hidden.DottedKey).ToList();
+                rest.Insert(Math.Min(11, rest.Count), hidden);
+                Choose(rest);
+            };
             items.Add(item);
         }
         if (items.Count > 0) items.Add(new Separator());
@@ -148,9 +153,9 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             var offered = new List<Control>();
             foreach (var setting in page.Settings)
             {
-                // Settings already shown as chips stay listed but cannot be picked, so the same
-                // key is never added twice.
-                var item = new MenuItem { Header = Told(setting), IsEnabled = !here.Contains(setting.DottedKey) };
+                // Settings already chosen stay listed but cannot be picked, so the same key is
+                // never added twice; one with no chip is offered at the top instead.
+                var item = new MenuItem { Header = Told(setting), IsEnabled = chosen.All(one => one.DottedKey != setting.DottedKey) };
                 item.Click += (_, _) => Choose([.. chosen, setting]);
                 offered.Add(item);
             }
