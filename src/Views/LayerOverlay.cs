@@ -210,7 +210,7 @@ public sealed class LayerOverlay : Control
         {
             // A press on the picked layer's grips counts for that layer even where it reaches past
             // the box or another layer lies on top.
-            var under = GripAt(at) != Grip.None ? _picked : PictureAt(at);
+            var under = GripAt(at) is not Grip.None and not Grip.Inside ? _picked : PictureAt(at);
             var asked = under != -1 && _pictures.Any(one => one.Index == under && one.Boxed) ? under : -1;
             if (asked != -1 && MenuRequested is { } opened)
             {

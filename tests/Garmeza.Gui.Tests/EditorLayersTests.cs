@@ -411,4 +411,21 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         key.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Until(() => ToolTip.GetTip(key) as string == "Show the input overlay" && !timeline.InputsShownNow);
     }
+
+    [AvaloniaFact]
+    public void A_right_click_on_a_boxed_layer_over_the_picked_one_asks_for_the_boxed_layers_menu()
+    {
+        // A picked picture with the key presses' box lying over its body, away from its grips.
+        var overlay = new LayerOverlay { Frame = new PixelSize(1280, 720) };
+        var window = new Window { Content = overlay, Width = 640, Height = 360 };
+        window.Show();
+        overlay.Pictures = [new(0, new Rect(0, 0, 1, 1)), new(-2, new Rect(0.4, 0.4, 0.2, 0.2), Boxed: true)];
+        overlay.Picked = 0;
+        int asked = 0;
+        overlay.MenuRequested += (index, _) => asked = index;
+        window.MouseDown(new Point(320, 180), MouseButton.Right);
+        window.MouseUp(new Point(320, 180), MouseButton.Right);
+        Assert.Equal(-2, asked);
+        window.Close();
+    }
 }
