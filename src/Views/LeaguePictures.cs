@@ -57,8 +57,13 @@ public static class LeaguePictures
 	{
 		var key = Key(art, name);
 		var file = Path.Combine(Folder, Kind(art), name + (Jpeg(art) ? ".jpg" : ".png"));
-		if (!File.Exists(file) && Allowed)
-			await Fetching.GetOrAdd(key, _ => new Lazy<Task>(() => Task.Run(() => Download(art, name, key, file)))).Value;
+		if (!File.Exists(file) && Allowed && !(Failed.TryGetValue(key, out var when) && DateTime.UtcNow < when))
+		{
+			var fetching = Fetching.GetOrAdd(key, _ => new Lazy<Task>(() => Task.Run(() => Download(art, name, key, file))));
+			try { await fetching.Value; }
+			catch (Exception) { Failed[key] = DateTime.UtcNow + Patience; throw; }
+			finally { Fetching.TryRemove(new KeyValuePair<string, Lazy<Task>>(key, fetching)); }
+		}
 		return File.Exists(file) ? file : null;
 	}
 	// The picture itself: the one in memory, else read or fetched once however many ask at once.
