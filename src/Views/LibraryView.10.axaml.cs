@@ -130,7 +130,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             IsHitTestVisible = false,
         }, "Slider");
         Grid.SetColumn(Slider, 0);
-        Dynamic(Slider, Border.BackgroundProperty, "SystemAccentColor");
+        Slider.Bind(Border.BackgroundProperty, Slider.GetResourceObservable("SystemAccentColor", v => v is Color c ? new ImmutableSolidColorBrush(c) : v));
         TabStrip.Children.Add(Slider);
 
         StripTitle = Named(new CapsText

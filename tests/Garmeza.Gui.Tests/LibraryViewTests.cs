@@ -201,6 +201,14 @@ public class LibraryViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void The_shown_tab_is_underlined_in_the_accent()
+    {
+        Made("replays/a.mp4");
+        var slider = Shown().GetVisualDescendants().OfType<Border>().Single(one => one.Name == "Slider");
+        Assert.Equal(slider.FindResource("SystemAccentColor"), (slider.Background as Avalonia.Media.ISolidColorBrush)?.Color);
+    }
+
+    [AvaloniaFact]
     public void Clicks_ctrl_shift_and_keys_pick_tiles()
     {
         Made("replays/a.mp4", 1);
