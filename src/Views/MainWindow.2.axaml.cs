@@ -566,7 +566,7 @@ public partial class MainWindow : Window
         Activated += (_, _) => FollowDeckKeys();
         _settingsView.Notice += Say;
         _settingsView.HotkeyCapturing += async capturing
-            => await SendAsync(capturing ? "SUSPEND_HOTKEYS off" : "SUSPEND_HOTKEYS on");
+            => await SendAsync(capturing ? "SUSPEND_HOTKEYS on" : "SUSPEND_HOTKEYS off");
         _settingsView.PollDevices = () => AskDevicesAsync();
         _settingsView.PollKeys = () => AskKeyHeardAsync();
 

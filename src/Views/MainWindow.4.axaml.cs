@@ -580,7 +580,7 @@ private void OnDeckKeysChanged(object sender, EventArgs e)
 
 private async void OnCapturingChanged(bool capturing)
 {
-                await SendAsync(capturing ? "SUSPEND_HOTKEYS off" : "SUSPEND_HOTKEYS on");
+                await SendAsync(capturing ? "SUSPEND_HOTKEYS on" : "SUSPEND_HOTKEYS off");
 }
 
 private void OnCamerasAllowed()

@@ -194,6 +194,27 @@ public sealed class MainWindowTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public async Task The_service_keys_rest_only_while_a_hotkey_box_listens()
+    {
+        StartService();
+        var window = Open();
+        var modals = Part<ModalLayer>(window, "Modals");
+        await Until(() => modals.Top is LicenseCard, 20);
+        modals.Top!.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == "Not now").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Part<StackPanel>(window, "NavPanel").Children.OfType<RadioButton>().Single(row => row.Tag as string == "settings").IsChecked = true;
+        ((SettingsPage)Part<ContentControl>(window, "PageHost").Content!).Open("hotkeys");
+        Dispatcher.UIThread.RunJobs();
+        var box = window.GetVisualDescendants().OfType<HotkeyBox>().First();
+        box.Focus();
+        box.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await using var client = new GarmezaClient();
+        Assert.Equal(GarmezaConnectResult.Connected, await client.ConnectAsync());
+        await Until(() => client.SendAsync("DIAGNOSTICS").GetAwaiter().GetResult().Lines().Contains("hotkeys_suspended=1"));
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await Until(() => client.SendAsync("DIAGNOSTICS").GetAwaiter().GetResult().Lines().Contains("hotkeys_suspended=0"));
+    }
+
+    [AvaloniaFact]
     public async Task The_licence_card_shows_the_service_state_and_says_a_refused_trial()
     {
         StartService();
