@@ -130,7 +130,7 @@ public static class MatchMoments
     {
         if (match.Rocket)
         {
-            var goals = events.Where(Goal).Select(moment => moment.Seconds).Order().ToList();
+            var goals = events.Where(moment => Goal(moment) && moment.Id != "rl.assist").Select(moment => moment.Seconds).Order().ToList();
             if (goals.Count == found.Length)
             {
                 for (var index = 0; index < found.Length; index++)
