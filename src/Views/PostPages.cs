@@ -42,7 +42,7 @@ public static class PostPages
     public static List<string> OpenedForTest { get; } = [];
 
     /// <summary>Takes over the hand off for a test, or steps aside for the product to open the page for real.</summary>
-    public static Func<string, LinkOpened>? OpenForTest { get; }
+    public static Func<string, LinkOpened>? OpenForTest { get; set; }
 
     /// <summary>Opens a page, leaving it reporting what stopped it exactly as opening anything does.</summary>
     public static LinkOpened Open(PostPage page)
