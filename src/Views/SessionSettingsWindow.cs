@@ -230,7 +230,11 @@ public sealed class SessionSettingsWindow : Window
                     Value = decimal.TryParse(current, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : (decimal)setting.Minimum,
                 };
                 spinner.ValueChanged += (_, _) =>
-                    changed(((int)spinner.Value.GetValueOrDefault()).ToString(CultureInfo.InvariantCulture));
+                {
+                    // An empty field has no value, and that state is not reported as a value.
+                    if (spinner.Value is decimal value)
+                        changed(((int)value).ToString(CultureInfo.InvariantCulture));
+                };
                 // Enter or Escape moves focus out of the field, so those keys don't trigger the
                 // dialog's Run or Cancel buttons while typing.
                 Chrome.LeaveFieldOnEnterOrEscape(spinner);
