@@ -612,7 +612,7 @@ public static class SettingRow
             // Text that is not a whole number leaves the box as it is, and this writes the value
             // without closing a typed edit; call Settle first.
             case NumericUpDown box when long.TryParse(value, CultureInfo.InvariantCulture, out var number):
-                box.Value = number / Scale(setting.Kind);
+                box.Value = NoLimit(setting, value) ? (decimal?)null : number / Scale(setting.Kind);
                 break;
         }
     }
