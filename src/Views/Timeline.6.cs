@@ -347,7 +347,7 @@ public sealed partial class Timeline : Control
     public IReadOnlyList<LaidShown> PlainAt(double at)
     {
         var shown = new List<LaidShown>();
-        if (!Bottom.Hidden)
+        if (!Bottom.Hidden) On(Bottom, () =>
         {
             int ground = VideoAt(at);
             var pics = PicturesAt(at);
@@ -381,7 +381,7 @@ public sealed partial class Timeline : Control
                     SharesOf(piece.Window), piece.Turns,
                     BackdropOf(piece)));
             }
-        }
+        });
         return shown;
     }
 
@@ -389,9 +389,12 @@ public sealed partial class Timeline : Control
     // none does.
     public object? DeckKeyAt(double at)
     {
-        int ground = VideoAt(at);
-        // The piece itself is the key, so it stays valid across edits.
-        return ground < 0 ? null : _pieces[ground];
+        return On(Bottom, () =>
+        {
+            int ground = VideoAt(at);
+            // The piece itself is the key, so it stays valid across edits.
+            return ground < 0 ? null : (object?)_pieces[ground];
+        });
     }
 
     // One ground piece on its own at a moment, drawn whole; null when the
