@@ -27,6 +27,7 @@ public static class UndoSteps
 {
     static readonly List<UndoStep> Backs = [], Forwards = [];
     static Task _going = Task.CompletedTask;
+    static int _edits;
 
     // The clock Until is measured against.
     internal static Func<DateTime> Now { get; } = () => DateTime.UtcNow;
@@ -38,6 +39,7 @@ public static class UndoSteps
         if (Backs.Count > 50)
             Backs.RemoveAt(0);
         Forwards.Clear();
+        _edits++;
         return step;
     }
 
@@ -88,6 +90,7 @@ public static class UndoSteps
 
     static async Task Then(Task before, UndoStep step, bool back, bool forward)
     {
+        var edits = _edits;
         // A failure in an earlier act must not stop the ones queued behind it.
         try { await before; } catch (Exception) { }
         bool moved;
@@ -96,9 +99,9 @@ public static class UndoSteps
         // A step whose act reports no change is dropped from both stacks.
         if (!moved)
             return;
-        // An undone step goes to the redo pile only if it has a Forward; a redone step goes back
-        // on the undo stack without clearing redo.
-        if (back && forward && step.Forward is not null) Forwards.Add(step);
+        // An undone step goes to the redo pile only if it has a Forward and no fresh edit landed
+        // meanwhile; a redone step goes back on the undo stack without clearing redo.
+        if (back && forward && step.Forward is not null && edits == _edits) Forwards.Add(step);
         else if (!back) Backs.Add(step);
     }
 }
