@@ -267,6 +267,9 @@ public class GamesViewTests : IDisposable
             Dispatcher.UIThread.RunJobs();
             return card.ContextMenu.Items.OfType<MenuItem>().Select(item => item.Header as string);
         }
+        // The stage's cards stand side by side, one gap apart.
+        double Apart() => Cards().Select(card => card.TranslatePoint(default, home)!.Value.X).Order().Take(2).Aggregate((left, right) => right - left) - Cards()[0].Bounds.Width;
+        await Until(() => Apart() is >= 0 and <= 24);
         foreach (var card in Cards())
         {
             var at = card.TranslatePoint(card.Bounds.Center - card.Bounds.Position, _window!)!.Value;
