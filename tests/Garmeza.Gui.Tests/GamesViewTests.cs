@@ -146,6 +146,12 @@ public class GamesViewTests : IDisposable
         // The drawer is whole in the pane, not cut at its right edge.
         var drawer = page.GetVisualDescendants().OfType<MatchPane>().Single();
         Assert.Equal(drawer.Bounds.Width, ((Control)drawer.Parent!).Bounds.Width);
+        // Its card pressed while the drawer's close slide runs turns the drawer back, still filled.
+        Motion.Use("");
+        page.ClosePane();
+        var card = page.GetVisualDescendants().OfType<TextBlock>().First(block => block.Text == "Victory").GetVisualAncestors().OfType<Control>().First(one => one.Focusable);
+        card.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.Equal(2, Words(page).Count(word => word == "Victory"));
     }
 
     [AvaloniaFact]
@@ -261,6 +267,9 @@ public class GamesViewTests : IDisposable
             Dispatcher.UIThread.RunJobs();
             return card.ContextMenu.Items.OfType<MenuItem>().Select(item => item.Header as string);
         }
+        // The stage's cards stand side by side, one gap apart.
+        double Apart() => Cards().Select(card => card.TranslatePoint(default, home)!.Value.X).Order().Take(2).Aggregate((left, right) => right - left) - Cards()[0].Bounds.Width;
+        await Until(() => Apart() is >= 0 and <= 24);
         foreach (var card in Cards())
         {
             var at = card.TranslatePoint(card.Bounds.Center - card.Bounds.Position, _window!)!.Value;
