@@ -260,12 +260,12 @@ public class GamesViewTests : IDisposable
         await Until(() => home.Readings > 0);
         // The stage's two screenshots picked with control, deleted from their menu and brought back by Undo: neither is picked then.
         List<Border> Cards() => home.GetVisualDescendants().OfType<Border>().Where(one => one.ContextMenu is not null && one.IsEffectivelyVisible).ToList();
-        IEnumerable<string?> Menu(Border card)
+        // The menu's headers are set once its opening's checks off the UI thread come back.
+        async Task Menu(Border card, string header)
         {
             card.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent, Source = card });
             card.ContextMenu!.Open(card);
-            Dispatcher.UIThread.RunJobs();
-            return card.ContextMenu.Items.OfType<MenuItem>().Select(item => item.Header as string);
+            await Until(() => card.ContextMenu.Items.OfType<MenuItem>().Any(item => item.Header as string == header));
         }
         // The stage's cards stand side by side, one gap apart.
         double Apart() => Cards().Select(card => card.TranslatePoint(default, home)!.Value.X).Order().Take(2).Aggregate((left, right) => right - left) - Cards()[0].Bounds.Width;
@@ -277,13 +277,13 @@ public class GamesViewTests : IDisposable
             _window.MouseUp(at, MouseButton.Left, RawInputModifiers.Control);
         }
         var readings = home.Readings;
-        Assert.Contains("Delete 2 files", Menu(Cards()[0]));
+        await Menu(Cards()[0], "Delete 2 files");
         Cards()[0].ContextMenu!.Items.OfType<MenuItem>().Single(item => item.Header as string == "Delete 2 files").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
-        await Until(() => !shots.Any(File.Exists) && notices.Count == 1 && home.Readings > readings);
+        await Until(() => !shots.Any(File.Exists) && notices.Count == 1 && home.Readings > readings && Cards().Count < 2);
         readings = home.Readings;
         notices[0].Actions.Single().Run();
         await Until(() => shots.All(File.Exists) && home.Readings > readings && Cards().Count == 2);
-        Assert.Contains("Delete", Menu(Cards()[0]));
+        await Menu(Cards()[0], "Delete");
         home.OpenPane(home.ShelfOf("Game A")!.Days[0]);
         Dispatcher.UIThread.RunJobs();
         var shot = home.GetVisualDescendants().OfType<Border>().Last(one => one.ContextMenu is not null);
