@@ -1,4 +1,4 @@
-// Another version's export opener for one clip (CaptionsChosen), moved here from MainWindow.10.axaml.cs.
+// Another version's export opener for one clip (CaptionsChosen), moved here from MainWindow.Settings.cs.
 // It is written against names this program does not have (_browser, ClipData, LibraryModel, History,
 // GarmezaRequest, CardRequestRaised, Catalogue, InputDisplay, Webcam.Shared, MediaInfo.Shared); the
 // program's own opener is ShareAsync in MainWindow.Export.cs. Kept out of the build (see the csproj).

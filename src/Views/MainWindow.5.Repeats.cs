@@ -1,5 +1,5 @@
 // The close, move and export-unhook handlers as the window's XAML once wired them, moved here from
-// MainWindow.5.axaml.cs. They repeat, one for one, the lambdas the constructor (MainWindow.2.axaml.cs)
+// MainWindow.Handlers.cs. They repeat, one for one, the lambdas the constructor (MainWindow.Start.cs)
 // hooks up, so this file is kept out of the build (see the csproj).
 using System;
 using System.Collections.Generic;

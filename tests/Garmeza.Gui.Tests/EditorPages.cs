@@ -40,7 +40,7 @@ public abstract class EditorPages : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
-    // As MainWindow.2.axaml.cs: the view, its shared filter, then the library's settings and file actions.
+    // As MainWindow.Start.cs: the view, its shared filter, then the library's settings and file actions.
     protected EditorView Page(bool reviewing, SettingsModel? settings = null)
     {
         var view = new EditorView(reviewing) { Filter = TimelineFilter.Load(Path.Combine(Folder, "timeline.txt")) };
