@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     }
 
     // OnClosing, OnClosed, OnStateChanged and OnExportUnhooked repeat the constructor's lambdas;
-    // they stand in MainWindow.5.Repeats.cs, out of the build.
+    // they stand in MainWindow.Closing.Repeats.cs, out of the build.
 
     // The blend's loudness is the player's.
     private double BlendLoudness() => _playerView.Loudness;

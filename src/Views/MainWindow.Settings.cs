@@ -75,7 +75,7 @@ namespace Garmeza.Gui.Views
             return root;
         });
 
-        // The export opener of another version (CaptionsChosen) stands in MainWindow.10.Foreign.cs,
+        // The export opener of another version (CaptionsChosen) stands in MainWindow.Export.Foreign.cs,
         // out of the build; ShareAsync (MainWindow.Export.cs) is this program's.
 
         // Asks for the Stream Deck software to open the plugin's install
