@@ -20,7 +20,7 @@ public partial class App
 
     /// <summary>
     /// The program's own theme of a control, built on Fluent's: the switch and the selector get the
-    /// templates in App.cs and App.2.cs (the parts keep Fluent's names, so Fluent's state rules still
+    /// templates in App.ToggleSwitch.cs and App.ComboBox.cs (the parts keep Fluent's names, so Fluent's state rules still
     /// reach them), and the selector's items get theirs whole.
     /// </summary>
     private object? BuildThemeResource(ThemeVariant variant, Type controlType)
