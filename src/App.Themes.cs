@@ -45,7 +45,7 @@ public partial class App
     /// </summary>
     private static Control BuildToggleSwitchTemplate(ToggleSwitch owner, INameScope scope)
     {
-        var root = (Control)XamlClosure_1.Build_152(null!);
+        var root = (Control)ToggleSwitchTree.Build(null!);
         foreach (var part in new ILogical[] { root }.Concat(root.GetLogicalDescendants()).OfType<StyledElement>())
         {
             if (!string.IsNullOrEmpty(part.Name)) scope.Register(part.Name, part);

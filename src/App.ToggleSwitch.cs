@@ -11,7 +11,7 @@ namespace Garmeza.Gui;
 
 public partial class App : Application
 {
-    private partial class XamlClosure_1
+    private partial class ToggleSwitchTree
     {
         /// <summary>
         /// Builds the visual tree of the on/off switch template and returns its root grid. Every
@@ -24,7 +24,7 @@ public partial class App : Application
         /// </summary>
         private static object? RowHeight(object? value) => value is double pixels ? new GridLength(pixels) : value;
 
-        public static object Build_152(IServiceProvider param)
+        public static object Build(IServiceProvider param)
         {
             // Names registered here are local to one templated instance. The PART_ names are the
             // ones the switch control looks up, so renaming any of them breaks that lookup.
