@@ -137,16 +137,16 @@ public partial class MainWindow : Window
         return 1;
     }
 
-    // True when the seats are the same: the same count, and the same id, name and
+    // True when the devices are the same: the same count, and the same id, name and
     // detail at every place in the list.
-    internal static bool SameSeats(IReadOnlyList<AudioInput> now, IReadOnlyList<AudioInput> before)
-        => now.Count == before.Count && now.Select(Editable).SequenceEqual(before.Select(Editable));
+    internal static bool SameDevices(IReadOnlyList<AudioInput> now, IReadOnlyList<AudioInput> before)
+        => now.Count == before.Count && now.Select(DeviceKey).SequenceEqual(before.Select(DeviceKey));
 
     /// <summary>
     /// Tabs keep the fields apart, so an id of "a" with a name of "bc" does not read the same as an
     /// id of "ab" with a name of "c".
     /// </summary>
-    internal static string Editable(AudioInput device) => device.Id + "\t" + device.Name + "\t" + device.Detail;
+    internal static string DeviceKey(AudioInput device) => device.Id + "\t" + device.Name + "\t" + device.Detail;
 
     // The share of the way travelled so far, rounded to the tick's scale; the whole way once done.
     private static double SliceMoment(double from, double to, ref SliceTick tick)

@@ -238,11 +238,11 @@ public partial class MainWindow : Window
             var from = was || Math.Abs(Width - owed.Width) < 1
                 ? owed.Before
                 : Math.Max(Floor.Width, Width - owed.Grown);
-            var herTo = owed.To is {} leg && (was || Position == leg) ? (PixelPoint?)owed.From : null;
-            var every = Width - from;
+            var backTo = owed.To is {} leg && (was || Position == leg) ? (PixelPoint?)owed.From : null;
+            var givenBack = Width - from;
             _historyGivingBack = owed;
-            GlideHistory(from, herTo, instant, () => { }, keepCap: true);
-            return (every + owed.Spare, owed.Spare / 2);
+            GlideHistory(from, backTo, instant, () => { }, keepCap: true);
+            return (givenBack + owed.Spare, owed.Spare / 2);
         }
         if (was && _historyGivingBack is {} back)
         {
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
             var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Widen, 1);
             var x = Motion.Ease.Ease(t);
             if (!once) Width = from + (wanted - from) * x;
-            if (place is { } canvas) Position = new PixelPoint((int)Math.Round(fromX + (canvas.X - fromX) * x), canvas.Y);
+            if (place is { } target) Position = new PixelPoint((int)Math.Round(fromX + (target.X - fromX) * x), target.Y);
             if (t < 1) top.RequestAnimationFrame(Frame); else end();
         }
         top.RequestAnimationFrame(Frame);
