@@ -183,12 +183,12 @@ public static class Frame
         var resizable = window.CanResize && !maximized;
         // Items are enabled or greyed to fit the current state: Restore only while maximized, Move
         // and Size only while not maximized.
-        EnableMenuItem(menu, SC_RESTORE,  (uint)(maximized ? MF_ENABLED : MF_GRAYED));
-        EnableMenuItem(menu, SC_MOVE,     (uint)(maximized ? MF_GRAYED : MF_ENABLED));
-        EnableMenuItem(menu, SC_SIZE,     (uint)(resizable ? MF_ENABLED : MF_GRAYED));
-        EnableMenuItem(menu, SC_MAXIMIZE, (uint)(resizable ? MF_ENABLED : MF_GRAYED));
+        EnableMenuItem(menu, SC_RESTORE,  maximized ? MF_ENABLED : MF_GRAYED);
+        EnableMenuItem(menu, SC_MOVE,     maximized ? MF_GRAYED : MF_ENABLED);
+        EnableMenuItem(menu, SC_SIZE,     resizable ? MF_ENABLED : MF_GRAYED);
+        EnableMenuItem(menu, SC_MAXIMIZE, resizable ? MF_ENABLED : MF_GRAYED);
         // Minimize is greyed for a window that doesn't show in the taskbar.
-        EnableMenuItem(menu, SC_MINIMIZE, (uint)(window.ShowInTaskbar ? MF_ENABLED : MF_GRAYED));
+        EnableMenuItem(menu, SC_MINIMIZE, window.ShowInTaskbar ? MF_ENABLED : MF_GRAYED);
         EnableMenuItem(menu, SC_CLOSE,    MF_ENABLED);
 
         // TPM_RETURNCMD hands back the chosen command instead of sending it, and posting it as

@@ -193,7 +193,7 @@ public partial class MainWindow
         var sweep = motion && Math.Abs(pageTo - PageArea.Bounds.Width) >= 0.5 ? FoldSweep.Before(PageHost.Content as Control) : null;
         var heldPage = sweep is not null;
         // The rail's inside keeps the full form's width while the column glides over it.
-        var inside = (Control)NavColumn.Child!;
+        var inside = NavColumn.Child!;
         inside.Width = 184 - NavColumn.BorderThickness.Right;
         inside.HorizontalAlignment = HorizontalAlignment.Left;
         // Unfolding, the rows take their full form at once and slide home from where they stood.

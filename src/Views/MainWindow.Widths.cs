@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             var began = start ?? (start = now).Value;
             // t runs from 0 to 1 over Motion.Widen milliseconds and is clamped, so the last frame
             // lands exactly on wanted.
-            var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Widen, 1);
+            var t = Math.Min((now - began).TotalMilliseconds / Motion.Widen, 1);
             var x = Motion.Ease.Ease(t);
             if (!once) Width = from + (wanted - from) * x;
             if (place is { } target) Position = new PixelPoint((int)Math.Round(fromX + (target.X - fromX) * x), target.Y);
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
         {
             if (finished) return;
             var began = start ?? (start = now).Value;
-            var t = Math.Min((now - began).TotalMilliseconds / (int)Motion.Widen, 1);
+            var t = Math.Min((now - began).TotalMilliseconds / Motion.Widen, 1);
             var eased = Motion.Ease.Ease(t);
             // Intermediate widths are snapped to device pixels. The final frame sets the target
             // exactly.

@@ -9,7 +9,7 @@ namespace Garmeza.Gui.Views
         protected override Size MeasureOverride(Size availableSize)
         {
             // Measures children; the result is unused.
-            var base_ = base.MeasureOverride(availableSize);
+            base.MeasureOverride(availableSize);
 
             // Reporting zero size keeps this panel from taking layout space.
             return default;
