@@ -298,7 +298,7 @@ public sealed class UninstallCard : ModalCard
     {
         // A console or no handle at all means no uninstaller is on the other end, so the card is
         // left unwired.
-        var piped = GetFileType(GetStdHandle(StdStandardInput)) is FileTypeDisk or FileTypePipe;
+        var piped = GetFileType(GetStdHandle(StdInputHandle)) is FileTypeDisk or FileTypePipe;
         if (piped is false) return false;
         var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         // AutoFlush and a bare newline make each answer reach the reader as one complete line at
@@ -399,7 +399,7 @@ public sealed class UninstallCard : ModalCard
         return "";
     }
 
-    const int StdStandardInput = -10;
+    const int StdInputHandle = -10;
     const uint FileTypeDisk = 1;
     const uint FileTypePipe = 3;
 
