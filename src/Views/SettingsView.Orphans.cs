@@ -1,5 +1,5 @@
 // Kept out of the build (see the csproj): SettingsView code written against APIs this program
-// does not have. CaughtUp (from SettingsView.5.axaml.cs) reads desktop hotkeys as JSON through
+// does not have. CaughtUp (from SettingsView.Offered.cs) reads desktop hotkeys as JSON through
 // Fields, SettingsModel.DesktopJson, SettingCategory.Surfaces and Garmeza.Hotkeys, none of which
 // exist; the desktop keys come as key=value lines through DesktopKeys instead. It was never called.
 using System.Collections.Generic;
@@ -31,10 +31,10 @@ public partial class SettingsView
         }
     }
 
-    // Generation D (from SettingsView.3.cs): the game-picker row and the test background's parts,
+    // Generation D (from SettingsView.Segments.cs): the game-picker row and the test background's parts,
     // rewritten against Games, Overlays, WebcamChoices.Has/Forget, FileKind.Root,
     // SettingsModel.TestBackground, PreviewPictures.Render, Ratios and Advanced, which do not
-    // exist. The closures PlacesPicker and TestBackground in SettingsView.9.cs are the version
+    // exist. The closures PlacesPicker and TestBackground in SettingsView.OverlayClosures.cs are the version
     // that meets the rest of the code. Neither was called.
     /// The game-picker row, and what the picker shows.
     Control GamePickerRow(SettingsModel model, WebcamChoices webcam, OverlayChoices presses,

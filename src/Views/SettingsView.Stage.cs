@@ -22,7 +22,7 @@ namespace Garmeza.Gui.Views;
 
 /// <summary>The overlays page's live stage: the test background with your webcam, the input overlay and
 /// the captions placed on it, landscape and portrait, and the cards that hold each overlay's settings.
-/// Written from the page's closures in SettingsView.7–.9.</summary>
+/// Written from the page's closures in SettingsView.RowClosures, .OverlaysPage and .OverlayClosures.</summary>
 public partial class SettingsView : UserControl
 {
     /// <summary>The setting the test background is kept in.</summary>

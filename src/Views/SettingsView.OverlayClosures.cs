@@ -367,7 +367,7 @@ public partial class SettingsView : UserControl
         }
     }
 
-    private sealed class TestBackgroundLoad // the closure of the TestBackground record's loading (SettingsView.5.cs), renamed from its twin
+    private sealed class TestBackgroundLoad // the closure of the TestBackground record's loading (SettingsView.OverlayParts.cs), renamed from its twin
     {
         public int asked;
         public Func<string?>? game;
