@@ -32,8 +32,8 @@ public partial class SettingsView : UserControl
     public event Action? ConfigureHotkeysRequested;
 
     public DesktopKeys? DesktopKeys { get; set; }
-    public Func<string, string?, Task<IReadOnlyList<string>>>? SetDesktopKey { set => phm = value; }
-    public Func<IReadOnlyDictionary<string, string?>, Task<bool>>? SetDesktopKeys { set => phn = value; }
+    public Func<string, string?, Task<IReadOnlyList<string>>>? SetDesktopKey { set => _setDesktopKey = value; }
+    public Func<IReadOnlyDictionary<string, string?>, Task<bool>>? SetDesktopKeys { set => _setDesktopKeys = value; }
     public event Action? AskHotkeysAgainRequested;
 
     string? DesktopHotkeyLine(SettingDescriptor setting) => null;
@@ -100,7 +100,7 @@ public partial class SettingsView : UserControl
             Margin = new Thickness(1, PageHead.Children.Count > 0 ? 4 : 0, 0, 0) });
     }
 
-    public static bool? TrayShown { set => phl = value; }
+    public static bool? TrayShown { set => _trayShown = value; }
 
     Control DeckPluginRow(SettingDescriptor setting)
     {
@@ -283,7 +283,7 @@ public partial class SettingsView : UserControl
 
     public static bool OverlaysPad { get; set; }
 
-    public static string OverlaysLayoutWord => pho;
+    public static string OverlaysLayoutWord => _overlaysLayoutWord;
 
     void Pin(Control card)
     {

@@ -21,8 +21,8 @@ namespace Garmeza.Gui.Views;
 
 public partial class SettingsView : UserControl
 {
-    public static bool StoresRead => php;
-    public static List<GameShelf> InstalledForTest => phq;
+    public static bool StoresRead => _storesRead;
+    public static List<GameShelf> InstalledForTest => _installedForTest;
 
     static Border DefaultPicture(double size)
     {

@@ -71,12 +71,12 @@ public partial class SettingsView : UserControl
     static string _overlayPicked = "webcam";
     static readonly Dictionary<string, (string Place, Bitmap? Picture, string Words, bool Own)> StoodOn = new(StringComparer.Ordinal);
 
-    static bool? phl;
-    Func<string, string?, Task<IReadOnlyList<string>>>? phm;
-    Func<IReadOnlyDictionary<string, string?>, Task<bool>>? phn;
-    static string pho = "";
-    static bool php;
-    static List<GameShelf> phq = [];
+    static bool? _trayShown;
+    Func<string, string?, Task<IReadOnlyList<string>>>? _setDesktopKey;
+    Func<IReadOnlyDictionary<string, string?>, Task<bool>>? _setDesktopKeys;
+    static string _overlaysLayoutWord = "";
+    static bool _storesRead;
+    static List<GameShelf> _installedForTest = [];
 
     public SettingsView()
     {
@@ -521,7 +521,7 @@ public partial class SettingsView : UserControl
     /// <summary>Hotkeys the desktop holds go back to how they shipped with the rest of the page.</summary>
     async Task RestoreDesktopKeysAsync(SettingCategory category, SettingsModel shipped)
     {
-        if (DesktopKeys is not { Sets: true } || phn is not { } set) return;
+        if (DesktopKeys is not { Sets: true } || _setDesktopKeys is not { } set) return;
         var keys = category.Settings.Where(setting => setting.Kind == SettingKind.Hotkey)
             .ToDictionary(setting => setting.DottedKey, setting => (string?)shipped.Value(setting.DottedKey), StringComparer.Ordinal);
         if (keys.Count > 0) await set(keys);
