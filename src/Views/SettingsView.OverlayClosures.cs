@@ -28,8 +28,8 @@ public partial class SettingsView : UserControl
         /// </summary>
         internal void Redraw()
         {
-            if (qbl.view._category != open || qbl.view._overlayDeck != qbl.deck) return;
-            qbl.view.Show(open, settings);
+            if (scope.view._category != open || scope.view._overlayDeck != scope.deck) return;
+            scope.view.Show(open, settings);
         }
     }
 

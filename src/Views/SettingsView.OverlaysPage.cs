@@ -69,7 +69,7 @@ public partial class SettingsView : UserControl
 
 		internal Control BuildRow(SettingDescriptor one)
 		{
-			return pwz.BuildRow(one, null);
+			return view.BuildRow(one, null);
 		}
 
 		internal void OnWhole(object? sender, RoutedEventArgs e)
@@ -401,13 +401,13 @@ public partial class SettingsView : UserControl
 				Cursor = new Cursor(StandardCursorType.Hand),
 				HorizontalAlignment = HorizontalAlignment.Left,
 			};
-			button.Click += (_, _) => pwz.PageRequested?.Invoke("audio");
+			button.Click += (_, _) => view.PageRequested?.Invoke("audio");
 			return button;
 		}
 
 		internal void OnTurnOnInAudio(object? sender, RoutedEventArgs e)
 		{
-			pwz.PageRequested?.Invoke("audio");
+			view.PageRequested?.Invoke("audio");
 		}
 
 		internal void FollowMicNote()
@@ -439,7 +439,7 @@ public partial class SettingsView : UserControl
 		{
 			// This does nothing when the block is already in these rows, or when the row for the
 			// given key isn't among their children.
-			if (placeBlock.Parent != rows && pwz._rows.TryGetValue(before, out var row))
+			if (placeBlock.Parent != rows && view._rows.TryGetValue(before, out var row))
 			{
 				int at = rows.Children.IndexOf(row);
 				if (at >= 0)
@@ -683,7 +683,7 @@ public partial class SettingsView : UserControl
 
 		internal void FollowToggles()
 		{
-			foreach (var (key, toggle) in pwz._toggles)
+			foreach (var (key, toggle) in view._toggles)
 			{
 				// Any casing of "true" counts as on. A toggle is written only when it differs, so
 				// no change event fires needlessly.
@@ -751,17 +751,17 @@ public partial class SettingsView : UserControl
 			}
 			if (sideways)
 			{
-				pwz.FitBeside(e.NewSize.Width);
+				view.FitBeside(e.NewSize.Width);
 			}
 			// The page is rebuilt only when the size crosses the sideways threshold. The posted
 			// rebuild is skipped if another category or deck has replaced this one by then.
-			if (sideways != Sideways(e.NewSize) && pwz._category is { } open && pwz._model is { } settings)
+			if (sideways != Sideways(e.NewSize) && view._category is { } open && view._model is { } settings)
 			{
 				Dispatcher.UIThread.Post(() =>
 				{
-					if (ReferenceEquals(pwz._category, open) && ReferenceEquals(pwz._overlayDeck, deck))
+					if (ReferenceEquals(view._category, open) && ReferenceEquals(view._overlayDeck, deck))
 					{
-						pwz.Show(open, settings);
+						view.Show(open, settings);
 					}
 				});
 			}
