@@ -20,7 +20,7 @@ namespace Garmeza.Gui.Views;
 public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 {
     /// Copies the first picked picture to the clipboard as an SDR copy. A video is handed on to be shared that way instead.
-    private async Task CopyThese()
+    private async Task CopyAsSdr()
     {
         if (FirstPickedFile() is not { } file) return;
         if (FileKinds.IsVideo(file.Name)) { ShareRequested?.Invoke(file.FullName, "Copy as SDR"); return; }
@@ -56,7 +56,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
 
     /// Deletes again what an undo brought back. This covers the files that still exist, and every matched file whose
     /// companions are all gone. It returns what was removed, so the step can be undone once more.
-    private async Task<Binned?> BurnThisAsync(Binned binned)
+    private async Task<Binned?> DeleteAgainAsync(Binned binned)
     {
         var paths = binned.Paths.Where(Exists).ToList();
         if (paths.Count > 0) await HoverPreview.LetGoOf(paths);

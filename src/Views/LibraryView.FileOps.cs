@@ -443,7 +443,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             Back = () => Unbin(held),
             Forward = async () =>
             {
-                Binned? again = await BurnThisAsync(held);
+                Binned? again = await DeleteAgainAsync(held);
                 if (again is null)
                     return false;
                 // Redoing deletes again, so the next undo restores from the new deletion, and its

@@ -37,7 +37,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         combine = Row(() => CombineRequested?.Invoke(PickedVideos(), false));
         shareRows = new ShareRows(() => _shareClip, SharePicked, (_, limit) => EditPickedForShare(limit));
         share = new MenuItem { ItemsSource = shareRows.Rows };
-        copySdr = Row(() => _ = CopyThese());
+        copySdr = Row(() => _ = CopyAsSdr());
         doing = new Separator();
         cut = Row(() => PutOnClipboard(true));
         copyFiles = Row(() => PutOnClipboard(false));
