@@ -350,8 +350,8 @@ public static class Motion
     {
         if (!Enabled)
             return null;
-        var duration1 = duration ?? Normal;
-        return [For(first, duration1), For(second, duration1)];
+        var lasting = duration ?? Normal;
+        return [For(first, lasting), For(second, lasting)];
     }
 
     private static ITransition For(AvaloniaProperty property, TimeSpan duration)

@@ -321,8 +321,8 @@ public sealed partial class FilePicks
             KeysHere(card);
             return;
         }
-        if (_sessionMatches.TryGetValue(card, out var session) && session() is { Count: > 0 } held2)
-            PickMatches(held2);
+        if (_sessionMatches.TryGetValue(card, out var session) && session() is { Count: > 0 } fromSession)
+            PickMatches(fromSession);
         else
         {
             Beside?.Clear();

@@ -226,8 +226,8 @@ public static partial class HoverPreview
             // The reason is consumed, so each one is reported at most once.
             var to = came;
             came = "";
-            var came0 = to.StartsWith("over ") ? to[5..] : "";
-            var came1 = came0 == "" ? "" : $" ({came0})";
+            var over = to.StartsWith("over ") ? to[5..] : "";
+            var overNote = over == "" ? "" : $" ({over})";
             // The check runs again at background priority after pending UI work, so it speaks only
             // if no new stopper was installed in the meantime.
             if (ended != "")
@@ -237,7 +237,7 @@ public static partial class HoverPreview
                     {
                         if (ended != "" && stop == null)
                         {
-                            Say($"{Named(path)}: {ended}{came1} — the new part's decider lost the hold");
+                            Say($"{Named(path)}: {ended}{overNote} — the new part's decider lost the hold");
                             ended = "";
                             endedAt = DateTime.MinValue;
                         }

@@ -538,8 +538,8 @@ public static class KeptEdits
                 : default((double, double)?);
             // A missing or unreadable "saved" date comes back as DateTime.MinValue rather than
             // failing the edit.
-            var saywhen = root.TryGetProperty("saved", out var saved1)
-                && DateTime.TryParse(saved1.GetString(), CultureInfo.InvariantCulture,
+            var saywhen = root.TryGetProperty("saved", out var savedAt)
+                && DateTime.TryParse(savedAt.GetString(), CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind, out var when)
                 ? when.ToUniversalTime()
                 : DateTime.MinValue;
@@ -548,10 +548,10 @@ public static class KeptEdits
                 : null;
             (DateTime When, string Path)? exported =
                 root.TryGetProperty("exported", out var done) && done.ValueKind == JsonValueKind.Object
-                && done.TryGetProperty("at", out var done1)
-                && DateTime.TryParse(done1.GetString(), CultureInfo.InvariantCulture,
+                && done.TryGetProperty("at", out var doneAt)
+                && DateTime.TryParse(doneAt.GetString(), CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind, out var them)
-                && done.TryGetProperty("path", out var done2) && done2.GetString() is { Length: > 0 } shared
+                && done.TryGetProperty("path", out var donePath) && donePath.GetString() is { Length: > 0 } shared
                     ? (them.ToUniversalTime(), shared)
                     : null;
             stamps = saved;
@@ -652,11 +652,11 @@ public static class KeptEdits
         });
         w.WritePropertyName("said");
         // A null "said" is read back as no spoken lines at all.
-        if (cut.Said is (var own1, var taken))
+        if (cut.Said is (var ownLines, var taken))
         {
             w.WriteStartObject();
             w.WriteStartArray("own");
-            foreach (var (id, line) in own1)
+            foreach (var (id, line) in ownLines)
             {
                 w.WriteStartObject();
                 w.WriteNumber("id", id);
@@ -712,7 +712,7 @@ public static class KeptEdits
     private static CutState ReadCut(JsonElement e)
     {
         // A "said" that is absent or null is left unset rather than failing the read.
-        var said1 = e.TryGetProperty("said", out var said) && said.ValueKind == JsonValueKind.Object
+        var spoken = e.TryGetProperty("said", out var said) && said.ValueKind == JsonValueKind.Object
             ? (
                 said.GetProperty("own").EnumerateArray().Select(one => (
                     one.GetProperty("id").GetInt64(),
@@ -752,7 +752,7 @@ public static class KeptEdits
             CaptionsShown = ShownOf(e.GetProperty("captionsShown")),
             CaptionsShaped = ShapedOf(e.GetProperty("captionsShaped"), static place =>
                 new Timeline.SaidPlace(Num(place[0]), Num(place[1]), MaybeOf(place[2]))),
-            Said = said1,
+            Said = spoken,
             Shape = Num(e.GetProperty("shape")),
             Cropped = Num(e.GetProperty("cropped")),
             BackdropBlur = Num(e.GetProperty("backdropBlur")),
@@ -829,13 +829,13 @@ public static class KeptEdits
             if (clip.Shaped is { } shaped)
             {
                 w.WriteStartArray("shaped");
-                foreach (var (at, case1) in shaped)
+                foreach (var (at, shape) in shaped)
                 {
                     w.WriteStartArray();
                     Number(w, at);
                     // A null rectangle in the shaped timeline is kept as JSON null, and ReadClips
                     // restores it as null.
-                    if (case1 is { } rect)
+                    if (shape is { } rect)
                     {
                         RectOut(w, rect);
                     }
@@ -1095,9 +1095,9 @@ public static class KeptEdits
     {
         static void Flag(Utf8JsonWriter w, bool? flag)
         {
-            if (flag is { } flag1)
+            if (flag is { } on)
             {
-                w.WriteBooleanValue(flag1);
+                w.WriteBooleanValue(on);
             }
             else
             {
@@ -1126,11 +1126,11 @@ public static class KeptEdits
         }
         w.WriteStartArray();
         // Each entry becomes [time, value], and each key is a double time.
-        foreach (var (at, case1) in shaped)
+        foreach (var (at, shape) in shaped)
         {
             w.WriteStartArray();
             Number(w, at);
-            value(w, case1);
+            value(w, shape);
             w.WriteEndArray();
         }
         w.WriteEndArray();

@@ -132,7 +132,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         copy.IsEnabled = !entry;
         delete.IsEnabled = !entry;
         erase.IsEnabled = !entry;
-        rename.IsEnabled = FirstPicked() is not { } first0 || !IsAllEntry(first0);
+        rename.IsEnabled = FirstPicked() is not { } firstPicked || !IsAllEntry(firstPicked);
         // Set from the last known clipboard state first, then refreshed once the async clipboard
         // check returns.
         paste.IsEnabled = _clipboardHasFiles && !Mixed;

@@ -353,7 +353,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     public bool Reveal(string path)
     {
         if (_settings is null || !File.Exists(path)) return false;
-        string path0 = Path.GetFullPath(path);
+        string full = Path.GetFullPath(path);
         // Shared-folder setups need the written record to decide which kind tab a file belongs on.
         // Without sharing an empty record is used.
         bool share = SharedFolder(_settings!);
@@ -363,22 +363,22 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         foreach ((FileKind kind, string root) in FileKinds.All
             .Select(kind => (kind, Within(FileKinds.FolderFor(_settings!, kind))))
             .OrderByDescending(one => one.Item2.Length).ToList())
-            if (path0.StartsWith(root, StringComparison.OrdinalIgnoreCase) && FileKinds.Matches(kind, path0)
-                && BelongsOn(kind, path0, written, share))
+            if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && FileKinds.Matches(kind, full)
+                && BelongsOn(kind, full, written, share))
             {
                 _kind = kind;
                 _folderTab = null;
-                return PointAt(path0, root);
+                return PointAt(full, root);
             }
         // Only when no kind folder claims the path are the user folders tried, in their stored
         // order.
         foreach (string folder in _folders.Paths)
         {
             string root = Within(folder);
-            if (path0.StartsWith(root, StringComparison.OrdinalIgnoreCase) && FileKinds.CanOpen(path0))
+            if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && FileKinds.CanOpen(full))
             {
                 _folderTab = folder;
-                return PointAt(path0, root);
+                return PointAt(full, root);
             }
         }
         return false;
@@ -475,10 +475,10 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
         // In fill mode the surface takes the whole floored width, but never less than one tile.
         // Otherwise it is exactly the width of the columns, 4 × 222 − 4 = 884.
         double room = LibraryTiles.Fill ? Math.Max(pitch - 4, Math.Floor(width)) : columns * pitch - 4;
-        Thickness out0 = new(-indent, 0, -margin, 0);
+        Thickness stretched = new(-indent, 0, -margin, 0);
         // The top line gets the same margins so that it spans the same stretched width as the
         // scroller.
-        if (Scroller.Margin != out0) { Scroller.Margin = out0; _topLine.Margin = out0; }
+        if (Scroller.Margin != stretched) { Scroller.Margin = stretched; _topLine.Margin = stretched; }
         Thickness within = new Thickness(indent, 2, 0, 0);
         if (Surface.Margin != within) Surface.Margin = within;
         if (Surface.Width != room) { Surface.Width = room; Surface.HorizontalAlignment = HorizontalAlignment.Left; }

@@ -154,8 +154,8 @@ public static class Posters
             return new Made(Fit(held, box, true),
                 MasterLater(master, () => MasterOf(path, master, hdr, CancellationToken.None)));
         }
-        Bitmap? kept2 = await MasterOf(path, master, hdr, cancel).ConfigureAwait(false);
-        return kept2 is null ? null : new Made(Fit(kept2, box, true));
+        Bitmap? fresh = await MasterOf(path, master, hdr, cancel).ConfigureAwait(false);
+        return fresh is null ? null : new Made(Fit(fresh, box, true));
     }
 
     private static Bitmap? Older(FileInfo file, string rule)
@@ -651,9 +651,9 @@ public static class Posters
                     MasterLater(master, () => StillMaster(path, master, 768, shell, CancellationToken.None)));
             }
         }
-        Bitmap? made2 = await StillMaster(path, master, box.Largest > 768 ? box.Largest : 768,
+        Bitmap? fresh = await StillMaster(path, master, box.Largest > 768 ? box.Largest : 768,
             shell, cancel).ConfigureAwait(false);
-        return made2 is null ? null : new Made(Fit(made2, box, true));
+        return fresh is null ? null : new Made(Fit(fresh, box, true));
     }
 
     /// <summary>

@@ -79,9 +79,9 @@ public partial class SettingsView : UserControl
 
         if (SizeRuleOf(setting.DottedKey) is { } scope)
         {
-            var note2 = BinNote();
-            stack.Children.Add(note2);
-            _binNotes.Add((scope, note2));
+            var binNote = BinNote();
+            stack.Children.Add(binNote);
+            _binNotes.Add((scope, binNote));
 
             var controls = new WrapPanel { Name = "OwnRules", Margin = new Thickness(0, 2, 0, 0) };
             stack.Children.Add(controls);
