@@ -784,8 +784,7 @@ public sealed partial class HotkeyBox : Button
     private static string? SymbolOf(KeyEventArgs e)
     {
         var typed = e.KeySymbol;
-        var heard = typed is { Length: > 0 } ? typed : Linux.XKeySymbols.Typed(e.PhysicalKey, (e.KeyModifiers & KeyModifiers.Shift) != 0);
-        return heard;
+        return typed is { Length: > 0 } ? typed : Linux.XKeySymbols.Typed(e.PhysicalKey, (e.KeyModifiers & KeyModifiers.Shift) != 0);
     }
 
     /// <summary>What the key prints on its own, with Shift left out. Where the layout can't

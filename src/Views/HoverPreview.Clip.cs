@@ -503,7 +503,7 @@ public static partial class HoverPreview
 			}
 			_layered = false;
 			// The shared flag is cleared only if this Lit was the last to set it.
-			if (_drawnBy == (object)this)
+			if (_drawnBy == this)
 				_drawnOnLayer = false;
 			_player.DropScene();
 			if (keep)

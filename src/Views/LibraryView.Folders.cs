@@ -32,7 +32,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     {
         get
         {
-            return string.Join(",", (IEnumerable<string>)SlotNames.Select((Func<string, string>)((string name) => $"{name}={StateOf(name).Order}")));
+            return string.Join(",", SlotNames.Select(name => $"{name}={StateOf(name).Order}"));
         }
         set
         {
@@ -412,7 +412,7 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
             Slider.RenderTransform = TransformOperations.Parse(string.Format(CultureInfo.InvariantCulture, "translateX({0:0.##}px)", spot.Value.X));
             Slider.IsVisible = true;
 
-            _placed = ((double)spot.Value.X, mark.Bounds.Width);
+            _placed = (spot.Value.X, mark.Bounds.Width);
         }
         finally
         {

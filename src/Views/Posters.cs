@@ -507,10 +507,10 @@ public static class Posters
                                 weight += part;
                             }
                             int into = ((top + row) * sideWide + left + column) * 4;
-                            written[into] = (byte)Math.Clamp(Math.Round((double)(c0 / weight)), 0, 255);
-                            written[into + 1] = (byte)Math.Clamp(Math.Round((double)(c1 / weight)), 0, 255);
-                            written[into + 2] = (byte)Math.Clamp(Math.Round((double)(c2 / weight)), 0, 255);
-                            written[into + 3] = (byte)Math.Clamp(Math.Round((double)(c3 / weight)), 0, 255);
+                            written[into] = (byte)Math.Clamp(Math.Round(c0 / weight), 0, 255);
+                            written[into + 1] = (byte)Math.Clamp(Math.Round(c1 / weight), 0, 255);
+                            written[into + 2] = (byte)Math.Clamp(Math.Round(c2 / weight), 0, 255);
+                            written[into + 3] = (byte)Math.Clamp(Math.Round(c3 / weight), 0, 255);
                         }
                     }
 
