@@ -312,7 +312,7 @@ public partial class SettingsView : UserControl
     static void Fade(Control row, double opacity)
     {
         // A why-not that names an action is a live link, and this kind of row has no other — so the
-        // row keeps its weight in the band whose links work, like the main window's do (#190).
+        // row keeps its weight in the band whose links work, like the main window's do.
         var why = row.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(one => one.Name == "WhyNot");
         // Without a why-not link, the whole row fades together.
         if (why is null)
