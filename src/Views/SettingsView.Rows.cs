@@ -338,7 +338,7 @@ public partial class SettingsView : UserControl
     static Control Editor(Control row) =>
         row is not Grid grid || grid.Children is not [_, var editor, ..] ? row : editor;
 
-    /// <summary>Sync a single control to the current settings.toml value — called when the Storage view
+    /// <summary>Sync a single control to the current config.ini value — called when the Storage view
     /// may have changed the underlying file (folder picker in Storage, clean up empty temp files) while
     /// this settings view is already open.</summary>
     public void Sync(string key, string value)
