@@ -273,7 +273,7 @@ public sealed partial class Timeline : Control
 
     /// <summary>
     /// Turns a drag of a piece back over the one before it into a dissolve, using the layout saved
-    /// when the drag began. It gives false when the piece was already overlapping, when the drop is
+    /// when the drag began. It gives false when the piece was not overlapping, when the drop is
     /// near enough to snap to the earlier end, or when the overlap is larger than MostOverlap
     /// allows.
     /// </summary>
@@ -286,8 +286,8 @@ public sealed partial class Timeline : Control
         }
         var (order, leads, ats) = carried;
         var index = order.IndexOf(piece);
-        // A lead at or below −0.0005 means the piece was already overlapping at drag start, so
-        // there is nothing to dissolve.
+        // Only a lead below −0.0005 means the piece was already overlapping at drag start; any
+        // other lead leaves no dissolve to change.
         if (index <= 0 || leads[index] >= -0.0005)
         {
             return false;
