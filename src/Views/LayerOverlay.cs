@@ -428,12 +428,12 @@ public sealed class LayerOverlay : Control
             var reachY = 6.0 / frame.Height;
             double? lineX = null, lineY = null;
             // Home's sides and middle are tried before the frame's.
-            if (Home is { } paper)
+            if (Home is { } home)
             {
                 (x, lineX) = Snap(x, _from.Width, reach,
-                    paper.X, paper.Center.X, paper.Right);
+                    home.X, home.Center.X, home.Right);
                 (y, lineY) = Snap(y, _from.Height, reachY,
-                    paper.Y, paper.Center.Y, paper.Bottom);
+                    home.Y, home.Center.Y, home.Bottom);
                 // The layer counts as at home only when both axes snapped to Home. One axis alone
                 // falls back to the frame's lines for the other.
                 _atHome = lineX is not null && lineY is not null;
@@ -565,8 +565,8 @@ public sealed class LayerOverlay : Control
         if (PickedPlace is not { } place) return;
         var box = ToScreen(place);
         // Home's outline while a carried layer sits on it.
-        if (_held == Grip.Inside && _atHome && Home is { } paper)
-            context.DrawRectangle(null, HomeLine, ToScreen(paper).Deflate(0.5));
+        if (_held == Grip.Inside && _atHome && Home is { } home)
+            context.DrawRectangle(null, HomeLine, ToScreen(home).Deflate(0.5));
         // The lines a carried layer has snapped to, drawn across the frame.
         if (_held == Grip.Inside && _snapped is { } line)
         {

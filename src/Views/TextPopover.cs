@@ -99,7 +99,7 @@ public sealed class TextPopover : Border
         Row("Look", SettingsView.OverlaySegments(
             [("outline", "Outline"), ("box", "Box"), ("title", "Title")],
             () => _now().Look.KnownLook,
-            look => { var look2 = _now().Look; look2.Look = look; Apply(look2); }, _follow), rows);
+            look => { var style = _now().Look; style.Look = look; Apply(style); }, _follow), rows);
         var swatches = SettingsView.OverlaySwatches(
             () => _now().Look.Color.ToUpperInvariant(),
             hex => { var look = _now().Look; look.Color = hex.ToUpperInvariant(); Apply(look); }, _follow);

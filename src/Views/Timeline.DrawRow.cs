@@ -156,17 +156,17 @@ public sealed partial class Timeline : Control
             return;
         }
         // A crossfade with the clip being moved: its length, at its middle.
-        if (dragged >= 0 && !slotting && CrossingOf(dragged) is (var seam, var coin) && seam > 0)
+        if (dragged >= 0 && !slotting && CrossingOf(dragged) is (var seam, var middle) && seam > 0)
         {
-            DrawFloating(context, X(coin), FadeWords(seam));
+            DrawFloating(context, X(middle), FadeWords(seam));
             return;
         }
         // A fade being dragged: its length, at its handle.
         if (_dragging is Dragging.FadeIn or Dragging.FadeOut && HeldIndex >= 0)
         {
-            var out_ = _dragging == Dragging.FadeOut;
-            DrawFloating(context, FadeHandle(HeldIndex, out_, drawn).X,
-                out_ ? FadeWords(FadeOutOf(HeldIndex)) : FadeWords(FadeInOf(HeldIndex)));
+            var end = _dragging == Dragging.FadeOut;
+            DrawFloating(context, FadeHandle(HeldIndex, end, drawn).X,
+                end ? FadeWords(FadeOutOf(HeldIndex)) : FadeWords(FadeInOf(HeldIndex)));
             return;
         }
         if (OnAnEdge && _holding is { } edging)
@@ -178,11 +178,11 @@ public sealed partial class Timeline : Control
             return;
         }
 
-        if (_dragging == Dragging.Level && _levelLane >= 0 && _holding is { } stirring)
+        if (_dragging == Dragging.Level && _levelLane >= 0 && _holding is { } leveled)
         {
             // The level being set, under the visible middle of the clip it rides on.
-            var under = (Math.Max(X(stirring.At), track.X) + Math.Min(X(stirring.End), track.Right)) / 2;
-            DrawFloating(context, under, $"{Math.Round(stirring.LevelOf(_levelLane) * 100)}%");
+            var under = (Math.Max(X(leveled.At), track.X) + Math.Min(X(leveled.End), track.Right)) / 2;
+            DrawFloating(context, under, $"{Math.Round(leveled.LevelOf(_levelLane) * 100)}%");
             return;
         }
 
@@ -277,13 +277,13 @@ public sealed partial class Timeline : Control
                 {
                     // The half-pixel inset and the one pixel taken off the width leave a hairline
                     // between a gap and the clips beside it, never narrower than 1.
-                    var wall = new Rect(x + 0.5, track.Y, Math.Max(right - x - 1, 1), track.Height);
-                    var rounding = Math.Min(2, wall.Width / 2);
+                    var gap = new Rect(x + 0.5, track.Y, Math.Max(right - x - 1, 1), track.Height);
+                    var rounding = Math.Min(2, gap.Width / 2);
                     if (held)
                         context.DrawRectangle(new SolidColorBrush(Colors.Black, Dark ? 0.45 : 0.3), null,
-                                              new RoundedRect(wall.Deflate(new Thickness(0, 1)), rounding));
+                                              new RoundedRect(gap.Deflate(new Thickness(0, 1)), rounding));
                     if (i == selected)
-                        context.DrawRectangle(null, new Pen(Palette.Accent, 2), new RoundedRect(wall.Deflate(1), Math.Max(rounding - 1, 0)));
+                        context.DrawRectangle(null, new Pen(Palette.Accent, 2), new RoundedRect(gap.Deflate(1), Math.Max(rounding - 1, 0)));
                 }
             }
             // Taking the maximum keeps the cursor from moving back when a clip ends before the one

@@ -500,14 +500,14 @@ public sealed partial class Timeline
             // The glyph size is capped at the square's height, so the 12-high fold key gets a 12
             // glyph.
             var size = Math.Min(rect.Height, key == HeadKey.Gear ? 15 : 14);
-            var sink = new FormattedText(glyph, System.Globalization.CultureInfo.InvariantCulture,
+            var text = new FormattedText(glyph, System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, typeface, size, new SolidColorBrush(Ink, present));
 
             // The gear is centred by its ink, the other keys by the text's height
             var inkTop = key == HeadKey.Gear
                 ? rect.Center.Y - Icons.InkAt(glyph, size).Center.Y
-                : rect.Y + (rect.Height - sink.Height) / 2;
-            context.DrawText(sink, new Point(rect.X + (rect.Width - sink.Width) / 2, inkTop));
+                : rect.Y + (rect.Height - text.Height) / 2;
+            context.DrawText(text, new Point(rect.X + (rect.Width - text.Width) / 2, inkTop));
             // A hidden line's eye gets a stroke from its bottom left to its top right.
             if (key == HeadKey.Hide && line.Hidden)
                 context.DrawLine(new Pen(new SolidColorBrush(Ink, 0.7), 1.3, lineCap: PenLineCap.Round),
@@ -522,14 +522,14 @@ public sealed partial class Timeline
     /// <summary>A small number at the head's left, faint when the line is hidden</summary>
     private void DrawHeadNumber(DrawingContext context, Rect row, int number, bool dim)
     {
-        var sink = new FormattedText(number.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        var text = new FormattedText(number.ToString(System.Globalization.CultureInfo.InvariantCulture),
             System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             new Typeface(TextElement.GetFontFamily(this), weight: FontWeight.SemiBold), 11, new SolidColorBrush(Ink, dim ? 0.25 : 0.5));
 
         // A short row centres the number; a taller one keeps it near its top
-        var shown = row.Height < 30 ? row.Y + (row.Height - sink.Height) / 2 : row.Y + 6;
+        var shown = row.Height < 30 ? row.Y + (row.Height - text.Height) / 2 : row.Y + 6;
         // The number is centred about x = 12 and rounded to whole pixels.
-        context.DrawText(sink, new Point(Math.Round(12 - sink.Width / 2), Math.Round(shown)));
+        context.DrawText(text, new Point(Math.Round(12 - text.Width / 2), Math.Round(shown)));
     }
 
     /// <summary>THE ADD KEY — at the top of the head lane, brighter under the pointer</summary>
@@ -541,9 +541,9 @@ public sealed partial class Timeline
             context.DrawRectangle(new SolidColorBrush(Colors.White, 0.12), null,
                 new RoundedRect(key.Inflate(1), 3));
 
-        var sink = new FormattedText("\uE00D", System.Globalization.CultureInfo.InvariantCulture,
+        var text = new FormattedText("\uE00D", System.Globalization.CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight, new Typeface(Icons.Font), 12, new SolidColorBrush(Ink, _addHover ? 1 : 0.7));
-        context.DrawText(sink, new Point(key.X + (key.Width - sink.Width) / 2, key.Y + (key.Height - sink.Height) / 2));
+        context.DrawText(text, new Point(key.X + (key.Width - text.Width) / 2, key.Y + (key.Height - text.Height) / 2));
     }
     #endregion
 }

@@ -459,9 +459,9 @@ public sealed partial class Timeline : Control
             Line missed = sound.Home;
             Line target = missed != null && _lines.Contains(missed) ? missed : one.Line;
             sound.Home = target;
-            int outlet = 0;
-            Line where = Take(target, out outlet) ? target
-                : _lines.Contains(one.Line) && Take(one.Line, out outlet) ? one.Line
+            int slot = 0;
+            Line where = Take(target, out slot) ? target
+                : _lines.Contains(one.Line) && Take(one.Line, out slot) ? one.Line
                 : null;
             if (where == null)
             {
@@ -474,7 +474,7 @@ public sealed partial class Timeline : Control
                 int index = missedAt + step;
                 while (index >= 0 && index < _lines.Count && where == null)
                 {
-                    if (Take(_lines[index], out outlet))
+                    if (Take(_lines[index], out slot))
                         where = _lines[index];
                     index += step;
                 }
@@ -485,12 +485,12 @@ public sealed partial class Timeline : Control
                     // Inserting at 0 shifts every row index, and a new row changes the height,
                     // which is set below.
                     _lines.Insert(step > 0 ? _lines.Count : 0, where);
-                    outlet = 0;
+                    slot = 0;
                     splits = true;
                 }
             }
 
-            where.Pieces.Insert(outlet, sound);
+            where.Pieces.Insert(slot, sound);
         }
         if (splits)
             Height = WantedHeight;

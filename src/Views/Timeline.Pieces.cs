@@ -238,9 +238,9 @@ public sealed partial class Timeline : Control
             dark = Math.Max(dark, 1 - (at - piece.At) / into);
         }
 
-        if (this.FadeOutOf(index) is { } out_ and > 0.0005 && piece.End - at < out_)
+        if (this.FadeOutOf(index) is { } fadeOut and > 0.0005 && piece.End - at < fadeOut)
         {
-            dark = Math.Max(dark, 1 - (piece.End - at) / out_);
+            dark = Math.Max(dark, 1 - (piece.End - at) / fadeOut);
         }
 
         return Math.Clamp(dark, 0, 1);
@@ -502,12 +502,12 @@ public sealed partial class Timeline : Control
         IReadOnlyList<object> pieces, PixelRect? window, double aspect
     )
     {
-        List<Piece> hauling
+        List<Piece> cropping
             = pieces.OfType<Piece>()
                 .Where(piece => this._pieces.Contains(piece) && Plays(piece))
                 .ToList();
 
-        if (!this._trimming || hauling.Count == 0)
+        if (!this._trimming || cropping.Count == 0)
         {
             return false;
         }
@@ -515,7 +515,7 @@ public sealed partial class Timeline : Control
         this._croppedAspect = Math.Max(0, aspect);
         this.FrameAspect = aspect;
 
-        foreach (Piece piece in hauling)
+        foreach (Piece piece in cropping)
         {
             // A zero-size window clears the crop instead of storing it.
             piece.Window = window is { Width: > 0, Height: > 0 } kept ? kept : null;

@@ -212,10 +212,10 @@ public sealed partial class Timeline:Control
             int over=PieceAt(Seconds(x));
             Hit? curve=null;double strength=double.MaxValue;
             for(int piece=0;piece<_pieces.Count;piece++)
-                foreach(bool out_ in new[]{false,true})
+                foreach(bool end in new[]{false,true})
                 {
-                    if(!HasFadeHandle(piece,out_))continue;
-                    Point stamp=FadeHandle(piece,out_,drawn);
+                    if(!HasFadeHandle(piece,end))continue;
+                    Point stamp=FadeHandle(piece,end,drawn);
                     if(Math.Abs(point.Y-stamp.Y)>8)continue;
 
                     double more=Math.Abs(x-stamp.X);
@@ -225,7 +225,7 @@ public sealed partial class Timeline:Control
                     if(more<=8&&reach<strength)
                     {
                         strength=reach;
-                        curve=new(out_?Dragging.FadeOut:Dragging.FadeIn,-1,piece,null);
+                        curve=new(end?Dragging.FadeOut:Dragging.FadeIn,-1,piece,null);
                     }
                 }
             if(curve is{} found)return found;
@@ -296,8 +296,8 @@ public sealed partial class Timeline:Control
         }
         // A level is a line, and it is grabbed where the line is drawn.
         for(int lane=0;lane<_lanes.Count&&!onPlayhead;lane++)
-            if(LevelHere(lane,point) is>=0 and int stake)
-                return new(Dragging.Level,lane,stake,null);
+            if(LevelHere(lane,point) is>=0 and int piece)
+                return new(Dragging.Level,lane,piece,null);
         if(onPlayhead)
             return new(Dragging.Scrub,-1,-1,null);
         if(_trimming)

@@ -69,10 +69,10 @@ public sealed partial class Timeline : Control
         {
             // Membership is restored first and the field values after it. Pieces the trim removed
             // also get their timings back from the snapshot.
-            foreach ((Line line, List<Piece> pieces_) in sets)
+            foreach ((Line line, List<Piece> members) in sets)
             {
                 line.Pieces.Clear();
-                line.Pieces.AddRange(pieces_);
+                line.Pieces.AddRange(members);
             }
             foreach ((Piece piece, double at, double @in, double @out, double fadeIn, double fadeOut) in pieces)
             {

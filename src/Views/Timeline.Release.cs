@@ -49,12 +49,12 @@ public sealed partial class Timeline : Control
         // stays NaN when nothing is near.
         double best = double.NaN, line = double.NaN, away = reach;
 
-        void Offer(double target, double name)
+        void Offer(double target, double offset)
         {
-            // Name is the offset of the edge being placed from the piece's start, so the candidate
-            // start is target - name; with a piece 4s long and a line at 10s, the end edge puts
+            // Offset is how far the edge being placed lies from the piece's start, so the candidate
+            // start is target - offset; with a piece 4s long and a line at 10s, the end edge puts
             // the start at 6.
-            double distance = Math.Abs(target - name - at);
+            double distance = Math.Abs(target - offset - at);
             // Using "greater than" rather than "at least" lets a later candidate at the same
             // distance replace an earlier one, so ties go to whatever is offered last.
             if (distance > away)
@@ -64,7 +64,7 @@ public sealed partial class Timeline : Control
 
             // The returned value is the piece's start, while the line recorded is the place it
             // touches, which differs for the end edge of a body.
-            best = target - name;
+            best = target - offset;
             line = target;
             away = distance;
         }
@@ -72,46 +72,46 @@ public sealed partial class Timeline : Control
         // The piece ahead of the one being carried, which is the one that has
         // not moved yet. Its place once it has is under construction, so a line
         // set upon it by this same gesture would forbid the very joint it makes.
-        int held_was = _pieces.IndexOf(held);
+        int heldIndex = _pieces.IndexOf(held);
         // The carried run is skipped below: with magnetism, every piece from the held one up to
         // JoinedAfter moves with it, so their current places are not yet final and would snap the
         // gesture onto itself.
-        int carried_from = Magnetic(held) && held_was >= 0 ? JoinedAfter(held_was) : held_was + 1;
+        int carriedEnd = Magnetic(held) && heldIndex >= 0 ? JoinedAfter(heldIndex) : heldIndex + 1;
 
         // The start edge first and the end edge second, over every other piece
         // lying in the same column, so when two lines want the same place the
         // start's name is the one written down.
-        foreach (double name in what == SnapFor.Body ? new[] { 0d, held.Length } : new[] { 0d })
+        foreach (double offset in what == SnapFor.Body ? new[] { 0d, held.Length } : new[] { 0d })
         {
             for (int index = 0; index < _pieces.Count; index++)
             {
                 // Skip the held piece and, when magnetic, the pieces it carries; an unmagnetic
-                // drag skips only the held piece, since carried_from is then one past it.
-                if (index == held_was
-                    || (index >= held_was && index < carried_from))
+                // drag skips only the held piece, since carriedEnd is then one past it.
+                if (index == heldIndex
+                    || (index >= heldIndex && index < carriedEnd))
                 {
                     continue;
                 }
 
-                Offer(_pieces[index].At, name);
-                Offer(_pieces[index].End, name);
+                Offer(_pieces[index].At, offset);
+                Offer(_pieces[index].End, offset);
             }
 
             foreach (Piece other in _lines.Where(other => !ReferenceEquals(other, _line)).SelectMany(other => other.Pieces))
             {
-                Offer(other.At, name);
-                Offer(other.End, name);
+                Offer(other.At, offset);
+                Offer(other.End, offset);
             }
 
             // A position has no far edge of its own, and sliding one along the row
             // brings nothing with it: so it takes the word.
             if (what == SnapFor.Body)
             {
-                Offer(_position, name);
+                Offer(_position, offset);
             }
 
             // The start of the timeline.
-            Offer(0, name);
+            Offer(0, offset);
         }
 
         // Where the film stops: a kept shot does not meet its own still, and
@@ -120,22 +120,22 @@ public sealed partial class Timeline : Control
         {
             // Marks are only usable inside the segment the piece was cut from, between its own In
             // or Out and the segment's far end.
-            var (still_from, still_to) = SegmentOf(held);
-            foreach (double not in _marks.Concat(_events.Select(moment => moment.Seconds)))
+            var (segmentFrom, segmentTo) = SegmentOf(held);
+            foreach (double mark in _marks.Concat(_events.Select(moment => moment.Seconds)))
             {
                 // For the end, a mark between In and the segment's end is mapped onto the timeline
                 // through the speed: at 2x, a mark 6s after In lands 3s after the piece's start.
-                if (what == SnapFor.End && not >= held.In && not <= still_to)
+                if (what == SnapFor.End && mark >= held.In && mark <= segmentTo)
                 {
-                    // Name is zero here because the value offered is already the piece's start or
+                    // Offset is zero here because the value offered is already the piece's start or
                     // end on the timeline.
-                    Offer(held.At + (not - held.In) / held.Speed, 0);
+                    Offer(held.At + (mark - held.In) / held.Speed, 0);
                 }
-                else if (what == SnapFor.Start && not >= still_from && not <= held.Out)
+                else if (what == SnapFor.Start && mark >= segmentFrom && mark <= held.Out)
                 {
                     // For the start, the mark is measured back from Out, so the end of the piece
                     // stays put while the start moves.
-                    Offer(held.End - (held.Out - not) / held.Speed, 0);
+                    Offer(held.End - (held.Out - mark) / held.Speed, 0);
                 }
             }
         }
@@ -901,15 +901,15 @@ public sealed partial class Timeline : Control
         {
             // Unzoomed, the left edge is never let past zero, and the kept end moves by the same
             // amount so the span stays the same width.
-            double keep_from = Math.Min(0, _wholeFrom + shifted);
+            double wholeFrom = Math.Min(0, _wholeFrom + shifted);
             if (_keptTo > 0)
             {
-                _keptTo += keep_from - _wholeFrom;
+                _keptTo += wholeFrom - _wholeFrom;
             }
 
             // The shift recorded is the one applied after clamping, not the one asked for.
-            _filmShift += keep_from - _wholeFrom;
-            _wholeFrom = keep_from;
+            _filmShift += wholeFrom - _wholeFrom;
+            _wholeFrom = wholeFrom;
         }
 
         // What moves with the film is a position that was placed against what the film
@@ -975,13 +975,13 @@ public sealed partial class Timeline : Control
         double l = X(at.from);
         double r = X(at.to);
         // Clipped to the track, and skipped when less than one pixel of it shows.
-        double showing_x = Math.Max(l, track.X), showing_r = Math.Min(r, track.Right);
-        if (showing_r - showing_x < 1)
+        double showingLeft = Math.Max(l, track.X), showingRight = Math.Min(r, track.Right);
+        if (showingRight - showingLeft < 1)
         {
             return;
         }
 
-        Rect showing = new(showing_x, track.Y, showing_r - showing_x, track.Height);
+        Rect showing = new(showingLeft, track.Y, showingRight - showingLeft, track.Height);
         int row = _pieces.IndexOf(of);
 
         using var clip = context.PushClip(showing);
@@ -1006,9 +1006,9 @@ public sealed partial class Timeline : Control
 
             // What separates a lane from the film above it, as well as from the
             // one below: even where the film above has no lanes.
-            context.DrawRectangle(new SolidColorBrush(Colors.Black, 0.5), null, new(showing_x, strip.Y, showing_r - showing_x, 1));
+            context.DrawRectangle(new SolidColorBrush(Colors.Black, 0.5), null, new(showingLeft, strip.Y, showingRight - showingLeft, 1));
             Rect inside = new(strip.X, strip.Y + 3, strip.Width, Math.Max(strip.Height - 3, 1));
-            DrawFilledWave(context, _lanes[i], between, inside, showing_x, showing_r, l, 1, new SolidColorBrush(Ink, 0.34), 1.5);
+            DrawFilledWave(context, _lanes[i], between, inside, showingLeft, showingRight, l, 1, new SolidColorBrush(Ink, 0.34), 1.5);
         }
 
         // Over the lanes and under the grid, so the grid still gives away which
@@ -1177,8 +1177,8 @@ public sealed partial class Timeline : Control
         double x = Math.Round(block.X - width / 2);
         // Beside another shot the colour has to belong to the strip for the two films
         // to read apart; shades of grey are still shades of it.
-        Color wall = Dark ? Color.FromRgb(12, 12, 12) : Color.FromRgb(213, 213, 213);
-        context.DrawRectangle(new SolidColorBrush(wall, 1), null, new(x, block.Y, width, block.Height));
+        Color colour = Dark ? Color.FromRgb(12, 12, 12) : Color.FromRgb(213, 213, 213);
+        context.DrawRectangle(new SolidColorBrush(colour, 1), null, new(x, block.Y, width, block.Height));
     }
 
     /// <summary>

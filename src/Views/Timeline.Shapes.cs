@@ -54,7 +54,7 @@ public sealed partial class Timeline : Control
                     unplaced.Add(piece);
                     // A piece never laid in this shape keeps its present place, carried from the
                     // old frame into the new one rather than left where it was.
-                    if (piece.Place is { } held1) piece.Place = Carried(held1, old, fit);
+                    if (piece.Place is { } place) piece.Place = Carried(place, old, fit);
                 }
                 piece.Shaped = shaped;
 
@@ -236,14 +236,14 @@ public sealed partial class Timeline : Control
         {
             // Each copy plays only its own take, on its own lane.
             var levels = heard.Select((level, other) => other == lane ? level : 0).ToArray();
-            var index2 = _lines.IndexOf(at);
-            var under = index2 > 0 ? _lines[index2 - 1] : null;
+            var row = _lines.IndexOf(at);
+            var under = row > 0 ? _lines[row - 1] : null;
             // The row under the current one is reused only when it holds nothing but sound and the
             // clip's span can be cleared on it; otherwise a new row is made.
             var take = under?.Pieces.All(other => other.Sound) == true
                 && On(under, () => Clear(video.At, video.Length, null));
             PlacePieces(video.At, new[] { sound with { Levels = levels, Lane = lane } },
-                take ? index2 - 1 : index2, !take);
+                take ? row - 1 : row, !take);
             // PlacePieces leaves the new copy in _picked; each copy is tied to the picture clip,
             // and the next lane goes relative to the row it landed on.
             if (_picked is { } copy)
@@ -271,7 +271,7 @@ public sealed partial class Timeline : Control
         // While trimming, a picked picture clip wins over whatever is under the playhead.
         if (_trimming && _picked is { Sound: false } held && SpotOf(held) is { } spot) return spot;
         var main = BaseIndex;
-        if (SpotAt(main, at) is { } base1) return base1;
+        if (SpotAt(main, at) is { } onMain) return onMain;
         var end = Enumerable.Range(0, _lines.Count).SelectMany(track => Pieces(track)
             .Select((piece, index) => (track, index, piece)))
             .Where(one => !one.piece.Sound).Select(one => one.piece.End).DefaultIfEmpty(0).Max();
