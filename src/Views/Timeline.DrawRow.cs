@@ -40,7 +40,7 @@ public sealed partial class Timeline : Control
         var drawn = Drawn();
         // Only the clip held by a move drag on this very line is set aside; every other line draws
         // all its clips in order.
-        var dragged = _dragging == Dragging.Move && (object)_line == _dragLine ? HeldIndex : -1;
+        var dragged = _dragging == Dragging.Move && _line == _dragLine ? HeldIndex : -1;
         var slotting = dragged >= 0 && !Loose && !double.IsNaN(_carryAt);
         // One pixel of slack on each side keeps the 2-pixel outlines and the edge strokes from
         // being clipped off.
@@ -143,7 +143,7 @@ public sealed partial class Timeline : Control
     {
         var track = Track;
         var drawn = Drawn();
-        var dragged = _dragging == Dragging.Move && (object)_line == _dragLine ? HeldIndex : -1;
+        var dragged = _dragging == Dragging.Move && _line == _dragLine ? HeldIndex : -1;
         // Slotting means the moved clip floats at the carried position while its old place shows
         // as a dashed slot; it needs a move drag on this line, the clip not loose, and a carried
         // position that is not NaN.
