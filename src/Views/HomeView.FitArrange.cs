@@ -16,25 +16,25 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
 {
     private sealed partial class Fit : Panel, SideRow.IRow
     {
-        private double Inner => (_size.Inner - 3 * _size.Item3) / 2;
+        private double Inner => (_size.Wide - 3 * _size.Third) / 2;
 
-        private bool Tall(Control child) => Across(child) < _size.Inner - 0.5;
+        private bool Tall(Control child) => Across(child) < _size.Wide - 0.5;
 
         private bool IsTall(List<Control> mine, int at) => at >= mine.Count ? TallAt?.Invoke(at) ?? false : Tall(mine[at]);
 
         protected override Size ArrangeOverride(Size final)
         {
-            // Gap spreads the room left after _count columns of _size.Inner evenly between them and
+            // Gap spreads the room left after _count columns of _size.Wide evenly between them and
             // never goes negative; with room 400, three columns of 120 it is 20.
-            double gap = _count > 1 ? Math.Max(0, (_room - _count * _size.Inner) / (_count - 1)) : 0;
+            double gap = _count > 1 ? Math.Max(0, (_room - _count * _size.Wide) / (_count - 1)) : 0;
 
             // With one column or none there is no space to share, so a fixed gap of 12 sets Step.
             if (_count <= 1) gap = 12;
 
             double scale = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
-            double left(int slot) => ColumnAt(slot / 3, _count, _size.Inner, _room, scale) + ThirdAt(slot % 3, _size.Inner, _size.Item3, scale);
+            double left(int slot) => ColumnAt(slot / 3, _count, _size.Wide, _room, scale) + ThirdAt(slot % 3, _size.Wide, _size.Third, scale);
             var before = (Extent, Step);
-            Step = _size.Inner + gap;
+            Step = _size.Wide + gap;
             Gap = gap;
 
             Extent = _shown == 0 ? 0 : Mine.Take(_shown).Select((child, index) => left(_slots[index]) + Across(child)).Max();

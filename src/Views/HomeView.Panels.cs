@@ -481,7 +481,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
     /// </summary>
     private sealed partial class Fit : Panel, SideRow.IRow
     {
-        private (double Side, double Inner, double Third) _size = (-1, -1, -1);
+        private (double Tall, double Wide, double Third) _size = (-1, -1, -1);
         private double _room;
         private int _count;
 
@@ -530,24 +530,24 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             var scale = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
             var grid = SessionsGrid;
             // An unbounded width is taken as 1000 for both the columns and the room.
-            var (side, inner, _, count) = Columns(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid);
+            var (tall, wide, _, count) = Columns(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid);
             _room = Laid(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid).Item3;
-            double third = Third(inner, scale);
+            double third = Third(wide, scale);
             // The state before this pass is captured so arrange is requested only when something
             // placement depends on actually changed.
             var before = (_shown, _left, _moreWide, _moreAt, _moreSpan, _size, _count);
             _count = count;
-            if (_size != (side, inner, third))
+            if (_size != (tall, wide, third))
             {
                 // The cells that resize with the grid are told the new
                 // measures and remember the width they chose.
-                _size = (side, inner, third);
+                _size = (tall, wide, third);
                 foreach (var child in children)
                     if (Resizes.TryGetValue(child, out var resize))
-                        _across[child] = resize(side, inner, third);
+                        _across[child] = resize(tall, wide, third);
                 if (_more.Content is Control shownMore && Resizes.TryGetValue(shownMore, out var resizeMore))
-                    resizeMore(side, inner, third);
-                Sized?.Invoke(side);
+                    resizeMore(tall, wide, third);
+                Sized?.Invoke(tall);
             }
             foreach (var child in children)
                 child.Measure(Size.Infinity);
@@ -561,7 +561,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             {
                 _left = left;
                 var old = _more.Content as Control;
-                _more.Content = left > 0 ? More?.Invoke(left, side) : null;
+                _more.Content = left > 0 ? More?.Invoke(left, tall) : null;
                 _more.IsVisible = left > 0;
                 if (old is not null)
                 {
@@ -578,8 +578,8 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
                 InvalidateArrange();
             double tallest = children.Take(shown).Select(child => child.DesiredSize.Height).DefaultIfEmpty(0).Max();
             if (left > 0) tallest = Math.Max(tallest, _more.DesiredSize.Height);
-            // The height is at least one side, so an empty grid still keeps a row's height.
-            return new Size(double.IsFinite(available.Width) ? available.Width : inner * count, Math.Max(tallest, side));
+            // The height is at least one tile's, so an empty grid still keeps a row's height.
+            return new Size(double.IsFinite(available.Width) ? available.Width : wide * count, Math.Max(tallest, tall));
         }
 
         /// <summary>

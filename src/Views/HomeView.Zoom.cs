@@ -278,13 +278,13 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
     /// </summary>
     static int TileRead(Columned grid) => grid.Least <= 340 ? 640 : 960;
 
-    static (double Wide, double Tall, double Gap, int Count) Columns(double room, double scale, Columned grid)
+    static (double Tall, double Wide, double Gap, int Count) Columns(double room, double scale, Columned grid)
     {
         var (count, wide, gap) = Laid(room, scale, grid);
         // The spare space is shared evenly between the count - 1 gaps. A single column has no gap,
         // so it falls back to 12.
         var gapGiven = count > 1 ? (gap - count * wide) / (count - 1) : 12;
-        // The first value is the width at 16:9, rounded. For example, 320 gives 180.
+        // The first value is the height at 16:9 of the width, rounded. For example, 320 gives 180.
         return (Math.Round(wide * 9 / 16), wide, gapGiven, count);
     }
 
