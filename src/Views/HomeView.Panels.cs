@@ -531,7 +531,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
             var grid = SessionsGrid;
             // An unbounded width is taken as 1000 for both the columns and the room.
             var (tall, wide, _, count) = Columns(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid);
-            _room = Laid(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid).Item3;
+            _room = Laid(double.IsFinite(available.Width) ? available.Width : 1000, scale, grid).Used;
             double third = Third(wide, scale);
             // The state before this pass is captured so arrange is requested only when something
             // placement depends on actually changed.

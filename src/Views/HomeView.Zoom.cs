@@ -280,15 +280,15 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
 
     static (double Tall, double Wide, double Gap, int Count) Columns(double room, double scale, Columned grid)
     {
-        var (count, wide, gap) = Laid(room, scale, grid);
+        var (count, wide, used) = Laid(room, scale, grid);
         // The spare space is shared evenly between the count - 1 gaps. A single column has no gap,
         // so it falls back to 12.
-        var gapGiven = count > 1 ? (gap - count * wide) / (count - 1) : 12;
+        var gapGiven = count > 1 ? (used - count * wide) / (count - 1) : 12;
         // The first value is the height at 16:9 of the width, rounded. For example, 320 gives 180.
         return (Math.Round(wide * 9 / 16), wide, gapGiven, count);
     }
 
-    static (int Count, double Wide, double Gap) Laid(double room, double scale, Columned grid)
+    static (int Count, double Wide, double Used) Laid(double room, double scale, Columned grid)
     {
         // Room is snapped to whole device pixels first, so the column count does not flicker when
         // a width falls between two pixels.
