@@ -18,7 +18,7 @@ namespace Garmeza.Gui.Views;
 public static partial class PlayRows
 {
     // A long list's tail: shown folded behind a "rest" slot, opened in place and folded back again.
-    private sealed partial class bfl
+    private sealed partial class FoldScope
     {
         internal void OnFoldExited(object? sender, PointerEventArgs e)
         {
@@ -36,9 +36,9 @@ public static partial class PlayRows
             frame.IsVisible = false;
             panel.Children.Remove(restSlot);
             panel.Children.Add(foldSlot);
-            // Everything past the first most files goes in ahead of the fold slot; okr decides how
+            // Everything past the first most files goes in ahead of the fold slot; Show decides how
             // it is batched.
-            okr(files.Skip(most).ToList(), foldSlot);
+            Show(files.Skip(most).ToList(), foldSlot);
             opened?.Invoke(true);
             // Focus moves only if the rest slot had it; the bounds check covers a panel that ended
             // up shorter than the saved index.
@@ -119,7 +119,7 @@ public static partial class PlayRows
         public Control before;
         public Control kept;
         public List<SavedFile> some;
-        public bfl owner;
+        public FoldScope owner;
 
         /// <summary>
         /// Each pass adds up to 48 files from index from and queues the next pass. With 130 files
@@ -138,7 +138,7 @@ public static partial class PlayRows
                     return;
                 }
                 // New rows go in before the anchor control.
-                owner.okq(some.Skip(from).Take(48), before);
+                owner.ShowFirst(some.Skip(from).Take(48), before);
                 if (from + 48 < some.Count)
                 {
                     Next(from + 48);
