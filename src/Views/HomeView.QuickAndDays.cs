@@ -85,7 +85,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         Choose(chosen);
     }
 
-    /// <summary>The slot a dragged chip lands in: the one whose centre lies nearest to where the&#13;
+    /// <summary>The slot a dragged chip lands in: the one whose centre lies nearest to where the
     /// chip's own centre was moved, its own slot where none is nearer.</summary>
     public static int DropIndex(IReadOnlyList<Rect> slots, int from, double dx, double dy)
     {
@@ -208,8 +208,8 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         _dayHands = hands;
         _dayCancel = cancel;
         _tileWordsLearned = false;
-        // The tiles the page stood when it was put aside keep the size they stood at, so the arriving&#13;
-        // page can draw them in place.&#13;
+        // The tiles the page stood when it was put aside keep the size they stood at, so the arriving
+        // page can draw them in place.
         var earlier = new Dictionary<(string Game, DateTime Start), (double Wide, double Tall)>();
         // Keys are game and start time, so the sizes survive the new slot objects built below.
         foreach (var one in _dayGrids.SelectMany(columns => columns.Children).OfType<TileSlot>()
@@ -267,7 +267,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         return (groups, runs.Select(run => (run, 0)).ToList());
     }
 
-    /// <summary>Builds the tiles near the visible part of the present grid and lets go of those far from it,&#13;
+    /// <summary>Builds the tiles near the visible part of the present grid and lets go of those far from it,
     /// whenever the grid is measured into place.</summary>
     private void RealizeDays()
     {
@@ -293,7 +293,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
                 {
                     one.LastWide = built.Bounds.Width;
                     one.LastTall = built.Bounds.Height;
-                    // The first time a built tile is measured, learn what its words cost beyond the&#13;
+                    // The first time a built tile is measured, learn what its words cost beyond the
                     // 16:9 picture, and re-measure the tiles not yet built where that figure changed.
                     if (!_tileWordsLearned)
                     {
@@ -367,7 +367,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         // reading.
         if (picture.Near) return;
         picture.Near = true;
-        // Linked to the grid's own cancellation, so a grid put aside stops the reading too.&#13;
+        // Linked to the grid's own cancellation, so a grid put aside stops the reading too.
         var reading = CancellationTokenSource.CreateLinkedTokenSource(_dayCancel);
         picture.Reading = reading;
         (Bitmap? frame, double Focus) picked;
