@@ -1200,7 +1200,7 @@ public static partial class MatchPanel
         // bare cell, or one whose rim is not a solid colour, lights in the secondary text colour.
         var lit = cell.Child is not null && rest is ISolidColorBrush solid
             ? new SolidColorBrush(solid.Color)
-            : (IBrush)Palette.TextSecondary;
+            : Palette.TextSecondary;
         cell.PointerEntered += (_, _) => cell.BorderBrush = lit;
         cell.PointerExited += (_, _) => cell.BorderBrush = rest;
         cell.GotFocus += (_, _) => cell.BorderBrush = lit;

@@ -459,8 +459,8 @@ public static class MatchSheet
             // Over the art in the dark theme the words carry their own light ink; otherwise
             // the page's own.
             var plated = on && !light;
-            var ink = plated ? (IBrush)Palette.White : Primary;
-            var soft = plated ? (IBrush)new SolidColorBrush(Color.FromArgb(0xC8, 0xEB, 0xEB, 0xEB)) : Faint;
+            var ink = plated ? Palette.White : Primary;
+            var soft = plated ? new SolidColorBrush(Color.FromArgb(0xC8, 0xEB, 0xEB, 0xEB)) : Faint;
 
             // A coloured result keeps its colour on the dark plate, and is adjusted for the ground
             // elsewhere.

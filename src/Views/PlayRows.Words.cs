@@ -282,7 +282,7 @@ public static partial class PlayRows
     static TextBlock Words(string text, double size, FontWeight weight, IBrush brush = null, Display.Kind? kind = null)
     {
         var line = kind is { } letters && Display.Capitals(letters)
-            ? (TextBlock)new CapsText()
+            ? new CapsText()
             : new TextBlock();
         line.Text = text;
         line.FontSize = size;
