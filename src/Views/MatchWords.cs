@@ -60,12 +60,12 @@ public static class MatchWords
             ? Crown() : null;
         // Stacking is split by layout: tall cards stack figures under the result, others put the
         // mode inline beside it.
-        var words_ = new Lines(result, figures, modeChip, words, comfortable, stacked && comfortable, score, crown, stacked && !comfortable)
+        var lines = new Lines(result, figures, modeChip, words, comfortable, stacked && comfortable, score, crown, stacked && !comfortable)
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
         var holder = new Panel { MinHeight = 26 };
-        holder.Children.Add(words_);
+        holder.Children.Add(lines);
         var band = Frost.Band(holder, new Frost(art), HomePieces.BandRoom);
         // The band takes pointer input only when a crown exists, so the crown's tooltip can be
         // reached.
@@ -141,39 +141,39 @@ public static class MatchWords
             Fit(_score, Display.Size(_words));
             _score?.Measure(open);
 
-            double rooted = Across(_result, _result.Text ?? "", _words);
-            double pilot = _figures is null ? 0 : Across(_figures, _figures.Text ?? "", Beside);
+            double resultWide = Across(_result, _result.Text ?? "", _words);
+            double figuresWide = _figures is null ? 0 : Across(_figures, _figures.Text ?? "", Beside);
 
             // The foot row is used only when the mode at the smallest size (9) plus the figures
             // fits the width.
             _low = _figures is not null && !_stacked && !_widest && _mode is not null && !_inline
-                && (double.IsInfinity(width) || Across(_mode, _mode.Text ?? "", 9) + 5 + pilot <= width);
+                && (double.IsInfinity(width) || Across(_mode, _mode.Text ?? "", 9) + 5 + figuresWide <= width);
 
             // Figures drop to their own line when stacking is asked for, or when result, score and
             // figures overflow the width; the tall layout tests against the widest possible result
             // so all cards split alike.
             _apart = _figures is not null && !_low && (_stacked || !double.IsInfinity(width)
-                && (_widest ? Widest() : rooted + Wide(_score) + 5 + pilot) > width);
+                && (_widest ? Widest() : resultWide + Wide(_score) + 5 + figuresWide) > width);
 
-            double live = _words;
+            double resultSize = _words;
 
             // In a stacked tall card, the font shrinks in proportion to fit the widest line,
             // rounded down to a half step and never under 9; e.g. 16 at 200 wide with 250 needed
             // gives 12.5.
             if (_stacked && _widest && !double.IsInfinity(width))
             {
-                double widest_ = System.Math.Max(rooted, _figures is null ? 0 : Across(_figures, _figures.Text ?? "", _words));
-                if (widest_ > width && widest_ > 0)
-                    live = System.Math.Max(9, Half(_words * width / widest_));
+                double widest = System.Math.Max(resultWide, _figures is null ? 0 : Across(_figures, _figures.Text ?? "", _words));
+                if (widest > width && widest > 0)
+                    resultSize = System.Math.Max(9, Half(_words * width / widest));
             }
 
-            Set(_result, Display.Size(live));
+            Set(_result, Display.Size(resultSize));
             // Figures on their own line match the result size; sharing the line they use the
             // smaller size.
-            double kept = _figures is null || _apart ? live : Beside;
-            Set(_figures, Display.Size(kept));
+            double figuresSize = _figures is null || _apart ? resultSize : Beside;
+            Set(_figures, Display.Size(figuresSize));
 
-            Fit(_crown, Display.Size(kept));
+            Fit(_crown, Display.Size(figuresSize));
             _crown?.Measure(open);
             _figures?.Measure(open);
 
@@ -181,9 +181,9 @@ public static class MatchWords
             // The crown shows only if it fits after the line it sits on; it is always shown when
             // the width is unbounded.
             _crowned = _crown is not null && (double.IsInfinity(width) || (_apart
-                ? _figures!.DesiredSize.Width : (_low ? Across(_mode!, _mode!.Text ?? "", kept) : rooted + Wide(_score)) + used) + Wide(_crown) <= width);
+                ? _figures!.DesiredSize.Width : (_low ? Across(_mode!, _mode!.Text ?? "", figuresSize) : resultWide + Wide(_score)) + used) + Wide(_crown) <= width);
             // On the foot row the mode gets what the figures and crown leave.
-            double set = double.IsInfinity(width) || !_low ? width : System.Math.Max(0, width - used - Crowned);
+            double modeRoom = double.IsInfinity(width) || !_low ? width : System.Math.Max(0, width - used - Crowned);
 
             if (_inline)
             {
@@ -192,20 +192,20 @@ public static class MatchWords
             }
             else if (_mode is not null)
             {
-                double wrote = Across(_mode, _mode.Text ?? "", kept);
+                double modeWide = Across(_mode, _mode.Text ?? "", figuresSize);
                 // A mode too wide for its room shrinks by the same rule as above, floor 9 in half
                 // steps.
-                Set(_mode, !double.IsInfinity(set) && wrote > set
-                    ? System.Math.Max(9, Half(kept * set / wrote)) : kept);
+                Set(_mode, !double.IsInfinity(modeRoom) && modeWide > modeRoom
+                    ? System.Math.Max(9, Half(figuresSize * modeRoom / modeWide)) : figuresSize);
             }
 
             // The inline mode shows only on a single row that still fits it with its 10 and 6
             // gaps.
-            _moded = _inline && !_apart && (double.IsInfinity(width) || rooted + Wide(_score) + 10 + _mode!.DesiredSize.Width + 6 + used + Crowned <= width);
+            _moded = _inline && !_apart && (double.IsInfinity(width) || resultWide + Wide(_score) + 10 + _mode!.DesiredSize.Width + 6 + used + Crowned <= width);
 
             _result.Measure(new Size(double.IsInfinity(width) ? width : System.Math.Max(0, width - (_low ? 0 : used) - Wide(_score)), double.PositiveInfinity));
             if (!_inline)
-                _mode?.Measure(new Size(set, double.PositiveInfinity));
+                _mode?.Measure(new Size(modeRoom, double.PositiveInfinity));
 
             // Foot-row height is the result plus the taller of mode and figures after baseline
             // alignment.
@@ -216,12 +216,12 @@ public static class MatchWords
                     ? System.Math.Max(_result.DesiredSize.Width + Wide(_score), _mode!.DesiredSize.Width + used + Crowned) : width,
                     _result.DesiredSize.Height + fall);
             }
-            double dim = !_apart ? System.Math.Max(_result.DesiredSize.Height, _figures?.DesiredSize.Height ?? 0)
+            double tall = !_apart ? System.Math.Max(_result.DesiredSize.Height, _figures?.DesiredSize.Height ?? 0)
                 : _result.DesiredSize.Height + _figures!.DesiredSize.Height;
             // Unbounded width reports the widest of the rows, counting the crown and inline mode
             // only where they sit.
-            double had = !double.IsInfinity(width) ? width : System.Math.Max(System.Math.Max(_result.DesiredSize.Width + Wide(_score) + used + (_apart ? 0 : Crowned) + (_moded ? 10 + _mode!.DesiredSize.Width + 6 : 0), (_figures?.DesiredSize.Width ?? 0) + (_apart ? Crowned : 0)), _inline ? 0 : _mode?.DesiredSize.Width ?? 0);
-            return new Size(had, dim + (_inline ? 0 : _mode?.DesiredSize.Height ?? 0));
+            double wide = !double.IsInfinity(width) ? width : System.Math.Max(System.Math.Max(_result.DesiredSize.Width + Wide(_score) + used + (_apart ? 0 : Crowned) + (_moded ? 10 + _mode!.DesiredSize.Width + 6 : 0), (_figures?.DesiredSize.Width ?? 0) + (_apart ? Crowned : 0)), _inline ? 0 : _mode?.DesiredSize.Width ?? 0);
+            return new Size(wide, tall + (_inline ? 0 : _mode?.DesiredSize.Height ?? 0));
         }
 
         protected override Size ArrangeOverride(Size final)
@@ -229,7 +229,7 @@ public static class MatchWords
             // The result takes what it needs, never more than what is left.
             double Said(double most) => System.Math.Min(most, _result.DesiredSize.Width);
             var w = _result.DesiredSize;
-            var pilot = _figures is null ? default : _figures.DesiredSize;
+            var figures = _figures is null ? default : _figures.DesiredSize;
             if (_crown is not null)
             {
                 // The crown is always arranged but hidden and inert when it did not fit, so
@@ -241,57 +241,57 @@ public static class MatchWords
             if (_low)
             {
                 double tall = w.Height;
-                double nous = Said(System.Math.Max(0, final.Width - Wide(_score)));
-                _result.Arrange(new Rect(0, 0, nous, w.Height));
+                double resultWide = Said(System.Math.Max(0, final.Width - Wide(_score)));
+                _result.Arrange(new Rect(0, 0, resultWide, w.Height));
                 if (_score is not null)
-                    Centre(_score, nous + 6, 0, w.Height);
+                    Centre(_score, resultWide + 6, 0, w.Height);
                 var (up, down, _) = Foot();
-                double al = final.Width - pilot.Width;
-                _figures!.Arrange(new Rect(al, tall + down, pilot.Width, pilot.Height));
+                double figuresLeft = final.Width - figures.Width;
+                _figures!.Arrange(new Rect(figuresLeft, tall + down, figures.Width, figures.Height));
                 if (_crowned)
-                    Centre(_crown!, al - Wide(_crown), tall + down, pilot.Height);
+                    Centre(_crown!, figuresLeft - Wide(_crown), tall + down, figures.Height);
                 _mode!.Arrange(new Rect(0, tall + up, _mode.DesiredSize.Width, _mode.DesiredSize.Height));
                 return final;
             }
 
-            double trod;
+            double linesTall;
             if (_apart)
             {
-                double the = Said(System.Math.Max(0, final.Width - Wide(_score)));
-                _result.Arrange(new Rect(0, 0, the, w.Height));
+                double resultWide = Said(System.Math.Max(0, final.Width - Wide(_score)));
+                _result.Arrange(new Rect(0, 0, resultWide, w.Height));
                 if (_score is not null)
-                    Centre(_score, the + 6, 0, w.Height);
-                double paid = System.Math.Min(pilot.Width, System.Math.Max(0, final.Width - Crowned));
-                _figures!.Arrange(new Rect(0, w.Height, paid, pilot.Height));
+                    Centre(_score, resultWide + 6, 0, w.Height);
+                double figuresWide = System.Math.Min(figures.Width, System.Math.Max(0, final.Width - Crowned));
+                _figures!.Arrange(new Rect(0, w.Height, figuresWide, figures.Height));
                 if (_crowned)
-                    Centre(_crown!, paid + 6, w.Height, pilot.Height);
-                trod = w.Height + pilot.Height;
+                    Centre(_crown!, figuresWide + 6, w.Height, figures.Height);
+                linesTall = w.Height + figures.Height;
             }
             else
             {
-                trod = System.Math.Max(w.Height, pilot.Height);
-                double wide = _figures is null ? 0 : pilot.Width + 5;
-                double tail = Said(System.Math.Max(0, final.Width - wide - Crowned - Wide(_score)));
-                _result.Arrange(new Rect(0, trod - w.Height, tail, w.Height));
+                linesTall = System.Math.Max(w.Height, figures.Height);
+                double wide = _figures is null ? 0 : figures.Width + 5;
+                double resultWide = Said(System.Math.Max(0, final.Width - wide - Crowned - Wide(_score)));
+                _result.Arrange(new Rect(0, linesTall - w.Height, resultWide, w.Height));
                 if (_score is not null)
-                    Centre(_score, tail + 6, trod - w.Height, w.Height);
+                    Centre(_score, resultWide + 6, linesTall - w.Height, w.Height);
                 if (_inline)
                 {
                     var seen = _mode!.DesiredSize;
                     _mode.Opacity = _moded ? 0.78 : 0;
                     // Aligns the inline mode's baseline with the result's despite their different
                     // sizes.
-                    double nacht = trod - w.Height + Base(_result) - Base(_mode);
-                    _mode.Arrange(_moded ? new Rect(tail + Wide(_score) + 10, nacht, seen.Width, seen.Height) : default);
+                    double modeTop = linesTall - w.Height + Base(_result) - Base(_mode);
+                    _mode.Arrange(_moded ? new Rect(resultWide + Wide(_score) + 10, modeTop, seen.Width, seen.Height) : default);
                 }
 
                 if (_figures is not null)
                 {
-                    double at = final.Width - pilot.Width;
-                    double foot = trod - pilot.Height;
-                    _figures.Arrange(new Rect(at, foot, pilot.Width, pilot.Height));
+                    double at = final.Width - figures.Width;
+                    double foot = linesTall - figures.Height;
+                    _figures.Arrange(new Rect(at, foot, figures.Width, figures.Height));
                     if (_crowned)
-                        Centre(_crown!, at - Wide(_crown), foot, pilot.Height);
+                        Centre(_crown!, at - Wide(_crown), foot, figures.Height);
                 }
             }
             // An inline mode has no room once figures split off, so it is hidden.
@@ -300,7 +300,7 @@ public static class MatchWords
                 _mode!.Opacity = 0; _mode.Arrange(default);
             }
             else if (!_inline)
-                _mode?.Arrange(new Rect(0, trod, _apart ? final.Width : _mode.DesiredSize.Width, _mode.DesiredSize.Height));
+                _mode?.Arrange(new Rect(0, linesTall, _apart ? final.Width : _mode.DesiredSize.Width, _mode.DesiredSize.Height));
             return final;
         }
 
