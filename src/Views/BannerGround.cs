@@ -384,7 +384,7 @@ internal sealed class BannerGround : Control
         (int[] rows, float[] rowWeights) = Taps(last - first + 1, ih, local => down(first + local));
 
         // Every row of the picture is resampled across once here.
-        float[] wideden = new float[ih * wide * 4];
+        float[] widened = new float[ih * wide * 4];
         float[] pixels = picture.Pixels;
         for (int y = 0; y < ih; y++)
         {
@@ -397,7 +397,7 @@ internal sealed class BannerGround : Control
                     {
                         sum += weighted[x * 4 + band] * pixels[(y * iw + across[x * 4 + band]) * 4 + at];
                     }
-                    wideden[(y * wide + x) * 4 + at] = sum;
+                    widened[(y * wide + x) * 4 + at] = sum;
                 }
             }
         }
@@ -409,7 +409,7 @@ internal sealed class BannerGround : Control
             Last = last,
             Height = height,
             FromPixels = from,
-            Widened = wideden,
+            Widened = widened,
             Rows = rows,
             RowWeights = rowWeights,
         };

@@ -116,8 +116,8 @@ public static class DotaPictures
         int band = int.MaxValue;
         for (int i = start; i < end; i++) band = Math.Min(band, figure.Tops[i]);
         // A band of 0 or 1, or one with no opaque column, leaves the art at the high position.
-        double high2 = band is > 1 and < int.MaxValue ? Math.Max(high, room - band * scale) : high;
-        return new(left, high2, size, size);
+        double top = band is > 1 and < int.MaxValue ? Math.Max(high, room - band * scale) : high;
+        return new(left, top, size, size);
     }
 
     /// <summary>

@@ -163,9 +163,9 @@ public static partial class GameArt
                                                    // logos skip this source.
                                                    if (kind != Kind.Logo && OperatingSystem.IsWindows() && GogId(title, program) is { } gog && GogArt(gog, kind) is { } galaxy)
                                                        return (new Bitmap(galaxy), null);
-                                                   if (kind != Kind.Cover && program is not null && EaArt(program, kind) is { } picture2)
+                                                   if (kind != Kind.Cover && program is not null && EaArt(program, kind) is { } eaArt)
                                                    {
-                                                       var stored = new Bitmap(picture2);
+                                                       var stored = new Bitmap(eaArt);
                                                        return (kind == Kind.Logo ? Trimmed(stored) : stored, null);
                                                    }
                                                    if (kind == Kind.Cover && RiotGame(game, title, program) is { } riot
@@ -385,17 +385,17 @@ public static partial class GameArt
             // That is how "no logo" is detected.
             if (entry.Value.ValueKind != JsonValueKind.Object)
                 return null;
-            var kept2 = entry.Value;
+            var logo = entry.Value;
             // A file marked unpacked is stored beside the pack in the .unpacked folder instead of
             // inside the pack.
-            if (kept2.TryGetProperty("unpacked", out var spilled) && spilled.ValueKind == JsonValueKind.True)
+            if (logo.TryGetProperty("unpacked", out var spilled) && spilled.ValueKind == JsonValueKind.True)
             {
                 string spare = Path.Combine(asar + ".unpacked", "assets", entry.Name);
                 return File.Exists(spare) ? File.ReadAllText(spare) : null;
             }
             // In the index the offset is stored as a string. It is relative to the end of the
             // header.
-            if (!kept2.TryGetProperty("offset", out var at) || !kept2.TryGetProperty("size", out var size)
+            if (!logo.TryGetProperty("offset", out var at) || !logo.TryGetProperty("size", out var size)
                 || !long.TryParse(at.GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out long inside))
                 return null;
             int count = size.GetInt32();

@@ -197,17 +197,17 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         if (framed || icon != null)
         {
             // The banner runs the full width of the page, behind everything.
-            string art_ = hero != null ? store ? "store" : "own:" + own : champion != null ? "champion" : "icon";
+            string artKey = hero != null ? store ? "store" : "own:" + own : champion != null ? "champion" : "icon";
             // When the current banner already shows this same art, the new own picture is not
             // passed on, so it is released here. Store pictures are never disposed at this point.
-            if (_banner is { } b && b.Shows(shelf.Game, theme, champion, art, art_) && !store && hero != null)
+            if (_banner is { } b && b.Shows(shelf.Game, theme, champion, art, artKey) && !store && hero != null)
                 hero.Dispose(); // it keeps its own copy
             GameBanner made = _banner;
             // The banner is rebuilt only when game, theme, champion, logo use or art key differ.
             // Otherwise the existing one is kept and only re-arranged while returning to rest.
-            if (made == null || !made.Shows(shelf.Game, theme, champion, art, art_))
+            if (made == null || !made.Shows(shelf.Game, theme, champion, art, artKey))
             {
-                _banner = made = new GameBanner(shelf.Game, theme, hero, champion, framed ? null : icon, art, art_,
+                _banner = made = new GameBanner(shelf.Game, theme, hero, champion, framed ? null : icon, art, artKey,
                     1, 0, 0, 1.6, 240, true, 220, true);
                 // Once the banner knows its room, a framed page resizes its spacer and re-fixes
                 // the stops if settling. An unframed page just resets the reveal to zero.

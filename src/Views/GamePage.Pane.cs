@@ -186,12 +186,12 @@ public sealed partial class GamePage : UserControl, IHeaderTools, IDrawnLater, I
         // Example: at scale 1.5 a page of 801 is 1202 device pixels; with Room subtracted the
         // width is floored and the page centred in what is left, both divided back by 1.5.
         double s = LayoutHelper.GetLayoutScale(this);
-        double page1 = Math.Round(page * s);
+        double pagePixels = Math.Round(page * s);
         double avoid = open ? Math.Round(PaneOver.Room * s) : 0;
         double width = Math.Max(0, Math.Min(
             double.IsFinite(most) ? Math.Floor(most * s + 0.01) : double.PositiveInfinity,
-            page1 - avoid));
-        return (Math.Max(0, Math.Floor((page1 - avoid - width) / 2)) / s, width / s);
+            pagePixels - avoid));
+        return (Math.Max(0, Math.Floor((pagePixels - avoid - width) / 2)) / s, width / s);
     }
 
     (double X, double Width) Held() =>

@@ -184,8 +184,8 @@ public static class GamesParts
             if (w <= 0) {
                 return Color.FromRgb(30, 30, 30);
             }
-            var one2 = new Color(255, (byte)Math.Clamp(r / w, 0, 255), (byte)Math.Clamp(g / w, 0, 255), (byte)Math.Clamp(b / w, 0, 255));
-            var hsl = one2.ToHsl();
+            var averaged = new Color(255, (byte)Math.Clamp(r / w, 0, 255), (byte)Math.Clamp(g / w, 0, 255), (byte)Math.Clamp(b / w, 0, 255));
+            var hsl = averaged.ToHsl();
             return new HslColor(1, hsl.H, Math.Min(hsl.S, 0.4), lightness).ToRgb();
         } catch (Exception) {
             return Color.FromRgb(30, 30, 30);
@@ -369,10 +369,10 @@ public static class GamesParts
             // success the timer, or the Running pill taking its place, ends the hold.
             Hold(TimeSpan.FromSeconds(20));
 
-            var started_ = launch.Start();
-            if (!started_)
+            var launched = launch.Start();
+            if (!launched)
                 button.IsEnabled = true;
-            started?.Invoke(started_);
+            started?.Invoke(launched);
         };
         return button;
 

@@ -141,14 +141,14 @@ public static class MatchSheet
         var mine = me is not null && (ended.Length > 0 && match.Result != "remake" || !Idle(match, me));
         // Map art is only fetched for games whose map has its own art; the other games rely on the
         // splash or thumbnail.
-        var map2 = match.League || match.Rocket || match.Heroes ? null : match.Map;
+        var artMap = match.League || match.Rocket || match.Heroes ? null : match.Map;
         var champion = match.League && me is not null &&
             me.Key is { Length: > 0 } ? me.Key : null;
         var hero = match.Dota && me is not null &&
             me.Key is { Length: > 0 } ? me.Key : null;
         return Banner(
             face, title, ended.Length > 0 && !replay ? endedBrush : null, when,
-            scored ? Score(match) : null, mine ? Mine(match, me!) : null, picture, map2, corner, cancel,
+            scored ? Score(match) : null, mine ? Mine(match, me!) : null, picture, artMap, corner, cancel,
             across: across, champion: champion, splashFirst: splashFirst,
             facts: mine ? Facts(match, me!) : null, hero: hero, unders: stamps);
     }

@@ -204,8 +204,8 @@ public static partial class PlayRows
     static string Where(MatchSummary match, bool map = true, bool mode = true)
     {
         // League matches use their mode name whenever it is not empty.
-        if (match.League && MatchPanel.LeagueMode(match) is { Length: > 0 } mode2)
-            return mode2;
+        if (match.League && MatchPanel.LeagueMode(match) is { Length: > 0 } leagueMode)
+            return leagueMode;
         var text = MatchPanel.Where(match, map, mode);
         var cut = text.LastIndexOf(" · ", StringComparison.Ordinal);
         // When the match has a length, the last " · " part of the text is cut off, and with no

@@ -103,16 +103,16 @@ public static partial class PlayRows
             Clicked(face, () => hands.Play(row.Files[0], row.Files));
         }
         // Anything other than a Strip gets no "more" handling.
-        if (files is not Strip strip2) return face;
+        if (files is not Strip fileStrip) return face;
         // Rows that open elsewhere send "more" to the opener instead of expanding in place.
-        if (hands.Open is { } opens) { strip2.MorePressed += () => opens(row); return face; }
+        if (hands.Open is { } opens) { fileStrip.MorePressed += () => opens(row); return face; }
         var all = new GlideWrap { Margin = new Thickness(14, 10, 0, 0), IsVisible = false };
-        strip2.MorePressed += () =>
+        fileStrip.MorePressed += () =>
         {
             // The full list is filled once, on first use, with no limit on count.
-            if (all.Children.Count is 0) Fill(all, row.Files, hands, strip2.Cancel, int.MaxValue);
+            if (all.Children.Count is 0) Fill(all, row.Files, hands, fileStrip.Cancel, int.MaxValue);
             // Visibility and the strip's Open flag flip together, so they always agree.
-            all.IsVisible = strip2.Open = !all.IsVisible;
+            all.IsVisible = fileStrip.Open = !all.IsVisible;
         };
         return new StackPanel { Children = { face, all } };
     }
@@ -122,7 +122,7 @@ public static partial class PlayRows
     /// match alone.
     /// </summary>
     static IReadOnlyList<PickedMatch> These(PickedMatch held, FilePicks? picks) =>
-        picks?.MatchesHeld is { Count: > 0 } held2 && held2.Any(one => one.Match.Id == held.Match.Id) ? held2 : new[] { held };
+        picks?.MatchesHeld is { Count: > 0 } allHeld && allHeld.Any(one => one.Match.Id == held.Match.Id) ? allHeld : new[] { held };
 
     static ContextMenu MatchMenu(Control face, PickedMatch held, FilePicks? picks)
     {
