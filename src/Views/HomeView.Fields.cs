@@ -331,7 +331,7 @@ public sealed partial class HomeView
     }
 
     /// <summary>The cards' height in the stage row, which the banner's fade follows.</summary>
-    private void Stratum(double side) => _stagePictures = side;
+    private void StageCardsTall(double tall) => _stagePictures = tall;
 
     /// <summary>The control as is, faded in once on screen when what it stands for is new since the last reading.</summary>
     private T Arriving<T>(T control, params string[] keys) where T : Control

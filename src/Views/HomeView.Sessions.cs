@@ -117,7 +117,7 @@ public sealed partial class HomeView
 
     private Fit Along(PlayEntry run, List<PlayEntry> inside, IReadOnlyList<PickedMatch> matches, PlayHands hands, CancellationToken cancel)
     {
-        var along = new Fit { Sized = Stratum };
+        var along = new Fit { Sized = StageCardsTall };
         var pictures = _stagePictures;
         var files = PlayRows.FilesOf(inside);
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
