@@ -205,10 +205,10 @@ public static class LeaguePictures
 		}
 		return art switch
 		{
-			Art.Champion => $"https://ddragon.leagueoflegends.com/cdn/{version}/img/champion/{name}.png",
-			Art.Item => $"https://ddragon.leagueoflegends.com/cdn/{version}/img/item/{name}.png",
-			Art.Splash => $"https://ddragon.leagueoflegends.com/cdn/img/champion/splash/{name}_0.jpg",
-			Art.Loading => $"https://ddragon.leagueoflegends.com/cdn/img/champion/loading/{name}_0.jpg",
+			Art.Champion => $"{Ddragon}/cdn/{version}/img/champion/{name}.png",
+			Art.Item => $"{Ddragon}/cdn/{version}/img/item/{name}.png",
+			Art.Splash => $"{Ddragon}/cdn/img/champion/splash/{name}_0.jpg",
+			Art.Loading => $"{Ddragon}/cdn/img/champion/loading/{name}_0.jpg",
 			_ => null,
 		};
 	}
