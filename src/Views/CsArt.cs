@@ -330,13 +330,13 @@ public static class CsArt
         if (said is null)
             return Matrix.Identity;
 
-        var comma = said.IndexOf('(');
-        var comet = said.IndexOf(')');
+        var open = said.IndexOf('(');
+        var close = said.IndexOf(')');
 
-        if (comma < 0 || comet < comma)
+        if (open < 0 || close < open)
             return Matrix.Identity;
 
-        var pair = said[(comma + 1)..comet].Split([' ', ','], StringSplitOptions.RemoveEmptyEntries).Select(
+        var pair = said[(open + 1)..close].Split([' ', ','], StringSplitOptions.RemoveEmptyEntries).Select(
             one => double.Parse(one, CultureInfo.InvariantCulture)).ToArray();
 
         if (!said.StartsWith("matrix", StringComparison.Ordinal) || pair.Length != 6)

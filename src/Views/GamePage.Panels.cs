@@ -282,21 +282,21 @@ namespace Garmeza.Gui.Views
                 foreach (var child in kids) child.Measure(new(double.PositiveInfinity, availableSize.Height));
                 // An 8 gap is kept from the toggles, and the room never goes negative.
                 var room = Math.Max(0, availableSize.Width - _beside - 8);
-                var kid = 6.0 * Math.Max(0, kids.Count - 1);
-                // Despite the name, these are the children with no set width, the only ones that
+                var gaps = 6.0 * Math.Max(0, kids.Count - 1);
+                // These are the children with no set width, the only ones that
                 // can be narrowed.
-                var fixedWide = kids.Where(child => double.IsNaN(child.Width)).ToList();
-                var keep = kids.Except(fixedWide).Sum(child => child.DesiredSize.Width) + kid;
+                var unsized = kids.Where(child => double.IsNaN(child.Width)).ToList();
+                var keep = kids.Except(unsized).Sum(child => child.DesiredSize.Width) + gaps;
                 // Narrowing happens only when the total overflows and some child can still shrink.
-                if (keep + fixedWide.Sum(child => child.DesiredSize.Width) > room && fixedWide.Count > 0)
+                if (keep + unsized.Sum(child => child.DesiredSize.Width) > room && unsized.Count > 0)
                 {
-                    var cap = Cap([.. fixedWide.Select(child => child.DesiredSize.Width)], room - keep);
-                    foreach (var child in fixedWide.Where(child => child.DesiredSize.Width > cap))
+                    var cap = Cap([.. unsized.Select(child => child.DesiredSize.Width)], room - keep);
+                    foreach (var child in unsized.Where(child => child.DesiredSize.Width > cap))
                         child.Measure(new(cap, availableSize.Height));
                 }
                 // One width for the whole, laying the kids flush beside each other, not spreading
                 // them across whatever was left over.
-                var natural = kids.Sum(child => child.DesiredSize.Width) + kid;
+                var natural = kids.Sum(child => child.DesiredSize.Width) + gaps;
                 // Clipping is on only when even the capped children overflow the room.
                 ClipToBounds = natural > room;
                 return new(Math.Min(natural, room),

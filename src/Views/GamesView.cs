@@ -706,10 +706,10 @@ public sealed class GamesView : UserControl, IHeaderTools, IDrawnLater, IKeepsPl
         if (bigger == _size || _grid is not { } grid) return;
         // Columns can wrap into a different shape at a new size, so keep whichever cover the reader was at where it was.
         var first = grid.Children.FirstOrDefault(child => child.TranslatePoint(new Point(0, child.Bounds.Height), _scroll)?.Y > 0);
-        var sat = first?.TranslatePoint(new Point(), _scroll)?.Y;
+        var firstAt = first?.TranslatePoint(new Point(), _scroll)?.Y;
         _size = bigger;
         grid.Least = Sizes[bigger];
-        if (first is not null && sat is { } was)
+        if (first is not null && firstAt is { } was)
         {
             // Layout has to run now so that the cover's new position can be measured before the
             // scroll is corrected.

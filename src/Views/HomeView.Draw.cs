@@ -402,7 +402,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         var inset = new Thickness(12, 0, 12, 0);
         // The column is restored only for the same game and start, so another session starts at
         // column 0.
-        var books = new SideRow(along, along, _sideAt.session == session ? _sideAt.column : 0,
+        var side = new SideRow(along, along, _sideAt.session == session ? _sideAt.column : 0,
             column => _sideAt = (session, column), inset);
 
         Control head = StageHead(run, logo, wait || fade);
@@ -410,7 +410,7 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         // Without art the head itself is the band; with art the band is empty and the head goes to
         // the banner.
         Control band = has == false ? head : new Panel();
-        var place = new StagePlace(books, band, has, has ? head : null, tall => { _stageTall = tall; _stageBanner?.Place(tall); })
+        var place = new StagePlace(side, band, has, has ? head : null, tall => { _stageTall = tall; _stageBanner?.Place(tall); })
         {
             Background = Brushes.Transparent,   // Hit-testable, so the banner's own pointer work runs here
             Edges = StageEdge,

@@ -385,10 +385,10 @@ public sealed partial class HomeView : UserControl, IHeaderTools, IPaneRoom, IKe
         {
             var size = _mark.DesiredSize;
             // The pool reaches past the mark on every side.
-            double chest = final.Height;
+            double tall = final.Height;
             // The pool is 0.9 of the height wider on each side and starts 0.6 above, so it reaches
             // 1.6 heights below the top and spills past the box's bounds.
-            _pool.Arrange(new Rect(-chest * 0.9, -chest * 0.6, final.Width + chest * 1.8, chest * 2.2));
+            _pool.Arrange(new Rect(-tall * 0.9, -tall * 0.6, final.Width + tall * 1.8, tall * 2.2));
             // The mark stands on the bottom edge at its own size.
             _mark.Arrange(new Rect(0, final.Height - size.Height, size.Width, size.Height));
             return final;
