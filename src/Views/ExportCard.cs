@@ -65,12 +65,12 @@ public sealed partial class ExportCard : ModalCard
     /// </summary>
     public static string Cap(Place tier) => tier.MaxSeconds > 0 ? LibraryView.Clock(tier.MaxSeconds) : SizeOf(tier.Bytes);
 
-    /// <summary>Whether a clip already fits in the size it would be made at - 1 byte over still trims. (#181)</summary>
+    /// <summary>Whether a clip already fits in the size it would be made at - 1 byte over still trims.</summary>
     public static bool AlreadyFits(long fileBytes, long targetBytes) =>
         targetBytes >= 0 ? fileBytes <= targetBytes : fileBytes >> 20 <= 5;
 
     /// <summary>
-    /// Whether Go has nothing to make (PLAN "Export nothing when there is nothing to make"): a clip that
+    /// Whether Go has nothing to make: a clip that
     /// already fits the size its tier asked for. Framed tiers encode for the frame whatever the size, and
     /// a target without a size of its own always has settings to apply.
     /// </summary>
@@ -483,7 +483,7 @@ public sealed partial class ExportCard : ModalCard
             : low64 << 20));
     }
 
-    /// <summary>As bytes, in the unit a person meant: whole MiB, or whole GiB from one up (#159).</summary>
+    /// <summary>As bytes, in the unit a person meant: whole MiB, or whole GiB from one up.</summary>
     private static string SizeOf(long bytes) => bytes >= 1L << 30
         ? FileSizes.Said((bytes >> 30).ToString(CultureInfo.InvariantCulture), FileSizes.Unit.GB)
         : FileSizes.Said((bytes >> 20).ToString(CultureInfo.InvariantCulture), FileSizes.Unit.MB);
@@ -509,7 +509,7 @@ public sealed partial class ExportCard : ModalCard
         return (int)(rounded - rounded % 2);
     }
 
-    /// <returns>The tallest height whose aspect-preserving width still fits the tier's width (#168).</returns>
+    /// <returns>The tallest height whose aspect-preserving width still fits the tier's width.</returns>
     private static int TallestFor(int maxWidth, int width, int height)
     {
         // This starts one above the exact height and steps down until the evened width fits. It
@@ -564,7 +564,7 @@ public sealed partial class ExportCard : ModalCard
                 withAudio ? 160 : 0);
         }
 
-        // 0.95: Open asks the writer for five percent under the limit (#194).
+        // 0.95: Open asks the writer for five percent under the limit.
         var bits = targetBytes * 8.0 * 0.95;
         var audio = 0;
         if (withAudio)
@@ -585,7 +585,7 @@ public sealed partial class ExportCard : ModalCard
         // kbps, floored: this is the whole budget, so a rounded-up value would overshoot it.
         var video = (long)(total / seconds / 1000);
 
-        // Bits-per-pixel floors scale with the codec generation (#184): HEVC and AV1 hold a picture at
+        // Bits-per-pixel floors scale with the codec generation: HEVC and AV1 hold a picture at
         // fewer bits than H.264.
         var scale = codec switch
         {
@@ -632,7 +632,7 @@ public sealed partial class ExportCard : ModalCard
             }
         }
 
-        // Past every rung there is nothing left to shed but picture (#168): 480p at 30 fps, if the bits
+        // Past every rung there is nothing left to shed but picture: 480p at 30 fps, if the bits
         // still hold it at a lower floor.
         var height3 = Evened(Math.Min(480, top));
         var width3 = Evened(width * (double)height3 / height);
@@ -751,7 +751,7 @@ public sealed partial class ExportCard : ModalCard
             {
                 row.IsEnabled = false;
                 row.Opacity = 0.55;
-                // One explanation per tile, built only once a row is disabled (#160).
+                // One explanation per tile, built only once a row is disabled.
                 choices.Add(Explained(row, tooLong ? WhyTooLong(target.Name, target.MaxSeconds, _source.Seconds)
                     : PlaceOf(target) is { } chosen && facts != null ? WhyTooSmall(chosen, facts) : WhyTooSmall(target.Bytes)));
             }
