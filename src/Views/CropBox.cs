@@ -347,13 +347,13 @@ public sealed class CropBox
         Scale(ref distance, ref height, Math.Max(FloorX / Math.Max(distance, 1e-6), FloorY / Math.Max(height, 1e-6)), true);
         Scale(ref distance, ref height, Math.Min(maxWide / Math.Max(distance, 1e-6), maxTall / Math.Max(height, 1e-6)), false);
 
-        var left2 = drawsRight ? anchorX : drawsLeft ? anchorX - distance : anchorX - distance / 2;
-        var top2 = drawsDown ? anchorY : drawsUp ? anchorY - height : anchorY - height / 2;
+        var boxLeft = drawsRight ? anchorX : drawsLeft ? anchorX - distance : anchorX - distance / 2;
+        var boxTop = drawsDown ? anchorY : drawsUp ? anchorY - height : anchorY - height / 2;
         var width = Math.Clamp((int)Math.Round(distance), FloorX, Picture.Width);
         var tall = Math.Clamp((int)Math.Round(height), FloorY, Picture.Height);
         Box = new PixelRect(
-            Math.Clamp((int)Math.Round(left2), 0, Picture.Width - width),
-            Math.Clamp((int)Math.Round(top2), 0, Picture.Height - tall),
+            Math.Clamp((int)Math.Round(boxLeft), 0, Picture.Width - width),
+            Math.Clamp((int)Math.Round(boxTop), 0, Picture.Height - tall),
             width, tall);
     }
 }

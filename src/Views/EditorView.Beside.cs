@@ -232,8 +232,8 @@ namespace Garmeza.Gui.Views
             // Unless set over the presses, the webcam goes just above the ground layers.
             if (webcam is { } camera && !webcamOnTop)
                 pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new LayerOverlay.Shown(-3, camera.place, false, true, false));
-            if (inputs is { } vine) pictures.Add(new LayerOverlay.Shown(-2, vine.place, false, true, false));
-            if (webcam is { } camera2 && webcamOnTop) pictures.Add(new LayerOverlay.Shown(-3, camera2.place, false, true, false));
+            if (inputs is { } presses) pictures.Add(new LayerOverlay.Shown(-2, presses.place, false, true, false));
+            if (webcam is { } topCamera && webcamOnTop) pictures.Add(new LayerOverlay.Shown(-3, topCamera.place, false, true, false));
             if (captions is { } said) pictures.Add(new LayerOverlay.Shown(-4, said, false, true, false));
             _besideOverlay.Frame = canvas;
             _besideOverlay.Snapping = _timeline.Snapping;

@@ -168,7 +168,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // The timeline before this edit, for the clips already on it: in case the forming clips turn out not
         // to be readable only after more clips have come in below, which would put them over the one
         // underneath. Nothing has been put in yet, so this is the page as it was.
-        var before2 = _timeline.Snapshot();
+        var cutBefore = _timeline.Snapshot();
         // The page before this one is put in, so the game's sentence on how the clips at the sides of these
         // new ones fit with the ones already there is the whole page's series either way, rather than only the
         // game's own clips and resetting at the first new one. The file on its own is the series only when
@@ -325,7 +325,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // put every clip's audio into another one's and left the extra ones blank -- undo and redo both
         // undid and redid from that, so they replayed the wrong lanes too. The same mapping is applied to
         // each of them, with its switch, so each comes back to what it really was.
-        before2 = MapLanes(before2, wasLanes, nowLanes);
+        cutBefore = MapLanes(cutBefore, wasLanes, nowLanes);
         for (var s = 0; s < _stepsBack.Count; s++)
         {
             _stepsBack[s] = MapLanes(_stepsBack[s], wasLanes, nowLanes);
@@ -357,7 +357,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         _allEvents = _allEvents.Concat(events).ToList();
         // Restore puts back the pre-edit clips, now mapped to the new lanes, before the new pieces
         // are laid, placed or inserted over them.
-        _timeline.Restore(before2);
+        _timeline.Restore(cutBefore);
         if (lay is not null)
         {
             LayPieces(mine, ratios, lay.Value.Lane, lay.Value.At, lay.Value.Gap);

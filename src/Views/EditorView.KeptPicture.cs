@@ -32,10 +32,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             var path = file.Path;
             // Keeps the current order when it already holds the file, compared case-insensitively.
             // Otherwise the panel's own order is used.
-            var order2 = _order.Contains(file.Path, StringComparer.OrdinalIgnoreCase)
+            var playOrder = _order.Contains(file.Path, StringComparer.OrdinalIgnoreCase)
                 ? (IReadOnlyList<string>)_order
                 : order.Select(one => one.Path).ToList();
-            Show(new Opening(path, order2));
+            Show(new Opening(path, playOrder));
         }),
         file => EditRequested?.Invoke(new(file.Path)),
         path => RevealRequested?.Invoke(path),

@@ -336,12 +336,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                         // quarter-second and no more, unless the playhead skipped.
                         if (!skipped && !(Stopwatch.GetElapsedTime(overlay.CheckedAt).TotalSeconds > 0.25))
                             continue;
-                        var at2 = clip.OverlayTime(slot);
-                        if (overlay.Learning > 0 && !double.IsNaN(at2) && !skipped)
+                        var overlayAt = clip.OverlayTime(slot);
+                        if (overlay.Learning > 0 && !double.IsNaN(overlayAt) && !skipped)
                         {
                             // Learn how far behind a started clip comes up,
                             // measured against the clip's own time.
-                            var missed = (one.Source - at2) / one.Speed;
+                            var missed = (one.Source - overlayAt) / one.Speed;
                             // Each error adds to the running estimate, kept between 0 and 0.15 s
                             // so one bad reading cannot throw later starts far off.
                             if (overlay.Learning == 1)
@@ -354,7 +354,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                         }
                         // A running clip is sought back only after a skip or a drift of more than
                         // 0.08 s, so small clock differences do not cause repeated seeks.
-                        if (skipped || (!double.IsNaN(at2) && Math.Abs(at2 - one.Source) > 0.08))
+                        if (skipped || (!double.IsNaN(overlayAt) && Math.Abs(overlayAt - one.Source) > 0.08))
                         {
                             clip.SeekOverlay(slot, one.Source, false);
                             OverlaySeeksForTest++;

@@ -69,9 +69,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             var width = _transport.Bounds.Width;
             double left = _transport.ColumnDefinitions[0].ActualWidth,
-                   right2 = width - _transport.ColumnDefinitions[2].ActualWidth + wide,
-                   centre = width / 2 - (left + right2) / 2;
-            var room = right2 - left - _factsBox.Padding.Left - _factsBox.Padding.Right;
+                   rightEdge = width - _transport.ColumnDefinitions[2].ActualWidth + wide,
+                   centre = width / 2 - (left + rightEdge) / 2;
+            var room = rightEdge - left - _factsBox.Padding.Left - _factsBox.Padding.Right;
             // Headroom is half of what the summary leaves of that space; the box can only move
             // that far before its text would be cut.
             var headroom = Math.Max(0, (room - _summary.WidthFitting(room)) / 2);

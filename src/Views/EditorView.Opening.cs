@@ -246,15 +246,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         }
 
-        var opening0 = ++_opening;
-        _pendingOpen = opening0;
+        var opening = ++_opening;
+        _pendingOpen = opening;
         // While the previous clip is held on screen, landing is retried after ClipHeldFor. It only
         // happens if no newer opening has started since.
         if (_leavingClip is not null)
             DispatcherTimer.RunOnce(() =>
             {
                 // Still taken apart by then: the waiting is shown.
-                if (_pendingOpen == opening0 && _leavingClip is not null)
+                if (_pendingOpen == opening && _leavingClip is not null)
                 {
                     DropLeaving();
                     ShowWaiting(Garmeza.Gui.Settings.Language.Of("Opening"));
@@ -276,7 +276,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         bool webcamShownNow = WebcamShownAnywhere;
         string source = openInstead ?? path;
         Land(taken?.Opening ?? Task.Run(() => OpenFile(source, adapter, output, webcamShownNow)),
-             opened => Landed(opened, path, source, opening0),
+             opened => Landed(opened, path, source, opening),
              failed => CouldNotOpen(path, failed));
     }
 

@@ -429,7 +429,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
       || EditFrame is not { Width: > 0, Height: > 0 } frame
       || WebcamBoxAt(_timeline.Position) is not { } at || !WebcamDefaultHere) return;
     var portrait = _timeline.IsPortrait;
-    var share = WebcamOfClip(at.Clip) is { } share1 ? share1.Look.Share : 1.0;
+    var share = WebcamOfClip(at.Clip) is { } clipWebcam ? clipWebcam.Look.Share : 1.0;
     // Portrait spots are made against 100 and landscape against 50, the same scales the settings
     // page uses.
     var spot = WebcamPlace.SpotOf(at.Box, frame.Width, frame.Height, portrait ? 100 : 50, share);

@@ -558,9 +558,9 @@ public sealed partial class ExportCard : ModalCard
         // kbps audio when there is sound.
         if (targetBytes <= 0)
         {
-            var height0 = Evened(top);
-            var width0 = Evened(width * (double)height0 / height);
-            return new Fit(width0, height0, floor, Estimates.AutoBitrateKbps(codec, width0, height0, floor),
+            var evenHeight = Evened(top);
+            var evenWidth = Evened(width * (double)evenHeight / height);
+            return new Fit(evenWidth, evenHeight, floor, Estimates.AutoBitrateKbps(codec, evenWidth, evenHeight, floor),
                 withAudio ? 160 : 0);
         }
 
@@ -618,33 +618,33 @@ public sealed partial class ExportCard : ModalCard
                          480
                      }.Where(value => value <= top))
             {
-                var width2 = Evened(width * (double)candidate / height);
-                var height2 = Evened(candidate);
+                var rungWidth = Evened(width * (double)candidate / height);
+                var rungHeight = Evened(candidate);
                 // With 1232 kbps on a 1920x1080 clip at 60 fps, 1080p gives about 0.0099 bits per
                 // pixel and 480p gives 0.050, both under 0.06. At 30 fps, 852x480 gives 0.100 and
                 // is planned.
-                if (Bpp(width2, height2, candidateFps) < 0.06 * scale)
+                if (Bpp(rungWidth, rungHeight, candidateFps) < 0.06 * scale)
                 {
                     continue;
                 }
 
-                return Planned(width2, height2, candidateFps);
+                return Planned(rungWidth, rungHeight, candidateFps);
             }
         }
 
         // Past every rung there is nothing left to shed but picture: 480p at 30 fps, if the bits
         // still hold it at a lower floor.
-        var height3 = Evened(Math.Min(480, top));
-        var width3 = Evened(width * (double)height3 / height);
-        var candidateFps3 = Math.Min(floor, 30);
+        var lastHeight = Evened(Math.Min(480, top));
+        var lastWidth = Evened(width * (double)lastHeight / height);
+        var lastFps = Math.Min(floor, 30);
         // The last resort accepts a third of the usual bits-per-pixel floor. Below that, the tier
         // is too small.
-        if (Bpp(width3, height3, candidateFps3) < 0.02 * scale)
+        if (Bpp(lastWidth, lastHeight, lastFps) < 0.02 * scale)
         {
             return null;
         }
 
-        return Planned(width3, height3, candidateFps3);
+        return Planned(lastWidth, lastHeight, lastFps);
 
         // The plan never asks for more than the codec's automatic bitrate, even when the budget
         // allows more.

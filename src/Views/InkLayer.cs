@@ -388,8 +388,8 @@ public sealed class InkLayer : Control
             : stroke.Points.Select(Rehydrate).ToArray();
         // A stroke of a single point is tested by distance, as it has no segment.
         if (end.Length == 1) return Distance(at, end[0]) <= reach;
-        for (var at2 = 1; at2 < end.Length; at2++)
-            if (ToSegment(at, end[at2 - 1], end[at2]) <= reach) return true;
+        for (var i = 1; i < end.Length; i++)
+            if (ToSegment(at, end[i - 1], end[i]) <= reach) return true;
         return false;
     }
 

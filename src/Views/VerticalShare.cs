@@ -120,10 +120,10 @@ public static class VerticalShare
         }
         // The said line: the same words and times, placed where the captions'
         // portrait choices put it.
-        if (said is { } line2 && saidChoices is not null)
+        if (said is { } saidLine && saidChoices is not null)
         {
             var (x, y) = saidChoices.PortraitOn(playing);
-            plan.Add(ExportRequest.SaidLayer(line2.Source, line2.From, line2.To, x, y, double.NaN, 1));
+            plan.Add(ExportRequest.SaidLayer(saidLine.Source, saidLine.From, saidLine.To, x, y, double.NaN, 1));
         }
         return plan;
     }
