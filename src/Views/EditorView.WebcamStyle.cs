@@ -149,7 +149,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     popover.CloseRequested += CloseWebcamStyle;
     popup.Closed += (_, _) =>
     {
-      ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)_stage.Children).Remove(popup);
+      _stage.Children.Remove(popup);
       // This only clears the fields when they still refer to this popup, so a newer one that has
       // replaced it stays tracked.
       if (_webcamStyle == popup)
@@ -159,7 +159,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
       }
     };
     PlaceByThePointer(popup);
-    ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)_stage.Children).Add(popup);
+    _stage.Children.Add(popup);
     _webcamStyle = popup;
     _webcamStylePopover = popover;
     popup.Open();
