@@ -170,9 +170,9 @@ namespace Garmeza.Gui.Views
             {
                 // Negative indices are the fixed boxes: -2 the presses, -3 the webcam, -4 the
                 // captions; zero and up are layers of the other aspect.
-                if (index == -2) _timeline.PickTheInputs();
-                else if (index == -3) _timeline.PickTheWebcam();
-                else if (index == -4) _timeline.PickTheCaptions();
+                if (index == PressesPiece) _timeline.PickTheInputs();
+                else if (index == WebcamPiece) _timeline.PickTheWebcam();
+                else if (index == SaidPiece) _timeline.PickTheCaptions();
                 else _timeline.PickLayerOn(OtherAspect, index);
                 ShowPieceKeys();
                 ShowLayerBox();
@@ -183,15 +183,15 @@ namespace Garmeza.Gui.Views
             _besideOverlay.Clicked += ClickBeside;
             _besideOverlay.MenuRequested += (index, _) =>
             {
-                if (index == -2) OpenOverlayMenu(PressesMenuFor(false, true));
-                else if (index == -3) OpenOverlayMenu(WebcamMenuFor(false, true));
-                else if (index == -4) OpenOverlayMenu(SaidMenuFor(false, true));
+                if (index == PressesPiece) OpenOverlayMenu(PressesMenuFor(false, true));
+                else if (index == WebcamPiece) OpenOverlayMenu(WebcamMenuFor(false, true));
+                else if (index == SaidPiece) OpenOverlayMenu(SaidMenuFor(false, true));
             };
             // -2 and -4 open their style boxes; -3 opens the webcam's, and any other index returns
             // false.
-            _besideOverlay.OpenBox = index => index == -2 ? OpenPressesStyle()
-                : index == -4 ? OpenSaidStyle()
-                : index == -3 && OpenWebcamStyle();
+            _besideOverlay.OpenBox = index => index == PressesPiece ? OpenPressesStyle()
+                : index == SaidPiece ? OpenSaidStyle()
+                : index == WebcamPiece && OpenWebcamStyle();
         }
 
         /// <summary>Shows the other aspect's boxes over its picture, or puts them away.</summary>
@@ -231,10 +231,10 @@ namespace Garmeza.Gui.Views
             bool webcamOnTop = OverlayOrder.WebcamOverKeys(_recentSettings);
             // Unless set over the presses, the webcam goes just above the ground layers.
             if (webcam is { } camera && !webcamOnTop)
-                pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new LayerOverlay.Shown(-3, camera.place, false, true, false));
-            if (inputs is { } presses) pictures.Add(new LayerOverlay.Shown(-2, presses.place, false, true, false));
-            if (webcam is { } topCamera && webcamOnTop) pictures.Add(new LayerOverlay.Shown(-3, topCamera.place, false, true, false));
-            if (captions is { } said) pictures.Add(new LayerOverlay.Shown(-4, said, false, true, false));
+                pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new LayerOverlay.Shown(WebcamPiece, camera.place, false, true, false));
+            if (inputs is { } presses) pictures.Add(new LayerOverlay.Shown(PressesPiece, presses.place, false, true, false));
+            if (webcam is { } topCamera && webcamOnTop) pictures.Add(new LayerOverlay.Shown(WebcamPiece, topCamera.place, false, true, false));
+            if (captions is { } said) pictures.Add(new LayerOverlay.Shown(SaidPiece, said, false, true, false));
             _besideOverlay.Frame = canvas;
             _besideOverlay.Snapping = _timeline.Snapping;
             _besideOverlay.PickOnHover = false;
@@ -243,12 +243,12 @@ namespace Garmeza.Gui.Views
             if (!pictures.SequenceEqual(_besideOverlay.Pictures)) _besideOverlay.Pictures = pictures;
             // A fixed box counts as picked only if it is drawn on this aspect; otherwise a single
             // picked layer, else -1.
-            _besideOverlay.Picked = _timeline.InputsPicked && inputs is not null ? -2
-                : _timeline.WebcamPicked && webcam is not null ? -3
-                : _timeline.CaptionsPicked && captions is not null ? -4
+            _besideOverlay.Picked = _timeline.InputsPicked && inputs is not null ? PressesPiece
+                : _timeline.WebcamPicked && webcam is not null ? WebcamPiece
+                : _timeline.CaptionsPicked && captions is not null ? SaidPiece
                 : _timeline.PickedCount == 1 ? _timeline.SelectedLayerOn(OtherAspect) : -1;
-            _besideOverlay.Tag = _besideOverlay.Picked == -2 && inputs is { } vineName ? PressesWords(vineName.what).Item1
-                : _besideOverlay.Picked is -3 or -4 ? Language.Of("This edit") : null;
+            _besideOverlay.Tag = _besideOverlay.Picked == PressesPiece && inputs is { } vineName ? PressesWords(vineName.what).Item1
+                : _besideOverlay.Picked is WebcamPiece or SaidPiece ? Language.Of("This edit") : null;
             _besideOverlay.IsVisible = true;
             FollowBoxOverPicture();
         }
@@ -299,37 +299,37 @@ namespace Garmeza.Gui.Views
             // The home is fixed as the carry begins, so the drag is measured against the place it
             // started from.
             _besideOverlay.Home = HomeFor(_besideOverlay.Picked, true);
-            if (_besideOverlay.Picked == -2)
+            if (_besideOverlay.Picked == PressesPiece)
             {
                 _pressesClip = ClipAt(_timeline.Position);
                 // The presses remember the clip under the playhead, since their place is kept per
                 // clip.
-                _pressesTaken = _besideOverlay.PlaceOf(-2).GetValueOrDefault();
+                _pressesTaken = _besideOverlay.PlaceOf(PressesPiece).GetValueOrDefault();
                 _pressesMoving = null;
             }
-            else if (_besideOverlay.Picked == -3)
+            else if (_besideOverlay.Picked == WebcamPiece)
             {
-                _webcamTaken = _besideOverlay.PlaceOf(-3).GetValueOrDefault();
+                _webcamTaken = _besideOverlay.PlaceOf(WebcamPiece).GetValueOrDefault();
                 _webcamMoving = null;
             }
-            else if (_besideOverlay.Picked == -4)
+            else if (_besideOverlay.Picked == SaidPiece)
             {
-                _saidTaken = _besideOverlay.PlaceOf(-4).GetValueOrDefault();
+                _saidTaken = _besideOverlay.PlaceOf(SaidPiece).GetValueOrDefault();
                 _saidMoving = null;
             }
         }
 
         void PlaceBeside(int index, Rect place)
         {
-            if (index == -2)
+            if (index == PressesPiece)
             {
                 _otherShape = true;
                 // When the move gives no new place, the last one is held rather than lost.
                 try { _pressesMoving = _timeline.OnShape(OtherAspect, () => PressesMovingTo(place)) ?? _pressesMoving; }
                 finally { _otherShape = false; }
             }
-            else if (index == -3) _webcamMoving = place;
-            else if (index == -4)
+            else if (index == WebcamPiece) _webcamMoving = place;
+            else if (index == SaidPiece)
             {
                 _otherShape = true;
                 try { _saidMoving = _timeline.OnShape(OtherAspect, () => SaidMovingTo(place)) ?? _saidMoving; }

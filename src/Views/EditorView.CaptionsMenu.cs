@@ -84,7 +84,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
 
     /// The off window key for the captions: hide the overlays, or show them back.
-    private void ToggleCaptionsTrack() => this.FlipEye(-4);
+    private void ToggleCaptionsTrack() => this.FlipEye(SaidPiece);
 
     /// The said menu: this clip's captions, opened from the body.
     private void OpenSaidMenu() => this.OpenOverlayMenu(this.SaidMenuFor(onStrip: false));
@@ -116,7 +116,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         every.Click += (_, _) => this.SaidForEveryClip();
         // The reset row opens beside the pointer when asked to, or when opened from the strip
         // while the main view is portrait.
-        rows.Add(this.ResetRow(-4, beside || (onStrip && this.MainIsPortrait)));
+        rows.Add(this.ResetRow(SaidPiece, beside || (onStrip && this.MainIsPortrait)));
         rows.Add(mine);
         rows.Add(every);
         rows.Add(new Separator());
@@ -132,7 +132,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         this.ReadySaidMakeRow(captionsCut);
         rows.Add(captionsCut);
         rows.Add(split);
-        rows.AddRange(this.ShownRows(-4));
+        rows.AddRange(this.ShownRows(SaidPiece));
         rows.Add(delete);
         if (this._timeline.SaidOwned) {
             MenuItem reset = new() { Header = Language.Of("Reset captions") };
@@ -191,7 +191,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (!this.Reviewing) {
             this.StillForCard();
         }
-        if (this.Reviewing || this._recentSettings == null || !this.UpForCard(-4)) {
+        if (this.Reviewing || this._recentSettings == null || !this.UpForCard(SaidPiece)) {
             return false;
         }
         // Only one style card is open at a time: any open captions, presses or webcam card is
@@ -249,7 +249,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (this._saidStyle is null || this._saidStylePopover is not { } body) {
             return;
         }
-        if (!this._laidOverlay.IsVisible || !this._laidOverlay.PlaceOf(-4).HasValue) {
+        if (!this._laidOverlay.IsVisible || !this._laidOverlay.PlaceOf(SaidPiece).HasValue) {
             this.CloseSaidStyle();  // the captions off or the clip out of sight
             return;
         }

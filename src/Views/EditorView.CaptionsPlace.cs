@@ -405,7 +405,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     /// <summary>Remembers where the captions box is as a move begins, and forgets the last move.</summary>
     void TakeSaid()
-    { _saidTaken = _laidOverlay.PlaceOf(-4).GetValueOrDefault();
+    { _saidTaken = _laidOverlay.PlaceOf(SaidPiece).GetValueOrDefault();
         _saidMoving = null; }
 
     /// <summary>A move read from where the box got to being set down.</summary>

@@ -48,7 +48,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     // Where the click on a clip's menu landed counts on the strip; elsewhere the playhead does.
     private IEnumerable<Control> OverlayRows(bool webcam, bool onStrip)
     {
-        int lane = webcam ? -3 : -2;
+        int lane = webcam ? WebcamPiece : PressesPiece;
         // NaN means no menu position was recorded, so the playhead is used.
         double at = onStrip && !double.IsNaN(_menuAt) ? _menuAt : _timeline.Position;
         var split = new MenuItem

@@ -388,23 +388,23 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
         // When the webcam is not last, it goes just after the last ground layer, below the others
         // and below the key presses.
         if (webcam is { } webcamAreaEarly && !lastOnBottom)
-            pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new(-3, webcamAreaEarly.Box, false, Boxed: true, Worded: false));
+            pictures.Insert(pictures.FindLastIndex(one => one.Ground) + 1, new(WebcamPiece, webcamAreaEarly.Box, false, Boxed: true, Worded: false));
         if (inputs is { } pressAfter)
-            pictures.Add(new(-2, pressAfter.Box, false, Boxed: true, Worded: false));
+            pictures.Add(new(PressesPiece, pressAfter.Box, false, Boxed: true, Worded: false));
         if (webcam is { } webcamArea && lastOnBottom)
-            pictures.Add(new(-3, webcamArea.Box, false, Boxed: true, Worded: false));
+            pictures.Add(new(WebcamPiece, webcamArea.Box, false, Boxed: true, Worded: false));
         Rect? said = SaidBoxAt(when);
         if (said is { } saidAt)
-            pictures.Add(new(-4, saidAt, false, Boxed: true, Worded: false));
+            pictures.Add(new(SaidPiece, saidAt, false, Boxed: true, Worded: false));
         // Only assigns a new list when the contents differ, which avoids a redraw of the overlay.
         if (!pictures.SequenceEqual(_laidOverlay.Pictures))
             _laidOverlay.Pictures = pictures;
         // Picking follows a fixed order: presses, then webcam, then captions, then the single
         // selected layer; -1 means nothing is picked.
-        _laidOverlay.Picked = _timeline.InputsPicked && inputs is not null ? -2 : _timeline.WebcamPicked && webcam is not null ? -3
-            : _timeline.CaptionsPicked && said is not null ? -4 : _timeline.PickedCount == 1 ? _timeline.SelectedLayer : -1;
-        _laidOverlay.Tag = _laidOverlay.Picked == -2 && inputs is { } pressesWas ? PressesWords(pressesWas.Track).Game
-            : _laidOverlay.Picked is -4 or -3 ? Language.Of("This edit") : null;
+        _laidOverlay.Picked = _timeline.InputsPicked && inputs is not null ? PressesPiece : _timeline.WebcamPicked && webcam is not null ? WebcamPiece
+            : _timeline.CaptionsPicked && said is not null ? SaidPiece : _timeline.PickedCount == 1 ? _timeline.SelectedLayer : -1;
+        _laidOverlay.Tag = _laidOverlay.Picked == PressesPiece && inputs is { } pressesWas ? PressesWords(pressesWas.Track).Game
+            : _laidOverlay.Picked is SaidPiece or WebcamPiece ? Language.Of("This edit") : null;
         _laidOverlay.IsVisible = true;
         FollowPressesStyle();
         FollowWebcamStyle();

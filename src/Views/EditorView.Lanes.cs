@@ -425,9 +425,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // -4 is captions, -3 the webcam, and every other value the inputs.
         switch (which)
         {
-            case -4:
+            case SaidPiece:
                 return _timeline.CaptionsShownOn(portrait);
-            case -3:
+            case WebcamPiece:
                 return _timeline.WebcamShownOn(portrait);
             default:
                 return _timeline.InputsShownOn(portrait);
@@ -470,15 +470,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
     Timeline.ShownOn ShownEach(int which) => which switch
     {
-        -4 => _timeline.CaptionsShown,
-        -3 => _timeline.WebcamShown,
+        SaidPiece => _timeline.CaptionsShown,
+        WebcamPiece => _timeline.WebcamShown,
         _ => _timeline.InputsShown,
     };
 
     Timeline.ShownOn ShownAtFirst(int which) => which switch
     {
-        -4 => _timeline.CaptionsShownAtFirst,
-        -3 => _timeline.WebcamShownAtFirst,
+        SaidPiece => _timeline.CaptionsShownAtFirst,
+        WebcamPiece => _timeline.WebcamShownAtFirst,
         _ => _timeline.InputsShownAtFirst,
     };
 
@@ -486,10 +486,10 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     {
         switch (which)
         {
-            case -4:
+            case SaidPiece:
                 _timeline.CaptionsShown = shown;
                 break;
-            case -3:
+            case WebcamPiece:
                 _timeline.WebcamShown = shown;
                 // The presses are arranged again when the webcam changes, since their place can
                 // depend on it.
@@ -501,12 +501,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
 
         OverlayChanged();
-        if (which == -3)
+        if (which == WebcamPiece)
         {
             ShowWebcamKey();
             ShowTheWebcamAgain();
         }
-        else if (which == -2) ShowInputsKey();
+        else if (which == PressesPiece) ShowInputsKey();
     }
 
     /// <summary>
@@ -555,9 +555,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>The box an overlay takes at the current position, or none.</summary>
     Avalonia.Rect? BoxOf(int which) => which switch
     {
-        -3 => WebcamBoxAt(_timeline.Position)?.Box,
-        -4 => SaidBoxAt(_timeline.Position),
-        -2 => PressesBoxAt(_timeline.Position)?.Box,
+        WebcamPiece => WebcamBoxAt(_timeline.Position)?.Box,
+        SaidPiece => SaidBoxAt(_timeline.Position),
+        PressesPiece => PressesBoxAt(_timeline.Position)?.Box,
         _ => null,
     };
 
@@ -576,7 +576,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         switch (which)
         {
-            case -3:
+            case WebcamPiece:
                 if (_timeline.WebcamPlaceHere is not { } webcamKept)
                 {
                     return null;
@@ -584,7 +584,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
                 _timeline.WebcamPlaceHere = null;
                 return () => _timeline.WebcamPlaceHere = webcamKept;
-            case -4:
+            case SaidPiece:
                 // With a known frame aspect the place kept for the frame is cleared. Otherwise the
                 // caption's own words are set back to the remembered ones.
                 if (_timeline.FrameAspect > 0)
@@ -615,7 +615,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
                 _timeline.CaptionsOwn = new CaptionsChoices(memory, parsedOwn).OwnWords(keys: null);
                 return () => _timeline.CaptionsOwn = own;
-            case -2:
+            case PressesPiece:
                 if (_timeline.FrameAspect > 0)
                 {
                     if (_timeline.InputsPlaceHere is not { } kept)
@@ -699,7 +699,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>Where an overlay would start in the given shape, on a page that does not only review.</summary>
     Avalonia.Rect? HomeFor(int which, bool portrait)
     {
-        bool narrowOnly = which is >= -4 and <= -2 && !Reviewing;
+        bool narrowOnly = which is >= SaidPiece and <= PressesPiece && !Reviewing;
         return narrowOnly ? OnVersion(portrait, () => StartsAt(which)) : null;
     }
 
@@ -732,7 +732,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
 
         OverlayChanged();
-        if (which == -3)
+        if (which == WebcamPiece)
         {
             ShowTheWebcamAgain();
         }

@@ -231,7 +231,7 @@ public sealed partial class EditorView
     {
         _pressesClip = ClipAt(_timeline.Position);
         // -2 is the key the laid overlay uses for the presses box.
-        _pressesTaken = _laidOverlay.PlaceOf(-2) ?? default;
+        _pressesTaken = _laidOverlay.PlaceOf(PressesPiece) ?? default;
         _pressesMoving = null;
     }
 
@@ -328,7 +328,7 @@ public sealed partial class EditorView
         ShowLayerBox();
         // On a reviewer, notes the laid overlay's place with whom the move
         // was made for.
-        if (Reviewing && _laidOverlay.PlaceOf(-2) is { } laid)
+        if (Reviewing && _laidOverlay.PlaceOf(PressesPiece) is { } laid)
             _laidOverlay.Note(PressesWords(clip).Art, laid);
     }
 
@@ -390,7 +390,7 @@ public sealed partial class EditorView
             var save = new MenuItem { Header = Language.Of("Save as default") };
             ToolTip.SetTip(save, OverlayStylePopover.SaveAsDefaultTip);
             save.Click += (_, _) => PressesForEveryClip(clip, false);
-            items.Add(ResetRow(-2, beside || (onStrip && MainIsPortrait)));
+            items.Add(ResetRow(PressesPiece, beside || (onStrip && MainIsPortrait)));
             items.Add(back);
             items.Add(save);
             // Saving for the clip's game: a game's place is a landscape one (OverlayChoices.Set), as the webcam's is.

@@ -64,7 +64,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         }
     }
 
-    private void ToggleInputsTrack() => FlipEye(-2);
+    private void ToggleInputsTrack() => FlipEye(PressesPiece);
 
     private void ForgetMorePresses()
     {
@@ -203,7 +203,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // While editing, the key flips the timeline's eye, as the webcam's key does.
         if (!Reviewing)
         {
-            FlipEye(-2);
+            FlipEye(PressesPiece);
             return;
         }
 

@@ -26,7 +26,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         if (_pressesStyle is null || _pressesStylePopover is not { } popover) return;
         // The presses-style popover hangs on the overlay's place -2; once that place or the
         // overlay is gone it is closed instead of followed.
-        if (!_laidOverlay.IsVisible || _laidOverlay.PlaceOf(-2) is null)
+        if (!_laidOverlay.IsVisible || _laidOverlay.PlaceOf(PressesPiece) is null)
         {
             ClosePressesStyle();
             return;
@@ -39,7 +39,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private bool OpenPressesStyle()
     {
         if (!Reviewing) StillForCard();
-        if (Reviewing || _recentSettings is not { } settings || !UpForCard(-2)) return false;
+        if (Reviewing || _recentSettings is not { } settings || !UpForCard(PressesPiece)) return false;
         // Only one style card is open at a time.
         CloseSaidStyle();
         ClosePressesStyle();
@@ -90,7 +90,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// <summary>Lets go of a box picked for a style card once no card is open over it.</summary>
     private void UnholdBox()
     {
-        if (_saidStyle is null && _pressesStyle is null && _webcamStyle is null && _laidOverlay.Picked is >= -4 and <= -2)
+        if (_saidStyle is null && _pressesStyle is null && _webcamStyle is null && _laidOverlay.Picked is >= SaidPiece and <= PressesPiece)
             _laidOverlay.Picked = -1;
     }
 

@@ -118,7 +118,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     ShowLayerBox();
     // -3 is the key the webcam uses on the laid overlay; it is also used by FollowWebcamStyle and
     // TakeWebcam.
-    if (!UpForCard(-3))
+    if (!UpForCard(WebcamPiece))
       return false;
     // Any open style card is closed first, so only one is open at a time.
     CloseWebcamStyle();
@@ -179,7 +179,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
   void FollowWebcamStyle()
   {
     if (_webcamStyle == null || _webcamStylePopover == null) return;
-    if (!_laidOverlay.IsVisible || _laidOverlay.PlaceOf(-3) == null)
+    if (!_laidOverlay.IsVisible || _laidOverlay.PlaceOf(WebcamPiece) == null)
     {
       CloseWebcamStyle();
       return;
@@ -326,7 +326,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
   }
 
   /// The picture's webcam place, if it shows one and it isn't moved already
-  void TakeWebcam() { _webcamTaken = _laidOverlay.PlaceOf(-3) ?? default; _webcamMoving = null; }
+  void TakeWebcam() { _webcamTaken = _laidOverlay.PlaceOf(WebcamPiece) ?? default; _webcamMoving = null; }
 
   /// A move of the webcam that doesn't need the file first, by the card or the clip's layer: its
   /// live place shows on the game as it moves, and on the cut when let go
@@ -384,7 +384,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     }
     // The reset row goes in third place, after the separator.
     if (!Reviewing)
-      rowList.Insert(2, ResetRow(-3, beside || (onStrip && MainIsPortrait)));
+      rowList.Insert(2, ResetRow(WebcamPiece, beside || (onStrip && MainIsPortrait)));
     if (!Reviewing)
     {
       rowList.Add(new Separator());
