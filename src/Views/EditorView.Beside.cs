@@ -247,7 +247,7 @@ namespace Garmeza.Gui.Views
                 : _timeline.WebcamPicked && webcam is not null ? WebcamPiece
                 : _timeline.CaptionsPicked && captions is not null ? SaidPiece
                 : _timeline.PickedCount == 1 ? _timeline.SelectedLayerOn(OtherAspect) : -1;
-            _besideOverlay.Tag = _besideOverlay.Picked == PressesPiece && inputs is { } vineName ? PressesWords(vineName.what).Item1
+            _besideOverlay.Tag = _besideOverlay.Picked == PressesPiece && inputs is { } pressesWas ? PressesWords(pressesWas.what).Item1
                 : _besideOverlay.Picked is WebcamPiece or SaidPiece ? Language.Of("This edit") : null;
             _besideOverlay.IsVisible = true;
             FollowBoxOverPicture();

@@ -949,12 +949,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     /// Not inside the blur piece at the playhead: go to its middle.
     private void IntoTheBlurPiece()
     {
-        if (_timeline.BlurPieceAt(_timeline.Position) is not (int leg, int piece))
+        if (_timeline.BlurPieceAt(_timeline.Position) is not (int track, int piece))
         {
             return;
         }
 
-        if (_timeline.SpanOfPiece(leg, piece) is not (double starts, double ends))
+        if (_timeline.SpanOfPiece(track, piece) is not (double starts, double ends))
         {
             return;
         }
