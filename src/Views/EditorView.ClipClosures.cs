@@ -21,7 +21,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
 		internal void Apply() {
 			// Drops a stale reply: if another join check started or the open file changed while
 			// this task ran, its result no longer applies.
-			if (this.owner.check != this.owner.egh._joinCheck || this.owner.from != this.owner.egh._path) {
+			if (this.owner.check != this.owner.view._joinCheck || this.owner.from != this.owner.view._path) {
 				return;
 			}
 			// Task.Result does not block here because Apply only runs once the task has finished.
@@ -30,7 +30,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
 			// A non-null Reason means the join was refused. The problem is reported and egi is not
 			// called.
 			if (reason != null) {
-				this.owner.egh.TellJoinProblemAsync(reason, joinCheck.Help, joinCheck.Detail, joinCheck.Store, null);
+				this.owner.view.TellJoinProblemAsync(reason, joinCheck.Help, joinCheck.Detail, joinCheck.Store, null);
 				return;
 			}
 			this.owner.egi();

@@ -23,7 +23,7 @@ public sealed partial class EditorView
     }
 
     /// <summary>The width the header's title must never cross: the picture's start past the rail, or the end
-    /// of the page's name, whichever is further (EditorView.ViewClosures.cs lw.TitleRoom).</summary>
+    /// of the page's name, whichever is further (EditorView.ViewClosures.cs RailScope.TitleRoom).</summary>
     private double TitleRoom()
         => Math.Max(Below(_head!) + (_rail is { IsVisible: true } rail ? 32 + rail.Margin.Right : 0), NameEnd(_head!));
 

@@ -13,7 +13,7 @@ namespace Garmeza.Gui.Views;
 
 public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 {
-    private sealed partial class ie
+    private sealed partial class PieceMenuScope
     {
         internal void NameDraw()
         {
@@ -22,7 +22,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void DrawClicked(object sender, RoutedEventArgs e)
         {
-            enr.PickUpInk(-1, enr.MenuAt);
+            view.PickUpInk(-1, view.MenuAt);
         }
 
         internal void NameCut()
@@ -32,19 +32,19 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void CutClicked(object sender, RoutedEventArgs e)
         {
-            enr.CutOrPutBack();
+            view.CutOrPutBack();
         }
 
         internal void FadeClicked(object sender, RoutedEventArgs e)
         {
             // On a non-main track, fading toggles the layer fades. On the main track it toggles
             // the fade at the menu position.
-            if (!enr._timeline.ActiveIsMain)
+            if (!view._timeline.ActiveIsMain)
             {
-                enr.ToggleLayerFades();
+                view.ToggleLayerFades();
                 return;
             }
-            enr.ToggleFadeAt(enr.MenuAt);
+            view.ToggleFadeAt(view.MenuAt);
         }
 
         internal void NameDetach()
@@ -54,7 +54,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void DetachClicked(object sender, RoutedEventArgs e)
         {
-            enr.DetachAudio();
+            view.DetachAudio();
         }
 
         internal void NameSpeed()
@@ -82,7 +82,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void FitClicked(object sender, RoutedEventArgs e)
         {
-            enr.SizePicked(Timeline.LayerSize.Fit);
+            view.SizePicked(Timeline.LayerSize.Fit);
         }
 
         internal void NameFill()
@@ -92,7 +92,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void FillClicked(object sender, RoutedEventArgs e)
         {
-            enr.SizePicked(Timeline.LayerSize.Fill);
+            view.SizePicked(Timeline.LayerSize.Fill);
         }
 
         internal void NamePlace()
@@ -105,15 +105,15 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             // Short-circuit order matters: a picked text resets its own place first and an ink is
             // tried only if that fails. Either success refreshes the playback, summary, undo state
             // and layer box instead of resetting the size.
-            if (enr._timeline.PickedText.HasValue && enr.ResetTextPlace() || enr._timeline.PickedInk.HasValue && enr.ResetInkPlace())
+            if (view._timeline.PickedText.HasValue && view.ResetTextPlace() || view._timeline.PickedInk.HasValue && view.ResetInkPlace())
             {
-                enr.Seek(enr._timeline.Position);
-                enr.Summarise();
-                enr.RememberCut();
-                enr.ShowLayerBox();
+                view.Seek(view._timeline.Position);
+                view.Summarise();
+                view.RememberCut();
+                view.ShowLayerBox();
                 return;
             }
-            enr.SizePicked(Timeline.LayerSize.Reset);
+            view.SizePicked(Timeline.LayerSize.Reset);
         }
 
         internal void NameHide()
@@ -123,7 +123,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void HideClicked(object sender, RoutedEventArgs e)
         {
-            enr.ToggleHiding();
+            view.ToggleHiding();
         }
 
         internal void NameShowAll()
@@ -133,12 +133,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void ShowAllClicked(object sender, RoutedEventArgs e)
         {
-            enr.ShowEverything();
+            view.ShowEverything();
         }
 
         internal void FramingClicked(object sender, RoutedEventArgs e)
         {
-            enr.ToggleFraming();
+            view.ToggleFraming();
         }
 
         internal void NameZoomOut()
@@ -148,7 +148,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void ZoomOutClicked(object sender, RoutedEventArgs e)
         {
-            enr.ZoomBackOut();
+            view.ZoomBackOut();
         }
 
         internal void NameWords()
@@ -160,17 +160,17 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             // The same menu item edits ink, then text, then the caption, depending on what is
             // picked.
-            if (enr._timeline.PickedInk.HasValue)
+            if (view._timeline.PickedInk.HasValue)
             {
-                enr.PickUpInk(enr._timeline.SelectedLayer, null);
+                view.PickUpInk(view._timeline.SelectedLayer, null);
                 return;
             }
-            if (enr._timeline.PickedText.HasValue)
+            if (view._timeline.PickedText.HasValue)
             {
-                enr.OpenText();
+                view.OpenText();
                 return;
             }
-            enr.EditCaption();
+            view.EditCaption();
         }
 
         internal void NameBackdrop()
@@ -180,7 +180,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void BackdropClicked(object sender, RoutedEventArgs e)
         {
-            enr.ToggleBackdrop();
+            view.ToggleBackdrop();
         }
 
         internal void NameTurnRight()
@@ -190,7 +190,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void TurnRightClicked(object sender, RoutedEventArgs e)
         {
-            enr.TurnPieces(1);
+            view.TurnPieces(1);
         }
 
         internal void NameTurnLeft()
@@ -200,7 +200,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void TurnLeftClicked(object sender, RoutedEventArgs e)
         {
-            enr.TurnPieces(-1);
+            view.TurnPieces(-1);
         }
 
         internal void NameCloser()
@@ -210,7 +210,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void CloserClicked(object sender, RoutedEventArgs e)
         {
-            enr.ZoomOnThePiece();
+            view.ZoomOnThePiece();
         }
 
         internal void NameAll()
@@ -220,7 +220,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void AllClicked(object sender, RoutedEventArgs e)
         {
-            enr._timeline.ShowWhole();
+            view._timeline.ShowWhole();
         }
 
         internal void NameReset()
@@ -230,7 +230,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 
         internal void ResetClicked(object sender, RoutedEventArgs e)
         {
-            enr.ResetRange();
+            view.ResetRange();
         }
 
         internal void NameLook()
@@ -241,50 +241,50 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         internal bool Ready()
         {
             // No menu is offered before clip info is loaded or when the source is a still.
-            if (enr._info is null || enr._still)
+            if (view._info is null || view._still)
             {
                 return false;
             }
-            restoreWebcam.IsVisible = enr._timeline.WebcamDeleted;
-            restoreInputs.IsVisible = enr._timeline.InputsDeleted;
-            restoreSaid.IsVisible = enr._timeline.CaptionsDeleted;
+            restoreWebcam.IsVisible = view._timeline.WebcamDeleted;
+            restoreInputs.IsVisible = view._timeline.InputsDeleted;
+            restoreSaid.IsVisible = view._timeline.CaptionsDeleted;
             // The separator is shown only when at least one restore item is visible.
             restoring.IsVisible = restoreWebcam.IsVisible || restoreInputs.IsVisible || restoreSaid.IsVisible;
-            enr._timeline.OnPicked(epo);
-            all.IsEnabled = !enr._timeline.Fitted;
+            view._timeline.OnPicked(epo);
+            all.IsEnabled = !view._timeline.Fitted;
             rangeReady();
-            enr.ReadySaidMakeRow(makeSaid);
+            view.ReadySaidMakeRow(makeSaid);
             // Reset stays available when a range is set or when undo steps exist.
-            reset.IsEnabled = !enr._timeline.Whole || enr._stepsBack.Count > 0;
+            reset.IsEnabled = !view._timeline.Whole || view._stepsBack.Count > 0;
             return true;
         }
 
         internal bool HasHidden((int, int) on)
         {
-            return enr._timeline.HiddenOf(on.Item1, on.Item2).Count > 0;
+            return view._timeline.HiddenOf(on.Item1, on.Item2).Count > 0;
         }
 
         internal void MenuOpening(object sender, CancelEventArgs e)
         {
             // The piece menu stays closed whenever readying it fails.
-            e.Cancel = !enr._readyPieceMenu();
+            e.Cancel = !view._readyPieceMenu();
         }
 
         internal void MenuClosed(object sender, RoutedEventArgs e)
         {
             // NaN marks that no menu is open. The menu position must be read before this runs.
-            enr._menuAt = double.NaN;
+            view._menuAt = double.NaN;
         }
     }
 
     private sealed class SpeedPick
     {
         public double value;
-        public ie menu;
+        public PieceMenuScope menu;
 
         internal void Picked(object sender, RoutedEventArgs e)
         {
-            menu.enr.SetPieceSpeed(value);
+            menu.view.SetPieceSpeed(value);
         }
     }
 

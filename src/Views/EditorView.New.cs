@@ -249,7 +249,7 @@ public sealed partial class EditorView
         {
             var rail = BuildRail();
             _rail = rail;
-            // The timeline's head lane is as wide as the rail beside it while the rail shows (EditorView.ViewClosures.cs lw).
+            // The timeline's head lane is as wide as the rail beside it while the rail shows (EditorView.ViewClosures.cs RailScope).
             rail.PropertyChanged += (_, e) =>
             {
                 if (e.Property != IsVisibleProperty) return;

@@ -21,10 +21,10 @@ namespace Garmeza.Gui.Views;
 public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
 {
     /// <summary>The title column beside the rail the settings buttons sit on.</summary>
-    private sealed partial class lw
+    private sealed partial class RailScope
     {
         /// <summary>The width the title column must never cross.</summary>
-        internal double TitleRoom() => Math.Max(fan.ezq.Below(fan.head) + (rail.IsVisible ? 32 + rail.Margin.Right : 0), fan.ezq.NameEnd(fan.head));
+        internal double TitleRoom() => Math.Max(fan.view.Below(fan.head) + (rail.IsVisible ? 32 + rail.Margin.Right : 0), fan.view.NameEnd(fan.head));
 
         /// <summary>Measures the head again and gives the timeline the rail's width when the rail is shown or hidden.</summary>
         internal void OnRailPropertyChanged(object? a, AvaloniaPropertyChangedEventArgs e)
@@ -34,7 +34,7 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
                 fan.head.InvalidateMeasure();
                 // The rail's width is 32 plus its right margin; the timeline's header takes that
                 // width while the rail shows and none when it is hidden.
-                fan.ezq._timeline.HeaderWidth = rail.IsVisible
+                fan.view._timeline.HeaderWidth = rail.IsVisible
                     ? 32 + rail.Margin.Right
                     : 0;
             }
