@@ -52,6 +52,8 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     private void MoreClosed(Popup more, IFocusManager? focus, IInputElement? before)
     {
         TabStrip.Children.Remove(more);
+        // A folder carried from the question lands with it; one visiting the row is the row's to land.
+        if (_rowBefore is null) PutDown();
         // The fields are cleared only when they still point at this popup, so closing an older
         // popup leaves a newer one in place.
         if (_more == more) { _more = null; _moreList = null; }

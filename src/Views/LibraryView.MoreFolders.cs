@@ -375,15 +375,16 @@ public partial class LibraryView : UserControl, IHeaderTools, IKeepsPlace
     // The folder lands - in the row between its neighbours or back into the question where it stood.
     void PutDown()
     {
-        if (_carried is not { } entry || _carry is not { } carry || _moreList is not { } list)
+        if (_carried is not { } entry || _carry is not { } carry)
         {
             return;
         }
         _carried = null;
         _carry = null;
         // A collapsed entry means the drop landed outside the question, so the entry goes back to
-        // its old place. Otherwise it was dropped within the question, at a new place.
-        if (entry.MaxHeight == 0)
+        // its old place. Otherwise it was dropped within the question, at a new place. A question
+        // closed under the carry keeps no place, and the look still lands.
+        if (entry.MaxHeight == 0 && _moreList is { } list)
         {
             Reflow(list, () =>
             {

@@ -405,4 +405,26 @@ public class LibraryViewTests : IDisposable
         Key(Avalonia.Input.Key.Enter);
         Assert.Equal([Path.Combine(_dir, "replays", "a.mp4")], chosen);
     }
+
+    [AvaloniaFact]
+    public async Task A_folder_carried_from_the_more_list_leaves_no_look_behind_when_the_list_closes()
+    {
+        var view = Shown();
+        for (var i = 0; i < 12; i++)
+            view.AddFolder(Directory.CreateDirectory(Path.Combine(_dir, $"a folder with a long name {i}")).FullName);
+        Dispatcher.UIThread.RunJobs();
+        Click(view.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().Single(one => one.Name == "AddFolderTab"));
+        var entry = view.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().Single(one => one.IsOpen).Child!.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>().First(one => one.Tag is string);
+        var layer = Avalonia.Controls.Primitives.OverlayLayer.GetOverlayLayer(view)!;
+        var at = entry.TranslatePoint(new Point(20, entry.Bounds.Height / 2), _window!)!.Value;
+        _window!.MouseDown(at, MouseButton.Left);
+        _window.MouseMove(at + new Point(0, 30), RawInputModifiers.LeftMouseButton);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(layer.Children);
+        Key(Avalonia.Input.Key.Escape);
+        Assert.False(view.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().Single().IsOpen, "open");
+        _window.MouseUp(at + new Point(0, 30), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        await Until(() => layer.Children.Count == 0);
+    }
 }
