@@ -155,9 +155,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools {
 			EditorView.JoinCheck joinCheck;
 			List<EditorView.ClipRead> list;
 			(Box, WebcamLook)? tuple;
-			// Stops if the shown file changed after the read began (_shown moved on), so clips are
-			// not added to a different file.
-			if (this.work.shown != this.work.view._shown) {
+			// Stops if the read failed, or if the shown file changed after the read began (_shown
+			// moved on), so clips are not added to a different file.
+			if (this.task.IsFaulted || this.work.shown != this.work.view._shown) {
 				return;
 			}
 			ClipInfo? info = this.work.view._info;

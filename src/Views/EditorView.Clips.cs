@@ -81,14 +81,12 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         {
             Dispatcher.UIThread.Post(() =>
             {
-                // The result is dropped if the page was swapped while the read ran, so clips never
-                // go into a different page.
-                if (shown != _shown)
+                // The result is dropped if the read failed, or if the page was swapped while the read
+                // ran, so clips never go into a different page.
+                if (task.IsFaulted || shown != _shown)
                 {
                     return;
                 }
-                // task.Result throws here if the background read failed, and that throw happens
-                // inside the posted UI callback.
                 // Nothing is added to a still, to the player, or once the file is closed.
                 if (_info is null || _still || Reviewing || !HasFile)
                 {

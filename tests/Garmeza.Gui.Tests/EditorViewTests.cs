@@ -145,6 +145,23 @@ public sealed class EditorViewTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
+    public void A_clip_whose_read_fails_is_dropped_and_the_next_one_still_goes_in()
+    {
+        var view = Page(false);
+        view.Show(Clip("kept.mp4"));
+        Until(() => view.AttachesForTest == 1);
+        var timeline = view.GetLogicalDescendants().OfType<Timeline>().Single();
+        // The join check throws on the thread that reads the clip: the clip is not put in, and nothing goes down.
+        view.JoinCheckForTest = _ => throw new IOException("the disk went away");
+        view.AddClips([Clip("lost.mp4")]);
+        Dispatcher.UIThread.MainLoop(new CancellationTokenSource(300).Token);
+        view.JoinCheckForTest = null;
+        view.AddClips([Clip("after.mp4")]);
+        Until(() => view.ClipsBroughtForTest == 1);
+        Assert.Equal(2, timeline.Clips.Count);
+    }
+
+    [AvaloniaFact]
     public void Captions_without_the_model_say_its_download_failed_and_with_it_come_from_speech()
     {
         var settings = new SettingsModel();
