@@ -48,8 +48,8 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
         // The webcam picture cast page puts its clips in with an empty page and a lay from its token, so
         // this is only a test's way of giving that page a webcam to show.
         var webcamOf = WebcamReadForTest ?? Player.WebcamPlaceAndLook;
-        // With no join page open, the opening file's path is first, and its read is skipped below,
-        // since the page already holds its information.
+        // With no join page open, the opening file's path is first, and only its webcam placement is
+        // read below, since the page already holds the rest of its information.
         var first = _together is not null && IsTheJoin(_path) ? null : _path;
         var pictures = adding.Where(FileKinds.IsPicture).ToList();
         _ = Task.Run(() =>
