@@ -46,7 +46,7 @@ public partial class SettingsView
         games.UnionWith(EditorView.Places.Games);
         games.UnionWith(EditorView.WebcamGames.Games);
         // The game picked earlier is kept in the set even when neither source lists it any more.
-        if (_placesGame is { } remembered)
+        if (_placesGame is { Length: > 0 } remembered)
         {
             games.Add(remembered);
         }
@@ -77,8 +77,8 @@ public partial class SettingsView
             // can clear or move it; the remembered game is the fallback when nothing is selected
             // yet, and "" (Default) when neither exists.
             var recalled = (picker.SelectedItem as string) ?? _placesGame ?? "";
-            (string key, bool reset)[] shown = gameByTitle.Values.OrderBy(k => Games.Title(k)).Prepend("")
-                                                          .Select(k => (k, webcam.Has(k))).ToArray();
+            (string key, bool reset)[] shown = games.OrderBy(k => Games.Title(k)).Prepend("")
+                                                    .Select(k => (k, webcam.Has(k))).ToArray();
             // When the keys are the same in the same order the list is left alone, so the open
             // dropdown and its selection are not disturbed on every follow-up refresh.
             if (shown.Select(o => o.key).SequenceEqual(options))
@@ -91,7 +91,8 @@ public partial class SettingsView
             {
                 options.Add(o.key);
             }
-            picker.ItemsSource = options;
+            // A fresh list each time: the picker does not see changes made inside the list it holds.
+            picker.ItemsSource = options.ToList();
             // A game that is no longer offered falls back to Default rather than leaving the
             // picker with no selection.
             picker.SelectedItem = options.Contains(recalled) ? recalled : "";
