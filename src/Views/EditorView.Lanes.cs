@@ -400,9 +400,11 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
             return;
         }
 
+        // The lanes whose track changes are found before the arrangement is replaced, so a lane
+        // taken back to its own track is named and read again too.
+        int[] touched = Enumerable.Range(0, tracks.Length).Where(lane => tracks[lane] != TrackOfLane(lane)).ToArray();
         // A copy is kept, so later changes to the caller's array do not move the lanes.
         _laneTracks = tracks.ToArray();
-        int[] touched = Enumerable.Range(0, tracks.Length).Where(lane => tracks[lane] != lane).ToArray();
         foreach (int changed in touched)
         {
             _timeline.RenameLane(changed, TrackNames.Numbered(tracks[changed]));

@@ -376,6 +376,53 @@ public sealed class EditorLayersTests() : EditorPages(Place)
     }
 
     [AvaloniaFact]
+    public void An_exported_edit_brought_back_over_swapped_lanes_names_each_lane_after_its_kept_track()
+    {
+        // The edit kept lane 1 on the third track, and was exported.
+        var (view, timeline) = Editor("back tracks.mp4");
+        Until(() => timeline.LaneCount == 2);
+        PlayOnLane(view, timeline, 1, "Discord");
+        view.Focus();
+        Press(view, Key.Right, PhysicalKey.ArrowRight);
+        Press(view, Key.S, PhysicalKey.S);
+        Until(() => timeline.Clips.Count == 2);
+        view.KeepBeforeClosing();
+        var path = Path.Combine(Folder, "back tracks.mp4");
+        Assert.Equal([0, 2], KeptEdits.Read(path)!.LaneTracks);
+        Assert.True(KeptEdits.Write(KeptEdits.Read(path)! with { Exported = (DateTime.UtcNow, path) }));
+        // Opened again as recorded, lane 0 takes the third track before the edit is brought back.
+        var again = Page(false);
+        Notice? said = null;
+        again.Notice += notice => said = notice;
+        again.Show(path);
+        Until(() => again.AttachesForTest == 1 && said is not null);
+        var strip = again.GetLogicalDescendants().OfType<Timeline>().Single();
+        PlayOnLane(again, strip, 0, "Discord");
+        said!.Actions.Single(action => action.Label == "Bring it back").Run();
+        Until(() => again.KeptBroughtForTest == 1);
+        // Lane 0 is back on its own first track, lane 1 on the third.
+        var lanes = (System.Collections.IList)typeof(Timeline)
+            .GetField("_lanes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(strip)!;
+        Assert.Equal(["Track 1", "Track 3"], lanes.Cast<object>().Select(lane => (string)lane.GetType().GetField("Name")!.GetValue(lane)!));
+    }
+
+    // The lane's menu, opened from its head, puts the named track on it.
+    static void PlayOnLane(EditorView view, Timeline timeline, int lane, string track)
+    {
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        var head = (from y in Enumerable.Range(0, (int)timeline.Bounds.Height) from x in Enumerable.Range(0, 200)
+            where timeline.HeadLaneAt(new Point(x, y)) == lane select new Point(x, y)).First();
+        var at = timeline.TranslatePoint(head, window)!.Value;
+        int swapped = view.LanesSwappedForTest;
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        Until(() => timeline.ContextMenu is { IsOpen: true });
+        Pick(timeline.ContextMenu!.Items.OfType<MenuItem>()
+            .Single(row => row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == track)));
+        Until(() => view.LanesSwappedForTest == swapped + 1);
+    }
+
+    [AvaloniaFact]
     public void The_player_shows_its_tracks_key_for_a_clip_of_several_tracks()
     {
         var view = Page(true);
