@@ -368,7 +368,9 @@ public sealed partial class EditorView : UserControl, IBottomBar, IHeaderTools
     private void ApplyKept(KeptEdit kept)
     {
         var cut = WithTextDrawn(kept.Cut);
-        PlayOnLanes(kept.LaneTracks);
+        // A keep with no arrangement had the lanes as the file has them, so lanes swapped since go back.
+        if (kept.LaneTracks is null) LanesAsOpened();
+        else PlayOnLanes(kept.LaneTracks);
         _timeline.Restore(cut);
         // The kept cut's pictures are read now: the open read only the clip's own.
         ReadPicturesAhead(null);

@@ -375,20 +375,23 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         Until(() => !timeline.IsMuted(0) && !timeline.IsMuted(1));
     }
 
-    [AvaloniaFact]
-    public void An_exported_edit_brought_back_over_swapped_lanes_names_each_lane_after_its_kept_track()
+    [AvaloniaTheory]
+    [InlineData(true, "Track 3")]
+    [InlineData(false, "Track 2")]
+    public void An_exported_edit_brought_back_over_swapped_lanes_names_each_lane_after_its_kept_track(bool swapped, string second)
     {
-        // The edit kept lane 1 on the third track, and was exported.
-        var (view, timeline) = Editor("back tracks.mp4");
+        // The edit kept lane 1 on the third track, or the lanes as the file has them, and was exported.
+        var name = swapped ? "back tracks.mp4" : "back file tracks.mp4";
+        var (view, timeline) = Editor(name);
         Until(() => timeline.LaneCount == 2);
-        PlayOnLane(view, timeline, 1, "Discord");
+        if (swapped) PlayOnLane(view, timeline, 1, "Discord");
         view.Focus();
         Press(view, Key.Right, PhysicalKey.ArrowRight);
         Press(view, Key.S, PhysicalKey.S);
         Until(() => timeline.Clips.Count == 2);
         view.KeepBeforeClosing();
-        var path = Path.Combine(Folder, "back tracks.mp4");
-        Assert.Equal([0, 2], KeptEdits.Read(path)!.LaneTracks);
+        var path = Path.Combine(Folder, name);
+        Assert.Equal(swapped ? [0, 2] : null, KeptEdits.Read(path)!.LaneTracks);
         Assert.True(KeptEdits.Write(KeptEdits.Read(path)! with { Exported = (DateTime.UtcNow, path) }));
         // Opened again as recorded, lane 0 takes the third track before the edit is brought back.
         var again = Page(false);
@@ -400,10 +403,10 @@ public sealed class EditorLayersTests() : EditorPages(Place)
         PlayOnLane(again, strip, 0, "Discord");
         said!.Actions.Single(action => action.Label == "Bring it back").Run();
         Until(() => again.KeptBroughtForTest == 1);
-        // Lane 0 is back on its own first track, lane 1 on the third.
+        // Lane 0 is back on its own first track, lane 1 on the one kept.
         var lanes = (System.Collections.IList)typeof(Timeline)
             .GetField("_lanes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(strip)!;
-        Assert.Equal(["Track 1", "Track 3"], lanes.Cast<object>().Select(lane => (string)lane.GetType().GetField("Name")!.GetValue(lane)!));
+        Assert.Equal(["Track 1", second], lanes.Cast<object>().Select(lane => (string)lane.GetType().GetField("Name")!.GetValue(lane)!));
     }
 
     // The lane's menu, opened from its head, puts the named track on it.
