@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             var backTo = owed.To is {} leg && (was || Position == leg) ? (PixelPoint?)owed.From : null;
             var givenBack = Width - from;
             _historyGivingBack = owed;
-            GlideHistory(from, backTo, instant, () => { }, keepCap: true);
+            GlideHistory(from, backTo, instant, done, keepCap: true);
             return (givenBack + owed.Spare, owed.Spare / 2);
         }
         if (was && _historyGivingBack is {} back)

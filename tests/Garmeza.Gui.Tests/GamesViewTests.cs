@@ -207,11 +207,15 @@ public class GamesViewTests : IDisposable
         var width = window.Width;
         home.OpenPane(home.ShelfOf("League of Legends")!.Days[0]);
         Assert.True(home.SideRoom > 0);
-        // The window grows for the pane, and gives the room back when it closes.
+        // The window grows for the pane, and gives the room back when it closes, saying so once it is free again.
         Assert.Equal(width + PaneOver.Room, window.Width);
+        var freed = false;
+        var grow = home.GrowWindow;
+        home.GrowWindow = (more, instant, done) => grow(more, instant, more < 0 ? () => { freed = true; done(); } : done);
         home.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
         await Until(() => home.SideRoom == 0);
         Assert.Equal(width, window.Width);
+        Assert.True(freed);
     }
 
     [AvaloniaFact]
