@@ -401,13 +401,13 @@ public partial class MainWindow : Window
     {
         var from = Width;
         var pageFrom = PageArea.Bounds.Width;
-        object hold = null;
+        object hold = _pageHold = new object();
         Action finish = null;
         finish = SlideWidth(this, to, () =>
         {
             if (ReferenceEquals(_widening, finish)) _widening = null;
             // Only the glide's own ends: a gesture's wait, and a glide widened over by another, keep the width as the last frame left it.
-            if (hold != null) LetThePageGo(hold, to);
+            if (hold != null) LetThePageGo(hold, pageFrom + to - from);
         }, done =>
         {
             if (hold != null && ReferenceEquals(_pageHold, hold))
